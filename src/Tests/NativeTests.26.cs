@@ -1,0 +1,304 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using AIExplorer.Core;
+using AIExplorer.Services;
+using AIExplorer.Views;
+
+namespace AIExplorer.Tests;
+
+public static partial class NativeTests
+{
+    private sealed partial class ads
+    {
+        internal async Task VerifyClipboardCutAsync()
+        {
+            var first = Path.Combine(folder, "a.txt");
+            var second = Path.Combine(folder, "b.md");
+            await FileClipboard.WriteAsync(new[] { first, second }, true, null);
+            ClipboardState211.Refresh();
+            hpo.w.PrimaryPane.RefreshClipboard211();
+            var dimmed = hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 && ClipboardState211.Status.Contains("2개");
+            Assert(dimmed, "이동 대기·흐림: dim=" + hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 +
+                "; stateCut=" + ClipboardState211.Cut +
+                "; statePaths=" + ClipboardState211.Paths.Count +
+                "; readCut=" + FileClipboard.Read().Item2 +
+                "; readPaths=" + FileClipboard.Read().Item1.Length +
+                "; aMatch=" + ClipboardState211.Paths.Contains(first) +
+                "; status=" + ClipboardState211.Status);
+
+            var ticket = ClipboardState211.Ticket;
+            File.Move(first, Path.Combine(hpo.root, "moved-a.txt"));
+            await ClipboardState211.CompleteMoveAsync(new[] { first, second }, ticket);
+            Assert(ClipboardState211.Cut && ClipboardState211.Paths.Count == 1 && ClipboardState211.Paths[0] == second,
+                "남은 파일만 이동 대기: " + ClipboardState211.CompletionTrace213 + "; cut=" + ClipboardState211.Cut + "; count=" + ClipboardState211.Paths.Count + "; match=" + ClipboardState211.Paths.Contains(second));
+
+            await FileClipboard.WriteAsync(new[] { second }, false, null);
+            var replacement = ClipboardState211.Ticket;
+            await ClipboardState211.CompleteMoveAsync(new[] { second }, ticket);
+            Assert(ClipboardState211.Ticket == replacement && !FileClipboard.Read().Item2, "새 클립보드 보호");
+
+            Clipboard.SetText("fixture211");
+            ClipboardState211.Refresh();
+            Assert(ClipboardState211.Paths.Count == 0, "텍스트 복사로 대기 해제");
+        }
+
+        internal async Task VerifySettingsAndTodoAsync()
+        {
+            var settings = new SettingsWindow(hpo.w, hpo.s);
+            var settingsShortcutChoice = new ApiSetupDialog(hpo.w, hpo.s);
+            Assert(settingsShortcutChoice.ModelChoice is not null && ((ItemsControl)settings.BrowserChoice211).Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
+            settingsShortcutChoice.Close();
+            var invalidPathRejected = false;
+            try { SettingsWindow.ValidatePaths211(@"relative\path"); }
+            catch (ArgumentException) { invalidPathRejected = true; }
+            Assert(invalidPathRejected, "상대 제외 경로 거부");
+            Assert(SettingsWindow.ValidatePaths211(folder + "\n" + folder).Count == 1, "제외 폴더 중복 제거");
+            var nestedBrowserCommand = "\"C:\\Program Files\\Browser\\browser.exe\" --single-argument %1";
+            Assert(BrowserHwp211.CommandExecutable211(nestedBrowserCommand) == @"C:\Program Files\Browser\browser.exe", "HTTPS 기본 브라우저 실행 경로 해석");
+            settings.Show();
+            await Settle();
+            await Settle();
+            hpo.hpc(settings, "release211-settings");
+            settings.Scroller.ScrollToEnd();
+            await Settle();
+            Assert(settings.Scroller.ScrollableHeight > 0, "작은 화면에서 설정 스크롤");
+            settings.Close();
+            var moreButton = (Button)hpo.w.FindName("MoreButton");
+            var propertiesButton = (Button)hpo.w.FindName("PropertiesButton");
+            Assert(ReferenceEquals(moreButton.Parent, propertiesButton.Parent) && ((Panel)moreButton.Parent).Children.IndexOf(moreButton) > ((Panel)propertiesButton.Parent).Children.IndexOf(propertiesButton), "파일 작업 그룹 마지막에 추가 작업");
+
+            new TodoService211(hpo.s.Store).Save(new TodoItem211 { Title = "문서 검토 및 일정 확인", Due = DateTime.Today, Priority = 2 });
+            await hpo.w.NavigateAsync("todo", hpo.w.PrimaryPane, true, true);
+            await Settle();
+            hpo.hpc(hpo.w, "release211-todo");
+            Assert(hpo.w.PrimaryPane.Mode == "todo" && hpo.w.PrimaryPane.TodoView211?.IsVisible == true, "탐색기 내 할 일 화면");
+        }
+
+        internal async Task VerifyAiWorkEntryAsync()
+        {
+            var aiTarget = Path.Combine(folder, "ai-work-local-search-proof.txt");
+            File.WriteAllText(aiTarget, "AI 작업 로컬 검색 검증");
+            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
+            hpo.w.PrimaryPane.ClearSelection211();
+
+            var aiGroup = (FrameworkElement)hpo.w.FindName("ToolsCommandsGroup");
+            var aiEntry = (Button)hpo.w.FindName("AiToolsButton");
+            Assert(((UIElement)aiEntry).IsVisible && aiGroup.IsAncestorOf(aiEntry), "AI 작업은 상단 도구 그룹에서 열기");
+
+            var aiTab = (TabItem)hpo.w.DocumentPreview.Tabs.Items[1];
+            var aiWork = ((ContentControl)aiTab).Content as FrameworkElement ?? throw new InvalidOperationException("미리보기 AI 작업 내용이 없습니다.");
+            Window? directFloating = null;
+            try
+            {
+                aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await Settle();
+                directFloating = hpo.hpk();
+                Assert(directFloating.IsVisible && ReferenceEquals(((ContentControl)directFloating).Content, aiWork) && !ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "선택이 없을 때만 동일 작업 화면을 별도 창에 넣기");
+
+                var sharedText = System.Linq.Enumerable.OfType<TextBox>(ApiErrorUiDescendants(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
+                sharedText.Text = "같은 작업 대상의 요청 초안";
+
+                hpo.hpc(directFloating, "release211-ai-floating");
+                directFloating.Close();
+                directFloating = null;
+                Assert(ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "별도 창 닫기 후 미리보기 탭에 같은 화면 복원");
+
+                aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await Settle();
+                directFloating = hpo.hpk();
+                Assert(ReferenceEquals(((ContentControl)directFloating).Content, aiWork) &&
+                       System.Linq.Enumerable.OfType<TextBox>(ApiErrorUiDescendants(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
+                    "같은 작업 대상으로 다시 열었을 때 입력 유지");
+
+                await hpo.w.SelectPathAsync(aiTarget, hpo.w.PrimaryPane);
+                aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await Settle();
+                await Settle();
+                Assert(!directFloating.IsVisible && ReferenceEquals(((ContentControl)aiTab).Content, aiWork) && ReferenceEquals(hpo.w.DocumentPreview.Tabs.SelectedItem, aiTab),
+                    "파일을 선택하면 별도 창 없이 기존 AI 작업 탭 열기");
+                directFloating = null;
+            }
+            finally
+            {
+                if (directFloating?.IsVisible == true) directFloating.Close();
+            }
+        }
+
+        internal async Task VerifyAiConversationAsync()
+        {
+            const string firstSearchResult = "ai-work-local-search-proof";
+            const string secondSearchResult = "ai-work-next-search-proof";
+            File.WriteAllText(Path.Combine(folder, firstSearchResult + ".txt"), "첫 번째 로컬 검색 응답");
+            File.WriteAllText(Path.Combine(folder, secondSearchResult + ".txt"), "두 번째 로컬 검색 응답");
+            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
+            hpo.w.PrimaryPane.ClearSelection211();
+            ((Button)hpo.w.FindName("AiToolsButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Settle();
+            var floating = Application.Current.Windows.OfType<Window>().Single(item => ReferenceEquals(item.Owner, hpo.w) && item.Title == "AI 작업");
+            try
+            {
+                var visibleWork = (FrameworkElement)floating.Content;
+                bool hasVisibleResult(string term) => System.Linq.Enumerable.OfType<TextBlock>(ApiErrorUiDescendants(visibleWork)).Any(block => block.Text.Contains("검색 결과") && block.Text.Contains(term));
+                async Task RequestSearchAsync(string term)
+                {
+                    var input = System.Linq.Enumerable.OfType<TextBox>(ApiErrorUiDescendants(visibleWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
+                    input.Text = "검색: " + term;
+                    var send = System.Linq.Enumerable.OfType<Button>(ApiErrorUiDescendants(visibleWork)).Single(button => AutomationProperties.GetName(button) == "보내기");
+                    Assert(send.IsEnabled, "AI 연결 없이 검색 요청 전송");
+                    send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    for (var attempt = 0; attempt < 50 && !hasVisibleResult(term); attempt++) await Task.Delay(100);
+                    Assert(hasVisibleResult(term) && System.Linq.Enumerable.Any(hpo.w.PrimaryPane.Entries, item => item.Path == Path.Combine(folder, term + ".txt")),
+                        "실제 파일 검색 결과와 대화 답변 표시");
+                }
+
+                await RequestSearchAsync(firstSearchResult);
+                await RequestSearchAsync(secondSearchResult);
+                Assert(hasVisibleResult(firstSearchResult) && hasVisibleResult(secondSearchResult), "두 번째 요청 후에도 이전 답변 유지");
+                hpo.hpc(floating, "release211-ai-conversation");
+            }
+            finally
+            {
+                if (floating.IsVisible) floating.Close();
+            }
+        }
+
+        internal async Task VerifySearchCancellationAsync()
+        {
+            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
+            var cancellationFinished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var previousSideEffectMode = hpo.w.Testing;
+            hpo.w.Testing = true;
+            hpo.w.BeforeSearchScan211 = async cancellationToken =>
+            {
+                cancellationFinished.TrySetResult(true);
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            };
+            try
+            {
+                var search = hpo.w.RunAiWorkAsync("search", new AiOptions { Prompt = "대화 검색 중지 검증" }, CancellationToken.None, null);
+                await cancellationFinished.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                ((Button)hpo.w.FindName("CancelJobButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                var canceled = false;
+                try { await search; }
+                catch (OperationCanceledException) { canceled = true; }
+                Assert(canceled, "별도의 검색 중지에서 완료 답변 대신 취소를 표시");
+            }
+            finally
+            {
+                hpo.w.BeforeSearchScan211 = null;
+                hpo.w.Testing = previousSideEffectMode;
+            }
+        }
+
+        internal async Task VerifyOrganizationReviewAsync()
+        {
+            var organizeFolder = Path.Combine(folder, "선택한 정리 범위");
+            Directory.CreateDirectory(organizeFolder);
+            var nestedOrganizeFile = Path.Combine(organizeFolder, "대상.txt");
+            File.WriteAllText(nestedOrganizeFile, "폴더 정리 기본 범위");
+            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
+            await hpo.w.SelectPathAsync(organizeFolder, hpo.w.PrimaryPane);
+            var organizeScopes = AiOrganizationScope.FromSelection(hpo.w.PrimaryPane.Selected);
+            Assert(organizeScopes.Count == 1 && organizeScopes[0].Folder == organizeFolder, "현재 목록의 부모 폴더 대신 선택한 하위 폴더를 사용");
+            var organizeOpened = false;
+            var organizeCloseTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
+            organizeCloseTimer.Tick += (_, _) =>
+            {
+                var review = Application.Current.Windows.OfType<AiOrganizationWindow>().SingleOrDefault(item => ReferenceEquals(item.Owner, hpo.w) && item.IsVisible);
+                if (review is null) return;
+                organizeOpened = true;
+                review.Close();
+            };
+            organizeCloseTimer.Start();
+            try
+            {
+                var organized = await hpo.w.RunAiWorkAsync("organize", new AiOptions(), CancellationToken.None, null);
+                Assert(organizeOpened && organized.Text.Contains("AI 자동 정리"), "API 연결이나 실제 파일 변경 없이 정리 범위 검토 창 열기");
+            }
+            finally { organizeCloseTimer.Stop(); }
+            Assert(File.Exists(nestedOrganizeFile), "검토만으로 파일은 이동하지 않음");
+        }
+    }
+
+    private sealed partial class aeg
+    {
+        public MainWindow w;
+        public FilePane pane;
+        public string original;
+        public string renamed;
+        public AppServices s;
+        public string root;
+        public string blurOriginal;
+        public string blurRenamed;
+        public string occupied;
+
+        internal async Task<TextBox> BeginRenameAsync(string path, string value)
+        {
+            await w.SelectPathAsync(path, pane);
+            pane.BeginRename();
+            await Dispatcher.Yield(DispatcherPriority.ContextIdle);
+            var editableTextBox = pane.RenameEditor;
+            Assert(editableTextBox is not null && pane.IsRenameEditing, "이름 바꾸기 편집기 진입");
+            editableTextBox!.Text = value;
+            return editableTextBox;
+        }
+
+        internal void AssertRenameDisplay(string expectedPath, string expectedName)
+        {
+            Assert(!pane.IsRenameEditing && pane.RenameEditor is null, "편집 모드 종료");
+            var entry = pane.Entries.FirstOrDefault(e => e.Path.Equals(expectedPath, StringComparison.OrdinalIgnoreCase));
+            Assert(entry is not null && entry.Name == expectedName && entry.DisplayName == expectedName, "모델에 실제 파일명 표시 · 위치=" + pane.Location + " · nav=" + pane.NavigationId + " · 항목=" + string.Join(", ", pane.Entries.Select(item => Path.GetFileName(item.Path) + ":" + item.Name)));
+
+            pane.GridView.ScrollIntoView(entry);
+            pane.GridView.UpdateLayout();
+            var row = pane.GridView.ItemContainerGenerator.ContainerFromItem(entry) as DataGridRow;
+            Assert(row is not null && !row.IsEditing && RenameTexts(row).Contains(expectedName), "이름 셀이 읽기 화면으로 즉시 복귀");
+
+            Assert(pane.Selected.Count == 1 && pane.Selected[0].Path.Equals(expectedPath, StringComparison.OrdinalIgnoreCase), "이름 변경 후 선택 보존");
+            Assert(!pane.RenameDelayPending, "지연 이름 변경 상태 해제");
+        }
+
+        internal async Task VerifyEnterRenameAsync()
+        {
+            var editableTextBox = await BeginRenameAsync(original, Path.GetFileName(renamed));
+            Assert(pane.Selected[0].Name == Path.GetFileName(original), "확정 전 모델 이름 변경 금지");
+            cai(editableTextBox, Key.Enter);
+            await pane.WhenRenameSettled;
+            await Settle();
+            Assert(!File.Exists(original) && File.ReadAllText(renamed) == "Enter로 확정할 테스트 문서", "실제 파일 이름 변경과 내용 유지");
+            AssertRenameDisplay(renamed, Path.GetFileName(renamed));
+        }
+
+        internal async Task VerifyEscapeRenameAsync()
+        {
+            var cancelEditor = await BeginRenameAsync(renamed, "취소됨.txt");
+            pane.SetEntries(s.Files.List(root).Items, true);
+            pane.ApplyView();
+            Assert(ReferenceEquals(cancelEditor, pane.RenameEditor) && cancelEditor.Text == "취소됨.txt", "갱신 요청이 편집 중 입력을 덮어쓰지 않음");
+            cai(cancelEditor, Key.Escape);
+            await pane.WhenRenameSettled;
+            await Settle();
+            Assert(File.Exists(renamed) && !File.Exists(Path.Combine(root, "취소됨.txt")), "취소 시 원본 보존");
+            AssertRenameDisplay(renamed, Path.GetFileName(renamed));
+            await Task.Delay(1700);
+            Assert(!pane.IsRenameEditing && !pane.RenameDelayPending, "취소 이후 지연 재진입 없음");
+        }
+
+        internal async Task VerifyBlurRenameAsync()
+        {
+            await BeginRenameAsync(blurOriginal, Path.GetFileName(blurRenamed));
+            var searchBox = (TextBox)w.FindName("SearchBox");
+            searchBox.Focus();
+            await Dispatcher.Yield(DispatcherPriority.Background);
+            await pane.WhenRenameSettled;
+            await Settle();
+            Assert(!File.Exists(blurOriginal) && File.ReadAllText(blurRenamed) == "포커스를 옮겨 확정할 문서", "포커스 종료로 실제 파일명 확정");
+            AssertRenameDisplay(blurRenamed, Path.GetFileName(blurRenamed));
+            Assert(searchBox.IsKeyboardFocusWithin, "완료 시 입력 포커스를 강제로 되돌리지 않음");
+        }
+    }
+}

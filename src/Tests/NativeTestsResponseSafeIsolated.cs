@@ -1,0 +1,6 @@
+namespace AIExplorer.Tests;
+
+public static partial class NativeTests
+{
+}
+#pragma warning restore S2971

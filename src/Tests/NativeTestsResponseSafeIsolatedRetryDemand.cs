@@ -1,0 +1,5 @@
+namespace AIExplorer.Tests;
+
+public static partial class NativeTests
+{
+}
