@@ -2,7 +2,6 @@
  * Holds a saved AI-service connection: a key fingerprint, its models, and the times it was last
  * checked.
  */
-using AIExplorer.Native;
 
 namespace AIExplorer.Services;
 

@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Markdig;
-using AIExplorer.Models;
 using AIExplorer.Services;
 using AIExplorer.Views;
 namespace AIExplorer.Tests;

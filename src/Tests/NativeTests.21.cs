@@ -13,8 +13,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using AIExplorer.Services;
-using AIExplorer.Commands;
-using AIExplorer.Controls;
 using AIExplorer.Core;
 using AIExplorer.Views;
 using Microsoft.Web.WebView2.Core;

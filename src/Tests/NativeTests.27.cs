@@ -22,9 +22,6 @@ using AIExplorer.Interop;
 using AIExplorer.Services;
 using AIExplorer.Views;
 using Microsoft.Win32;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.System.Com;
 
 namespace AIExplorer.Tests;
 

@@ -8,12 +8,8 @@
  * ready file and waits for the gate file before taking backups.
  */
 using AIExplorer;
-using AIExplorer.Actions;
-using AIExplorer.Ai;
 using AIExplorer.Core;
-using AIExplorer.Runtime;
 using AIExplorer.Services;
-using AIExplorer.Ui;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32.SafeHandles;
 using System.Diagnostics;

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using AIExplorer.Core;
 using AIExplorer.Services;
-using AIExplorer.ViewModels;
 using AIExplorer.Views;
 using Path = System.IO.Path;
 using File = System.IO.File;

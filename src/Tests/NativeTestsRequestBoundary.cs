@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using AIExplorer.Core;
 using AIExplorer.Services;
 using AIExplorer.Views;
-using Windows.Win32.Foundation;
 using static System.StringComparison;
 
 #pragma warning disable S2971

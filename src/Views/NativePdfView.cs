@@ -17,6 +17,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 
 namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDisposable{
     /// <summary>

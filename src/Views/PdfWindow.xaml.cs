@@ -1,6 +1,5 @@
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
-using AIExplorer.Controls;
 
 namespace AIExplorer.Views;
 
