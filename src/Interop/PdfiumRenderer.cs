@@ -131,6 +131,7 @@ public static class NativeAssets {
 }
 
 public sealed class PdfOpenException : Exception {
+    public PdfOpenException(uint code) : base(code == 4 ? "PDF 암호가 필요합니다." : "PDF 파일을 열지 못했습니다. 오류 " + code) => Code = code;
     public uint Code { get; }
 }
 

@@ -372,3 +372,5 @@ public sealed class AiKeyRequiredException : Exception
 {
     public AiKeyRequiredException() : base("AI 기능에서 ChatGPT 계정 또는 API 키를 연결해 주세요.") { }
 }
+
+public enum AiFailureKind { Unknown, Authentication, Credits, InvalidRequest, ModelNotFound, Network, OrganizationSpendLimit, Permission, ProjectSpendLimit, Quota, RateLimit, Server, Timeout, UsageLimit }

@@ -59,7 +59,7 @@ public static class BackupCompaction211
                 if(!Path.IsPathFullyQualified(source)
                     || (!(ProfileBackupRetention.Canonical(source).Equals(ProfileBackupRetention.Canonical(root),StringComparison.OrdinalIgnoreCase)
                         || ProfileBackupRetention.Canonical(source).Equals(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AIExplorer"),StringComparison.OrdinalIgnoreCase)) && !packaged)
-                    || !Version.TryParse(version,out _) || meta["credential"]?.GetValue<string>()!="Windows 사용자 암호화 형식 그대로 보관"
+                    || !Version.TryParse(version,out var _) || meta["credential"]?.GetValue<string>()!="Windows 사용자 암호화 형식 그대로 보관"
                     || (!reason.StartsWith("before-",StringComparison.Ordinal)&&!reason.StartsWith("installer-",StringComparison.Ordinal)&&reason!="legacy-source")) continue;
                 // The stored hash is compared only when the databaseSha256 field exists.
                 if(meta["databaseSha256"] is{} databaseSha256 && databaseSha256.GetValue<string>()!=ProfileBackupRetention.Hash(db))

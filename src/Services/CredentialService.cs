@@ -145,3 +145,5 @@ public sealed class CredentialService : IDisposable
         try { refresh?.Cancel(); } catch (ObjectDisposedException) { }
     }
 }
+
+public enum CredentialState { Missing, Empty, Registered, Unreadable }

@@ -95,22 +95,22 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
             for (var i = 0; i < pdf.PageCount; i++)
             {
                 token.ThrowIfCancellationRequested();
-                var text = pdf.Text(i);
+                var pageText = pdf.Text(i);
                 // A page with no text layer is rendered and recognized only when ocrPdf is set;
                 // otherwise it contributes no segment.
-                if (string.IsNullOrWhiteSpace(text) && ocrPdf)
+                if (string.IsNullOrWhiteSpace(pageText) && ocrPdf)
                 {
-                    var image = pdf.Render(i, 1500);
+                    var image = pdf.Render(i, 1500, 0);
                     // The rendered page is encoded to PNG in memory because the OCR service takes
                     // a byte array.
                     var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(image.Bitmap));
                     using var memory = new MemoryStream(); encoder.Save(memory);
                     var ocr = await OcrService.RecognizeBytesAsync(memory.ToArray(), p, token);
-                    text = string.Join("\n", ocr.Segments.Select(s => s.Text));
+                    pageText = string.Join("\n", ocr.Segments.Select(s => s.Text));
                 }
                 // Page numbers are 1-based, so the first page gets Page 1 and the label prefix
                 // "1".
-                if (!string.IsNullOrWhiteSpace(text)) doc.Segments.Add(new Segment { Page = i + 1, Label = $"{i + 1}페이지" + (ocrPdf ? " · OCR 포함" : ""), Text = text });
+                if (!string.IsNullOrWhiteSpace(pageText)) doc.Segments.Add(new Segment { Page = i + 1, Label = $"{i + 1}페이지" + (ocrPdf ? " · OCR 포함" : ""), Text = pageText });
             }
             return doc;
         }

@@ -23,7 +23,7 @@ public sealed class LegacyProfileData
     public string Root = ""; public string PhysicalPath = ""; public string Fingerprint = "";
     public List<Metadata> Metadata = new();
     public Dictionary<string, JsonElement> Preferences = new();
-    public List<(string Path, string Tab, long At)> Recent = new();
+    public List<(string Path, string Kind, long Opened)> Recent = new();
     public List<Operation> Operations = new();
 }
 

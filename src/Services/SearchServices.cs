@@ -18,6 +18,7 @@ using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace AIExplorer.Services;
 

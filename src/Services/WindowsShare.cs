@@ -7,6 +7,7 @@ using Windows.ApplicationModel.DataTransfer;
 using System.Windows.Threading;
 using Windows.Storage;
 using WindowsStorageFile = Windows.Storage.StorageFile;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace AIExplorer.Services;
 
