@@ -227,5 +227,31 @@ internal sealed class AssociatedLaunch029 : IDisposable
         ProcessId = GetProcessId(handle);
     }
 
+    /// <summary>
+    /// A launch with a process is complete. One the shell refused (access denied or cancelled) is
+    /// denied; one handed over without a process, such as to a running app, stays uncertain.
+    /// </summary>
+    public bool Complete => ProcessId != 0;
+    public bool Denied { get; private init; }
+    public bool Uncertain => !Complete && !Denied;
+
+    /// <summary>
+    /// Awaits a launch: an owned launch gives its own result, any other finished launch gives no
+    /// process.
+    /// </summary>
+    public static async Task<AssociatedLaunch029> From(Task launch)
+    {
+        try
+        {
+            if (launch is Task<AssociatedLaunch029> owned) return await owned.ConfigureAwait(true);
+            await launch.ConfigureAwait(true);
+            return new AssociatedLaunch029(0u);
+        }
+        catch (System.ComponentModel.Win32Exception denied) when (denied.NativeErrorCode is 5 or 1223)
+        {
+            return new AssociatedLaunch029(0u) { Denied = true };
+        }
+    }
+
     public void Dispose() => handle?.Dispose();
 }

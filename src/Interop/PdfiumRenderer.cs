@@ -131,6 +131,13 @@ public static class NativeAssets {
 }
 
 public sealed class PdfOpenException : Exception {
+    public PdfOpenException(uint code) : base(code switch {
+        2 => "PDF 파일을 열 수 없습니다.",
+        3 => "PDF 형식이 올바르지 않습니다.",
+        4 => "암호로 보호된 PDF입니다. 암호를 입력해 주세요.",
+        5 => "지원하지 않는 PDF 보안 방식입니다.",
+        _ => $"PDF를 열지 못했습니다. (오류 {code})"
+    }) => Code = code;
     public uint Code { get; }
 }
 

@@ -49,7 +49,7 @@ public sealed class TodoService211(Store store) {
     public TodoItem211 Save(TodoItem211 item) {
         item.Title = item.Title.Trim();
         if (item.Title.Length == 0) throw new ArgumentException("카드 제목을 입력하세요."); if (item.Title.Length > 400) throw new ArgumentException("카드 제목은 400자 이내로 입력하세요.");
-        item.Priority = Math.Clamp(item.Priority, 0, 2); item.Status213 = item.EffectiveState213; item.Images213 = TodoImages213.Normalize(item.Images213 ?? new());
+        item.Priority = Math.Clamp(item.Priority, 0, 2); item.Status213 = item.EffectiveState213; item.Images213 = TodoImages.Normalize(item.Images213 ?? new());
         // Only fully qualified paths survive, deduplicated without regard to case.
         item.Files = (item.Files ?? new()).Where(Path.IsPathFullyQualified).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // Tags are trimmed, blanks dropped, deduplicated without regard to case and capped at 30

@@ -7,11 +7,12 @@ using Windows.ApplicationModel.DataTransfer;
 using System.Windows.Threading;
 using Windows.Storage;
 using WindowsStorageFile = Windows.Storage.StorageFile;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace AIExplorer.Services;
 
 /// <summary>Shares file and folder paths through the operating system's native handoff without writing a temporary file.</summary>
-public sealed class WindowsShare : IDisposable
+public sealed class WindowsShare028 : IDisposable
 {
     private readonly Window _owner;
     private readonly CancellationTokenSource _closing = new();
@@ -21,7 +22,7 @@ public sealed class WindowsShare : IDisposable
     private IStorageItem[] _items = [];
     private string _title = "AI탐색기 파일 공유";
     /// <summary>Binds sharing to the owner window and releases it when that window closes.</summary>
-    public WindowsShare(Window owner)
+    public WindowsShare028(Window owner)
     {
         _owner = owner;
         owner.Closed += OnClosed;

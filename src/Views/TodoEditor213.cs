@@ -108,7 +108,7 @@ public sealed class TodoImagePreview213 : DockPanel
         if (path == null) return;
         try
         {
-            var loaded = await Task.Run(() => TodoImages213.Load(path, 2400));
+            var loaded = await Task.Run(() => TodoImages.Load(path, 2400));
             if (ticket != generation) return;
             bitmap = loaded;
             image.Source = loaded;
