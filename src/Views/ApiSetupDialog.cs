@@ -82,7 +82,7 @@ public sealed class ApiSetupDialog : Window
         if (plan is not null)
         {
             chatGpt = new ChatGptPanel(plan, "선택한 문서의 본문을 OpenAI로 보내 ChatGPT 플랜으로 분석합니다.", lifetime.Token,
-                RefreshActive, services.Ai.ReadPlanModel, services.Ai.SavePlanModel, showCloseFooter: false);
+                RefreshActive, services.Ai.ReadPlanModel, services.Ai.SavePlanModel);
             // apiCard is read when the event fires, so the API card is disabled while the plan
             // panel reports it is running.
             chatGpt.BusyChanged += running => apiCard.IsEnabled = !running;
