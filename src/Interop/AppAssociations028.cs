@@ -24,10 +24,11 @@ public static class AppAssociations028
             {
                 handler.GetName(out var id);
                 handler.GetUIName(out var name);
-                handler.GetIconLocation(out var icon, out var index);
+                // An app without an icon location is still listed.
+                if (handler.GetIconLocation(out var icon, out var index) < 0) (icon, index) = ("", 0);
                 // The same program can be offered twice under one id; the first one is kept.
                 if (!apps.Any(app => app.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
-                    apps.Add(new AssociatedApp028(id, name, icon, index));
+                    apps.Add(new AssociatedApp028(id, name, icon ?? "", index));
                 return false;
             });
             return apps;
@@ -96,7 +97,7 @@ public static class AppAssociations028
     {
         void GetName([MarshalAs(UnmanagedType.LPWStr)] out string name);
         void GetUIName([MarshalAs(UnmanagedType.LPWStr)] out string name);
-        void GetIconLocation([MarshalAs(UnmanagedType.LPWStr)] out string path, out int index);
+        [PreserveSig] int GetIconLocation([MarshalAs(UnmanagedType.LPWStr)] out string? path, out int index);
         [PreserveSig] int IsRecommended();
         void MakeDefault([MarshalAs(UnmanagedType.LPWStr)] string description);
         [PreserveSig] int Invoke(nint data);

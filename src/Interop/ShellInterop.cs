@@ -49,15 +49,19 @@ public static class ShellInterop
 
     /// <summary>
     /// Files of one type share an icon, so they are cached by extension; folders, programs,
-    /// shortcuts and icon files are cached by path because each may carry its own.
+    /// shortcuts and icon files are cached by path because each may carry its own. The cache sits
+    /// in its own class so that the members which need no WPF type load without it.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, ImageSource?> Icons = new(StringComparer.OrdinalIgnoreCase);
+    private static class Icons
+    {
+        public static readonly ConcurrentDictionary<string, ImageSource?> Cache = new(StringComparer.OrdinalIgnoreCase);
+    }
 
     public static ImageSource? Icon(string path, bool directory = false)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
         var own = directory || extension is "" or ".exe" or ".lnk" or ".ico" or ".url";
-        return Icons.GetOrAdd(own ? path : extension, _ =>
+        return Icons.Cache.GetOrAdd(own ? path : extension, _ =>
         {
             // A path that is not on disk, such as "folder", is looked up by its attributes alone.
             var real = own && (directory ? Directory.Exists(path) : File.Exists(path));
