@@ -15,6 +15,15 @@ public static class SearchCache211
 {
     public const string FileName = "search.db";
     public const string Schema = "CREATE TABLE IF NOT EXISTS indexcache.docs(path TEXT PRIMARY KEY,name TEXT,fingerprint TEXT,body TEXT,segments TEXT,status TEXT,error TEXT)";
+    /// <summary>
+    /// The full-text table that Store.SearchCandidates queries, kept in step with docs by
+    /// triggers; an insert first drops the path's old row, which also covers INSERT OR REPLACE.
+    /// </summary>
+    const string Fts = "CREATE VIRTUAL TABLE indexcache.fts USING fts5(path UNINDEXED,name,body);" +
+        "CREATE TRIGGER indexcache.docs_fts_insert AFTER INSERT ON docs BEGIN DELETE FROM fts WHERE path=new.path; INSERT INTO fts(path,name,body) VALUES(new.path,new.name,new.body); END;" +
+        "CREATE TRIGGER indexcache.docs_fts_update AFTER UPDATE ON docs BEGIN DELETE FROM fts WHERE path=old.path; INSERT INTO fts(path,name,body) VALUES(new.path,new.name,new.body); END;" +
+        "CREATE TRIGGER indexcache.docs_fts_delete AFTER DELETE ON docs BEGIN DELETE FROM fts WHERE path=old.path; END;" +
+        "INSERT INTO indexcache.fts(path,name,body) SELECT path,name,body FROM indexcache.docs";
 
     static void Sql(SqliteConnection db, string sql)
     {
@@ -50,6 +59,11 @@ public static class SearchCache211
             if (!acquired) throw new IOException("다른 창에서 검색 DB를 준비하고 있습니다.");
             Attach(db, root);
             Sql(db, "PRAGMA indexcache.journal_mode=WAL;PRAGMA indexcache.busy_timeout=10000;" + Schema);
+            using (var fts = db.CreateCommand())
+            {
+                fts.CommandText = "SELECT count(*) FROM indexcache.sqlite_schema WHERE name='fts'";
+                if (Convert.ToInt64(fts.ExecuteScalar()) == 0) Sql(db, Fts);
+            }
             // Once main.docs has been dropped, later calls stop here after the schema setup.
             if (!ProfileDatabase211.HasTable(db, "docs")) return;
             ProfilePersistence.Snapshot(root, "before-search-separation", null);

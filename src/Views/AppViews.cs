@@ -20,6 +20,7 @@ using MessageBox = System.Windows.MessageBox;
 using AIExplorer.Core;
 using AIExplorer.Services;
 using System.Runtime.InteropServices;
+using System.Net.Http;
 using Markdig;
 
 namespace AIExplorer.Views;
