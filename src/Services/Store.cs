@@ -364,6 +364,10 @@ public sealed class Store : IDisposable
     /// </summary>
     public void Set<T>(string key, T value) => Execute("INSERT OR REPLACE INTO kv VALUES(@p0,@p1)", key, JsonSerializer.Serialize(value, Json));
     /// <summary>
+    /// Runs several writes as one step under the lock, so no other write falls between them.
+    /// </summary>
+    public void Save(Action<Store> update) { lock (gate) update(this); }
+    /// <summary>
     /// Normalizes the path and never returns null. When nothing is stored, the result is a new
     /// record with a path-derived id.
     /// </summary>
