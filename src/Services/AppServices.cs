@@ -26,6 +26,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         Store = new Store(DataRoot);
         ProfilePersistence.MarkVersion(DataRoot);
         Settings = Store.Get("settings", new Settings());
+        Files = new FileService(Store, () => Settings);
         Credentials = new CredentialService(DataRoot);
         backupTimer = new Timer(_ => { try { FlushBackup(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine(ex); } });
         Store.MetadataChanged += QueueBackup;
@@ -36,6 +37,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
     public string DataRoot { get; }
     public Store Store { get; }
     public Settings Settings { get; private set; }
+    public FileService Files { get; }
     public CredentialService Credentials { get; }
     /// <summary>The newest full backup written by FlushBackup.</summary>
     public string? LastBackup { get; private set; }
