@@ -179,3 +179,5 @@ public sealed class CleanupGroup
  /// </summary>
  public void Keep(CleanupFile keeper,bool confirmed=true){if(!Items.Contains(keeper))throw new ArgumentException("이 묶음의 파일을 선택하세요.");Confirmed=confirmed;foreach(var f in Items){f.IsKeeper=ReferenceEquals(f,keeper);f.Confirmed=confirmed;f.Selected=confirmed&&!f.IsKeeper&&!f.Protected;f.Refresh();}}
 }
+public sealed class CompressionOptions { public string Format { get; set; } = "zip"; public string Level { get; set; } = "normal"; public string Conflict { get; set; } = "keep"; }
+public sealed class ExtractionOptions { public string Password { get; set; } = ""; public string Conflict { get; set; } = "keep"; }
