@@ -27,6 +27,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         ProfilePersistence.MarkVersion(DataRoot);
         Settings = Store.Get("settings", new Settings());
         Files = new FileService(Store, () => Settings);
+        Documents = new DocumentService(Store, () => Settings, DataRoot);
         Credentials = new CredentialService(DataRoot);
         backupTimer = new Timer(_ => { try { FlushBackup(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine(ex); } });
         Store.MetadataChanged += QueueBackup;
@@ -38,6 +39,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
     public Store Store { get; }
     public Settings Settings { get; private set; }
     public FileService Files { get; }
+    public DocumentService Documents { get; }
     public CredentialService Credentials { get; }
     /// <summary>The newest full backup written by FlushBackup.</summary>
     public string? LastBackup { get; private set; }
