@@ -38,21 +38,6 @@ namespace AIExplorer.Tests;
 public static partial class NativeTests
 {
     /// <summary>
-    /// Static results store shared by every check in this partial class; the placement run clears
-    /// it first, so entries from an earlier run do not remain.
-    /// </summary>
-    private static readonly List<object> results = new();
-
-    /// <summary>
-    /// Anchored pattern: eight digits, six digits and three digits separated by dashes, then
-    /// "installer" or "before", a three-part dotted number, and six lowercase hex characters, for
-    /// example 00000000-000000-000-before-1.2.3-abcdef; .NET's $ also accepts one trailing newline.
-    /// </summary>
-    private static readonly Regex AutomaticName030 = new(
-        @"^\d{8}-\d{6}-\d{3}-(installer|before)-\d+\.\d+\.\d+-[a-f0-9]{6}$",
-        RegexOptions.CultureInvariant);
-
-    /// <summary>
     /// Windows의 실제 HWND geometry와 WPF DPI 경계로 진행창 소유 모니터 anchor·계단식 위치를 검증한다.
     /// 합성 작업 영역 계산만으로는 Owner와 ShowInTaskbar 조합, 이동 후 재열기, 상호 이동 방지를 구분하지 못한다.
     /// </summary>
@@ -591,12 +576,6 @@ public static partial class NativeTests
         var path = Path.Combine(folder, name);
         File.WriteAllText(path, text);
         return path;
-    }
-
-    internal static string SingleQuoted(string value)
-    {
-        // Doubles embedded single quotes and wraps the result, so it's becomes 'it''s'.
-        return "'" + value.Replace("'", "''") + "'";
     }
 
     internal static void PressEditorKey(TextBox editor, Key key)

@@ -767,41 +767,6 @@ public static partial class NativeTests
     }
 
     /// <summary>
-    /// Writes a minimal PDF of the given page count in ASCII. Object 1 is the catalog, 2 the page
-    /// tree and 3 a Helvetica font; page i uses object 4 + 2i for the page and 5 + 2i for its
-    /// content stream. For five pages that gives 13 objects and a cross-reference Size of 14.
-    /// </summary>
-    private static string PdfScrollFixture027(string folder, string name, int pages)
-    {
-        List<string> objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [" + string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{4 + i * 2} 0 R")) + "] /Count " + pages + " >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"
-        ];
-        for (var page = 0; page < pages; page++)
-        {
-            // Each tall 612 by 1440 page prints PAGE n near the top at y 1350 and, after a
-            // relative move of -1250, BOTTOM n near y 100, so both ends of every page carry text.
-            var stream = "BT /F1 24 Tf 72 1350 Td (PAGE " + (page + 1) + ") Tj 0 -1250 Td (BOTTOM " + (page + 1) + ") Tj ET";
-            objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 1440] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (5 + page * 2) + " 0 R >>");
-            objects.Add("<< /Length " + Encoding.ASCII.GetByteCount(stream) + " >>\nstream\n" + stream + "\nendstream");
-        }
-        var file = new StringBuilder("%PDF-1.4\n");
-        // offsets starts with a dummy 0, so offsets[k] is the byte offset of object k; byte counts
-        // equal character counts because everything is ASCII.
-        var offsets = new List<int> { 0 };
-        for (var i = 0; i < objects.Count; i++) { offsets.Add(Encoding.ASCII.GetByteCount(file.ToString())); file.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n"); }
-        var start = Encoding.ASCII.GetByteCount(file.ToString());
-        file.Append("xref\n0 ").Append(objects.Count + 1).Append("\n0000000000 65535 f \n");
-        foreach (var offset in offsets.Skip(1)) file.Append(offset.ToString("D10")).Append(" 00000 n \n");
-        file.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(start).Append("\n%%EOF");
-        var path = Path.Combine(folder, name);
-        File.WriteAllText(path, file.ToString(), Encoding.ASCII);
-        return path;
-    }
-
-    /// <summary>
     /// Runs PDF viewing checks on a standalone NativePdfView hosted in its own owned window, plus a
     /// full-screen PdfWindow and an archive case. Every check shares the same view, so the page and
     /// zoom left by one check are where the next one starts.

@@ -126,15 +126,6 @@ public static partial class NativeTests
         finally { w.BeforeTreeFolderReadAsync=null; s.Settings.ShowHidden=previousHidden; Report(s,"tree"); }
     }
     /// <summary>
-    /// This is a depth-first search that returns the first element of type T, which may be root
-    /// itself. A null root yields null.
-    /// </summary>
-    private static T? VisualChild<T>(DependencyObject root) where T:DependencyObject {
-        if (root is T item) return item; if (root==null) return null;
-        for(int i=0;i<VisualTreeHelper.GetChildrenCount(root);i++){var child=VisualChild<T>(VisualTreeHelper.GetChild(root,i)); if(child!=null)return child;}
-        return null;
-    }
-    /// <summary>
     /// Popups render in their own HwndSource, so every source root is searched. The first open
     /// ContextMenu wins, or null if none is open.
     /// </summary>
@@ -218,5 +209,4 @@ public static partial class NativeTests
             finally { target.Close(); }
         });
     }
-    private static BitmapSource ColorImage(int width,int height,Color color){var visual=new DrawingVisual();using(var context=visual.RenderOpen())context.DrawRectangle(new SolidColorBrush(color),null,new Rect(0,0,width,height));var bitmap=new RenderTargetBitmap(width,height,96,96,PixelFormats.Pbgra32);bitmap.Render(visual);bitmap.Freeze();return bitmap;}
 }

@@ -462,7 +462,7 @@ public static partial class NativeTests
                 };
                 // ArgumentList passes each PowerShell argument separately, and
                 // ErrorActionPreference Stop turns a failed New-Item into a non-zero exit code.
-                foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-Command", $"$ErrorActionPreference='Stop'; New-Item -ItemType Junction -Path {PowerShellPath030(legacy)} -Target {PowerShellPath030(external)} | Out-Null" })
+                foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-Command", $"$ErrorActionPreference='Stop'; New-Item -ItemType Junction -Path {SingleQuoted(legacy)} -Target {SingleQuoted(external)} | Out-Null" })
                     startInfo.ArgumentList.Add(argument);
                 using (var process = Process.Start(startInfo) ?? throw new InvalidOperationException("합성 junction 생성 실패"))
                     Assert(process.WaitForExit(15000) && process.ExitCode == 0, "합성 junction 생성 완료");
