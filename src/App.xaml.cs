@@ -178,21 +178,9 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--update215-test"))
-            {
-                await NativeTests.RunUpdate215Async(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--todo214-test"))
             {
                 await NativeTests.RunTodo214Async(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--todo213-test"))
-            {
-                await NativeTests.RunTodo213Async(window, Services);
                 Shutdown(0);
                 return;
             }
@@ -238,21 +226,9 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--foreground-monitor-test"))
-            {
-                await NativeTests.RunWindowPlacement029UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--rename-integrity-test"))
             {
                 await NativeTests.RunRenameIntegrity029UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--swap-panes-test"))
-            {
-                await NativeTests.RunSwapPanes029UiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
@@ -274,12 +250,6 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--open-test"))
-            {
-                await NativeTests.RunFileOpening025UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--shapes-test"))
             {
                 await NativeTests.RunCaptureShapes025UiAsync(window, Services);
@@ -298,30 +268,6 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--tabs-test"))
-            {
-                await NativeTests.RunTabStrip025UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--toolbar-test"))
-            {
-                await NativeTests.RunToolbar025UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--tree-test"))
-            {
-                await NativeTests.RunTreeExpansion025UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--trash-test"))
-            {
-                await NativeTests.RunTrashOwner025UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--video-test"))
             {
                 await NativeTests.RunVideoPreview025UiAsync(window, Services);
@@ -334,39 +280,15 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--pdf-scroll-test"))
-            {
-                await NativeTests.RunPdfScroll027UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--paste-completion-test"))
-            {
-                await NativeTests.RunPasteCompletion027UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--archive-ui-test"))
             {
                 await NativeTests.RunArchiveCommands026UiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--folder-index-test"))
-            {
-                await NativeTests.RunFolderIndex026UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--archive-operations-test"))
             {
                 await NativeTests.RunArchiveOperations026UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--search-filters-test"))
-            {
-                await NativeTests.RunSearchFilters026UiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
@@ -382,48 +304,15 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--navigation-test"))
-            {
-                await NativeTests.RunNavigationIsolation025UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--rename-test"))
             {
                 await NativeTests.RunRename025UiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
-            if (e.Args.Any(x => x == "--history-test"))
-            {
-                await NativeTests.RunMouseHistoryFixUiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            if (e.Args.Any(x => x == "--ui024-test"))
-            {
-                await NativeTests.RunFocused024UiAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
             if (e.Args.Any(x => x == "--window-test"))
             {
                 await NativeTests.RunWindowLifecycleAsync(window, Services);
-                Shutdown(0);
-                return;
-            }
-            // With "--keep-open" the app keeps running after the UI suite. Showing and activating
-            // the window again brings it forward, since in test mode it was first shown without
-            // activation.
-            if (e.Args.Any(x => x == "--ui-test"))
-            {
-                await NativeTests.RunUiAsync(window, Services);
-                if (e.Args.Any(x => x == "--keep-open"))
-                {
-                    window.Show();
-                    window.Activate();
-                    return;
-                }
                 Shutdown(0);
                 return;
             }

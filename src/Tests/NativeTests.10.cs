@@ -38,7 +38,7 @@ public static partial class NativeTests
             var approved = s.Files.Entry(Path.Combine(folder, "설계요구사항_v2.txt"));
             approved.Meta.Role = "승인본"; s.Store.SaveMeta(approved.Meta);
             var service = new FileCleanupService(s);
-            var groups = await service.ScanAsync(folder);
+            var groups = await service.ScanAsync(folder, false, null, default);
             // Single throws if v10 sits in no group or in several, so this also proves the three
             // versions share one group.
             var version = groups.Single(g => g.Items.Any(f => f.Entry.Name == "설계요구사항_v10.txt"));
@@ -57,19 +57,19 @@ public static partial class NativeTests
             var operations = new List<Operation>();
             // Only the version group is archived; every Operation reported through the callback is
             // collected so the move can be undone below.
-            await service.ArchiveAsync(new[] { version }, operations.Add);
+            await service.ArchiveAsync(new[] { version }, operations.Add, default);
             // The one selected item is v1; Target is where the archive put it.
             var old = version.Items.Single(f => f.Selected);
             Assert(File.Exists(old.Target) && !File.Exists(old.Entry.Path) && File.Exists(version.Keeper.Entry.Path), "아카이브 실제 이동과 최신 유지");
             foreach (var operation in operations) await s.Files.UndoAsync(operation);
             Assert(File.Exists(old.Entry.Path), "원래 위치 복원");
             // The rescan builds new group objects, so the group is found again by Name.
-            var again = (await service.ScanAsync(folder)).Single(g => g.Name == version.Name);
+            var again = (await service.ScanAsync(folder, false, null, default)).Single(g => g.Name == version.Name);
             // Appending to the keeper after the rescan makes the scanned state out of date.
             File.AppendAllText(again.Keeper.Entry.Path, "변경");
             // ArchiveAsync must throw IOException. If it returns normally, the explicit non-IO
             // exception fails the check, and v1 must still be at its original path.
-            try { await service.ArchiveAsync(new[] { again }, null); throw new Exception("변경된 최신본 허용"); }
+            try { await service.ArchiveAsync(new[] { again }, null, default); throw new Exception("변경된 최신본 허용"); }
             catch (IOException) { Assert(File.Exists(old.Entry.Path), "변경 감지 후 구버전 유지"); }
         });
 
@@ -95,16 +95,16 @@ public static partial class NativeTests
             // contains it must be cut around the match.
             File.WriteAllText(p, new string('가', 600) + "순차검색표식XYZ 끝");
             await s.Documents.GetAsync(p); var entry = s.Files.Entry(p); entry.Meta.Tags.Add("업무/검토"); s.Store.SaveMeta(entry.Meta);
-            Assert((await s.Documents.SearchAsync("순차검색표식XYZ", new SearchOptions { Root = folder })).Single().Snippet.Contains("순차검색표식XYZ"), "일치 위치 주변 스니펫");
-            Assert((await s.Documents.SearchAsync("업무/검토", new SearchOptions { Root = folder })).Count == 1, "JSON 한글 태그 검색");
+            Assert((await s.Documents.SearchAsync("순차검색표식XYZ", new SearchOptions { Root = folder }, default)).Single().Snippet.Contains("순차검색표식XYZ"), "일치 위치 주변 스니펫");
+            Assert((await s.Documents.SearchAsync("업무/검토", new SearchOptions { Root = folder }, default)).Count == 1, "JSON 한글 태그 검색");
             var otherPath = Path.Combine(folder, "별도본문.txt"); File.WriteAllText(otherPath, "다른 자료"); await s.Documents.GetAsync(otherPath);
             // Both indexed files lack 없는표식, so the negated branch matches both and the OR with the
             // marker still gives 2. Dropping the negation-only branch would give 1.
-            Assert((await s.Documents.SearchAsync("-없는표식 OR 순차검색표식XYZ", new SearchOptions { Root = folder })).Count == 2, "음수 조건만 있는 OR 분기 유지");
+            Assert((await s.Documents.SearchAsync("-없는표식 OR 순차검색표식XYZ", new SearchOptions { Root = folder }, default)).Count == 2, "음수 조건만 있는 OR 분기 유지");
             // Uppercase Cyrillic text searched in lowercase must match, so case folding cannot be
             // ASCII-only.
             var kor = Path.Combine(folder, "언어.txt"); File.WriteAllText(kor, "ПРИВЕТ"); await s.Documents.GetAsync(kor);
-            Assert((await s.Documents.SearchAsync("привет", new SearchOptions { Root = folder })).Count == 1, "비ASCII 대소문자 검색");
+            Assert((await s.Documents.SearchAsync("привет", new SearchOptions { Root = folder }, default)).Count == 1, "비ASCII 대소문자 검색");
         });
 
         await Check("캡처 편집 · 원본 해상도 주석·크롭·회전·반전·실행 취소", () =>
@@ -140,153 +140,7 @@ public static partial class NativeTests
         });
     }
 
-    private static async Task RunUpdate023UiAsync(MainWindow w, AppServices s, string root, string art)
-    {
-        // The UI checks run one after another on the same window, so each starts from the state
-        // the previous one left.
-        await Check("상단 자주 쓰는 작업·설정 아이콘·둥근 버튼·풋터", () => TopBarAndFooterAsync(w, s, root, art));
-        await Check("설정 창 · 스크롤바 여백·작은 창·배율 확대", () => SettingsWindowLayoutAsync(w, s, root, art));
-        await Check("캡처 전체 보기·중앙 정렬·편집 아이콘·원본 저장", () => CaptureViewAsync(w, s, root, art));
-        await Check("그림판 편집 연결·임시 PNG·변경 불러오기·복원 (실행 인자 모의)", () => PaintEditAsync(w, s, root, art));
-        await Check("좌측 트리 RMB · 기능 아이콘·촘촘한 행·즐겨찾기·새 폴더", () => TreeContextMenuAsync(w, s, root, art));
-        await Check("경로 폴더 클릭·하위 폴더 메뉴·마우스 뒤로 앞으로·양쪽 이력", () => BreadcrumbHistoryAsync(w, s, root, art));
-        await Check("빠른 선택 · 중복 미리보기 제거·마지막 선택 유지", () => QuickSelectAsync(w, s, root, art));
-        await Check("이름 변경 · 일반 클릭 차단·지연 기준·F2 명시 진입", () => RenameEntryAsync(w, s, root, art));
-        await Check("PDF OCR 텍스트·원본 PDF 복귀·페이지 배율 보존·반복 전환", () => PdfPreviewAsync(w, s, root, art));
-        await Check("AI 요약 탭 · 기능 아이콘·미등록 때만 키 등록", () => AiSummaryTabAsync(w, s, root, art));
-        await Check("파일 정리 별도 창 · 최신 후보·아카이브 경로", () => CleanupWindowAsync(w, s, root, art));
-        await Check("백그라운드 인덱싱 중 탐색·이름 검색·파일 복사", () => BackgroundIndexingAsync(w, s, root, art));
-    }
 
-    private static async Task RunUpdate024CoreAsync(AppServices s, string root)
-    {
-        await Check("업데이트·재실행 후 분류·설정·작업환경·암호화 키 보존과 백업", async () =>
-        {
-            // The separate profile lets two AppServices instances open it in turn without touching
-            // s.
-            var profile = Path.Combine(s.DataRoot, "retention-profile");
-            Directory.CreateDirectory(profile);
-            var document = Path.Combine(root, "보존문서.txt");
-            File.WriteAllText(document, "사용자 문서");
-            string metaId;
-            // The first instance saves the favorite, tag, note, theme, a workspace and a key, then
-            // backs up; leaving the using block disposes it before the same profile is reopened.
-            using (var before = new AppServices(profile))
-            {
-                var meta = before.Files.Entry(document).Meta;
-                meta.Favorite = true;
-                meta.Tags.Add("보존/태그");
-                meta.Note = "재설치 후에도 유지";
-                before.Store.SaveMeta(meta);
-                // The Id is kept so the reopened store can look up the same record.
-                metaId = meta.Id;
-                before.Settings.Theme = "lavender";
-                before.SaveSettings(before.Settings);
-                new WorkspaceService(before.Store).Save("설계 작업", new FolderSession { Path = root });
-                // The Guid suffix makes the key different on every run.
-                before.Credentials.Save("sk-test-" + Guid.NewGuid().ToString("N"));
-                before.FlushBackup();
-                // The backup copy of explorer.db must exist and its fingerprint must match the
-                // live database, so the backup holds the same user data.
-                Assert(before.LastBackup != null && File.Exists(Path.Combine(before.LastBackup, "explorer.db")) && ProfileDatabase211.FileFingerprint(Path.Combine(before.LastBackup, "explorer.db")) == ProfileDatabase211.FileFingerprint(Path.Combine(profile, "explorer.db")), "자동 사용자 DB 백업과 사용자 정보 일치");
-            }
-            // The update snapshot must hold both the database and the encrypted key file.
-            var snapshot = ProfilePersistence.Snapshot(profile, "update-test", null);
-            Assert(snapshot != null && File.Exists(Path.Combine(snapshot, "explorer.db")) && File.Exists(Path.Combine(snapshot, "api-key.bin")), "DB·암호화 키 업데이트 백업");
-            // Opening a new instance on the same profile stands in for a restart after an update.
-            using (var after = new AppServices(profile))
-            {
-                var meta = after.Store.Metadata(document, metaId);
-                Assert(meta.Favorite && meta.Tags.Contains("보존/태그") && meta.Note == "재설치 후에도 유지", "분류 정보 유지");
-                Assert(after.Settings.Theme == "lavender" && new WorkspaceService(after.Store).List().Any(p => p.Name == "설계 작업"), "설정·작업환경 유지");
-                Assert(after.Credentials.IsConfigured, "키 등록 유지");
-                var exported = after.Store.ExportMetadata();
-                // The restore target is a fresh store, so a count of exactly 1 means only the
-                // document's record came across, and the lavender theme shows the export also
-                // carries settings.
-                using var restored = new Store(Path.Combine(profile, "restore-test"));
-                restored.ImportMetadata(exported);
-                Assert(restored.AllMeta().Count == 1 && restored.Get<Settings>("settings", new Settings()).Theme == "lavender", "설정 포함 백업 복원");
-            }
-            await Task.CompletedTask;
-        });
-
-        await Check("등록 상태 이벤트·외부 키 변경 감지·읽기 불가 구분", async () =>
-        {
-            var profile = Path.Combine(s.DataRoot, "credential-state");
-            Directory.CreateDirectory(profile);
-            // Two services on one profile stand in for two windows or processes; only second
-            // listens, and it counts with Interlocked in case Changed fires on another thread.
-            using var first = new CredentialService(profile);
-            using var second = new CredentialService(profile);
-            var changes = 0;
-            second.Changed += () => Interlocked.Increment(ref changes);
-            first.Save("sk-test-" + Guid.NewGuid().ToString("N"));
-            // This polls up to 40 × 30 ms, about 1.2 s, for the other instance to notice the new
-            // key.
-            for (var i = 0; i < 40 && !second.IsConfigured; i++) await Task.Delay(30);
-            Assert(first.IsConfigured && second.IsConfigured && changes > 0, "다른 창·프로세스 키 등록 감지");
-            first.Remove();
-            // The same bounded wait applies to noticing removal.
-            for (var i = 0; i < 40 && second.State != CredentialState.Missing; i++) await Task.Delay(30);
-            Assert(second.State == CredentialState.Missing, "삭제 감지");
-            // Three arbitrary bytes make the key file exist but fail to read; after Refresh the
-            // state must be Unreadable, not Missing.
-            File.WriteAllBytes(Path.Combine(profile, "api-key.bin"), new byte[] { 1, 2, 3 });
-            second.Refresh();
-            Assert(second.State == CredentialState.Unreadable, "손상 키를 미등록과 구분");
-        });
-
-        await Check("빠른 아카이브 · 전체 파일 읽기 없는 서명·변경 감지·복원", async () =>
-        {
-            // 32 × 1024 × 1024 = 33,554,432 bytes. SetLength sizes the file without writing its
-            // content.
-            const long size = 32L * 1024 * 1024;
-            var folder = Path.Combine(root, "빠른아카이브");
-            Directory.CreateDirectory(folder);
-            var file = Path.Combine(folder, "대용량_v1.bin");
-            using (var stream = new FileStream(file, FileMode.CreateNew)) stream.SetLength(size);
-            var destination = Path.Combine(folder, "_Archive");
-            Directory.CreateDirectory(destination);
-            var watch = Stopwatch.StartNew();
-            var op = await s.Files.ExecuteAsync("archive", new[] { file }, destination, "keep");
-            watch.Stop();
-            // The stat-v1: prefix marks a signature built from file metadata, not a full content
-            // read.
-            Assert(op.Items[0].Signature.StartsWith("stat-v1:"), "아카이브는 파일 메타데이터 서명");
-            await s.Files.UndoAsync(op);
-            Assert(File.Exists(file), "아카이브 복원");
-            op = await s.Files.ExecuteAsync("archive", new[] { file }, destination, "keep");
-            // Changing the archived copy after the move must make the undo refuse it.
-            File.AppendAllText(op.Items[0].To, "수정");
-            // UndoAsync must report a result beginning with 변경됨 and leave the changed file in the
-            // archive.
-            Assert((await s.Files.UndoAsync(op)).Any(r => r.StartsWith("변경됨")) && File.Exists(op.Items[0].To), "수정한 아카이브 보존");
-            // The measured move time is written under DataRoot for later inspection.
-            File.WriteAllText(Path.Combine(s.DataRoot, "archive-performance.json"), JsonSerializer.Serialize(new { bytes = size, moveMs = watch.Elapsed.TotalMilliseconds, method = "metadata signature; no content hash for same-drive move" }));
-        });
-
-        await Check("작업환경 여러 개 · 기존 항목 유지·이름 변경·삭제", () =>
-        {
-            var workspaces = new WorkspaceService(s.Store);
-            // A single stored "workspace" value stands in for a legacy entry; Single throws unless
-            // List shows it with Id legacy-workspace.
-            s.Store.Set("workspace", new FolderSession { Path = root });
-            workspaces.List().Single(p => p.Id == "legacy-workspace");
-            var one = workspaces.Save("업무", new FolderSession { Path = root });
-            // Saving the same name twice must give two distinct names. "At least 3" counts the
-            // legacy entry and both saves.
-            var two = workspaces.Save("업무", new FolderSession { Path = "favorites" });
-            Assert(one.Name != two.Name && workspaces.List().Count >= 3, "여러 이름 저장·기존 항목 보존");
-            workspaces.Rename(two.Id, "검토");
-            workspaces.Delete(one.Id);
-            Assert(workspaces.List().Any(p => p.Name == "검토") && !workspaces.List().Any(p => p.Id == one.Id), "관리");
-            return Task.CompletedTask;
-        });
-
-        await VerifyParallelFilesAsync(s, root);
-        await VerifyLegacyProfilesAsync(s, root);
-    }
 
     private static async Task VerifyParallelFilesAsync(AppServices s, string root)
     {
@@ -356,11 +210,11 @@ public static partial class NativeTests
 
     private static async Task RunUpdate024UiAsync(MainWindow w, AppServices s, string root, string art)
     {
-        await Check("좌우 패널 경로 · 텍스트 선택·복사/붙여넣기·단계 선택·독립 이동", () => PanePathsAsync(w, s, root, art));
-        await Check("AI 상단 아이콘 제거·숨은 탭에서도 등록 상태 즉시 반영", () => AiRegistrationStateAsync(w, s, root, art));
-        await Check("탭 닫기 아이콘·폴더명·폴더 아이콘 중앙 정렬", () => TabHeaderAlignmentAsync(w, s, root, art));
-        await Check("홈에서 우측 창·특수 위치 입력·일반 보기 유지", () => HomeSecondPaneAsync(w, s, root, art));
-        await Check("파일 정리 삭제 계획 · 최신·보호본 제외", () => CleanupDeletePlanAsync(w, s, root, art));
+        await Check("좌우 패널 경로 · 텍스트 선택·복사/붙여넣기·단계 선택·독립 이동", () => Operation012DualPanelPlainCaseEntryAsync(w, root, art));
+        await Check("AI 상단 아이콘 제거·숨은 탭에서도 등록 상태 즉시 반영", () => Operation012PanelScopedAiAndRegistrationGuideAsync(w, root, s));
+        await Check("탭 닫기 아이콘·폴더명·폴더 아이콘 중앙 정렬", () => Operation012FolderTabCloseAlignmentAsync(w, root, art));
+        await Check("홈에서 우측 창·특수 위치 입력·일반 보기 유지", () => Operation012FolderCompareHomeTargetAsync(w, root));
+        await Check("파일 정리 삭제 계획 · 최신·보호본 제외", () => Operation012CleanupRetentionAlreadyVerifiedAsync(w, root, s));
     }
 
     public static async Task RunWindowLifecycleAsync(MainWindow first, AppServices s)

@@ -47,7 +47,7 @@ public static partial class NativeTests
             };
             // Item1 is an offset relative to the monitor and Item2 a size, so the monitor origin
             // is added back before comparing with the work area.
-            var dimensions = MaximizeBounds.Calculate(physical, full);
+            var dimensions = MaximizeBounds211.Calculate(physical, full);
             var maximized = new Rect(new Point(physical.Left + dimensions.Item1.X,
                                                physical.Top + dimensions.Item1.Y), dimensions.Item2);
             Assert(maximized == full, "데스크톱 원점과 작업 영역을 혼합하지 않음");
@@ -57,7 +57,7 @@ public static partial class NativeTests
         }
         // A window overhanging the work area by 12 physical pixels on every side, at 144 DPI,
         // should give 12 × 96 / 144 = 8 logical pixels.
-        Assert(MaximizeBounds.ContentInsets(new Rect(1908, -12, 2904, 1824),
+        Assert(MaximizeBounds211.ContentInsets(new Rect(1908, -12, 2904, 1824),
                new Rect(1920, 0, 2880, 1800), 144) == new Thickness(8), "150% 배율의 12픽셀 외곽을 8 논리 픽셀 여백으로 보정");
         return Task.CompletedTask;
     }
@@ -108,10 +108,10 @@ public static partial class NativeTests
         var service=new AiOrganizationService(s,ai);
         var options=new OrganizationOptions{NameRule="template",Template="{project}_{title}_{date}",Project="PLM",RenameExistingFolders=true,IncludeBody=false,AddTags=false,ArchiveOld=false};
         var listing=await s.Files.ListAsync(folder);var entries=listing.Items;
-        var plan=await service.PlanAsync(folder,entries,options);
+        var plan=await service.PlanAsync(folder,entries,options,default);
         Assert(!handler.Body.Contains("DO_NOT_TRANSMIT_BODY")&&handler.Body.Contains("file_organization"),"이름만 전송·정형 응답");
         Assert(!plan.Single(p=>p.Protected).Selected&&plan.Any(p=>p.File.IsDirectory),"보호본·폴더 계획");
-        var operations=new List<Operation>();await service.ApplyAsync(folder,plan,options,operations.Add);
+        var operations=new List<Operation>();await service.ApplyAsync(folder,plan,options,operations.Add,null,default);
         Assert(File.Exists(Path.Combine(folder,"보호.txt"))&&plan.Where(p=>p.Selected).All(p=>File.Exists(Path.Combine(folder,p.Folder,p.FileName))||Directory.Exists(Path.Combine(folder,p.Folder,p.FileName))),"계획대로 적용");
         // Operations are undone newest first, so each step is reversed against the state it
         // produced.
@@ -120,7 +120,7 @@ public static partial class NativeTests
         handler.InvalidPath = true;
         // Only IOException or ArgumentException count as rejection; if no exception is thrown, the
         // plain Exception raised here is not caught and fails the test.
-        try { await service.PlanAsync(folder, (await s.Files.ListAsync(folder)).Items, options); throw new Exception("잘못된 경로 허용"); }
+        try { await service.PlanAsync(folder, (await s.Files.ListAsync(folder)).Items, options, default); throw new Exception("잘못된 경로 허용"); }
         catch (IOException) { }
         catch (ArgumentException) { }
         s.Credentials.Remove();

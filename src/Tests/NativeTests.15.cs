@@ -249,7 +249,7 @@ public static partial class NativeTests
         }
         var copy = (Button)window.FindName("CopyAcrossButton");
         var move = (Button)window.FindName("MoveAcrossButton");
-        Assert(IconKey((Image)copy.Content) != IconKey((Image)move.Content), "복사와 이동 그림이 시각적으로 구분됨");
+        Assert(ImageDigest((Image)copy.Content) != ImageDigest((Image)move.Content), "복사와 이동 그림이 시각적으로 구분됨");
         object old = copy.Content;
         string theme = services.Settings.Theme;
         services.Settings.Theme = "lavender"; services.SaveSettings(services.Settings);

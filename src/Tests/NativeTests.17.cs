@@ -74,7 +74,7 @@ public static partial class NativeTests
         await Settle();
         Assert(w.SecondaryPane.Location == root, "디렉터리 단계 선택");
         // Captures the window after the level jump so the right pane shows root.
-        CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle), art, "31-패널별주소선택입력");
+        CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle), art, "31-패널별주소선택입력", "png");
 
         // same toolbar control toggles the right pane both on and off;
         // it remains a bordered button in the pressed state
@@ -165,7 +165,7 @@ public static partial class NativeTests
         var closeRight = close.TransformToAncestor(tab)
             .TransformBounds(new Rect(((System.Windows.UIElement)close).RenderSize)).Right;
         Assert(tab.ActualWidth - closeRight is >= 6 and <= 12, "탭 우측 끝 정렬");
-        CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle), art, "32-탭닫기정렬");
+        CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle), art, "32-탭닫기정렬", "png");
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ public static partial class NativeTests
         var service = new FileCleanupService(s);
         // ScanAsync groups the folder and DeletePlan turns the groups into paths to delete; only
         // paths are produced, so nothing is removed yet.
-        var groups = await service.ScanAsync(plan);
+        var groups = await service.ScanAsync(plan, false, null, default);
         var victims = service.DeletePlan(groups);
         Assert(victims.Count == 2 && !victims.Any(p => p.EndsWith("v3.txt")), "최신 제외 삭제 대상");
         // verifying the plan does not alter the two files slated for deletion

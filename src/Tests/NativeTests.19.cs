@@ -171,8 +171,8 @@ public static partial class NativeTests
                 // options, so the button click below completes without input.
                 w.CompressDialogForTests=(paths,folder)=>new CompressRequest026(zip,new CompressionOptions());
                 ((Button)w.FindName("CompressButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                // Passes cac the completion condition: the zip exists and no jobs are running.
-                await cac(() => File.Exists(zip) && w.RunningJobs==0);
+                // Passes WaitForCommand the completion condition: the zip exists and no jobs are running.
+                await WaitForCommand(() => File.Exists(zip) && w.RunningJobs==0);
                 Assert(File.Exists(input)&&w.LastError==null,"압축 결과와 원본 유지");
                 await w.NavigateAsync(root,w.PrimaryPane,true,true);
                 await w.SelectPathAsync(zip,w.PrimaryPane);
@@ -186,7 +186,7 @@ public static partial class NativeTests
                 // while the zip is selected.
                 Assert(w.DocumentPreview.ArchiveView.ExtractButton.IsEnabled && ((Button)w.FindName("ExtractButton")).IsEnabled,"압축 선택 시 상단·미리보기 풀기 활성");
                 w.DocumentPreview.ArchiveView.ExtractButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                await cac(() => Directory.Exists(output) && w.RunningJobs==0);
+                await WaitForCommand(() => Directory.Exists(output) && w.RunningJobs==0);
                 // Extracted text must match the input, and both the zip and the input must still
                 // exist.
                 Assert(requested && File.ReadAllText(Path.Combine(output,Path.GetFileName(input))) == File.ReadAllText(input) && File.Exists(zip) && File.Exists(input),"선택한 압축 파일 경로 전달·해제 본문·원본 보존");

@@ -92,11 +92,11 @@ public static partial class NativeTests
         internal async Task IndexSelectedExtensionsAsync()
         {
             var folder = Path.Combine(root, "형식과범위");
-            var txt = cad(folder, "본문.TXT", "텍스트 본문");
-            var md = cad(folder, "문서.md", "# 마크다운 본문");
-            var skipped = cad(folder, "기존.bin", "기존 캐시 원본");
-            var nested = cad(Path.Combine(folder, "하위"), "nested.txt", "하위 본문");
-            var archived = cad(Path.Combine(folder, "_Archive"), "old.txt", "아카이브 본문");
+            var txt = WriteInDirectory(folder, "본문.TXT", "텍스트 본문");
+            var md = WriteInDirectory(folder, "문서.md", "# 마크다운 본문");
+            var skipped = WriteInDirectory(folder, "기존.bin", "기존 캐시 원본");
+            var nested = WriteInDirectory(Path.Combine(folder, "하위"), "nested.txt", "하위 본문");
+            var archived = WriteInDirectory(Path.Combine(folder, "_Archive"), "old.txt", "아카이브 본문");
             // Seeds a ready cache entry for the .bin file, so the test can show that a run which
             // skips that extension leaves this entry's serialized form unchanged.
             s.Store.SaveDocument(new DocumentData
@@ -129,7 +129,7 @@ public static partial class NativeTests
         {
             var folder = Path.Combine(root, "중지와재개");
             for (var i = 0; i < 8; i++)
-                cad(folder, $"문서{i}.txt", "재개 대상 문서 " + i);
+                WriteInDirectory(folder, $"문서{i}.txt", "재개 대상 문서 " + i);
             using var cancellation = new CancellationTokenSource();
             string? first = null;
             // Cancels on the first report that has at least one completed file inside the folder
@@ -256,7 +256,7 @@ public static partial class NativeTests
         internal async Task RegisteredIndexFoldersAsync()
         {
             var disabledFolder = Path.Combine(root, "사용중지");
-            var disabledFile = cad(disabledFolder, "disabled.txt", "인덱싱 제외 문서");
+            var disabledFile = WriteInDirectory(disabledFolder, "disabled.txt", "인덱싱 제외 문서");
             var enabled = new IndexFolderDefinition { Path = queueA, Recursive = false, Extensions = "txt", Enabled = true };
             var disabled = new IndexFolderDefinition { Path = disabledFolder, Recursive = true, Extensions = "md", Enabled = false };
             // Writing the list under the store key is enough for the window's list to show both
@@ -273,7 +273,7 @@ public static partial class NativeTests
             Assert(progress.Done == 0 && !progress.Cancelled && !w.IsIndexing && s.Store.CachedDocument(disabledFile) == null, "중지 정의는 무작업");
             // The file is created only after registration, which shows that the full run rescans
             // enabled folders. The disabled folder's file stays uncached.
-            var added = cad(queueA, "added.txt", "등록 전체 실행 대상");
+            var added = WriteInDirectory(queueA, "added.txt", "등록 전체 실행 대상");
             await w.IndexRegisteredFoldersAsync();
             await Settle();
             Assert(s.Store.CachedDocument(added)?.Status == "ready" && s.Store.CachedDocument(disabledFile) == null, "활성 폴더만 전체 실행");

@@ -148,7 +148,7 @@ public static partial class NativeTests
     /// </summary>
     static async Task ReplaceFileAsync(string root, AppServices services)
     {
-        var source = Folder(root, "replace-source"); var target = Folder(root, "replace-target"); var file=Write(source,"같은.txt","새 내용"); var old=Write(target,"같은.txt","이전 내용");
+        var source = Folder(root, "replace-source"); var target = Folder(root, "replace-target"); var file=WriteNested(source,"같은.txt","새 내용"); var old=WriteNested(target,"같은.txt","이전 내용");
         var newMeta = services.Files.Entry(file).Meta; newMeta.Tags.Add("새 분류"); services.Store.SaveMeta(newMeta);
         var oldMeta = services.Files.Entry(old).Meta; oldMeta.Tags.Add("이전 분류"); oldMeta.Note="이전 메모"; oldMeta.Favorite=true; services.Store.SaveMeta(oldMeta);
         var op = await services.Files.ExecuteAsync("copy",new[]{file},target,"replace|keep");
@@ -166,8 +166,8 @@ public static partial class NativeTests
     static async Task MergeKeepAsync(string root, AppServices services)
     {
         var (source,_,target)=Scenario(root,"merge-keep");
-        Write(source,"nested/same.txt","새 파일"); var copiedNew=Write(source,"nested/new.txt","추가 파일"); Directory.CreateDirectory(Path.Combine(source,"empty"));
-        Write(target,"nested/same.txt","기존 파일"); Write(target,"only.txt","대상 전용");
+        WriteNested(source,"nested/same.txt","새 파일"); var copiedNew=WriteNested(source,"nested/new.txt","추가 파일"); Directory.CreateDirectory(Path.Combine(source,"empty"));
+        WriteNested(target,"nested/same.txt","기존 파일"); WriteNested(target,"only.txt","대상 전용");
         var sourceMeta=services.Files.Entry(copiedNew).Meta; sourceMeta.Tags.Add("병합/분류"); sourceMeta.Note="합성 메모"; services.Store.SaveMeta(sourceMeta);
         var targetMeta=services.Files.Entry(target).Meta; targetMeta.Tags.Add("대상 폴더"); targetMeta.Favorite=true; services.Store.SaveMeta(targetMeta);
         // The identity taken before the copy proves the target folder was merged in place, not
@@ -186,7 +186,7 @@ public static partial class NativeTests
     static async Task MergeReplaceAsync(string root, AppServices services)
     {
         var (source,_,target)=Scenario(root,"merge-replace");
-        Write(source,"nested/same.txt","incoming"); Write(source,"new.txt","new"); Write(target,"nested/same.txt","original"); Write(target,"only.txt","keep");
+        WriteNested(source,"nested/same.txt","incoming"); WriteNested(source,"new.txt","new"); WriteNested(target,"nested/same.txt","original"); WriteNested(target,"only.txt","keep");
         var op=await services.Files.ExecuteAsync("copy",new[]{source},Path.GetDirectoryName(target)!,"replace|merge");
         Assert(File.ReadAllText(Path.Combine(target,"nested/same.txt"))=="incoming" && File.Exists(Path.Combine(target,"only.txt")),"하위 같은 파일만 교체");
         await services.Files.UndoAsync(op); Assert(File.ReadAllText(Path.Combine(target,"nested/same.txt"))=="original" && File.Exists(Path.Combine(target,"only.txt")) && !File.Exists(Path.Combine(target,"new.txt")),"원래 파일 복원·대상 고유 파일 유지");
@@ -197,7 +197,7 @@ public static partial class NativeTests
     /// </summary>
     static async Task MergeSkipAsync(string root, AppServices services)
     {
-        var (source,_,target)=Scenario(root,"merge-skip"); Write(source,"same.txt","incoming"); Write(source,"new.txt","new"); Write(target,"same.txt","original");
+        var (source,_,target)=Scenario(root,"merge-skip"); WriteNested(source,"same.txt","incoming"); WriteNested(source,"new.txt","new"); WriteNested(target,"same.txt","original");
         var op=await services.Files.ExecuteAsync("copy",new[]{source},Path.GetDirectoryName(target)!,"skip|merge");
         Assert(File.ReadAllText(Path.Combine(target,"same.txt"))=="original" && File.Exists(Path.Combine(target,"new.txt")) && op.Items.Any(i=>i.State=="skipped"),"파일 건너뛰기와 폴더 합치기 독립 적용");
         await services.Files.UndoAsync(op); Assert(Directory.Exists(target) && File.ReadAllText(Path.Combine(target,"same.txt"))=="original","건너뛴 항목 보존");
@@ -208,7 +208,7 @@ public static partial class NativeTests
     /// </summary>
     static async Task MoveMergeAsync(string root, AppServices services)
     {
-        var (source,_,target)=Scenario(root,"move-merge"); Write(source,"nested/same.txt","incoming"); Write(source,"nested/new.txt","new"); Directory.CreateDirectory(Path.Combine(source,"empty")); Write(target,"nested/same.txt","original"); Write(target,"only.txt","keep");
+        var (source,_,target)=Scenario(root,"move-merge"); WriteNested(source,"nested/same.txt","incoming"); WriteNested(source,"nested/new.txt","new"); Directory.CreateDirectory(Path.Combine(source,"empty")); WriteNested(target,"nested/same.txt","original"); WriteNested(target,"only.txt","keep");
         // The signature taken before the move is compared after undo to show the source tree came
         // back unchanged. The tag checks that folder metadata is restored too.
         var original=FileService.Signature(source); var originalMeta=services.Files.Entry(source).Meta; originalMeta.Tags.Add("원본 폴더"); services.Store.SaveMeta(originalMeta);
@@ -224,7 +224,7 @@ public static partial class NativeTests
     /// </summary>
     static async Task MoveSkipAsync(string root, AppServices services)
     {
-        var (source,_,target)=Scenario(root,"move-skip"); Write(source,"same.txt","incoming"); Write(source,"new.txt","new"); Write(target,"same.txt","original");
+        var (source,_,target)=Scenario(root,"move-skip"); WriteNested(source,"same.txt","incoming"); WriteNested(source,"new.txt","new"); WriteNested(target,"same.txt","original");
         await FileClipboard.WriteAsync(new[]{source}, true, null);
         // The ticket is read before the move and passed to CompleteMoveAsync afterwards, tying the
         // completion to this clipboard state.
@@ -248,7 +248,7 @@ public static partial class NativeTests
         {
             // The source holds 1,048,576 'x' characters, and the same length is checked after the
             // failure.
-            var source=Folder(root,"failure-source-"+tamper); var parent=Folder(root,"failure-target-"+tamper);var file=Write(source,"same.txt",new string('x',1048576)); var target=Write(parent,"same.txt","original");
+            var source=Folder(root,"failure-source-"+tamper); var parent=Folder(root,"failure-target-"+tamper);var file=WriteNested(source,"same.txt",new string('x',1048576)); var target=WriteNested(parent,"same.txt","original");
             using var cancel=new CancellationTokenSource();
             int once=0;
             // Interlocked.Exchange lets the action fire only on the first "verify" report, even if
@@ -267,7 +267,7 @@ public static partial class NativeTests
     /// </summary>
     static async Task PartialCancellationAsync(string root, AppServices services)
     {
-        var (source,_,target)=Scenario(root,"partial-cancel"); Write(source,"a.txt","new-a"); Write(source,"b.txt","new-b"); Write(target,"a.txt","old-a"); Write(target,"b.txt","old-b");
+        var (source,_,target)=Scenario(root,"partial-cancel"); WriteNested(source,"a.txt","new-a"); WriteNested(source,"b.txt","new-b"); WriteNested(target,"a.txt","old-a"); WriteNested(target,"b.txt","old-b");
         // The "metadata" report for the target's a.txt is the trigger point, so a.txt is already
         // replaced and b.txt is not.
         using var cancel=new CancellationTokenSource(); Action<JobProgress> observe=p=>{if(p.Type=="metadata" && p.Current==Path.Combine(target,"a.txt"))cancel.Cancel();};
@@ -288,7 +288,7 @@ public static partial class NativeTests
     {
         foreach(var move in new[]{false,true})
         {
-            var source=Folder(root,"locked-source-"+move); var parent=Folder(root,"locked-target-"+move);var file=Write(source,"same.txt","incoming"); var target=Write(parent,"same.txt","original");
+            var source=Folder(root,"locked-source-"+move); var parent=Folder(root,"locked-target-"+move);var file=WriteNested(source,"same.txt","incoming"); var target=WriteNested(parent,"same.txt","original");
             // The read stream with FileShare.Read is held only for the ExecuteAsync call, so the
             // file check below can read the target again.
             bool failed=false; using(new FileStream(target,FileMode.Open,FileAccess.Read,FileShare.Read)) try{await services.Files.ExecuteAsync(move?"move":"copy",new[]{file},parent,"replace|keep");}catch(IOException){failed=true;}

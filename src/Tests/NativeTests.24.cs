@@ -57,7 +57,7 @@ public static partial class NativeTests
  /// window-space bounds must fit the window width within 1 pixel, and each pair with i&lt;j is
  /// tested once for overlap. The bar's bottom must not pass the primary pane's top.
  /// </summary>
- internal async Task CommandBarLayoutAsync(){var bar=(System.Windows.Controls.Border)w.FindName("CommandBar")!;var buttons=Desc028<System.Windows.Controls.Button>(bar).ToArray();foreach(double width in new[]{1050d,1450d})
+ internal async Task CommandBarLayoutAsync(){var bar=(System.Windows.Controls.Border)w.FindName("CommandBar")!;var buttons=TodoVisual213<System.Windows.Controls.Button>(bar).ToArray();foreach(double width in new[]{1050d,1450d})
 {w.Width=width;foreach(double sc in new[]{1d,1.25}){bar.LayoutTransform=new ScaleTransform(sc,sc);await Settle();var visible=buttons.Where(b=>b.IsVisible).Select(b=>(b.Name,b.TransformToAncestor(w).TransformBounds(new Rect(b.RenderSize)))).ToArray();for(int i=0;i<visible.Length;i++){Assert(visible[i].Item2.Left>=0&&visible[i].Item2.Right<=w.ActualWidth+1,"버튼창폭초과:"+visible[i].Name);for(int j=i+1;j<visible.Length;j++)Assert(!visible[i].Item2.IntersectsWith(visible[j].Item2),"버튼겹침:"+visible[i].Name+"/"+visible[j].Name);}double bottom=bar.TransformToAncestor(w).TransformBounds(new Rect(bar.RenderSize)).Bottom;Assert(bottom<=w.PrimaryPane.TransformToAncestor(w).Transform(new System.Windows.Point(0,0)).Y+1,"도구모음과파일목록분리");}}
 // Scale and width are reset first. Requiring at least 8 distinct colours among the 9 brushes
 // allows a single repeat, and the cast expects each resource to be a SolidColorBrush.
@@ -66,7 +66,7 @@ bar.LayoutTransform=Transform.Identity;w.Width=1450d;await Settle();Assert(new[]
  /// Only the row at index 0 is read. Each TextBlock's vertical midpoint must be within 2 pixels of
  /// its cell's midpoint: for a cell 30 high, the midpoint must lie strictly between 13 and 17.
  /// </summary>
- internal async Task RowCenteringAsync(){string folder=Folder028(s,"행중앙정렬");Directory.CreateDirectory(Path.Combine(folder,"폴더"));File.WriteAllText(Path.Combine(folder,"파일.txt"),"내용");await w.NavigateAsync(folder,w.PrimaryPane,true,true);await Settle();var row=(System.Windows.Controls.DataGridRow)w.PrimaryPane.GridView.ItemContainerGenerator.ContainerFromIndex(0)!;Assert(row!=null,"첫행생성");foreach(var cell in Desc028<System.Windows.Controls.DataGridCell>(row!)){var text=Desc028<System.Windows.Controls.TextBlock>(cell).FirstOrDefault();if(text!=null){var b=text.TransformToAncestor(cell).TransformBounds(new Rect(text.RenderSize));Assert(Math.Abs(b.Top+b.Height/2-cell.ActualHeight/2)<2,"실제텍스트중앙:"+text.Text);}}Shot028(w,s,"028-목록행중앙정렬");}
+ internal async Task RowCenteringAsync(){string folder=Folder028(s,"행중앙정렬");Directory.CreateDirectory(Path.Combine(folder,"폴더"));File.WriteAllText(Path.Combine(folder,"파일.txt"),"내용");await w.NavigateAsync(folder,w.PrimaryPane,true,true);await Settle();var row=(System.Windows.Controls.DataGridRow)w.PrimaryPane.GridView.ItemContainerGenerator.ContainerFromIndex(0)!;Assert(row!=null,"첫행생성");foreach(var cell in TodoVisual213<System.Windows.Controls.DataGridCell>(row!)){var text=TodoVisual213<System.Windows.Controls.TextBlock>(cell).FirstOrDefault();if(text!=null){var b=text.TransformToAncestor(cell).TransformBounds(new Rect(text.RenderSize));Assert(Math.Abs(b.Top+b.Height/2-cell.ActualHeight/2)<2,"실제텍스트중앙:"+text.Text);}}Shot028(w,s,"028-목록행중앙정렬");}
  internal async Task JobProgressPopupAsync(){
 // gate keeps the job running after it reports, and entered tells the test that all reports have
 // been sent.

@@ -99,7 +99,7 @@ public static partial class NativeTests
                 directFloating = hpo.hpk();
                 Assert(directFloating.IsVisible && ReferenceEquals(((ContentControl)directFloating).Content, aiWork) && !ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "선택이 없을 때만 동일 작업 화면을 별도 창에 넣기");
 
-                var sharedText = System.Linq.Enumerable.OfType<TextBox>(ApiErrorUiDescendants(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
+                var sharedText = System.Linq.Enumerable.OfType<TextBox>(Archive026Visuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
                 sharedText.Text = "같은 작업 대상의 요청 초안";
 
                 hpo.hpc(directFloating, "release211-ai-floating");
@@ -111,7 +111,7 @@ public static partial class NativeTests
                 await Settle();
                 directFloating = hpo.hpk();
                 Assert(ReferenceEquals(((ContentControl)directFloating).Content, aiWork) &&
-                       System.Linq.Enumerable.OfType<TextBox>(ApiErrorUiDescendants(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
+                       System.Linq.Enumerable.OfType<TextBox>(Archive026Visuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
                     "같은 작업 대상으로 다시 열었을 때 입력 유지");
 
                 await hpo.w.SelectPathAsync(aiTarget, hpo.w.PrimaryPane);
@@ -142,12 +142,12 @@ public static partial class NativeTests
             try
             {
                 var visibleWork = (FrameworkElement)floating.Content;
-                bool hasVisibleResult(string term) => System.Linq.Enumerable.OfType<TextBlock>(ApiErrorUiDescendants(visibleWork)).Any(block => block.Text.Contains("검색 결과") && block.Text.Contains(term));
+                bool hasVisibleResult(string term) => System.Linq.Enumerable.OfType<TextBlock>(Archive026Visuals(visibleWork)).Any(block => block.Text.Contains("검색 결과") && block.Text.Contains(term));
                 async Task RequestSearchAsync(string term)
                 {
-                    var input = System.Linq.Enumerable.OfType<TextBox>(ApiErrorUiDescendants(visibleWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
+                    var input = System.Linq.Enumerable.OfType<TextBox>(Archive026Visuals(visibleWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
                     input.Text = "검색: " + term;
-                    var send = System.Linq.Enumerable.OfType<Button>(ApiErrorUiDescendants(visibleWork)).Single(button => AutomationProperties.GetName(button) == "보내기");
+                    var send = System.Linq.Enumerable.OfType<Button>(Archive026Visuals(visibleWork)).Single(button => AutomationProperties.GetName(button) == "보내기");
                     Assert(send.IsEnabled, "AI 연결 없이 검색 요청 전송");
                     send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     for (var attempt = 0; attempt < 50 && !hasVisibleResult(term); attempt++) await Task.Delay(100);
@@ -266,7 +266,7 @@ public static partial class NativeTests
         {
             var editableTextBox = await BeginRenameAsync(original, Path.GetFileName(renamed));
             Assert(pane.Selected[0].Name == Path.GetFileName(original), "확정 전 모델 이름 변경 금지");
-            cai(editableTextBox, Key.Enter);
+            PressEditorKey(editableTextBox, Key.Enter);
             await pane.WhenRenameSettled;
             await Settle();
             Assert(!File.Exists(original) && File.ReadAllText(renamed) == "Enter로 확정할 테스트 문서", "실제 파일 이름 변경과 내용 유지");
@@ -279,7 +279,7 @@ public static partial class NativeTests
             pane.SetEntries(s.Files.List(root).Items, true);
             pane.ApplyView();
             Assert(ReferenceEquals(cancelEditor, pane.RenameEditor) && cancelEditor.Text == "취소됨.txt", "갱신 요청이 편집 중 입력을 덮어쓰지 않음");
-            cai(cancelEditor, Key.Escape);
+            PressEditorKey(cancelEditor, Key.Escape);
             await pane.WhenRenameSettled;
             await Settle();
             Assert(File.Exists(renamed) && !File.Exists(Path.Combine(root, "취소됨.txt")), "취소 시 원본 보존");

@@ -49,11 +49,11 @@ public static partial class NativeTests
                 await entered.Task.WaitAsync(TimeSpan.FromSeconds(3));
                 Assert(!refresh.IsCompleted&&pane.Entries.Count==snapshot.Length&&snapshot.All(pane.Entries.Contains),
                     "대기 중 기존 목록을 비우거나 중간 배치로 바꾸지 않음");
-                hqs(blurRenamed,Path.GetFileName(blurRenamed));
+                AssertRenameDisplay(blurRenamed,Path.GetFileName(blurRenamed));
                 pane.Select(renamed,true);
                 release.TrySetResult(true);
                 await refresh;
-                hqs(renamed,Path.GetFileName(renamed));
+                AssertRenameDisplay(renamed,Path.GetFileName(renamed));
                 Assert(pane.Entries.Select(entry=>entry.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count()==pane.Entries.Count,
                     "최종 교체 후 이전·새 파일명의 중복 항목 없음");
             }
@@ -67,13 +67,13 @@ public static partial class NativeTests
 
         internal async Task ConflictingRenameKeepsBothFilesAsync()
         {
-            cai(await hqr(blurRenamed,Path.GetFileName(occupied)),Key.Enter);
+            PressEditorKey(await BeginRenameAsync(blurRenamed,Path.GetFileName(occupied)),Key.Enter);
             await pane.WhenRenameSettled;
             await Settle();
             Assert(w.LastError is IOException||pane.LastRenameError is IOException,"충돌 오류 안내");
             Assert(File.ReadAllText(occupied)=="충돌 대상 원본 보존"&&File.Exists(blurRenamed),
                 "두 파일을 덮어쓰거나 임의 이름으로 바꾸지 않음");
-            hqs(blurRenamed,Path.GetFileName(blurRenamed));
+            AssertRenameDisplay(blurRenamed,Path.GetFileName(blurRenamed));
             await Task.Delay(1700);
             Assert(!pane.IsRenameEditing&&!pane.RenameDelayPending,"실패 이후 재진입 없음");
         }
@@ -116,45 +116,45 @@ public static partial class NativeTests
         internal async Task CreateWorkbookAsync(MainWindow window,AppServices services)
         {
             const string fullPrompt="현재 폴더 문서의 승인 절차를 검토하고 엑셀로 저장해 주세요.";
-            var compactButton=bzz(window,"AiCompactConnection");
+            var compactButton=ApiErrorButton(window,"AiCompactConnection");
             var accessibleName=AutomationProperties.GetName(compactButton);
             Assert(compactButton.IsEnabled&&Equals(compactButton.ToolTip,"AI 연결 설정 열기")&&
                 accessibleName.StartsWith("OpenAI API · ",StringComparison.Ordinal)&&
                 accessibleName.EndsWith(" · AI 연결 설정 열기",StringComparison.Ordinal)&&
-                !caa(window,"INVALID_API_KEY"),
+                !ApiErrorTextShown(window,"INVALID_API_KEY"),
                 "작업 화면에는 공급자와 상태만 담긴 연결 설정 바로가기가 표시됩니다.");
-            var request=ApiErrorUiDescendants(window.DocumentPreview).OfType<TextBox>().Single(
+            var request=Archive026Visuals(window.DocumentPreview).OfType<TextBox>().Single(
                 box=>AutomationProperties.GetName(box)=="AI 요청 입력");
             request.Text=fullPrompt;
-            var send=ApiErrorUiDescendants(window.DocumentPreview).OfType<Button>().Single(
+            var send=Archive026Visuals(window.DocumentPreview).OfType<Button>().Single(
                 button=>AutomationProperties.GetName(button)=="보내기");
             send.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await WaitForAiUiAsync(()=>bzz(window,"OpenAiWorkbook")!=null,"엑셀 결과가 표시되지 않았습니다.");
-            outputPath=bzz(window,"OpenAiWorkbook")!.ToolTip as string;
+            await WaitForAiUiAsync(()=>ApiErrorButton(window,"OpenAiWorkbook")!=null,"엑셀 결과가 표시되지 않았습니다.");
+            outputPath=ApiErrorButton(window,"OpenAiWorkbook")!.ToolTip as string;
             Assert(File.Exists(outputPath)&&services.Store.ReadAiConversation(scope,32).Count==1,
                 "생성한 엑셀과 대화 한 건을 로컬에 저장했습니다.");
         }
 
         internal async Task RestoreAndClearAsync(MainWindow window,AppServices services)
         {
-            var restoredLink=bzz(window,"OpenAiWorkbook");
-            var restored=caa(window,"")&&caa(window,"")&&
+            var restoredLink=ApiErrorButton(window,"OpenAiWorkbook");
+            var restored=ApiErrorTextShown(window,"")&&ApiErrorTextShown(window,"")&&
                 Equals(restoredLink?.ToolTip,outputPath)&&httpFixture.Calls==1;
             Assert(restored,"새 창과 새 저장소 인스턴스에서 요청, 응답과 엑셀 링크를 복원합니다.");
-            var clearAction=bzz(window,"AiClearConversation");
+            var clearAction=ApiErrorButton(window,"AiClearConversation");
             Assert(clearAction.IsEnabled,"복원한 대화를 초기화할 수 있습니다.");
             await ConfirmAiConversationClearAsync(window,clearAction,false);
-            Assert(caa(window,"")&&services.Store.ReadAiConversation(scope,32).Count==1,
+            Assert(ApiErrorTextShown(window,"")&&services.Store.ReadAiConversation(scope,32).Count==1,
                 "확인 창에서 취소하면 화면과 저장 기록이 유지됩니다.");
             await ConfirmAiConversationClearAsync(window,clearAction,true);
-            Assert(!caa(window,"")&&bzz(window,"OpenAiWorkbook")==null&&
+            Assert(!ApiErrorTextShown(window,"")&&ApiErrorButton(window,"OpenAiWorkbook")==null&&
                 services.Store.ReadAiConversation(scope,32).Count==0&&File.Exists(outputPath),
                 "초기화를 확인하면 현재 대화가 지워지고 생성한 엑셀 파일은 유지됩니다.");
         }
 
         internal Task ClearedConversationStaysClearedAsync(MainWindow window,AppServices services)
         {
-            Assert(!caa(window,"")&&!caa(window,"")&&bzz(window,"OpenAiWorkbook")==null&&
+            Assert(!ApiErrorTextShown(window,"")&&!ApiErrorTextShown(window,"")&&ApiErrorButton(window,"OpenAiWorkbook")==null&&
                 services.Store.ReadAiConversation(scope,32).Count==0&&httpFixture.Calls==1,
                 "대화 초기화는 창을 다시 열어도 유지되며 외부 요청을 다시 보내지 않습니다.");
             return Task.CompletedTask;

@@ -287,7 +287,7 @@ public static partial class NativeTests
         await w.WhenReady;
         try
         {
-            await Check("상단·우클릭·중첩 메뉴의 동일 명령은 같은 벡터와 색", async () => { });
+            await Check("상단·우클릭·중첩 메뉴의 동일 명령은 같은 벡터와 색", () => MenuIconsFollowToolbar(w));
             await Check("사각형 대체 아이콘을 명령별 아이콘으로 연결", () =>
             {
                 // Each menu label is paired with an icon key: the Image from
@@ -303,8 +303,8 @@ public static partial class NativeTests
                 Assert(ToolbarIconFactory.Create("recycle-bin").Source != ToolbarIconFactory.Create("delete").Source, "휴지통 열기와 파일 삭제 아이콘 구분");
                 return Task.CompletedTask;
             });
-            await Check("여섯 배경색에서도 명령별 모양과 색의 일관성 유지", async () => { });
-            await Check("좁은 창에서도 좌우교환 및 메뉴 도구 단추가 겹치지 않음", async () => { });
+            await Check("여섯 배경색에서도 명령별 모양과 색의 일관성 유지", () => ThemeIconsShared(w, s));
+            await Check("좁은 창에서도 좌우교환 및 메뉴 도구 단추가 겹치지 않음", () => ToolbarToolsDoNotOverlap(w, s));
         }
         finally { Report(s, "command-icons"); }
     }

@@ -90,39 +90,6 @@ public static partial class NativeTests
         finally { Report(services, "search-exit211"); }
     }
 
-    public static async Task RunSearchFilters026UiAsync(MainWindow w, AppServices s)
-    {
-        results.Clear(); await w.WhenReady; w.SetPreview(false); w.SetSplit(false, true);
-        string root = Path.Combine(Work(s), "검색필터026-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
-        string sub = Path.Combine(root, "하위"), other = Path.Combine(root, "_Archive"); Directory.CreateDirectory(sub); Directory.CreateDirectory(other);
-        DateTime from = new(2026, 10, 10), to = from.AddDays(1);
-        string start = gsf("문서시작.TXT", 100, from, true, "COMMON026 "), end = gsf("문서끝.md", 200, to.AddDays(1).AddSeconds(-1), true, "COMMON026 "), nested = gsf(Path.Combine("하위", "중첩.txt"), 150, to.AddHours(12), true, "COMMON026 ");
-        gsf("작은.txt", 99, from, true, "COMMON026 "); gsf("큰.md", 201, to, true, "COMMON026 "); gsf("이전.txt", 150, from.AddSeconds(-1), true, "COMMON026 "); gsf("다음.txt", 150, to.AddDays(1), true, "COMMON026 ");
-        gsf("제외.bin", 150, to, true, "COMMON026 "); gsf("태그없음.txt", 150, to, false, "COMMON026 "); string archived = gsf(Path.Combine("_Archive", "보관.txt"), 150, to, true, "COMMON026 ");
-        string nameOnly = gsf("NAMEONLY026.txt", 160, to, false, "ordinary ");
-        string bodyOnly = gsf("본문전용.txt", 160, to, false, "BODYONLY026 ");
-        string noteOnly = gsf("메모전용.txt", 160, to, false, "ordinary ");
-        var noteMeta = s.Files.Entry(noteOnly).Meta; noteMeta.Note = "NOTEONLY026"; s.Store.SaveMeta(noteMeta);
-        await s.Documents.IndexAsync(root, true);
-        var criteria = new SearchOptions
-        {
-            Root = root, EntryKind = "files", Extension = "*.TXT; .md,txt", MinBytes = 100, MaxBytes = 200,
-            FromDate = from, ToDate = to, Tag = "업무/설계", Recursive = true
-        };
-        try
-        {
-            await Check("빈 검색어·다중 확장자·날짜 양끝·크기 경계·하위 태그 동시 적용", gsh);
-            await Check("재귀·구버전 폴더·파일/폴더 구분을 양쪽 검색에서 동일 적용", gsi);
-            await Check("파일명만·문서 본문만·메모 포함 검색 대상 분리", gsk);
-            await Check("본문 검색은 ready 문서만·준비된 전체 범위 UI 검색", gsl);
-            await Check("검색어 해제 후 조건 유지·전체 초기화·구버전 저장 검색 JSON", gsm);
-            await Check("검색 필터 창·입력 검증·적용 결과·작은 창 겹침 없음", gsn);
-            await Check("검색 결과 보존·원래 폴더를 내장 오른쪽 창에서 열고 항목 선택", gso);
-            await Check("오른쪽 검색 결과도 왼쪽에 보존한 뒤 원래 폴더를 오른쪽에서 조회", gsq);
-            Assert(w.LastError == null, "검색 필터·원래 폴더 처리 예외: " + w.LastError);
-        }
-        finally { Report(s, "search-filters"); }
-    }
 
     static SearchOptions Search026Clone(SearchOptions value) { return JsonSerializer.Deserialize<SearchOptions>(JsonSerializer.Serialize(value, Store.Json), Store.Json); }
     static void Search026AssertPaths(IEnumerable<FileEntry> actual, IEnumerable<string> expected, string message)
@@ -258,27 +225,5 @@ public static partial class NativeTests
         return null;
     }
 
-    public static async Task RunSwapPanes029UiAsync(MainWindow w, AppServices s)
-    {
-        results.Clear();
-        await w.WhenReady;
-        string root = Path.Combine(Work(s), "좌우패널교환-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
-        string leftBefore = gtd("", 2), left = gtd("", 150), rightBefore = gtd("", 2), right = gtd("", 150);
-        double oldWidth = w.Width, oldHeight = w.Height; bool oldPreview = s.Settings.PreviewVisible;
-        try
-        {
-            w.Width = 1450; w.Height = 850; w.SetPreview(false); w.SetSplit(true, false);
-            await w.NavigateAsync(leftBefore, w.PrimaryPane, true, true); await w.NavigateAsync(left, w.PrimaryPane, true, true);
-            await w.NavigateAsync(rightBefore, w.SecondaryPane, true, true); await w.NavigateAsync(right, w.SecondaryPane, true, true);
-            await Check("좌우 위치·복수 선택·보기·정렬·스크롤·이동 기록을 재조회 없이 한 번에 교환", gtf);
-            await Check("교환한 활성 패널의 뒤로·앞으로 및 반복 교환·단일 보기 비활성", gth);
-            await Check("폴더 읽기 대기 중 교환해도 완료 결과와 파일 감시 갱신이 이동한 패널에만 반영", gti);
-            await Check("미리보기 식별 대기 중 교환·최신 선택 후 오래된 응답이 화면을 덮어쓰지 않음", gtj);
-            Assert(w.LastError == null, "좌우 패널 교환 예외: " + w.LastError);
-            string dir = Path.Combine(s.DataRoot, "screenshots"); Directory.CreateDirectory(dir);
-            CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle), dir, "swap-panes-좌우교환", "png", false);
-        }
-        finally { w.BeforeFolderEnumerationForTests = null; w.SelectionIdentityForTests = null; w.SetPreview(oldPreview); w.Width = oldWidth; w.Height = oldHeight; Report(s, "swap-panes"); }
-    }
 
 }

@@ -12,92 +12,6 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    /// <summary>
-    /// Measures where the tab strip places its items in three layouts: one tab, three tabs, and
-    /// seven tabs that overflow. Each step first resets the tab count, because the steps share one
-    /// window.
-    /// </summary>
-    public static async Task RunTabStrip025UiAsync(MainWindow w, AppServices s)
-    {
-        // `results` is shared by every run, so it is cleared before anything else. Named parts are
-        // looked up only after `WhenReady`, so the window has finished building before the
-        // lookups.
-        results.Clear(); await w.WhenReady;
-        var tabs = (TabControl)w.FindName("FolderTabs"); var plus = (Button)w.FindName("AddTabButton"); var scroll = (ScrollViewer)w.FindName("TabStripScroll");
-        try
-        {
-            await Check("탭 한 개에서 추가 버튼 인접 배치·빈 제목 표시줄 창 이동 유지", async () =>
-            {
-                Assert(plus is not null && scroll is not null && w.ActualWidth > 0 && plus.ActualWidth > 0, "탭 띠 대상 실패");
-                // All existing tabs are closed, then tabs are added one at a time, waiting after
-                // each, until exactly one remains. This means earlier steps or runs cannot change
-                // what is measured.
-                foreach (var candidate in Tabs(w).ToArray()) Close(candidate); while (Tabs(w).Count < 1) { await w.NewTabAsync(); await Settle(); }
-                // Forcing layout here makes `RenderSize` and the transforms below reflect the tabs
-                // that were just created rather than the previous arrangement.
-                tabs.UpdateLayout(); scroll.UpdateLayout();
-                TabItem tab = Tabs(w).First(); var tabRect = tab.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), tab.RenderSize));
-                Rect plusRect = plus.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), plus.RenderSize)); Rect scrollRect = scroll.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), scroll.RenderSize));
-                // The add button must start no more than 1 px before the tab's right edge and no
-                // more than 12 px after it. For example, a tab ending at 180 with the button at
-                // 186 passes, but a button at 195 fails. The button must also fit vertically
-                // inside the tab control.
-                Assert(plusRect.Left >= tabRect.Right - 1 && plusRect.Left - tabRect.Right <= 12 && plusRect.Top >= 0 && plusRect.Bottom <= tabs.ActualHeight, "첫 탭과 추가 버튼이 떨어지거나 세로로 잘림");
-                // Bottoms of the scroll area and the add button may differ by at most 1.5 px; a
-                // larger gap means the first tab sits lower than the strip.
-                Assert(Math.Abs(scrollRect.Bottom - plusRect.Bottom) <= 1.5, "첫 탭이 낮게 배치됨");
-                // The probe point's X is the sum of the tab's right edge and the button's left
-                // edge, clamped at zero. Its Y is half the window height. The point is converted
-                // into window coordinates.
-                var top = tabs.TransformToVisual(w); var screenPoint = top.Transform(new Point(Math.Max(tabRect.Right + plusRect.Left, 0), w.ActualHeight / 2));
-                // Packs X into the low bits and Y shifted left by 16. For example, X=300 and Y=40
-                // give 300 | 2621440 = 2621740.
-                long lp = (long)Math.Ceiling(screenPoint.X) | ((long)Math.Ceiling(screenPoint.Y) << 16);
-                // The message must return 2 for the probe point; any other result fails the
-                // title-bar drag check.
-                Assert(WM.SendMessageW((IntPtr)0x01000001, 0x0084, IntPtr.Zero, lp) == 2, "커스텀 탭 띠가 제목 표시줄 드래그를 보존하지 않음");
-            });
-            await Check("탭 세 개에서도 마지막 탭 바로 다음에 추가 버튼 표시", async () =>
-            {
-                foreach (var candidate in Tabs(w).ToArray()) Close(candidate); while (Tabs(w).Count < 3) { await w.NewTabAsync(); await Settle(); }
-                tabs.UpdateLayout(); scroll.UpdateLayout();
-                (TabItem tab, Rect rect) = Tabs(w).Select((tab, index) => (tab, rect: tab.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), tab.RenderSize)))).OrderBy(e => e.rect.Left).Last();
-                Rect plusRect = plus.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), plus.RenderSize));
-                // Besides placing the button, this step requires the rightmost tab to be the
-                // selected one. It also requires that the tab control's template has no part named
-                // "ScrollViewer".
-                Assert(tabs.SelectedItem == tab && plusRect.Left >= rect.Right - 1 && plusRect.Left - rect.Right <= 12 && (object?)tabs.Template.FindName("ScrollViewer", tabs) is null, "세 탭 이후 추가 버튼이 빈 영역 오른쪽에 표시되지 않음");
-            });
-            await Check("넘치는 탭은 가로 스크롤·새 마지막 탭과 추가 버튼 표시", async () =>
-            {
-                // Seven tabs are created so that the strip overflows and the horizontal scrolling
-                // case is exercised.
-                foreach (var candidate in Tabs(w).ToArray()) Close(candidate); while (Tabs(w).Count < 7) { await w.NewTabAsync(); await Settle(); }
-                // The scroll offset is reset to zero so the visible-edge measurement below starts
-                // from the leftmost position.
-                tabs.UpdateLayout(); await Settle(); scroll.ScrollToHorizontalOffset(0); scroll.UpdateLayout();
-                // Takes the largest right edge among tabs that end inside the control. If no tab
-                // qualifies, `Max` throws on the empty sequence and the step fails.
-                double visibleRight = Tabs(w).Select(t => t.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), t.RenderSize)).Right).Where(right => right <= tabs.ActualWidth).Max();
-                Assert(scroll.ScrollableWidth > 0 && scroll.ComputedHorizontalScrollBarVisibility == Visibility.Visible && visibleRight > 0, "탭 가로 스크롤 없음");
-                TabItem tab = Tabs(w).Last(); tabs.SelectedItem = tab; await Settle();
-                // After the last tab is selected, its left edge more than 1 px off the left side
-                // means the strip did not scroll to bring it into view.
-                if (tab.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), tab.RenderSize)).Left < -1) throw new InvalidOperationException("새 탭으로 스크롤하지 않음");
-                var tabRect = tab.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), tab.RenderSize)); Rect plusRect = plus.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), plus.RenderSize)); Rect scrollRect = scroll.TransformToVisual(tabs).TransformBounds(new Rect(new Point(), scroll.RenderSize));
-                // The last tab and the add button must both lie fully inside the control width,
-                // with their bottoms aligned to the tab and scroll area within 1.5 px.
-                Assert(tabRect.Right <= tabs.ActualWidth && plusRect.Left >= 0 && plusRect.Right <= tabs.ActualWidth && Math.Abs(plusRect.Bottom - tabRect.Bottom) <= 1.5 && Math.Abs(scrollRect.Bottom - tabRect.Bottom) <= 1.5, "마지막 새 탭 또는 추가 버튼이 표시 영역에 완전하지 않음");
-                // Also requires at least one other `MainWindow` besides `w` to be open, and the
-                // strip to still be scrollable.
-                Assert(WpfApplication.Current!.Windows.OfType<MainWindow>().Count(other => other != w) >= 1 && scroll.ScrollableWidth > 0, "추가 순서 확인이 완료되지 않았거나 스크롤 가능성이 사라짐");
-            });
-            // Any exception the window caught during tab navigation is reported through
-            // `LastError` and fails the run.
-            Assert(w.LastError is null, "탭 탐색 예외: " + w.LastError);
-        }
-        finally { Report(s, "tab-strip"); }
-    }
 
     /// <summary>
     /// Walks the visual tree depth-first in pre-order, yielding `item` itself first when it
@@ -129,49 +43,6 @@ public static partial class NativeTests
         using var output = File.Create(file); encoder.Save(output);
     }
 
-    /// <summary>
-    /// Runs the kanban board checks against one fixture folder. The folder holds a text file and
-    /// two images, one wide (800×500) and one tall (300×600), and every step receives the same
-    /// paths.
-    /// </summary>
-    public static async Task RunTodo213Async(MainWindow window, AppServices services)
-    {
-        results.Clear(); await window.WhenReady;
-        // The preview pane is turned off before the fixtures are created and before any step runs.
-        window.SetPreview(false);
-        string root = Path.Combine(Work(services), "todo213"); Directory.CreateDirectory(root);
-        string image = Path.Combine(root, "landscape.png"), secondImage = Path.Combine(root, "portrait.png"),
-            related = Path.Combine(root, "related.txt");
-        File.WriteAllText(related, "related file");
-        MakeImage(image, 800, 500, Color.FromRgb(16, 139, 128));
-        MakeImage(secondImage, 300, 600, Color.FromRgb(47, 96, 165));
-        try
-        {
-            await Check("이전 할 일의 완료·메모·기한·파일 연결을 새 상태로 읽기",
-                () => LegacyTodo213Async(window, services, root, image, secondImage, related));
-            await Check("상태·중요도 동시 변경과 재열기·백업 복원",
-                () => StatePriorityBackup213Async(window, services, root, image, secondImage, related));
-            // The service is created only after the legacy-read and backup-restore steps, and it
-            // is shared by the card, drop and editor steps that follow.
-            var service = new TodoService211(services.Store);
-            await Check("상태별 칸반 카드와 중요도 색상·텍스트·선택 상세",
-                () => KanbanCards213Async(window, services, service, root, image, secondImage, related));
-            await Check("카드 드롭 상태 변경·다른 프로필 데이터 거부",
-                () => CardDrop213Async(window, services, service, root, image, secondImage, related));
-            await Check("할 일 편집에서 이미지 추가·미리보기·저장·관련 파일 유지",
-                () => EditorImages213Async(window, services, service, root, image, secondImage, related));
-            await Check("편집 취소와 이미지 첨부 해제는 원본 파일을 삭제하지 않음",
-                () => EditCancel213Async(window, services, service, root, image, secondImage, related));
-            await Check("이미지 비율 유지·맞춤·확대/축소와 늦은 로드 차단",
-                () => ImageFit213Async(window, services, root, image, secondImage, related));
-            await Check("없거나 손상된 이미지 안내와 원본 잠금 해제",
-                () => BrokenImage213Async(window, services, root, image, secondImage, related));
-            // A step can pass while the window still records an internal error, so `LastError` is
-            // checked once more at the end.
-            Assert(window.LastError is null, "칸반 UI 예외: " + window.LastError);
-        }
-        finally { Report(services, "todo213"); }
-    }
 
     internal static async Task RunTodo214Async(MainWindow window, AppServices app)
     {
@@ -369,43 +240,5 @@ public static partial class NativeTests
         finally { Report(app, "todo214"); }
     }
 
-    public static async Task RunToolbar025UiAsync(MainWindow w, AppServices s)
-    {
-        results.Clear(); await w.WhenReady;
-        // The same list of toolbar button names feeds both the icon-layout step and the cross-pane
-        // copy/move step.
-        string[] names = { "NewWindowButton", "WorkspaceOpenButton", "CutButton", "CopyButton", "PasteButton", "RenameButton",
-            "DeleteButton", "MoreButton", "FavoriteButton", "TagButton", "CompressButton", "ExtractButton", "CleanupButton",
-            "CompareButton", "CopyAcrossButton", "MoveAcrossButton", "IndexButton", "UndoButton", "CaptureButton", "MoaButton" };
-        try
-        {
-            await Check("일관된 벡터 아이콘·반대편 복사/이동 구분·좁은 창 겹침 없음", () => ToolbarIcons025Async(w, s, names));
-            await Check("상단 반대편 복사·이동 실제 실행과 원본·충돌 파일 보존", () => ToolbarCrossPane025Async(w, s, names));
-            Assert(w.LastError is null, "상단 도구 예외: " + w.LastError);
-        }
-        finally { Report(s, "toolbar"); }
-    }
 
-    public static async Task RunTrashOwner025UiAsync(MainWindow w, AppServices s)
-    {
-        results.Clear(); await w.WhenReady;
-        // The helper step reports the second window it creates through a callback, so that
-        // `finally` can close it even if the step fails.
-        MainWindow? second = null;
-        try
-        {
-            await Check("두 번째 창의 휴지통 이동은 해당 창 소유·STA 실행·진행 창 연결",
-                () => TrashOwner025Async(w, s, created => second = created));
-        }
-        finally
-        {
-            // The delete override is cleared before anything else, so later runs in the same
-            // process do not inherit it.
-            AIExplorer.Interop.RecycleOperation.DeleteOverride = null;
-            // `second` stays null if the step failed before creating the window; in that case
-            // there is nothing to close.
-            second?.Close();
-            Report(s, "trash-owner");
-        }
-    }
 }

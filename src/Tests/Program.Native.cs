@@ -20,7 +20,7 @@ public static partial class NativeTests
     /// <summary>v0.2.28.1 회귀: 검증 단계의 취소가 합성 임시 파일을 최종 위치에 공개하지 않는다.</summary>
     internal static async Task VerifyCanceledOperationNeverPublishesAsync(AppServices app)
     {
-        string file = CreateFile(Temp("중단원본"), "data.txt", new string('x', 1024 * 1024));
+        string file = WriteInDirectory(Temp("중단원본"), "data.txt", new string('x', 1024 * 1024));
         string dst = Temp("중단결과");
         using var cancellation = new CancellationTokenSource();
         var observe = new Action<JobProgress>(p => { if (p.Type == "verify") cancellation.Cancel(); });
@@ -83,10 +83,10 @@ public static partial class NativeTests
     /// <summary>v0.2.28.2 긴급 회귀: 큰 백그라운드 색인 중에도 복사·붙여넣기가 완료되고 팝업이 즉시 닫힌다.</summary>
     internal static async Task VerifyBackgroundIndexingDoesNotBlockForegroundFilesAsync(AppServices app, MainWindow w)
     {
-        string index = Temp("계속진행색인"); CreateFile(index, "index.txt", "진행 중인 합성 색인");
-        string source = CreateFile(Temp("동시복사원본"), "copy.txt", "즉시 완료할 파일");
+        string index = Temp("계속진행색인"); WriteInDirectory(index, "index.txt", "진행 중인 합성 색인");
+        string source = WriteInDirectory(Temp("동시복사원본"), "copy.txt", "즉시 완료할 파일");
         string destination = Temp("현재열린대상");
-        await w.NavigateAsync(destination, w.PrimaryPane, recordHistory: true, addBreadcrumb: true);
+        await w.NavigateAsync(destination, w.PrimaryPane, true, true);
         using var indexRelease = new ManualResetEventSlim();
         using var copyRelease = new ManualResetEventSlim();
         var indexEntered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -111,7 +111,7 @@ public static partial class NativeTests
             Assert(w.IsIndexing && !indexing.IsCompleted && w.RunningJobs == 0 && popup.Completed && !popup.IsVisible, "색인을 기다리지 않고 복사 작업·팝업 종료");
             Assert(w.PrimaryPane.Entries.Any(e => e.Path == Path.Combine(destination, "copy.txt")), "현재 대상 목록 갱신");
 
-            string cutSource = CreateFile(Temp("동시잘라내기원본"), "move.txt", "이동 즉시 완료");
+            string cutSource = WriteInDirectory(Temp("동시잘라내기원본"), "move.txt", "이동 즉시 완료");
             await FileClipboard.WriteAsync(new[] { cutSource }, true, null);
             w.PrimaryPane.GridView.Focus();
             ApplicationCommands.Paste.Execute(null, w.PrimaryPane.GridView);
@@ -153,16 +153,16 @@ public static partial class NativeTests
         Assert(scroll.ScrollableHeight > 100, "확대 페이지 안에 세로 스크롤 범위");
         scroll.ScrollToVerticalOffset(scroll.ScrollableHeight / 2);
         await Settle();
-        Assert(!view.TryWheelPage027(-120) && view.PageNumber == 1, "페이지 중간에서는 내부 스크롤 유지");
+        Assert(!view.TryWheelPage027(-120, ModifierKeys.None) && view.PageNumber == 1, "페이지 중간에서는 내부 스크롤 유지");
         await ScrollBottomAsync(view);
         var args = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, -120) { RoutedEvent = Mouse.PreviewMouseWheelEvent };
         scroll.RaiseEvent(args);
         Assert(args.Handled, "페이지 viewport의 실제 휠 연결");
-        view.TryWheelPage027(-120);
+        view.TryWheelPage027(-120, ModifierKeys.None);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 2 && scroll.VerticalOffset < 1, "한 번 전환·다음 쪽 맨 위 정렬");
         await ScrollTopAsync(view);
-        Assert(view.TryWheelPage027(120), "위쪽 경계 이전 쪽");
+        Assert(view.TryWheelPage027(120, ModifierKeys.None), "위쪽 경계 이전 쪽");
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 1 && Math.Abs(scroll.VerticalOffset - scroll.ScrollableHeight) < 1, "이전 쪽 맨 아래 정렬");
     }
@@ -173,19 +173,19 @@ public static partial class NativeTests
         view.Apply(new PdfViewState(1, -2, 0, "", true));
         await RenderSettledAsync(view); await ScrollBottomAsync(view);
         Assert(view.VisiblePageCount == 2, "첫 두 쪽");
-        view.TryWheelPage027(-60);
+        view.TryWheelPage027(-60, ModifierKeys.None);
         Assert(view.PageNumber == 1, "작은 휠 입력 누적");
-        view.TryWheelPage027(-60);
+        view.TryWheelPage027(-60, ModifierKeys.None);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 3 && view.VisiblePageCount == 2, "두 쪽씩 다음 spread");
-        await ScrollBottomAsync(view); view.TryWheelPage027(-120); await RenderSettledAsync(view);
+        await ScrollBottomAsync(view); view.TryWheelPage027(-120, ModifierKeys.None); await RenderSettledAsync(view);
         Assert(view.PageNumber == 5 && view.VisiblePageCount == 1, "홀수 마지막 한 쪽");
         await ScrollBottomAsync(view);
-        view.TryWheelPage027(-120); Assert(view.PageNumber == 5, "마지막 쪽 넘어가지 않음");
-        await ScrollTopAsync(view); view.TryWheelPage027(120); await RenderSettledAsync(view);
+        view.TryWheelPage027(-120, ModifierKeys.None); Assert(view.PageNumber == 5, "마지막 쪽 넘어가지 않음");
+        await ScrollTopAsync(view); view.TryWheelPage027(120, ModifierKeys.None); await RenderSettledAsync(view);
         Assert(view.PageNumber == 3, "이전 spread");
-        await ScrollTopAsync(view); view.TryWheelPage027(120); await RenderSettledAsync(view);
-        await ScrollTopAsync(view); view.TryWheelPage027(120);
+        await ScrollTopAsync(view); view.TryWheelPage027(120, ModifierKeys.None); await RenderSettledAsync(view);
+        await ScrollTopAsync(view); view.TryWheelPage027(120, ModifierKeys.None);
         Assert(view.PageNumber == 1, "첫 쪽 범위 보호");
     }
 
@@ -194,8 +194,8 @@ public static partial class NativeTests
     {
         view.Apply(new PdfViewState(1, 2, 1, "", false)); await RenderSettledAsync(view); await ScrollBottomAsync(view);
         Assert(!view.TryWheelPage027(-120, ModifierKeys.Control) && !view.TryWheelPage027(-120, ModifierKeys.Shift) && view.PageNumber == 1, "수정키 휠 동작 침범 없음");
-        view.TryWheelPage027(-120); await RenderSettledAsync(view); Assert(view.PageNumber == 2 && view.State.Zoom == 2 && view.State.Rotation == 1, "배율·회전 유지");
-        await ScrollBottomAsync(view); view.TryWheelPage027(-120);
+        view.TryWheelPage027(-120, ModifierKeys.None); await RenderSettledAsync(view); Assert(view.PageNumber == 2 && view.State.Zoom == 2 && view.State.Rotation == 1, "배율·회전 유지");
+        await ScrollBottomAsync(view); view.TryWheelPage027(-120, ModifierKeys.None);
         view.Clear(); await view.LoadAsync(file, new PdfViewState(1, -2, 0, "", false)); await RenderSettledAsync(view);
         Assert(view.PageNumber == 1 && view.PageScrollForTests027.VerticalOffset < 1, "이전 렌더 결과가 새 문서 위치를 변경하지 않음");
 
@@ -208,7 +208,7 @@ public static partial class NativeTests
             await fullscreen.Viewer.RenderAsync();
             fullscreen.Viewer.PageScrollForTests027.ScrollToBottom();
             await Settle();
-            fullscreen.Viewer.TryWheelPage027(-120);
+            fullscreen.Viewer.TryWheelPage027(-120, ModifierKeys.None);
             await fullscreen.Viewer.RenderAsync();
             Assert(fullscreen.WindowStyle == WindowStyle.None && fullscreen.Viewer.PageNumber == 2, "전체 화면에도 같은 페이지 전환 적용");
         }
@@ -250,8 +250,8 @@ public static partial class NativeTests
         Assert(m1.Icon is Image c1 && c1.Tag?.ToString() == "compress" && m2.Icon is Image c2 && c2.Tag?.ToString() == "extract", "우클릭에도 같은 압축·해제 아이콘");
         await Settle();
         var captures = Path.Combine(app.DataRoot, "screenshots"); Directory.CreateDirectory(captures);
-        CaptureService.Save(CaptureService.Snapshot(w, (int)w.ActualWidth, (int)w.ActualHeight), captures, "archive-icons027");
-        CaptureService.Save(CaptureService.Snapshot(window, (int)window.ActualWidth, (int)window.ActualHeight), captures, "pdf-wheel027");
+        CaptureService.Save(CaptureService.Snapshot(w, (int)w.ActualWidth, (int)w.ActualHeight), captures, "archive-icons027", "png");
+        CaptureService.Save(CaptureService.Snapshot(window, (int)window.ActualWidth, (int)window.ActualHeight), captures, "pdf-wheel027", "png");
     }
 
     /// <summary>v0.2.29: API 오류 대화상자에 기술 정보를 복사·선택할 수 있고 버튼이 겹치지 않는다.</summary>
@@ -265,15 +265,15 @@ public static partial class NativeTests
             dialog.Show();
             await Settle();
             Assert(ReferenceEquals(dialog.Owner, w) && dialog.IsVisible && !dialog.ShowInTaskbar, "현재 작업창 소유 오류 대화상자");
-            var expander = ApiErrorUiDescendants(dialog).OfType<Expander>().Single();
+            var expander = Archive026Visuals(dialog).OfType<Expander>().Single();
             expander.IsExpanded = true;
             await Settle();
-            var txt = ApiErrorUiDescendants(expander).OfType<TextBox>().Single();
+            var txt = Archive026Visuals(expander).OfType<TextBox>().Single();
             Assert(txt.IsReadOnly && txt.IsVisible && txt.Text == error.Details && txt.TextWrapping == TextWrapping.Wrap, "진단 세부정보를 읽고 선택할 수 있음");
             txt.Select(0, Math.Min(20, txt.Text.Length));
             Assert(txt.SelectionLength > 0, "읽기 전용 진단 텍스트 선택 가능");
             Assert(txt.Text.Contains("req_ui_example_025") && txt.Text.Contains(error.ErrorCode) && txt.Text.Contains(error.Model), "요청 ID·오류 코드·모델 표시");
-            var buttons = ApiErrorUiDescendants(dialog).OfType<Button>().Where(b => b.Content is string).ToArray();
+            var buttons = Archive026Visuals(dialog).OfType<Button>().Where(b => b.Content is string).ToArray();
             Assert(buttons.Any(b => b.Content?.ToString() == "진단 정보 복사") && buttons.Any(b => b.Content?.ToString() == "닫기"), "복사와 닫기 동작 찾기 쉬움");
             for (int i = 0; i < buttons.Length; i++)
                 for (int j = i + 1; j < buttons.Length; j++)
@@ -284,7 +284,7 @@ public static partial class NativeTests
                 }
             Assert(settingsOpened == 0, "설정·키 관리·외부 API 동작을 자동 실행하지 않음");
             var screenshots = Path.Combine(app.DataRoot, "screenshots"); Directory.CreateDirectory(screenshots);
-            CaptureService.Save(CaptureService.WindowImage(new WindowInteropHelper(dialog).Handle), screenshots, screenshot);
+            CaptureService.Save(CaptureService.WindowImage(new WindowInteropHelper(dialog).Handle), screenshots, screenshot, "png");
         }
         finally { dialog.Close(); }
     }
@@ -292,7 +292,7 @@ public static partial class NativeTests
     /// <summary>한도 초과 오류는 결제·한도 확인 링크를 보이고 즉시 재요청을 막는다.</summary>
     internal static async Task VerifyApiErrorDialogQuotaAsync(AppServices app, MainWindow w)
     {
-        var quota = await Problem("insufficient_quota", "insufficient_quota", "You exceeded your current quota, please check your plan and billing details.");
+        var quota = await Error("insufficient_quota", "insufficient_quota", "You exceeded your current quota, please check your plan and billing details.");
         await ApiErrorDialogScenarioAsync(app, w, quota, "");
         Assert(!quota.CanRetry && quota.HelpLinks.Count == 2, "결제·한도 확인 링크와 즉시 재요청 금지 안내");
     }
@@ -300,7 +300,7 @@ public static partial class NativeTests
     /// <summary>일시 요청 제한 오류는 서버가 알려준 대기 시간을 보이고 재시도를 허용한다.</summary>
     internal static async Task VerifyApiErrorDialogRateLimitAsync(AppServices app, MainWindow w)
     {
-        var rate = await Problem("rate_limit_exceeded", "rate_limit_error", "Rate limit reached for requests per minute.", 45);
+        var rate = await Error("rate_limit_exceeded", "rate_limit_error", "Rate limit reached for requests per minute.", 45);
         await ApiErrorDialogScenarioAsync(app, w, rate, "");
         Assert(rate.NextAction.Contains("45") && rate.CanRetry, "일시 제한은 서버 대기 시간 표시");
     }
