@@ -93,6 +93,146 @@ public sealed class CapturePreviewWindow : Window
     public string SavedPath { get; private set; }
 
     /// <summary>
+    /// Builds the editor around image: the quick capture toolbar on top, the drawing tools on the
+    /// left with the crop actions under the crop tool, the edit, style and zoom row above the
+    /// image, and the help, file and save rows below it. Saves go to folder under fileName, as JPG
+    /// when format is "jpg" and as PNG otherwise.
+    /// </summary>
+    public CapturePreviewWindow(Window owner, BitmapSource image, string folder, string fileName, string format)
+    {
+        this.folder = folder;
+        Owner = owner;
+        Title = "캡처 편집";
+        Width = 1040; Height = 780; MinWidth = 600; MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        FontFamily = PopupPresentation.TextFont; FontSize = 12;
+        SetResourceReference(BackgroundProperty, "ExplorerBackground");
+        SetResourceReference(ForegroundProperty, "ExplorerText");
+        ImagePicker = CaptureImageLoader.PickFile;
+
+        Document = new CaptureEditDocument(image);
+        Editor = new CaptureEditorSurface(Document) { HorizontalAlignment = HorizontalAlignment.Center };
+        canvas = new Grid();
+        canvas.Children.Add(Editor);
+        Viewport = new ScrollViewer { Content = canvas, Padding = new Thickness(16), Background = new SolidColorBrush(Color.FromRgb(0xE8, 0xEE, 0xEA)) };
+        ZoomChoices = new ComboBox { ItemsSource = new[] { "화면 맞춤", "너비 맞춤", "50%", "100%", "150%", "200%" }, MinWidth = 96, Margin = new Thickness(2, 0, 2, 0), ToolTip = "확대/축소" };
+        colorChoice = new ComboBox { MinWidth = 92, Margin = new Thickness(2, 0, 2, 0), ToolTip = "색상" };
+        foreach (var (name, color) in new[] { ("빨강", Colors.Crimson), ("노랑", Colors.Gold), ("파랑", Colors.RoyalBlue), ("초록", Colors.SeaGreen), ("검정", Colors.Black), ("흰색", Colors.White) })
+        {
+            var swatch = new StackPanel { Orientation = Orientation.Horizontal };
+            swatch.Children.Add(new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(6), Background = new SolidColorBrush(color), BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 7, 0) });
+            swatch.Children.Add(new TextBlock { Text = name });
+            colorChoice.Items.Add(new ComboBoxItem { Content = swatch, Tag = color });
+        }
+        widthChoice = new ComboBox { MinWidth = 92, Margin = new Thickness(2, 0, 2, 0), ToolTip = "선 굵기 · 글자 크기" };
+        captureDelay = new ComboBox { ItemsSource = new[] { "지연 없음", "3초 후", "5초 후" }, SelectedIndex = 0, MinWidth = 88, Margin = new Thickness(4, 0, 4, 0), VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "캡처 전 대기 시간" };
+        captureStatus = new TextBlock { Text = "Ctrl+N 새 캡처 · 캡처 중 Esc 취소", Margin = new Thickness(12, 0, 0, 0) };
+        newCapture = new Button();
+        help = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 8, 2, 8) };
+        scaleLabel = new TextBlock { MinWidth = 48, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        dimensions = new TextBlock();
+        this.fileName = new TextBox { Text = fileName, Padding = new Thickness(6, 5, 6, 5), VerticalContentAlignment = VerticalAlignment.Center };
+        this.format = new ComboBox { ItemsSource = new[] { "PNG", "JPG" }, SelectedIndex = format == "jpg" ? 1 : 0, MinWidth = 70, Margin = new Thickness(8, 0, 8, 0), VerticalContentAlignment = VerticalAlignment.Center };
+
+        var root = new DockPanel { Margin = new Thickness(12) };
+        Content = root;
+        BuildQuickCaptureToolbar212(root);
+
+        var bottom = new StackPanel();
+        DockPanel.SetDock(bottom, Dock.Bottom); root.Children.Add(bottom);
+        help.SetResourceReference(TextBlock.ForegroundProperty, "ExplorerMuted");
+        bottom.Children.Add(help);
+        var file = new DockPanel();
+        bottom.Children.Add(file);
+        SaveButton = new Button { Content = "저장 및 복사 (Ctrl+S)", Padding = new Thickness(16, 7, 16, 7), Foreground = Brushes.White };
+        SaveButton.SetResourceReference(BackgroundProperty, "ExplorerAccent");
+        SaveButton.Click += (_, _) => Save();
+        DockPanel.SetDock(SaveButton, Dock.Right); file.Children.Add(SaveButton);
+        DockPanel.SetDock(this.format, Dock.Right); file.Children.Add(this.format);
+        foreach (var (label, run) in new (string, Action)[] { ("이미지 불러오기", OpenImage), ("그림판에서 편집", OpenPaint) })
+        {
+            var button = new Button { Content = label, Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 6, 0) };
+            button.Click += (_, _) => run();
+            DockPanel.SetDock(button, Dock.Left); file.Children.Add(button);
+        }
+        var nameLabel = new TextBlock { Text = "파일 이름", Margin = new Thickness(6, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(nameLabel, Dock.Left); file.Children.Add(nameLabel);
+        file.Children.Add(this.fileName);
+        var status = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(2, 8, 0, 0) };
+        status.Children.Add(dimensions); status.Children.Add(captureStatus);
+        dimensions.SetResourceReference(TextBlock.ForegroundProperty, "ExplorerMuted");
+        bottom.Children.Add(status);
+
+        // The tool column scrolls when the window is too short to show every tool.
+        var tools = new StackPanel { Width = 128 };
+        var toolPane = new ScrollViewer { Content = tools, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Margin = new Thickness(0, 0, 10, 0) };
+        DockPanel.SetDock(toolPane, Dock.Left); root.Children.Add(toolPane);
+        (string kind, string glyph, string label)[] kinds = [("select", "\uE7C9", "선택"), ("pen", "\uE70F", "펜"), ("highlight", "\uE7E6", "형광펜"), ("arrow", "\uE72A", "화살표"), ("rectangle", "\uE739", "사각형"), ("ellipse", "\uEA3A", "원 · 타원"), ("text", "\uE8D2", "텍스트"), ("eraser", "\uE75C", "지우개"), ("crop", "\uE7A8", "자르기")];
+        foreach (var (kind, glyph, label) in kinds)
+        {
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            content.Children.Add(Glyph212(glyph, 15));
+            content.Children.Add(new TextBlock { Text = label, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+            var button = new Button { Content = content, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 0, 4), ToolTip = kind == "ellipse" ? "원 · 타원 (Shift로 정원)" : label };
+            AutomationProperties.SetName(button, label);
+            button.Click += (_, _) => SelectTool(kind);
+            toolButtons[kind] = button; tools.Children.Add(button);
+        }
+        applyCrop = new Button { Content = "자르기 적용 (Enter)", Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 2, 0, 4), Foreground = Brushes.White };
+        applyCrop.SetResourceReference(BackgroundProperty, "ExplorerAccent");
+        applyCrop.Click += (_, _) => AcceptCrop212();
+        cancelCrop = new Button { Content = "자르기 취소 (Esc)", Padding = new Thickness(8, 6, 8, 6) };
+        cancelCrop.Click += (_, _) => CancelCrop212();
+        CropActions = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 8) };
+        CropActions.Children.Add(applyCrop); CropActions.Children.Add(cancelCrop);
+        tools.Children.Add(CropActions);
+
+        Button IconButton(string glyph, string label, Action run)
+        {
+            var button = new Button { Content = Glyph212(glyph, 16), Width = 34, Height = 32, Margin = new Thickness(2, 0, 2, 0), ToolTip = label };
+            AutomationProperties.SetName(button, label);
+            button.Click += (_, _) => run();
+            return button;
+        }
+        Border Divider()
+        {
+            var line = new Border { Width = 1, Height = 22, Margin = new Thickness(8, 0, 8, 0) };
+            line.SetResourceReference(Border.BackgroundProperty, "ExplorerBorder");
+            return line;
+        }
+        var edits = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(edits, Dock.Top); root.Children.Add(edits);
+        undo = IconButton("\uE7A7", "실행 취소 (Ctrl+Z)", Document.Undo);
+        redo = IconButton("\uE7A6", "다시 실행 (Ctrl+Y)", Document.Redo);
+        reloadPaint = IconButton("\uE72C", "그림판에서 저장한 이미지 다시 불러오기", ReloadPaint);
+        reloadPaint.IsEnabled = false;
+        foreach (var control in new FrameworkElement[] { undo, redo, Divider(), IconButton("\uE7AD", "오른쪽으로 회전", Document.Rotate), IconButton("\uE8AB", "좌우 뒤집기", Document.Flip),
+            IconButton("\uE740", "네 모서리 원근 보정", OpenPerspective212), reloadPaint, Divider(), colorChoice, widthChoice, Divider(), ZoomChoices, IconButton("\uE9A6", "화면에 맞추기", FitBest), scaleLabel })
+            edits.Children.Add(control);
+        root.Children.Add(Viewport);
+
+        // The image's size decides the zoom factor, so every document change refits without
+        // moving the scroll position.
+        Document.Changed += () => { UpdateEdits(); QueueFit(); };
+        Editor.TextRequested += TextRequested;
+        Editor.ToolChanged += EditorInvalidated;
+        Editor.SelectionStyleChanged += SyncStyle028;
+        Editor.Loaded += ImageLoaded;
+        colorChoice.SelectionChanged += ColorChanged;
+        widthChoice.SelectionChanged += WidthChanged;
+        ZoomChoices.SelectionChanged += ZoomChanged;
+        Viewport.SizeChanged += ViewportSized;
+        Viewport.ScrollChanged += ViewportScrolled;
+        Closed += WindowClosed;
+        SourceInitialized += ThemeChanged;
+        KeyDown += Keys;
+        ZoomChoices.SelectedIndex = 0;
+        SyncStyle028();
+        SelectTool("select");
+        UpdateEdits();
+    }
+
+    /// <summary>
     /// Switches the editor tool and restyles every tool button so that only the one keyed by kind
     /// shows the selection colors. Crop actions are visible only for crop. An unknown kind leaves
     /// all buttons unselected and shows the generic drag hint.
@@ -284,7 +424,7 @@ public sealed class CapturePreviewWindow : Window
     /// CaptureError212.
     /// </summary>
     internal Func<Window, CaptureOptions, CancellationToken, Task<BitmapSource>> CaptureProvider212 { get; set; }
-        = (owner, options, cancel) => RegionSelectorWindow.CaptureAsync(owner, options, cancel);
+        = (owner, options, cancel) => CaptureService.CaptureImageAsync(owner, options, cancel);
     /// <summary>
     /// The default reports true once SetClipboardImageAsync completes. An exception from it reaches
     /// the caller's catch.

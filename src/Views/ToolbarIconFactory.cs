@@ -67,7 +67,7 @@ public static class ToolbarIconFactory
         // Cloning gives brushes this method can change and freeze without touching the palette's
         // own brush. The accent starts as an identical copy of the stroke, and the fill is the
         // same colour at 16% opacity.
-        var stroke = FunctionIconPalette028.Brush(kind).CloneCurrentValue();
+        var stroke = FunctionIconPalette.Brush(kind).CloneCurrentValue();
         var accent = stroke.CloneCurrentValue();
         var fill = accent.CloneCurrentValue();
         fill.Opacity = .16;
