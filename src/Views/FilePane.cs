@@ -38,7 +38,7 @@ using AIExplorer.Services;
 /// Options is null until the host assigns it, and nearly every member reads it, so it must be set
 /// before SetEntries, ApplyView or any input reaches the pane.
 /// </summary>
-public sealed class FilePane : UserControl
+public sealed partial class FilePane : UserControl
 {
     /// <summary>
     /// True between BeginColumnResize211 and EndColumnResize211. While it is set,
@@ -162,7 +162,7 @@ public sealed class FilePane : UserControl
                         // Options.Columns is keyed by header text, and a null header maps to the
                         // empty key. ApplyView reapplies visibility, and ViewChanged lets the host
                         // keep the choice.
-                        Options.Columns[column.Header?.ToString() ?? ""] = item.IsChecked;
+                        Options.Columns[column.Header?.ToString() ?? ""] = item.IsChecked == true;
                         ApplyView();
                         ViewChanged?.Invoke(this);
                     };

@@ -56,6 +56,17 @@ public static class PopupPresentation
         foreach (var child in item.Items.OfType<MenuItem>()) Decorate(child, child.Header?.ToString() ?? "");
     }
 
+    /// <summary>
+    /// Adds a decorated item whose icon follows its title; a click closes the menu and runs click.
+    /// </summary>
+    public static void Add(ContextMenu menu, string title, bool enabled, Action click)
+    {
+        var item = new MenuItem { Header = title, IsEnabled = enabled };
+        Decorate(item, title);
+        item.Click += (_, e) => { e.Handled = true; menu.IsOpen = false; click(); };
+        menu.Items.Add(item);
+    }
+
     public static FrameworkElement Icon(string key)
     {
         // The cast relies on Create returning a FrameworkElement.
