@@ -41,6 +41,8 @@ public sealed class TaskProgressWindow : Window
         Content = root;
         current.Text = "준비 중…";
         SourceInitialized += (_, _) => Interop.ShellInterop.ApplyWindowTheme(this);
+        // The owner closes its owned windows with it; one closed that way is never shown again.
+        Closed += (_, _) => Completed = true;
     }
 
     /// <summary>
