@@ -114,7 +114,7 @@ public static class SharedEntrySet
             return locked.Length == 0 ? "다른 프로그램이 사용 중인 파일 없음" : $"사용 중 {locked.Length:N0}개 · " + string.Join(", ", locked.Take(5)) + (locked.Length > 5 ? " …" : "");
         }, ct),
         // Shell.Application is an apartment object, so it is asked on the calling (UI) thread.
-        ["MIME 형식 가져오기"] = (entries, shell, ct) =>
+        ["MIME 형식 가져오기"] = async (entries, shell, ct) =>
         {
             var types = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in entries.Where(e => !e.IsDirectory))
@@ -123,8 +123,10 @@ public static class SharedEntrySet
                 dynamic? folder = ((dynamic)shell).NameSpace(Path.GetDirectoryName(entry.Path));
                 var type = folder?.ParseName(entry.Name)?.ExtendedProperty("System.MIMEType") as string;
                 types.Add(string.IsNullOrEmpty(type) ? "알 수 없음" : type);
+                // Lets the window paint and take input between files.
+                await Task.Yield();
             }
-            return Task.FromResult(types.Count == 0 ? "파일 없음" : string.Join(", ", types));
+            return types.Count == 0 ? "파일 없음" : string.Join(", ", types);
         },
     };
 }
