@@ -41,6 +41,12 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
     public FileService Files { get; }
     public DocumentService Documents { get; }
     public CredentialService Credentials { get; }
+    object? shell;
+    /// <summary>
+    /// The Windows Shell.Application object that the properties dialog asks for shell
+    /// properties; it is an apartment object, created on first use on the UI thread.
+    /// </summary>
+    public object Shell => shell ??= Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", true)!)!;
     /// <summary>The newest full backup written by FlushBackup.</summary>
     public string? LastBackup { get; private set; }
     public event Action<Settings>? SettingsChanged;
