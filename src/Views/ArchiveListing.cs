@@ -17,7 +17,7 @@ public sealed record ArchiveItem(string Key,string Name,bool IsDirectory,long Si
 {
     /// <summary>Folder holding the entry, "" for the top level and for unsafe names.</summary>
     public string Folder=>UnsafePath||!Key.Contains('/')?"":Key[..Key.LastIndexOf('/')];
-    public string Note=>UnsafePath?"위험 경로":IsEncrypted?"암호화":"";
+    public string Note=>UnsafePath?"위험 경로":IsDirectory?"폴더":IsEncrypted?"암호화":"";
 }
 
 public sealed record ArchiveContents(string Path,string Format,IReadOnlyList<ArchiveItem> Entries,IReadOnlySet<string> Folders,bool Truncated)

@@ -113,6 +113,45 @@ public sealed class DocumentPane : UserControl, IDisposable
     public VideoDocumentView VideoView { get; }
     public ArchiveDocumentView ArchiveView { get; }
     /// <summary>
+    /// Builds the name row, the toolbar and the three tabs (preview, AI, info), wires the viewers
+    /// and leaves the pane in its placeholder state. Services arrive later through Initialize.
+    /// </summary>
+    public DocumentPane()
+    {
+        PdfView=new NativePdfView();VideoView=new VideoDocumentView();ArchiveView=new ArchiveDocumentView();HtmlView=new HtmlDocumentView();
+        states=new(StringComparer.OrdinalIgnoreCase);conversations=new();shortcuts=new();activeDialogue=new Dialogue();aiScope="";aiFolder="";
+        name=new TextBlock{FontWeight=FontWeights.SemiBold,FontSize=13,TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(4,0,4,0)};
+        preview=new ContentControl{HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Stretch};
+        summary=new StackPanel();info=new StackPanel{Margin=new Thickness(14,4,14,14)};
+        length=new ComboBox{ItemsSource=new[]{"짧게","보통","자세히"},SelectedIndex=1,ToolTip="답변 길이",MinWidth=80,Margin=new Thickness(0,0,5,5)};
+        language=new ComboBox{ItemsSource=new[]{"한국어","English"},SelectedIndex=0,ToolTip="답변 언어",MinWidth=80,Margin=new Thickness(0,0,5,5)};
+        connectionLabel=new TextBlock{FontSize=11,VerticalAlignment=VerticalAlignment.Center};
+        connectionDot=new System.Windows.Shapes.Ellipse{Width=8,Height=8,Fill=Brushes.DimGray,Margin=new Thickness(0,0,5,0),VerticalAlignment=VerticalAlignment.Center};
+        aiTarget=new TextBlock{TextWrapping=TextWrapping.Wrap,FontSize=11,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,6,0)};
+        aiProgress=new TextBlock{Text=AiInputHint,FontSize=11,Foreground=Brushes.Gray,VerticalAlignment=VerticalAlignment.Center,TextTrimming=TextTrimming.CharacterEllipsis};
+        aiInput=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=52,MaxHeight=140,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(6,4,6,4)};
+        analysisHistory=new ComboBox{DisplayMemberPath=nameof(AiHistory211.Label)};
+        previous=new Expander{Header="이전 분석",Visibility=Visibility.Collapsed,Margin=new Thickness(0,0,0,6)};
+        aiTab=new TabItem{Header="AI"};
+        Button Toggle()=>new(){Padding=new Thickness(7,4,7,4),Margin=new Thickness(1),Background=Brushes.Transparent,BorderThickness=new Thickness(0),Visibility=Visibility.Collapsed};
+        sourceButton=Toggle();renderedButton=Toggle();
+        originalButton=IconButton215("openwith","원본 앱으로 열기",OpenOriginal);rhwpButton=IconButton215("document","rHWP로 열기",OpenHwpViewer);
+        ocrButton=IconButton215("ocr","OCR 텍스트 추출",RunOcr);pdfModeButton=IconButton215("pdf-return","PDF로 돌아가기",ReturnToPdf);
+        var header=new DockPanel{Margin=new Thickness(8,6,4,0)};var close=IconButton215("close","미리보기 닫기",RequestClose);DockPanel.SetDock(close,Dock.Right);header.Children.Add(close);header.Children.Add(name);
+        var toolbar=new WrapPanel{Margin=new Thickness(4,0,4,2)};
+        foreach(var button in new[]{originalButton,rhwpButton,ocrButton,pdfModeButton,IconButton215("new-window","새 창에서 보기",ShowViewer)})toolbar.Children.Add(button);
+        InitializeWebButtons(toolbar);
+        var top=new StackPanel();top.Children.Add(header);top.Children.Add(toolbar);
+        // Index 0 is the preview, 1 the AI work and 2 the info rows; other members select by index.
+        Tabs=new TabControl{BorderThickness=new Thickness(0,1,0,0),Padding=new Thickness(0)};
+        Tabs.Items.Add(new TabItem{Header="미리보기",Content=preview});Tabs.Items.Add(aiTab);Tabs.Items.Add(new TabItem{Header="정보",Content=new ScrollViewer{Content=info,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}});
+        var root=new DockPanel();DockPanel.SetDock(top,Dock.Top);root.Children.Add(top);root.Children.Add(Tabs);Content=root;
+        SetResourceReference(BackgroundProperty,"ExplorerSurface");
+        Tabs.SelectionChanged+=TabsSelectionChanged;PdfView.FullscreenRequested+=ShowFullscreenViewer;PdfView.Error+=ForwardNotice;
+        VideoView.ReadyChanged+=VideoReadyChanged;ArchiveView.ExtractRequested+=RequestArchiveExtract;
+        InitializeAiWork();Empty();
+    }
+    /// <summary>
     /// Stores the services, then refreshes the connection badge and the stored conversation. Until
     /// this runs, the ShowAsync branches that use `services!` throw.
     /// </summary>
@@ -201,6 +240,7 @@ public sealed class DocumentPane : UserControl, IDisposable
         // Order matters here: the sub-views are cleared, generation is incremented and captured,
         // AI busy is reset, and the old token source is cancelled before it is disposed, so
         // pending work sees the cancellation. Only then is a fresh source created for this load.
+        var released=new TaskCompletionSource();loading=(entry.Path,released.Task);
         ArchiveView.Clear();VideoView.Clear();HtmlView.Clear();SetWebMode(entry.Extension is ".html" or ".htm" or ".md" or ".markdown");generation++;var token=generation;aiBusy=false;summaryGeneration++;previewModeRevision++;ocrDocument=null;OcrTextVisible=false;pdfModeButton.Visibility=Visibility.Collapsed;cancellation?.Cancel();cancellation?.Dispose();cancellation=new CancellationTokenSource();var ct=cancellation.Token;
         // The old PDF position is stored under the previous Current path before PdfView.Clear and
         // before Current is reassigned; in any other order the position would be lost or filed
@@ -247,7 +287,7 @@ public sealed class DocumentPane : UserControl, IDisposable
             else {var doc=await Task.Run(()=>services!.Documents.GetAsync(entry.Path,ct),ct);if(token!=generation)return;ShowText(doc,label);PreviewReady=true;FileViewed?.Invoke(entry.Path);}
         }catch(OperationCanceledException){}
         catch(Exception exception){if(token!=generation)return;preview.Content=new TextBlock{Text=exception.Message+"\n\n원본 앱으로 열어 확인할 수 있습니다.",Margin=new Thickness(22),TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center,Foreground=Brushes.Gray};}
-        finally{if(token==generation&&Tabs.SelectedIndex==1)ShowCached();}
+        finally{released.TrySetResult();if(token==generation&&Tabs.SelectedIndex==1)ShowCached();}
     }
     /// <summary>
     /// Above 400 segments or 500000 characters, the plain text view is used instead. Otherwise each
@@ -733,6 +773,16 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// exists.
     /// </summary>
     internal void CancelPendingLoad(string path){if(Current?.Path.Equals(path,StringComparison.OrdinalIgnoreCase)==true&&!PreviewReady){if(actualPdf!=null)states[path]=PdfView.State;Empty();}}
+    /// <summary>
+    /// Path and completion of the latest ShowAsync; the task ends once that load has let go of
+    /// the file, finished or abandoned.
+    /// </summary>
+    private (string Path,Task Done) loading=("",Task.CompletedTask);
+    /// <summary>
+    /// Abandons an unfinished load of the path like CancelPendingLoad, then waits until that load
+    /// has released the file, even when it was abandoned before this call.
+    /// </summary>
+    public Task CancelPendingLoadAndWaitAsync(string path){CancelPendingLoad(path);return loading.Path.Equals(path,StringComparison.OrdinalIgnoreCase)?loading.Done:Task.CompletedTask;}
     /// <summary>
     /// Web files open in their own window. A PDF opens in a window that converts again when needed
     /// and saves its final position back through RememberPdfState when closed. Returns null when no
