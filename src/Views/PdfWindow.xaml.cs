@@ -34,10 +34,10 @@ public partial class PdfWindow : Window
     {
         Title=name;Width=900;Height=920;Content=message;WindowStartupLocation=WindowStartupLocation.CenterOwner;
         SetResourceReference(BackgroundProperty,"ExplorerSurface");SetResourceReference(ForegroundProperty,"ExplorerText");
-        SetFullscreen(this,fullscreen);
-        Viewer.FullscreenRequested+=()=>SetFullscreen(this,WindowStyle!=WindowStyle.None);
+        HtmlDocumentWindow.SetFullscreen(this,fullscreen);
+        Viewer.FullscreenRequested+=()=>HtmlDocumentWindow.SetFullscreen(this,WindowStyle!=WindowStyle.None);
         Viewer.Error+=text=>Dialogs.Message(this,text);
-        PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Escape&&WindowStyle==WindowStyle.None){SetFullscreen(this,false);e.Handled=true;}};
+        PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Escape&&WindowStyle==WindowStyle.None){HtmlDocumentWindow.SetFullscreen(this,false);e.Handled=true;}};
         SourceInitialized+=(_,_)=>ShellInterop.ApplyWindowTheme(this);
         Loaded+=async(_,_)=>await LoadAsync(resolve,state);
         // The view is kept only from a document that rendered.
@@ -74,11 +74,5 @@ public partial class PdfWindow : Window
             // PdfiumDocument keeps the whole file in memory, so the exported copy is not needed.
             if(converted!=null)try{File.Delete(converted);}catch(IOException){}
         }
-    }
-    internal static void SetFullscreen(Window window,bool enabled)
-    {
-        // Leaving the maximized state first lets the borderless window cover the taskbar too.
-        window.WindowState=WindowState.Normal;window.WindowStyle=enabled?WindowStyle.None:WindowStyle.SingleBorderWindow;
-        window.ResizeMode=enabled?ResizeMode.NoResize:ResizeMode.CanResize;window.WindowState=enabled?WindowState.Maximized:WindowState.Normal;
     }
 }
