@@ -1,7 +1,7 @@
 /*
  * A window that shows one HTML or Markdown file through its own HtmlDocumentView, opened from the
  * preview. The document loads once the window is shown; a failure replaces it with the message.
- * F11 switches full screen and Esc leaves it.
+ * F11 switches full screen and Esc leaves it; PdfWindow uses the same switch.
  */
 using System.Windows;
 using System.Windows.Controls;
