@@ -237,10 +237,10 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// </summary>
     public async Task ShowAsync(FileEntry entry, int? page = null, string? label = null)
     {
+        var released=new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);loading=(entry.Path,released.Task);
         // Order matters here: the sub-views are cleared, generation is incremented and captured,
         // AI busy is reset, and the old token source is cancelled before it is disposed, so
         // pending work sees the cancellation. Only then is a fresh source created for this load.
-        var released=new TaskCompletionSource();loading=(entry.Path,released.Task);
         ArchiveView.Clear();VideoView.Clear();HtmlView.Clear();SetWebMode(entry.Extension is ".html" or ".htm" or ".md" or ".markdown");generation++;var token=generation;aiBusy=false;summaryGeneration++;previewModeRevision++;ocrDocument=null;OcrTextVisible=false;pdfModeButton.Visibility=Visibility.Collapsed;cancellation?.Cancel();cancellation?.Dispose();cancellation=new CancellationTokenSource();var ct=cancellation.Token;
         // The old PDF position is stored under the previous Current path before PdfView.Clear and
         // before Current is reassigned; in any other order the position would be lost or filed
