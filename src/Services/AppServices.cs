@@ -2,9 +2,7 @@
  * Owns one profile and the services built over it; every window of the process shares it. The
  * constructor prepares the profile first (legacy merge and the snapshot before a new version),
  * then opens the store, which moves search data into search.db, reads the settings and marks the
- * profile with the running version. Metadata writes raise Store.MetadataChanged; a short while
- * later the profile is backed up in full and its categories are exported, and FlushBackup or
- * disposal does that at once.
+ * profile with the running version. Notes backs up the user's information after each change.
  */
 using System.Net.Http;
 using System.Text.Json;
@@ -14,10 +12,6 @@ namespace AIExplorer.Services;
 
 public sealed class AppServices : IDisposable, IAsyncDisposable
 {
-    readonly object backupGate = new();
-    readonly Timer backupTimer;
-    bool backupPending, disposed;
-
     public AppServices(string root, HttpClient? http = null)
     {
         DataRoot = Path.GetFullPath(root);
@@ -29,8 +23,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         Files = new FileService(Store, () => Settings);
         Documents = new DocumentService(Store, () => Settings, DataRoot);
         Credentials = new CredentialService(DataRoot);
-        backupTimer = new Timer(_ => { try { FlushBackup(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine(ex); } });
-        Store.MetadataChanged += QueueBackup;
+        Notes = new MetadataBackup(Store);
     }
 
     public static AppServices Create(string root) => new(root);
@@ -47,8 +40,8 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
     /// properties; it is an apartment object, created on first use on the UI thread.
     /// </summary>
     public object Shell => shell ??= Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", true)!)!;
-    /// <summary>The newest full backup written by FlushBackup.</summary>
-    public string? LastBackup { get; private set; }
+    public MetadataBackup Notes { get; }
+    public string? LastBackup => Notes.LastBackup;
     public event Action<Settings>? SettingsChanged;
 
     public void SaveSettings(Settings settings)
@@ -70,41 +63,14 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         SettingsChanged?.Invoke(stored);
     }
 
-    void QueueBackup()
-    {
-        lock (backupGate)
-        {
-            if (disposed) return;
-            backupPending = true;
-            backupTimer.Change(TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan);
-        }
-    }
+    public void FlushBackup() => Notes.Flush();
 
-    /// <summary>
-    /// Writes the pending backup now: a full automatic snapshot, which repeats nothing when the
-    /// database is unchanged, and the category export.
-    /// </summary>
-    public void FlushBackup()
-    {
-        lock (backupGate)
-        {
-            if (!backupPending) return;
-            backupPending = false;
-            LastBackup = ProfilePersistence.Snapshot(DataRoot, "before-" + AppInfo.Version) ?? LastBackup;
-            ProfilePersistence.SaveMetadata(Store);
-        }
-    }
-
+    bool disposed;
     public void Dispose()
     {
-        lock (backupGate)
-        {
-            if (disposed) return;
-            disposed = true;
-        }
-        Store.MetadataChanged -= QueueBackup;
-        backupTimer.Dispose();
-        FlushBackup();
+        if (disposed) return;
+        disposed = true;
+        Notes.Dispose();
         Credentials.Dispose();
         Store.Dispose();
     }
