@@ -1,0 +1,43 @@
+using AIExplorer.Services;
+using ClosedXML.Excel;
+
+namespace AIExplorer.Tests;
+
+public class AiFolderSourceTests
+{
+    [Fact]
+    public void ReadsFolderDocumentsAndScoresThemAgainstTheRequest()
+    {
+        var folder = Directory.CreateTempSubdirectory("ai-folder-").FullName;
+        var notes = Path.Combine(folder, "승인 절차.txt");
+        File.WriteAllText(notes, "1. 팀장 승인\n\n2. 재무 검토");
+        var budget = Path.Combine(folder, "예산.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var sheet = book.AddWorksheet("예산");
+            sheet.Cell(1, 1).SetValue("항목");
+            sheet.Cell(1, 3).SetValue("금액");
+            sheet.Cell(2, 1).SetValue("서버");
+            sheet.Cell(2, 3).SetValue(1200);
+            book.SaveAs(budget);
+        }
+        var broken = Path.Combine(folder, "깨진.docx");
+        File.WriteAllText(broken, "not a zip");
+
+        const string prompt = "현재 폴더 문서의 승인 절차를 검토하고 엑셀로 저장해 주세요.";
+        var terms = SourceText.CommandTerms(prompt).ToArray();
+        Assert.Equal(["승인", "절차"], terms);
+        Assert.True(AiDocumentReader211.IsWholeFolderRequest(prompt));
+        int Score(string path) => terms.Sum(term => SourceText.Score(term, path, Path.GetFileName(path), "", SourceText.Type(path) + Path.GetFileName(path) + " 문서"));
+        Assert.True(Score(notes) > 0);
+        Assert.Equal(0, Score(budget));
+
+        Assert.Equal(notes, AiDocumentReader211.TryRead(notes, out var text, out _));
+        Assert.Equal("1. 팀장 승인\n\n2. 재무 검토", text);
+        Assert.Equal(budget, AiDocumentReader211.TryRead(budget, out var table, out _));
+        Assert.Contains("## 예산", table);
+        Assert.Contains("| 서버 |  | 1200 |", table);
+        Assert.Null(AiDocumentReader211.TryRead(broken, out _, out var warning));
+        Assert.NotEmpty(warning);
+    }
+}
