@@ -9,7 +9,8 @@ using AIExplorer.Views;
 namespace AIExplorer.Services
 {
     /// <summary>
-    /// Only Text is required; every other member defaults to null or false.
+    /// Only Text is required; every other member defaults to null or false. Pending marks a
+    /// reply that asks to send the request again later.
     /// </summary>
     internal sealed record AiWorkReply(
         string Text,
@@ -18,7 +19,8 @@ namespace AIExplorer.Services
         AiErrorNotice Error = null,
         bool KeepDraft = false,
         string OutputPath = null,
-        string SourceNote = null);
+        string SourceNote = null,
+        bool Pending = false);
 
     /// <summary>
     /// Equality compares Reply by value, though its Paths array compares by reference.
