@@ -257,8 +257,7 @@ public sealed class AiService : IDisposable
             _ => "input.request에 답한다. input.context가 있으면 앞선 대화로 참고한다. "
         } +
         (options.Length switch { "short" => "points는 3개 이하로 짧게 쓴다. ", "detail" => "points는 10개까지 자세히 쓴다. ", _ => "points는 5개 안팎으로 쓴다. " }) +
-        (options.Language == "en" ? "Answer in English." : "한국어로 답한다.") +
-        (options.Prompt.Trim().Length > 0 && kind is not ("custom" or "qa" or "workbook") ? " 사용자 요청: " + options.Prompt.Trim() : "");
+        (options.Language == "en" ? "Answer in English." : "한국어로 답한다.");
 
     private static (string, object) Schema(string kind)
     {
