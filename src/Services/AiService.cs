@@ -29,6 +29,8 @@ public sealed class AiService : IDisposable
     private readonly Func<Settings> settings;
     private readonly HttpClient http;
     private readonly SemaphoreSlim gate = new(1, 1);
+    /// <summary>The input is read by the model, so its text is written as it is, not as \u escapes.</summary>
+    private static readonly JsonSerializerOptions Input = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public AiService(Store store, CredentialService credentials, Func<Settings> settings, HttpClient http)
     {
@@ -157,7 +159,7 @@ public sealed class AiService : IDisposable
             }
             parts.Add(new { id = "D" + d, name = Path.GetFileName(documents[d].Path), segments });
         }
-        var input = JsonSerializer.Serialize(new { request = question, context = options.ChatContext, documents = parts });
+        var input = JsonSerializer.Serialize(new { request = question, context = options.ChatContext, documents = parts }, Input);
         var instructions = Instructions(kind, options);
         var (name, schema) = Schema(kind);
         var answer = await AskAsync(key, model, instructions, input, name, schema, ct);
@@ -220,7 +222,7 @@ public sealed class AiService : IDisposable
                 }
             }
         };
-        var answer = await AskAsync(key, model, instructions, JsonSerializer.Serialize(new { files = input, folders }), "file_organization", schema, ct);
+        var answer = await AskAsync(key, model, instructions, JsonSerializer.Serialize(new { files = input, folders }, Input), "file_organization", schema, ct);
         return Array(answer, "items").Select(item => new OrganizationSuggestion
         {
             Id = Text(item, "id"), Folder = Text(item, "folder"), Title = Text(item, "title"), Reason = Text(item, "reason"),
