@@ -170,7 +170,7 @@ public sealed class AiService : IDisposable
         {
             var point = new AiPoint { Text = Text(item, "text"), Quote = Text(item, "quote") };
             var cited = new List<Segment>();
-            foreach (var source in Array(item, "sources").Select(source => source.GetString() ?? "").Distinct())
+            foreach (var source in Array(item, "sources").Select(source => source.ToString()).Distinct())
             {
                 var match = Regex.Match(source, @"^D(\d+)_(.+)$");
                 if (!match.Success || !int.TryParse(match.Groups[1].Value, out var d) || d >= documents.Count) continue;
@@ -182,10 +182,10 @@ public sealed class AiService : IDisposable
             point.EvidenceValid = Plain(point.Quote).Length > 0 && cited.Any(segment => Plain(segment.Text).Contains(Plain(point.Quote), StringComparison.Ordinal));
             if (point.Text.Length > 0) result.Points.Add(point);
         }
-        result.Tags = Array(answer, "tags").Select(tag => (tag.GetString() ?? "").Trim()).Where(tag => tag.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Take(12).ToList();
+        result.Tags = Array(answer, "tags").Select(tag => tag.ToString().Trim()).Where(tag => tag.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Take(12).ToList();
         if (Get(answer, "workbook") is { ValueKind: JsonValueKind.Object } workbook)
         {
-            var columns = Array(workbook, "columns").Select(column => column.GetString() ?? "").ToList();
+            var columns = Array(workbook, "columns").Select(column => column.ToString()).ToList();
             result.Workbook = new AiWorkbook
             {
                 Columns = columns,
@@ -226,7 +226,7 @@ public sealed class AiService : IDisposable
         return Array(answer, "items").Select(item => new OrganizationSuggestion
         {
             Id = Text(item, "id"), Folder = Text(item, "folder"), Title = Text(item, "title"), Reason = Text(item, "reason"),
-            Tags = Array(item, "tags").Select(tag => tag.GetString() ?? "").Where(tag => tag.Length > 0).ToList()
+            Tags = Array(item, "tags").Select(tag => tag.ToString()).Where(tag => tag.Length > 0).ToList()
         }).ToList();
     }
 
