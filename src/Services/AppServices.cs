@@ -23,6 +23,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         Files = new FileService(Store, () => Settings);
         Documents = new DocumentService(Store, () => Settings, DataRoot);
         Credentials = new CredentialService(DataRoot);
+        Ai = new AiService(Store, Credentials, () => Settings, http ?? new HttpClient());
         Notes = new MetadataBackup(Store);
     }
 
@@ -34,6 +35,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
     public FileService Files { get; }
     public DocumentService Documents { get; }
     public CredentialService Credentials { get; }
+    public AiService Ai { get; }
     object? shell;
     /// <summary>
     /// The Windows Shell.Application object that the properties dialog asks for shell
@@ -71,6 +73,7 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         if (disposed) return;
         disposed = true;
         Notes.Dispose();
+        Ai.Dispose();
         Credentials.Dispose();
         Store.Dispose();
     }
