@@ -46,7 +46,7 @@ public static partial class NativeTests
 
     private static void Assert(bool condition, string message)
     {
-        if (!condition) throw new InvalidOperationException(message);
+        if (!condition) throw new Exception(message);
     }
 
     /// <summary>
