@@ -31,7 +31,7 @@ public partial class MainWindow : Window
 {
     readonly Dictionary<FilePane, CancellationTokenSource> navigation = new();
     /// <summary>
-    /// Keyed by folder path, ignoring case; Watch caps it at 20 entries.
+    /// Keyed by folder path, ignoring case; Watch keeps one watcher per folder.
     /// </summary>
     readonly Dictionary<string, FileSystemWatcher> watchers = new(StringComparer.OrdinalIgnoreCase);
     FolderSession session = new();
@@ -100,26 +100,26 @@ public partial class MainWindow : Window
             // Each handler is wrapped in Safe so an exception is reported instead of escaping the
             // event; RenameCommitRequested and NameColumnWidthChanged are bound directly without
             // it.
-            pane.ClosePaneRequested += p => Safe(() => ClosePaneAsync(p));
-            pane.PathRequested += (target, path) => Safe(() => TryNavigateAsync(target, path, true, false));
-            pane.AssociatedAppRequested028 += (target, path, appPath) => Safe(() => OpenFileWithAppAsync028(target, path, appPath));
+            pane.ClosePaneRequested += p => Safe(() => CloseSplitPaneAsync(p));
+            pane.PathRequested += (target, path) => Safe(() => NavigateAsync(path, target, true, false));
+            pane.AssociatedAppRequested028 += (target, path, appPath) => Safe(() => OpenRecommended028(target, path, appPath));
             pane.Activated += SetActive; pane.SelectionUpdated += p => Safe(() => ShowSelectionAsync(p));
-            pane.OpenRequested += (p, e) => Safe(() => OpenEntryAsync(p, e));
+            pane.OpenRequested += (p, e) => Safe(() => OpenEntryAsync(e));
             pane.RenameCommitRequested += RenameFromPaneAsync;
             pane.ChooseFolder += p => Safe(() => ChooseLocationAsync(p));
             pane.ContextAction += (p, a) => Safe(() => ContextActionAsync(p, a));
-            pane.FilesDropped += (target, paths, folder, move) => Safe(() => DropAsync(target, paths, folder, move));
-            pane.ViewChanged += p => Safe(() => RefreshAsync(p));
+            pane.FilesDropped += (target, paths, folder, move) => Safe(() => PasteAsync(paths, folder, move));
+            pane.ViewChanged += SaveView;
             pane.NameColumnWidthChanged += SaveNameColumnWidth;
         }
         PreviewPane.OriginalOpenRequested += OpenAssociatedFileAsync;
-        PreviewPane.ArchiveExtractRequested += p => Safe(() => ExtractArchivePathAsync(p));
+        PreviewPane.ArchiveExtractRequested += p => Safe(() => ExtractSelectionAsync(new[] { p }, active));
         PreviewPane.ApiSetupRequested += ShowApiSetup;
         PreviewPane.AiDockRequested += DockAiWorkInPreview;
         PreviewPane.CloseRequested += () => HideAiWork(PreviewPane, true);
         PreviewPane.AiWorkRequested = RunAiWorkAsync;
         PreviewPane.SourceRequested += s => Safe(() => OpenSourceAsync(s));
-        PreviewPane.EditRequested += e => Safe(() => EditDocumentAsync(e));
+        PreviewPane.EditRequested += e => Safe(() => EditMetadataAsync(e));
         PreviewPane.MetadataUpdated += e => Safe(() => UpdateDocumentMetadataAsync(e));
         PreviewPane.FileViewed += HandleViewerFileChange;
         PreviewPane.Notice += Notify;
@@ -319,51 +319,6 @@ public partial class MainWindow : Window
         // The dialog is owned by the AI work window when it exists, so it opens over that window.
         AiConnectionDialog211.Show(aiWorkWindow ?? this, services);
         UpdateAiStatus();
-    }
-    /// <summary>
-    /// A path already watched is skipped. Name, folder and last-write changes all feed OnChanged,
-    /// which stops and restarts a 180 ms timer, so the refresh waits until 180 ms after the latest
-    /// event.
-    /// </summary>
-    void Watch(string p)
-    {
-        if (watchers.ContainsKey(p)) return;
-        try
-        {
-            var watcher = new FileSystemWatcher(p)
-            {
-                NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite,
-                EnableRaisingEvents = true
-            };
-            DispatcherTimer? timer = null;
-            watcher.Changed += OnChanged; watcher.Created += OnChanged; watcher.Deleted += OnChanged; watcher.Renamed += (_, e) => OnChanged(e, e); watcher.Error += (_, _) => OnChanged();
-            watchers[p] = watcher;
-            // Beyond 20 watchers, the first key in the dictionary's enumeration is disposed and
-            // removed.
-            if (watchers.Count > 20)
-            {
-                var oldest = watchers.Keys.First();
-                watchers[oldest].Dispose();
-                watchers.Remove(oldest);
-            }
-
-            void OnChanged(object? _ = null, EventArgs? __ = null)
-            {
-                timer ??= new() { Interval = TimeSpan.FromMilliseconds(180) };
-                timer.Stop(); timer.Tick += Tick;
-                void Tick(object? s, EventArgs e)
-                {
-                    timer.Tick -= Tick;
-                    // Only panes currently showing this folder refresh, and panes in "recent" mode
-                    // are skipped.
-                    foreach (var pane in new[] { LeftPane, RightPane }.Where(pane =>
-                        pane.Location.Equals(p, StringComparison.OrdinalIgnoreCase) && pane.Mode != "recent"))
-                        _ = TryRefreshAsync(pane);
-                }
-                timer.Start();
-            }
-        }
-        catch { }
     }
     /// <summary>
     /// The width, including null, is stored once and pushed to both panes, so their name columns

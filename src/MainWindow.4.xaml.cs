@@ -79,7 +79,7 @@ public partial class MainWindow
             // disappear.
             if (ReferenceEquals(searchingPane, RightPane))
                 CancelSearch();
-            await NavigateAsync(remaining, LeftPane, skipOnFailure: false);
+            await NavigateAsync(remaining, LeftPane);
             // Overwrites whatever the navigation recorded with the right pane's history. An empty
             // history becomes a one-entry list holding the remaining folder, at index 0.
             session.History = history.Count > 0 ? history : [remaining];
@@ -443,7 +443,7 @@ public partial class MainWindow
         ForegroundResult029 result = await focus.RaiseAsync(
             new System.Windows.Interop.WindowInteropHelper(window).Handle,
             (uint)Environment.ProcessId);
-        if (!disposed && result != ForegroundResult029.Foregrounded)
+        if (!disposed && result != ForegroundResult029.Presented)
             ForegroundNotice029(result, name);
     }
 
@@ -488,27 +488,7 @@ public partial class MainWindow
                 // Launch only through the supplied Explorer window. Without that
                 // owner, an elevated Explorer can ignore a standard-user request.
                 // Keep UIPI protection; briefly grant focus per message instead.
-                AssociatedLaunch029 result = OwnedAssociatedLauncherOverride029
-                    is { } ownedLauncher
-                    ? await ownedLauncher(entry.Path, owner)
-                    : AssociatedLaunch029.From(
-                        await (AssociatedFileLauncherOverride?.Invoke(entry.Path)
-                               ?? OpenAssociatedAppAsync(entry.Path, owner)));
-                // Each of Complete, Denied and Uncertain gets its own notice. A result with none
-                // of them set is silent.
-                if (result.Complete)
-                {
-                    Notify("기본 앱에서 열어 미리보기를 멈추었습니다 · " + entry.Name);
-                }
-                else if (result.Denied)
-                {
-                    Notify("연결 앱 실행 권한을 받지 못했습니다 · " + entry.Name);
-                }
-                else if (result.Uncertain)
-                {
-                    Notify("연결 앱 실행 여부를 확인하지 못했습니다. 중복 실행을 막기 위해 다시 시도하지 않았습니다: " +
-                           entry.Name);
-                }
+                await OpenOwnedAssociatedAsync029(entry, owner);
             }
             catch (Exception exception)
             {

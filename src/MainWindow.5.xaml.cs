@@ -97,7 +97,7 @@ public partial class MainWindow
                         Type = "permanent-delete", Total = paths.Length, Done = paths.Length,
                         Current = paths[^1]
                     });
-                }), ct), showResult: false);
+                }), ct));
         }
         finally { await RefreshAsync(); }
         // Reached only when the job did not throw; a failure still triggers the refresh in finally
@@ -180,7 +180,7 @@ public partial class MainWindow
             // the pane being restored.
             CancelSearch(); SearchBox.Clear();
             searchOptions = new SearchOptions(); UpdateSearchFilterState();
-            if (active.Mode == "search") CancelSelectionPreview();
+            if (active.Mode == "search") CancelSelectionPreview(true);
             // Snapshots the matching panes with ToArray before the awaits inside the loop.
             foreach (var pane in new[] { LeftPane, RightPane }.Where(p => p.Mode == "search" &&
                 (!paneSessions.TryGetValue(p, out var owner) || owner == model)).ToArray())
@@ -405,7 +405,7 @@ public partial class MainWindow
                 // Preview needs the toggle on, no job running and exactly one file selected.
                 // ShowSelectionAsync runs only when the previewed item differs, so ticks do not
                 // reload the same preview.
-                bool show = PreviewButton.IsChecked == true && job == null &&
+                bool show = services.Settings.PreviewVisible && job == null &&
                     pane.Selected.Count == 1 && !pane.Selected[0].IsDirectory;
                 if (!show) PreviewPane.Empty();
                 else if (PreviewPane.Item?.Path.Equals(pane.Selected[0].Path, StringComparison.OrdinalIgnoreCase)
@@ -472,8 +472,8 @@ public partial class MainWindow
                                 cts.Token.ThrowIfCancellationRequested();
                                 // Entries are counted here only when a month, size or date filter
                                 // is set.
-                                if (options.Month > 0 || options.MinSize > 0 ||
-                                    options.On.HasValue || options.After.HasValue)
+                                if (options.MinBytes > 0 || options.MaxBytes.HasValue ||
+                                    options.FromDate.HasValue || options.ToDate.HasValue)
                                     System.Threading.Interlocked.Increment(ref examined);
                                 if (FileService.Filters(entry, options)) queue.Enqueue(entry);
                                 if (++index == 1024) { index = 0; cts.Token.ThrowIfCancellationRequested(); }
@@ -662,7 +662,7 @@ public partial class MainWindow
         var selection=pane.Selected.Select(f=>f.Path).ToArray();
         var p=System.Windows.Forms.Cursor.Position;nint owner=new WindowInteropHelper(this).Handle;
         await COMNativeShellContextMenu.ShowAsync(owner,paths,p.X,p.Y,Keyboard.Modifiers.HasFlag(
-            ModifierKeys.Shift),default,previousMenu:false,stillCurrent:()=>
+            ModifierKeys.Shift),default,probeOnly:false,current:()=>
             !disposed && ReferenceEquals(active,pane) && pane.Location==location &&
             pane.NavigationId==navigationId && pane.Selected.Select(f=>f.Path).SequenceEqual(
                 selection,StringComparer.OrdinalIgnoreCase));

@@ -187,7 +187,7 @@ public partial class MainWindow
  /// <summary>
  /// Each entry discards the returned task; errors are handled inside Safe.
  /// </summary>
- private void OnIndex(object sender,RoutedEventArgs e)=>Menu(sender,("현재 폴더 검색 준비",()=>_=Safe(IndexAsync),false),("등록한 활성 폴더 전체 준비",()=>_=Safe(IndexRegisteredFoldersAsync),false),("폴더별 인덱싱 설정",()=>_=Safe(ShowFolderIndexSettingsAsync),false));
+ private void OnIndex(object sender,RoutedEventArgs e)=>Menu(sender,new (string,Action,bool)[]{("현재 폴더 검색 준비",()=>_=Safe(IndexAsync),false),("등록한 활성 폴더 전체 준비",()=>_=Safe(IndexRegisteredFoldersAsync),false),("폴더별 인덱싱 설정",()=>_=Safe(ShowFolderIndexSettingsAsync),false)});
  private async void OnUndo(object sender,RoutedEventArgs e)=>await Safe(UndoLastAsync);
  private Task ShowFileCleanupAsync(string folder=null)
  {

@@ -20,7 +20,7 @@ namespace AIExplorer;
 
 public partial class MainWindow : Window
 {
-    async Task OpenOwnedAssociatedAsync029(FileEntry entry, Window owner)
+    async Task OpenOwnedAssociatedAsync029(FileEntry entry, nint owner)
     {
         using ForegroundRequest029 ready = ForegroundRequest029.Capture(owner,
             ForegroundPlatformOverride029);

@@ -183,7 +183,7 @@ public partial class MainWindow
         // With no conflict the policy is keep. The dialog is told whether any folder is involved,
         // and every answer except replace maps to Keep.
         var policy = exact.Length == 0 ? "keep"
-            : ConflictDialog(exact.Any(p =>
+            : ConflictChoice028.Show(this, exact.Any(p =>
             Directory.Exists(p.Source) || Directory.Exists(p.Destination)));
         if (policy == "cancel") return;
         Operation? pastedOperation = null;
@@ -239,7 +239,7 @@ public partial class MainWindow
     /// name. A case-only change such as a.txt to A.txt skips the existence check because the target
     /// matches the entry's own path.
     /// </summary>
-    private async Task RenameEntryAsync(FileEntry entry, string name)
+    internal async Task RenameAsync(FileEntry entry, string name)
     {
         FileService.ValidateName(name);
         if (name == entry.Name) return;
@@ -251,7 +251,7 @@ public partial class MainWindow
         // The preview is cleared if it shows the item, before the move starts.
         if (PreviewPane.Current?.Path == entry.Path) PreviewPane.Empty();
         var panes = new[] { LeftPane, RightPane }
-            .Where(p => Same(p.Location, parent)).ToArray();
+            .Where(p => SameIndexPath026(p.Location, parent)).ToArray();
         Operation? operation = null;
         var succeeded = false;
         try
@@ -272,7 +272,7 @@ public partial class MainWindow
             {
                 // Panes that had the item selected are collected before the refresh.
                 var selecting = panes
-                    .Where(p => p.Selected.Any(item => Same(item.Path, entry.Path)))
+                    .Where(p => p.Selected.Any(item => SameIndexPath026(item.Path, entry.Path)))
                     .ToArray();
                 await RefreshMatchingAsync(parent);
                 // The new path comes from the first done item in the ledger, and otherwise from
@@ -287,7 +287,7 @@ public partial class MainWindow
                 foreach (var pane in selecting) if (pane.Location.Equals(parent, StringComparison.OrdinalIgnoreCase))
                 {
                     if (pane.Selected.Count == 0 ||
-                        pane.Selected.All(item => Same(item.Path, entry.Path) || Same(item.Path, result)))
+                        pane.Selected.All(item => SameIndexPath026(item.Path, entry.Path) || SameIndexPath026(item.Path, result)))
                         pane.Select(result, true);
                 }
                 UpdateStatus();

@@ -305,7 +305,7 @@ public partial class MainWindow
         {
             // For a PDF with a search hit, the first non-negated term of the parsed search box
             // query is searched for inside the document.
-            var raw = DocumentService.ParseQuery(SearchBox.Text).SelectMany(g => g).FirstOrDefault(t => !t.Neg).Item2;
+            var raw = DocumentService.ParseQuery(SearchBox.Text).SelectMany(g => g).FirstOrDefault(t => !t.Negated).Item2;
             if (!string.IsNullOrEmpty(raw) && Current()) await PreviewPane.PdfView.FindAsync(raw, false);
         }
     }

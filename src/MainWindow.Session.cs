@@ -28,13 +28,13 @@ public partial class MainWindow
         NavigationTree.Items.Clear();
         NavigationTree.Items.Add(TreeItem("홈", "home"));
         var todo = TreeItem("내 할 일", "todo");
-        todo.Header = Views.TodoPanel.TodoTitle("내 할 일");
+        todo.Header = Views.TodoPanel211.TodoTitle("내 할 일");
         NavigationTree.Items.Add(todo);
         var favorites = TreeItem("즐겨찾기", "favorites");
-        EnableSavedFolderExpansion(favorites, allowFolders: true);
+        EnableSavedFolderExpansion(favorites, true);
         NavigationTree.Items.Add(favorites);
         var recent = TreeItem("최근 항목", "recent");
-        EnableSavedFolderExpansion(recent);
+        EnableSavedFolderExpansion(recent, false);
         NavigationTree.Items.Add(recent);
         var bin = TreeItem("휴지통", "shell:RecycleBinFolder");
         var binIcon = Views.ToolbarIconFactory.Create("recycle-bin"); binIcon.Width = binIcon.Height = 16; binIcon.Margin = new System.Windows.Thickness(0, 0, 7, 0);
@@ -122,7 +122,7 @@ public partial class MainWindow
     /// Pinned tabs cannot close. Closing the last tab navigates it home instead, so at least one
     /// tab always remains. Closed sessions go onto closedTabs for later recovery.
     /// </summary>
-    private void CloseTab(TabItem item) { var model = (FolderSession)item.Tag; if (model.Pinned) return; if (FolderTabs.Items.Count == 1) { Safe(() => NavigateAsync("home", push: true)); return; } closedTabs.Add(model); FolderTabs.Items.Remove(item); }
+    private void CloseTab(TabItem item) { var model = (FolderSession)item.Tag; if (model.Pinned) return; if (FolderTabs.Items.Count == 1) { Safe(() => NavigateAsync("home", record: true)); return; } closedTabs.Add(model); FolderTabs.Items.Remove(item); }
     /// <summary>
     /// Reopens the most recently closed tab (last in, first out). AddTab creates a fresh session
     /// with new history, so only Path, RightPath and Split carry over.
@@ -160,7 +160,7 @@ public partial class MainWindow
             RightPane.SetEntries([], false);
             paneSessions[RightPane] = model;
         }
-        Task left = NavigateAsync(leftPath, LeftPane, push: false, focus: false);
+        Task left = NavigateAsync(leftPath, LeftPane, record: false, activate: false);
         // Each pane's NavigationId is captured right after its navigation starts, then compared at
         // the end to detect a newer navigation.
         long leftRequest = LeftPane.NavigationId;
@@ -168,7 +168,7 @@ public partial class MainWindow
         long rightRequest = RightPane.NavigationId;
         if (split)
         {
-            right = NavigateAsync(rightPath, RightPane, push: false, focus: false);
+            right = NavigateAsync(rightPath, RightPane, record: false, activate: false);
             rightRequest = RightPane.NavigationId;
         }
         await Task.WhenAll(left, right);
@@ -192,7 +192,7 @@ public partial class MainWindow
         RightPane.ShowSplitHeader(enabled);
         UpdateSplitButton();
         if (!enabled) { active = LeftPane; UpdateAddress(); }
-        else if (load && RightPane.Location == "home") Safe(() => NavigateAsync(session.RightPath.Length > 0 ? session.RightPath : active.Location, RightPane, push: false, focus: false));
+        else if (load && RightPane.Location == "home") Safe(() => NavigateAsync(session.RightPath.Length > 0 ? session.RightPath : active.Location, RightPane, record: false, activate: false));
     }
     /// <summary>
     /// The setting is saved at once. When the preview is shown, it gets the active location and
@@ -206,17 +206,17 @@ public partial class MainWindow
     /// Works only for real directories. Virtual locations such as "home" and drive roots with no
     /// parent do nothing.
     /// </summary>
-    private async void OnUp(object sender, System.Windows.RoutedEventArgs e) { if (Directory.Exists(active.Location)) { var parent = Directory.GetParent(active.Location); if (parent != null) await Safe(() => NavigateAsync(parent.FullName, push: true)); } }
+    private async void OnUp(object sender, System.Windows.RoutedEventArgs e) { if (Directory.Exists(active.Location)) { var parent = Directory.GetParent(active.Location); if (parent != null) await Safe(() => NavigateAsync(parent.FullName, record: true)); } }
     private async void OnRefresh(object sender, System.Windows.RoutedEventArgs e) => await Safe(RefreshAsync);
-    public Task RefreshAsync() => NavigateAsync(active.Location, active, push: false, focus: false);
-    private async void OnChooseFolder(object sender, System.Windows.RoutedEventArgs e) { var path = Views.Dialogs.Folder(this, Directory.Exists(active.Location) ? active.Location : null); if (path != null) await Safe(() => NavigateAsync(path, push: true)); }
+    public Task RefreshAsync() => NavigateAsync(active.Location, active, record: false, activate: false);
+    private async void OnChooseFolder(object sender, System.Windows.RoutedEventArgs e) { var path = Views.Dialogs.Folder(this, Directory.Exists(active.Location) ? active.Location : null); if (path != null) await Safe(() => NavigateAsync(path, record: true)); }
     /// <summary>
     /// Trims whitespace, then surrounding quotes, then expands environment variables, so a quoted
     /// "%USERPROFILE%\Desktop" becomes the expanded path. The box closes after the navigation
     /// finishes. Escape returns to the breadcrumb without navigating.
     /// </summary>
-    private async void OnAddressKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; var value = Environment.ExpandEnvironmentVariables(AddressBox.Text.Trim().Trim('"')); await Safe(() => NavigateAsync(value, push: true)); AddressBox.Visibility = System.Windows.Visibility.Collapsed; BreadcrumbScroll.Visibility = System.Windows.Visibility.Visible; } else if (e.Key == System.Windows.Input.Key.Escape) { AddressBox.Visibility = System.Windows.Visibility.Collapsed; BreadcrumbScroll.Visibility = System.Windows.Visibility.Visible; active.Focus(); e.Handled = true; } }
-    private async void OnSearchKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; await Safe(SearchAsync); } else if (e.Key == System.Windows.Input.Key.Escape) { e.Handled = true; await Safe(() => ClearSearchAsync()); } }
+    private async void OnAddressKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; var value = Environment.ExpandEnvironmentVariables(AddressBox.Text.Trim().Trim('"')); await Safe(() => NavigateAsync(value, record: true)); AddressBox.Visibility = System.Windows.Visibility.Collapsed; BreadcrumbScroll.Visibility = System.Windows.Visibility.Visible; } else if (e.Key == System.Windows.Input.Key.Escape) { AddressBox.Visibility = System.Windows.Visibility.Collapsed; BreadcrumbScroll.Visibility = System.Windows.Visibility.Visible; active.Focus(); e.Handled = true; } }
+    private async void OnSearchKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; await Safe(SearchAsync); } else if (e.Key == System.Windows.Input.Key.Escape) { e.Handled = true; await Safe(() => ClearSearch211Async()); } }
     private async void OnSearch(object sender, System.Windows.RoutedEventArgs e) => await Safe(SearchAsync);
     /// <summary>
     /// Selection background highlights the button only while the preview is visible.
@@ -241,12 +241,12 @@ public partial class MainWindow
         }
         menu.PlacementTarget = sender as System.Windows.UIElement ?? this; menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom; menu.IsOpen = true;
     }
-    private void OnNewMenu(object sender, System.Windows.RoutedEventArgs e) => Menu(sender, new (string, Action, bool)[] { ("폴더", () => Safe(() => CreateAsync(true)), false), ("메모장 새로 만들기", () => Safe(CreateNoteAsync), false), ("바로가기 만들기", () => Safe(CreateShortcutAsync), false), ("내 할 일 카드", () => Safe(OpenNewTodoAsync), false) });
+    private void OnNewMenu(object sender, System.Windows.RoutedEventArgs e) => Menu(sender, new (string, Action, bool)[] { ("폴더", () => Safe(() => CreateAsync(true)), false), ("메모장 새로 만들기", () => Safe(CreateNote215Async), false), ("바로가기 만들기", () => Safe(CreateShortcut215Async), false), ("내 할 일 카드", () => Safe(OpenNewTodo214Async), false) });
     private async Task CreateAsync(bool folder)
     {
         // If the active location is not a directory, the user must first pick a folder. Cancelling
         // that choice aborts.
-        if (!Directory.Exists(active.Location)) { var root = Views.Dialogs.Folder(this); if (root != null) await NavigateAsync(root, push: true); else return; }
+        if (!Directory.Exists(active.Location)) { var root = Views.Dialogs.Folder(this); if (root != null) await NavigateAsync(root, record: true); else return; }
         var name = Views.Dialogs.Prompt(this, folder ? "새 폴더" : "새 파일", "이름", folder ? "새 폴더" : "새 텍스트 문서.txt");
         if (name == null) return;
         // Refreshes the pane before selecting the returned path, so the new item is listed.

@@ -309,7 +309,7 @@ public partial class MainWindow : Window
             var resolvedExcluded = excluded.Select(ShellInterop.FinalPath).ToArray();
             bool Excluded(string path) => IsExcluded(path, resolvedExcluded);
             var supported = AiDocumentReader211.Extensions;
-            foreach (var item in listing.Files)
+            foreach (var item in listing.Items)
             {
                 token.ThrowIfCancellationRequested();
                 // A file is a candidate only if its extension is supported, it is non-empty, it is
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
                     && item.Size > 0 && item.Size <= AiDocumentReader211.MaxDocumentBytes && !Excluded(item.Path);
                 // The relevance score is the sum over at most 12 prompt terms, each matched
                 // against the path, name, size, modified time and type text.
-                if (eligible && seen.Add(item.Path)) candidates.Add(new SourceCandidate211(item.Path, item.Name, item.Size, item.Modified, eligible, queries.Select(query => SourceText.Score(query, item.Path, item.Name, item.Size + " bytes " + item.Modified.ToString("u", CultureInfo.CurrentCulture), SourceText.Type(item.Path) + item.Name + " 문서")).Sum()));
+                if (eligible && seen.Add(item.Path)) candidates.Add(new SourceCandidate211(item.Path, item.Name, item.Size, item.ModifiedUtc, eligible, queries.Select(query => SourceText.Score(query, item.Path, item.Name, item.Size + " bytes " + item.ModifiedUtc.ToString("u", CultureInfo.CurrentCulture), SourceText.Type(item.Path) + item.Name + " 문서")).Sum()));
             }
             // A whole-folder request keeps every candidate up to MaxDocuments; otherwise only
             // files scoring above zero are kept, at most FolderAiLimit.
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
             }
             // Eligible is the full candidate count, which FolderWorkNote compares with the number
             // of files used.
-            return new FolderAiSources(chosen.Select(item => item.Path).ToArray(), candidates.Count, documents.ToArray());
+            return new FolderAiSources(files[..chosen.Count], documents.Select(document => document.Document).ToArray(), candidates.Count);
         }, token);
     }
 

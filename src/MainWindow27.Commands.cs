@@ -58,7 +58,7 @@ public partial class MainWindow {
 
     internal async Task TreeActionAsync(string path,string action) {
         // These actions need no path. Every other action returns silently when the path is blank.
-        switch(action){case"new-tab":AddTab();return;case"refresh":BuildTree();await RefreshAsync();return;case"theme":Views.ExplorerTheme.Choose(this,services.Settings.Theme,id=>{services.Settings.Theme=id;services.SaveSettings(services.Settings);});return;case"tag-library":TagLibrary();return;}
+        switch(action){case"new-tab":AddTab("home");return;case"refresh":BuildTree();await RefreshAsync();return;case"theme":Views.ExplorerTheme.Choose(this,services.Settings.Theme,id=>{services.Settings.Theme=id;services.SaveSettings(services.Settings);});return;case"tag-library":Views.TagLibraryEditor.Show(this,services);return;}
         if(string.IsNullOrWhiteSpace(path))return;
         switch(action){
         case"open":await OpenTreePathAsync(path);break;
@@ -69,7 +69,7 @@ public partial class MainWindow {
         // Both actions share one call; the flag passed to CopyPathsAsync is true only for "cut".
         case"copy":case"cut":
             if(IsRootFolder(path))break; await CopyPathsAsync([path],action=="cut");break;
-        case"paste":await PasteAsync(destination:path);BuildTree();break;
+        case"paste":await PasteAsync(path);BuildTree();break;
         // In Testing mode the name is fixed and no dialog opens. A cancelled prompt yields null
         // and creates nothing.
         case"new-folder":var folder=Testing?"새 폴더":Views.Dialogs.Prompt(this,"새 폴더","이름","새 폴더");if(folder==null)break;services.Files.Create(path,folder,true);await RefreshMatchingAsync(path);break;

@@ -23,7 +23,7 @@ namespace AIExplorer
         /// The location stored in Tag is what the rest of the window reads back from an item, while
         /// the title is only shown.
         /// </summary>
-        private TreeViewItem CreateTreeItem(string title, string location, string? iconPath = null, bool directory = false)
+        private TreeViewItem TreeItem(string title, string location, string? iconPath = null, bool directory = false)
         {
             var header = new StackPanel { Orientation = Orientation.Horizontal };
             if (iconPath != null)

@@ -1,0 +1,330 @@
+/*
+ * The main window's remaining commands: starting and tearing down the window, the clipboard,
+ * delete, undo, favourite and cross-pane commands, the file panes' context actions, tag and note
+ * editing, opening an AI answer's source and screen capture, with the toolbar handlers that start
+ * them. The small helpers here refresh panes that show a folder, keep the operations ledger, track
+ * viewer windows and serve the status bar's job controls.
+ */
+using System.Diagnostics;
+using System.Windows;
+using AIExplorer.Core;
+using AIExplorer.Interop;
+using AIExplorer.Services;
+using AIExplorer.Views;
+
+namespace AIExplorer;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Runs once the window has loaded. ready is set before the first tab and load, and WhenReady
+    /// completes once that first attempt ends, failed or not. Activation afterwards moves the
+    /// capture hotkey here and picks up settings and keys changed elsewhere.
+    /// </summary>
+    async Task WarmupAsync(string initialLocation)
+    {
+        ready = true;
+        AddTab(initialLocation, false);
+        Activated += (_, _) => { ExplorerWindows.Activate(this); services.Credentials.Refresh(); services.ReloadSettings(); UpdateAiStatus(); PreviewPane.ReloadAiConversation(false); };
+        await Safe(async () => { BuildTree(); await RunInitialNavigationAsync(initialLocation); SetPreview(services.Settings.PreviewVisible); UpdateAiStatus(); });
+        initialized.TrySetResult(true);
+    }
+
+    /// <summary>
+    /// Runs when the window has closed. disposed is set first, so debounce callbacks and follow-ups
+    /// that land later do nothing; every service subscription made by the constructor is removed.
+    /// </summary>
+    Task DisposeAsync()
+    {
+        disposed = true;
+        CancelAllJobs();
+        ExplorerWindows.Detach(this);
+        services.SettingsChanged -= ApplySettingsTheme;
+        services.Credentials.Changed -= OnCredentialChanged;
+        services.Files.Progress -= UpdateProgress;
+        services.Documents.Progress -= UpdateProgress;
+        indexCancel?.Cancel();
+        StopIndexProgress027(indexScopeId);
+        CancelSearch();
+        selectionPreview?.Cancel();
+        job?.Cancel();
+        foreach (var cts in navigation.Values.ToArray()) cts.Cancel();
+        // The dictionary is not cleared, but Watch returns early once disposed is set.
+        foreach (var watcher in watchers.Values) watcher.Dispose();
+        PreviewPane.Dispose();
+        source?.RemoveHook(WindowProc);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Clicking the job bar stops the newest job, or else the running search, as Escape does.
+    /// </summary>
+    void CancelJob() { if (job != null) job.Cancel(); else searchCancel?.Cancel(); }
+    void OnCancelJob(object sender, RoutedEventArgs e) => CancelJob();
+
+    /// <summary>
+    /// Clicking the status text reopens the progress windows while work runs; otherwise it
+    /// clears LastError and shows the plain status again.
+    /// </summary>
+    void AcknowledgeLastError()
+    {
+        if (RunningJobs > 0 || IsIndexing) { ShowTaskWindows(); return; }
+        LastError = null;
+        UpdateStatus();
+    }
+
+    static void AppendLog(string text) => Debug.WriteLine(text);
+
+    /// <summary>
+    /// Records a finished batch in the operations ledger that undo reads, keeping only the newest
+    /// limit rows.
+    /// </summary>
+    static void AddRecent(Store store, Operation operation, int limit)
+    {
+        store.SaveOperation(operation);
+        store.Execute("DELETE FROM operations WHERE id NOT IN (SELECT id FROM operations ORDER BY created DESC LIMIT @p0)", limit);
+    }
+
+    /// <summary>
+    /// Reloads in place every pane that shows the folder; search results are left alone.
+    /// </summary>
+    async Task RefreshMatchingAsync(string path)
+    {
+        foreach (var pane in new[] { LeftPane, RightPane })
+            if (pane.Mode != "search" && SameIndexPath026(pane.Location, path))
+                await NavigateAsync(pane.Location, pane, false, false);
+    }
+
+    bool IsCurrent(FilePane pane) => !disposed && ReferenceEquals(active, pane);
+
+    static int EligibleCInt32(long value) => checked((int)value);
+
+    /// <summary>
+    /// Puts the active pane's selection on the clipboard as files; cut marks it to be moved.
+    /// </summary>
+    Task CopyAsync(bool cut) => CopyPathsAsync(active.Selected.Select(entry => entry.Path), cut);
+
+    /// <summary>
+    /// The order drag-and-drop and the cross-pane commands use: explicit paths into a folder.
+    /// </summary>
+    internal Task PasteAsync(string[] paths, string destination, bool move) => PasteAsync(destination, move, paths);
+
+    /// <summary>
+    /// Moves the active pane's selection to the Recycle Bin, then reloads the panes showing the
+    /// folders it came from, also when the move fails.
+    /// </summary>
+    internal async Task DeleteAsync()
+    {
+        var paths = active.Selected.Select(entry => entry.Path).ToArray();
+        if (paths.Length == 0) return;
+        try { await MovePathsToRecycleAsync(paths); }
+        finally
+        {
+            foreach (var folder in paths.Select(Path.GetDirectoryName).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase))
+                await RefreshMatchingAsync(folder);
+        }
+    }
+
+    /// <summary>
+    /// Copies or moves the active pane's selection into the folder the other pane shows.
+    /// </summary>
+    async Task TransferSelectionAsync(bool move)
+    {
+        var target = ReferenceEquals(active, LeftPane) ? RightPane : LeftPane;
+        var paths = active.Selected.Select(entry => entry.Path).ToArray();
+        if (!session.Split || paths.Length == 0 || !Directory.Exists(target.Location)) return;
+        await PasteAsync(paths, target.Location, move);
+    }
+
+    /// <summary>
+    /// Makes the selection favourites, or removes them when every item already is one. The rows
+    /// take the stored metadata, and the favourites list reloads when it is the one shown.
+    /// </summary>
+    internal async Task ToggleFavoriteAsync()
+    {
+        var entries = active.Selected.ToArray();
+        if (entries.Length == 0) return;
+        var metas = entries.Select(entry => services.Files.Entry(entry.Path).Meta).ToArray();
+        var favorite = metas.Any(meta => !meta.Favorite);
+        for (var i = 0; i < entries.Length; i++) { metas[i].Favorite = favorite; services.Store.SaveMeta(metas[i]); entries[i].Meta = metas[i]; }
+        BuildTree();
+        if (active.Mode == "favorites") await RefreshAsync();
+        Notify(favorite ? "즐겨찾기에 추가했습니다." : "즐겨찾기에서 해제했습니다.");
+    }
+
+    /// <summary>
+    /// Undoes the newest operation in the ledger that is not undone yet, stores it with its new
+    /// state and reloads the panes showing the folders it touched, even when the undo fails.
+    /// </summary>
+    internal async Task UndoLastAsync()
+    {
+        var operation = services.Store.Operations().FirstOrDefault(item => !item.Undone);
+        if (operation is null) { Notify("되돌릴 작업이 없습니다."); return; }
+        try { await JobAsync("되돌리기", ct => services.Files.UndoAsync(operation, ct)); }
+        finally
+        {
+            services.Store.SaveOperation(operation);
+            foreach (var folder in operation.Items.SelectMany(item => new[] { item.From, item.To }).Select(Path.GetDirectoryName).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase))
+                await RefreshMatchingAsync(folder);
+        }
+    }
+
+    /// <summary>
+    /// Edits a file's tags, separated by commas ("프로젝트/알파" nests under "프로젝트"), and its
+    /// note. Cancelling either prompt changes nothing.
+    /// </summary>
+    async Task EditMetadataAsync(FileEntry entry)
+    {
+        var meta = services.Files.Entry(entry.Path).Meta;
+        var tags = Dialogs.Prompt(this, "태그 및 정보", entry.Name + " · 태그 (쉼표로 구분)", string.Join(", ", meta.Tags));
+        if (tags is null) return;
+        var note = Dialogs.Prompt(this, "태그 및 정보", entry.Name + " · 메모", meta.Note);
+        if (note is null) return;
+        meta.Tags = tags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        meta.Note = note;
+        services.Store.SaveMeta(meta);
+        entry.Meta = meta;
+        await UpdateDocumentMetadataAsync(entry);
+    }
+
+    /// <summary>
+    /// Shows metadata saved elsewhere: the rows of the same file take it, the tree's tags are
+    /// rebuilt, and a pane listing a tag reloads.
+    /// </summary>
+    async Task UpdateDocumentMetadataAsync(FileEntry entry)
+    {
+        foreach (var row in LeftPane.Entries.Concat(RightPane.Entries).Where(row => row != entry && row.Path.Equals(entry.Path, StringComparison.OrdinalIgnoreCase)))
+            row.Meta = entry.Meta;
+        BuildTree();
+        if (active.Mode == "tag") await RefreshAsync();
+    }
+
+    /// <summary>
+    /// Opens an AI answer's source: the active pane goes to the file's folder, the file is
+    /// selected, and the preview shows it at the cited segment.
+    /// </summary>
+    async Task OpenSourceAsync(SourceReference source)
+    {
+        var folder = Path.GetDirectoryName(source.Path);
+        if (folder is null || !File.Exists(source.Path)) throw new FileNotFoundException("원문 파일을 찾지 못했습니다: " + source.Path, source.Path);
+        if (!string.Equals(active.Location, folder, StringComparison.OrdinalIgnoreCase)) await NavigateAsync(folder);
+        SetPreview(true);
+        active.Select(source.Path, false);
+        // The selection's own delayed preview is cancelled, so the cited place is what stays shown.
+        CancelSelectionPreview(false);
+        var entry = active.Entries.FirstOrDefault(item => item.Path.Equals(source.Path, StringComparison.OrdinalIgnoreCase)) ?? services.Files.Entry(source.Path);
+        PreviewPane.Tabs.SelectedIndex = 0;
+        await PreviewPane.ShowAsync(entry, null, source.Label);
+    }
+
+    /// <summary>
+    /// The preview's close button hides the preview pane, with the AI work docked in it.
+    /// </summary>
+    void HideAiWork(DocumentPane pane, bool hide) { if (hide && ReferenceEquals(pane, PreviewPane)) SetPreview(false); }
+
+    /// <summary>
+    /// A file shown by the preview or opened from it counts as a recent file.
+    /// </summary>
+    void HandleViewerFileChange(string path) => services.Store.Recent(path, "file");
+
+    /// <summary>
+    /// Keeps the viewer under its file's path until it closes, so opening the file again brings it
+    /// forward instead of opening another.
+    /// </summary>
+    void RegisterFileViewer(string path, PdfWindow window)
+    {
+        fileViewerWindows[path] = window;
+        window.Closed += (_, _) => { if (fileViewerWindows.TryGetValue(path, out var current) && current == window) fileViewerWindows.Remove(path); };
+    }
+
+    /// <summary>
+    /// The pane's "찾아보기": the folder dialog opens at the pane's folder while it still exists.
+    /// </summary>
+    async Task ChooseLocationAsync(FilePane pane)
+    {
+        var folder = Dialogs.Folder(this, Directory.Exists(pane.Location) ? pane.Location : null);
+        if (folder != null) await NavigateAsync(folder, pane, true, true);
+    }
+
+    /// <summary>
+    /// Runs an item of a file pane's context menu on that pane and its selection.
+    /// </summary>
+    async Task ContextActionAsync(FilePane pane, string action)
+    {
+        SetActive(pane);
+        var selected = pane.Selected.ToArray();
+        var paths = selected.Select(entry => entry.Path).ToArray();
+        if (paths.Length == 0 && action is not ("paste" or "newfolder" or "archive")) return;
+        switch (action)
+        {
+            case "open": foreach (var entry in selected) await OpenEntryAsync(entry); break;
+            case "tab": AddTab(paths[0]); break;
+            case "window": OpenNewWindow(paths[0]); break;
+            case "original": await OpenAssociatedFileAsync(selected[0]); break;
+            case "windows-explorer": ShellInterop.OpenWindowsExplorer215(paths[0]); break;
+            case "share": await SharePaths028(paths); break;
+            case "properties": ShowSelectionProperties211(); break;
+            case "cut": case "copy": await CopyPathsAsync(paths, action == "cut"); break;
+            case "paste": await PasteAsync(pane.Location); break;
+            case "rename": pane.BeginRename(); break;
+            case "delete": await DeleteAsync(); break;
+            case "newfolder": await NewFolder028(pane); break;
+            case "compress": await CompressSelectionAsync(paths, pane); break;
+            case "extract": await ExtractSelectionAsync(paths, pane); break;
+            case "indexfolder": await ConfigureFolderIndexAsync(paths[0]); break;
+            case "favorite": await ToggleFavoriteAsync(); break;
+            case "tags": foreach (var entry in selected) await EditMetadataAsync(entry); break;
+            case "archive": await ShowFileCleanupAsync(pane.Location); break;
+            case "reveal": await RevealInRightPaneAsync(selected[0], pane); break;
+            case "copypath": Clipboard.SetText(string.Join(Environment.NewLine, paths)); break;
+            case "rhwp": BrowserHwp211.Open(paths[0], services.Settings); break;
+            case "windowsmenu": await ShowWindowsMenu028(paths); break;
+        }
+    }
+
+    Task CaptureAsync() => CaptureInMode214Async(CaptureMode.Region);
+
+    /// <summary>
+    /// Captures into the open folder, or into Pictures when the pane shows no real folder, and
+    /// selects the saved image. A capture already running is not started again.
+    /// </summary>
+    async Task CaptureInMode214Async(CaptureMode mode)
+    {
+        if (capturing) return;
+        capturing = true;
+        try
+        {
+            var folder = Directory.Exists(active.Location) ? active.Location : Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            var path = await CaptureService.CaptureAsync(this, folder, services.Settings.CaptureFormat, mode);
+            if (path is null || disposed) return;
+            await RefreshMatchingAsync(Path.GetDirectoryName(path)!);
+            active.Select(path, false);
+            Notify("캡처를 저장했습니다 · " + Path.GetFileName(path));
+        }
+        finally { capturing = false; }
+    }
+
+    void OnRenameToolbar(object sender, RoutedEventArgs e) => active.BeginRename();
+    async void OnDeleteToolbar(object sender, RoutedEventArgs e) => await Safe(DeleteAsync);
+    async void OnCaptureToolbar(object sender, RoutedEventArgs e) => await Safe(CaptureAsync);
+    void OnMoaToolbar(object sender, RoutedEventArgs e) => Safe(() => { IntegrationService.OpenMoa(services.Settings); return Task.CompletedTask; });
+
+    /// <summary>
+    /// With a selection, edits each selected item's tags and note; with none, opens the tag
+    /// library.
+    /// </summary>
+    async void OnTagToolbar(object sender, RoutedEventArgs e) => await Safe(async () =>
+    {
+        if (active.Selected.Count == 0) { TagLibraryEditor.Show(this, services); BuildTree(); return; }
+        foreach (var entry in active.Selected.ToArray()) await EditMetadataAsync(entry);
+    });
+
+    /// <summary>
+    /// The settings rebuild the tree, the AI state and the pane when saved, as after an AI error.
+    /// </summary>
+    void OnMoreToolbar(object sender, RoutedEventArgs e) => Menu(sender, new (string, Action, bool)[]
+    {
+        ("설정", () => { if (SettingsDialog.Show(this, services)) { BuildTree(); UpdateAiStatus(); Safe(RefreshAsync); } }, false),
+        ("AI 연결 설정", ShowApiSetup, false)
+    });
+}
