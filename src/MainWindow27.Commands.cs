@@ -8,6 +8,7 @@
  * from any thread, and a 200 ms dispatcher timer applies them to each job's window and to the
  * footer.
  */
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 namespace AIExplorer;
