@@ -26,6 +26,8 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
         Store = new Store(DataRoot);
         ProfilePersistence.MarkVersion(DataRoot);
         Settings = Store.Get("settings", new Settings());
+        Files = new FileService(Store, () => Settings);
+        Documents = new DocumentService(Store, () => Settings, DataRoot);
         Credentials = new CredentialService(DataRoot);
         backupTimer = new Timer(_ => { try { FlushBackup(); } catch (Exception ex) { System.Diagnostics.Debug.WriteLine(ex); } });
         Store.MetadataChanged += QueueBackup;
@@ -36,7 +38,15 @@ public sealed class AppServices : IDisposable, IAsyncDisposable
     public string DataRoot { get; }
     public Store Store { get; }
     public Settings Settings { get; private set; }
+    public FileService Files { get; }
+    public DocumentService Documents { get; }
     public CredentialService Credentials { get; }
+    object? shell;
+    /// <summary>
+    /// The Windows Shell.Application object that the properties dialog asks for shell
+    /// properties; it is an apartment object, created on first use on the UI thread.
+    /// </summary>
+    public object Shell => shell ??= Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", true)!)!;
     /// <summary>The newest full backup written by FlushBackup.</summary>
     public string? LastBackup { get; private set; }
     public event Action<Settings>? SettingsChanged;
