@@ -195,10 +195,10 @@ public partial class MainWindow
             // returns, to build the status suffixes.
             await JobAsync(move ? "이동" : "복사", _ => Task.Run(() =>
             {
-                using var operation = new BatchOperation(
+                using var operation = new BatchOperation(services.Files,
                     move ? "move" : "copy",
                     destination, inputs.Select(p => new MoveRecord(p)).ToList());
-                operation.Perform(destination, move, policy == "replace"
+                operation.Perform(destination, move, policy.StartsWith("replace", StringComparison.Ordinal)
                     ? FileService.ConflictPolicy.Replace
                     : FileService.ConflictPolicy.Keep);
                 pastedOperation = operation.Operation;
@@ -258,8 +258,8 @@ public partial class MainWindow
         {
             await JobAsync("이름 변경", _ => Task.Run(() =>
                 {
-                    using var batch = new BatchOperation("move",
-                        parent, [new MoveRecord(entry.Path)]);
+                    using var batch = new BatchOperation(services.Files, "move",
+                        parent, [new MoveRecord(entry.Path, target)]);
                     batch.Perform(parent, true, FileService.ConflictPolicy.Fail);
                     operation = batch.Operation;
                     services.Store.Save(p => AddRecent(p, batch.Operation, 3000));
