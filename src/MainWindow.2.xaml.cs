@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         services.Files.Progress += UpdateProgress; services.Documents.Progress += UpdateProgress;
         // On activation, pending notes are flushed and preview links refresh only once ready is
         // set; errors here only reach the debug output.
-        SourceInitialized += OnSourceReady; Activated += async (_, _) => { try { await services.Notes.FlushAsync(); if (ready) PreviewPane.RefreshLinks(); } catch (Exception ex) { Debug.WriteLine(ex); } }; Loaded += async (_, _) => await WarmupAsync(initialLocation);
+        SourceInitialized += OnSourceReady; Activated += async (_, _) => { try { await services.Notes.FlushAsync(); if (ready) PreviewPane.ReloadAiConversation(false); } catch (Exception ex) { Debug.WriteLine(ex); } }; Loaded += async (_, _) => await WarmupAsync(initialLocation);
         PreviewKeyDown += OnKeys; PreviewMouseDown += OnHistoryMouse; PreviewMouseUp += OnHistoryMouseUp;
         InitializeFileCommands();
         // Clicking the job bar cancels the running job, clicking the status text acknowledges

@@ -408,7 +408,7 @@ public partial class MainWindow
                 bool show = services.Settings.PreviewVisible && job == null &&
                     pane.Selected.Count == 1 && !pane.Selected[0].IsDirectory;
                 if (!show) PreviewPane.Empty();
-                else if (PreviewPane.Item?.Path.Equals(pane.Selected[0].Path, StringComparison.OrdinalIgnoreCase)
+                else if (PreviewPane.Current?.Path.Equals(pane.Selected[0].Path, StringComparison.OrdinalIgnoreCase)
                          != true) _ = ShowSelectionAsync(pane);
             }
         };

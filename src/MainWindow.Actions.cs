@@ -25,7 +25,7 @@ public partial class MainWindow
     {
         ready = true;
         AddTab(initialLocation, false);
-        Activated += (_, _) => { ExplorerWindows.Activate(this); services.Credentials.Refresh(); services.ReloadSettings(); UpdateAiStatus(); PreviewPane.ReloadAiConversation(false); };
+        Activated += (_, _) => { ExplorerWindows.Activate(this); services.Credentials.Refresh(); services.ReloadSettings(); UpdateAiStatus(); };
         await Safe(async () => { BuildTree(); await RunInitialNavigationAsync(initialLocation); SetPreview(services.Settings.PreviewVisible); UpdateAiStatus(); });
         initialized.TrySetResult(true);
     }

@@ -198,7 +198,7 @@ public partial class MainWindow
     /// The setting is saved at once. When the preview is shown, it gets the active location and
     /// selection, and it loads content only if something is selected.
     /// </summary>
-    public void SetPreview(bool visible) { services.Settings.PreviewVisible = visible; PreviewColumn.Width = new System.Windows.GridLength(visible ? 370 : 0); PreviewDivider.Width = new System.Windows.GridLength(visible ? 4 : 0); PreviewPane.Visibility = visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; UpdatePreviewButton(visible); services.Store.Set("settings", services.Settings); if (visible) { PreviewPane.SetAiContext(active.Location, active.Selected); if (active.Selected.Count > 0) Safe(() => ShowSelectionAsync(active)); } }
+    public void SetPreview(bool visible) { services.Settings.PreviewVisible = visible; PreviewColumn.Width = new System.Windows.GridLength(visible ? 370 : 0); PreviewDivider.Width = new System.Windows.GridLength(visible ? 4 : 0); PreviewPane.Visibility = visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; UpdatePreviewButton(visible); services.Store.Set("settings", services.Settings); if (visible) { PreviewPane.SetAiContext211(active.Location, active.Selected); if (active.Selected.Count > 0) Safe(() => ShowSelectionAsync(active)); } }
     private void OnNewTab(object sender, System.Windows.RoutedEventArgs e) => AddTab("home");
     private async void OnBack(object sender, System.Windows.RoutedEventArgs e) => await Safe(() => GoHistoryAsync(-1));
     private async void OnForward(object sender, System.Windows.RoutedEventArgs e) => await Safe(() => GoHistoryAsync(1));
