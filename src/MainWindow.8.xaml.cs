@@ -181,7 +181,7 @@ public partial class MainWindow
                 (File.Exists(p.Destination) || Directory.Exists(p.Destination)))
             .ToArray();
         // With no conflict the policy is keep. The dialog is told whether any folder is involved,
-        // and every answer except replace maps to Keep.
+        // and its "files|folders" answer goes to the batch as it is.
         var policy = exact.Length == 0 ? "keep"
             : ConflictChoice028.Show(this, exact.Any(p =>
             Directory.Exists(p.Source) || Directory.Exists(p.Destination)));
@@ -198,9 +198,7 @@ public partial class MainWindow
                 using var operation = new BatchOperation(services.Files,
                     move ? "move" : "copy",
                     destination, inputs.Select(p => new MoveRecord(p)).ToList());
-                operation.Perform(destination, move, policy.StartsWith("replace", StringComparison.Ordinal)
-                    ? FileService.ConflictPolicy.Replace
-                    : FileService.ConflictPolicy.Keep);
+                operation.Perform(destination, move, policy);
                 pastedOperation = operation.Operation;
                 services.Store.Save(p => AddRecent(p, operation.Operation, 3000));
             }), true);

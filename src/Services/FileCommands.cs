@@ -20,9 +20,13 @@ public sealed class BatchOperation(FileService files, string kind, string destin
 {
     public Operation Operation { get; private set; } = new() { Type = kind };
 
-    public void Perform(string target, bool move, FileService.ConflictPolicy policy)
+    public void Perform(string target, bool move, FileService.ConflictPolicy policy) => Perform(target, move, policy.ToString().ToLowerInvariant());
+
+    /// <summary>
+    /// conflict is a FileService conflict choice, e.g. the conflict dialog's "files|folders".
+    /// </summary>
+    public void Perform(string target, bool move, string conflict)
     {
-        var conflict = policy.ToString().ToLowerInvariant();
         Operation = (items is [{ Target: { } name } item] && FileService.Inside(destination, name) && string.Equals(Path.GetDirectoryName(name), Path.GetDirectoryName(item.Path), StringComparison.OrdinalIgnoreCase)
             ? files.ExecuteAsync("rename", [item.Path], Path.GetFileName(name), conflict)
             : files.ExecuteAsync(move ? "move" : "copy", items.Select(i => i.Path), target, conflict)).GetAwaiter().GetResult();

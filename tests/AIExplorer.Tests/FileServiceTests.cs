@@ -204,5 +204,13 @@ public sealed class FileServiceTests : IDisposable
         Assert.Equal("rename", batch.Operation.Type);
         Assert.Equal(Path.Combine(folder, "c.txt"), FileService.AssertOpen(Path.Combine(folder, "c.txt"), batch.Operation));
         Assert.Contains(store.Operations(), o => o.Id == batch.Operation.Id);
+
+        // A paste takes the conflict dialog's "files|folders" answer as it is: skip leaves both.
+        var target = Folder("붙여넣기");
+        Write(target, "c.txt", "대상");
+        using var paste = new BatchOperation(files, "copy", target, [new MoveRecord(Path.Combine(folder, "c.txt"))]);
+        paste.Perform(target, false, "skip|merge");
+        Assert.Equal("skipped", Assert.Single(paste.Operation.Items).State);
+        Assert.Equal(["c.txt"], Directory.GetFiles(target).Select(Path.GetFileName));
     }
 }
