@@ -310,6 +310,19 @@ public partial class MainWindow
     void OnMoaToolbar(object sender, RoutedEventArgs e) => Safe(() => { IntegrationService.OpenMoa(services.Settings); return Task.CompletedTask; });
 
     /// <summary>
+    /// Edits the search conditions with the stored tags offered, then searches again with them.
+    /// </summary>
+    async void OnSearchFilter(object sender, RoutedEventArgs e) => await Safe(async () =>
+    {
+        var tags = services.Store.AllMeta().SelectMany(m => m.Tags).Concat(services.Store.Get<List<TagDefinition>>("tags", []).Select(t => t.Name)).Distinct(StringComparer.OrdinalIgnoreCase).Order();
+        var dialog = new SearchFilterDialog026(this, searchOptions, tags);
+        dialog.ShowDialog();
+        if (dialog.Result is null) return;
+        searchOptions = dialog.Result; UpdateSearchFilterState();
+        await SearchAsync();
+    });
+
+    /// <summary>
     /// With a selection, edits each selected item's tags and note; with none, opens the tag
     /// library.
     /// </summary>
