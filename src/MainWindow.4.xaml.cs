@@ -424,6 +424,7 @@ public partial class MainWindow
                 // Registered before it is shown, so a repeated open finds it in fileViewerWindows
                 // and reuses it instead of creating another.
                 RegisterFileViewer(entry.Path, window);
+                window.Show();
                 await PresentViewer029(window, entry.Name, focus);
                 // The gate stays held until readiness is known, so a duplicate open waits rather
                 // than racing. A viewer that fails to become ready is closed.

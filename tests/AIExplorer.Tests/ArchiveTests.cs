@@ -62,6 +62,11 @@ public sealed class ArchiveTests : IDisposable
         var second = Result(await files.CompressFilesAsync([text], target, new CompressionOptions { Format = "tar.gz" }));
         Assert.Equal((target, Path.Combine(root, "묶음 (1).tar.gz")), (first, second));
         Assert.Equal(["note.txt=tar 본문"], Tree(Result(await files.ExtractFilesAsync(second, Path.Combine(root, "tar풀기")))));
+
+        // A plain gzip is one file, not a tar.
+        var plain = Path.Combine(root, "메모.txt.gz");
+        using (var gzip = new System.IO.Compression.GZipStream(File.Create(plain), System.IO.Compression.CompressionLevel.Fastest)) gzip.Write("단일 본문"u8);
+        Assert.Equal(["메모.txt=단일 본문"], Tree(Result(await files.ExtractFilesAsync(plain, Path.Combine(root, "gz풀기")))));
     }
 
     [Fact]
