@@ -416,7 +416,11 @@ public partial class MainWindow
         bool canceled = false;
         try
         {
-            await Task.WhenAll(
+            // A text query searches names, tags and notes and the prepared document bodies, as
+            // Search builds its producers; conditions alone walk the folder with the filters.
+            await Task.WhenAll(query.Length > 0 ? [
+                Task.Run(() => NameSearch.Stream(query, options, services.Files, services.Store, services.Settings, queue.Enqueue, n => Interlocked.Exchange(ref examined, n), cts.Token), cts.Token),
+                services.Documents.SearchStreamingAsync(query, options, queue.Enqueue, n => Interlocked.Exchange(ref examined, n), cts.Token)] : [
                 // One directory enumerator; results are drained by the UI timer in batches.
                 Task.Run(() =>
                 {
@@ -494,7 +498,7 @@ public partial class MainWindow
                         await scanner.ScanAsync(root, options.Recursive, cts.Token);
                     }
                     catch { cts.Cancel(); throw; }
-                }, cts.Token));
+                }, cts.Token)]);
         }
         catch (OperationCanceledException) { canceled = true; }
         finally
