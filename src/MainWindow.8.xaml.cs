@@ -181,9 +181,9 @@ public partial class MainWindow
                 (File.Exists(p.Destination) || Directory.Exists(p.Destination)))
             .ToArray();
         // With no conflict the policy is keep. The dialog is told whether any folder is involved,
-        // and every answer except replace maps to Keep.
+        // and its "files|folders" answer goes to the batch as it is.
         var policy = exact.Length == 0 ? "keep"
-            : ConflictDialog(exact.Any(p =>
+            : ConflictChoice028.Show(this, exact.Any(p =>
             Directory.Exists(p.Source) || Directory.Exists(p.Destination)));
         if (policy == "cancel") return;
         Operation? pastedOperation = null;
@@ -195,12 +195,10 @@ public partial class MainWindow
             // returns, to build the status suffixes.
             await JobAsync(move ? "이동" : "복사", _ => Task.Run(() =>
             {
-                using var operation = new BatchOperation(
+                using var operation = new BatchOperation(services.Files,
                     move ? "move" : "copy",
                     destination, inputs.Select(p => new MoveRecord(p)).ToList());
-                operation.Perform(destination, move, policy == "replace"
-                    ? FileService.ConflictPolicy.Replace
-                    : FileService.ConflictPolicy.Keep);
+                operation.Perform(destination, move, policy);
                 pastedOperation = operation.Operation;
                 services.Store.Save(p => AddRecent(p, operation.Operation, 3000));
             }), true);
@@ -239,7 +237,7 @@ public partial class MainWindow
     /// name. A case-only change such as a.txt to A.txt skips the existence check because the target
     /// matches the entry's own path.
     /// </summary>
-    private async Task RenameEntryAsync(FileEntry entry, string name)
+    internal async Task RenameAsync(FileEntry entry, string name)
     {
         FileService.ValidateName(name);
         if (name == entry.Name) return;
@@ -251,15 +249,15 @@ public partial class MainWindow
         // The preview is cleared if it shows the item, before the move starts.
         if (PreviewPane.Current?.Path == entry.Path) PreviewPane.Empty();
         var panes = new[] { LeftPane, RightPane }
-            .Where(p => Same(p.Location, parent)).ToArray();
+            .Where(p => SameIndexPath026(p.Location, parent)).ToArray();
         Operation? operation = null;
         var succeeded = false;
         try
         {
             await JobAsync("이름 변경", _ => Task.Run(() =>
                 {
-                    using var batch = new BatchOperation("move",
-                        parent, [new MoveRecord(entry.Path)]);
+                    using var batch = new BatchOperation(services.Files, "move",
+                        parent, [new MoveRecord(entry.Path, target)]);
                     batch.Perform(parent, true, FileService.ConflictPolicy.Fail);
                     operation = batch.Operation;
                     services.Store.Save(p => AddRecent(p, batch.Operation, 3000));
@@ -272,7 +270,7 @@ public partial class MainWindow
             {
                 // Panes that had the item selected are collected before the refresh.
                 var selecting = panes
-                    .Where(p => p.Selected.Any(item => Same(item.Path, entry.Path)))
+                    .Where(p => p.Selected.Any(item => SameIndexPath026(item.Path, entry.Path)))
                     .ToArray();
                 await RefreshMatchingAsync(parent);
                 // The new path comes from the first done item in the ledger, and otherwise from
@@ -287,7 +285,7 @@ public partial class MainWindow
                 foreach (var pane in selecting) if (pane.Location.Equals(parent, StringComparison.OrdinalIgnoreCase))
                 {
                     if (pane.Selected.Count == 0 ||
-                        pane.Selected.All(item => Same(item.Path, entry.Path) || Same(item.Path, result)))
+                        pane.Selected.All(item => SameIndexPath026(item.Path, entry.Path) || SameIndexPath026(item.Path, result)))
                         pane.Select(result, true);
                 }
                 UpdateStatus();
