@@ -2,8 +2,9 @@
  * The shared harness of the in-app self-tests. Check runs one labelled check and records its
  * outcome in results, Assert fails the running check with its message, and Report writes a
  * suite's outcomes as JSON into the test profile. The other helpers make work folders and
- * fixtures, wait for the dispatcher, walk visual trees and hold files or progress callbacks the
- * way the scenarios in the other pieces expect.
+ * fixtures, take screenshots, wait for the dispatcher, walk visual trees and hold files or progress
+ * callbacks the way the scenarios in the other pieces expect. Last come the fields of the scenario
+ * holders whose other halves are in the pieces.
  */
 using System.Diagnostics;
 using System.IO.Compression;
@@ -13,11 +14,14 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using AIExplorer.Core;
 using AIExplorer.Services;
+using AIExplorer.Views;
 using Microsoft.Win32.SafeHandles;
 
 namespace AIExplorer.Tests;
@@ -246,5 +250,71 @@ public static partial class NativeTests
         var path = Path.Combine(folder, name);
         File.WriteAllText(path, file.ToString(), Encoding.ASCII);
         return path;
+    }
+
+    private static string Folder028(AppServices s, string name) => Folder(Work(s), name);
+
+    private static void Shot028(Window view, AppServices s, string name) =>
+        CaptureService.Save(CaptureService.WindowImage(new WindowInteropHelper(view).Handle), Folder(s.DataRoot, "screenshots"), name, "png", false);
+
+    /// <summary>
+    /// Yields the root and then each child's subtree in child order, which makes a depth-first
+    /// preorder walk built from nested iterators.
+    /// </summary>
+    static IEnumerable<System.Windows.DependencyObject> Archive026Visuals(System.Windows.DependencyObject root)
+    {
+        yield return root;
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            foreach (var child in Archive026Visuals(VisualTreeHelper.GetChild(root, i))) yield return child;
+    }
+
+    private static IEnumerable<string> RenameTexts(DataGridRow row) => TodoVisual213<TextBlock>(row).Select(text => text.Text);
+
+    sealed partial class zr
+    {
+        public MainWindow w;
+        public AppServices s;
+        public string root, input, output, zip, art;
+    }
+
+    private sealed partial class aba
+    {
+        public string path;
+        public FileEntry staleEntry;
+        public aas hfe;
+    }
+
+    private sealed class aas
+    {
+        public AppServices s;
+        public string pdf;
+    }
+
+    sealed partial class ade
+    {
+        public MainWindow w;
+        public AppServices s;
+    }
+
+    private sealed partial class ads
+    {
+        public string folder;
+        public hpo hpo;
+    }
+
+    /// <summary>
+    /// The window, services and folder the release checks share, with their screenshot and AI
+    /// window lookups.
+    /// </summary>
+    private sealed class hpo
+    {
+        public MainWindow w;
+        public AppServices s;
+        public string root;
+
+        public void hpc(FrameworkElement view, string name) =>
+            CaptureService.Save(CaptureService.Snapshot(view, (int)view.ActualWidth, (int)view.ActualHeight), Folder(s.DataRoot, "screenshots"), name, "png", false);
+
+        public Window hpk() => Application.Current.Windows.OfType<Window>().Single(item => item.Owner == w && item.Title == "AI 작업");
     }
 }

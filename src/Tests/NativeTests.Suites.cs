@@ -2,9 +2,8 @@
  * The self-test suites that App.OnStartup starts and that no other piece holds, each one running,
  * in order, the scenario methods of the other pieces that belong to its release or feature, and
  * reporting under its own name. Their fixtures are made here; the scenarios themselves live in the
- * pieces. After them come the suites that pieces 4 and 5 held, which cannot build, then the window
- * helpers the scenarios share and the fields of the scenario holders whose other halves are in the
- * pieces.
+ * pieces. After them come the suites that pieces 4 and 5 held, which cannot build, and the job
+ * runner the release 028 checks use.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -546,24 +545,10 @@ public static partial class NativeTests
         finally { Report(s, "perspective"); }
     }
 
-    private static string Folder028(AppServices s, string name) => Folder(Work(s), name);
-
-    private static void Shot028(Window view, AppServices s, string name) =>
-        CaptureService.Save(CaptureService.WindowImage(new WindowInteropHelper(view).Handle), Folder(s.DataRoot, "screenshots"), name, "png", false);
-
     /// <summary>
     /// Runs work as a window job, with its progress window and footer, as file commands do.
     /// </summary>
     private static Task RunJob028(MainWindow w, string label, Func<CancellationToken, Task> work, bool canCancel) => w.JobAsync(label, work, canCancel);
-
-    private static IEnumerable<string> RenameTexts(DataGridRow row) => TodoVisual213<TextBlock>(row).Select(text => text.Text);
-
-    sealed partial class zr
-    {
-        public MainWindow w;
-        public AppServices s;
-        public string root, input, output, zip, art;
-    }
 
     sealed partial class aam
     {
@@ -575,46 +560,5 @@ public static partial class NativeTests
             var tile = (FrameworkElement)VisualTreeHelper.GetChild(panel, index);
             return new { item = tile.DataContext?.ToString(), tile.ActualWidth, tile.ActualHeight, position = tile.TranslatePoint(new Point(), panel) };
         }
-    }
-
-    private sealed partial class aba
-    {
-        public string path;
-        public FileEntry staleEntry;
-        public aas hfe;
-    }
-
-    private sealed class aas
-    {
-        public AppServices s;
-        public string pdf;
-    }
-
-    sealed partial class ade
-    {
-        public MainWindow w;
-        public AppServices s;
-    }
-
-    private sealed partial class ads
-    {
-        public string folder;
-        public hpo hpo;
-    }
-
-    /// <summary>
-    /// The window, services and folder the release checks share, with their screenshot and AI
-    /// window lookups.
-    /// </summary>
-    private sealed class hpo
-    {
-        public MainWindow w;
-        public AppServices s;
-        public string root;
-
-        public void hpc(FrameworkElement view, string name) =>
-            CaptureService.Save(CaptureService.Snapshot(view, (int)view.ActualWidth, (int)view.ActualHeight), Folder(s.DataRoot, "screenshots"), name, "png", false);
-
-        public Window hpk() => Application.Current.Windows.OfType<Window>().Single(item => item.Owner == w && item.Title == "AI 작업");
     }
 }

@@ -263,16 +263,6 @@ public static partial class NativeTests
         finally { w.CompressDialogForTests = null; w.ExtractDialogForTests = null; Report(s, "archive-ui"); }
     }
 
-    /// <summary>
-    /// Yields the root and then each child's subtree in child order, which makes a depth-first
-    /// preorder walk built from nested iterators.
-    /// </summary>
-    static IEnumerable<System.Windows.DependencyObject> Archive026Visuals(System.Windows.DependencyObject root)
-    {
-        yield return root;
-        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-            foreach (var child in Archive026Visuals(VisualTreeHelper.GetChild(root, i))) yield return child;
-    }
  #endregion
  #region clipboard
     /// <summary>
