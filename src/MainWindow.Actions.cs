@@ -304,6 +304,8 @@ public partial class MainWindow
         finally { capturing = false; }
     }
 
+    internal void SetSearchQuery(string query) => SearchBox.Text = query;
+
     void OnRenameToolbar(object sender, RoutedEventArgs e) => active.BeginRename();
     async void OnDeleteToolbar(object sender, RoutedEventArgs e) => await Safe(DeleteAsync);
     async void OnCaptureToolbar(object sender, RoutedEventArgs e) => await Safe(CaptureAsync);

@@ -360,7 +360,7 @@ public partial class MainWindow {
     /// <summary>
     /// Rethrows after recording the result, so callers still see a failure or cancellation.
     /// </summary>
-    async Task JobAsync(string label,Func<System.Threading.CancellationToken,Task> work,bool canCancel=true){
+    internal async Task JobAsync(string label,Func<System.Threading.CancellationToken,Task> work,bool canCancel=true){
         var context=new RunningJob{Label=label,CanCancel=canCancel};
         context.Window=new Views.TaskProgressWindow(this,label,context.Cancel,canCancel);
         // job always points at the newest job's token source.

@@ -53,12 +53,14 @@ public sealed class ArchiveDocumentView : UserControl, IDisposable
     /// Returns false when a newer load or a clear overtook this one, or when the list could not be
     /// read; the error is then shown with a hint to use the original app. Cancellation is thrown.
     /// </summary>
+    /// <summary>Replaces the listing read, for the self-tests.</summary>
+    internal Func<string,CancellationToken,Task<ArchiveContents>>? ListingOverride{get;set;}
     public async Task<bool> LoadAsync(string path,CancellationToken ct)
     {
         Clear();var version=generation;CurrentPath=path;IsLoading=true;status.Text="압축 파일 목록을 읽는 중…";
         try
         {
-            var listing=await ArchiveListing.ReadAsync(path,ct,Limit);
+            var listing=await (ListingOverride?.Invoke(path,ct)??ArchiveListing.ReadAsync(path,ct,Limit));
             if(version!=generation)return false;
             Listing=listing;NavigateFolder("");ExtractButton.IsEnabled=true;
             status.Text=$"{listing.Format} · 항목 {listing.EntryCount:N0}개"+(listing.Truncated?$" · 처음 {Limit:N0}개만 표시":"")+(listing.Encrypted?" · 암호화된 항목 있음":"");
