@@ -1,10 +1,7 @@
 /*
- * Runs interface checks against a live main window and its services, then supplies shared helpers
- * for other checks. The placement run first tests the placement arithmetic in isolation, then
- * shows a real progress popup for a synthetic owner window and moves that owner. It then drives
- * foreground requests through a fake platform and opens files end to end through the window's
- * override hooks. Each scenario installs its overrides and removes them in its own finally, and
- * the outer finally clears them again before reporting. The remaining helpers build simulated AI
+ * Supplies shared helpers for other checks; the placement run that tested the placement
+ * arithmetic, the progress popup of a moved owner and foreground requests now stands in
+ * NativeTests.Unbuilt.cs, out of the build. The remaining helpers build simulated AI
  * error replies, fixture files, zip entries, PNG images, image hashes and key presses.
  */
 using System;
