@@ -97,6 +97,9 @@ public partial class MainWindow : Window
         active = LeftPane;
         foreach (var pane in new[] { LeftPane, RightPane })
         {
+            // The pane reads its Options from its first navigation on (the Mode setter already
+            // does), so it gets them before anything reaches it.
+            LoadView(pane);
             // Each handler is wrapped in Safe so an exception is reported instead of escaping the
             // event; RenameCommitRequested and NameColumnWidthChanged are bound directly without
             // it.

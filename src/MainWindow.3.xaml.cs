@@ -47,20 +47,22 @@ public partial class MainWindow : Window
   // HasFlag tests only for the flag, so Ctrl+Shift still counts as control here, and the Ctrl+T
   // branch then reads Shift separately to restore a closed tab.
   bool control=Keyboard.Modifiers.HasFlag(ModifierKeys.Control),alt=Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
+  // With Alt held WPF reports Key.System and puts the pressed key in SystemKey.
+  var altKey=e.Key==Key.System?e.SystemKey:e.Key;
   if(control&&e.Key==Key.N){e.Handled=true;OpenNewWindow(null);return;}
   // In split view with focus inside the active pane, that pane's own address bar takes focus;
   // otherwise the shared address editing is used.
-  if((control&&e.Key==Key.L)||(alt&&e.Key==Key.D)){if(session.Split&&active.IsKeyboardFocusWithin)active.AddressBar.FocusAddress();else EditAddress();e.Handled=true;return;}
+  if((control&&e.Key==Key.L)||(alt&&altKey==Key.D)){if(session.Split&&active.IsKeyboardFocusWithin)active.AddressBar.FocusAddress();else EditAddress();e.Handled=true;return;}
   // Ctrl+F is left alone while the preview pane has focus.
   if(control&&e.Key==Key.F&&!PreviewPane.IsKeyboardFocusWithin){SearchBox.Focus();SearchBox.SelectAll();e.Handled=true;return;}
   if(control&&e.Key==Key.T){e.Handled=true;if(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))RestoreClosedTab();else AddTab("home");return;}
   if(control&&e.Key==Key.W){if(FolderTabs.SelectedItem is TabItem t)CloseTab(t);e.Handled=true;return;}
-  if(alt&&e.Key==Key.P){SetPreview(!services.Settings.PreviewVisible);e.Handled=true;return;}
+  if(alt&&altKey==Key.P){SetPreview(!services.Settings.PreviewVisible);e.Handled=true;return;}
   if(e.Key==Key.F5){e.Handled=true;await Safe(RefreshAsync);return;}
   // 뒤로/앞으로/상위 폴더도 키보드 포커스 위치와 무관하게 전역 처리해 창에서 '뒤'가 계속 반응하도록 한다.
-  if(alt&&e.Key==Key.Left){OnBack(this,e);e.Handled=true;return;}
-  if(alt&&e.Key==Key.Right){OnForward(this,e);e.Handled=true;return;}
-  if(alt&&e.Key==Key.Up){OnUp(this,e);e.Handled=true;return;}
+  if(alt&&altKey==Key.Left){OnBack(this,e);e.Handled=true;return;}
+  if(alt&&altKey==Key.Right){OnForward(this,e);e.Handled=true;return;}
+  if(alt&&altKey==Key.Up){OnUp(this,e);e.Handled=true;return;}
   if(PreviewPane.IsKeyboardFocusWithin||e.OriginalSource is TextBoxBase||active.Mode=="todo")return;
   // Without Ctrl, F2, Delete and Enter act only when focus is inside the active pane, while
   // Ctrl+C, Ctrl+X and Ctrl+V work from anywhere else in the window.

@@ -25,7 +25,11 @@ public partial class MainWindow
     {
         ready = true;
         AddTab(initialLocation, false);
+        // The unsplit right pane rests at home, as RestoreSessionAsync leaves it, so SetSplit loads it.
+        RightPane.Location = "home";
         Activated += (_, _) => { ExplorerWindows.Activate(this); services.Credentials.Refresh(); services.ReloadSettings(); UpdateAiStatus(); };
+        // Loaded comes after the window's first activation, which the handler above missed.
+        if (IsActive) ExplorerWindows.Activate(this);
         await Safe(async () => { BuildTree(); await RunInitialNavigationAsync(initialLocation); SetPreview(services.Settings.PreviewVisible); UpdateAiStatus(); });
         initialized.TrySetResult(true);
     }

@@ -66,6 +66,8 @@ public partial class MainWindow
         // session already owned the pane's rows.
         var previousEntries = pane.Entries.ToArray();
         var previousOwned = paneSessions.TryGetValue(pane, out var previousSession) && previousSession == model;
+        // From here the pane is this session's, so Current() holds for a tab it did not yet show.
+        paneSessions[pane] = model;
         var id = retainRowsUntilComplete ? pane.NavigationId : ++pane.NavigationId;
         try
         {

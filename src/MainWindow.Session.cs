@@ -125,9 +125,9 @@ public partial class MainWindow
     private void CloseTab(TabItem item) { var model = (FolderSession)item.Tag; if (model.Pinned) return; if (FolderTabs.Items.Count == 1) { Safe(() => NavigateAsync("home", record: true)); return; } closedTabs.Add(model); FolderTabs.Items.Remove(item); }
     /// <summary>
     /// Reopens the most recently closed tab (last in, first out). AddTab creates a fresh session
-    /// with new history, so only Path, RightPath and Split carry over.
+    /// with new history, so only Path, RightPath and Split carry over, set before the restore reads them.
     /// </summary>
-    private void RestoreClosedTab() { if (closedTabs.Count == 0) return; var model = closedTabs[^1]; closedTabs.RemoveAt(closedTabs.Count - 1); AddTab(model.Path); session.RightPath = model.RightPath; session.Split = model.Split; }
+    private void RestoreClosedTab() { if (closedTabs.Count == 0) return; var model = closedTabs[^1]; closedTabs.RemoveAt(closedTabs.Count - 1); AddTab(model.Path, false); session.RightPath = model.RightPath; session.Split = model.Split; Safe(() => RestoreSessionAsync(session)); }
     /// <summary>
     /// The Source check drops SelectionChanged events that bubble up from selectors nested inside
     /// the tab content.

@@ -9,9 +9,9 @@ public sealed class FolderSession
 {
     public string Path { get; set; } = "home";
     public List<string> History { get; set; } = new();
-    public int HistoryIndex { get; set; } = -1;
+    public int HistoryIndex { get; set; }
     public bool Split { get; set; }
-    public string RightPath { get; set; } = "home";
+    public string RightPath { get; set; } = "";
     public List<string> RightHistory { get; set; } = new();
     public int RightHistoryIndex { get; set; } = -1;
     public bool Pinned { get; set; }

@@ -189,11 +189,11 @@ public static class ShellInterop
 
     /// <summary>
     /// Starts explorer.exe itself, so the folder opens there even when this program is the default
-    /// folder opener.
+    /// folder opener. A file is shown selected in its folder.
     /// </summary>
     public static void OpenWindowsExplorer215(string path)
         => Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"),
-            "\"" + Path.TrimEndingDirectorySeparator(path) + "\"")?.Dispose();
+            (File.Exists(path) ? "/select,\"" : "\"") + Path.TrimEndingDirectorySeparator(path) + "\"")?.Dispose();
 
     public static void OpenWith(string path)
     {
