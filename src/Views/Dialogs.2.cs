@@ -105,9 +105,9 @@ public sealed class SettingsWindow : Window
         // Every check throws ArgumentException; the catch at the end shows the message in
         // Validation211 and keeps the window open, so nothing is saved unless all checks pass. An
         // empty note-app path is allowed; a non-empty one must be a fully qualified existing file
-        // ending in .exe.
+        // ending in .exe. An empty web address is allowed too; a non-empty one must be https.
         var save=Dialogs.Button("저장",() => {try{string moaPath=moa.Text.Trim();if(moaPath.Length>0&&(!Path.IsPathFullyQualified(moaPath)||!moaPath.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)||!File.Exists(moaPath)))throw new ArgumentException("모아노트 실행 파일을 확인하거나 비워 두세요.");
-            if(!Uri.TryCreate(web.Text.Trim(),UriKind.Absolute,out var url)||url.Scheme!="https"||string.IsNullOrWhiteSpace(url.Host)||url.UserInfo.Length>0)throw new ArgumentException("모아노트 웹 주소는 https:// 주소로 입력해 주세요.");
+            if(web.Text.Trim().Length>0&&(!Uri.TryCreate(web.Text.Trim(),UriKind.Absolute,out var url)||url.Scheme!="https"||string.IsNullOrWhiteSpace(url.Host)||url.UserInfo.Length>0))throw new ArgumentException("모아노트 웹 주소는 https:// 주소로 입력하거나 비워 두세요.");
             // The "default" choice skips the installation check; Edge or Chrome is rejected when
             // BrowserHwp211.Executable returns null.
             string browser=BrowserChoice211.SelectedIndex==1?"edge":BrowserChoice211.SelectedIndex==2?"chrome":"default";if(browser!="default"&&BrowserHwp211.Executable(browser)==null)throw new ArgumentException("선택한 브라우저가 설치되어 있지 않습니다.");
