@@ -170,8 +170,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Edits a file's tags, separated by commas ("프로젝트/알파" nests under "프로젝트"), and its
-    /// note. Cancelling either prompt changes nothing.
+    /// Edits a file's tags, separated by commas ("프로젝트/알파" nests under "프로젝트"), its
+    /// note and its role (대표본 · 승인 상태; empty means 자동 판정). Cancelling any prompt changes
+    /// nothing.
     /// </summary>
     async Task EditMetadataAsync(FileEntry entry)
     {
@@ -180,8 +181,11 @@ public partial class MainWindow
         if (tags is null) return;
         var note = Dialogs.Prompt(this, "태그 및 정보", entry.Name + " · 메모", meta.Note);
         if (note is null) return;
+        var role = Dialogs.Prompt(this, "태그 및 정보", entry.Name + " · 대표본 · 승인 상태 (비워 두면 자동 판정)", meta.Role);
+        if (role is null) return;
         meta.Tags = tags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         meta.Note = note;
+        meta.Role = role.Trim();
         services.Store.SaveMeta(meta);
         entry.Meta = meta;
         await UpdateDocumentMetadataAsync(entry);
@@ -336,10 +340,59 @@ public partial class MainWindow
 
     /// <summary>
     /// The settings rebuild the tree, the AI state and the pane when saved, as after an AI error.
+    /// Tags and settings go to and come from a file the user picks, and the current search is
+    /// saved under a name.
     /// </summary>
     void OnMoreToolbar(object sender, RoutedEventArgs e) => Menu(sender, new (string, Action, bool)[]
     {
         ("설정", () => { if (SettingsDialog.Show(this, services)) { BuildTree(); UpdateAiStatus(); Safe(RefreshAsync); } }, false),
-        ("AI 연결 설정", ShowApiSetup, false)
+        ("AI 연결 설정", ShowApiSetup, false),
+        ("태그·설정 내보내기", ExportMetadata, false),
+        ("태그·설정 가져오기", () => Safe(ImportMetadataAsync), false),
+        ("현재 검색 저장", SaveCurrentSearch, false)
     });
+
+    /// <summary>
+    /// Writes Store.ExportMetadata to the chosen file; cancelling the dialog writes nothing.
+    /// </summary>
+    void ExportMetadata()
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog { Title = "태그·설정 내보내기", Filter = "JSON 파일 (*.json)|*.json", FileName = "AI탐색기 태그·설정 " + DateTime.Now.ToString("yyyy-MM-dd") + ".json" };
+        if (dialog.ShowDialog(this) is not true) return;
+        File.WriteAllText(dialog.FileName, services.Store.ExportMetadata());
+        Notify("태그·설정을 내보냈습니다: " + dialog.FileName);
+    }
+
+    /// <summary>
+    /// Reads an export (version 1 or 2) into the store, then takes the imported settings and
+    /// rebuilds the tree and the pane before saying how many items came in.
+    /// </summary>
+    async Task ImportMetadataAsync()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = "태그·설정 가져오기", Filter = "JSON 파일 (*.json)|*.json", CheckFileExists = true };
+        if (dialog.ShowDialog(this) is not true) return;
+        int imported = services.Store.ImportMetadata(File.ReadAllText(dialog.FileName));
+        services.ReloadSettings();
+        BuildTree();
+        await RefreshAsync();
+        Notify("태그·설정을 가져왔습니다 · " + imported.ToString("N0") + "개 항목");
+    }
+
+    /// <summary>
+    /// Saves the search box text and the search filters as a named preset in "searches", which the
+    /// tree's 저장한 검색 and search:&lt;name&gt; run. A name already used gets " (2)", " (3)" and so
+    /// on; cancelling or an empty name saves nothing.
+    /// </summary>
+    void SaveCurrentSearch()
+    {
+        var name = Dialogs.Prompt(this, "현재 검색 저장", "검색 이름", SearchBox.Text.Trim())?.Trim();
+        if (string.IsNullOrEmpty(name)) return;
+        var searches = services.Store.Get<List<SearchPreset>>("searches", []);
+        string chosen = name;
+        for (int n = 2; searches.Any(preset => preset.Name == chosen); n++) chosen = $"{name} ({n})";
+        searches.Add(new SearchPreset { Name = chosen, Query = SearchBox.Text, Options = searchOptions });
+        services.Store.Set("searches", searches);
+        BuildTree();
+        Notify("‘" + chosen + "’ 검색을 저장했습니다.");
+    }
 }
