@@ -178,6 +178,12 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
+            if (e.Args.Any(x => x == "--update215-test"))
+            {
+                await NativeTests.RunUpdate215Async(window, Services);
+                Shutdown(0);
+                return;
+            }
             if (e.Args.Any(x => x == "--todo214-test"))
             {
                 await NativeTests.RunTodo214Async(window, Services);
@@ -283,6 +289,12 @@ public partial class App : Application
             if (e.Args.Any(x => x == "--archive-ui-test"))
             {
                 await NativeTests.RunArchiveCommands026UiAsync(window, Services);
+                Shutdown(0);
+                return;
+            }
+            if (e.Args.Any(x => x == "--folder-index-test"))
+            {
+                await NativeTests.RunFolderIndex026UiAsync(window, Services);
                 Shutdown(0);
                 return;
             }

@@ -23,6 +23,131 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
+    internal static async Task RunUpdate215Async(MainWindow window, AppServices services)
+    {
+        // The results list is shared by every suite in this class, so it is cleared here so that
+        // the earlier run's checks do not show up in this report.
+        results.Clear();
+        await window.WhenReady;
+        var folder = Work(services);
+        try
+        {
+            await Check("PDF의 웹 링크, 내부 페이지, 확대·회전 좌표", () =>
+            {
+                // The document is disposed at the end of the lambda, so both renders must happen
+                // inside it.
+                using var document = new PdfiumDocument(LinkedPdf215(folder), null);
+                var preview = document.Render(0, 200, 0, 1);
+                // The second render uses different arguments from the first, and the final
+                // assertion expects the first link's bounds to change between them.
+                var rotated = document.Render(0, 365, 1, 1.5);
+                // Three link annotations are written to page one, but only two are expected, so
+                // the link with the file-scheme URI must be left out.
+                Assert(preview.Links.Count == 2 && rotated.Links.Count == 2, "웹/페이지 링크만 인식");
+                // The internal link's destination is the second page object, so its zero-based
+                // page index is 1.
+                Assert(preview.Links.Any(l => l.Page == 1)
+                    && preview.Links.Any(l => l.Address?.AbsoluteUri == "https://example.com/manual"), "문서 내부 및 웹 대상");
+                Assert(preview.Links.All(l => l.Bounds is { Width: > 0, Height: > 0 })
+                    && rotated.Links.All(l => l.Bounds is { Width: > 0, Height: > 0 })
+                    && preview.Links[0].Bounds != rotated.Links[0].Bounds, "회전으로 선택 영역 갱신");
+                return Task.CompletedTask;
+            });
+
+            await Check("제목 없는 메모와 파일·웹 바로가기, 이름 충돌 방지", async () =>
+            {
+                // An empty title and a blank title are both expected to fall back to the default
+                // name, so the second note must be numbered to avoid clashing with the first.
+                var note = services.Files.CreateNote215(folder, MainWindow.NoteName215(""));
+                var second = services.Files.CreateNote215(folder, MainWindow.NoteName215(" "));
+                Assert(note != second && Path.GetExtension(note) == ".txt" && Path.GetFileName(note) == "새 메모.txt", "메모 이름 기본값 또는 번호 부여");
+                var link = services.Files.CreateShortcut215(folder, "", note);
+                var web = services.Files.CreateShortcut215(folder, "", "https://example.com/manual");
+                Assert(File.Exists(link) && new FileInfo(link).Length > 0 && link.EndsWith(".lnk"), "Windows 파일 바로가기");
+                Assert(web.EndsWith(".url") && File.ReadAllText(web).Contains("URL=https://example.com/manual", StringComparison.Ordinal), "웹 바로가기");
+
+                var pane = window.PrimaryPane;
+                // The note must be listed in the pane before it can be selected and before its
+                // context menu can be built.
+                await window.NavigateAsync(folder, pane, true, true);
+                pane.Select(note, false);
+                Assert(pane.BuildContextMenu().Items.OfType<MenuItem>().Any(i => Equals(i.Header, "Windows 탐색기로 열기") && i.IsEnabled), "단일 파일의 Windows 탐색기 메뉴");
+            });
+
+            await Check("보드 내부 포스팅, 보드·캘린더 탭과 단일 카드 상세", async () =>
+            {
+                // The board reads from the shared store, so the panel created below shows the
+                // dated card and the posting saved here.
+                var todoService = new TodoService211(services.Store);
+                var card = todoService.Save(new TodoItem211 { Title = "215 시험 일정", Due = DateTime.Today, Status213 = "doing" });
+                todoService.Save(new TodoItem211 { Title = "215 상시 참조", IsPosting = true });
+                var panel = new TodoPanel211(services);
+                var host = new Window { Owner = window, Content = panel, Width = 1350, Height = 720 };
+                try
+                {
+                    host.Show();
+                    // Settle is awaited after every show or resize so that layout and template
+                    // application finish before the assertions read visual state.
+                    await Settle();
+                    Assert(panel.TodoTabs215.Items.Cast<TabItem>().Select(t => t.Header).SequenceEqual(new object[] { "보드", "캘린더" }), "두 보기 전환 탭");
+                    var boardTab = (TabItem)panel.TodoTabs215.Items[0];
+                    var calendarTab = (TabItem)panel.TodoTabs215.Items[1];
+                    // TabChrome is looked up through each tab's template, so the lookup only works
+                    // once the templates are applied by Settle.
+                    var boardChrome = boardTab.Template.FindName("TabChrome", boardTab) as Border;
+                    var calendarChrome = calendarTab.Template.FindName("TabChrome", calendarTab) as Border;
+                    Assert(boardChrome is not null && calendarChrome is not null
+                        && !Equals(boardChrome.Background, calendarChrome.Background), "선택 탭과 다른 탭의 배경 표시 구분");
+                    Assert(panel.PostingSurface215.IsVisible, "보드 내부 상시 포스팅");
+                    // The card is selected before switching to the calendar tab, so the next
+                    // assertion can show that the selection carries over.
+                    panel.Select213(card.Id);
+                    panel.TodoTabs215.SelectedIndex = 1;
+                    await Settle();
+                    Assert(!panel.PostingSurface215.IsVisible && panel.SelectedId213 == card.Id, "캘린더 전환 후 선택 유지");
+
+                    // At width 850 the detail surface is expected below the board in row 1 and
+                    // column 0. At width 1500 it is expected to its right in row 0 and column 1.
+                    host.Width = 850;
+                    await Settle();
+                    Assert(Grid.GetRow(panel.DetailSurface215) == 1 && Grid.GetColumn(panel.DetailSurface215) == 0, "좁은 화면에서 동일한 하단 상세");
+                    host.Width = 1500;
+                    await Settle();
+                    Assert(Grid.GetRow(panel.DetailSurface215) == 0 && Grid.GetColumn(panel.DetailSurface215) == 1
+                        && panel.SelectedId213 == card.Id, "넓은 화면에서 동일한 우측 상세");
+
+                    var menu = new ContextMenu();
+                    // The card's own id is passed as the selection, which gives the single-card
+                    // menu.
+                    panel.FillCardMenu214(menu, card, [card.Id]);
+                    var editIcon = (TextBlock)menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "편집")).Icon;
+                    var deleteIcon = (TextBlock)menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "삭제")).Icon;
+                    Assert(editIcon.Text != deleteIcon.Text, "기능별 우클릭 아이콘");
+                }
+                finally { host.Close(); }
+            });
+
+            await Check("Google Drive 표시 파일 식별과 사용자 설정 보존", () =>
+            {
+                // The ini content is encoded as UTF-16, so the recognizer is tested on bytes in
+                // that encoding rather than on a string.
+                var shell = System.Text.Encoding.Unicode.GetBytes(
+                    "[.ShellClassInfo]\r\nConfirmFileOp=0\r\nIconResource=C:\\Program Files\\Google\\Drive File Stream\\1.0\\GoogleDriveFS.exe,0\r\n[ViewState]\r\nMode=\r\nVid=\r\nFolderType=Generic\r\nLogo=\r\n");
+                Assert(FileService.IsDriveShellIni215(shell), "Google Drive 표시용 파일");
+                // This is the same content with one extra InfoTip line, and it must not be
+                // recognized, so a user's own additions keep the file from being treated as the
+                // drive's.
+                var custom = System.Text.Encoding.Unicode.GetBytes(
+                    "[.ShellClassInfo]\r\nConfirmFileOp=0\r\nIconResource=C:\\Program Files\\Google\\Drive File Stream\\1.0\\GoogleDriveFS.exe,0\r\n[ViewState]\r\nMode=\r\nVid=\r\nFolderType=Generic\r\nLogo=\r\nInfoTip=내 설정\r\n");
+                Assert(!FileService.IsDriveShellIni215(custom), "사용자 설정 추가 파일 보존");
+                // This is a UTF-8 ini with a different icon resource, and it must also be left
+                // alone.
+                Assert(!FileService.IsDriveShellIni215(System.Text.Encoding.UTF8.GetBytes("[.ShellClassInfo]\r\nIconResource=imageres.dll,0")), "다른 desktop.ini 보존");
+                return Task.CompletedTask;
+            });
+        }
+        finally { Report(services, "update215"); }
+    }
 
     /// <summary>
     /// Writes a two-page PDF whose first page has three link annotations: a web URI, a destination

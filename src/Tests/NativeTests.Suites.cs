@@ -224,6 +224,30 @@ public static partial class NativeTests
         finally { Report(s, "archive-operations"); }
     }
 
+    /// <summary>
+    /// queueA and queueB each hold two text files, which the queue check expects ready at its end;
+    /// the other checks make their own folders under the same root.
+    /// </summary>
+    public static async Task RunFolderIndex026UiAsync(MainWindow w, AppServices s)
+    {
+        results.Clear(); await w.WhenReady;
+        string root = Folder(Work(s), "folder-index026"), queueA = Path.Combine(root, "대기열A"), queueB = Path.Combine(root, "대기열B");
+        var c = new abe
+        {
+            root = root, s = s, w = w, queueA = queueA, queueB = queueB,
+            a1 = WriteInDirectory(queueA, "a1.txt", "대기열 A 첫 문서"), a2 = WriteInDirectory(queueA, "a2.txt", "대기열 A 둘째 문서"),
+            b1 = WriteInDirectory(queueB, "b1.txt", "대기열 B 첫 문서"), b2 = WriteInDirectory(queueB, "b2.txt", "대기열 B 둘째 문서")
+        };
+        try
+        {
+            await Check("폴더별 비재귀·복수 확장자·제외 항목의 기존 검색 캐시 보존", c.IndexSelectedExtensionsAsync);
+            await Check("진행 중 취소 뒤 재호출·기존 준비 캐시 재사용", c.CancelAndResumeIndexAsync);
+            await Check("두 폴더 대기열·동일 요청 합침·진행 중 UI 응답", c.QueueFolderIndexAsync);
+            await Check("등록된 활성 폴더만 실행·등록 제거와 백업/이전의 설정 보존", c.RegisteredIndexFoldersAsync);
+        }
+        finally { Report(s, "folder-index"); }
+    }
+
     public static async Task RunHtmlScripts025UiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady; w.SetPreview(true);
