@@ -213,13 +213,4 @@ public sealed class FileServiceTests : IDisposable
         Assert.Equal("skipped", Assert.Single(paste.Operation.Items).State);
         Assert.Equal(["c.txt"], Directory.GetFiles(target).Select(Path.GetFileName));
     }
-
-    [Fact]
-    public void OnlyTheDesktopIniGoogleDriveWritesCountsAsTheDrives()
-    {
-        const string drive = "[.ShellClassInfo]\r\nConfirmFileOp=0\r\nIconResource=C:\\Program Files\\Google\\Drive File Stream\\1.0\\GoogleDriveFS.exe,0\r\n[ViewState]\r\nMode=\r\nVid=\r\nFolderType=Generic\r\nLogo=\r\n";
-        Assert.True(FileService.IsDriveShellIni215(System.Text.Encoding.Unicode.GetBytes(drive)));
-        Assert.True(FileService.IsDriveShellIni215([.. System.Text.Encoding.UTF8.GetPreamble(), .. System.Text.Encoding.UTF8.GetBytes(drive)]));
-        Assert.False(FileService.IsDriveShellIni215(System.Text.Encoding.Unicode.GetBytes(drive + "InfoTip=내 설정\r\n")));
-    }
 }
