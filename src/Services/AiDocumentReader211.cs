@@ -134,7 +134,7 @@ internal static class AiDocumentReader211
             markdown = text;
             return path;
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Xml.XmlException or NotSupportedException or InvalidOperationException or System.Text.Json.JsonException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or System.Xml.XmlException or NotSupportedException or InvalidOperationException or System.Text.Json.JsonException or AIExplorer.Interop.PdfOpenException)
         {
             warning = error.Message;
             return null;
