@@ -202,10 +202,12 @@ public sealed class AiService : IDisposable
     {
         var key = Key();
         var model = settings().Model;
+        // PlanAsync puts the project folder in front of a project plan's folder, which takes one of the levels.
+        var project = options.Category == "project" && options.Project.Length > 0;
         var instructions = "너는 AI탐색기의 파일 정리 도우미다. input.files의 파일마다 items에 하나씩 id(파일의 Id 그대로), folder, title, reason, tags를 적는다. " +
-            $"folder는 현재 폴더 안의 상대 경로로 {options.FolderDepth}단계 이하이며, 맞는 것이 있으면 input.folders의 기존 폴더 이름을 쓴다. " +
+            $"folder는 현재 폴더 안의 상대 경로로 {options.FolderDepth - (project ? 1 : 0)}단계 이하이며, 맞는 것이 있으면 input.folders의 기존 폴더 이름을 쓴다. " +
             "title은 확장자 없는 새 파일 제목이고 reason은 그렇게 분류한 까닭이다. Body가 비어 있으면 이름, 확장자와 날짜만으로 판단한다. " +
-            (options.Category == "project" && options.Project.Length > 0 ? $"폴더는 프로젝트 {options.Project} 안의 주제로 나눈다. " : "폴더는 주제로 나눈다. ") +
+            (project ? $"폴더는 프로젝트 {options.Project} 안의 주제로 나눈다. " : "폴더는 주제로 나눈다. ") +
             (options.Language == "en" ? "Write folder, title and reason in English." : "folder, title, reason은 한국어로 쓴다.") +
             (options.Instructions.Trim().Length > 0 ? " 사용자 지시: " + options.Instructions.Trim() : "");
         var strings = new { type = "array", items = new { type = "string" } };

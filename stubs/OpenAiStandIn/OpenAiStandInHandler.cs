@@ -68,7 +68,7 @@ public sealed class OpenAiStandInHandler(string key, params string[] models) : H
         JsonElement input;
         try { input = JsonDocument.Parse(Text(root, "input")).RootElement; }
         catch (JsonException) { input = default; }
-        var answer = name == "file_organization" ? Organize(input) : Analyze(name, input);
+        var answer = name == "file_organization" ? Organize(input, Text(root, "instructions")) : Analyze(name, input);
         return Json(new
         {
             id = "resp_" + Guid.NewGuid().ToString("N"), @object = "response", status = "completed", model,
@@ -140,11 +140,13 @@ public sealed class OpenAiStandInHandler(string key, params string[] models) : H
 
     /// <summary>
     /// Plans each file from its name: an existing folder whose name the file name contains, else
-    /// the first word of the name that is not a number, else the extension.
+    /// the words of the name that are not numbers, one folder level each, as many as the
+    /// instructions allow ("N단계 이하"), else the extension.
     /// </summary>
-    private static object Organize(JsonElement input)
+    private static object Organize(JsonElement input, string instructions)
     {
         var folders = Array(input, "folders").Select(f => f.GetString() ?? "").Where(f => f.Length > 0).ToArray();
+        var depth = Regex.Match(instructions, @"(\d+)단계 이하") is { Success: true } allowed ? int.Parse(allowed.Groups[1].Value) : 1;
         return new
         {
             items = Array(input, "files").Select(file =>
@@ -152,7 +154,7 @@ public sealed class OpenAiStandInHandler(string key, params string[] models) : H
                 var stem = Path.GetFileNameWithoutExtension(Text(file, "Name"));
                 var words = Regex.Split(stem, @"[\s_\-.()\[\]]+").Where(w => w.Length > 0 && !Regex.IsMatch(w, @"^\d+$")).ToArray();
                 var existing = folders.FirstOrDefault(f => stem.Contains(f, StringComparison.OrdinalIgnoreCase));
-                var folder = existing ?? words.FirstOrDefault() ?? Text(file, "Extension").TrimStart('.').ToUpperInvariant();
+                var folder = existing ?? (words.Length > 0 ? string.Join("/", words.Take(depth)) : Text(file, "Extension").TrimStart('.').ToUpperInvariant());
                 var body = Frequent([Text(file, "Body")], 1);
                 return new
                 {

@@ -38,6 +38,22 @@ public class AiOrganizationTests
     }
 
     [Fact]
+    public async Task ProjectPlanKeepsTheProjectFolderWithinTheDepth()
+    {
+        var root = Directory.CreateTempSubdirectory("ai-organize-").FullName;
+        var folder = Path.Combine(root, "자료");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "설계_검토_회의.txt"), "내용");
+        var (services, _) = AiServiceTests.Start(Path.Combine(root, "profile"));
+        using var _ = services;
+        var options = new OrganizationOptions { Category = "project", Project = "알파", FolderDepth = 2 };
+
+        var plan = await new AiOrganizationService(services).PlanAsync(folder, (await services.Files.ListAsync(folder)).Items, options, default);
+
+        Assert.Equal(Path.Combine("알파", "설계"), plan.Single().Folder);
+    }
+
+    [Fact]
     public async Task TargetOutsideTheFolderIsRefused()
     {
         var root = Directory.CreateTempSubdirectory("ai-organize-").FullName;
