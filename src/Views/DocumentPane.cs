@@ -567,7 +567,7 @@ public sealed class DocumentPane : UserControl, IDisposable
         finally{timer.Stop();aiRequest=null;runningTurnId=null;aiProgress.Text=AiInputHint;}
         // The draft is restored only for custom or search requests, and only while the user has
         // not started a new draft in that dialogue.
-        if(result.KeepDraft&&dialogue.Draft.Length==0&&(kind is "custom" or "search")){dialogue.Draft=draft;if(activeDialogue==dialogue)SetAiDraft(draft);}
+        if((result.KeepDraft||result.Pending)&&dialogue.Draft.Length==0&&(kind is "custom" or "search")){dialogue.Draft=draft;if(activeDialogue==dialogue)SetAiDraft(draft);}
         try{services.Store.CompleteAiConversationTurn(turn.Id,result);if(activeDialogue==dialogue)ReloadAiConversation(true);}
         catch(Microsoft.Data.Sqlite.SqliteException)
         {
