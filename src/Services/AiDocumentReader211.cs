@@ -1,7 +1,8 @@
 /*
  * Reads the documents of a folder for a folder-wide AI request. SourceText picks the words of a
  * request and scores a file against them; AiDocumentReader211 turns one file into markdown
- * (headings for pages, slides and sheets, tables as pipe rows) within fixed size limits, and
+ * (headings for pages, slides and sheets, tables as pipe rows, each place of the file after a line
+ * of the label the preview gives it) within fixed size limits, and
  * AiDocumentSource211 carries that text, or the note of why a file was left out, to the request.
  */
 using System.IO.Compression;
@@ -19,20 +20,21 @@ internal sealed record SourceCandidate211(string Path, string Name, long Size, D
 /// </summary>
 internal sealed record AiDocumentSource211(string Text, string Source, bool Excluded = false)
 {
-    /// <summary>Each non-blank line becomes a segment labelled with the heading above it.</summary>
+    /// <summary>
+    /// Each non-blank line becomes a segment labelled with the place line above it, so a source
+    /// link opens the preview at that place; lines above the first place line get no label.
+    /// </summary>
     internal DocumentData Document
     {
         get
         {
             var document = new DocumentData { Path = Source, Status = Excluded ? "excluded" : "ready" };
-            var heading = "";
-            var lines = Text.Split('\n');
-            for (var i = 0; i < lines.Length; i++)
+            var label = "";
+            foreach (var line in Text.Split('\n').Select(line => line.TrimEnd('\r')))
             {
-                var line = lines[i].TrimEnd('\r');
-                if (line.StartsWith('#')) heading = line.TrimStart('#').Trim();
-                if (line.Trim().Length > 0)
-                    document.Segments.Add(new Segment { Id = "S" + (document.Segments.Count + 1), Line = i + 1, Label = (heading.Length > 0 ? heading + " · " : "") + (i + 1) + "행", Text = line });
+                if (line.StartsWith(AiDocumentReader211.Place)) label = line[1..];
+                else if (line.Trim().Length > 0)
+                    document.Segments.Add(new Segment { Id = "S" + (document.Segments.Count + 1), Label = label, Text = line });
             }
             return document;
         }
@@ -99,6 +101,11 @@ internal static class AiDocumentReader211
     internal const long MaxSourceBytes = 60L * 1024 * 1024;
     /// <summary>Characters of markdown kept from one document.</summary>
     private const int MaxCharacters = 200_000;
+    /// <summary>
+    /// Starts a place line: the label the preview gives the text that follows ("N행", "N페이지",
+    /// "슬라이드 N", "본문 문단 N", "Sheet!A1"), which AiDocumentSource211 puts on its segments.
+    /// </summary>
+    internal const char Place = '\u001F';
 
     internal static readonly IReadOnlySet<string> Extensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     { ".txt", ".md", ".csv", ".tsv", ".log", ".json", ".xml", ".html", ".htm", ".docx", ".pptx", ".xlsx", ".pdf", ".hwp", ".hwpx" };
@@ -149,7 +156,7 @@ internal static class AiDocumentReader211
         catch (DecoderFallbackException) { text = bytes.Length >= 2 && bytes[0] == 0xFF && bytes[1] == 0xFE ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(949).GetString(bytes); }
         if (Extension(path) is ".html" or ".htm")
             text = System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(text, "<(script|style)\\b[\\s\\S]*?</\\1>", "", RegexOptions.IgnoreCase), "<[^>]+>", " "));
-        return text.Replace("\r\n", "\n");
+        return string.Join("\n", text.Replace("\r\n", "\n").Split('\n').Select((line, i) => line.Trim().Length > 0 ? $"{Place}{i + 1}행\n{line}" : line));
     }
 
     private static string Pdf(string path)
@@ -157,12 +164,12 @@ internal static class AiDocumentReader211
         using var pdf = new AIExplorer.Interop.PdfiumDocument(path);
         var text = new StringBuilder();
         for (var i = 0; i < pdf.PageCount; i++)
-            if (pdf.Text(i) is { } page && page.Trim().Length > 0) text.Append($"## {i + 1}페이지\n\n{page.Trim()}\n\n");
+            if (pdf.Text(i) is { } page && page.Trim().Length > 0) text.Append($"{Place}{i + 1}페이지\n## {i + 1}페이지\n\n{page.Trim()}\n\n");
         return text.ToString();
     }
 
     private static string Hwp(string path) =>
-        string.Concat(RhwpService.TextAsync(path, CancellationToken.None).GetAwaiter().GetResult().Segments.Select(s => $"## {s.Label}\n\n{s.Text.Trim()}\n\n"));
+        string.Concat(RhwpService.TextAsync(path, CancellationToken.None).GetAwaiter().GetResult().Segments.Select(s => $"{Place}{s.Label}\n## {s.Label}\n\n{s.Text.Trim()}\n\n"));
 
     private static string Office(string path)
     {
@@ -175,23 +182,27 @@ internal static class AiDocumentReader211
         switch (Extension(path))
         {
             case ".docx":
-                foreach (var block in Part("word/document.xml").Descendants().Where(x => x.Name.LocalName == "body").Elements())
+                // The preview numbers every paragraph of the part, those in tables too; a table row
+                // takes the place of its first paragraph with text.
+                var document = Part("word/document.xml");
+                var places = document.Descendants().Where(x => x.Name.LocalName == "p").Select((p, i) => (p, i)).ToDictionary(x => x.p, x => $"{Place}본문 문단 {x.i + 1}\n");
+                foreach (var block in document.Descendants().Where(x => x.Name.LocalName == "body").Elements())
                 {
                     if (block.Name.LocalName == "tbl")
                         foreach (var row in block.Descendants().Where(x => x.Name.LocalName == "tr"))
-                            text.Append(Row(row.Elements().Where(x => x.Name.LocalName == "tc").Select(Text))).Append('\n');
+                            text.Append(row.Descendants().FirstOrDefault(x => x.Name.LocalName == "p" && Text(x).Trim().Length > 0) is { } first ? places[first] : "").Append(Row(row.Elements().Where(x => x.Name.LocalName == "tc").Select(Text))).Append('\n');
                     else if (block.Name.LocalName == "p" && Text(block) is { Length: > 0 } paragraph)
                     {
                         // A heading style such as Heading2 or 제목 2 gives that many # marks.
                         var style = block.Descendants().FirstOrDefault(x => x.Name.LocalName == "pStyle")?.Attributes().FirstOrDefault(a => a.Name.LocalName == "val")?.Value ?? "";
                         var level = Regex.Match(style, @"^(?:Heading|heading|제목)\s*(\d)$");
-                        text.Append(level.Success ? new string('#', int.Parse(level.Groups[1].Value)) + " " : "").Append(paragraph).Append("\n\n");
+                        text.Append(places[block]).Append(level.Success ? new string('#', int.Parse(level.Groups[1].Value)) + " " : "").Append(paragraph).Append("\n\n");
                     }
                 }
                 break;
             case ".pptx":
                 foreach (var slide in zip.Entries.Select(e => Regex.Match(e.FullName, @"^ppt/slides/slide(\d+)\.xml$")).Where(m => m.Success).OrderBy(m => int.Parse(m.Groups[1].Value)))
-                    text.Append($"## 슬라이드 {slide.Groups[1].Value}\n\n").Append(string.Join("\n", Part(slide.Value).Descendants().Where(x => x.Name.LocalName == "p").Select(Text).Where(t => t.Length > 0))).Append("\n\n");
+                    text.Append($"{Place}슬라이드 {slide.Groups[1].Value}\n## 슬라이드 {slide.Groups[1].Value}\n\n").Append(string.Join("\n", Part(slide.Value).Descendants().Where(x => x.Name.LocalName == "p").Select(Text).Where(t => t.Length > 0))).Append("\n\n");
                 break;
             case ".xlsx":
                 var shared = zip.GetEntry("xl/sharedStrings.xml") is null ? [] : Part("xl/sharedStrings.xml").Elements().Where(x => x.Name.LocalName == "si").Select(Text).ToList();
@@ -200,21 +211,24 @@ internal static class AiDocumentReader211
                 {
                     var id = sheet.Attributes().FirstOrDefault(a => a.Name.LocalName == "id" && a.Name.NamespaceName.Length > 0)?.Value ?? "";
                     if (!targets.TryGetValue(id, out var target)) continue;
-                    text.Append($"## {(string?)sheet.Attribute("name")}\n\n");
+                    text.Append($"{Place}\n## {(string?)sheet.Attribute("name")}\n\n");
                     foreach (var row in Part(target.StartsWith('/') ? target.TrimStart('/') : "xl/" + target).Descendants().Where(x => x.Name.LocalName == "row"))
                     {
                         // Cells are placed by their column letters, so an empty cell between two
                         // values keeps its place in the row.
                         var cells = new SortedDictionary<int, string>();
+                        var place = "";
                         foreach (var cell in row.Elements().Where(x => x.Name.LocalName == "c"))
                         {
                             var value = cell.Elements().FirstOrDefault(x => x.Name.LocalName == "v")?.Value ?? Text(cell);
                             if ((string?)cell.Attribute("t") == "s" && int.TryParse(value, out var index) && index >= 0 && index < shared.Count) value = shared[index];
                             var column = Regex.Match((string?)cell.Attribute("r") ?? "", "^[A-Z]+").Value.Aggregate(0, (n, c) => n * 26 + c - 'A' + 1);
                             cells[column > 0 ? column : cells.Count + 1] = value;
+                            // The preview labels each cell; the row takes the label of its first cell with text.
+                            if (place.Length == 0 && value.Trim().Length > 0) place = $"{Place}{(string?)sheet.Attribute("name")}!{(string?)cell.Attribute("r")}\n";
                         }
                         if (cells.Values.Any(v => v.Trim().Length > 0))
-                            text.Append(Row(Enumerable.Range(1, cells.Keys.Max()).Select(c => cells.GetValueOrDefault(c, "")))).Append('\n');
+                            text.Append(place).Append(Row(Enumerable.Range(1, cells.Keys.Max()).Select(c => cells.GetValueOrDefault(c, "")))).Append('\n');
                     }
                     text.Append('\n');
                 }

@@ -33,11 +33,25 @@ public class AiFolderSourceTests
         Assert.Equal(0, Score(budget));
 
         Assert.Equal(notes, AiDocumentReader211.TryRead(notes, out var text, out _));
-        Assert.Equal("1. 팀장 승인\n\n2. 재무 검토", text);
+        Assert.Equal(["1. 팀장 승인", "2. 재무 검토"], new AiDocumentSource211(text, notes).Document.Segments.Select(segment => segment.Text));
         Assert.Equal(budget, AiDocumentReader211.TryRead(budget, out var table, out _));
         Assert.Contains("## 예산", table);
         Assert.Contains("| 서버 |  | 1200 |", table);
         Assert.Null(AiDocumentReader211.TryRead(broken, out _, out var warning));
         Assert.NotEmpty(warning);
+    }
+
+    [Fact]
+    public void FolderSegmentsCarryThePreviewLabelsOfATextFile()
+    {
+        var notes = Path.Combine(Directory.CreateTempSubdirectory("ai-folder-").FullName, "승인 절차.txt");
+        File.WriteAllText(notes, "# 승인 절차\r\n\r\n\r\n\r\n팀장 승인 후 재무 검토");
+        AiDocumentReader211.TryRead(notes, out var markdown, out _);
+
+        // As a folder request that is not about the whole folder sends it: its score line first.
+        var document = new AiDocumentSource211("[관련도 점수] 8\n" + markdown, notes).Document;
+
+        // The preview labels the lines of a text file by their line in the file.
+        Assert.Equal(["", "1행", "5행"], document.Segments.Select(segment => segment.Label));
     }
 }
