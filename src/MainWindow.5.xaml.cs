@@ -420,7 +420,7 @@ public partial class MainWindow
             // Search builds its producers; conditions alone walk the folder with the filters.
             await Task.WhenAll(query.Length > 0 ? [
                 Task.Run(() => NameSearch.Stream(query, options, services.Files, services.Store, services.Settings, queue.Enqueue, n => Interlocked.Exchange(ref examined, n), cts.Token), cts.Token),
-                services.Documents.SearchStreamingAsync(query, options, queue.Enqueue, n => Interlocked.Exchange(ref examined, n), cts.Token)] : [
+                Task.Run(() => services.Documents.SearchStreamingAsync(query, options, queue.Enqueue, n => Interlocked.Exchange(ref examined, n), cts.Token), cts.Token)] : [
                 // One directory enumerator; results are drained by the UI timer in batches.
                 Task.Run(() =>
                 {
@@ -449,7 +449,7 @@ public partial class MainWindow
                                         // most three characters, such as C:\. For C:\Data the
                                         // single inline Worker drains the queue alone.
                                         if(root.Length<=3)ThreadPool.QueueUserWorkItem(_=>Worker());}
-                                    if(Files.Matches(child,folder,options))queue.Enqueue(FileService.Make(child,folder));
+                                    if(Files.Matches(child,folder,options,services.Store))queue.Enqueue(FileService.Make(child,folder));
                                     // Counts every child examined, whether or not it matched.
                                     Interlocked.Increment(ref examined);
                                 }

@@ -154,19 +154,22 @@ public partial class MainWindow
 
     /// <summary>
     /// Undoes the newest operation in the ledger that is not undone yet, stores it with its new
-    /// state and reloads the panes showing the folders it touched, even when the undo fails.
+    /// state and reloads the panes showing the folders it touched, even when the undo fails. The
+    /// status then gives each item's line, so an item left alone reads "변경됨".
     /// </summary>
     internal async Task UndoLastAsync()
     {
         var operation = services.Store.Operations().FirstOrDefault(item => !item.Undone);
         if (operation is null) { Notify("되돌릴 작업이 없습니다."); return; }
-        try { await JobAsync("되돌리기", ct => services.Files.UndoAsync(operation, ct)); }
+        List<string> results = [];
+        try { await JobAsync("되돌리기", async ct => results = await services.Files.UndoAsync(operation, ct)); }
         finally
         {
             services.Store.SaveOperation(operation);
             foreach (var folder in operation.Items.SelectMany(item => new[] { item.From, item.To }).Select(Path.GetDirectoryName).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase))
                 await RefreshMatchingAsync(folder);
         }
+        Notify(string.Join(" · ", results.Prepend("되돌리기")));
     }
 
     /// <summary>

@@ -98,10 +98,11 @@ public static class ScanResults
 }
 
 /// <summary>
-/// The search filters a walked entry can pass before its metadata is read (the tag comes later).
+/// The search filters a walked entry must pass, the tag checked against its stored metadata as
+/// FileService.Filters checks it.
 /// </summary>
 public static class Files
 {
-    public static bool Matches(string path, bool folder, SearchOptions options) =>
-        SearchFilters026.AllowsPath(path, options) && SearchFilters026.MatchesInfo(folder ? new DirectoryInfo(path) : new FileInfo(path), options, null, false);
+    public static bool Matches(string path, bool folder, SearchOptions options, Store store) =>
+        SearchFilters026.AllowsPath(path, options) && SearchFilters026.MatchesInfo(folder ? new DirectoryInfo(path) : new FileInfo(path), options, string.IsNullOrWhiteSpace(options.Tag) ? null : store.Metadata(path, ""), true);
 }

@@ -41,9 +41,11 @@ public sealed class MetadataBackup : IDisposable
         {
             if (!pending) return;
             pending = false;
-            LastBackup = ProfilePersistence.Snapshot(store.Root, "before-" + AppInfo.Version) ?? LastBackup;
-            ProfilePersistence.SaveMetadata(store);
         }
+        // Outside the lock: the snapshot and export take the store's lock, whose holders raise
+        // MetadataChanged into Queue. ProfileBackupRetention.Lock keeps two flushes apart.
+        LastBackup = ProfilePersistence.Snapshot(store.Root, "before-" + AppInfo.Version) ?? LastBackup;
+        ProfilePersistence.SaveMetadata(store);
     }
 
     public Task FlushAsync() => Task.Run(Flush);

@@ -20,12 +20,14 @@ public class FileSearchTests
             var tagged = files.Entry(Path.Combine(work, "sub", "c.pdf"));
             tagged.Meta.Tags.Add("업무/검토"); services.Store.SaveMeta(tagged.Meta);
             var options = new SearchOptions { Root = work, Extension = "pdf" };
-            Assert.True(Files.Matches(Path.Combine(work, "a.pdf"), false, options));
-            Assert.False(Files.Matches(Path.Combine(work, "b.txt"), false, options));
-            Assert.False(Files.Matches(Path.Combine(work, "sub"), true, options));
-            Assert.False(Files.Matches(Path.Combine(work, "sub", "_Archive", "old.pdf"), false, options));
+            Assert.True(Files.Matches(Path.Combine(work, "a.pdf"), false, options, services.Store));
+            Assert.False(Files.Matches(Path.Combine(work, "b.txt"), false, options, services.Store));
+            Assert.False(Files.Matches(Path.Combine(work, "sub"), true, options, services.Store));
+            Assert.False(Files.Matches(Path.Combine(work, "sub", "_Archive", "old.pdf"), false, options, services.Store));
 
             options.Tag = "업무";
+            Assert.True(Files.Matches(tagged.Path, false, options, services.Store));
+            Assert.False(Files.Matches(Path.Combine(work, "a.pdf"), false, options, services.Store));
             var found = new List<string>();
             var scanner = new PathScanner(batch =>
             {

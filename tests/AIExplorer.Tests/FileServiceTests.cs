@@ -128,6 +128,19 @@ public sealed class FileServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task AFileAndAFolderOfTheSameNameAreKeptUnderNewNames()
+    {
+        var source = Folder("종류원본");
+        var target = Folder("종류대상");
+        var file = Write(source, "자료", "파일");
+        var folder = Directory.CreateDirectory(Path.Combine(source, "묶음")).FullName;
+        Directory.CreateDirectory(Path.Combine(target, "자료")); Write(target, "묶음", "대상 파일");
+        var operation = await files.ExecuteAsync("copy", [file, folder], target, "replace|merge");
+        Assert.Equal([Path.Combine(target, "자료 (1)"), Path.Combine(target, "묶음 (1)")], operation.Items.Select(i => i.To));
+        Assert.True(Directory.Exists(Path.Combine(target, "자료")) && File.ReadAllText(Path.Combine(target, "묶음")) == "대상 파일");
+    }
+
+    [Fact]
     public async Task FolderMergeAddsOnlyNewItemsAndUndoRemovesThem()
     {
         var source = Directory.CreateDirectory(Path.Combine(Folder("병합원본"), "project")).FullName;
