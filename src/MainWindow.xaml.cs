@@ -451,7 +451,7 @@ public partial class MainWindow : Window
         if (target is null) return;
         var input = Dialogs.Prompt(this, "바로가기 이름", "이름을 입력하세요. 비워 두면 ‘새 바로가기’로 만듭니다.", "", false);
         if (input is null) return;
-        var path = await services.Files.CreateShortcut215Async(folder, input, target);
+        var path = services.Files.CreateShortcut215(folder, input, target);
         await RefreshAsync();
         active.Select(path, false);
     }

@@ -53,7 +53,9 @@ public static class ShellShortcut028
     internal static async Task<T> OnStaAsync<T>(string path, Func<T> read)
     {
         T result = default!;
-        await ShellInterop.OpenOnStaAsync(path, _ => result = read());
+        // Resumes off the caller's thread, so a caller that waits for the result on the UI
+        // thread (FileService.CreateShortcut215) does not wait on itself.
+        await ShellInterop.OpenOnStaAsync(path, _ => result = read()).ConfigureAwait(false);
         return result;
     }
 
