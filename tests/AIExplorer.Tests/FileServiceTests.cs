@@ -61,7 +61,7 @@ public sealed class FileServiceTests : IDisposable
         Assert.True(Directory.Exists(first) && Directory.Exists(second));
         foreach (var name in new[] { "a:b", "NUL.txt", "끝점.", "", "a|b" })
             Assert.Throws<ArgumentException>(() => files.Create(parent, name, false));
-        Assert.Equal(["삭제: " + second], await files.UndoAsync(store.Operations().First(o => o.Type == "create")));
+        Assert.Equal(["삭제: " + second], await files.UndoAsync(store.Operations().First(o => o.Type == "create" && o.Items[0].To == second)));
         Assert.False(Directory.Exists(second));
     }
 
