@@ -43,7 +43,7 @@ public sealed class MetadataBackup : IDisposable
             pending = false;
         }
         // Outside the lock: the snapshot and export take the store's lock, whose holders raise
-        // MetadataChanged into Queue. ProfileBackupRetention.Lock keeps two flushes apart.
+        // MetadataChanged into Queue. Each of the two takes ProfileBackupRetention.Lock itself.
         LastBackup = ProfilePersistence.Snapshot(store.Root, "before-" + AppInfo.Version) ?? LastBackup;
         ProfilePersistence.SaveMetadata(store);
     }
