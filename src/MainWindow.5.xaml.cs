@@ -403,13 +403,13 @@ public partial class MainWindow
                         Current = $"{examined:N0}개 확인 · {pane.Entries.Count:N0}개 일치",
                         Done = examined });
                 // Preview needs the toggle on, no job running and exactly one file selected.
-                // ShowSelectionAsync runs only when the previewed item differs, so ticks do not
-                // reload the same preview.
+                // ShowSelectionAsync runs only when the previewed item differs and no preview is
+                // on its way, so ticks neither reload nor restart the same preview.
                 bool show = services.Settings.PreviewVisible && job == null &&
                     pane.Selected.Count == 1 && !pane.Selected[0].IsDirectory;
                 if (!show) PreviewPane.Empty();
                 else if (PreviewPane.Current?.Path.Equals(pane.Selected[0].Path, StringComparison.OrdinalIgnoreCase)
-                         != true) _ = ShowSelectionAsync(pane);
+                         != true && selectionPreview is null) _ = ShowSelectionAsync(pane);
             }
         };
         timer.Start();
@@ -425,9 +425,9 @@ public partial class MainWindow
                 Task.Run(() =>
                 {
                     string root = String.IsNullOrWhiteSpace(options.Root) || options.Root=="*"?pane.Location:options.Root;
-                    // The countdown starts at one for the root, is raised for each queued
-                    // subfolder and is lowered when a Worker exits. Wait blocks until it reaches
-                    // zero or the search is cancelled.
+                    // The countdown starts at one for the inline Worker, is raised for each
+                    // pool Worker started and is lowered when a Worker exits. Wait blocks until
+                    // it reaches zero or the search is cancelled.
                     var paths=new ConcurrentQueue<string>(); var pending=new CountdownEvent(1);
                     var folders=new FolderReadGate028();
                     // The first Worker runs inline on this pool thread.
@@ -439,22 +439,27 @@ public partial class MainWindow
                             while(paths.TryDequeue(out string? path))
                             {
                                 cts.Token.ThrowIfCancellationRequested(); folders.Pause(cts.Token);
+                                // A folder that cannot be listed is skipped, as NameSearch does.
+                                try {
                                 foreach(var child in Directory.EnumerateFileSystemEntries(path))
                                 {
                                     // Reads attributes for each child to decide whether it is a
                                     // folder.
                                     bool folder=(File.GetAttributes(child)&FileAttributes.Directory)!=0;
-                                    if(folder && options.Recursive){pending.AddCount();paths.Enqueue(child);
+                                    if(folder && options.Recursive){paths.Enqueue(child);
                                         // Extra pool workers are started only when the root is at
                                         // most three characters, such as C:\. For C:\Data the
                                         // single inline Worker drains the queue alone.
-                                        if(root.Length<=3)ThreadPool.QueueUserWorkItem(_=>Worker());}
+                                        if(root.Length<=3){pending.AddCount();ThreadPool.QueueUserWorkItem(_=>Worker());}}
                                     if(Files.Matches(child,folder,options,services.Store))queue.Enqueue(FileService.Make(child,folder));
                                     // Counts every child examined, whether or not it matched.
                                     Interlocked.Increment(ref examined);
                                 }
+                                } catch(IOException){} catch(UnauthorizedAccessException){}
                             }
-                        } finally{cts.Token.ThrowIfCancellationRequested();pending.Signal();}
+                        }
+                        // Cancellation reaches the search through Wait; a pool Worker only exits.
+                        catch(OperationCanceledException){} finally{pending.Signal();}
                     }
                 }, cts.Token),
                 // The property filter is not run on the UI thread.
@@ -549,7 +554,7 @@ public partial class MainWindow
         if (entries.Length==0) return;
         if (entries.Length==1) { ShellInterop.Properties(entries[0].Path,this); return; }
         var root=new DockPanel{Margin=new Thickness(20)};
-        var close=Dialogs.Button("닫기",()=>{});close.HorizontalAlignment=System.Windows.HorizontalAlignment.Right;
+        var close=Dialogs.Button("닫기",()=>{});close.IsCancel=true;close.HorizontalAlignment=System.Windows.HorizontalAlignment.Right;
         DockPanel.SetDock(close,Dock.Bottom);root.Children.Add(close);
         var form=new StackPanel();root.Children.Add(new ScrollViewer{Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
         var dialog=Dialogs.Create(this,"선택한 "+entries.Length+"개 항목의 속성",root,680,620);

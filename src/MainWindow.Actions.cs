@@ -225,7 +225,9 @@ public partial class MainWindow
         CancelSelectionPreview(false);
         var entry = active.Entries.FirstOrDefault(item => item.Path.Equals(source.Path, StringComparison.OrdinalIgnoreCase)) ?? services.Files.Entry(source.Path);
         PreviewPane.Tabs.SelectedIndex = 0;
-        await PreviewPane.ShowAsync(entry, null, source.Label);
+        // PDF and HWP previews open at a page, not a label: "3페이지" opens page 3.
+        var pageEnd = source.Label.IndexOf("페이지", StringComparison.Ordinal);
+        await PreviewPane.ShowAsync(entry, pageEnd > 0 && int.TryParse(source.Label[..pageEnd], out var page) ? page : null, source.Label);
     }
 
     /// <summary>

@@ -128,7 +128,7 @@ public partial class MainWindow
             if (retainRowsUntilComplete) paths.Clear();
             foreach (var entry in pane.Selected) paths.Add(entry.Path);
             pane.SetEntries(entries, false);
-            foreach (var path in paths) pane.Select(path, true);
+            pane.SetSelectionPaths211(paths, true);
             // Only real folders are watched, and only recorded visits are added to the recent
             // list.
             if (Directory.Exists(resolved)) { Watch(resolved); if (record) services.Store.Recent(resolved, "folder"); }

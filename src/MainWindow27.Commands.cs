@@ -59,7 +59,7 @@ public partial class MainWindow {
 
     internal async Task TreeActionAsync(string path,string action) {
         // These actions need no path. Every other action returns silently when the path is blank.
-        switch(action){case"new-tab":AddTab("home");return;case"refresh":BuildTree();await RefreshAsync();return;case"theme":Views.ExplorerTheme.Choose(this,services.Settings.Theme,id=>{services.Settings.Theme=id;services.SaveSettings(services.Settings);});return;case"tag-library":Views.TagLibraryEditor.Show(this,services);return;}
+        switch(action){case"new-tab":AddTab("home");return;case"refresh":BuildTree();await RefreshAsync();return;case"theme":Views.ExplorerTheme.Choose(this,services.Settings.Theme,id=>{services.Settings.Theme=id;services.SaveSettings(services.Settings);});return;case"tag-library":Views.TagLibraryEditor.Show(this,services);BuildTree();return;}
         if(string.IsNullOrWhiteSpace(path))return;
         switch(action){
         case"open":await OpenTreePathAsync(path);break;

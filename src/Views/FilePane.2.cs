@@ -113,14 +113,15 @@ public sealed partial class FilePane
 
     /// <summary>
     /// The icon and name, dimmed while the entry is cut. Editing swaps the name for the rename
-    /// box, which shows the name one way so only FinishRename reads what was typed.
+    /// box. The grid coerces a one-way column to read-only, so the binding is two-way but updates
+    /// only on an explicit call, which nothing makes: only FinishRename reads what was typed.
     /// </summary>
     sealed class NameColumn211 : DataGridTextColumn
     {
         public NameColumn211()
         {
             Header = "이름"; SortMemberPath = nameof(FileEntry.Name); Width = DefaultNameColumnMinimum; MinWidth = DefaultNameColumnMinimum;
-            Binding = new Binding(nameof(FileEntry.Name)) { Mode = BindingMode.OneWay };
+            Binding = new Binding(nameof(FileEntry.Name)) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit };
             var text = new Style(typeof(TextBlock));
             text.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
             text.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
