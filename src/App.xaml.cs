@@ -190,6 +190,12 @@ public partial class App : Application
                 Shutdown(0);
                 return;
             }
+            if (e.Args.Any(x => x == "--todo213-test"))
+            {
+                await NativeTests.RunTodo213Async(window, Services);
+                Shutdown(0);
+                return;
+            }
             if (e.Args.Any(x => x == "--merge213-test"))
             {
                 await NativeTests.RunMerge213Async(window, Services);
@@ -253,6 +259,12 @@ public partial class App : Application
             if (e.Args.Any(x => x == "--capture-test"))
             {
                 await NativeTests.RunCaptureClipboard025UiAsync(window, Services);
+                Shutdown(0);
+                return;
+            }
+            if (e.Args.Any(x => x == "--open-test"))
+            {
+                await NativeTests.RunFileOpening025UiAsync(window, Services);
                 Shutdown(0);
                 return;
             }

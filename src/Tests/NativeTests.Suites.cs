@@ -40,6 +40,46 @@ public static partial class NativeTests
         finally { Report(s, "self"); }
     }
 
+    /// <summary>
+    /// Runs the kanban board checks against one fixture folder. The folder holds a text file and
+    /// two images, one wide (800×500) and one tall (300×600), and every board step receives the
+    /// same paths; the image flow before them makes its own files and profile.
+    /// </summary>
+    public static async Task RunTodo213Async(MainWindow window, AppServices services)
+    {
+        results.Clear(); await window.WhenReady;
+        // The preview pane is turned off before the fixtures are created and before any step runs.
+        window.SetPreview(false);
+        string root = Path.Combine(Work(services), "todo213"); Directory.CreateDirectory(root);
+        string image = Path.Combine(root, "landscape.png"), secondImage = Path.Combine(root, "portrait.png"),
+            related = Path.Combine(root, "related.txt");
+        File.WriteAllText(related, "related file");
+        CaptureService.Save(ColorImage(800, 500, Color.FromRgb(16, 139, 128)), root, "landscape", "png", false);
+        CaptureService.Save(ColorImage(300, 600, Color.FromRgb(47, 96, 165)), root, "portrait", "png", false);
+        try
+        {
+            await Check("상태·중요도 동시 변경과 재열기·백업 복원·이미지 비율 유지·맞춤·늦은 로드 차단·손상 이미지 안내",
+                () => TodoImages212Flow213Async(window, services));
+            // The service is created only after the image flow, which keeps to a profile of its
+            // own, and it is shared by the card, drop and editor steps that follow.
+            var service = new TodoService211(services.Store);
+            // Seeding returns the planned card's id, which the drop, edit and cancel steps take.
+            string id = "";
+            await Check("상태별 칸반 카드와 중요도 색상·텍스트·선택 상세",
+                async () => id = await TodoPanel213Flow213Async(window, services, service, related, image, secondImage));
+            await Check("카드 드롭 상태 변경·다른 프로필 데이터 거부",
+                () => TodoPanel213DropAsync(window.PrimaryPane.TodoView211!, services, service, id));
+            await Check("할 일 편집에서 이미지 추가·미리보기·저장·관련 파일 유지",
+                () => TodoPanel213EditAsync(window.PrimaryPane.TodoView211!, services, service, id, image, secondImage, related));
+            await Check("편집 취소와 이미지 첨부 해제는 원본 파일을 삭제하지 않음",
+                () => TodoPanel213CancelAndDetachAsync(window.PrimaryPane.TodoView211!, service, id, image, secondImage, related));
+            // A step can pass while the window still records an internal error, so `LastError` is
+            // checked once more at the end.
+            Assert(window.LastError is null, "칸반 UI 예외: " + window.LastError);
+        }
+        finally { Report(services, "todo213"); }
+    }
+
     public static async Task RunMerge213Async(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
@@ -172,6 +212,30 @@ public static partial class NativeTests
             await Check("편집 결과 저장 시 클립보드를 최신 이미지로 갱신", c.hbt);
         }
         finally { Report(s, "capture-clipboard"); }
+    }
+
+    /// <summary>
+    /// The file-opening checks of NativeTests.20, in the order of the other app's suite that
+    /// NativeTests.4 holds. They share one folder and a two-page PDF, which the conversion checks
+    /// resolve to and the prepared-viewer check shows; each check clears its own overrides and
+    /// closes its own viewer windows.
+    /// </summary>
+    public static async Task RunFileOpening025UiAsync(MainWindow w, AppServices s)
+    {
+        results.Clear(); await w.WhenReady;
+        string root = Folder(Work(s), "open025"), pdf = PdfScrollFixture027(root, "sample.pdf", 2);
+        try
+        {
+            await Check("한글 변환 대기 중 전용 창 즉시 표시·UI 응답·중복 열기 억제", () => ConversionShowsLoadingWindow(w, s, root, pdf));
+            await Check("변환 중 전용 창 닫기로 대기·변환 취소", () => ClosingCancelsConversion(w, s, root, pdf));
+            await Check("기본 앱 열기 STA 작업·UI 응답·중복 실행 억제·대기 창", () => AssociatedLaunchOnSeparateSta(w, s, root));
+            await Check("준비된 PDF 페이지·배율 재사용·사이드바 유지", () => PreparedViewerKeepsState(w, s, pdf));
+            await Check("잠긴 미지원 형식은 본문을 읽지 않고 열람 기록 없음", () => LockedUnsupportedPreview(w, s, root));
+            await Check("목록 갱신 전 한글 원본 변경 시 새 미리보기 캐시 사용", () => ChangedSourceUsesFreshCache(w, s, root));
+            await Check("같은 크기·수정시각으로 교체된 한글도 현재 identity 캐시와 보기 상태 사용", () => ReplacedSourceUsesFreshCache(w, s, root));
+            Assert(w.LastError == null, "열기 중 UI 예외: " + w.LastError);
+        }
+        finally { Report(s, "open"); }
     }
 
     public static async Task RunImageEditing025UiAsync(MainWindow w, AppServices s)

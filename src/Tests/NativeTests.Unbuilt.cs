@@ -536,49 +536,6 @@ public static partial class NativeTests
         }
         finally { Report(s, "tab-strip"); }
     }
-    /// <summary>
-    /// Runs the kanban board checks against one fixture folder. The folder holds a text file and
-    /// two images, one wide (800×500) and one tall (300×600), and every step receives the same
-    /// paths.
-    /// </summary>
-    public static async Task RunTodo213Async(MainWindow window, AppServices services)
-    {
-        results.Clear(); await window.WhenReady;
-        // The preview pane is turned off before the fixtures are created and before any step runs.
-        window.SetPreview(false);
-        string root = Path.Combine(Work(services), "todo213"); Directory.CreateDirectory(root);
-        string image = Path.Combine(root, "landscape.png"), secondImage = Path.Combine(root, "portrait.png"),
-            related = Path.Combine(root, "related.txt");
-        File.WriteAllText(related, "related file");
-        MakeImage(image, 800, 500, Color.FromRgb(16, 139, 128));
-        MakeImage(secondImage, 300, 600, Color.FromRgb(47, 96, 165));
-        try
-        {
-            await Check("이전 할 일의 완료·메모·기한·파일 연결을 새 상태로 읽기",
-                () => LegacyTodo213Async(window, services, root, image, secondImage, related));
-            await Check("상태·중요도 동시 변경과 재열기·백업 복원",
-                () => StatePriorityBackup213Async(window, services, root, image, secondImage, related));
-            // The service is created only after the legacy-read and backup-restore steps, and it
-            // is shared by the card, drop and editor steps that follow.
-            var service = new TodoService211(services.Store);
-            await Check("상태별 칸반 카드와 중요도 색상·텍스트·선택 상세",
-                () => KanbanCards213Async(window, services, service, root, image, secondImage, related));
-            await Check("카드 드롭 상태 변경·다른 프로필 데이터 거부",
-                () => CardDrop213Async(window, services, service, root, image, secondImage, related));
-            await Check("할 일 편집에서 이미지 추가·미리보기·저장·관련 파일 유지",
-                () => EditorImages213Async(window, services, service, root, image, secondImage, related));
-            await Check("편집 취소와 이미지 첨부 해제는 원본 파일을 삭제하지 않음",
-                () => EditCancel213Async(window, services, service, root, image, secondImage, related));
-            await Check("이미지 비율 유지·맞춤·확대/축소와 늦은 로드 차단",
-                () => ImageFit213Async(window, services, root, image, secondImage, related));
-            await Check("없거나 손상된 이미지 안내와 원본 잠금 해제",
-                () => BrokenImage213Async(window, services, root, image, secondImage, related));
-            // A step can pass while the window still records an internal error, so `LastError` is
-            // checked once more at the end.
-            Assert(window.LastError is null, "칸반 UI 예외: " + window.LastError);
-        }
-        finally { Report(services, "todo213"); }
-    }
     public static async Task RunToolbar025UiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
