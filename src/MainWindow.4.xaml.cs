@@ -393,6 +393,14 @@ public partial class MainWindow
                     return;
                 }
             }
+            // A PDF the preview already shows opens at its page and zoom, without resolving again.
+            if (PreviewPane.HasPreparedPdf(entry) && PreviewPane.OpenViewer(false) is PdfWindow prepared)
+            {
+                RegisterFileViewer(entry.Path, prepared);
+                await PresentViewer029(prepared, entry.Name, focus);
+                await prepared.WhenReady;
+                return;
+            }
             // The "viewer:" prefix keeps viewer opens separate from "shell:" opens of the same
             // path in the once-only gate.
             await OpenFileOnceAsync("viewer:" + entry.Path, async () =>
