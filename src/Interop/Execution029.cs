@@ -59,7 +59,8 @@ internal sealed class ForegroundRequest029 : IDisposable
     public bool CanAttempt(uint targetProcess)
     {
         // Sampling the foreground directly covers a switch whose event has not been delivered yet.
-        Observe(platform.Foreground);
+        // A momentarily empty foreground during an activation handoff is not a switch.
+        if (platform.Foreground is var foreground and not 0) Observe(foreground);
         lock (gate)
             return !disposed && beganAtOwner && outside.All(process => process != 0 && process == targetProcess);
     }
