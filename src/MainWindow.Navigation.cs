@@ -66,8 +66,6 @@ public partial class MainWindow
         // session already owned the pane's rows.
         var previousEntries = pane.Entries.ToArray();
         var previousOwned = paneSessions.TryGetValue(pane, out var previousSession) && previousSession == model;
-        // From here the pane is this session's, so Current() holds for a tab it did not yet show.
-        paneSessions[pane] = model;
         var id = retainRowsUntilComplete ? pane.NavigationId : ++pane.NavigationId;
         try
         {
@@ -165,7 +163,6 @@ public partial class MainWindow
         // holds the pane's registered token.
         bool Current() => !disposed && session == model && pane.Panel.Content is not null && pane.NavigationId == id &&
                           navigationSessions.TryGetValue(pane, out var owner) && owner == model &&
-                          paneSessions.TryGetValue(pane, out var owned) && owned == model &&
                           navigation.TryGetValue(pane, out var active) && ReferenceEquals(active, cts);
     }
 
