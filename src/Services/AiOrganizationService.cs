@@ -97,6 +97,7 @@ public sealed class AiOrganizationService
             if (options.ArchiveOld && file.IsOld && !file.AmbiguousVersion) folder = Path.Combine("_Archive", Clean(file.Version.Stem));
             var row = new OrganizationRow { File = file, Fingerprint = fingerprints[file.Path], Folder = folder, FileName = finalName, Tags = suggestion.Tags, Reason = suggestion.Reason, Selected = file.Meta.Role.Length == 0 };
             if (row.Protected) { row.Folder = ""; row.FileName = file.Name; row.Status = "보호본 유지"; }
+            else if (!suggestions.ContainsKey(file.Path)) { row.Folder = ""; row.FileName = file.Name; row.Selected = false; }
             ValidateTarget(root, row, options.FolderDepth);
             rows.Add(row);
         }

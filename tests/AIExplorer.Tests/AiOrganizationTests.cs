@@ -11,6 +11,7 @@ public class AiOrganizationTests
         var root = Directory.CreateTempSubdirectory("ai-organize-").FullName;
         var folder = Path.Combine(root, "자료");
         Directory.CreateDirectory(Path.Combine(folder, "설계서"));
+        var kept = Directory.CreateDirectory(Path.Combine(folder, "보관.2024")).FullName;
         foreach (var name in new[] { "회의록_0312.txt", "설계서_검토.txt", "보호.txt" })
             File.WriteAllText(Path.Combine(folder, name), "DO_NOT_SEND");
         var (services, api) = AiServiceTests.Start(Path.Combine(root, "profile"));
@@ -22,7 +23,7 @@ public class AiOrganizationTests
         var options = new OrganizationOptions { NameRule = "ai", IncludeBody = false, AddTags = false, ArchiveOld = false };
         var files = Directory.GetFiles(folder).Select(services.Files.Entry).ToList();
 
-        var plan = await organizer.PlanAsync(folder, files, options, default);
+        var plan = await organizer.PlanAsync(folder, [.. files, services.Files.Entry(kept)], options, default);
 
         Assert.Contains("file_organization", api.Requests.Last());
         Assert.DoesNotContain("DO_NOT_SEND", api.Requests.Last());
@@ -32,6 +33,7 @@ public class AiOrganizationTests
         Assert.True(File.Exists(Path.Combine(folder, "설계서", "설계서 검토.txt")));
         Assert.True(File.Exists(Path.Combine(folder, "회의록", "회의록.txt")));
         Assert.True(File.Exists(Path.Combine(folder, "보호.txt")));
+        Assert.True(Directory.Exists(kept));
 
         foreach (var operation in operations.AsEnumerable().Reverse()) await services.Files.UndoAsync(operation);
         Assert.All(files, file => Assert.True(File.Exists(file.Path)));
