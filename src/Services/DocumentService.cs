@@ -386,6 +386,7 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
             catch (OperationCanceledException) { throw; }
             catch (UnauthorizedAccessException) { }
             catch (IOException) { }
+            catch (Exception) { }
         }
 
         // The store's candidates are checked first; seen records them so the second pass does not
@@ -421,6 +422,7 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
             catch (OperationCanceledException) { throw; }
             catch (UnauthorizedAccessException) { }
             catch (IOException) { }
+            catch (Exception) { }
             // Counts only entries that were examined, not ones skipped above or missing from disk.
             checkedFiles?.Invoke(++checkedCount);
         }
