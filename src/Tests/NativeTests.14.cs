@@ -54,7 +54,7 @@ public static partial class NativeTests
         string sub = Directory.CreateDirectory(Path.Combine(root, "폴더명026")).FullName;
         Search026File(root, "picture.JPG", 300, to, false);
         Search026File(root, "image026.JPG!", 300, to, false);
-        string nameOnly = Search026File(root, "NAMEONLY026-본문없음.txt", 300, to);
+        string nameOnly = Search026File(root, "NAMEONLY026-본문없음.txt", 300, to, false);
         // The same term is planted in exactly one place per file: the name of nameOnly and the
         // body of bodyOnly. This lets each query target be checked in isolation.
         string bodyOnly = Search026File(root, "본문전용026.txt", 300, to, false, "BODYONLY026 ");
