@@ -101,7 +101,7 @@ public static partial class NativeTests
             // meaning the key was consumed.
             var escapeHandled = shortcut.Invoke(null, ["한글 입력기 켜짐", new KeyEventArgs(InputManager.Current.PrimaryKeyboardDevice, new HwndSource(new HwndSourceParameters()), (int)Key.Escape, Key.Escape)]) as bool?;
             if (escapeHandled != true) throw new InvalidOperationException("한글 입력기의 한자 변환 ESC가 편집창을 닫음");
-            if (tool.IsVisible || Clipboard.ContainsImage() == false) throw new InvalidOperationException("클립보드 캡처는 ESC로 닫히거나 취소되지 않아야 함");
+            if (!tool.IsVisible || Clipboard.ContainsImage() == false) throw new InvalidOperationException("클립보드 캡처는 ESC로 닫히거나 취소되지 않아야 함");
         });
 
         await Check("미리보기 없는 캡처도 즉시 클립보드 복사 후 저장", async () =>
