@@ -306,7 +306,7 @@ public static partial class NativeTests
                 // GetAsync is run again after the store.
                 var preparedArtist="014-인물007";var fileKey="01-file:"+Guid.NewGuid().ToString("N");string? prepared=await s.PreparedArtistFileCache.GetAsync(s.Store.Joined(),preparedArtist,[fileKey],CancellationToken.None);Assert(prepared==null,"준비 전 캐시 미존재");
                 await s.PreparedArtistFileCache.StoreAsync(s.Store.Joined(),preparedArtist,[fileKey],"014-대상파일□",CancellationToken.None);
-                prepared=await s.PreparedArtistFileCache.GetAsync(s.Store.Joined(),preparedArtist,[fileKey],CancellationToken.None);Assert(preparedArtist==prepared,"취소 뒤에도 앨범·참여 아티스트 준비 캐시 재사용");
+                prepared=await s.PreparedArtistFileCache.GetAsync(s.Store.Joined(),preparedArtist,[fileKey],CancellationToken.None);Assert(prepared=="014-대상파일□","취소 뒤에도 앨범·참여 아티스트 준비 캐시 재사용");
                 Assert(UserRuntimeSettings.Load(s.MachineId,root.ToLowerInvariant()).WorkerCount==2,"폴더별 worker round-trip");
             });
             await Check("진행 중 취소 뒤 재호출·기존 준비 캐시 재사용",async()=>{
@@ -349,7 +349,7 @@ public static partial class NativeTests
                 // below holds an empty list.
                 s.Store.Set("indexFolders026",new List<IndexFolderDefinition>());w.IndexFolderSettingsChanged();await Task.Delay(220);
                 using var backup=new MemoryStream();BackupService.ExportSync(s.Store,true,false,null,backup);
-                string restore=Path.Combine(root,"복원보존026");using(var store=new AIExplorer.Services.Store(restore))BackupService.ImportSync(store,backup.GetBuffer());
+                string restore=Path.Combine(root,"복원보존026");using(var store=new AIExplorer.Services.Store(restore))BackupService.ImportSync(store,backup.ToArray());
                 // The default passed to Get holds one item, so a count of zero proves the restored
                 // store really contains the exported empty list.
                 using var restored=new AIExplorer.Services.Store(restore);Assert(restored.Get("indexFolders026",new List<IndexFolderDefinition>{request}).Count==0,"백업/이전의 폴더 설정 round-trip");
@@ -400,7 +400,7 @@ public static partial class NativeTests
                 await Task.Delay(400);await Settle();
                 // One step back from the last page lands on pages[^2] with Forward available, so
                 // the duplicate deliveries were merged.
-                Assert(!w.PrimaryPane.CanGoBack&&w.PrimaryPane.CanGoForward&&w.PrimaryPane.CurrentPath==pages[^2],"hook/WPF/Win32 이중 처리 한 단계");
+                Assert(w.PrimaryPane.CanGoBack&&w.PrimaryPane.CanGoForward&&w.PrimaryPane.CurrentPath==pages[^2],"hook/WPF/Win32 이중 처리 한 단계");
                 w.HandlePointerIntentFromHook(HistoryDevice.LeftMouse,HistoryCommand.Forward);
                 w.HandlePrimaryForward_Click(w,new RoutedEventArgs());await Task.Delay(400);await Settle();
                 Assert(w.PrimaryPane.CurrentPath==pages[^1],"앞으로 hook/WPF/Win32 이중 처리 한 단계");
