@@ -392,7 +392,7 @@ public static partial class NativeTests
                 await w.HoldSelectionIdentityAsync();
                 Task oldRefresh = w.RefreshAsync();
                 Task held = w.HoldSelectionIdentityAsync();
-                Assert(await w.SecondaryPane.Select(aLatest, notify: false), "최신 선택 변경 준비");
+                Assert(await w.PrimaryPane.Select(aLatest, notify: false), "최신 선택 변경 준비");
                 // Release order matters here. The first release lets the old refresh complete, and
                 // the newer selection must survive it; the second release lets the later hold
                 // finish, after which the preview must still show the newer file.
@@ -479,12 +479,13 @@ public static partial class NativeTests
         {
             await Check("복사 내용·빈 폴더·분류 보존 및 수정된 결과 되돌리기 보호", async () =>
             {
-                // Builds the source tree: two subfolders, and a top-level and a nested report,
+                // Builds the source tree: three subfolders, one left empty, and a top-level and a nested report,
                 // each with a Zone.Identifier alternate data stream (the Windows mark of the web).
                 // The target already holds a file with the same name as the nested content file.
                 var source = Path.Combine(root, "복사원본");
                 var target = Path.Combine(root, "복사대상");
                 Directory.CreateDirectory(Path.Combine(source, "하위폴더"));
+                Directory.CreateDirectory(Path.Combine(source, "빈폴더"));
                 Directory.CreateDirectory(Path.Combine(source, "세부"));
                 Directory.CreateDirectory(target);
                 File.WriteAllText(Path.Combine(source, "보고서.txt"), "완료 문서");
@@ -732,10 +733,10 @@ public static partial class NativeTests
                 // state is still the same list instance, holding only the variant 0 entry, while
                 // that listing is pending.
                 var snapshot = s.Files.EntriesAsync(target, cancellationToken: CancellationToken.None);
-                var pane = stateField.GetValue(w) as List<FileEntry>;
+                var pane = stateField.GetValue(w.PrimaryPane) as List<FileEntry>;
                 Assert(object.ReferenceEquals(pane, w.PrimaryPane.Entries) && pane!.Count == 1 && pane[0].Path == @"D:\동적0", "외부 스냅샷 대기 중 화면 상태 안전");
                 var ready = await snapshot;
-                Assert(object.ReferenceEquals(stateField.GetValue(w), w.PrimaryPane.Entries), "결과 반영 전 안전");
+                Assert(object.ReferenceEquals(stateField.GetValue(w.PrimaryPane), w.PrimaryPane.Entries), "결과 반영 전 안전");
                 // Publishing while the state is write-locked must return false and not add the
                 // preview entry, and a read with a 10 ms timeout must throw TimeoutException
                 // instead of waiting.
