@@ -60,11 +60,15 @@ public static class ClipboardState211
         Refresh();
         if (!cut || paths.Length == 0) return;
         var before = Ticket;
-        var (current, stillCut) = FileClipboard.Read();
-        // Clears only when no clipboard write happened during the read and it still holds the same
-        // cut paths.
-        if (before == Ticket && stillCut && Normal(current).SequenceEqual(paths, StringComparer.OrdinalIgnoreCase))
-            Clipboard.Clear();
+        try
+        {
+            var (current, stillCut) = FileClipboard.Read();
+            // Clears only when no clipboard write happened during the read and it still holds the same
+            // cut paths.
+            if (before == Ticket && stillCut && Normal(current).SequenceEqual(paths, StringComparer.OrdinalIgnoreCase))
+                Clipboard.Clear();
+        }
+        catch (COMException) { }
         Refresh();
     }
 
