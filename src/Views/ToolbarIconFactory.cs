@@ -96,7 +96,7 @@ public static class ToolbarIconFactory
             void Arrow(double x, double y, double right)
             {
                 L(x, y, right, y, true);
-                G($"M {right - 2.7},{y - 2.7} L {right},{y} L {right - 2.7},{y + 2.7}", colored: true);
+                G(FormattableString.Invariant($"M {right - 2.7},{y - 2.7} L {right},{y} L {right - 2.7},{y + 2.7}"), colored: true);
             }
 
             // The cases compare against the normalized kind. Any kind not listed falls to the
