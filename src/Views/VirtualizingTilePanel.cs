@@ -111,6 +111,8 @@ public sealed class VirtualizingTilePanel:VirtualizingPanel,IScrollInfo
   base.OnItemsChanged(sender,args);
   // On a reset, all visual children are dropped so the next measure regenerates them.
   if(args.Action==System.Collections.Specialized.NotifyCollectionChangedAction.Reset&&InternalChildren.Count>0)RemoveInternalChildRange(0,InternalChildren.Count);
+  else if((args.Action==System.Collections.Specialized.NotifyCollectionChangedAction.Remove||args.Action==System.Collections.Specialized.NotifyCollectionChangedAction.Replace)&&args.ItemUICount>0)RemoveInternalChildRange(args.Position.Index,args.ItemUICount);
+  else if(args.Action==System.Collections.Specialized.NotifyCollectionChangedAction.Move&&args.ItemUICount>0)RemoveInternalChildRange(args.OldPosition.Index,args.ItemUICount);
   InvalidateMeasure();
  }
 /// <summary>
