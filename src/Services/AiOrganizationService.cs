@@ -68,7 +68,7 @@ public sealed class AiOrganizationService
                 string body = "";
                 if (!file.IsDirectory && options.IncludeBody && !file.IsOnlineOnly && DocumentService.Supported.Contains(file.Extension))
                     try { var d = await services.Documents.GetAsync(file.Path, token, false, false); body = string.Join("\n", d.Segments.Select(s => s.Text)); if (body.Length > 1800) body = body[..1800]; }
-                    catch (OperationCanceledException) { throw; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                    catch (OperationCanceledException) { throw; } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (Exception) { }
                 input.Add(new() { Id = "F" + (offset + input.Count), Name = file.Name, Modified = file.ModifiedUtc.ToString("O"), Extension = file.Extension, Body = body });
             }
             var results = await ai.OrganizeAsync(input, options, Directory.EnumerateDirectories(root).Select(Path.GetFileName).Where(n => n != "_Archive").Take(60).ToArray()!, token);
