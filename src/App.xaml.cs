@@ -129,7 +129,7 @@ public partial class App : Application
             // ok=false with the message and exits with 2.
             if (e.Args.Length == 2 && e.Args[0] == "--verify-ai-connection")
             {
-                AiConnection211 connection = await Services.Ai.RefreshConnection211Async();
+                AiConnection connection = await Services.Ai.RefreshConnectionAsync();
                 File.WriteAllText(e.Args[1], JsonSerializer.Serialize(new
                 {
                     ok = true,
@@ -210,25 +210,25 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--columns211-test"))
             {
-                await NativeTests.RunColumns211Async(window, Services);
+                await NativeTests.RunColumnsAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--file-tooltip211-test"))
             {
-                await NativeTests.RunFileTooltip211Async(window, Services);
+                await NativeTests.RunFileTooltipAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--search-exit211-test"))
             {
-                await NativeTests.RunSearchExit211Async(window, Services);
+                await NativeTests.RunSearchExitAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--maximize211-test"))
             {
-                await NativeTests.RunMaximize211Async(window, Services);
+                await NativeTests.RunMaximizeAsync(window, Services);
                 Shutdown(0);
                 return;
             }

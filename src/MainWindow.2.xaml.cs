@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     readonly List<RunningJob> runningJobs = new();
     readonly object progressGate028 = new();
     readonly Dictionary<string, JobProgress> pendingProgress028 = new();
-    readonly Dictionary<FilePane, SearchOrigin211> searchOrigins211 = new();
+    readonly Dictionary<FilePane, SearchOrigin> searchOrigins = new();
     public Task WhenReady => initialized.Task;
     public FilePane PrimaryPane => LeftPane;
     public FilePane SecondaryPane => RightPane;
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// WindowProc restarts this 220 ms timer on every clipboard-change message.
     /// </summary>
-    readonly DispatcherTimer clipboardRetry211 = new() { Interval = TimeSpan.FromMilliseconds(220) };
+    readonly DispatcherTimer clipboardRetry = new() { Interval = TimeSpan.FromMilliseconds(220) };
 
     /// <summary>
     /// The theme is applied before InitializeComponent, so it is in place when the XAML elements
@@ -82,10 +82,10 @@ public partial class MainWindow : Window
         InitializeComponent();
         InitializeTodoReminders214();
         InitializeCaptureCommands214();
-        InitializeMaximize211();
-        WireClipboard211();
-        LeftPane.ConfigureTodo211(services);
-        RightPane.ConfigureTodo211(services);
+        InitializeMaximize();
+        WireClipboard();
+        LeftPane.ConfigureTodo(services);
+        RightPane.ConfigureTodo(services);
         InitializeTreeContextMenu();
         VersionFooter.Text = AppInfo.Footer;
         PreviewPane.Initialize(services);
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         if (!IsVisible) return;
         try
         {
-            var todo = new TodoService211(services.Store);
+            var todo = new TodoService(services.Store);
             var reminders = todo.TakeReminders(DateTime.Now);
             if (reminders.Count == 0) return;
             var body = new DockPanel { Margin = new Thickness(18) };
@@ -213,9 +213,9 @@ public partial class MainWindow : Window
     {
         // The maximize handler gets the first chance; when it handles a message, nothing else is
         // checked.
-        if (HandleMaximize211(hwnd, message, wParam, lParam, ref handled)) return IntPtr.Zero;
+        if (HandleMaximize(hwnd, message, wParam, lParam, ref handled)) return IntPtr.Zero;
         // A clipboard change refreshes the shared clipboard state and restarts the retry timer.
-        if (message == 0x031D) { ClipboardState211.Refresh(); clipboardRetry211.Start(); }
+        if (message == 0x031D) { ClipboardState.Refresh(); clipboardRetry.Start(); }
         if (message == 0x0319)
         {
             // The command sits in the high word of lParam; for example, command 1 calls
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
     void UpdateStatus()
     {
         if (disposed) return;
-        UpdateSearchClear211();
+        UpdateSearchClear();
         UpdateShellToolbar028();
         UpdateArchiveToolbar();
         UpdateAcrossToolbar();
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
     public void ShowApiSetup()
     {
         // The dialog is owned by the AI work window when it exists, so it opens over that window.
-        AiConnectionDialog211.Show(aiWorkWindow ?? this, services);
+        AiConnectionDialog.Show(aiWorkWindow ?? this, services);
         UpdateAiStatus();
     }
     /// <summary>

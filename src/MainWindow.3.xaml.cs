@@ -39,9 +39,9 @@ public partial class MainWindow : Window
   if(e.Key==Key.A && Keyboard.Modifiers==(ModifierKeys.Control|ModifierKeys.Shift)){e.Handled=true; await Safe(OpenAiTabAsync);return;}
   if(e.Key==Key.Escape)
   {
-   if(active.CancelRegionSelection211()){e.Handled=true;return;}
+   if(active.CancelRegionSelection()){e.Handled=true;return;}
    if(e.OriginalSource is TextBoxBase||active.IsRenameEditing)return;
-   if(job!=null)job.Cancel();else if(searchCancel!=null)searchCancel.Cancel();else AIExplorer.Views.ClipboardState211.CancelCut();
+   if(job!=null)job.Cancel();else if(searchCancel!=null)searchCancel.Cancel();else AIExplorer.Views.ClipboardState.CancelCut();
    return;
   }
   // HasFlag tests only for the flag, so Ctrl+Shift still counts as control here, and the Ctrl+T
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
  /// scope, kind, question and model covers other windows. original keeps folders for organising,
  /// while selected keeps files only.
  /// </summary>
- public async Task AnalyzeSelection211Async(string kind,AiOptions options)
+ public async Task AnalyzeSelectionAsync(string kind,AiOptions options)
  {
   if(aiWork211){Notify("AI 분석이 진행 중입니다.");return;}
   FilePane pane=active;
@@ -89,18 +89,18 @@ public partial class MainWindow : Window
   string question=options.Prompt.Trim();
   // Organising is dispatched before the empty-selection check because it can fall back to the
   // current folder.
-  if(kind=="organize"){await OpenAiOrganization211Async(this,pane,original,question);return;}
+  if(kind=="organize"){await OpenAiOrganizationAsync(this,pane,original,question);return;}
   if(original.Length==0){Notify("AI로 작업할 파일을 선택해 주세요.");return;}
   // A count outside 1..FolderAiLimit throws instead of notifying, as does a selection made only of
   // folders.
   if(selected.Length==0||selected.Length>FolderAiLimit)throw new InvalidOperationException("한 번에 1~12개 파일을 선택해 주세요.");
   // When not connected, the connection dialog must return true, or the request is dropped.
-  if(!services.Ai.IsConnected&&!AIExplorer.Views.AiConnectionDialog211.Show(this,services))return;
+  if(!services.Ai.IsConnected&&!AIExplorer.Views.AiConnectionDialog.Show(this,services))return;
   if((kind=="qa"||kind=="custom")&&question.Length==0){Notify("AI의 직접 요청 칸에 질문이나 작업 내용을 입력해 주세요.");return;}
-  string scope=Store.AiScope211(selected.Select(e=>e.Path));
+  string scope=Store.AiScope(selected.Select(e=>e.Path));
   // An identical request already holding the lease makes TryEnter return null. The using disposes
   // the lease on every exit, including the early returns below.
-  using var lease=AIExplorer.Services.AiRequestLease211.TryEnter(services.DataRoot+"|"+scope+"|"+kind+"|"+question+"|"+services.Settings.Model);
+  using var lease=AIExplorer.Services.AiRequestLease.TryEnter(services.DataRoot+"|"+scope+"|"+kind+"|"+question+"|"+services.Settings.Model);
   if(lease==null){Notify("다른 창에서 같은 AI 요청을 처리하고 있습니다.");return;}
   // The flag is set only after all early returns, so the finally block is the only place that
   // resets it.
@@ -114,17 +114,17 @@ public partial class MainWindow : Window
    // The awaited preview may let the user navigate away, which the following check detects; a
    // return inside try still runs finally.
    if(selected.Length==1)await PreviewPane.ShowAsync(selected[0]);
-   else await PreviewPane.ShowAggregate211(selected);
+   else await PreviewPane.ShowAggregate(selected);
    if(!IsCurrent(pane)||pane.NavigationId!=navigation)return;
-   PreviewPane.SetAiSelection211(selected);
+   PreviewPane.SetAiSelection(selected);
    PreviewPane.SetAiBusy("선택한 "+selected.Length+"개 파일을 분석하고 있습니다…");
    AiResult? result=null;
    // The 120 ms delay uses the job token, so cancelling during it leaves result null.
-   await JobAsync("AI 분석",async ct=>{await Task.Delay(120,ct);result=await AnalyzeDocuments211Async(kind,selected,question,options,ct);});
+   await JobAsync("AI 분석",async ct=>{await Task.Delay(120,ct);result=await AnalyzeDocumentsAsync(kind,selected,question,options,ct);});
    // A result that arrives after the pane has moved is not shown, and the user is told it was
    // saved instead.
    if(result!=null&&IsCurrent(pane)&&pane.NavigationId==navigation)
-   {PreviewPane.SetAiSelection211(selected);PreviewPane.Tabs.SelectedIndex=1;PreviewPane.ShowSummary(result);}
+   {PreviewPane.SetAiSelection(selected);PreviewPane.Tabs.SelectedIndex=1;PreviewPane.ShowSummary(result);}
    else if(result!=null)Notify("AI 분석을 저장했습니다. 같은 파일을 선택한 뒤 저장된 분석에서 확인할 수 있습니다.");
   }
   finally
@@ -132,14 +132,14 @@ public partial class MainWindow : Window
    aiWork211=false;
    // The busy state is cleared here only for the same pane and navigation, and only when the
    // success path has not already cleared it.
-   if(IsCurrent(pane)&&pane.NavigationId==navigation&&PreviewPane.IsAiBusy211){PreviewPane.EndAiBusy();PreviewPane.ShowCached();}
+   if(IsCurrent(pane)&&pane.NavigationId==navigation&&PreviewPane.IsAiBusy){PreviewPane.EndAiBusy();PreviewPane.ShowCached();}
   }
  }
  /// <summary>
  /// Returns false only when no scope could be found and the folder picker was dismissed; otherwise
  /// it returns true after the modal dialog closes.
  /// </summary>
- internal async Task<bool> OpenAiOrganization211Async(Window owner,FilePane pane,IReadOnlyList<FileEntry> selection,string prompt)
+ internal async Task<bool> OpenAiOrganizationAsync(Window owner,FilePane pane,IReadOnlyList<FileEntry> selection,string prompt)
  {
   IReadOnlyList<AiOrganizationScope> scopes=AiOrganizationScope.FromSelection(selection);
   if(scopes.Count==0)
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
  /// Documents load one at a time on the thread pool, with cancellation checked between files.
  /// beforeModel runs once, after every document is loaded and before the model call.
  /// </summary>
- async Task<AiResult> AnalyzeDocuments211Async(string kind,IReadOnlyList<FileEntry> selected,string question,AiOptions options,CancellationToken token,Action? beforeModel=null)
+ async Task<AiResult> AnalyzeDocumentsAsync(string kind,IReadOnlyList<FileEntry> selected,string question,AiOptions options,CancellationToken token,Action? beforeModel=null)
  {
   var documents=new List<DocumentData>(selected.Count);
   foreach(var entry in selected)
@@ -362,17 +362,17 @@ public partial class MainWindow : Window
  /// Updates are ignored once indexing has ended or the window is disposed.
  /// </summary>
  void UpdateIndexProgress(JobProgress progress){if(indexCancel==null||disposed)return;indexWindow?.Update(progress);IndexStatusText.Text="인덱싱 "+progress.Done.ToString("N0")+"개 · 완료 "+progress.Ready.ToString("N0")+"개"+(pendingFolderIndexes026.Count>0?" · 대기 "+pendingFolderIndexes026.Count.ToString("N0")+"개":"");IndexStatusText.ToolTip=progress.Current;}
- void WireClipboard211()
+ void WireClipboard()
  {
   // Wiring is done once; a repeat call returns immediately.
-  if(clipboardWired211)return;clipboardWired211=true;
-  AIExplorer.Views.ClipboardState211.Changed+=ClipboardChanged211;
+  if(clipboardWired)return;clipboardWired=true;
+  AIExplorer.Views.ClipboardState.Changed+=ClipboardChanged;
   // The retry timer is one-shot: it stops itself before refreshing the clipboard state.
-  clipboardRetry211.Tick+=(_,_)=>{clipboardRetry211.Stop();AIExplorer.Views.ClipboardState211.Refresh();};
-  AIExplorer.Views.ClipboardState211.Refresh();
-  ClipboardChanged211();
+  clipboardRetry.Tick+=(_,_)=>{clipboardRetry.Stop();AIExplorer.Views.ClipboardState.Refresh();};
+  AIExplorer.Views.ClipboardState.Refresh();
+  ClipboardChanged();
   // On close the handler is removed from the static Changed event, and the clipboard format
   // listener is released if a window source exists.
-  Closed+=(_,_)=>{clipboardRetry211.Stop();AIExplorer.Views.ClipboardState211.Changed-=ClipboardChanged211;if(source!=null)RemoveClipboardFormatListener(source.Handle);};
+  Closed+=(_,_)=>{clipboardRetry.Stop();AIExplorer.Views.ClipboardState.Changed-=ClipboardChanged;if(source!=null)RemoveClipboardFormatListener(source.Handle);};
  }
 }

@@ -40,21 +40,21 @@ public partial class MainWindow
     /// check and every control update then run on the UI thread. The status line is hidden whenever
     /// the clipboard state holds no paths.
     /// </summary>
-    private void ClipboardChanged211()
+    private void ClipboardChanged()
     {
         if (!Dispatcher.CheckAccess())
         {
-            Dispatcher.BeginInvoke(ClipboardChanged211);
+            Dispatcher.BeginInvoke(ClipboardChanged);
             return;
         }
 
         if (disposed)
             return;
 
-        LeftPane.RefreshClipboard211();
-        RightPane.RefreshClipboard211();
-        ClipboardStatus211.Text = ClipboardState211.Status;
-        ClipboardStatus211.Visibility = ClipboardState211.Paths.Count == 0
+        LeftPane.RefreshClipboard();
+        RightPane.RefreshClipboard();
+        ClipboardStatus211.Text = ClipboardState.Status;
+        ClipboardStatus211.Visibility = ClipboardState.Paths.Count == 0
             ? Visibility.Collapsed
             : Visibility.Visible;
     }
@@ -127,7 +127,7 @@ public partial class MainWindow
         if (SearchHint != null)
             SearchHint.Visibility = SearchBox.Text.Length == 0
                 ? Visibility.Visible : Visibility.Collapsed;
-        UpdateSearchClear211();
+        UpdateSearchClear();
     }
     /// <summary>
     /// Rebuilds only when the location changed or the bar is empty. A rooted path becomes a root

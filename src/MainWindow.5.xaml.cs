@@ -5,7 +5,7 @@
  * earlier search, records where the pane was, then runs a directory enumerator and a metadata
  * scanner in parallel on background threads. Both feed one concurrent queue, which a dispatcher
  * timer drains onto the pane in batches. Shared fields (searchCancel, searchGeneration,
- * searchingPane, searchOrigins211, session) tie search, clearing and revealing together, and
+ * searchingPane, searchOrigins, session) tie search, clearing and revealing together, and
  * searchGeneration tells a superseded search not to repaint shared controls.
  */
 using System;
@@ -122,10 +122,10 @@ public partial class MainWindow
         }
     }
     /// <summary>
-    /// True while ClearSearch211Async runs; it guards against re-entry and disables the clear
+    /// True while ClearSearchAsync runs; it guards against re-entry and disables the clear
     /// buttons.
     /// </summary>
-    internal bool IsClearingSearch211 => searchClearing211;
+    internal bool IsClearingSearch => searchClearing;
     /// <summary>Test barrier between captured progress and awaited scan cancellation.</summary>
     internal Func<CancellationToken, Task>? BeforeSearchScan211 { get; set; }
 
@@ -134,43 +134,43 @@ public partial class MainWindow
     /// belongs to another session. So a second search started from results keeps the folder from
     /// before the first search.
     /// </summary>
-    private void RememberSearch211(FilePane pane)
+    private void RememberSearch(FilePane pane)
     {
         if (pane.Mode != "search" ||
-            !searchOrigins211.TryGetValue(pane, out var origin) || origin.Owner != session)
-            searchOrigins211[pane] = new SearchOrigin211(session, pane.Location,
+            !searchOrigins.TryGetValue(pane, out var origin) || origin.Owner != session)
+            searchOrigins[pane] = new SearchOrigin(session, pane.Location,
                 pane.Selected.Select(e => e.Path).ToArray());
     }
     /// <summary>
     /// A search pane with no recorded session counts as belonging to the current one.
     /// </summary>
-    private bool CurrentSearchPane211(FilePane pane) =>
+    private bool CurrentSearchPane(FilePane pane) =>
         pane is not null && pane.Mode == "search" &&
         (!paneSessions.TryGetValue(pane, out var owner) || owner == session);
 
     /// <summary>
     /// Returns early while the controls are null.
     /// </summary>
-    private void UpdateSearchClear211()
+    private void UpdateSearchClear()
     {
         if (SearchClearButton211 is null || SearchClearColumn211 is null) return;
         // Shows the button when there is text, when filters are set, or when either pane holds a
         // search of this session. The column width of 28 or 0 also frees the space when the button
         // is hidden.
         bool visible = SearchBox.Text.Length > 0 || SearchFilters026.HasFilters(searchOptions) ||
-            CurrentSearchPane211(LeftPane) || CurrentSearchPane211(RightPane);
+            CurrentSearchPane(LeftPane) || CurrentSearchPane(RightPane);
         SearchClearButton211.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         SearchClearColumn211.Width = new GridLength(visible ? 28 : 0);
-        SearchClearButton211.IsEnabled = !searchClearing211;
-        if (SearchExitButton211 is not null) SearchExitButton211.IsEnabled = !searchClearing211;
+        SearchClearButton211.IsEnabled = !searchClearing;
+        if (SearchExitButton211 is not null) SearchExitButton211.IsEnabled = !searchClearing;
     }
     /// <summary>Restores every current search pane and resets the global filters.</summary>
-    public async Task ClearSearch211Async()
+    public async Task ClearSearchAsync()
     {
         // A second call during clearing returns at once, so two restores never interleave their
         // navigations.
-        if (searchClearing211) return;
-        searchClearing211 = true;
+        if (searchClearing) return;
+        searchClearing = true;
         // Captures the session and the active pane. After each awaited navigation a session switch
         // ends the method, and the finally block still resets the flag.
         var model = session; var previousActive = active;
@@ -187,17 +187,17 @@ public partial class MainWindow
             {
                 // Without a record for this session, the pane stays at its current location with
                 // an empty selection.
-                var origin = searchOrigins211.TryGetValue(pane, out var recorded) && recorded.Owner == model
-                    ? recorded : new SearchOrigin211(model, pane.Location, Array.Empty<string>());
+                var origin = searchOrigins.TryGetValue(pane, out var recorded) && recorded.Owner == model
+                    ? recorded : new SearchOrigin(model, pane.Location, Array.Empty<string>());
                 var target = origin.Location;
                 // A rooted folder that has been deleted falls back to home. Non-rooted locations
                 // pass through unchanged.
                 if (Path.IsPathRooted(target) && !Directory.Exists(target)) target = "home";
                 await NavigateAsync(target, pane, false, false);
                 if (disposed || session != model) return;
-                pane.SetSelectionPaths211(origin.Selection);
+                pane.SetSelectionPaths(origin.Selection);
                 // Drops the record so the next search from this pane records a fresh origin.
-                searchOrigins211.Remove(pane);
+                searchOrigins.Remove(pane);
             }
             if (session != model) return;
             // Restores the active pane from before the clear, because navigating panes may have
@@ -205,14 +205,14 @@ public partial class MainWindow
             active = previousActive; LocationBanner.Visibility = Visibility.Collapsed;
             UpdateAddress(); UpdateStatus(); await ShowSelectionAsync(active);
         }
-        finally { searchClearing211 = false; UpdateSearchClear211(); }
+        finally { searchClearing = false; UpdateSearchClear(); }
     }
     /// <summary>
     /// Runs through Safe because an async void handler would otherwise let exceptions escape to the
     /// dispatcher.
     /// </summary>
     private async void OnClearSearch211(object sender, RoutedEventArgs e)
-        => await Safe(ClearSearch211Async);
+        => await Safe(ClearSearchAsync);
     public SearchOptions CurrentSearchFilters => searchOptions;
     public void SetSearchFiltersForTests(SearchOptions options)
     {
@@ -226,7 +226,7 @@ public partial class MainWindow
     /// </summary>
     private void UpdateSearchFilterState()
     {
-        UpdateSearchClear211();
+        UpdateSearchClear();
         bool active = SearchFilters026.HasFilters(searchOptions);
         SearchFilterBar.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
         SearchFilterSummary.Text = SearchFilters026.Describe(searchOptions);
@@ -235,7 +235,7 @@ public partial class MainWindow
     }
     /// <summary>
     /// With an empty search box, SearchAsync finds no query and no filters and falls through to
-    /// ClearSearch211Async.
+    /// ClearSearchAsync.
     /// </summary>
     public async Task ResetSearchFiltersAsync()
     {
@@ -259,8 +259,8 @@ public partial class MainWindow
         // restores the original folder.
         if (source == RightPane && source.Mode == "search")
         {
-            if (searchOrigins211.TryGetValue(source, out var origin211))
-                searchOrigins211[LeftPane] = origin211;
+            if (searchOrigins.TryGetValue(source, out var origin211))
+                searchOrigins[LeftPane] = origin211;
             // Snapshots entries, location and selection before cancelling the search.
             var results = source.Entries.ToArray();
             string location = source.Location;
@@ -275,8 +275,8 @@ public partial class MainWindow
             LeftPane.Options.LargeIcons = source.Options.LargeIcons; LeftPane.SetEntries([], false);
             LeftPane.AppendSearchResults(results);
             foreach (string path in selected) LeftPane.Select(path, true);
-            // Marks the left pane as belonging to this session, so CurrentSearchPane211 and
-            // ClearSearch211Async treat it as current.
+            // Marks the left pane as belonging to this session, so CurrentSearchPane and
+            // ClearSearchAsync treat it as current.
             paneSessions[LeftPane] = model;
             model.Path = location;
             // Drops forward history, then appends the location unless it is already last. History
@@ -350,13 +350,13 @@ public partial class MainWindow
         // instead.
         if (query.Length == 0 && !SearchFilters026.HasFilters(searchOptions))
         {
-            await ClearSearch211Async();
+            await ClearSearchAsync();
             return;
         }
         var pane = active;
-        // Must run before Mode is set to search below, because RememberSearch211 uses the current
+        // Must run before Mode is set to search below, because RememberSearch uses the current
         // Mode to decide whether to record an origin.
-        RememberSearch211(pane);
+        RememberSearch(pane);
         if (navigation.TryGetValue(pane, out var previous)) previous.Cancel();
         pane.NavigationId++; // Invalidate stale results without running a second folder scan.
         // Deep-copies the filters with a JSON round trip, so changes to searchOptions do not reach
@@ -379,7 +379,7 @@ public partial class MainWindow
         // Shared counter: both background tasks update it and the timer reads it for display.
         int examined = 0;
         var queue = new ConcurrentQueue<FileEntry>();
-        pane.Mode = "search"; pane.SetEntries([], false); UpdateSearchClear211(); PreviewPane.Empty();
+        pane.Mode = "search"; pane.SetEntries([], false); UpdateSearchClear(); PreviewPane.Empty();
         LocationBanner.Visibility = Visibility.Visible;
         LocationLabel.Text = (query.Length > 0 ? "“" + query + "”" : "조건으로") + " 검색 중…";
         JobBar.Visibility = Visibility.Visible; JobBar.IsIndeterminate = true;
@@ -543,12 +543,12 @@ public partial class MainWindow
             cts.Dispose();
         }
     }
-    public void SetPreviewForTest211(bool show) => SetPreview(show);
+    public void SetPreviewForTest(bool show) => SetPreview(show);
     /// <summary>
     /// A single item opens the shell properties dialog. Several items get a modal dialog whose rows
     /// are filled after it loads and stop when it closes.
     /// </summary>
-    private void ShowSelectionProperties211()
+    private void ShowSelectionProperties()
     {
         var entries = active.Selected.ToArray();
         if (entries.Length==0) return;
@@ -648,7 +648,7 @@ public partial class MainWindow
         menu.PlacementTarget=OpenWithButton;menu.IsOpen=true;
         await pane.PopulateApps028(menu,entry.Path,()=>menu.IsOpen);
     });
-    private void OnPropertiesToolbar028(object sender,RoutedEventArgs e)=>ShowSelectionProperties211();
+    private void OnPropertiesToolbar028(object sender,RoutedEventArgs e)=>ShowSelectionProperties();
     /// <summary>
     /// Share and properties need any selection; open-with needs exactly one file.
     /// </summary>

@@ -224,8 +224,8 @@ public partial class MainWindow : Window
             {
                 // The sums run on the thread pool with the token, so closing the window can stop
                 // them.
-                SelectionProperties211 properties = await Task.Run(() =>
-                    SelectionProperties211.Calculate(entries, cts.Token), cts.Token);
+                SelectionProperties properties = await Task.Run(() =>
+                    SelectionProperties.Calculate(entries, cts.Token), cts.Token);
                 // Cancellation can arrive after the await, so results are dropped instead of
                 // replacing the placeholder.
                 if (cts.IsCancellationRequested) return;

@@ -159,7 +159,7 @@ public partial class MainWindow
         // A ticket is taken only for clipboard pastes, so explicit paths are never completed as a
         // cut.
         var ticket = paths is null
-            ? ClipboardState211.Ticket : (uint?)null;
+            ? ClipboardState.Ticket : (uint?)null;
         if (paths is null)
         {
             (paths, move) = FileClipboard.Read();
@@ -207,7 +207,7 @@ public partial class MainWindow
         {
             // A cut taken from the clipboard is settled even when the paste failed.
             if (move && ticket.HasValue)
-                await ClipboardState211.CompleteMoveAsync(inputs, ticket.Value);
+                await ClipboardState.CompleteMoveAsync(inputs, ticket.Value);
         }
         // The status starts from whatever JobAsync left in StatusText and gains merge and skip
         // notes; two skipped items append a count of 2.

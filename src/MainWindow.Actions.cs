@@ -276,7 +276,7 @@ public partial class MainWindow
             case "original": await OpenAssociatedFileAsync(selected[0]); break;
             case "windows-explorer": ShellInterop.OpenWindowsExplorer215(paths[0]); break;
             case "share": await SharePaths028(paths); break;
-            case "properties": ShowSelectionProperties211(); break;
+            case "properties": ShowSelectionProperties(); break;
             case "cut": case "copy": await CopyPathsAsync(paths, action == "cut"); break;
             case "paste": await PasteAsync(pane.Location); break;
             case "rename": pane.BeginRename(); break;
@@ -290,7 +290,7 @@ public partial class MainWindow
             case "archive": await ShowFileCleanupAsync(pane.Location); break;
             case "reveal": await RevealInRightPaneAsync(selected[0], pane); break;
             case "copypath": Clipboard.SetText(string.Join(Environment.NewLine, paths)); break;
-            case "rhwp": BrowserHwp211.Open(paths[0], services.Settings); break;
+            case "rhwp": BrowserHwp.Open(paths[0], services.Settings); break;
             case "windowsmenu": await ShowWindowsMenu028(paths); break;
         }
     }

@@ -6,8 +6,8 @@
  * before touching pane rows or history. GoHistoryAsync reuses NavigateAsync without recording,
  * serialized by historyGate, and moves the history index only when its own navigation took effect.
  * Selection previews share selectionRequestGeneration and selectionPreview, so any newer selection
- * or navigation voids older loads. HandleMaximize211 is a window-message hook that anchors the
- * target monitor, and ScheduleMaximize211 coalesces adjustments that ApplyMaximize211 performs
+ * or navigation voids older loads. HandleMaximize is a window-message hook that anchors the
+ * target monitor, and ScheduleMaximize coalesces adjustments that ApplyMaximize performs
  * after layout.
  */
 using System;
@@ -126,7 +126,7 @@ public partial class MainWindow
             if (retainRowsUntilComplete) paths.Clear();
             foreach (var entry in pane.Selected) paths.Add(entry.Path);
             pane.SetEntries(entries, false);
-            pane.SetSelectionPaths211(paths, true);
+            pane.SetSelectionPaths(paths, true);
             // Only real folders are watched, and only recorded visits are added to the recent
             // list.
             if (Directory.Exists(resolved)) { Watch(resolved); if (record) services.Store.Recent(resolved, "folder"); }
@@ -139,7 +139,7 @@ public partial class MainWindow
             UpdateAddress(); UpdateStatus();
             // The AI context always follows the pane's new location and selection, but the preview
             // is emptied only when the user actually moved.
-            if (active == pane) { if (activate && (record || changedLocation)) PreviewPane.Empty(); PreviewPane.SetAiContext211(pane.Location, pane.Selected); }
+            if (active == pane) { if (activate && (record || changedLocation)) PreviewPane.Empty(); PreviewPane.SetAiContext(pane.Location, pane.Selected); }
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested) { return; }
         catch
@@ -202,7 +202,7 @@ public partial class MainWindow
         // The AI context follows the selection immediately, ahead of the debounce below.
         if (pane == active)
         {
-            PreviewPane.SetAiContext211(pane.Location, pane.Selected);
+            PreviewPane.SetAiContext(pane.Location, pane.Selected);
             if (pane.Selected.Count > 0 && aiWorkWindow is not null) DockAiWorkInPreview();
         }
         UpdateStatus();
@@ -221,12 +221,12 @@ public partial class MainWindow
             if (disposed || pane != active || session != owner || pane.NavigationId != navigationId ||
                 !services.Settings.PreviewVisible) return;
             var entries = pane.Selected.ToArray();
-            PreviewPane.SetAiSelection211(entries);
+            PreviewPane.SetAiSelection(entries);
             // Several entries get an aggregate view; an empty selection clears the preview;
             // exactly one goes on to the full load.
             if (entries.Length > 1)
             {
-                await PreviewPane.ShowAggregate211(entries, cts.Token);
+                await PreviewPane.ShowAggregate(entries, cts.Token);
                 return;
             }
             var entry = entries.LastOrDefault();
@@ -396,21 +396,21 @@ public partial class MainWindow
         PreviewPane.FocusAiInput();
     }
 
-    void InitializeMaximize211()
+    void InitializeMaximize()
     {
         // Captures the normal margin, minimum size and resize border before any maximize
         // adjustment changes them; the border falls back to 6 when no chrome is set.
-        normalContentMargin211 = (Content as FrameworkElement)?.Margin ?? default;
-        preferredMinWidth211 = MinWidth;
-        preferredMinHeight211 = MinHeight;
-        normalResizeBorder211 = WindowChrome.GetWindowChrome(this)?.ResizeBorderThickness ?? new Thickness(6);
-        StateChanged += (_, _) => ScheduleMaximize211();
+        normalContentMargin = (Content as FrameworkElement)?.Margin ?? default;
+        preferredMinWidth = MinWidth;
+        preferredMinHeight = MinHeight;
+        normalResizeBorder = WindowChrome.GetWindowChrome(this)?.ResizeBorderThickness ?? new Thickness(6);
+        StateChanged += (_, _) => ScheduleMaximize();
     }
 
     /// <summary>
     /// Window-message hook; it claims only WM_GETMINMAXINFO and lets every other message continue.
     /// </summary>
-    bool HandleMaximize211(nint handle, int message, nint wp, nint lp, ref bool handled)
+    bool HandleMaximize(nint handle, int message, nint wp, nint lp, ref bool handled)
     {
         const int WmSysCommand = 0x0112;
         const long ScMaximize = 0xF030;
@@ -423,14 +423,14 @@ public partial class MainWindow
         // The low four bits of the system command are masked off, so any form of the maximize
         // command records the monitor the window is on.
         if (message == WmSysCommand && (wp.ToInt64() & 0xFFF0) == ScMaximize)
-            maximizeAnchor211 = MaximizeBounds211.ForWindow(handle);
+            maximizeAnchor = MaximizeBounds211.ForWindow(handle);
         if (message == WmGetMinMaxInfo && lp != IntPtr.Zero)
         {
             var bounds = MaximizeBounds211.ForWindow(handle);
             if (bounds is null) return false;
             // While not yet zoomed, the anchor follows the window so maximizing targets its
             // current monitor.
-            if (!MaximizeBounds211.IsZoomed(handle)) maximizeAnchor211 = bounds;
+            if (!MaximizeBounds211.IsZoomed(handle)) maximizeAnchor = bounds;
             var info = Marshal.PtrToStructure<MaximizeBounds211.MinMaxInfo>(lp);
             var (position, size) = MaximizeBounds211.Calculate(bounds.Monitor, bounds.Work);
             info.MaxPosition = new MaximizeBounds211.NativePoint { X = (int)position.X, Y = (int)position.Y };
@@ -441,8 +441,8 @@ public partial class MainWindow
             var scale = Math.Max(96u, MaximizeBounds211.GetDpiForWindow(handle)) / 96d;
             info.MinTrackSize = new MaximizeBounds211.NativePoint
             {
-                X = (int)Math.Min(bounds.Work.Width, Math.Ceiling(preferredMinWidth211 * scale)),
-                Y = (int)Math.Min(bounds.Work.Height, Math.Ceiling(preferredMinHeight211 * scale))
+                X = (int)Math.Min(bounds.Work.Width, Math.Ceiling(preferredMinWidth * scale)),
+                Y = (int)Math.Min(bounds.Work.Height, Math.Ceiling(preferredMinHeight * scale))
             };
             Marshal.StructureToPtr(info, lp, false);
             handled = true;
@@ -452,38 +452,38 @@ public partial class MainWindow
         {
             // Display, setting or DPI changes invalidate the stored monitor, then re-fit the
             // window.
-            maximizeAnchor211 = null;
-            ScheduleMaximize211();
+            maximizeAnchor = null;
+            ScheduleMaximize();
         }
-        else if (message == WmWindowPosChanged && MaximizeBounds211.IsZoomed(handle)) ScheduleMaximize211();
+        else if (message == WmWindowPosChanged && MaximizeBounds211.IsZoomed(handle)) ScheduleMaximize();
         return false;
     }
 
-    void ScheduleMaximize211()
+    void ScheduleMaximize()
     {
         // The pending flag coalesces bursts into one dispatch at Loaded priority, after layout.
         // The applying flag blocks re-entry, because resizing here raises further position
         // messages.
-        if (disposed || maxPending211 || maxApplying211) return;
-        maxPending211 = true;
+        if (disposed || maxPending || maxApplying) return;
+        maxPending = true;
         Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
         {
-            maxPending211 = false;
-            ApplyMaximize211();
+            maxPending = false;
+            ApplyMaximize();
         }));
     }
 
-    void ApplyMaximize211()
+    void ApplyMaximize()
     {
-        if (disposed || maxApplying211) return;
+        if (disposed || maxApplying) return;
         var handle = new WindowInteropHelper(this).Handle;
         if (handle == IntPtr.Zero) return;
         // Treated as maximized only when both WPF and the native window agree.
         var maximized = WindowState == WindowState.Maximized && MaximizeBounds211.IsZoomed(handle);
         var current = MaximizeBounds211.ForWindow(handle);
-        var target = (maximized ? maximizeAnchor211 : null) ?? current;
+        var target = (maximized ? maximizeAnchor : null) ?? current;
         if (target is null) return;
-        maxApplying211 = true;
+        maxApplying = true;
         try
         {
             var scale = Math.Max(96u, MaximizeBounds211.GetDpiForWindow(handle)) / 96d;
@@ -491,10 +491,10 @@ public partial class MainWindow
             // fits. Example: a 1280-pixel work area at scale 1.25 is 1024 DIPs, capping MinWidth
             // at 1000.
             var slack = maximized ? 0 : 24;
-            MinWidth = Math.Min(preferredMinWidth211, Math.Max(1d, target.Work.Width / scale - slack));
-            MinHeight = Math.Min(preferredMinHeight211, Math.Max(1d, target.Work.Height / scale - slack));
+            MinWidth = Math.Min(preferredMinWidth, Math.Max(1d, target.Work.Width / scale - slack));
+            MinHeight = Math.Min(preferredMinHeight, Math.Max(1d, target.Work.Height / scale - slack));
             var chrome = WindowChrome.GetWindowChrome(this);
-            var border = maximized ? new Thickness(0) : normalResizeBorder211;
+            var border = maximized ? new Thickness(0) : normalResizeBorder;
             if (chrome is not null && chrome.ResizeBorderThickness != border)
             {
                 // A frozen chrome cannot be modified, so a clone is attached to the window and
@@ -513,8 +513,8 @@ public partial class MainWindow
             }
             if (!maximized)
             {
-                if (Content is FrameworkElement restored) restored.Margin = normalContentMargin211;
-                maximizeAnchor211 = null;
+                if (Content is FrameworkElement restored) restored.Margin = normalContentMargin;
+                maximizeAnchor = null;
                 return;
             }
             // If the window was maximized onto a different monitor than the anchor, it is moved
@@ -529,15 +529,15 @@ public partial class MainWindow
                 // margin is kept underneath.
                 var insets = MaximizeBounds211.ContentInsets(client, target.Work, scale * 96d);
                 content.Margin = new Thickness(
-                    normalContentMargin211.Left + insets.Left,
-                    normalContentMargin211.Top + insets.Top,
-                    normalContentMargin211.Right + insets.Right,
-                    normalContentMargin211.Bottom + insets.Bottom);
+                    normalContentMargin.Left + insets.Left,
+                    normalContentMargin.Top + insets.Top,
+                    normalContentMargin.Right + insets.Right,
+                    normalContentMargin.Bottom + insets.Bottom);
             }
-            MaximizeBounds211.ClipMaximizedFrame211(handle, target.Work);
-            maximizeAnchor211 = null;
+            MaximizeBounds211.ClipMaximizedFrame(handle, target.Work);
+            maximizeAnchor = null;
         }
-        finally { maxApplying211 = false; }
+        finally { maxApplying = false; }
     }
 
     /// <summary>

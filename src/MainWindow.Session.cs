@@ -28,7 +28,7 @@ public partial class MainWindow
         NavigationTree.Items.Clear();
         NavigationTree.Items.Add(TreeItem("홈", "home"));
         var todo = TreeItem("내 할 일", "todo");
-        todo.Header = Views.TodoPanel211.TodoTitle("내 할 일");
+        todo.Header = Views.TodoPanel.TodoTitle("내 할 일");
         NavigationTree.Items.Add(todo);
         var favorites = TreeItem("즐겨찾기", "favorites");
         EnableSavedFolderExpansion(favorites, true);
@@ -198,7 +198,7 @@ public partial class MainWindow
     /// The setting is saved at once. When the preview is shown, it gets the active location and
     /// selection, and it loads content only if something is selected.
     /// </summary>
-    public void SetPreview(bool visible) { services.Settings.PreviewVisible = visible; PreviewColumn.Width = new System.Windows.GridLength(visible ? 370 : 0); PreviewDivider.Width = new System.Windows.GridLength(visible ? 4 : 0); PreviewPane.Visibility = visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; UpdatePreviewButton(visible); services.Store.Set("settings", services.Settings); if (visible) { PreviewPane.SetAiContext211(active.Location, active.Selected); if (active.Selected.Count > 0) Safe(() => ShowSelectionAsync(active)); } }
+    public void SetPreview(bool visible) { services.Settings.PreviewVisible = visible; PreviewColumn.Width = new System.Windows.GridLength(visible ? 370 : 0); PreviewDivider.Width = new System.Windows.GridLength(visible ? 4 : 0); PreviewPane.Visibility = visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; UpdatePreviewButton(visible); services.Store.Set("settings", services.Settings); if (visible) { PreviewPane.SetAiContext(active.Location, active.Selected); if (active.Selected.Count > 0) Safe(() => ShowSelectionAsync(active)); } }
     private void OnNewTab(object sender, System.Windows.RoutedEventArgs e) => AddTab("home");
     private async void OnBack(object sender, System.Windows.RoutedEventArgs e) => await Safe(() => GoHistoryAsync(-1));
     private async void OnForward(object sender, System.Windows.RoutedEventArgs e) => await Safe(() => GoHistoryAsync(1));
@@ -216,7 +216,7 @@ public partial class MainWindow
     /// finishes. Escape returns to the breadcrumb without navigating.
     /// </summary>
     private async void OnAddressKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; var value = Environment.ExpandEnvironmentVariables(AddressBox.Text.Trim().Trim('"')); await Safe(() => NavigateAsync(value, record: true)); AddressBox.Visibility = System.Windows.Visibility.Collapsed; BreadcrumbScroll.Visibility = System.Windows.Visibility.Visible; } else if (e.Key == System.Windows.Input.Key.Escape) { AddressBox.Visibility = System.Windows.Visibility.Collapsed; BreadcrumbScroll.Visibility = System.Windows.Visibility.Visible; active.Focus(); e.Handled = true; } }
-    private async void OnSearchKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; await Safe(SearchAsync); } else if (e.Key == System.Windows.Input.Key.Escape) { e.Handled = true; await Safe(() => ClearSearch211Async()); } }
+    private async void OnSearchKey(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; await Safe(SearchAsync); } else if (e.Key == System.Windows.Input.Key.Escape) { e.Handled = true; await Safe(() => ClearSearchAsync()); } }
     private async void OnSearch(object sender, System.Windows.RoutedEventArgs e) => await Safe(SearchAsync);
     /// <summary>
     /// Selection background highlights the button only while the preview is visible.

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     CancellationTokenSource? indexCancel;
     TaskProgressWindow? indexWindow;
     System.Windows.Threading.DispatcherTimer? indexProgressTimer027;
-    bool clipboardWired211;
+    bool clipboardWired;
 
     const string IndexFoldersKey026 = "indexFolders026";
     FolderIndexJob026? runningFolderIndex026;
@@ -70,15 +70,15 @@ public partial class MainWindow : Window
     CancellationTokenSource? selectionPreview;
     long selectionRequestGeneration;
 
-    double preferredMinWidth211, preferredMinHeight211;
-    Thickness normalResizeBorder211, normalContentMargin211;
-    bool maxPending211, maxApplying211;
-    MonitorBounds211 maximizeAnchor211;
+    double preferredMinWidth, preferredMinHeight;
+    Thickness normalResizeBorder, normalContentMargin;
+    bool maxPending, maxApplying;
+    MonitorBounds maximizeAnchor;
     TreeViewItem? treeContextNode;
     int treeFolderGeneration;
     const int TreeFolderPageSize = 500;
     System.Windows.Threading.DispatcherTimer? taskStatusClock028;
-    bool searchClearing211;
+    bool searchClearing;
     CancellationTokenSource? searchCancel;
     TaskProgressWindow? searchWindow;
     System.Windows.Threading.DispatcherTimer? searchTimer;
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void OpenFloatingAiWork()
     {
-        PreviewPane.SetAiContext211(active.Location, active.Selected);
+        PreviewPane.SetAiContext(active.Location, active.Selected);
         if (aiWorkWindow is { } existing)
         {
             if (existing.WindowState == WindowState.Minimized) existing.WindowState = WindowState.Normal;
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         // before the preview is shown and its second tab selected.
         aiWorkWindow?.Close();
         SetPreview(true);
-        PreviewPane.SetAiContext211(active.Location, active.Selected);
+        PreviewPane.SetAiContext(active.Location, active.Selected);
         PreviewPane.Tabs.SelectedIndex = 1;
         PreviewPane.RefreshCredentialState();
     }
@@ -222,21 +222,21 @@ public partial class MainWindow : Window
             if (kind == "organize")
             {
                 progress?.Invoke("파일 정리 준비 중");
-                var organized = await OpenAiOrganization211Async(owner, pane, allSelected, prompt);
+                var organized = await OpenAiOrganizationAsync(owner, pane, allSelected, prompt);
                 return new AiWorkReply(organized ? "AI 자동 정리 창을 닫았습니다. 적용한 변경은 파일 목록에서 확인할 수 있습니다." : "폴더 선택을 취소했습니다.", null);
             }
             // When no AI connection exists, the connection dialog is offered; if the user leaves
             // it unconnected, a Pending reply asks them to retry.
-            if (!services.Ai.IsConnected && !AiConnectionDialog211.Show(owner, services))
+            if (!services.Ai.IsConnected && !AiConnectionDialog.Show(owner, services))
                 return new AiWorkReply("AI 연결 설정에서 ChatGPT 또는 API 키를 연결한 뒤 다시 보내 주세요.", null, Pending: true);
             token.ThrowIfCancellationRequested();
             // The key combines the data root, what is analyzed, the analysis kind, the prompt and
             // the model. The same request from another window fails TryEnter and gets a Pending
             // reply. Disposing the lease at method end frees the key.
-            var scope = folderTarget ? "folder:" + folder : Store.AiScope211(documents.Select(item => item.Path));
+            var scope = folderTarget ? "folder:" + folder : Store.AiScope(documents.Select(item => item.Path));
             var analysisKind = saveWorkbook ? "workbook" : kind;
             var key = services.DataRoot + "|" + scope + "|" + analysisKind + "|" + prompt + "|" + services.Settings.Model;
-            using var aiRequest = AiRequestLease211.TryEnter(key);
+            using var aiRequest = AiRequestLease.TryEnter(key);
             if (aiRequest is null)
                 return new AiWorkReply("다른 창에서 같은 AI 요청을 처리하고 있습니다. 완료 후 다시 시도해 주세요.", null, Pending: true);
             progress?.Invoke(folderTarget ? "폴더 확인 중" : "문서 읽는 중");
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
                 progress?.Invoke("AI 답변 기다리는 중");
                 result = await services.Ai.RunAsync(analysisKind, folderSources.Documents, prompt, options, token);
             }
-            else result = await AnalyzeDocuments211Async(analysisKind, documents, prompt, options, token, () => progress?.Invoke("AI 답변 기다리는 중"));
+            else result = await AnalyzeDocumentsAsync(analysisKind, documents, prompt, options, token, () => progress?.Invoke("AI 답변 기다리는 중"));
             token.ThrowIfCancellationRequested();
             if (saveWorkbook) progress?.Invoke("엑셀 저장 중");
             string? savedPath = saveWorkbook ? await SaveFolderWorkbookAsync(folder, result, token) : null;
@@ -301,32 +301,32 @@ public partial class MainWindow : Window
         return await Task.Run(() =>
         {
             var queries = SourceText.CommandTerms(prompt).Take(12).ToArray();
-            var candidates = new List<SourceCandidate211>();
+            var candidates = new List<SourceCandidate>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Resolve exclusion roots ONCE: each nested document candidate below needs
             // its containment test and a per-candidate FinalPath (P/Invoke). Hoisted
             // here the Enumerate callback does no native work per visited node.
             var resolvedExcluded = excluded.Select(ShellInterop.FinalPath).ToArray();
             bool Excluded(string path) => IsExcluded(path, resolvedExcluded);
-            var supported = AiDocumentReader211.Extensions;
+            var supported = AiDocumentReader.Extensions;
             foreach (var item in listing.Items)
             {
                 token.ThrowIfCancellationRequested();
                 // A file is a candidate only if its extension is supported, it is non-empty, it is
                 // within the per-document size cap and it is outside every excluded root. seen
                 // drops paths that repeat case-insensitively.
-                bool eligible = supported.Contains(AiDocumentReader211.Extension(item.Path))
-                    && item.Size > 0 && item.Size <= AiDocumentReader211.MaxDocumentBytes && !Excluded(item.Path);
+                bool eligible = supported.Contains(AiDocumentReader.Extension(item.Path))
+                    && item.Size > 0 && item.Size <= AiDocumentReader.MaxDocumentBytes && !Excluded(item.Path);
                 // The relevance score is the sum over at most 12 prompt terms, each matched
                 // against the path, name, size, modified time and type text.
-                if (eligible && seen.Add(item.Path)) candidates.Add(new SourceCandidate211(item.Path, item.Name, item.Size, item.ModifiedUtc, eligible, queries.Select(query => SourceText.Score(query, item.Path, item.Name, item.Size + " bytes " + item.ModifiedUtc.ToString("u", CultureInfo.CurrentCulture), SourceText.Type(item.Path) + item.Name + " 문서")).Sum()));
+                if (eligible && seen.Add(item.Path)) candidates.Add(new SourceCandidate(item.Path, item.Name, item.Size, item.ModifiedUtc, eligible, queries.Select(query => SourceText.Score(query, item.Path, item.Name, item.Size + " bytes " + item.ModifiedUtc.ToString("u", CultureInfo.CurrentCulture), SourceText.Type(item.Path) + item.Name + " 문서")).Sum()));
             }
             // A whole-folder request keeps every candidate up to MaxDocuments; otherwise only
             // files scoring above zero are kept, at most FolderAiLimit.
-            bool whole = AiDocumentReader211.IsWholeFolderRequest(prompt);
+            bool whole = AiDocumentReader.IsWholeFolderRequest(prompt);
             var scoped = whole ? candidates : candidates.Where(item => item.Score > 0).ToList();
-            var take = whole ? EligibleCInt32(AiDocumentReader211.MaxDocuments) : FolderAiLimit;
-            var chosen = new List<SourceCandidate211>();
+            var take = whole ? EligibleCInt32(AiDocumentReader.MaxDocuments) : FolderAiLimit;
+            var chosen = new List<SourceCandidate>();
             var folderBytes = 0L;
             var count = 0;
             foreach (var item in scoped.OrderByDescending(item => item.Score).ThenByDescending(item => item.Modified))
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
                 token.ThrowIfCancellationRequested();
                 // continue rather than break lets a smaller later file still fit. With a 10 MB
                 // budget and 8 MB used, a 5 MB file is skipped and a following 1 MB file is taken.
-                if (count >= take || folderBytes + item.Size > AiDocumentReader211.MaxSourceBytes) continue;
+                if (count >= take || folderBytes + item.Size > AiDocumentReader.MaxSourceBytes) continue;
                 chosen.Add(item);
                 folderBytes += item.Size;
                 count++;
@@ -346,21 +346,21 @@ public partial class MainWindow : Window
                 if (candidates.Count == 0) throw new AiWorkInputException("현재 폴더에 여는 문서가 없습니다.", "pdf, docx, xlsx, pptx, hwp 등 본문을 읽을 수 있는 문서를 포함한 폴더를 분석하거나 문서를 선택해 주세요.");
                 throw new AiWorkInputException("요청과 맞는 문서를 찾지 못했습니다.", "현재 폴더의 문서 제목이나 요청에 사용한 키워드를 조금 더 구체적으로 적어 주세요.");
             }
-            var helper = EligibleCInt32(AiDocumentReader211.MaxHelperDocuments);
+            var helper = EligibleCInt32(AiDocumentReader.MaxHelperDocuments);
             // Helper documents are unchosen scoped files of the legacy Office, hwp or pdf types,
             // in the same score order, limited to MaxHelperDocuments.
-            var helperPart = scoped.OrderByDescending(item => item.Score).ThenByDescending(item => item.Modified).Select(item => item.Path).Where(path => !chosen.Exists(sel => string.Equals(sel.Path, path, StringComparison.OrdinalIgnoreCase))).Where(path => AiDocumentReader211.Extension(path) is ".hwp" or ".doc" or ".ppt" or ".pdf" or ".xls").Take(helper).ToArray();
+            var helperPart = scoped.OrderByDescending(item => item.Score).ThenByDescending(item => item.Modified).Select(item => item.Path).Where(path => !chosen.Exists(sel => string.Equals(sel.Path, path, StringComparison.OrdinalIgnoreCase))).Where(path => AiDocumentReader.Extension(path) is ".hwp" or ".doc" or ".ppt" or ".pdf" or ".xls").Take(helper).ToArray();
             // Chosen files come first and helpers follow, capped at take plus helper. Only chosen
             // paths are returned as Files, so helpers are read but not listed in the reply.
-            var files = chosen.Concat(scoped.OrderByDescending(item => item.Score).ThenByDescending(item => item.Modified).Where(item => helperPart.Contains(item.Path, StringComparer.OrdinalIgnoreCase))).Take(take + helper).Select(item => new FileEntry(item.Path, item.Name, false, item.Size, item.Modified, "", AiDocumentReader211.Extension(item.Path).TrimStart('.').ToUpperInvariant(), false)).ToArray();
-            var documents = new List<AiDocumentSource211>();
+            var files = chosen.Concat(scoped.OrderByDescending(item => item.Score).ThenByDescending(item => item.Modified).Where(item => helperPart.Contains(item.Path, StringComparer.OrdinalIgnoreCase))).Take(take + helper).Select(item => new FileEntry(item.Path, item.Name, false, item.Size, item.Modified, "", AiDocumentReader.Extension(item.Path).TrimStart('.').ToUpperInvariant(), false)).ToArray();
+            var documents = new List<AiDocumentSource>();
             for (var index = 0; index < files.Length; index++)
             {
                 token.ThrowIfCancellationRequested();
                 var item = files[index];
                 // Read/extract per source: one unreadable or scanned/empty file
                 // cannot fail a requested folder analysis.
-                var source = AiDocumentReader211.TryRead(item.Path, out var markdown, out var warning);
+                var source = AiDocumentReader.TryRead(item.Path, out var markdown, out var warning);
                 if (source is null)
                 {
                     // A fallback reason is used when the reader gives no warning, so the excluded
@@ -368,12 +368,12 @@ public partial class MainWindow : Window
                     var reason = string.IsNullOrWhiteSpace(warning)
                         ? "본문을 읽지 못했습니다(스캔본이거나 지원하지 않는 형식일 수 있습니다)."
                         : warning;
-                    documents.Add(new AiDocumentSource211("[제외됨: " + warning + "]\n" + item.Name + ": " + reason, item.Name, Excluded: true));
+                    documents.Add(new AiDocumentSource("[제외됨: " + warning + "]\n" + item.Name + ": " + reason, item.Name, Excluded: true));
                     continue;
                 }
                 // Outside whole-folder mode each document starts with its relevance score, taken
                 // from the candidate with the same path.
-                documents.Add(new AiDocumentSource211((whole ? "" : "[관련도 점수] " + candidates.First(candidate => string.Equals(candidate.Path, item.Path, StringComparison.OrdinalIgnoreCase)).Score + "\n") + markdown, source));
+                documents.Add(new AiDocumentSource((whole ? "" : "[관련도 점수] " + candidates.First(candidate => string.Equals(candidate.Path, item.Path, StringComparison.OrdinalIgnoreCase)).Score + "\n") + markdown, source));
             }
             // Eligible is the full candidate count, which FolderWorkNote compares with the number
             // of files used.
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
             true);
         // The draft gets the files captured before navigation. If the pane has no to-do view, the
         // null-conditional call adds no draft.
-        pane.TodoView211?.AddDraftWithOwner211(this, "", files);
+        pane.TodoView211?.AddDraftWithOwner(this, "", files);
     }
 
     void InitializeCaptureCommands214()

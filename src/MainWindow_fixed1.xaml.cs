@@ -59,7 +59,7 @@ namespace AIExplorer
 
         private void OnScheduleMaximize(object? sender, EventArgs e)
         {
-            ScheduleMaximize211();
+            ScheduleMaximize();
         }
 
         /// <summary>
@@ -131,6 +131,6 @@ namespace AIExplorer
             public bool CanCancel = true;
         }
 
-        private sealed partial record SearchOrigin211(FolderSession Owner, string Location, string[] Selection);
+        private sealed partial record SearchOrigin(FolderSession Owner, string Location, string[] Selection);
     }
 }

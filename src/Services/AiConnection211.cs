@@ -5,7 +5,7 @@
 
 namespace AIExplorer.Services;
 
-public sealed class AiConnection211
+public sealed class AiConnection
 {
     /// <summary>
     /// Empty parts are dropped, so only the first label always appears.

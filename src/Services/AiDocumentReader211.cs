@@ -1,9 +1,9 @@
 /*
  * Reads the documents of a folder for a folder-wide AI request. SourceText picks the words of a
- * request and scores a file against them; AiDocumentReader211 turns one file into markdown
+ * request and scores a file against them; AiDocumentReader turns one file into markdown
  * (headings for pages, slides and sheets, tables as pipe rows, each place of the file after a line
  * of the label the preview gives it) within fixed size limits, and
- * AiDocumentSource211 carries that text, or the note of why a file was left out, to the request.
+ * AiDocumentSource carries that text, or the note of why a file was left out, to the request.
  */
 using System.IO.Compression;
 using System.Text;
@@ -13,12 +13,12 @@ using AIExplorer.Core;
 
 namespace AIExplorer.Services;
 
-internal sealed record SourceCandidate211(string Path, string Name, long Size, DateTime Modified, bool Eligible, int Score);
+internal sealed record SourceCandidate(string Path, string Name, long Size, DateTime Modified, bool Eligible, int Score);
 
 /// <summary>
 /// Source is the file's path for a document that was read, or its name for one left out.
 /// </summary>
-internal sealed record AiDocumentSource211(string Text, string Source, bool Excluded = false)
+internal sealed record AiDocumentSource(string Text, string Source, bool Excluded = false)
 {
     /// <summary>
     /// Each non-blank line becomes a segment labelled with the place line above it, so a source
@@ -32,7 +32,7 @@ internal sealed record AiDocumentSource211(string Text, string Source, bool Excl
             var label = "";
             foreach (var line in Text.Split('\n').Select(line => line.TrimEnd('\r')))
             {
-                if (line.StartsWith(AiDocumentReader211.Place)) label = line[1..];
+                if (line.StartsWith(AiDocumentReader.Place)) label = line[1..];
                 else if (line.Trim().Length > 0)
                     document.Segments.Add(new Segment { Id = "S" + (document.Segments.Count + 1), Label = label, Text = line });
             }
@@ -80,7 +80,7 @@ internal static class SourceText
     }
 
     /// <summary>Words a user may use for the kind of document, followed by a space.</summary>
-    internal static string Type(string path) => AiDocumentReader211.Extension(path) switch
+    internal static string Type(string path) => AiDocumentReader.Extension(path) switch
     {
         ".xlsx" or ".xls" or ".csv" or ".tsv" => "엑셀 스프레드시트 표 ",
         ".docx" or ".doc" => "워드 문서 ",
@@ -93,7 +93,7 @@ internal static class SourceText
     };
 }
 
-internal static class AiDocumentReader211
+internal static class AiDocumentReader
 {
     internal const int MaxDocuments = 40;
     internal const int MaxHelperDocuments = 4;
@@ -103,7 +103,7 @@ internal static class AiDocumentReader211
     private const int MaxCharacters = 200_000;
     /// <summary>
     /// Starts a place line: the label the preview gives the text that follows ("N행", "N페이지",
-    /// "슬라이드 N", "본문 문단 N", "Sheet!A1"), which AiDocumentSource211 puts on its segments.
+    /// "슬라이드 N", "본문 문단 N", "Sheet!A1"), which AiDocumentSource puts on its segments.
     /// </summary>
     internal const char Place = '\u001F';
 

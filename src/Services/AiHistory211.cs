@@ -2,7 +2,7 @@ using AIExplorer.Core;
 
 namespace AIExplorer.Services;
 
-public sealed class AiHistory211
+public sealed class AiHistory
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public AiResult Result { get; set; } = new();

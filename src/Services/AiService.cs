@@ -49,18 +49,18 @@ public sealed class AiService : IDisposable
     public bool IsConnected => credentials.IsConfigured;
 
     /// <summary>The saved connection, when it belongs to the key saved now.</summary>
-    public AiConnection211? Connection211
+    public AiConnection? Connection211
     {
         get
         {
-            var connection = store.Get<AiConnection211?>(ConnectionKey, null);
+            var connection = store.Get<AiConnection?>(ConnectionKey, null);
             try { return connection is not null && credentials.Read() is { } key && connection.KeyFingerprint == Fingerprint(key) ? connection : null; }
             catch (CryptographicException) { return null; }
             catch (IOException) { return null; }
         }
     }
 
-    public void SaveConnection211(AiConnection211 c) => store.Set(ConnectionKey, c);
+    public void SaveConnection(AiConnection c) => store.Set(ConnectionKey, c);
 
     /// <summary>The header for the API key, and what to do when it cannot be used as it is.</summary>
     public (string, string?) ApiStatus211
@@ -101,34 +101,34 @@ public sealed class AiService : IDisposable
     }
 
     /// <summary>Checks a key by listing its models; nothing is saved.</summary>
-    public async Task<AiConnection211> ProbeConnection211Async(string key, CancellationToken ct = default)
+    public async Task<AiConnection> ProbeConnectionAsync(string key, CancellationToken ct = default)
     {
         var (body, organization, project) = await SendAsync(HttpMethod.Get, "models", key, null, settings().Model, false, ct);
         var models = Array(body, "data").Select(model => Text(model, "id"))
             .Where(id => Regex.IsMatch(id, @"^(gpt-|o\d|chatgpt-)") && !Regex.IsMatch(id, "audio|realtime|transcribe|tts|image|embedding|search|instruct|moderation"))
             .Order(StringComparer.Ordinal).ToList();
-        return new AiConnection211 { KeyFingerprint = Fingerprint(key), Organization = organization, Project = project, Models = models, CheckedUtc = DateTime.UtcNow };
+        return new AiConnection { KeyFingerprint = Fingerprint(key), Organization = organization, Project = project, Models = models, CheckedUtc = DateTime.UtcNow };
     }
 
     /// <summary>
     /// Checks the saved key and saves the result under the same alias; a failed check is noted on
     /// the saved connection before the failure is thrown.
     /// </summary>
-    public async Task<AiConnection211> RefreshConnection211Async(CancellationToken ct = default)
+    public async Task<AiConnection> RefreshConnectionAsync(CancellationToken ct = default)
     {
         var key = Key();
         var previous = Connection211;
         try
         {
-            var connection = await ProbeConnection211Async(key, ct);
+            var connection = await ProbeConnectionAsync(key, ct);
             connection.Alias = previous?.Alias ?? "";
-            SaveConnection211(connection);
+            SaveConnection(connection);
             return connection;
         }
         catch (AiRequestException) when (previous is not null)
         {
             previous.FailedCheckUtc = DateTime.UtcNow;
-            SaveConnection211(previous);
+            SaveConnection(previous);
             throw;
         }
     }
@@ -193,7 +193,7 @@ public sealed class AiService : IDisposable
                 Rows = Array(workbook, "rows").Select(row => Array(row).Select(cell => cell.ToString()).Concat(Enumerable.Repeat("", columns.Count)).Take(columns.Count).ToList()).ToList()
             };
         }
-        store.RecordAi211(documents, result, question);
+        store.RecordAi(documents, result, question);
         if (kind == "summary" && documents.Count == 1) store.SaveSummary(documents[0].Path, kind, documents[0].Fingerprint, result);
         return result;
     }

@@ -13,8 +13,8 @@ using Microsoft.Data.Sqlite;
 
 namespace AIExplorer.Services;
 
-public sealed class BackupCompactionResult211 { public string Folder { get; set; } = ""; public long Before { get; set; } public long After { get; set; } public string State { get; set; } = ""; public string Error { get; set; } = ""; }
-public static class BackupCompaction211
+public sealed class BackupCompactionResult { public string Folder { get; set; } = ""; public long Before { get; set; } public long After { get; set; } public string State { get; set; } = ""; public string Error { get; set; } = ""; }
+public static class BackupCompaction
 {
     /// <summary>
     /// True only when the path's parent folder is exactly root (a direct child), compared
@@ -22,9 +22,9 @@ public static class BackupCompaction211
     /// </summary>
     static bool Inside(string path, string root) => Path.GetDirectoryName(Path.GetFullPath(path))?
         .Equals(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase)==true;
-    public static List<BackupCompactionResult211> Run(string root)
+    public static List<BackupCompactionResult> Run(string root)
     {
-        string b=ProfilePersistence.Backups(root); var r=new List<BackupCompactionResult211>();
+        string b=ProfilePersistence.Backups(root); var r=new List<BackupCompactionResult>();
         if(!Directory.Exists(b) || !ProfileBackupRetention.SafeAncestors(root) || !ProfileBackupRetention.SafeAncestors(b)) return r;
         // The lock stays held until Run returns, so the whole loop runs under it.
         using var _ = ProfileBackupRetention.Lock(root,b);
@@ -39,7 +39,7 @@ public static class BackupCompaction211
             if(Directory.EnumerateFileSystemEntries(folder).ToArray().Any(p=>
                 (File.GetAttributes(p)&(FileAttributes.Directory|FileAttributes.ReparsePoint))!=0
                 || !allowedMetadata.Contains(Path.GetFileName(p),StringComparer.Ordinal))) continue;
-            var res=new BackupCompactionResult211{Folder=folder,Before=new FileInfo(db).Length};
+            var res=new BackupCompactionResult{Folder=folder,Before=new FileInfo(db).Length};
             // These variables carry state into the catch and finally blocks: the copy not yet
             // swapped in, the saved old database, and the original metadata text.
             string? temp=null,oldTemp=null,oldMeta=null; bool replaced=false;
@@ -68,16 +68,16 @@ public static class BackupCompaction211
                 var ro=new SqliteConnectionStringBuilder{DataSource=db,Mode=SqliteOpenMode.ReadOnly,Pooling=false};
                 // A database without a docs table is reported as already-compact. The continue
                 // skips the later r.Add, so that folder gets only one result.
-                using(var c=new SqliteConnection(ro.ToString())){c.Open();if(!ProfileDatabase211.HasTable(c,"docs")){res.State="already-compact";res.After=res.Before;r.Add(res);continue;}}
-                string before=ProfileDatabase211.FileFingerprint(db), originalDatabaseHash=ProfileBackupRetention.Hash(db);
+                using(var c=new SqliteConnection(ro.ToString())){c.Open();if(!ProfileDatabase.HasTable(c,"docs")){res.State="already-compact";res.After=res.Before;r.Add(res);continue;}}
+                string before=ProfileDatabase.FileFingerprint(db), originalDatabaseHash=ProfileBackupRetention.Hash(db);
                 // Both names sit in the same folder because File.Replace needs its files on one
                 // volume.
                 temp=Path.Combine(folder,".user-new211-"+Guid.NewGuid().ToString("N")+".db");
                 oldTemp=Path.Combine(folder,".search-before211-"+Guid.NewGuid().ToString("N")+".db");
-                ProfileDatabase211.CopyUserDatabase(db,temp);
+                ProfileDatabase.CopyUserDatabase(db,temp);
                 // The copy must carry the same fingerprint, and the original must not have changed
                 // during the copy.
-                if(ProfileDatabase211.FileFingerprint(temp)!=before || originalDatabaseHash!=ProfileBackupRetention.Hash(db)) throw new InvalidDataException("백업 사용자 정보 대조에 실패했습니다.");
+                if(ProfileDatabase.FileFingerprint(temp)!=before || originalDatabaseHash!=ProfileBackupRetention.Hash(db)) throw new InvalidDataException("백업 사용자 정보 대조에 실패했습니다.");
                 // Reasons starting with before- or installer- give automatic-full, and
                 // legacy-source gives preserved-full.
                 meta["format"]=2;meta["kind"]=reason.StartsWith("before-")||reason.StartsWith("installer-")?"automatic-full":"preserved-full";
@@ -91,7 +91,7 @@ public static class BackupCompaction211
                 // a partial write.
                 string marker=info+".new211"; File.WriteAllText(marker,meta.ToJsonString(),new System.Text.UTF8Encoding(false));
                 File.Move(marker,info,true);
-                if(ProfileDatabase211.FileFingerprint(db)!=before || !ProfileBackupRetention.DatabaseOk(db)) throw new InvalidDataException("정리 후 백업 사용자 정보 대조에 실패했습니다.");
+                if(ProfileDatabase.FileFingerprint(db)!=before || !ProfileBackupRetention.DatabaseOk(db)) throw new InvalidDataException("정리 후 백업 사용자 정보 대조에 실패했습니다.");
                 // The old database copy is deleted only after the post-swap checks pass.
                 res.After=new FileInfo(db).Length;res.State="compacted"; File.Delete(oldTemp); oldTemp=null; replaced=false;
             }

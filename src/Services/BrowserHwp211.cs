@@ -11,7 +11,7 @@ using AIExplorer.Core;
 
 namespace AIExplorer.Services;
 
-public static class BrowserHwp211
+public static class BrowserHwp
 {
     /// <summary>
     /// Expands environment variables first, then takes either the quoted text ending in .exe or the
@@ -19,7 +19,7 @@ public static class BrowserHwp211
     /// C:\Program Files\B\b.exe --x %1 gives C:\Program Files\B\b.exe. A bare name such as
     /// chrome.exe --x is not fully qualified, so the result is null.
     /// </summary>
-    internal static string? CommandExecutable211(string command)
+    internal static string? CommandExecutable(string command)
     {
         // Registry shell commands are not universally quoted or placed at byte zero
         // (for example a leading caret or /ProgId before the executable). Extract the
@@ -33,7 +33,7 @@ public static class BrowserHwp211
             : null;
     }
 
-    private static string? DefaultExecutable211()
+    private static string? DefaultExecutable()
     {
         using var user = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
             @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice");
@@ -44,13 +44,13 @@ public static class BrowserHwp211
         string? value = command?.GetValue(null)?.ToString();
         // The null check on the next line covers both a missing command value and a command that
         // could not be parsed.
-        string candidate = value is null ? null! : CommandExecutable211(value)!;
+        string candidate = value is null ? null! : CommandExecutable(value)!;
         return candidate is not null && File.Exists(candidate) ? candidate : null;
     }
 
     public static string? Executable(string browser)
     {
-        if (browser == "default") return DefaultExecutable211();
+        if (browser == "default") return DefaultExecutable();
         // Any name other than default, edge or chrome yields null.
         string exe = browser == "edge" ? "msedge.exe" :
             browser == "chrome" ? "chrome.exe" : "";

@@ -14,7 +14,7 @@ using System.Text.Json;
 
 namespace AIExplorer.Services;
 
-public static class ProfileDatabase211
+public static class ProfileDatabase
 {
     /// <summary>
     /// Doubles any embedded double quote and wraps the whole name in quotes so it is read as an

@@ -26,7 +26,7 @@ public static class ProfileMaintenance
         {
             if (args[0] == "--compact-search-backups")
             {
-                var results = BackupCompaction211.Run(root);
+                var results = BackupCompaction.Run(root);
                 File.WriteAllText(output, JsonSerializer.Serialize(new { ok = results.TrueForAll(r => r.State != "failed"), results }));
                 // A single result in the failed state makes ok false and the exit code 2.
                 exitCode = results.Exists(r => r.State == "failed") ? 2 : 0;
@@ -44,7 +44,7 @@ public static class ProfileMaintenance
                 connection.Open();
                 // The fingerprint is taken on the read-only connection before
                 // SearchCache211.Attach runs.
-                businessFingerprint = ProfileDatabase211.UserFingerprint(connection);
+                businessFingerprint = ProfileDatabase.UserFingerprint(connection);
                 if (File.Exists(Path.Combine(root, "search.db"))) SearchCache211.Attach(connection, root, true);
                 foreach (var table in new[] { "meta", "recent", "docs", "summaries", "kv", "operations" })
                 {

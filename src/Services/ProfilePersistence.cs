@@ -45,7 +45,7 @@ public static partial class ProfilePersistence
         try
         {
             Directory.CreateDirectory(backup);
-            ProfileDatabase211.CopyUserDatabase(database, Path.Combine(backup, "explorer.db"));
+            ProfileDatabase.CopyUserDatabase(database, Path.Combine(backup, "explorer.db"));
             var credential = Path.Combine(root, "api-key.bin");
             if (File.Exists(credential))
             {
@@ -72,7 +72,7 @@ public static partial class ProfilePersistence
             // and the loop retries until no file or folder of that name exists.
             do destination = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "-" + reason + "-" + Guid.NewGuid().ToString("N")[..6]);
             while (Directory.Exists(destination) || File.Exists(destination));
-            PublishDirectory211(backup, destination);
+            PublishDirectory(backup, destination);
             // Pruning runs only for automatic backups and only after the new one is published.
             if (automatic) ProfileBackupRetention.PruneFull(root, folder, destination);
             return destination;

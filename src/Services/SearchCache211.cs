@@ -65,7 +65,7 @@ public static class SearchCache211
                 if (Convert.ToInt64(fts.ExecuteScalar()) == 0) Sql(db, Fts);
             }
             // Once main.docs has been dropped, later calls stop here after the schema setup.
-            if (!ProfileDatabase211.HasTable(db, "docs")) return;
+            if (!ProfileDatabase.HasTable(db, "docs")) return;
             ProfilePersistence.Snapshot(root, "before-search-separation", null);
             Sql(db, "INSERT OR REPLACE INTO indexcache.docs SELECT path,name,fingerprint,body,segments,status,error FROM main.docs");
             using (var check = db.CreateCommand())
@@ -77,11 +77,11 @@ public static class SearchCache211
                 if (Convert.ToInt64(check.ExecuteScalar()) != 0)
                     throw new InvalidDataException("검색 데이터 이관 확인에 실패했습니다.");
             }
-            var before = ProfileDatabase211.UserFingerprint(db, null);
+            var before = ProfileDatabase.UserFingerprint(db, null);
             Sql(db, "DROP TABLE main.docs");
             // The fingerprint comparison detects any change to user data caused by dropping the
             // table.
-            if (before != ProfileDatabase211.UserFingerprint(db, null)) throw new InvalidDataException("검색 데이터 분리 중 사용자 정보가 변경되었습니다.");
+            if (before != ProfileDatabase.UserFingerprint(db, null)) throw new InvalidDataException("검색 데이터 분리 중 사용자 정보가 변경되었습니다.");
             // VACUUM reclaims the space freed by the drop, and the checkpoint then truncates the
             // WAL file.
             Sql(db, "VACUUM main");

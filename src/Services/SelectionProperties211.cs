@@ -10,7 +10,7 @@ using System.IO;
 
 namespace AIExplorer.Services;
 
-public sealed class SelectionProperties211
+public sealed class SelectionProperties
 {
     public int SelectedFiles { get; set; }
     public int SelectedFolders { get; set; }
@@ -23,7 +23,7 @@ public sealed class SelectionProperties211
     public string Dates { get; set; } = "";
     public Dictionary<string, int> Extensions { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public static SelectionProperties211 Calculate(IReadOnlyList<FileEntry> entries, CancellationToken ct)
+    public static SelectionProperties Calculate(IReadOnlyList<FileEntry> entries, CancellationToken ct)
     {
         // Duplicates are detected after trimming trailing separators, so "C:\A\" and "C:\A" count
         // once.
@@ -43,7 +43,7 @@ public sealed class SelectionProperties211
         // Default timestamps are left out, so entries with unknown dates do not pull the range
         // back to the minimum date.
         var validDates = selected.Select(e => e.ModifiedUtc).Where(d => d != default).Select(d => d.ToLocalTime()).OrderBy(d => d).ToArray();
-        var result = new SelectionProperties211
+        var result = new SelectionProperties
         {
             SelectedFiles = entries.Count(e => !e.IsDirectory),
             SelectedFolders = entries.Count(e => e.IsDirectory),

@@ -152,15 +152,15 @@ public sealed class Store : IDisposable
     /// with SHA-256 into uppercase hex. Example: "b.txt","A.txt" and "a.txt","B.txt" in the same
     /// folder give the same key. A repeated path is kept, so it changes the hash.
     /// </summary>
-    public static string AiScope211(IEnumerable<string> paths)
+    public static string AiScope(IEnumerable<string> paths)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n", paths.Select(path => Path.GetFullPath(path).ToUpperInvariant()).OrderBy(path => path, StringComparer.Ordinal)))));
     /// <summary>
-    /// Groups the run under the same scope key that AiHistoryFor211 computes. Two documents whose
+    /// Groups the run under the same scope key that AiHistoryFor computes. Two documents whose
     /// paths differ only by case make ToDictionary throw before anything is written.
     /// </summary>
-    public void RecordAi211(IReadOnlyList<DocumentData> documents, AiResult result, string prompt)
+    public void RecordAi(IReadOnlyList<DocumentData> documents, AiResult result, string prompt)
     {
-        var arguments = new AiHistory211 { Scope = AiScope211(documents.Select(d => d.Path)), Result = result, Prompt = prompt,
+        var arguments = new AiHistory { Scope = AiScope(documents.Select(d => d.Path)), Result = result, Prompt = prompt,
             Fingerprints = documents.ToDictionary(d => d.Path, d => d.Fingerprint, StringComparer.OrdinalIgnoreCase) };
         Execute("CREATE TABLE IF NOT EXISTS ai_runs211(id TEXT PRIMARY KEY,scope TEXT,value TEXT,created INTEGER);CREATE INDEX IF NOT EXISTS ai_runs_scope211 ON ai_runs211(scope,created)");
         // Uses positional VALUES, so the argument order must match the table's column order: id,
@@ -172,17 +172,17 @@ public sealed class Store : IDisposable
     /// newest runs, or an empty list when no run was ever recorded. Rows that deserialize to null
     /// are skipped.
     /// </summary>
-    public List<AiHistory211> AiHistoryFor211(IEnumerable<string> paths)
+    public List<AiHistory> AiHistoryFor(IEnumerable<string> paths)
     {
-        string hash = AiScope211(paths);
+        string hash = AiScope(paths);
         lock (gate)
         {
             using var exists = Command("SELECT 1 FROM sqlite_schema WHERE name='ai_runs211'");
             if (exists.ExecuteScalar() is null) return [];
             using var select = Command("SELECT value FROM ai_runs211 WHERE scope=@p0 ORDER BY created DESC LIMIT 20", hash);
             using var reader = select.ExecuteReader();
-            var results = new List<AiHistory211>();
-            while (reader.Read()) { if (JsonSerializer.Deserialize<AiHistory211>(reader.GetString(0), Json) is { } item) results.Add(item); }
+            var results = new List<AiHistory>();
+            while (reader.Read()) { if (JsonSerializer.Deserialize<AiHistory>(reader.GetString(0), Json) is { } item) results.Add(item); }
             return results;
         }
     }
@@ -479,7 +479,7 @@ public sealed class Store : IDisposable
     /// no other write can fall between the read and the write. If update throws, the transaction is
     /// disposed without commit, nothing is written and no event fires.
     /// </summary>
-    public T UpdateValue211<T>(string key, T fallback, Func<T, T> update)
+    public T UpdateValue<T>(string key, T fallback, Func<T, T> update)
     {
         T value;
         lock (gate)

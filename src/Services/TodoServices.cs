@@ -11,7 +11,7 @@ using System.Text.Json;
 
 namespace AIExplorer.Services;
 
-public sealed class TodoItem211 {
+public sealed class TodoItem {
     public string Id { get; set; } = Guid.NewGuid().ToString("N"); public string Title { get; set; } = ""; public string Notes { get; set; } = "";
     public DateTime? StartDate { get; set; } public DateTime? Due { get; set; } public bool Completed { get; set; } public bool IsPosting { get; set; } public bool Pinned { get; set; }
     public bool Archived { get; set; } public long PostingOrder { get; set; } public int Priority { get; set; } = 1; public DateTime CreatedUtc { get; set; } = DateTime.UtcNow; public DateTime UpdatedUtc { get; set; } = DateTime.UtcNow;
@@ -36,17 +36,17 @@ public sealed class TodoItem211 {
     public bool OnDate(DateTime date) => !IsPosting && Due is { } end && (StartDate ?? end).Date <= date.Date && end.Date >= date.Date;
 }
 
-public sealed class TodoService211(Store store) {
+public sealed class TodoService(Store store) {
     const string StorageKey = "todos211";
     /// <summary>
     /// Open cards come first, then earlier Due (cards without Due last), then higher priority
     /// first.
     /// </summary>
-    public List<TodoItem211> List() =>
-        store.Get<List<TodoItem211>>(StorageKey, new List<TodoItem211>()).OrderBy(t => t.Completed).ThenBy(t => t.Due ?? DateTime.MaxValue).ThenByDescending(t => t.Priority).ToList();
-    List<TodoItem211> Update(Action<List<TodoItem211>> change) =>
-        store.UpdateValue211(StorageKey, new List<TodoItem211>(), list => { change(list); return list; });
-    public TodoItem211 Save(TodoItem211 item) {
+    public List<TodoItem> List() =>
+        store.Get<List<TodoItem>>(StorageKey, new List<TodoItem>()).OrderBy(t => t.Completed).ThenBy(t => t.Due ?? DateTime.MaxValue).ThenByDescending(t => t.Priority).ToList();
+    List<TodoItem> Update(Action<List<TodoItem>> change) =>
+        store.UpdateValue(StorageKey, new List<TodoItem>(), list => { change(list); return list; });
+    public TodoItem Save(TodoItem item) {
         item.Title = item.Title.Trim();
         if (item.Title.Length == 0) throw new ArgumentException("카드 제목을 입력하세요."); if (item.Title.Length > 400) throw new ArgumentException("카드 제목은 400자 이내로 입력하세요.");
         item.Priority = Math.Clamp(item.Priority, 0, 2); item.Status213 = item.EffectiveState213; item.Images213 = TodoImages.Normalize(item.Images213 ?? new());
@@ -146,7 +146,7 @@ public sealed class TodoService211(Store store) {
     /// A Due in year 9999 is excluded, because adding a day or a month there could overflow
     /// DateTime.
     /// </summary>
-    static void AddNext(List<TodoItem211> list, TodoItem211 task) {
+    static void AddNext(List<TodoItem> list, TodoItem task) {
         if (task.Repeat.Length == 0 || task.Due is not { Year: < 9999 } due) return;
         var series = task.SeriesId.Length > 0 ? task.SeriesId : task.Id; task.SeriesId = series;
         DateTime next;
@@ -168,15 +168,15 @@ public sealed class TodoService211(Store store) {
         item.Due = next;
         list.Add(item);
     }
-    static TodoItem211 Copy(TodoItem211 task) {
+    static TodoItem Copy(TodoItem task) {
         // The JSON round trip gives the copy its own lists, and the copy then gets a new Id and
         // new timestamps.
-        var copy = JsonSerializer.Deserialize<TodoItem211>(JsonSerializer.Serialize(task))!; copy.Id = Guid.NewGuid().ToString("N"); copy.CreatedUtc = copy.UpdatedUtc = DateTime.UtcNow;
+        var copy = JsonSerializer.Deserialize<TodoItem>(JsonSerializer.Serialize(task))!; copy.Id = Guid.NewGuid().ToString("N"); copy.CreatedUtc = copy.UpdatedUtc = DateTime.UtcNow;
         copy.ReminderShownUtc = copy.SnoozedUntil = null;
         return copy;
     }
     // Duplicates become plain cards, so they do not inherit a repeat series.
-    public TodoItem211 Duplicate(TodoItem211 task) {
+    public TodoItem Duplicate(TodoItem task) {
         var copy = Copy(task);
         copy.SeriesId = "";
         copy.PostingOrder = 0;
@@ -187,7 +187,7 @@ public sealed class TodoService211(Store store) {
         return Save(copy);
     }
     // Applies one edit to every selected card.
-    void Change(IEnumerable<string> ids, Action<TodoItem211> edit) {
+    void Change(IEnumerable<string> ids, Action<TodoItem> edit) {
         var selection = new HashSet<string>(ids);
         Update(list => {
             foreach (var task in list.Where(t => selection.Contains(t.Id))) {
@@ -227,21 +227,21 @@ public sealed class TodoService211(Store store) {
         var index = group.IndexOf(task); var target = index + direction; if (target < 0 || target >= group.Count) return;
         (group[index], group[target]) = (group[target], group[index]); for (var i = 0; i < group.Count; i++) group[i].PostingOrder = i + 1;
     });
-    public void StopRepeat(TodoItem211 card) => Update(list => {
+    public void StopRepeat(TodoItem card) => Update(list => {
         // Stops the given card and the later open cards of its series. Cards with no Due fail the
         // comparison and are left alone.
         foreach (var t in list.Where(t => t.Id == card.Id || (card.SeriesId.Length > 0 && t.SeriesId == card.SeriesId && !t.Completed && t.Due >= card.Due))) { t.Repeat = ""; t.RepeatUntil = null; if (t.Id != card.Id) t.ReminderMinutes = null; }
     });
-    static bool ReminderDue(TodoItem211 item, DateTime now) =>
+    static bool ReminderDue(TodoItem item, DateTime now) =>
         !item.Completed && !item.IsPosting && item.ReminderShownUtc == null && item.Due is { } due && item.ReminderMinutes is { } minutes &&
         (item.SnoozedUntil ?? due.AddMinutes(-Math.Clamp(minutes, 0, 10080))) <= now;
 
     // Claiming is persisted immediately so another process or later scan
     // cannot notify the same card twice.
-    public IReadOnlyList<TodoItem211> TakeReminders(DateTime now) {
+    public IReadOnlyList<TodoItem> TakeReminders(DateTime now) {
         // Nothing is written when no reminder is due.
-        if (!List().Any(item => ReminderDue(item, now))) return Array.Empty<TodoItem211>();
-        var claimed = new List<TodoItem211>();
+        if (!List().Any(item => ReminderDue(item, now))) return Array.Empty<TodoItem>();
+        var claimed = new List<TodoItem>();
         // Due reminders are checked again against the list inside the update, and the stored card
         // objects are returned.
         Update(list => { foreach (var item in list.Where(item => ReminderDue(item, now))) { item.ReminderShownUtc = DateTime.UtcNow; claimed.Add(item); } });

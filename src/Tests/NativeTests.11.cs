@@ -78,10 +78,10 @@ public static partial class NativeTests
             {
                 // The board reads from the shared store, so the panel created below shows the
                 // dated card and the posting saved here.
-                var todoService = new TodoService211(services.Store);
-                var card = todoService.Save(new TodoItem211 { Title = "215 시험 일정", Due = DateTime.Today, Status213 = "doing" });
-                todoService.Save(new TodoItem211 { Title = "215 상시 참조", IsPosting = true });
-                var panel = new TodoPanel211(services);
+                var todoService = new TodoService(services.Store);
+                var card = todoService.Save(new TodoItem { Title = "215 시험 일정", Due = DateTime.Today, Status213 = "doing" });
+                todoService.Save(new TodoItem { Title = "215 상시 참조", IsPosting = true });
+                var panel = new TodoPanel(services);
                 var host = new Window { Owner = window, Content = panel, Width = 1350, Height = 720 };
                 try
                 {

@@ -49,16 +49,16 @@ public static partial class NativeTests
         using (Store first = new(profile))
         using (Store second = new(profile))
         {
-            var todo = new TodoService211(first);
-            var item = todo.Save(new TodoItem211 { Title = "검토 요청", Notes = "메모 유지", Files = [related], Images213 = [image], Status213 = "planned", Priority = 0 });
+            var todo = new TodoService(first);
+            var item = todo.Save(new TodoItem { Title = "검토 요청", Notes = "메모 유지", Files = [related], Images213 = [image], Status213 = "planned", Priority = 0 });
             // A state change from the second store and a priority change from the first run in
             // parallel. The assertion needs both kept with notes, files and images intact, so
             // neither update may overwrite the whole record.
-            await Task.WhenAll(Task.Run(() => new TodoService211(second).SetState213(item.Id, "waiting")), Task.Run(() => todo.SetPriority213(item.Id, 2)));
+            await Task.WhenAll(Task.Run(() => new TodoService(second).SetState213(item.Id, "waiting")), Task.Run(() => todo.SetPriority213(item.Id, 2)));
             var actual = todo.List().Single();
             Assert(actual.EffectiveState213 == "waiting" && actual.Priority == 2 && actual.Notes == "메모 유지" && actual.Files.Single() == related && actual.Images213.Single() == image, "상태·중요도 외 필드 보존");
             // Setting "done" must also set the older Completed flag.
-            new TodoService211(second).SetState213(item.Id, "done");
+            new TodoService(second).SetState213(item.Id, "done");
             Assert(todo.List().Single().Completed, "완료 상태와 이전 완료 필드 동기화");
             // Complete(id, false) is expected to bring the item back to "doing" and clear
             // Completed.
@@ -67,13 +67,13 @@ public static partial class NativeTests
             // A third store opened on the same path must read what the other two wrote.
             using (Store reopened = new(profile))
             {
-                var loaded = new TodoService211(reopened).List().Single();
+                var loaded = new TodoService(reopened).List().Single();
                 Assert(loaded.Priority == 2 && loaded.Images213.Single() == image && loaded.Files.Single() == related, "재열기 후 이미지·파일·중요도 유지");
             }
             // Snapshot returns a path that Store can open as a profile of its own.
             string snapshot = ProfilePersistence.Snapshot(profile, "todo213-fixture", null);
             using (Store restored = new(snapshot))
-                Assert(new TodoService211(restored).List().Single().Images213.Single() == image, "사용자 정보 백업에 이미지 연결 보존");
+                Assert(new TodoService(restored).List().Single().Images213.Single() == image, "사용자 정보 백업에 이미지 연결 보존");
         }
 
         // Hosting the preview in a 560×400 dialog gives it a real ActualWidth for the fit check.
@@ -124,18 +124,18 @@ public static partial class NativeTests
     /// Seeds one item per board state and returns the planned item's id for the drop, edit and
     /// cancel tests that follow.
     /// </summary>
-    public static async Task<string> TodoPanel213Flow213Async(MainWindow window, AppServices services, TodoService211 service, string related, string image, string secondImage)
+    public static async Task<string> TodoPanel213Flow213Async(MainWindow window, AppServices services, TodoService service, string related, string image, string secondImage)
     {
-        TodoItem211? planned = null;
-        foreach (string state in TodoPanel211.States213)
+        TodoItem? planned = null;
+        foreach (string state in TodoPanel.States213)
         {
             // Only the planned item gets priority 0, so its card color can be checked against
             // Fill(0) before the change.
-            var item = service.Save(new TodoItem211 { Title = state == "planned" ? "회의 자료 검토" : "작업 " + state, Notes = "내용을 확인하고 관련 자료를 정리합니다.", Status213 = state, Completed = state == "done", Priority = state == "planned" ? 0 : 1, Due = DateTime.Today.AddDays(1), Files = [related] });
+            var item = service.Save(new TodoItem { Title = state == "planned" ? "회의 자료 검토" : "작업 " + state, Notes = "내용을 확인하고 관련 자료를 정리합니다.", Status213 = state, Completed = state == "done", Priority = state == "planned" ? 0 : 1, Due = DateTime.Today.AddDays(1), Files = [related] });
             if (state == "planned") planned = item;
         }
         await window.NavigateAsync("todo", window.PrimaryPane, true, true);
-        TodoPanel211 board = window.PrimaryPane.TodoView211;
+        TodoPanel board = window.PrimaryPane.TodoView211;
         board.Refresh(false);
         await Settle();
         // Exactly one card per column also assumes the board held no items beforehand.
@@ -143,7 +143,7 @@ public static partial class NativeTests
         board.Select213(planned!.Id);
         await Settle();
         Assert(board.SelectedId213 == planned.Id, "카드 선택 상세 연결");
-        var card = TodoVisual213<TodoCard213>(board).First(c => (c.DataContext as TodoItem211)?.Id == planned.Id);
+        var card = TodoVisual213<TodoCard213>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
         // Colors are compared rather than brushes, because Fill may hand out a new brush instance
         // on each call.
         Assert(((SolidColorBrush)card.Background).Color == ((SolidColorBrush)TodoCard213.Fill(0)).Color, "낮음 카드색");
@@ -152,13 +152,13 @@ public static partial class NativeTests
         await Settle();
         // The card is looked up again after Refresh, because the old visual may have been
         // replaced.
-        card = TodoVisual213<TodoCard213>(board).First(c => (c.DataContext as TodoItem211)?.Id == planned.Id);
+        card = TodoVisual213<TodoCard213>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
         Assert(((SolidColorBrush)card.Background).Color == ((SolidColorBrush)TodoCard213.Fill(2)).Color && TodoVisual213<TextBlock>(card).Any(t => t.Text.Contains("높음")), "중요도 색·텍스트 즉시 갱신");
         TodoRender213(window, Path.Combine(services.DataRoot, "todo213-board.png"));
         return planned.Id;
     }
 
-    public static async Task TodoPanel213DropAsync(TodoPanel211 board, AppServices services, TodoService211 service, string id)
+    public static async Task TodoPanel213DropAsync(TodoPanel board, AppServices services, TodoService service, string id)
     {
         // One drag payload is reused for two drops. Column 2 should map to waiting and column 3 to
         // done, following the order of States213.
@@ -175,7 +175,7 @@ public static partial class NativeTests
         await Settle();
     }
 
-    public static async Task TodoPanel213EditAsync(TodoPanel211 board, AppServices services, TodoService211 service, string id, string image, string secondImage, string related)
+    public static async Task TodoPanel213EditAsync(TodoPanel board, AppServices services, TodoService service, string id, string image, string secondImage, string related)
     {
         var original = service.List().Single(t => t.Id == id);
         TodoEditor213 editor = board.CreateEditor213(original);
@@ -200,7 +200,7 @@ public static partial class NativeTests
         Assert(changed.Title == "회의 자료 최종 검토" && changed.Notes == "수정한 메모" && changed.EffectiveState213 == "waiting" && changed.Images213.Count == 2 && changed.Files.Single() == related, "할 일 변경과 이미지 저장·원래 파일 연결 보존");
     }
 
-    public static async Task TodoPanel213CancelAndDetachAsync(TodoPanel211 board, TodoService211 service, string id, string image, string secondImage, string related)
+    public static async Task TodoPanel213CancelAndDetachAsync(TodoPanel board, TodoService service, string id, string image, string secondImage, string related)
     {
         var original = service.List().Single(t => t.Id == id);
         // Serializing the whole record lets one string comparison show that cancel changed no

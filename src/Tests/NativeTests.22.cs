@@ -34,7 +34,7 @@ public static partial class NativeTests
     /// For each monitor in the list, places the window, runs two maximize/restore rounds and checks
     /// frame, content and restore geometry. It collects one record per round for the JSON log.
     /// </summary>
-    static async Task RunMaximizeAcrossMonitorsAsync(MainWindow window, AppServices services, List<MonitorBounds211> monitors)
+    static async Task RunMaximizeAcrossMonitorsAsync(MainWindow window, AppServices services, List<MonitorBounds> monitors)
     {
         // The native handle is what the MaximizeBounds211 helpers and SetWindowPos measure and
         // move.
@@ -228,13 +228,13 @@ public static partial class NativeTests
         await FileClipboard.WriteAsync(new[]{source}, true, null);
         // The ticket is read before the move and passed to CompleteMoveAsync afterwards, tying the
         // completion to this clipboard state.
-        ClipboardState211.Refresh(); var ticket=ClipboardState211.Ticket;
+        ClipboardState.Refresh(); var ticket=ClipboardState.Ticket;
         var op=await services.Files.ExecuteAsync("move",new[]{source},Path.GetDirectoryName(target)!,"skip|merge");
-        await ClipboardState211.CompleteMoveAsync(new[]{source},ticket);
-        Assert(File.Exists(Path.Combine(source,"same.txt")) && !File.Exists(Path.Combine(source,"new.txt")) && File.Exists(Path.Combine(target,"new.txt")) && ClipboardState211.Paths.Contains(source),"건너뛴 원본과 이동 대기 유지");
+        await ClipboardState.CompleteMoveAsync(new[]{source},ticket);
+        Assert(File.Exists(Path.Combine(source,"same.txt")) && !File.Exists(Path.Combine(source,"new.txt")) && File.Exists(Path.Combine(target,"new.txt")) && ClipboardState.Paths.Contains(source),"건너뛴 원본과 이동 대기 유지");
         await services.Files.UndoAsync(op); Assert(File.Exists(Path.Combine(source,"new.txt")) && File.ReadAllText(Path.Combine(target,"same.txt"))=="original","완료한 이동만 복원");
         // Clears the clipboard so later tests start without this source listed.
-        System.Windows.Clipboard.Clear(); ClipboardState211.Refresh();
+        System.Windows.Clipboard.Clear(); ClipboardState.Refresh();
     }
 
     /// <summary>

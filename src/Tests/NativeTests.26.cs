@@ -19,31 +19,31 @@ public static partial class NativeTests
             var first = Path.Combine(folder, "a.txt");
             var second = Path.Combine(folder, "b.md");
             await FileClipboard.WriteAsync(new[] { first, second }, true, null);
-            ClipboardState211.Refresh();
-            hpo.w.PrimaryPane.RefreshClipboard211();
-            var dimmed = hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 && ClipboardState211.Status.Contains("2개");
+            ClipboardState.Refresh();
+            hpo.w.PrimaryPane.RefreshClipboard();
+            var dimmed = hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 && ClipboardState.Status.Contains("2개");
             Assert(dimmed, "이동 대기·흐림: dim=" + hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 +
-                "; stateCut=" + ClipboardState211.Cut +
-                "; statePaths=" + ClipboardState211.Paths.Count +
+                "; stateCut=" + ClipboardState.Cut +
+                "; statePaths=" + ClipboardState.Paths.Count +
                 "; readCut=" + FileClipboard.Read().Item2 +
                 "; readPaths=" + FileClipboard.Read().Item1.Length +
-                "; aMatch=" + ClipboardState211.Paths.Contains(first) +
-                "; status=" + ClipboardState211.Status);
+                "; aMatch=" + ClipboardState.Paths.Contains(first) +
+                "; status=" + ClipboardState.Status);
 
-            var ticket = ClipboardState211.Ticket;
+            var ticket = ClipboardState.Ticket;
             File.Move(first, Path.Combine(hpo.root, "moved-a.txt"));
-            await ClipboardState211.CompleteMoveAsync(new[] { first, second }, ticket);
-            Assert(ClipboardState211.Cut && ClipboardState211.Paths.Count == 1 && ClipboardState211.Paths[0] == second,
-                "남은 파일만 이동 대기: " + ClipboardState211.CompletionTrace213 + "; cut=" + ClipboardState211.Cut + "; count=" + ClipboardState211.Paths.Count + "; match=" + ClipboardState211.Paths.Contains(second));
+            await ClipboardState.CompleteMoveAsync(new[] { first, second }, ticket);
+            Assert(ClipboardState.Cut && ClipboardState.Paths.Count == 1 && ClipboardState.Paths[0] == second,
+                "남은 파일만 이동 대기: " + ClipboardState.CompletionTrace213 + "; cut=" + ClipboardState.Cut + "; count=" + ClipboardState.Paths.Count + "; match=" + ClipboardState.Paths.Contains(second));
 
             await FileClipboard.WriteAsync(new[] { second }, false, null);
-            var replacement = ClipboardState211.Ticket;
-            await ClipboardState211.CompleteMoveAsync(new[] { second }, ticket);
-            Assert(ClipboardState211.Ticket == replacement && !FileClipboard.Read().Item2, "새 클립보드 보호");
+            var replacement = ClipboardState.Ticket;
+            await ClipboardState.CompleteMoveAsync(new[] { second }, ticket);
+            Assert(ClipboardState.Ticket == replacement && !FileClipboard.Read().Item2, "새 클립보드 보호");
 
             Clipboard.SetText("fixture211");
-            ClipboardState211.Refresh();
-            Assert(ClipboardState211.Paths.Count == 0, "텍스트 복사로 대기 해제");
+            ClipboardState.Refresh();
+            Assert(ClipboardState.Paths.Count == 0, "텍스트 복사로 대기 해제");
         }
 
         internal async Task VerifySettingsAndTodoAsync()
@@ -53,12 +53,12 @@ public static partial class NativeTests
             Assert(settingsShortcutChoice.ModelChoice is not null && ((ItemsControl)settings.BrowserChoice211).Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
             settingsShortcutChoice.Close();
             var invalidPathRejected = false;
-            try { SettingsWindow.ValidatePaths211(@"relative\path"); }
+            try { SettingsWindow.ValidatePaths(@"relative\path"); }
             catch (ArgumentException) { invalidPathRejected = true; }
             Assert(invalidPathRejected, "상대 제외 경로 거부");
-            Assert(SettingsWindow.ValidatePaths211(folder + "\n" + folder).Count == 1, "제외 폴더 중복 제거");
+            Assert(SettingsWindow.ValidatePaths(folder + "\n" + folder).Count == 1, "제외 폴더 중복 제거");
             var nestedBrowserCommand = "\"C:\\Program Files\\Browser\\browser.exe\" --single-argument %1";
-            Assert(BrowserHwp211.CommandExecutable211(nestedBrowserCommand) == @"C:\Program Files\Browser\browser.exe", "HTTPS 기본 브라우저 실행 경로 해석");
+            Assert(BrowserHwp.CommandExecutable(nestedBrowserCommand) == @"C:\Program Files\Browser\browser.exe", "HTTPS 기본 브라우저 실행 경로 해석");
             settings.Show();
             await Settle();
             await Settle();
@@ -71,7 +71,7 @@ public static partial class NativeTests
             var propertiesButton = (Button)hpo.w.FindName("PropertiesButton");
             Assert(ReferenceEquals(moreButton.Parent, propertiesButton.Parent) && ((Panel)moreButton.Parent).Children.IndexOf(moreButton) > ((Panel)propertiesButton.Parent).Children.IndexOf(propertiesButton), "파일 작업 그룹 마지막에 추가 작업");
 
-            new TodoService211(hpo.s.Store).Save(new TodoItem211 { Title = "문서 검토 및 일정 확인", Due = DateTime.Today, Priority = 2 });
+            new TodoService(hpo.s.Store).Save(new TodoItem { Title = "문서 검토 및 일정 확인", Due = DateTime.Today, Priority = 2 });
             await hpo.w.NavigateAsync("todo", hpo.w.PrimaryPane, true, true);
             await Settle();
             hpo.hpc(hpo.w, "release211-todo");

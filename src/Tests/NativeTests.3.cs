@@ -191,7 +191,7 @@ public static partial class NativeTests
     /// These checks run in order on the same PrimaryPane: the width set in the first check is read
     /// by the second, and the third cancels a change and then resets.
     /// </summary>
-    public static async Task RunColumns211Async(MainWindow window, AppServices services)
+    public static async Task RunColumnsAsync(MainWindow window, AppServices services)
     {
         results.Clear();
         await window.WhenReady;
@@ -208,10 +208,10 @@ public static partial class NativeTests
                 // A resize session is opened before widths are written; the name column asks for
                 // 400 more than the whole list width, while columns 1 and 2 are squeezed to 36 and
                 // 28.
-                pane.BeginColumnResize211(); double requested = pane.GridView.ActualWidth + 400; pane.GridView.Columns[0].Width = new(requested);
-                // UpdateLayout runs before EndColumnResize211(false) commits the session, so
+                pane.BeginColumnResize(); double requested = pane.GridView.ActualWidth + 400; pane.GridView.Columns[0].Width = new(requested);
+                // UpdateLayout runs before EndColumnResize(false) commits the session, so
                 // ActualWidth already reflects the new sizes.
-                pane.GridView.Columns[1].Width = new(36); pane.GridView.Columns[2].Width = new(28); pane.GridView.UpdateLayout(); pane.EndColumnResize211(false);
+                pane.GridView.Columns[1].Width = new(36); pane.GridView.Columns[2].Width = new(28); pane.GridView.UpdateLayout(); pane.EndColumnResize(false);
                 Assert(pane.GridView.Columns[0].ActualWidth > pane.GridView.ActualWidth, "파일명 확장에 표시 영역 제한 없음");
                 // One pixel of slack above 36 and 28 allows for rounding in ActualWidth.
                 Assert(pane.GridView.Columns[1].ActualWidth <= 37 && pane.GridView.Columns[2].ActualWidth <= 29, "날짜·유형 전체 표시 폭을 강제하지 않음");
@@ -242,13 +242,13 @@ public static partial class NativeTests
             {
                 var pane = window.PrimaryPane;
                 var original = pane.GridView.Columns[0].Width;
-                // EndColumnResize211(true) discards the session, so the 200 written during it must
+                // EndColumnResize(true) discards the session, so the 200 written during it must
                 // revert to the width saved before.
-                pane.BeginColumnResize211(); pane.GridView.Columns[0].Width = new(200); pane.EndColumnResize211(true);
+                pane.BeginColumnResize(); pane.GridView.Columns[0].Width = new(200); pane.EndColumnResize(true);
                 Assert(pane.GridView.Columns[0].Width == original, "취소하면 원래 너비");
                 // After the reset, the name column is expected to be star-sized with a minimum of
                 // at least 350, and column 1 to be 145 wide.
-                pane.ResetColumnWidths211();
+                pane.ResetColumnWidths();
                 Assert(pane.GridView.Columns[0].Width.IsStar && pane.GridView.Columns[0].MinWidth >= 350 && pane.GridView.Columns[1].Width.Value == 145, "기본 열 너비 복원");
                 await Task.CompletedTask;
             });

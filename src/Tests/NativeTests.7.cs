@@ -12,7 +12,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    public static async Task RunSearchExit211Async(MainWindow window, AppServices services)
+    public static async Task RunSearchExitAsync(MainWindow window, AppServices services)
     {
         results.Clear();
         await window.WhenReady;
@@ -35,8 +35,8 @@ public static partial class NativeTests
                 Assert(window.PrimaryPane.Mode == "search" && window.PrimaryPane.Entries.Count == 1 && clear.IsVisible, "검색 결과와 검색창 해제 아이콘 표시");
                 Assert(((Button)window.FindName("SearchExitButton211")).IsVisible, "결과 상단 검색 해제 버튼 표시");
                 clear.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                for (int i = 0; i < 200 && window.IsClearingSearch211; i++) await Task.Delay(20);
-                Assert(!window.IsClearingSearch211 && window.PrimaryPane.Mode == "" && window.PrimaryPane.Location == folder && window.PrimaryPane.Entries.Count == 3, "검색 전 폴더 목록 복원");
+                for (int i = 0; i < 200 && window.IsClearingSearch; i++) await Task.Delay(20);
+                Assert(!window.IsClearingSearch && window.PrimaryPane.Mode == "" && window.PrimaryPane.Location == folder && window.PrimaryPane.Entries.Count == 3, "검색 전 폴더 목록 복원");
                 Assert(box.Text == "" && !clear.IsVisible && window.PrimaryPane.Selected.Single().Path == selected, "검색어·해제 아이콘 정리와 선택 복원");
             });
             await Check("조건만 지정한 검색도 해제하면 모든 조건이 해제됨", async () =>
@@ -44,7 +44,7 @@ public static partial class NativeTests
                 window.SetSearchFiltersForTests(new SearchOptions { Extension = ".txt" });
                 await window.SearchAsync();
                 Assert(window.PrimaryPane.Mode == "search" && clear.IsVisible, "조건 검색에서 해제 가능");
-                await window.ClearSearch211Async();
+                await window.ClearSearchAsync();
                 Assert(!SearchFilters026.HasFilters(window.CurrentSearchFilters) && window.PrimaryPane.Entries.Count == 3, "검색 조건과 결과 모두 해제");
             });
             await Check("진행 중 검색 해제 후 지연 결과가 폴더 목록을 덮지 않음", async () =>
@@ -61,7 +61,7 @@ public static partial class NativeTests
                     var pending = window.SearchAsync();
                     await entered.Task.WaitAsync(TimeSpan.FromSeconds(5));
                     Assert(window.IsSearching, "검색 진행 확인");
-                    await window.ClearSearch211Async();
+                    await window.ClearSearchAsync();
                     await pending;
                     await Task.Delay(180);
                     Assert(!window.IsSearching && window.PrimaryPane.Mode == "" && window.PrimaryPane.Entries.Count == 3, "중단된 작업의 늦은 결과 차단");
@@ -80,7 +80,7 @@ public static partial class NativeTests
                 await window.SearchAsync();
                 await window.NavigateAsync(right, window.SecondaryPane, true, true);
                 await window.SelectPathAsync(file, window.SecondaryPane);
-                await window.ClearSearch211Async();
+                await window.ClearSearchAsync();
                 Assert(window.PrimaryPane.Mode == "" && window.PrimaryPane.Location == folder, "좌측 검색 목록 해제");
                 Assert(window.ActivePane == window.SecondaryPane && window.SecondaryPane.Location == right && window.SecondaryPane.Selected.Single().Path == file, "우측 패널과 선택 보존");
                 window.SetSplit(false, true);

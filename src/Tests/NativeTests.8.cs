@@ -47,7 +47,7 @@ public static partial class NativeTests
     internal static async Task RunTodo214Async(MainWindow window, AppServices app)
     {
         results.Clear(); await window.WhenReady;
-        var service = new TodoService211(app.Store);
+        var service = new TodoService(app.Store);
         // The anchor falls on the last day of January at 10:00, which lets the repeat step check
         // month-end dates such as February 28 and March 31.
         DateTime anchor = new DateTime(2027, 1, 31, 10, 0, 0);
@@ -60,7 +60,7 @@ public static partial class NativeTests
                 // The tag list deliberately contains a padded duplicate, and the colour is given
                 // without `#`. The later assertion expects the stored tags to be trimmed and
                 // deduplicated, and the colour to be replaced by `SetColor`.
-                TodoItem211? saved = service.Save(new TodoItem211 { Title = "분기 보고서",
+                TodoItem? saved = service.Save(new TodoItem { Title = "분기 보고서",
                     StartDate = anchor.Date.AddDays(-2), Due = anchor,
                     Tags = new() { "프로젝트", " 프로젝트 ", "업무" }, Files = new() { before }, CardColor = "2255dd" });
                 service.SetColor(new[] { saved!.Id }, "#112233");
@@ -68,7 +68,7 @@ public static partial class NativeTests
                 // A second `Store` on the same `DataRoot` reads what was actually persisted, not
                 // what the first service holds. It is disposed at the end of the step.
                 using var independent = new Store(app.DataRoot);
-                TodoItem211 item = new TodoService211(independent).List().Single(t => t.Id == saved.Id);
+                TodoItem item = new TodoService(independent).List().Single(t => t.Id == saved.Id);
                 Assert(item.CardColor == "#112233" && item.Tags.SequenceEqual(new[] { "프로젝트", "업무", "검토" }) &&
                     item.Files.SequenceEqual(new[] { before }), "맞춤 색상 및 태그·파일 저장");
                 // Both the start date (two days before) and the due date count as scheduled days;
@@ -78,7 +78,7 @@ public static partial class NativeTests
                 // `Brushes.White` instance for the dark `#112233` background.
                 Assert(TodoCard213.TextInk214(Color.FromRgb(17, 34, 51)) == Brushes.White, "짙은 배경 글자 대비");
                 // 종료일보다 뒤의 시작일은 계약에 어긋나므로 거부한다.
-                try { service.Save(new TodoItem211 { Title = "역전 기간", StartDate = anchor.AddDays(1), Due = anchor });
+                try { service.Save(new TodoItem { Title = "역전 기간", StartDate = anchor.AddDays(1), Due = anchor });
                     // The `InvalidOperationException` is not an `ArgumentException`, so it escapes
                     // the catch and fails the step whenever the reversed range is saved without an
                     // error.
@@ -87,10 +87,10 @@ public static partial class NativeTests
             });
             await Check("상세 닫기와 다중 이동·우클릭 색상 메뉴", async () =>
             {
-                TodoItem211 first = service.Save(new TodoItem211 { Title = "진행 카드", Status213 = "doing" });
-                TodoItem211 second = service.Save(new TodoItem211 { Title = "대기 카드", Status213 = "waiting" });
+                TodoItem first = service.Save(new TodoItem { Title = "진행 카드", Status213 = "doing" });
+                TodoItem second = service.Save(new TodoItem { Title = "대기 카드", Status213 = "waiting" });
                 await window.NavigateAsync("todo", window.PrimaryPane, true, true);
-                TodoPanel211 panel = window.PrimaryPane.TodoView211;
+                TodoPanel panel = window.PrimaryPane.TodoView211;
                 panel.Select213(first.Id);
                 await Settle();
                 // Finds the first button whose content is "×" and raises its `Click` event
@@ -122,10 +122,10 @@ public static partial class NativeTests
             });
             await Check("할 일과 상시 포스팅 전환은 동일한 카드와 일정을 보존", async () =>
             {
-                TodoPanel211 panel = window.PrimaryPane.TodoView211;
+                TodoPanel panel = window.PrimaryPane.TodoView211;
                 // `due` is four months after the anchor, at 10:00.
                 DateTime due = anchor.AddMonths(4);
-                TodoItem211 task = service.Save(new TodoItem211 { Title = "오가는 카드", Notes = "보존 메모", Status213 = "waiting",
+                TodoItem task = service.Save(new TodoItem { Title = "오가는 카드", Notes = "보존 메모", Status213 = "waiting",
                     StartDate = due.Date.AddDays(-1), Due = due, Repeat = "weekly", ReminderMinutes = 15,
                     CardColor = "#AABBCC", Tags = new() { "공유" } });
                 var menu = new ContextMenu();
@@ -133,7 +133,7 @@ public static partial class NativeTests
                 menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "상시 포스팅으로 이동"))
                     .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await Settle();
-                TodoItem211 posted = service.List().Single(t => t.Id == task.Id);
+                TodoItem posted = service.List().Single(t => t.Id == task.Id);
                 // While posted, the card keeps "waiting" as its remembered state and is no longer
                 // scheduled on its due date.
                 Assert(posted.IsPosting && posted.EffectiveState213 == "waiting" && !posted.OnDate(due), "게시 동안 일정 표시 중단과 이전 상태 기억");
@@ -147,7 +147,7 @@ public static partial class NativeTests
                 panel.FillCardMenu214(menu, posted, new[] { task.Id });
                 menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "할 일 보드로 이동"))
                     .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-                TodoItem211 restored = service.List().Single(t => t.Id == task.Id);
+                TodoItem restored = service.List().Single(t => t.Id == task.Id);
                 Assert(!restored.IsPosting && restored.EffectiveState213 == "waiting" && restored.Due == due &&
                     restored.StartDate == due.Date.AddDays(-1) && restored.Repeat == "weekly" && restored.ReminderMinutes == 15,
                     "이전 열 및 일정, 반복, 알림 복원");
@@ -158,14 +158,14 @@ public static partial class NativeTests
                 // "doing" state.
                 panel.MoveToPosting214(new[] { task.Id });
                 Assert(panel.Drop213(panel.CreateDrag213(task.Id), 1), "포스팅 카드를 지정한 상태 열에 놓기");
-                TodoItem211? dropped = service.List().Single(t => t.Id == task.Id);
+                TodoItem? dropped = service.List().Single(t => t.Id == task.Id);
                 Assert(dropped != null && !dropped.IsPosting && dropped.EffectiveState213 == "doing", "드롭한 열에 같은 카드 이동");
             });
             await Check("반복 회차와 알림 중복 방지·다시 알림", () =>
             {
                 // The monthly series runs from January 31 at 10:00 until March 31 and has a
                 // 15-minute reminder.
-                TodoItem211 repeat = service.Save(new TodoItem211 { Title = "월말 점검", Repeat = "monthly", Due = anchor,
+                TodoItem repeat = service.Save(new TodoItem { Title = "월말 점검", Repeat = "monthly", Due = anchor,
                     StartDate = anchor.AddDays(-1).Date, RepeatUntil = new DateTime(2027, 3, 31), ReminderMinutes = 15, Status213 = "doing" });
                 // At 9:44 the reminder is not yet due, at 9:45 it is delivered, and at 10:00 it is
                 // not delivered again because it was already taken.
@@ -182,12 +182,12 @@ public static partial class NativeTests
                 service.SetState213(repeat.Id, "done");
                 service.SetState213(repeat.Id, "doing");
                 service.SetState213(repeat.Id, "done");
-                TodoItem211 next = service.List().Single(t => t.SeriesId == repeat.Id && !t.Completed);
+                TodoItem next = service.List().Single(t => t.SeriesId == repeat.Id && !t.Completed);
                 // The next occurrence is clamped to February 28 at 10:00, and its start date stays
                 // one day before the due date.
                 Assert(next.Due == new DateTime(2027, 2, 28, 10, 0, 0) && next.StartDate == new DateTime(2027, 2, 27), "월말과 기간 유지");
                 service.SetState213(next.Id, "done");
-                TodoItem211 last = service.List().Single(t => t.SeriesId == repeat.Id && !t.Completed);
+                TodoItem last = service.List().Single(t => t.SeriesId == repeat.Id && !t.Completed);
                 // The third occurrence returns to the 31st instead of staying on the 28th.
                 Assert(last.Due == new DateTime(2027, 3, 31, 10, 0, 0), "기준 월말 복원");
                 service.SetState213(last.Id, "done");
@@ -198,7 +198,7 @@ public static partial class NativeTests
             });
             await Check("포스팅과 캘린더 공휴일", () =>
             {
-                TodoItem211 note = service.Save(new TodoItem211 { Title = "상시 참조", Notes = "업무 규칙", IsPosting = true,
+                TodoItem note = service.Save(new TodoItem { Title = "상시 참조", Notes = "업무 규칙", IsPosting = true,
                     Link = "https://example.com/", Pinned = true, Due = anchor });
                 // Saving a posting with a due date drops the due date, so the posting never
                 // appears on the calendar.

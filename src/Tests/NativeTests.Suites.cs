@@ -62,7 +62,7 @@ public static partial class NativeTests
                 () => TodoImages212Flow213Async(window, services));
             // The service is created only after the image flow, which keeps to a profile of its
             // own, and it is shared by the card, drop and editor steps that follow.
-            var service = new TodoService211(services.Store);
+            var service = new TodoService(services.Store);
             // Seeding returns the planned card's id, which the drop, edit and cancel steps take.
             string id = "";
             await Check("상태별 칸반 카드와 중요도 색상·텍스트·선택 상세",
@@ -101,7 +101,7 @@ public static partial class NativeTests
         finally { Report(s, "merge213"); }
     }
 
-    public static async Task RunMaximize211Async(MainWindow w, AppServices s)
+    public static async Task RunMaximizeAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         try
@@ -124,11 +124,11 @@ public static partial class NativeTests
         await w.NavigateAsync(c.folder, w.PrimaryPane, true, true);
         try
         {
-            await Check("사용자 DB에서 검색 DB 분리와 사용자 정보 보존", () => MigrationAndBackupAssert211(root));
-            await Check("검색 데이터 없는 작은 백업과 기존 백업 축소", () => BackupCompactionAssert211(root));
-            await Check("잠긴 준비 폴더도 완성된 백업만 게시", () => PublishAssert211(root));
-            await Check("두 저장소의 할 일 동시 저장·완료·삭제와 백업", () => TodoAssert211(root));
-            await Check("AI 연결 상태·모델 목록·출처 대조·결과 보존·중복 요청 방지", () => AiFailureAndValidationAssert211(root));
+            await Check("사용자 DB에서 검색 DB 분리와 사용자 정보 보존", () => MigrationAndBackupAssert(root));
+            await Check("검색 데이터 없는 작은 백업과 기존 백업 축소", () => BackupCompactionAssert(root));
+            await Check("잠긴 준비 폴더도 완성된 백업만 게시", () => PublishAssert(root));
+            await Check("두 저장소의 할 일 동시 저장·완료·삭제와 백업", () => TodoAssert(root));
+            await Check("AI 연결 상태·모델 목록·출처 대조·결과 보존·중복 요청 방지", () => AiFailureAndValidationAssert(root));
             await Check("잘라내기 대기 흐림·이동한 파일 제외·새 클립보드 보호", c.VerifyClipboardCutAsync);
             await Check("AI 연결·제외 경로 설정·작은 화면 스크롤·탐색기 안 할 일", c.VerifySettingsAndTodoAsync);
             await Check("AI 작업 별도 창과 미리보기 탭의 같은 작업 화면", c.VerifyAiWorkEntryAsync);
@@ -502,7 +502,7 @@ public static partial class NativeTests
     /// Checks that a long file name in a narrow column gets a tooltip with the full name and local
     /// modified time, in both list and large-icon views.
     /// </summary>
-    public static async Task RunFileTooltip211Async(MainWindow window, AppServices services) {
+    public static async Task RunFileTooltipAsync(MainWindow window, AppServices services) {
         results.Clear(); await window.WhenReady; string folder=Path.Combine(Work(services),"file-tooltip211"); Directory.CreateDirectory(folder);
         // A name of 110 Hangul characters plus a suffix is far wider than a 180-pixel column, so
         // the tooltip is the only place the full name can be read.

@@ -681,7 +681,7 @@ public static partial class NativeTests
                 before.FlushBackup();
                 // The backup copy of explorer.db must exist and its fingerprint must match the
                 // live database, so the backup holds the same user data.
-                Assert(before.LastBackup != null && File.Exists(Path.Combine(before.LastBackup, "explorer.db")) && ProfileDatabase211.FileFingerprint(Path.Combine(before.LastBackup, "explorer.db")) == ProfileDatabase211.FileFingerprint(Path.Combine(profile, "explorer.db")), "자동 사용자 DB 백업과 사용자 정보 일치");
+                Assert(before.LastBackup != null && File.Exists(Path.Combine(before.LastBackup, "explorer.db")) && ProfileDatabase.FileFingerprint(Path.Combine(before.LastBackup, "explorer.db")) == ProfileDatabase.FileFingerprint(Path.Combine(profile, "explorer.db")), "자동 사용자 DB 백업과 사용자 정보 일치");
             }
             // The update snapshot must hold both the database and the encrypted key file.
             var snapshot = ProfilePersistence.Snapshot(profile, "update-test", null);
@@ -786,7 +786,7 @@ public static partial class NativeTests
     /// <summary>
     /// screenshots is the output folder that Snap writes PNG captures into.
     /// </summary>
-    static async Task Run211PersistenceAndAssert(string screenshots)
+    static async Task RunPersistenceAndAssert(string screenshots)
     {
         // A GUID-named root keeps repeated or parallel runs apart and lets cleanup delete one tree
         // recursively.
@@ -814,22 +814,22 @@ public static partial class NativeTests
 
         // The helper checks run first and in order; each builds and disposes its own Store under
         // root.
-        await MigrationAndBackupAssert211(root);
-        await BackupCompactionAssert211(root);
-        await PublishAssert211(root);
-        await TodoAssert211(root);
+        await MigrationAndBackupAssert(root);
+        await BackupCompactionAssert(root);
+        await PublishAssert(root);
+        await TodoAssert(root);
 
         {
             FilePane pane = w.PrimaryPane;
             // Details mode: the test expects a 59-pixel-tall region from the top to touch two rows
             // and a 29-pixel one to touch only the first.
             w.SetLargeIcons211(false);
-            pane.SelectContentRegion211(new Rect(0, 0, 40, 59), ModifierKeys.None);
+            pane.SelectContentRegion(new Rect(0, 0, 40, 59), ModifierKeys.None);
             Assert(pane.Selected.Count == 2, "두 행 영역 선택");
             HashSet<FileEntry> before = pane.Selected.ToHashSet();
             // With Ctrl and the earlier set passed as the base, rows inside the new region are
             // toggled, so the first row drops out and 2 becomes 1.
-            pane.SelectContentRegion211(new Rect(0, 0, 40, 29), ModifierKeys.Control, before);
+            pane.SelectContentRegion(new Rect(0, 0, 40, 29), ModifierKeys.Control, before);
             Assert(pane.Selected.Count == 1, "Ctrl로 겹친 행 해제");
             pane.ClearSelection211();
             Assert(pane.Selected.Count == 0, "빈 영역 선택 해제");
@@ -837,7 +837,7 @@ public static partial class NativeTests
             // test; the long message on the next assert dumps that layout state for diagnosis.
             w.SetLargeIcons211(true);
             await Settle();
-            pane.SelectContentRegion211(new Rect(5, 5, 120, 118), ModifierKeys.None);
+            pane.SelectContentRegion(new Rect(5, 5, 120, 118), ModifierKeys.None);
             Assert(pane.Selected.Count == 1, $"아이콘 첫 영역 선택: selected={pane.Selected.Count}; mode={pane.Options.LargeIcons}; items={pane.IconView.Items.Count}; entries={pane.Entries.Count}; width={pane.IconView.ActualWidth}");
             // Restores details mode for the steps that select through Grid.
             w.SetLargeIcons211(false);
@@ -859,7 +859,7 @@ public static partial class NativeTests
         }
         try
         {
-            await AiFailureAndValidationAssert211(root);
+            await AiFailureAndValidationAssert(root);
             Snap(w, "release211-window");
             // Sort is set before loading; the row is then found by path, so the chosen index does
             // not depend on the sort result.
@@ -882,7 +882,7 @@ public static partial class NativeTests
             selected[1].Meta.Tags.Add("공통");
             selected[2].Meta.Tags.Add("공통");
             // Runs the calculation off the UI thread with a token that never cancels.
-            SelectionProperties211 properties = await Task.Run(() => SelectionProperties211.Calculate(selected, CancellationToken.None));
+            SelectionProperties properties = await Task.Run(() => SelectionProperties.Calculate(selected, CancellationToken.None));
             Assert(properties.Bytes == 8 && properties.CountedFiles == 2 && properties.SelectedFiles == 2 && properties.SelectedFolders == 1, "중복 없는 크기·개수");
             Assert(properties.Extensions[".txt"] == 2 && properties.Tags == "공통", "확장자·공통 태그");
             using var cts = new CancellationTokenSource();
@@ -890,10 +890,10 @@ public static partial class NativeTests
             // OperationCanceledException; any other outcome leaves cancelled false.
             cts.Cancel();
             bool cancelled = false;
-            try { SelectionProperties211.Calculate(selected, cts.Token); }
+            try { SelectionProperties.Calculate(selected, cts.Token); }
             catch (OperationCanceledException) { cancelled = true; }
             Assert(cancelled, "긴 폴더 합계 중단");
-            await w.DocumentPreview.ShowAggregate211(selected);
+            await w.DocumentPreview.ShowAggregate(selected);
             // An aggregate view shows no single document, yet the AI selection keeps all three
             // entries.
             Assert(w.DocumentPreview.Current == null && w.DocumentPreview.AiSelection211.Count == 3, "선택 범위를 보존한 합계 정보");

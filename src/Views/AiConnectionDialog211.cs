@@ -13,7 +13,7 @@ using System.Threading;
 using AIExplorer.Services;
 using System.Windows;
 
-public static class AiConnectionDialog211
+public static class AiConnectionDialog
 {
     private static Window? current;
     [DllImport("user32.dll",CharSet=CharSet.Unicode)]private static extern IntPtr FindWindow(string? kind,string title);

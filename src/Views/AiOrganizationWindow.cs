@@ -268,7 +268,7 @@ public sealed class AiOrganizationWindow : Window
         // the user closes it still unconnected, nothing is sent.
         if (!services.Ai.IsConnected)
         {
-            AiConnectionDialog211.Show(this, services);
+            AiConnectionDialog.Show(this, services);
             if (!services.Ai.IsConnected) return;
         }
         var options = Options();
@@ -299,7 +299,7 @@ public sealed class AiOrganizationWindow : Window
             AiErrorNotice.Show(status, "", AiErrorNotice.From(error));
             // Request errors also open a dialog that offers reconnecting or opening settings.
             if (error is AiRequestException aiError)
-                AiErrorDialog.Show(this, aiError, () => AiConnectionDialog211.Show(this, services), () => SettingsDialog.Show(this, services));
+                AiErrorDialog.Show(this, aiError, () => AiConnectionDialog.Show(this, services), () => SettingsDialog.Show(this, services));
         }
         finally { Busy(false); }
     }

@@ -180,7 +180,7 @@ public sealed class ApiSetupDialog : Window
     /// Returns no connection once the key is gone, so leftover alias or model data is not shown
     /// after removal.
     /// </summary>
-    private AiConnection211? ReadApiConnection() =>
+    private AiConnection? ReadApiConnection() =>
         services.Credentials.IsConfigured ? services.Ai.Connection211 : null;
 
     private void RefreshApi()
@@ -216,7 +216,7 @@ public sealed class ApiSetupDialog : Window
         // RefreshApi resets the text to the saved setting, so the user's choice is kept here
         // first.
         var previous = ModelChoice.Text;
-        var connection = await services.Ai.RefreshConnection211Async(lifetime.Token);
+        var connection = await services.Ai.RefreshConnectionAsync(lifetime.Token);
         RefreshApi();
         // Keeps the previous choice if the key still offers it, else the first offered model, else
         // the previous text when the list is empty.
@@ -239,9 +239,9 @@ public sealed class ApiSetupDialog : Window
         // A new key is probed; otherwise the stored connection is reused unless it needs
         // verification, in which case it is refreshed.
         var connection = candidate is not null
-            ? await services.Ai.ProbeConnection211Async(candidate, lifetime.Token)
+            ? await services.Ai.ProbeConnectionAsync(candidate, lifetime.Token)
             : ReadApiConnection() is { NeedsVerification: false } stored
-                ? stored : await services.Ai.RefreshConnection211Async(lifetime.Token);
+                ? stored : await services.Ai.RefreshConnectionAsync(lifetime.Token);
         if (!connection.Models.Contains(model, StringComparer.Ordinal))
         {
             // An unoffered model is rejected unless a new key is being connected, the model is the
@@ -260,7 +260,7 @@ public sealed class ApiSetupDialog : Window
         // The key is stored only after the probe succeeded and a model was accepted.
         if (candidate is not null) services.Credentials.Save(candidate);
         connection.Alias = alias.Text.Trim();
-        services.Ai.SaveConnection211(connection);
+        services.Ai.SaveConnection(connection);
         // Settings are written only when the model changed.
         if (services.Settings.Model != model)
         {

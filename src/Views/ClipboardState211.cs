@@ -11,7 +11,7 @@ using System.Windows;
 
 namespace AIExplorer.Views;
 
-public static class ClipboardState211
+public static class ClipboardState
 {
     private static string[] paths = [];
     private static bool cut;

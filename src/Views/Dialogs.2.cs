@@ -82,7 +82,7 @@ public sealed class SettingsWindow : Window
         // selects 0 and is saved back as "version".
         Label("최신 버전 판정 기준"); var rule=new ComboBox{ItemsSource=new[]{"파일명 버전 우선","파일명 날짜 우선","수정일 우선"},SelectedIndex=edited.VersionRule=="date"?1:edited.VersionRule=="mtime"?2:0,MinHeight=36}; Form.Children.Add(rule);
         Section("AI 문서 전송 범위");
-        // Paths are shown one per line and parsed back by ValidatePaths211 on save.
+        // Paths are shown one per line and parsed back by ValidatePaths on save.
         var aiExcluded=Field("AI 분석 제외 폴더 · 한 줄에 한 경로", string.Join("\n", edited.AiExcludedPaths), true);
         Section("검색", "검색 데이터는 Windows 사용자별 search.db 하나로 관리합니다. 태그·메모·할 일과 분리하며, 검색 데이터는 백업에 누적하지 않습니다.");
         var excluded=Field("검색 준비 제외 폴더 · 한 줄에 한 경로",string.Join("\n",edited.ExcludedPaths),true);
@@ -109,13 +109,13 @@ public sealed class SettingsWindow : Window
         var save=Dialogs.Button("저장",() => {try{string moaPath=moa.Text.Trim();if(moaPath.Length>0&&(!Path.IsPathFullyQualified(moaPath)||!moaPath.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)||!File.Exists(moaPath)))throw new ArgumentException("모아노트 실행 파일을 확인하거나 비워 두세요.");
             if(web.Text.Trim().Length>0&&(!Uri.TryCreate(web.Text.Trim(),UriKind.Absolute,out var url)||url.Scheme!="https"||string.IsNullOrWhiteSpace(url.Host)||url.UserInfo.Length>0))throw new ArgumentException("모아노트 웹 주소는 https:// 주소로 입력하거나 비워 두세요.");
             // The "default" choice skips the installation check; Edge or Chrome is rejected when
-            // BrowserHwp211.Executable returns null.
-            string browser=BrowserChoice211.SelectedIndex==1?"edge":BrowserChoice211.SelectedIndex==2?"chrome":"default";if(browser!="default"&&BrowserHwp211.Executable(browser)==null)throw new ArgumentException("선택한 브라우저가 설치되어 있지 않습니다.");
+            // BrowserHwp.Executable returns null.
+            string browser=BrowserChoice211.SelectedIndex==1?"edge":BrowserChoice211.SelectedIndex==2?"chrome":"default";if(browser!="default"&&BrowserHwp.Executable(browser)==null)throw new ArgumentException("선택한 브라우저가 설치되어 있지 않습니다.");
             // Both path lists are validated before any field is assigned, so one bad line aborts
             // the save. The settings are copied again from services.Settings, so values not on
             // this form keep their current state. RhwpPath is always cleared, and the theme falls
             // back to "mint" when nothing is selected.
-            var paths=ValidatePaths211(excluded.Text);var ai=ValidatePaths211(aiExcluded.Text);var next=JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(services.Settings,Store.Json),Store.Json)!;next.Theme=theme.SelectedValue?.ToString()??"mint";next.MoaPath=moaPath;next.MoaWeb=web.Text.Trim();next.RhwpBrowser211=browser;next.RhwpPath="";next.VersionRule=rule.SelectedIndex==1?"date":rule.SelectedIndex==2?"mtime":"version";next.ExcludedPaths=paths;next.AiExcludedPaths=ai;next.ShowHidden=hidden.IsChecked==true;next.LatestFirst=latest.IsChecked==true;next.CaptureFormat=format.SelectedIndex==1?"jpg":"png";services.SaveSettings(next);Saved=true;Close();}catch(Exception e){Validation211.Text=e.Message;}},true);
+            var paths=ValidatePaths(excluded.Text);var ai=ValidatePaths(aiExcluded.Text);var next=JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(services.Settings,Store.Json),Store.Json)!;next.Theme=theme.SelectedValue?.ToString()??"mint";next.MoaPath=moaPath;next.MoaWeb=web.Text.Trim();next.RhwpBrowser211=browser;next.RhwpPath="";next.VersionRule=rule.SelectedIndex==1?"date":rule.SelectedIndex==2?"mtime":"version";next.ExcludedPaths=paths;next.AiExcludedPaths=ai;next.ShowHidden=hidden.IsChecked==true;next.LatestFirst=latest.IsChecked==true;next.CaptureFormat=format.SelectedIndex==1?"jpg":"png";services.SaveSettings(next);Saved=true;Close();}catch(Exception e){Validation211.Text=e.Message;}},true);
         buttons.Children.Add(save);
 
         // The theme is applied once the native window handle exists.
@@ -128,7 +128,7 @@ public sealed class SettingsWindow : Window
     /// list. Entries are normalised and deduplicated ignoring case, keeping the first. For example,
     /// "C:\Temp\" and " c:\temp " become "C:\Temp"; empty input returns an empty list.
     /// </summary>
-    public static List<string> ValidatePaths211(string input)
+    public static List<string> ValidatePaths(string input)
     {
         var result=input.Split('\n',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Where(x=>x.Length>0).Select(x=>{
             if(!Path.IsPathFullyQualified(x)||x.IndexOfAny(Path.GetInvalidPathChars())>=0)throw new ArgumentException("제외 폴더는 드라이브 또는 네트워크로 시작하는 전체 경로를 입력해 주세요.");

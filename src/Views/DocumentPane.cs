@@ -61,7 +61,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// True while an outside job marked through SetAiBusy is active or a chat request holds
     /// `aiRequest`. Every AI button and the send action check it.
     /// </summary>
-    public bool IsAiBusy211=>aiBusy||aiRequest!=null;
+    public bool IsAiBusy=>aiBusy||aiRequest!=null;
     /// <summary>
     /// Reports Missing until Initialize has supplied services.
     /// </summary>
@@ -130,7 +130,7 @@ public sealed class DocumentPane : UserControl, IDisposable
         aiTarget=new TextBlock{TextWrapping=TextWrapping.Wrap,FontSize=11,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,6,0)};
         aiProgress=new TextBlock{Text=AiInputHint,FontSize=11,Foreground=Brushes.Gray,VerticalAlignment=VerticalAlignment.Center,TextTrimming=TextTrimming.CharacterEllipsis};
         aiInput=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=52,MaxHeight=140,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(6,4,6,4)};
-        analysisHistory=new ComboBox{DisplayMemberPath=nameof(AiHistory211.Label)};
+        analysisHistory=new ComboBox{DisplayMemberPath=nameof(AiHistory.Label)};
         previous=new Expander{Header="이전 분석",Visibility=Visibility.Collapsed,Margin=new Thickness(0,0,0,6)};
         aiTab=new TabItem{Header="AI"};
         Button Toggle()=>new(){Padding=new Thickness(7,4,7,4),Margin=new Thickness(1),Background=Brushes.Transparent,BorderThickness=new Thickness(0),Visibility=Visibility.Collapsed};
@@ -174,7 +174,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// makes any in-flight ShowAsync discard its result; the source is disposed by the next
     /// ShowAsync. The AI selection becomes empty, so the AI scope falls back to the folder or home.
     /// </summary>
-    public void Empty() {ArchiveView.Clear();VideoView.Clear();HtmlView.Clear();SetWebMode(false);previewModeRevision++;ocrDocument=null;OcrTextVisible=false;pdfModeButton.Visibility=Visibility.Collapsed;generation++;cancellation?.Cancel();PdfView.Clear();actualPdf=null;Current=null;originalButton.Visibility=rhwpButton.Visibility=ocrButton.Visibility=Visibility.Collapsed;SetAiSelection211(Array.Empty<FileEntry>());name.Text="";preview.Content=new TextBlock{Text="미리 볼 파일을 선택하세요.",HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap,Foreground=Brushes.Gray,Margin=new Thickness(25)};ShowSummary(null);info.Children.Clear();PreviewReady=false;}
+    public void Empty() {ArchiveView.Clear();VideoView.Clear();HtmlView.Clear();SetWebMode(false);previewModeRevision++;ocrDocument=null;OcrTextVisible=false;pdfModeButton.Visibility=Visibility.Collapsed;generation++;cancellation?.Cancel();PdfView.Clear();actualPdf=null;Current=null;originalButton.Visibility=rhwpButton.Visibility=ocrButton.Visibility=Visibility.Collapsed;SetAiSelection(Array.Empty<FileEntry>());name.Text="";preview.Content=new TextBlock{Text="미리 볼 파일을 선택하세요.",HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap,Foreground=Brushes.Gray,Margin=new Thickness(25)};ShowSummary(null);info.Children.Clear();PreviewReady=false;}
     public HtmlDocumentView HtmlView { get; }
     private void InitializeWebButtons(Panel footer)
     {
@@ -246,7 +246,7 @@ public sealed class DocumentPane : UserControl, IDisposable
         // before Current is reassigned; in any other order the position would be lost or filed
         // under the new path. The OCR button appears only for PDF and a fixed set of raster
         // extensions.
-        if(Current!=null&&actualPdf!=null)states[Current.Path]=PdfView.State;PdfView.Clear();actualPdf=null;Current=entry;originalButton.Visibility=Visibility.Visible;SetAiSelection211(new[]{entry});name.Text=entry.Name;name.ToolTip=entry.Path;PreviewReady=false;rhwpButton.Visibility=entry.Extension is ".hwp" or ".hwpx"?Visibility.Visible:Visibility.Collapsed;ocrButton.Visibility=entry.Extension is ".pdf" or ".png" or ".jpg" or ".bmp" or ".tif" or ".jpeg" or ".tiff"?Visibility.Visible:Visibility.Collapsed;Info(entry);
+        if(Current!=null&&actualPdf!=null)states[Current.Path]=PdfView.State;PdfView.Clear();actualPdf=null;Current=entry;originalButton.Visibility=Visibility.Visible;SetAiSelection(new[]{entry});name.Text=entry.Name;name.ToolTip=entry.Path;PreviewReady=false;rhwpButton.Visibility=entry.Extension is ".hwp" or ".hwpx"?Visibility.Visible:Visibility.Collapsed;ocrButton.Visibility=entry.Extension is ".pdf" or ".png" or ".jpg" or ".bmp" or ".tif" or ".jpeg" or ".tiff"?Visibility.Visible:Visibility.Collapsed;Info(entry);
         preview.Content=new TextBlock{Text="미리보기를 불러오는 중…",HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Foreground=Brushes.Gray};
         try
         {
@@ -369,7 +369,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     private readonly TextBox aiInput;
     private readonly ComboBox analysisHistory;
     /// <summary>
-    /// Dialogue per scope key. RefreshAiContext211 keeps it at no more than 36 entries.
+    /// Dialogue per scope key. RefreshAiContext keeps it at no more than 36 entries.
     /// </summary>
     private readonly Dictionary<string,Dialogue> conversations;
     private readonly List<(Button Button,string Kind)> shortcuts;
@@ -448,9 +448,9 @@ public sealed class DocumentPane : UserControl, IDisposable
         DockPanel.SetDock(buttons,Dock.Right);actions.Children.Add(buttons);cancelButton=AiButton("중지",  "close",()=>aiRequest?.Cancel());cancelButton.Visibility=Visibility.Collapsed;sendButton=AiButton("보내기","forward",SendDirectRequest,true);buttons.Children.Add(cancelButton);buttons.Children.Add(sendButton);
         actions.Children.Add(aiProgress);
         aiTranscript=new ScrollViewer{Content=summary,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,MinHeight=45};AutomationProperties.SetName(aiTranscript,"AI 대화 기록");workspace.Children.Add(aiTranscript);
-        // Called at the end because RefreshAiContext211 returns early while `aiTranscript` is
+        // Called at the end because RefreshAiContext returns early while `aiTranscript` is
         // still null.
-        aiTab.Content=aiWorkspace;RefreshAiContext211();
+        aiTab.Content=aiWorkspace;RefreshAiContext();
     }
     /// <summary>
     /// Swaps the tab's content for a button that raises AiDockRequested and returns the workspace
@@ -465,16 +465,16 @@ public sealed class DocumentPane : UserControl, IDisposable
     internal void AttachAiWork(){aiTab.Content=aiWorkspace;}
     internal void FocusAiInput(){aiInput.Focus();}
     internal void CancelAiWork(){aiRequest?.Cancel();}
-    internal void SetAiContext211(string folder,IReadOnlyList<FileEntry> selection)
-    {aiFolder=Path.IsPathFullyQualified(folder)?folder:"";SetAiSelection211(selection);}
-    private void RefreshAiContext211()
+    internal void SetAiContext(string folder,IReadOnlyList<FileEntry> selection)
+    {aiFolder=Path.IsPathFullyQualified(folder)?folder:"";SetAiSelection(selection);}
+    private void RefreshAiContext()
     {
         if(aiTranscript==null)return;
         var oldScope=aiScope;
-        // For example, two selected files give Store.AiScope211 over both paths. No selection with
+        // For example, two selected files give Store.AiScope over both paths. No selection with
         // folder `C:\Docs\` gives "folder:" plus the key of `C:\Docs`, trimmed so a trailing
         // separator cannot yield a different key. Nothing at all gives "home".
-        aiScope=AiSelection211.Count>0?Store.AiScope211(AiSelection211.Select(entry=>entry.Path)):aiFolder.Length>0?"folder:"+Store.AiScope211(new[]{Path.TrimEndingDirectorySeparator(aiFolder)}):"home";
+        aiScope=AiSelection211.Count>0?Store.AiScope(AiSelection211.Select(entry=>entry.Path)):aiFolder.Length>0?"folder:"+Store.AiScope(new[]{Path.TrimEndingDirectorySeparator(aiFolder)}):"home";
         if(oldScope!=aiScope)
         {
             summaryGeneration++;
@@ -505,7 +505,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// For example, 13 selected files disable summary but leave organize enabled. Sending needs
     /// non-blank input.
     /// </summary>
-    private void UpdateAiControls(){if(sendButton==null)return;var ready=!IsAiBusy211;var documents=AiSelection211.Count(item=>!item.IsDirectory);foreach(var shortcut in shortcuts){var requirement=shortcut.Kind switch{"organize"=>AiSelection211.Count>0||aiFolder.Length>0,"diff"=>documents>=2,_=>documents>=1};shortcut.Button.IsEnabled=ready&&(shortcut.Kind=="organize"?requirement:requirement&&documents<=12);}searchButton!.IsEnabled=ready;clearConversationButton!.IsEnabled=ready&&(activeDialogue.Turns.Count>0||conversationReadError!=null);connectionButton!.IsEnabled=ready;sendButton.IsEnabled=ready&&aiInput.Text.Trim().Length>0;cancelButton!.Visibility=aiRequest==null?Visibility.Collapsed:Visibility.Visible;}
+    private void UpdateAiControls(){if(sendButton==null)return;var ready=!IsAiBusy;var documents=AiSelection211.Count(item=>!item.IsDirectory);foreach(var shortcut in shortcuts){var requirement=shortcut.Kind switch{"organize"=>AiSelection211.Count>0||aiFolder.Length>0,"diff"=>documents>=2,_=>documents>=1};shortcut.Button.IsEnabled=ready&&(shortcut.Kind=="organize"?requirement:requirement&&documents<=12);}searchButton!.IsEnabled=ready;clearConversationButton!.IsEnabled=ready&&(activeDialogue.Turns.Count>0||conversationReadError!=null);connectionButton!.IsEnabled=ready;sendButton.IsEnabled=ready&&aiInput.Text.Trim().Length>0;cancelButton!.Visibility=aiRequest==null?Visibility.Collapsed:Visibility.Visible;}
     internal void ReloadAiConversation(bool follow=false)
     {if(services==null||aiScope.Length==0)return;try{var turns=services.Store.ReadAiConversation(aiScope,activeDialogue.VisibleLimit+1);conversationReadError=null;activeDialogue.HasOlder=turns.Count>activeDialogue.VisibleLimit;if(activeDialogue.HasOlder)turns.RemoveAt(0);
         activeDialogue.Turns.Clear();activeDialogue.Turns.AddRange(turns);}catch(Microsoft.Data.Sqlite.SqliteException){conversationReadError="AI 대화 기록을 불러오지 못했습니다. 잠시 뒤 다시 열어 주세요.";}UpdateAiControls();RenderDialogue(follow);}
@@ -514,7 +514,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// confirmation.
     /// </summary>
     private void ClearAiConversation()
-    {if(services==null||IsAiBusy211||aiScope.Length==0||!Dialogs.Confirm(Window.GetWindow(aiWorkspace),"AI 대화 초기화","현재 작업 대상에 저장된 질문과 답변을 삭제할까요? 이미 저장한 결과 파일은 그대로 유지됩니다."))return;
+    {if(services==null||IsAiBusy||aiScope.Length==0||!Dialogs.Confirm(Window.GetWindow(aiWorkspace),"AI 대화 초기화","현재 작업 대상에 저장된 질문과 답변을 삭제할까요? 이미 저장한 결과 파일은 그대로 유지됩니다."))return;
         // After the store is cleared, Previous and the page size are reset, and
         // `summaryGeneration` is incremented so a pending ShowCached cannot bring a summary back.
         try{services.Store.ClearAiConversation(aiScope);}catch(Microsoft.Data.Sqlite.SqliteException){Notice?.Invoke("AI 대화 기록을 초기화하지 못했습니다. 잠시 뒤 다시 시도해 주세요.");return;}activeDialogue.Previous=null;activeDialogue.VisibleLimit=ConversationPageSize;summaryGeneration++;ReloadAiConversation();}
@@ -524,14 +524,14 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// search words, the request is a search whose prompt is the text after the colon; otherwise
     /// the whole text is a custom prompt. In both cases the full text becomes the label.
     /// </summary>
-    private void SendDirectRequest(){var text=aiInput.Text.Trim();if(text.Length==0||IsAiBusy211)return;var colon=text.IndexOfAny(new[]{':','：'});var prefix=colon<0?"":text[..colon].Trim();var isSearch=prefix is "검색" or "파일 검색";_=SendAiAsync(isSearch?"search":"custom",text,isSearch?text[(colon+1)..].Trim():text);}
+    private void SendDirectRequest(){var text=aiInput.Text.Trim();if(text.Length==0||IsAiBusy)return;var colon=text.IndexOfAny(new[]{':','：'});var prefix=colon<0?"":text[..colon].Trim();var isSearch=prefix is "검색" or "파일 검색";_=SendAiAsync(isSearch?"search":"custom",text,isSearch?text[(colon+1)..].Trim():text);}
     /// <summary>
     /// Records the turn, calls AiWorkRequested with live progress, stores the reply, and re-renders
     /// the transcript only if the same dialogue is still active.
     /// </summary>
     private async Task SendAiAsync(string kind,string label,string prompt)
     {
-        if(IsAiBusy211||AiWorkRequested is null||services is null)return;
+        if(IsAiBusy||AiWorkRequested is null||services is null)return;
         var dialogue=activeDialogue;AiConversationTurn turn;
         try
         {
@@ -654,7 +654,7 @@ public sealed class DocumentPane : UserControl, IDisposable
         changingHistory=true;try
         {
             var paths=AiSelection211.Where(entry=>!entry.IsDirectory).Select(entry=>entry.Path).ToArray();
-            var history=services!=null&&paths.Length>0?services.Store.AiHistoryFor211(paths):null;
+            var history=services!=null&&paths.Length>0?services.Store.AiHistoryFor(paths):null;
             analysisHistory.ItemsSource=history;analysisHistory.SelectedItem=null;previous.Visibility=history?.Count>0?Visibility.Visible:Visibility.Collapsed;
         }
         finally{changingHistory=false;}
@@ -665,7 +665,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// </summary>
     private async Task ShowSelectedHistoryAsync()
     {
-        if(changingHistory||analysisHistory.SelectedItem is not AiHistory211 item)return;
+        if(changingHistory||analysisHistory.SelectedItem is not AiHistory item)return;
         var session=activeDialogue;
         try
         {
@@ -693,7 +693,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// and no Previous. After the await, the summary generation, preview generation, Current,
     /// active dialogue and turn count must all be unchanged.
     /// </summary>
-    public async void ShowCached(){if(services==null||IsAiBusy211)return;RefreshAnalysisHistory();int value=++summaryGeneration,revision=value;var document=generation;var session=activeDialogue;var entry=Current;if(entry==null||entry.IsDirectory||!CanPreviewExtension(entry.Extension)||AiSelection211.Count!=1||session.Turns.Count>0||session.Previous!=null)return;
+    public async void ShowCached(){if(services==null||IsAiBusy)return;RefreshAnalysisHistory();int value=++summaryGeneration,revision=value;var document=generation;var session=activeDialogue;var entry=Current;if(entry==null||entry.IsDirectory||!CanPreviewExtension(entry.Extension)||AiSelection211.Count!=1||session.Turns.Count>0||session.Previous!=null)return;
         // The file is opened before the fingerprint lookup so an unreadable file ends the attempt.
         // Any exception leaves the transcript as it is.
         try{var cached=await Task.Run(()=>{using var _=File.Open(entry.Path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);return services.Store.Summary(entry.Path,DocumentService.Fingerprint(entry.Path),"summary");});if(revision==summaryGeneration&&document==generation&&ReferenceEquals(Current,entry)&&ReferenceEquals(activeDialogue,session)&&session.Turns.Count==0&&cached!=null)ShowSummary211(cached);}
@@ -722,10 +722,10 @@ public sealed class DocumentPane : UserControl, IDisposable
             if(!point.EvidenceValid)content.Children.Add(new TextBlock{Text="인용문을 원문에서 확인해 주세요.",FontSize=11,TextWrapping=TextWrapping.Wrap});
             // Saving a point as a task uses its distinct referenced paths, compared
             // case-insensitively, and falls back to the card's files when the point has none.
-            if(result.Kind=="tasks"){var addTask=AiButton("할 일로 저장","tasks",()=>{var paths=point.References.Select(reference=>reference.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();new TodoPanel211(services!).AddDraftWithOwner211(Window.GetWindow(aiWorkspace),point.Text,paths.Length>0?paths:files);});addTask.HorizontalAlignment=HorizontalAlignment.Left;content.Children.Add(addTask);}
+            if(result.Kind=="tasks"){var addTask=AiButton("할 일로 저장","tasks",()=>{var paths=point.References.Select(reference=>reference.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();new TodoPanel(services!).AddDraftWithOwner(Window.GetWindow(aiWorkspace),point.Text,paths.Length>0?paths:files);});addTask.HorizontalAlignment=HorizontalAlignment.Left;content.Children.Add(addTask);}
         }
         // Suggested tags are listed, with a button that opens a review for the card's files.
-        if(result.Tags.Count>0){content.Children.Add(new TextBlock{Text="추천 태그 · "+string.Join(", ",result.Tags),TextWrapping=TextWrapping.Wrap});var tagButton=AiButton("추천 태그 검토","tag",()=>ReviewTags211(files,result.Tags));tagButton.HorizontalAlignment=HorizontalAlignment.Left;content.Children.Add(tagButton);}
+        if(result.Tags.Count>0){content.Children.Add(new TextBlock{Text="추천 태그 · "+string.Join(", ",result.Tags),TextWrapping=TextWrapping.Wrap});var tagButton=AiButton("추천 태그 검토","tag",()=>ReviewTags(files,result.Tags));tagButton.HorizontalAlignment=HorizontalAlignment.Left;content.Children.Add(tagButton);}
         if(result.Truncated)content.Children.Add(new TextBlock{Text="긴 문서는 분석 범위 일부를 생략했습니다.",TextWrapping=TextWrapping.Wrap,FontSize=11});
         var card=ChatCard(content,"ExplorerBackground");card.Margin=new Thickness(0,4,18,5);return card;
     }
@@ -735,7 +735,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// the metadata and raises MetadataUpdated. For example, existing ["Budget"] and selected
     /// ["budget","Q3"] give ["Budget","Q3"].
     /// </summary>
-    private void ReviewTags211(string[] files,IReadOnlyList<string> tags)
+    private void ReviewTags(string[] files,IReadOnlyList<string> tags)
     {
         if(files.Length==0)return;
         var root=new DockPanel{Margin=new Thickness(20)};var buttons=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,15,0,0)};DockPanel.SetDock(buttons,Dock.Bottom);root.Children.Add(buttons);
@@ -789,7 +789,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// PDF is loaded.
     /// </summary>
     public Window? OpenViewer(bool fullscreen){if(Current is{Extension:".html" or ".htm" or ".md" or ".markdown"}){var html=new HtmlDocumentWindow(Window.GetWindow(this),Current.Path,services!.DataRoot,fullscreen);html.Show();return html;}if(actualPdf==null||Current==null)return null;var path=Current.Path;var entry=Current;var window=new PdfWindow(token=>ResolvePdfForViewerAsync(entry,token),Current.Name,PdfView.State,fullscreen){Owner=Window.GetWindow(this)};window.Closed+=(_,_)=>{if(window.FinalState!=null)RememberPdfState(path,window.FinalState);};window.Show();return window;}
-    private void OpenRhwp(){if(Current==null)return;try{BrowserHwp211.Open(Current.Path,services!.Settings);}catch(Exception exception){Notice?.Invoke(exception.Message);}}
+    private void OpenRhwp(){if(Current==null)return;try{BrowserHwp.Open(Current.Path,services!.Settings);}catch(Exception exception){Notice?.Invoke(exception.Message);}}
     /// <summary>
     /// Cancels chat and preview work before disposing the sub-views.
     /// </summary>
@@ -845,11 +845,11 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// <summary>
     /// The selection is copied into an array before the AI scope and controls are refreshed.
     /// </summary>
-    public void SetAiSelection211(IReadOnlyList<FileEntry>values){AiSelection211=values.ToArray();RefreshAiContext211();}
+    public void SetAiSelection(IReadOnlyList<FileEntry>values){AiSelection211=values.ToArray();RefreshAiContext();}
     /// <summary>
     /// Replaces the panel's children with bold titles and wrapped values from the calculated rows.
     /// </summary>
-    private static void PropertyRows211(Panel panel,SelectionProperties211 data)
+    private static void PropertyRows(Panel panel,SelectionProperties data)
     {
         panel.Children.Clear();
         foreach(var (title,value) in data.Rows())
@@ -857,18 +857,18 @@ public sealed class DocumentPane : UserControl, IDisposable
             panel.Children.Add(new TextBlock{Text=title,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,12,0,4)});panel.Children.Add(new TextBlock{Text=value,TextWrapping=TextWrapping.Wrap});
         }
     }
-    public async Task ShowAggregate211(IReadOnlyList<FileEntry>entries,System.Threading.CancellationToken ct=default)
+    public async Task ShowAggregate(IReadOnlyList<FileEntry>entries,System.Threading.CancellationToken ct=default)
     {
         // Empty increments generation before the stamp is taken, so any later ShowAsync or Empty
         // discards this total. The AI tab is kept if it was selected; otherwise tab index 2 is
         // selected.
-        var selectedTab=Tabs.SelectedIndex;Empty();SetAiSelection211(entries);var stamp=generation;
+        var selectedTab=Tabs.SelectedIndex;Empty();SetAiSelection(entries);var stamp=generation;
         name.Text=$"{entries.Count:N0}개 항목 선택";name.ToolTip=null;rhwpButton.Visibility=ocrButton.Visibility=originalButton.Visibility=Visibility.Collapsed;PreviewReady=true;
         preview.Content=new TextBlock{Text="여러 항목의 합계 속성은 정보 탭에서 확인할 수 있습니다.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(24)};
         info.Children.Add(new TextBlock{Text="크기와 하위 파일을 합산하고 있습니다…",TextWrapping=TextWrapping.Wrap});Tabs.SelectedIndex=selectedTab==1?1:2;
         // Sizes are summed on a worker. A cancelled token throws out of this method instead of
         // showing partial rows.
-        var data=await Task.Run(()=>SelectionProperties211.Calculate(entries,ct),ct);ct.ThrowIfCancellationRequested();if(stamp!=generation)return;PropertyRows211(info,data);
+        var data=await Task.Run(()=>SelectionProperties.Calculate(entries,ct),ct);ct.ThrowIfCancellationRequested();if(stamp!=generation)return;PropertyRows(info,data);
     }
     private void ShowViewer()=>OpenViewer(false);
     private void RequestClose()=>CloseRequested?.Invoke();

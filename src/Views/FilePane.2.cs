@@ -31,7 +31,7 @@ public sealed partial class FilePane
             HeadersVisibility = DataGridHeadersVisibility.Column, GridLinesVisibility = DataGridGridLinesVisibility.None,
             Background = Brushes.Transparent, BorderThickness = new Thickness(0), EnableRowVirtualization = true
         };
-        GridView.Columns.Add(new NameColumn211());
+        GridView.Columns.Add(new NameColumn());
         AddColumn("수정한 날짜", nameof(FileEntry.DateText), nameof(FileEntry.ModifiedUtc), 145);
         AddColumn("유형", nameof(FileEntry.TypeText), nameof(FileEntry.TypeText), 120);
         AddColumn("크기", nameof(FileEntry.SizeText), nameof(FileEntry.Size), 90);
@@ -64,11 +64,11 @@ public sealed partial class FilePane
         heading.SetResourceReference(Border.BorderBrushProperty, "ExplorerBorder");
         heading.PreviewMouseLeftButtonDown += (_, _) => OnActivated();
 
-        selectionCanvas211 = new Canvas { IsHitTestVisible = false };
-        selectionBox211 = new Rectangle { Visibility = Visibility.Collapsed, StrokeThickness = 1, Opacity = .6 };
-        selectionBox211.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "ExplorerAccent");
-        selectionBox211.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "ExplorerSelection");
-        selectionTimer211 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        selectionCanvas = new Canvas { IsHitTestVisible = false };
+        selectionBox = new Rectangle { Visibility = Visibility.Collapsed, StrokeThickness = 1, Opacity = .6 };
+        selectionBox.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "ExplorerAccent");
+        selectionBox.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "ExplorerSelection");
+        selectionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
         surface211 = new Grid();
         surface211.Children.Add(GridView);
         surface211.Children.Add(IconView);
@@ -92,10 +92,10 @@ public sealed partial class FilePane
         AllowDrop = true;
         ApplyNativeStyles();
         ConfigureTileStyle();
-        ConfigureColumns211();
+        ConfigureColumns();
         ConfigureDragDrop();
         ConfigureRenameDelay();
-        ConfigureRegion211();
+        ConfigureRegion();
     }
 
     public void AppendSearchResult(FileEntry entry) => AppendSearchResults([entry]);
@@ -116,9 +116,9 @@ public sealed partial class FilePane
     /// box. The grid coerces a one-way column to read-only, so the binding is two-way but updates
     /// only on an explicit call, which nothing makes: only FinishRename reads what was typed.
     /// </summary>
-    sealed class NameColumn211 : DataGridTextColumn
+    sealed class NameColumn : DataGridTextColumn
     {
-        public NameColumn211()
+        public NameColumn()
         {
             Header = "이름"; SortMemberPath = nameof(FileEntry.Name); Width = DefaultNameColumnMinimum; MinWidth = DefaultNameColumnMinimum;
             Binding = new Binding(nameof(FileEntry.Name)) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit };

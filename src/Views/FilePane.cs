@@ -41,21 +41,21 @@ using AIExplorer.Services;
 public sealed partial class FilePane : UserControl
 {
     /// <summary>
-    /// True between BeginColumnResize211 and EndColumnResize211. While it is set,
-    /// SetSharedNameColumnWidth, RestoreColumnWidths211 and UpdateResultColumns leave widths alone
+    /// True between BeginColumnResize and EndColumnResize. While it is set,
+    /// SetSharedNameColumnWidth, RestoreColumnWidths and UpdateResultColumns leave widths alone
     /// so they do not fight the user's drag.
     /// </summary>
-    bool columnResizing211;
+    bool columnResizing;
     /// <summary>
     /// Snapshot of every column's width taken when a resize starts. It is put back if the drag is
     /// canceled and dropped once the resize ends.
     /// </summary>
-    Dictionary<DataGridColumn, DataGridLength>? beforeResize211;
+    Dictionary<DataGridColumn, DataGridLength>? beforeResize;
     /// <summary>
-    /// Widths the columns held when ConfigureColumns211 ran. RestoreColumnWidths211 falls back to
+    /// Widths the columns held when ConfigureColumns ran. RestoreColumnWidths falls back to
     /// these for columns that have no saved width in the current scope.
     /// </summary>
-    readonly Dictionary<DataGridColumn, DataGridLength> defaultWidths211 = [];
+    readonly Dictionary<DataGridColumn, DataGridLength> defaultWidths = [];
     /// <summary>
     /// Minimum width of the name column when no shared width applies. It is also the name column's
     /// fixed width in search mode.
@@ -78,12 +78,12 @@ public sealed partial class FilePane : UserControl
     internal event Action<double?>? NameColumnWidthChanged;
 
     /// <summary>
-    /// Sets each row's cut marker from ClipboardState211 by path. SetEntries calls this after
+    /// Sets each row's cut marker from ClipboardState by path. SetEntries calls this after
     /// swapping rows so new entries show as cut too.
     /// </summary>
-    public void RefreshClipboard211()
+    public void RefreshClipboard()
     {
-        foreach (var entry in Entries) entry.IsCut211 = ClipboardState211.IsCut(entry.Path);
+        foreach (var entry in Entries) entry.IsCut211 = ClipboardState.IsCut(entry.Path);
     }
     /// <summary>
     /// The row, cell, header and tile styles read brushes from the application resources when they
@@ -168,7 +168,7 @@ public sealed partial class FilePane : UserControl
                     };
                     menu.Items.Add(item);
                 }
-                AddWidthReset211(menu);
+                AddWidthReset(menu);
                 menu.PlacementTarget = GridView;
                 menu.IsOpen = true;
                 // Marked handled so the grid does not also open its own context menu.
@@ -179,19 +179,19 @@ public sealed partial class FilePane : UserControl
 
     /// <summary>
     /// Stores the shared width and applies it at once, unless a drag is running. In that case
-    /// EndColumnResize211 applies it through RestoreNameColumnWidth when the drag ends.
+    /// EndColumnResize applies it through RestoreNameColumnWidth when the drag ends.
     /// </summary>
     internal void SetSharedNameColumnWidth(double? width)
     {
         sharedNameColumnWidth = width;
-        if (!columnResizing211) RestoreNameColumnWidth();
+        if (!columnResizing) RestoreNameColumnWidth();
     }
     /// <summary>
     /// Makes every column resizable with no upper limit and records the default widths. A press on
     /// a header gripper starts the resize, and a DragCompleted seen with handledEventsToo ends it,
     /// canceled or not.
     /// </summary>
-    void ConfigureColumns211()
+    void ConfigureColumns()
     {
         GridView.CanUserResizeColumns = true;
         GridView.MaxColumnWidth = double.PositiveInfinity;
@@ -203,7 +203,7 @@ public sealed partial class FilePane : UserControl
             column.MaxWidth = double.PositiveInfinity;
             // The defaults are whatever widths the columns hold when this runs, so saved widths
             // applied earlier would become the defaults.
-            defaultWidths211[column] = column.Width;
+            defaultWidths[column] = column.Width;
         }
         GridView.PreviewMouseLeftButtonDown += (_, e) =>
         {
@@ -211,12 +211,12 @@ public sealed partial class FilePane : UserControl
             // header above it limits this to column grippers.
             if (FindParent<System.Windows.Controls.Primitives.Thumb>(e.OriginalSource as DependencyObject) != null
                 && FindParent<System.Windows.Controls.Primitives.DataGridColumnHeader>(e.OriginalSource as DependencyObject) != null)
-                BeginColumnResize211();
+                BeginColumnResize();
         };
         GridView.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent,
             new System.Windows.Controls.Primitives.DragCompletedEventHandler((_, e) =>
             {
-                if (columnResizing211) EndColumnResize211(e.Canceled);
+                if (columnResizing) EndColumnResize(e.Canceled);
             }),
             true);
     }
@@ -226,13 +226,13 @@ public sealed partial class FilePane : UserControl
     /// the other columns. The name column's minimum drops to 80 so it can shrink below its 360
     /// default.
     /// </summary>
-    internal void BeginColumnResize211()
+    internal void BeginColumnResize()
     {
-        if (columnResizing211) return;
-        columnResizing211 = true;
+        if (columnResizing) return;
+        columnResizing = true;
         // A header drag makes this pane the active one.
         Activated?.Invoke(this);
-        beforeResize211 = GridView.Columns.ToDictionary(c => c, c => c.Width);
+        beforeResize = GridView.Columns.ToDictionary(c => c, c => c.Width);
         var name = GridView.Columns[0];
         nameWidthBeforeResize = name.ActualWidth;
         // Columns with zero or non-finite ActualWidth, such as ones not yet measured, keep their
@@ -248,14 +248,14 @@ public sealed partial class FilePane : UserControl
     /// SortMemberPath. Example: the name column dragged from 400 to 250.3 shares 250.3, and a
     /// visible Size column at 90 in a folder is saved as "folder:Size" = 90.
     /// </summary>
-    internal void EndColumnResize211(bool canceled)
+    internal void EndColumnResize(bool canceled)
     {
-        if (!columnResizing211) return;
-        columnResizing211 = false;
+        if (!columnResizing) return;
+        columnResizing = false;
         if (canceled)
         {
-            if (beforeResize211 is not null)
-                foreach (var (column, width) in beforeResize211) column.Width = width;
+            if (beforeResize is not null)
+                foreach (var (column, width) in beforeResize) column.Width = width;
         }
         else
         {
@@ -270,19 +270,19 @@ public sealed partial class FilePane : UserControl
             // through per-scope saved widths. Columns narrower than their MinWidth are not saved.
             foreach (var column in GridView.Columns.Skip(1).Where(c => c.Visibility == Visibility.Visible
                 && double.IsFinite(c.ActualWidth) && c.ActualWidth >= c.MinWidth))
-                Options.ColumnWidths211[WidthScope211 + column.SortMemberPath] = column.ActualWidth;
+                Options.ColumnWidths211[WidthScope + column.SortMemberPath] = column.ActualWidth;
             ViewChanged?.Invoke(this);
         }
         // Runs after both branches so the name column ends with the shared width or the default
-        // rule, replacing the fixed pixel width that BeginColumnResize211 gave it.
+        // rule, replacing the fixed pixel width that BeginColumnResize gave it.
         RestoreNameColumnWidth();
-        beforeResize211 = null;
+        beforeResize = null;
     }
     /// <summary>
     /// Search results and folder listings show different column sets, so their saved widths are
     /// kept under separate key prefixes.
     /// </summary>
-    string WidthScope211 => Mode == "search" ? "search:" : "folder:";
+    string WidthScope => Mode == "search" ? "search:" : "folder:";
     /// <summary>
     /// A shared width counts only if it is finite and at least 80; it is then capped at 100000 and
     /// the column's minimum is 80. Otherwise the minimum is 360, search mode uses a fixed 360, and
@@ -303,17 +303,17 @@ public sealed partial class FilePane : UserControl
     /// column's MinWidth..100000. Otherwise the column goes back to its default, except Snippet,
     /// which keeps the width UpdateResultColumns just gave it.
     /// </summary>
-    void RestoreColumnWidths211()
+    void RestoreColumnWidths()
     {
-        if (columnResizing211) return;
+        if (columnResizing) return;
         RestoreNameColumnWidth();
         Options.ColumnWidths211 ??= [];
         foreach (var column in GridView.Columns.Skip(1).Where(c => c.Visibility == Visibility.Visible))
         {
-            if (Options.ColumnWidths211.TryGetValue(WidthScope211 + column.SortMemberPath, out var saved)
+            if (Options.ColumnWidths211.TryGetValue(WidthScope + column.SortMemberPath, out var saved)
                 && double.IsFinite(saved) && saved >= 0)
                 column.Width = new(Math.Clamp(saved, column.MinWidth, 100000));
-            else if (column.SortMemberPath != "Snippet") column.Width = defaultWidths211[column];
+            else if (column.SortMemberPath != "Snippet") column.Width = defaultWidths[column];
         }
     }
     /// <summary>
@@ -321,13 +321,13 @@ public sealed partial class FilePane : UserControl
     /// It then removes only the current scope's saved widths, clears the shared name width for
     /// every pane through the event, and lets UpdateResultColumns reapply the defaults.
     /// </summary>
-    public void ResetColumnWidths211()
+    public void ResetColumnWidths()
     {
-        if (columnResizing211) EndColumnResize211(true);
+        if (columnResizing) EndColumnResize(true);
         Options.ColumnWidths211 ??= [];
         // The keys are copied with ToArray because a Dictionary cannot be changed while it is
         // being enumerated.
-        foreach (var key in Options.ColumnWidths211.Keys.Where(k => k.StartsWith(WidthScope211, StringComparison.Ordinal)).ToArray())
+        foreach (var key in Options.ColumnWidths211.Keys.Where(k => k.StartsWith(WidthScope, StringComparison.Ordinal)).ToArray())
             Options.ColumnWidths211.Remove(key);
         sharedNameColumnWidth = null;
         NameColumnWidthChanged?.Invoke(null);
@@ -337,7 +337,7 @@ public sealed partial class FilePane : UserControl
     /// <summary>
     /// Adds a separator and the width reset item to the header column menu.
     /// </summary>
-    void AddWidthReset211(ContextMenu menu)
+    void AddWidthReset(ContextMenu menu)
     {
         menu.Items.Add(new Separator());
         var reset = new MenuItem
@@ -346,7 +346,7 @@ public sealed partial class FilePane : UserControl
             ToolTip = "공통 이름 열과 현재 위치의 다른 열을 기본 너비로 되돌립니다."
         };
         PopupPresentation.Decorate(reset, "columns-reset");
-        reset.Click += (_, _) => ResetColumnWidths211();
+        reset.Click += (_, _) => ResetColumnWidths();
         menu.Items.Add(reset);
     }
 
@@ -565,7 +565,7 @@ public sealed partial class FilePane : UserControl
     public string Mode
     {
         get => mode;
-        set { mode = value; UpdateResultColumns(); UpdateTasksVisibility211(); }
+        set { mode = value; UpdateResultColumns(); UpdateTasksVisibility(); }
     }
     public bool LatestFirst { get; set; }
     /// <summary>
@@ -596,23 +596,23 @@ public sealed partial class FilePane : UserControl
     /// and is not added twice.
     /// </summary>
     readonly Dictionary<string, FileEntry> searchRows = [];
-    readonly Canvas selectionCanvas211;
-    readonly Rectangle selectionBox211;
+    readonly Canvas selectionCanvas;
+    readonly Rectangle selectionBox;
     /// <summary>
     /// Ticks during box selection, to scroll near the edges and to redraw the box while the mouse
     /// holds still.
     /// </summary>
-    readonly DispatcherTimer selectionTimer211;
-    bool region211, regionMoved211;
-    Point regionAnchor211;
-    HashSet<FileEntry> regionBefore211 = [];
-    ModifierKeys regionModifiers211;
+    readonly DispatcherTimer selectionTimer;
+    bool region211, regionMoved;
+    Point regionAnchor;
+    HashSet<FileEntry> regionBefore = [];
+    ModifierKeys regionModifiers;
     /// <summary>
     /// Navigation id and location when the box selection began. A change in either ends the
     /// selection.
     /// </summary>
-    long regionNavigation211;
-    string regionLocation211 = "";
+    long regionNavigation;
+    string regionLocation = "";
     /// <summary>
     /// Grid that holds the list views, the selection canvas and the task panel on top of each
     /// other.
@@ -643,7 +643,7 @@ public sealed partial class FilePane : UserControl
     /// <summary>
     /// Adds a read-only text column. The single-line converter, NoWrap, an 18-pixel MaxHeight and
     /// the ellipsis keep every row one line high. The tooltip goes through
-    /// DetailTooltip211Converter with the header as parameter, and the Snippet column's tooltip
+    /// DetailTooltipConverter with the header as parameter, and the Snippet column's tooltip
     /// binds MatchedBodyTooltip211 instead of its shown text.
     /// </summary>
     void AddColumn(string name, string binding, string sort, double width)
@@ -653,7 +653,7 @@ public sealed partial class FilePane : UserControl
         style.Setters.Add(new Setter(MaxHeightProperty, 18.0));
         style.Setters.Add(new Setter(ToolTipProperty, new Binding(
             binding == "Snippet" ? nameof(FileEntry.MatchedBodyTooltip211) : binding) {
-            Converter = DetailTooltip211Converter.Instance,
+            Converter = DetailTooltipConverter.Instance,
             ConverterParameter = name
         }));
         style.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
@@ -661,7 +661,7 @@ public sealed partial class FilePane : UserControl
         style.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
         GridView.Columns.Add(new DataGridTextColumn {
             Header = name,
-            Binding = new Binding(binding) { Converter = SingleLine211Converter.Instance },
+            Binding = new Binding(binding) { Converter = SingleLineConverter.Instance },
             SortMemberPath = sort,
             Width = width,
             MinWidth = 24,
@@ -719,7 +719,7 @@ public sealed partial class FilePane : UserControl
         }
         finally { updating = wasUpdating; }
         // New rows get their cut marker, and the address bar shows the current Location.
-        RefreshClipboard211();
+        RefreshClipboard();
         AddressBar.Location = Location;
     }
     /// <summary>
@@ -777,7 +777,7 @@ public sealed partial class FilePane : UserControl
                 ? Options.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending : null;
         }
         UpdateResultColumns();
-        UpdateTasksVisibility211();
+        UpdateTasksVisibility();
     }
 
     /// <summary>
@@ -795,17 +795,17 @@ public sealed partial class FilePane : UserControl
                 : Options.Columns.TryGetValue(GridView.Columns[i].Header?.ToString() ?? "", out var visible) && !visible
                     ? Visibility.Collapsed : Visibility.Visible;
         for (var i = 6; i < 9; i++) GridView.Columns[i].Visibility = result ? Visibility.Visible : Visibility.Collapsed;
-        if (!columnResizing211)
+        if (!columnResizing)
         {
             // Column 7 fills the remaining space in search mode and gets 320 otherwise.
-            // RestoreColumnWidths211 may then replace these with saved widths for visible columns.
+            // RestoreColumnWidths may then replace these with saved widths for visible columns.
             GridView.Columns[7].Width = result ? new(1, DataGridLengthUnitType.Star) : new DataGridLength(320);
             GridView.Columns[7].MinWidth = 24;
             GridView.Columns[6].Width = 85;
             GridView.Columns[8].Width = 100;
-            RestoreColumnWidths211();
+            RestoreColumnWidths();
         }
-        // Rows have a fixed height of 30. ContentPoint211 and SelectContentRegion211 rely on equal
+        // Rows have a fixed height of 30. ContentPoint and SelectContentRegion rely on equal
         // row heights to turn pixels into row indexes.
         GridView.RowHeight = 30;
     }
@@ -1356,8 +1356,8 @@ public sealed partial class FilePane : UserControl
                     continue;
                 }
                 // Rows added here get their cut marker directly, since this path never calls
-                // RefreshClipboard211.
-                entry.IsCut211 = ClipboardState211.IsCut(entry.Path);
+                // RefreshClipboard.
+                entry.IsCut211 = ClipboardState.IsCut(entry.Path);
                 searchRows[entry.Path] = entry;
                 Entries.Add(entry);
             }
@@ -1372,17 +1372,17 @@ public sealed partial class FilePane : UserControl
     void OnUnloadImage(object sender, RoutedEventArgs args) { if (sender is Image image) ThumbnailLoader.Unload(image); }
     static bool IsSearchDetail(DataGridColumn c) => c.SortMemberPath is "Snippet" or "MatchLocation" or "MatchKind";
 
-    public bool IsRegionSelecting211 => region211;
+    public bool IsRegionSelecting => region211;
     /// <summary>
     /// A plain press on empty space in the visible view starts a box selection. It snapshots the
     /// selection and modifiers, anchors in content coordinates, captures the mouse and starts the
     /// timer. Moves and timer ticks update the box, and release or lost capture end it keeping the
     /// selection. Unloading ends it and restores the earlier selection.
     /// </summary>
-    void ConfigureRegion211()
+    void ConfigureRegion()
     {
-        selectionCanvas211.Children.Add(selectionBox211);
-        surface211.Children.Add(selectionCanvas211);
+        selectionCanvas.Children.Add(selectionBox);
+        surface211.Children.Add(selectionCanvas);
         PreviewMouseLeftButtonDown += (_, e) =>
         {
             var source = e.OriginalSource as DependencyObject;
@@ -1396,62 +1396,62 @@ public sealed partial class FilePane : UserControl
             var surface = (FrameworkElement)(Options.LargeIcons ? IconView : GridView);
             // The press must be over the visible list itself.
             if (!surface.IsMouseOver) return;
-            regionBefore211 = Selected.ToHashSet();
-            regionModifiers211 = Keyboard.Modifiers;
-            regionAnchor211 = ContentPoint211(Mouse.GetPosition(surface));
-            regionNavigation211 = NavigationId;
-            regionLocation211 = Location;
-            region211 = true; regionMoved211 = false; dragReady = false;
+            regionBefore = Selected.ToHashSet();
+            regionModifiers = Keyboard.Modifiers;
+            regionAnchor = ContentPoint(Mouse.GetPosition(surface));
+            regionNavigation = NavigationId;
+            regionLocation = Location;
+            region211 = true; regionMoved = false; dragReady = false;
             ClearPendingRename();
             Activated?.Invoke(this);
             // Without modifiers the box starts from an empty selection. Ctrl and Shift keep the
             // snapshot as the baseline.
-            if (regionModifiers211 == ModifierKeys.None) ApplySelection211(new HashSet<FileEntry>());
+            if (regionModifiers == ModifierKeys.None) ApplySelection(new HashSet<FileEntry>());
             Focus();
             // Capture lets moves and the release outside the pane still arrive.
             CaptureMouse();
-            selectionTimer211.Start();
+            selectionTimer.Start();
             // Marked handled so the list control does not run its own press handling.
             e.Handled = true;
         };
         PreviewMouseMove += (_, e) =>
         {
             if (!region211 || e.LeftButton != MouseButtonState.Pressed) return;
-            UpdateRegion211();
+            UpdateRegion();
             e.Handled = true;
         };
         PreviewMouseLeftButtonUp += (_, e) =>
         {
             if (!region211) return;
-            UpdateRegion211();
-            EndRegion211(false);
+            UpdateRegion();
+            EndRegion(false);
             e.Handled = true;
         };
         // Losing capture ends the box and keeps the current selection.
-        LostMouseCapture += (_, _) => { if (region211) EndRegion211(false); };
-        Unloaded += (_, _) => EndRegion211(true);
+        LostMouseCapture += (_, _) => { if (region211) EndRegion(false); };
+        Unloaded += (_, _) => EndRegion(true);
         // If the release was missed, the box ends. Within 20 px below the header the view scrolls
         // up a line, and within 20 px of the bottom it scrolls down. The box is then redrawn
         // because the content moved under a still pointer.
-        selectionTimer211.Tick += (_, _) =>
+        selectionTimer.Tick += (_, _) =>
         {
             if (!region211) return;
-            if (Mouse.LeftButton != MouseButtonState.Pressed) { EndRegion211(false); return; }
+            if (Mouse.LeftButton != MouseButtonState.Pressed) { EndRegion(false); return; }
             var surface = (FrameworkElement)(Options.LargeIcons ? IconView : GridView);
             var local = Mouse.GetPosition(surface);
             if (FindChild<ScrollViewer>(surface) is { } scroll)
             {
-                if (local.Y < HeaderHeight211() + 20) scroll.LineUp();
+                if (local.Y < HeaderHeight() + 20) scroll.LineUp();
                 else if (local.Y > surface.ActualHeight - 20) scroll.LineDown();
             }
-            UpdateRegion211();
+            UpdateRegion();
         };
     }
     /// <summary>
     /// The header height is 0 in icon view. In the grid it is the header presenter's height, or 26
     /// if the presenter is not found.
     /// </summary>
-    double HeaderHeight211() => Options.LargeIcons ? 0
+    double HeaderHeight() => Options.LargeIcons ? 0
         : FindChild<System.Windows.Controls.Primitives.DataGridColumnHeadersPresenter>(GridView)?.ActualHeight ?? 26;
     /// <summary>
     /// Turns a view point into a content point. The grid's vertical offset is multiplied by
@@ -1459,34 +1459,34 @@ public sealed partial class FilePane : UserControl
     /// scrolled 10 rows, RowHeight 30, point Y 100, header 26 gives 100 - 26 + 300 = 374, which is
     /// row 12.
     /// </summary>
-    Point ContentPoint211(Point point)
+    Point ContentPoint(Point point)
     {
         var scroll = FindChild<ScrollViewer>(Options.LargeIcons ? IconView : GridView);
         var rows = (scroll?.VerticalOffset ?? 0) * (Options.LargeIcons ? 1 : GridView.RowHeight);
-        return new(point.X + (scroll?.HorizontalOffset ?? 0), point.Y - HeaderHeight211() + rows);
+        return new(point.X + (scroll?.HorizontalOffset ?? 0), point.Y - HeaderHeight() + rows);
     }
     /// <summary>
     /// Returns whether a box selection was active before this call cancelled it.
     /// </summary>
-    public bool CancelRegionSelection211()
+    public bool CancelRegionSelection()
     {
         if (!region211) return false;
-        EndRegion211(true);
+        EndRegion(true);
         return true;
     }
     /// <summary>
     /// Ends box selection. The snapshot is restored only if no navigation or location change
     /// happened, since the old entries may be gone.
     /// </summary>
-    void EndRegion211(bool restore)
+    void EndRegion(bool restore)
     {
         if (!region211) return;
         region211 = false;
-        selectionTimer211.Stop();
-        selectionBox211.Visibility = Visibility.Collapsed;
+        selectionTimer.Stop();
+        selectionBox.Visibility = Visibility.Collapsed;
         // A restore requested after a navigation is skipped.
-        if (restore && NavigationId == regionNavigation211 && Location == regionLocation211)
-            ApplySelection211(regionBefore211);
+        if (restore && NavigationId == regionNavigation && Location == regionLocation)
+            ApplySelection(regionBefore);
         if (IsMouseCaptured) ReleaseMouseCapture();
     }
     /// <summary>
@@ -1494,33 +1494,33 @@ public sealed partial class FilePane : UserControl
     /// distance from the anchor, and after that it updates on every call. Selection uses content
     /// coordinates while the drawn box uses view coordinates.
     /// </summary>
-    void UpdateRegion211()
+    void UpdateRegion()
     {
         if (!region211) return;
-        if (NavigationId != regionNavigation211 || Location != regionLocation211) { EndRegion211(false); return; }
+        if (NavigationId != regionNavigation || Location != regionLocation) { EndRegion(false); return; }
         var surface = (FrameworkElement)(Options.LargeIcons ? IconView : GridView);
         var point = Mouse.GetPosition(surface);
-        var current = ContentPoint211(point);
-        // Once regionMoved211 is set, small moves back toward the anchor still update.
-        if (!regionMoved211
-            && Math.Abs(current.X - regionAnchor211.X) < SystemParameters.MinimumHorizontalDragDistance
-            && Math.Abs(current.Y - regionAnchor211.Y) < SystemParameters.MinimumVerticalDragDistance) return;
-        regionMoved211 = true;
-        var contentRect = new Rect(regionAnchor211, current);
-        SelectContentRegion211(contentRect, regionModifiers211, regionBefore211);
+        var current = ContentPoint(point);
+        // Once regionMoved is set, small moves back toward the anchor still update.
+        if (!regionMoved
+            && Math.Abs(current.X - regionAnchor.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(current.Y - regionAnchor.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+        regionMoved = true;
+        var contentRect = new Rect(regionAnchor, current);
+        SelectContentRegion(contentRect, regionModifiers, regionBefore);
 
         // The box is drawn in view coordinates and clamped to the canvas.
-        var startView = new Point(regionAnchor211.X - current.X + point.X, regionAnchor211.Y - current.Y + point.Y);
+        var startView = new Point(regionAnchor.X - current.X + point.X, regionAnchor.Y - current.Y + point.Y);
         // startView places the anchor back into view coordinates by the scroll change since the
         // press, which can lie off-screen. Clamping keeps the drawn box inside the canvas.
-        var start = surface.TranslatePoint(startView, selectionCanvas211);
-        var end = surface.TranslatePoint(point, selectionCanvas211);
-        start = new(Math.Clamp(start.X, 0, selectionCanvas211.ActualWidth), Math.Clamp(start.Y, 0, selectionCanvas211.ActualHeight));
-        end = new(Math.Clamp(end.X, 0, selectionCanvas211.ActualWidth), Math.Clamp(end.Y, 0, selectionCanvas211.ActualHeight));
+        var start = surface.TranslatePoint(startView, selectionCanvas);
+        var end = surface.TranslatePoint(point, selectionCanvas);
+        start = new(Math.Clamp(start.X, 0, selectionCanvas.ActualWidth), Math.Clamp(start.Y, 0, selectionCanvas.ActualHeight));
+        end = new(Math.Clamp(end.X, 0, selectionCanvas.ActualWidth), Math.Clamp(end.Y, 0, selectionCanvas.ActualHeight));
         var rect = new Rect(start, end);
-        Canvas.SetLeft(selectionBox211, rect.Left); Canvas.SetTop(selectionBox211, rect.Top);
-        selectionBox211.Width = rect.Width; selectionBox211.Height = rect.Height;
-        selectionBox211.Visibility = Visibility.Visible;
+        Canvas.SetLeft(selectionBox, rect.Left); Canvas.SetTop(selectionBox, rect.Top);
+        selectionBox.Width = rect.Width; selectionBox.Height = rect.Height;
+        selectionBox.Visibility = Visibility.Visible;
     }
     /// <summary>
     /// Hit-tests by geometry instead of by containers, so virtualized rows off-screen can still be
@@ -1528,7 +1528,7 @@ public sealed partial class FilePane : UserControl
     /// inset 4 px to 124×120. Only indexes from the region's top to bottom are tested. Example: top
     /// 40, bottom 100, RowHeight 30 tests rows 1 to 3.
     /// </summary>
-    public void SelectContentRegion211(Rect region, ModifierKeys modifiers, ISet<FileEntry>? baseline = null)
+    public void SelectContentRegion(Rect region, ModifierKeys modifiers, ISet<FileEntry>? baseline = null)
     {
         var all = (Options.LargeIcons ? IconView.Items.Cast<FileEntry>() : GridView.Items.Cast<FileEntry>()).ToArray();
         var hit = new HashSet<FileEntry>();
@@ -1552,14 +1552,14 @@ public sealed partial class FilePane : UserControl
         if (modifiers.HasFlag(ModifierKeys.Control)) foreach (var entry in hit) { if (!desired.Add(entry)) desired.Remove(entry); }
         else if (modifiers.HasFlag(ModifierKeys.Shift)) desired.UnionWith(hit);
         else desired = hit;
-        ApplySelection211(desired);
+        ApplySelection(desired);
     }
-    public void ClearSelection211() => ApplySelection211(new HashSet<FileEntry>());
+    public void ClearSelection211() => ApplySelection(new HashSet<FileEntry>());
     /// <summary>
     /// Changes only the visible control's selection. It removes unwanted items and adds wanted ones
     /// still in Entries, silently, then raises one SelectionChanged if notify is set.
     /// </summary>
-    void ApplySelection211(ISet<FileEntry> wanted, bool notify = true)
+    void ApplySelection(ISet<FileEntry> wanted, bool notify = true)
     {
         var selected = Options.LargeIcons ? (IList)IconView.SelectedItems : GridView.SelectedItems;
         updating = true;
@@ -1616,28 +1616,28 @@ public sealed partial class FilePane : UserControl
     /// Selects entries by path without regard to case; unknown paths are ignored. silent suppresses
     /// the SelectionChanged notification.
     /// </summary>
-    public void SetSelectionPaths211(IEnumerable<string> paths, bool silent = false)
+    public void SetSelectionPaths(IEnumerable<string> paths, bool silent = false)
     {
         var wanted = paths.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        ApplySelection211(Entries.Where(e => wanted.Contains(e.Path)).ToHashSet(), !silent);
+        ApplySelection(Entries.Where(e => wanted.Contains(e.Path)).ToHashSet(), !silent);
     }
 
-    public TodoPanel211? TodoView211 { get; private set; }
+    public TodoPanel? TodoView211 { get; private set; }
     /// <summary>
     /// Creates the task panel hidden on the shared surface. Its visibility then follows Mode.
     /// </summary>
-    public void ConfigureTodo211(AppServices services)
+    public void ConfigureTodo(AppServices services)
     {
         TodoView211 = new(services) { Visibility = Visibility.Collapsed };
         surface211.Children.Add(TodoView211);
-        UpdateTasksVisibility211();
+        UpdateTasksVisibility();
     }
     /// <summary>
     /// Returns early while the list views are not yet assigned, as when Mode is set during
     /// construction. Task mode hides both views and refreshes the panel. Leaving task mode only
     /// hides the panel, and ApplyView shows the views again.
     /// </summary>
-    void UpdateTasksVisibility211()
+    void UpdateTasksVisibility()
     {
         if (GridView is null || IconView is null) return;
         var tasks = Mode == "todo";

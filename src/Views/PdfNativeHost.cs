@@ -12,7 +12,7 @@ using System.Windows.Interop;
 
 namespace AIExplorer.Views;
 
-public sealed record MonitorBounds211(nint Handle,Rect Monitor,Rect Work);
+public sealed record MonitorBounds(nint Handle,Rect Monitor,Rect Work);
 
 public static class MaximizeBounds211
 {
@@ -72,7 +72,7 @@ public static class MaximizeBounds211
             Math.Max(0,client.Right-work.Right)/scale,Math.Max(0,client.Bottom-work.Bottom)/scale);
     }
 
-    static Rect RegionPixels211(nint window)
+    static Rect RegionPixels(nint window)
     {
         // The empty region is only a buffer that GetWindowRgn fills, so finally deletes it on
         // every path.
@@ -94,12 +94,12 @@ public static class MaximizeBounds211
 
     public static Rect PaintedFramePixels(nint window)
     {
-        var clipped=RegionPixels211(window);return clipped.IsEmpty?VisibleFramePixels(window):clipped;
+        var clipped=RegionPixels(window);return clipped.IsEmpty?VisibleFramePixels(window):clipped;
     }
 
-    internal static void ClipMaximizedFrame211(nint window,Rect work)
+    internal static void ClipMaximizedFrame(nint window,Rect work)
     {
-        if(RegionPixels211(window)==work||!GetWindowRect(window,out var client))return;
+        if(RegionPixels(window)==work||!GetWindowRect(window,out var client))return;
         // Work-area screen pixels are shifted into window-relative coordinates, which window
         // regions use.
         var region=CreateRectRgn((int)work.Left-client.Left,(int)work.Top-client.Top,(int)work.Right-client.Left,(int)work.Bottom-client.Top);
@@ -114,16 +114,16 @@ public static class MaximizeBounds211
             ? throw new ArgumentException("모니터 작업 영역이 올바르지 않습니다.")
             : (new(work.Left-monitor.Left,work.Top-monitor.Top),new(work.Width,work.Height));
 
-    static MonitorBounds211? Read(nint handle)
+    static MonitorBounds? Read(nint handle)
     {
         // Size must be set before the call so the API knows which structure it fills.
         var info=new MonitorInfo{Size=Marshal.SizeOf<MonitorInfo>()};
         return handle!=0 && GetMonitorInfo(handle,ref info) ? new(handle,info.Monitor.Value,info.Work.Value) : null;
     }
-    public static MonitorBounds211? ForWindow(nint window) => Read(MonitorFromWindow(window,2));
-    public static List<MonitorBounds211> Monitors()
+    public static MonitorBounds? ForWindow(nint window) => Read(MonitorFromWindow(window,2));
+    public static List<MonitorBounds> Monitors()
     {
-        var result=new List<MonitorBounds211>();
+        var result=new List<MonitorBounds>();
         // Returning true keeps the enumeration going, and the list is filled before
         // EnumDisplayMonitors returns.
         EnumDisplayMonitors(0,0,(monitor,_,_,_)=>

@@ -99,7 +99,7 @@ public static class SharedEntrySet
         {
             var folders = entries.Where(e => e.IsDirectory).ToArray();
             if (folders.Length == 0) return "선택한 폴더 없음";
-            var size = await Task.Run(() => SelectionProperties211.Calculate(folders, ct), ct);
+            var size = await Task.Run(() => SelectionProperties.Calculate(folders, ct), ct);
             return $"{size.Bytes:N0} 바이트 ({SearchFilters026.Size(size.Bytes)}) · 파일 {size.CountedFiles:N0}개" + (size.Skipped > 0 ? $" · 확인하지 못한 항목 {size.Skipped:N0}개" : "");
         },
         ["잠김 상태 확인"] = (entries, _, ct) => Task.Run(() =>

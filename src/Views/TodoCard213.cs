@@ -36,7 +36,7 @@ public sealed class TodoCard213 : Border
     void Build213()
     {
         // Any DataContext that is not a task empties the card.
-        if (DataContext is not TodoItem211 task) { Child = null; return; }
+        if (DataContext is not TodoItem task) { Child = null; return; }
         var fill = GetColor214(task);
         Background = new SolidColorBrush(fill);
         var ink = TextInk214(fill);
@@ -55,7 +55,7 @@ public sealed class TodoCard213 : Border
         if (task.Files.Count + task.Images213.Count > 0) stack.Children.Add(new TextBlock { Text = $"파일 {task.Files.Count}  ·  이미지 {task.Images213.Count}", Foreground = ink, FontSize = 11, Margin = new Thickness(0, 8, 0, 0) });
     }
 
-    internal static Color GetColor214(TodoItem211 task)
+    internal static Color GetColor214(TodoItem task)
     {
         var code = task.CardColor;
         // Only the exact form "#RRGGBB" is used: "#3A7BD5" parses to 0x3A7BD5, and the shifts give

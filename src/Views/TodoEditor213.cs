@@ -20,7 +20,7 @@ namespace AIExplorer.Views;
 internal sealed class TodoEditor213
 {
     public Window Window = null!;
-    public TodoItem211 Value = null!;
+    public TodoItem Value = null!;
     public TextBox Title = null!, Notes = null!, DueTime = null!, Tags = null!, Link = null!, ColorCode = null!;
     public DatePicker Due = null!, Start = null!, RepeatUntil = null!;
     public ComboBox Repeat = null!, Reminder = null!, State = null!, Priority = null!;

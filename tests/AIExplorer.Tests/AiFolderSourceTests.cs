@@ -27,17 +27,17 @@ public class AiFolderSourceTests
         const string prompt = "현재 폴더 문서의 승인 절차를 검토하고 엑셀로 저장해 주세요.";
         var terms = SourceText.CommandTerms(prompt).ToArray();
         Assert.Equal(["승인", "절차"], terms);
-        Assert.True(AiDocumentReader211.IsWholeFolderRequest(prompt));
+        Assert.True(AiDocumentReader.IsWholeFolderRequest(prompt));
         int Score(string path) => terms.Sum(term => SourceText.Score(term, path, Path.GetFileName(path), "", SourceText.Type(path) + Path.GetFileName(path) + " 문서"));
         Assert.True(Score(notes) > 0);
         Assert.Equal(0, Score(budget));
 
-        Assert.Equal(notes, AiDocumentReader211.TryRead(notes, out var text, out _));
-        Assert.Equal(["1. 팀장 승인", "2. 재무 검토"], new AiDocumentSource211(text, notes).Document.Segments.Select(segment => segment.Text));
-        Assert.Equal(budget, AiDocumentReader211.TryRead(budget, out var table, out _));
+        Assert.Equal(notes, AiDocumentReader.TryRead(notes, out var text, out _));
+        Assert.Equal(["1. 팀장 승인", "2. 재무 검토"], new AiDocumentSource(text, notes).Document.Segments.Select(segment => segment.Text));
+        Assert.Equal(budget, AiDocumentReader.TryRead(budget, out var table, out _));
         Assert.Contains("## 예산", table);
         Assert.Contains("| 서버 |  | 1200 |", table);
-        Assert.Null(AiDocumentReader211.TryRead(broken, out _, out var warning));
+        Assert.Null(AiDocumentReader.TryRead(broken, out _, out var warning));
         Assert.NotEmpty(warning);
     }
 
@@ -46,10 +46,10 @@ public class AiFolderSourceTests
     {
         var notes = Path.Combine(Directory.CreateTempSubdirectory("ai-folder-").FullName, "승인 절차.txt");
         File.WriteAllText(notes, "# 승인 절차\r\n\r\n\r\n\r\n팀장 승인 후 재무 검토");
-        AiDocumentReader211.TryRead(notes, out var markdown, out _);
+        AiDocumentReader.TryRead(notes, out var markdown, out _);
 
         // As a folder request that is not about the whole folder sends it: its score line first.
-        var document = new AiDocumentSource211("[관련도 점수] 8\n" + markdown, notes).Document;
+        var document = new AiDocumentSource("[관련도 점수] 8\n" + markdown, notes).Document;
 
         // The preview labels the lines of a text file by their line in the file.
         Assert.Equal(["", "1행", "5행"], document.Segments.Select(segment => segment.Label));

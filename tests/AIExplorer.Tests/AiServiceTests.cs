@@ -33,7 +33,7 @@ public class AiServiceTests
         using (services)
         {
             Assert.Contains("확인 필요", services.Ai.ApiStatusText);
-            var connection = await services.Ai.RefreshConnection211Async();
+            var connection = await services.Ai.RefreshConnectionAsync();
             // What --verify-ai-connection writes.
             Assert.Equal(["gpt-4.1-mini"], connection.Models);
             Assert.True(connection.Models.Contains(services.Settings.Model) && connection.Organization.Length > 0 && connection.Project.Length > 0);
@@ -43,7 +43,7 @@ public class AiServiceTests
         var (again, _) = Start(root, "sk-standin-another-key-000000");
         using (again)
         {
-            var error = await Assert.ThrowsAsync<AiRequestException>(() => again.Ai.RefreshConnection211Async());
+            var error = await Assert.ThrowsAsync<AiRequestException>(() => again.Ai.RefreshConnectionAsync());
             Assert.Equal(AiFailureKind.Authentication, error.Kind);
             Assert.DoesNotContain(Key, error.Details);
             Assert.NotNull(again.Ai.ApiStatus211.Item2);
@@ -66,7 +66,7 @@ public class AiServiceTests
         Assert.Equal("검토 기한은 11월 20일까지입니다.", point.Text);
         Assert.True(point.EvidenceValid);
         Assert.Equal((minutes.Path, "2행"), (point.References.Single().Path, point.References.Single().Label));
-        Assert.Equal("gpt-4.1-mini", services.Store.AiHistoryFor211([minutes.Path]).Single().Result.Model);
+        Assert.Equal("gpt-4.1-mini", services.Store.AiHistoryFor([minutes.Path]).Single().Result.Model);
     }
 
     [Fact]

@@ -10,5 +10,5 @@ public class BrowserHwpTests
     [InlineData("/opt/browser.exe.evil --x %1", null)]
     [InlineData("chrome.exe --x %1", null)]
     public void TakesTheExecutableFromARegisteredCommand(string command, string? expected)
-        => Assert.Equal(expected, BrowserHwp211.CommandExecutable211(command));
+        => Assert.Equal(expected, BrowserHwp.CommandExecutable(command));
 }

@@ -152,11 +152,11 @@ public class ProfileTests : IDisposable
         workspaces.Delete(first.Id);
         Assert.Equal(["업무 (2)"], workspaces.List().Select(w => w.Name));
 
-        var todos = new TodoService211(services.Store);
-        var card = todos.Save(new TodoItem211 { Title = "  회의 준비 ", Due = DateTime.Now.AddMinutes(10), ReminderMinutes = 30, Tags = ["a", "A", " "] });
+        var todos = new TodoService(services.Store);
+        var card = todos.Save(new TodoItem { Title = "  회의 준비 ", Due = DateTime.Now.AddMinutes(10), ReminderMinutes = 30, Tags = ["a", "A", " "] });
         Assert.Equal("회의 준비", card.Title);
         Assert.Equal(["a"], card.Tags);
-        Assert.Throws<ArgumentException>(() => todos.Save(new TodoItem211 { Title = " " }));
+        Assert.Throws<ArgumentException>(() => todos.Save(new TodoItem { Title = " " }));
         Assert.Single(todos.TakeReminders(DateTime.Now));
         Assert.Empty(todos.TakeReminders(DateTime.Now));
         todos.Complete(card.Id, true);

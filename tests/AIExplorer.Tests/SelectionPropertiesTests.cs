@@ -17,7 +17,7 @@ public class SelectionPropertiesTests
             File.WriteAllText(Path.Combine(root, "a.txt"), "1234");
             File.WriteAllText(Path.Combine(child, "c.txt"), "5678");
             FileEntry[] selected = [Row(child, true, "공통", "폴더"), Row(Path.Combine(child, "c.txt"), false, "공통"), Row(Path.Combine(root, "a.txt"), false, "공통")];
-            var properties = SelectionProperties211.Calculate(selected, CancellationToken.None);
+            var properties = SelectionProperties.Calculate(selected, CancellationToken.None);
             Assert.Equal((8L, 2, 2, 1), (properties.Bytes, properties.CountedFiles, properties.SelectedFiles, properties.SelectedFolders));
             Assert.Equal(2, properties.Extensions[".txt"]);
             Assert.Equal(root, properties.Location);
@@ -25,7 +25,7 @@ public class SelectionPropertiesTests
             Assert.Contains(("총 크기", "8 바이트 (0.00 MB)"), properties.Rows());
             using var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
-            Assert.Throws<OperationCanceledException>(() => SelectionProperties211.Calculate(selected, cancelled.Token));
+            Assert.Throws<OperationCanceledException>(() => SelectionProperties.Calculate(selected, cancelled.Token));
         }
         finally { Directory.Delete(root, true); }
     }
