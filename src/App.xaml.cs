@@ -69,8 +69,8 @@ public partial class App : Application
             // to exit code 0 on success and 2 otherwise.
             if (e.Args.Length == 1 && e.Args[0] == "--restore-default-explorer")
             {
-                bool restored = DefaultExplorerRuntime028.WithLock(() =>
-                    DefaultExplorerRuntime028.Create().Disable());
+                bool restored = DefaultExplorerRuntime.WithLock(() =>
+                    DefaultExplorerRuntime.Create().Disable());
                 Shutdown(restored ? 0 : 2);
                 return;
             }
@@ -160,10 +160,10 @@ public partial class App : Application
                 return;
             }
 
-            // The start location comes from DefaultExplorerRuntime028.InitialLocation applied to
+            // The start location comes from DefaultExplorerRuntime.InitialLocation applied to
             // the whole argument array. Testing and ShowActivated must be set before Show, and the
             // assignment to MainWindow makes this the application's main window.
-            MainWindow window = new(Services, DefaultExplorerRuntime028.InitialLocation(e.Args));
+            MainWindow window = new(Services, DefaultExplorerRuntime.InitialLocation(e.Args));
             window.Testing = testMode;
             window.ShowActivated = !testMode;
             MainWindow = window;

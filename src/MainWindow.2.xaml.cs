@@ -55,8 +55,8 @@ public partial class MainWindow : Window
     readonly SemaphoreSlim historyGate = new(1, 1);
     readonly Dictionary<TreeViewItem, TreeFolderState> treeFolderStates = new();
     readonly List<RunningJob> runningJobs = new();
-    readonly object progressGate028 = new();
-    readonly Dictionary<string, JobProgress> pendingProgress028 = new();
+    readonly object progressGate = new();
+    readonly Dictionary<string, JobProgress> pendingProgress = new();
     readonly Dictionary<FilePane, SearchOrigin> searchOrigins = new();
     public Task WhenReady => initialized.Task;
     public FilePane PrimaryPane => LeftPane;
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             // it.
             pane.ClosePaneRequested += p => Safe(() => CloseSplitPaneAsync(p));
             pane.PathRequested += (target, path) => Safe(() => NavigateAsync(path, target, true, false));
-            pane.AssociatedAppRequested028 += (target, path, appPath) => Safe(() => OpenRecommended028(target, path, appPath));
+            pane.AssociatedAppRequested += (target, path, appPath) => Safe(() => OpenRecommended(target, path, appPath));
             pane.Activated += SetActive; pane.SelectionUpdated += p => Safe(() => ShowSelectionAsync(p));
             pane.OpenRequested += (p, e) => Safe(() => OpenEntryAsync(e));
             pane.RenameCommitRequested += RenameFromPaneAsync;
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
     {
         if (disposed) return;
         UpdateSearchClear();
-        UpdateShellToolbar028();
+        UpdateShellToolbar();
         UpdateArchiveToolbar();
         UpdateAcrossToolbar();
         UpdateSwapPanesButton029();

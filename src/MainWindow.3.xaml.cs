@@ -71,7 +71,7 @@ public partial class MainWindow : Window
   else if(control&&e.Key==Key.X){e.Handled=true;await Safe(()=>CopyAsync(true));}
   else if(control&&e.Key==Key.V){e.Handled=true;await Safe(()=>PasteAsync());}
   else if(e.Key==Key.F2){e.Handled=true;active.BeginRename();}
-  else if(e.Key==Key.Delete){e.Handled=true;await Safe(Keyboard.Modifiers==ModifierKeys.Shift?new Func<Task>(PermanentDeleteAsync028):new Func<Task>(DeleteAsync));}
+  else if(e.Key==Key.Delete){e.Handled=true;await Safe(Keyboard.Modifiers==ModifierKeys.Shift?new Func<Task>(PermanentDeleteAsync):new Func<Task>(DeleteAsync));}
   else if(e.Key==Key.Enter&&active.Selected.Count==1){e.Handled=true;await Safe(()=>OpenAsync(active.Selected[0]));}
  }
 

@@ -47,7 +47,7 @@ public partial class MainWindow
     /// Checks every path before asking anything, skips confirmation in test mode, deletes inside a
     /// job that holds exclusive access to the paths, and refreshes whether or not the job fails.
     /// </summary>
-    internal async Task PermanentDeleteAsync028()
+    internal async Task PermanentDeleteAsync()
     {
         // Takes the selection once, so the paths listed in the dialog are exactly the ones deleted
         // even if the selection changes later.
@@ -79,9 +79,9 @@ public partial class MainWindow
         var owner = new WindowInteropHelper(this).Handle;
         try
         {
-            // The token is checked once before deletion starts. After DeletePermanently028 begins,
+            // The token is checked once before deletion starts. After DeletePermanently begins,
             // the shown code does not consult it again.
-            await JobAsync("영구 삭제", ct => services.Files.WithExclusivePaths028(paths,
+            await JobAsync("영구 삭제", ct => services.Files.WithExclusivePaths(paths,
                 () => ShellInterop.OpenOnStaAsync("permanent-delete", _ =>
                 {
                     ct.ThrowIfCancellationRequested();
@@ -91,7 +91,7 @@ public partial class MainWindow
                     {
                         Type = "permanent-delete", Total = paths.Length, Current = paths[0]
                     });
-                    RecycleOperation.DeletePermanently028(paths, owner);
+                    RecycleOperation.DeletePermanently(paths, owner);
                     OperationScope.Report(new JobProgress
                     {
                         Type = "permanent-delete", Total = paths.Length, Done = paths.Length,
@@ -326,7 +326,7 @@ public partial class MainWindow
             CancelJobButton.Visibility = Visibility.Collapsed;
             CancelJobButton.IsEnabled = true;
         }
-        else UpdateTaskFooter028();
+        else UpdateTaskFooter();
     }
     /// <summary>
     /// Waits TreeFolderPageSize milliseconds, then shows the window only if the same search is
@@ -429,7 +429,7 @@ public partial class MainWindow
                     // pool Worker started and is lowered when a Worker exits. Wait blocks until
                     // it reaches zero or the search is cancelled.
                     var paths=new ConcurrentQueue<string>(); var pending=new CountdownEvent(1);
-                    var folders=new FolderReadGate028();
+                    var folders=new FolderReadGate();
                     // The first Worker runs inline on this pool thread.
                     paths.Enqueue(root); Worker(); pending.Wait(cts.Token);
                     void Worker()
@@ -465,17 +465,17 @@ public partial class MainWindow
                 // The property filter is not run on the UI thread.
                 Task.Run(async () =>
                 {
-                    // Each batch is filtered between EnterReadOnly028 and ExitReadOnly028. The
+                    // Each batch is filtered between EnterReadOnly and ExitReadOnly. The
                     // finally block exits even when the batch throws.
                     var scanner = new PathScanner(batch =>
                     {
                         cts.Token.ThrowIfCancellationRequested(); int index = 0;
-                        services.Files.EnterReadOnly028();
+                        services.Files.EnterReadOnly();
                         try
                         {
                             // Raises examined to at least the batch size.
                             System.Threading.Interlocked.Exchange(ref examined, Math.Max(examined, batch.Count));
-                            foreach (var entry in FileService.EnrichSearchMetadata028(
+                            foreach (var entry in FileService.EnrichSearchMetadata(
                                 batch.As<ScanResult, string>(), options))
                             {
                                 cts.Token.ThrowIfCancellationRequested();
@@ -489,7 +489,7 @@ public partial class MainWindow
                             }
                         }
                         catch (ArgumentException ex) { throw new IOException("검색 파일 형식을 해석하지 못했습니다.", ex); }
-                        finally { services.Files.ExitReadOnly028(); }
+                        finally { services.Files.ExitReadOnly(); }
                     }, cts.Token);
                     // Any failure, including cancellation, cancels the shared source so the
                     // enumerator task stops too, and then rethrows.
@@ -533,7 +533,7 @@ public partial class MainWindow
                     CancelJobButton.Visibility = Visibility.Collapsed;
                     CancelJobButton.IsEnabled = true;
                 }
-                else UpdateTaskFooter028();
+                else UpdateTaskFooter();
                 // Produces the quoted query or condition word, then "results" or "stopped", and
                 // the final count.
                 LocationLabel.Text = $"{title} 검색 {(canceled ? "중단" : "결과")} · {pane.Entries.Count:N0}개";
@@ -614,28 +614,28 @@ public partial class MainWindow
     /// When set, Windows sharing is skipped and this is called instead.
     /// </summary>
     internal Func<string[],Task>? ShareLauncher028 { get; set; }
-    private async Task ShareSelection028()=>await SharePaths028(active.Selected.Select(e=>e.Path).ToArray());
-    private async Task SharePaths028(string[] paths)
+    private async Task ShareSelection()=>await SharePaths(active.Selected.Select(e=>e.Path).ToArray());
+    private async Task SharePaths(string[] paths)
     {
         // An empty selection shares nothing and shows no notice.
         if(paths.Length==0) return;
         if(ShareLauncher028!=null) await ShareLauncher028(paths);
-        else await (share028??=new WindowsShare028(this)).ShowAsync(paths);
+        else await (share028??=new WindowsShare(this)).ShowAsync(paths);
         Notify("Windows 공유 창에 선택 항목을 전달했습니다.");
     }
     /// <summary>
     /// An empty id opens the shell's open-with dialog. Otherwise the app with that id is launched
     /// as a cancellable job.
     /// </summary>
-    private async Task OpenRecommended028(FilePane pane,string path,string id)
+    private async Task OpenRecommended(FilePane pane,string path,string id)
     {
         SetActive(pane);
         if(AssociatedAppLauncher028!=null) await AssociatedAppLauncher028(path,id);
         else if(id.Length==0) ShellInterop.OpenWith(path);
-        else{await JobAsync("연결 앱 열기",async ct=>await AppAssociations028.OpenAsync(path,id,ct));
+        else{await JobAsync("연결 앱 열기",async ct=>await AppAssociations.OpenAsync(path,id,ct));
             Notify("연결 프로그램에 열기를 요청했습니다.");}
     }
-    private async void OnShareToolbar028(object sender,RoutedEventArgs e)=>await Safe(ShareSelection028);
+    private async void OnShareToolbar028(object sender,RoutedEventArgs e)=>await Safe(ShareSelection);
     /// <summary>
     /// Works only for a single file. The menu opens first and is filled afterwards, with a delegate
     /// that reports whether the menu is still open.
@@ -646,13 +646,13 @@ public partial class MainWindow
         if(entry==null || entry.IsDirectory) return;
         var menu=PopupPresentation.CreateMenu();
         menu.PlacementTarget=OpenWithButton;menu.IsOpen=true;
-        await pane.PopulateApps028(menu,entry.Path,()=>menu.IsOpen);
+        await pane.PopulateApps(menu,entry.Path,()=>menu.IsOpen);
     });
     private void OnPropertiesToolbar028(object sender,RoutedEventArgs e)=>ShowSelectionProperties();
     /// <summary>
     /// Share and properties need any selection; open-with needs exactly one file.
     /// </summary>
-    private void UpdateShellToolbar028()
+    private void UpdateShellToolbar()
     {
         if(ShareButton==null) return;
         ShareButton.IsEnabled=active.Selected.Count>0;
@@ -664,7 +664,7 @@ public partial class MainWindow
     /// and the same selection in the same order, compared without case. The state of the Shift key
     /// is passed along.
     /// </summary>
-    private async Task ShowWindowsMenu028(string[] paths)
+    private async Task ShowWindowsMenu(string[] paths)
     {
         if(paths.Length==0) return;
         var pane=active;string location=pane.Location;long navigationId=pane.NavigationId;
@@ -681,7 +681,7 @@ public partial class MainWindow
     /// is created off the UI thread, then panes showing the parent refresh and the returned path is
     /// selected.
     /// </summary>
-    private async Task NewFolder028(FilePane pane)
+    private async Task NewFolder(FilePane pane)
     {
         string parent=pane.Location;if(!Path.IsPathRooted(parent)) return;
         string? name=Dialogs.Prompt(this,"새 폴더","폴더 이름","새 폴더",false);if(name==null)return;
@@ -691,7 +691,7 @@ public partial class MainWindow
     /// <summary>
     /// Test hook that replaces shortcut resolution and skips verification.
     /// </summary>
-    internal Func<string,Task<ShortcutTarget028>>? ShortcutResolverOverride028{get;set;}
+    internal Func<string,Task<ShortcutTarget>>? ShortcutResolverOverride028{get;set;}
     /// <summary>
     /// Runs once per shortcut path through OpenFileOnceAsync. Navigation is rechecked before and
     /// after resolving, and the target is verified unless the resolver is overridden.
@@ -704,9 +704,9 @@ public partial class MainWindow
             if(session!=model || revision!=pane.NavigationId) return;
             var target=ShortcutResolverOverride028!=null
                 ?await ShortcutResolverOverride028(entry.Path)
-                :await ShortcutResolver028.ResolveAsync(entry.Path);
+                :await ShortcutResolver.ResolveAsync(entry.Path);
             if(revision!=pane.NavigationId || (ShortcutResolverOverride028==null && 
-                !ShortcutResolver028.Verify(entry.Path,target))) throw new IOException("바로 가기가 바뀌어 열 수 없습니다.");
+                !ShortcutResolver.Verify(entry.Path,target))) throw new IOException("바로 가기가 바뀌어 열 수 없습니다.");
             // Folders are navigated to. Files the shell can navigate open in the pane by display
             // name, other rooted files are opened, and anything else throws.
             if(target.Kind==ShortcutTargetKind.Directory && Path.IsPathRooted(target.Path))

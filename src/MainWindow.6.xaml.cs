@@ -262,7 +262,7 @@ public partial class MainWindow
  {
   // The picker is modal and receives SaveNamedWorkspace so it can save presets itself. No
   // selection leaves the current layout unchanged.
-  var window=new WorkspacePickerWindow028(this,new WorkspaceService(services.Store),SaveNamedWorkspace);window.ShowDialog();
+  var window=new WorkspacePickerWindow(this,new WorkspaceService(services.Store),SaveNamedWorkspace);window.ShowDialog();
   if(window.SelectedWorkspace is {} saved)await OpenWorkspaceAsync(saved);
  }
 }

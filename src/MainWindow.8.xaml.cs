@@ -183,7 +183,7 @@ public partial class MainWindow
         // With no conflict the policy is keep. The dialog is told whether any folder is involved,
         // and its "files|folders" answer goes to the batch as it is.
         var policy = exact.Length == 0 ? "keep"
-            : ConflictChoice028.Show(this, exact.Any(p =>
+            : ConflictChoice.Show(this, exact.Any(p =>
             Directory.Exists(p.Source) || Directory.Exists(p.Destination)));
         if (policy == "cancel") return;
         Operation? pastedOperation = null;

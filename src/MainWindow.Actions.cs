@@ -275,13 +275,13 @@ public partial class MainWindow
             case "window": OpenNewWindow(paths[0]); break;
             case "original": await OpenAssociatedFileAsync(selected[0]); break;
             case "windows-explorer": ShellInterop.OpenWindowsExplorer215(paths[0]); break;
-            case "share": await SharePaths028(paths); break;
+            case "share": await SharePaths(paths); break;
             case "properties": ShowSelectionProperties(); break;
             case "cut": case "copy": await CopyPathsAsync(paths, action == "cut"); break;
             case "paste": await PasteAsync(pane.Location); break;
             case "rename": pane.BeginRename(); break;
             case "delete": await DeleteAsync(); break;
-            case "newfolder": await NewFolder028(pane); break;
+            case "newfolder": await NewFolder(pane); break;
             case "compress": await CompressSelectionAsync(paths, pane); break;
             case "extract": await ExtractSelectionAsync(paths, pane); break;
             case "indexfolder": await ConfigureFolderIndexAsync(paths[0]); break;
@@ -291,7 +291,7 @@ public partial class MainWindow
             case "reveal": await RevealInRightPaneAsync(selected[0], pane); break;
             case "copypath": Clipboard.SetText(string.Join(Environment.NewLine, paths)); break;
             case "rhwp": BrowserHwp.Open(paths[0], services.Settings); break;
-            case "windowsmenu": await ShowWindowsMenu028(paths); break;
+            case "windowsmenu": await ShowWindowsMenu(paths); break;
         }
     }
 

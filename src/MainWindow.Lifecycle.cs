@@ -35,7 +35,7 @@ partial class MainWindow {
  foreach(var pane in new[]{LeftPane,RightPane}){
   pane.CloseRequested+=p=>Safe(()=>CloseSplitPaneAsync(p));
   pane.NavigateRequested+=(p,path)=>Safe(()=>NavigateAsync(path,p,true,true));
-  pane.RecommendedRequested+=(p,path,id)=>Safe(()=>OpenRecommended028(p,path,id));
+  pane.RecommendedRequested+=(p,path,id)=>Safe(()=>OpenRecommended(p,path,id));
   // Only the active pane may drive the preview, so selecting in the other pane leaves it
   // untouched.
   pane.SelectionUpdated+=p=>{if(p==active)Safe(()=>ShowSelectionAsync(p));};

@@ -77,14 +77,14 @@ public partial class MainWindow : Window
     TreeViewItem? treeContextNode;
     int treeFolderGeneration;
     const int TreeFolderPageSize = 500;
-    System.Windows.Threading.DispatcherTimer? taskStatusClock028;
+    System.Windows.Threading.DispatcherTimer? taskStatusClock;
     bool searchClearing;
     CancellationTokenSource? searchCancel;
     TaskProgressWindow? searchWindow;
     System.Windows.Threading.DispatcherTimer? searchTimer;
     int searchGeneration;
     FilePane? searchingPane;
-    WindowsShare028? share028;
+    WindowsShare? share028;
     bool tabStripRevealQueued;
 
     /// <summary>

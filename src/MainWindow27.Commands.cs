@@ -93,8 +93,8 @@ public partial class MainWindow {
         case"archive":await ShowFileCleanupAsync(path);break;
         case"tags":await EditMetadataAsync(services.Files.Entry(path));break;
         case"copypath":Clipboard.SetText(path);break;
-        case"share":await SharePaths028([path]);break;
-        case"windowsmenu":await ShowWindowsMenu028([path]);break;
+        case"share":await SharePaths([path]);break;
+        case"windowsmenu":await ShowWindowsMenu([path]);break;
         case"properties":Interop.ShellInterop.Properties(path,this);break;
         }
     }
@@ -315,34 +315,34 @@ public partial class MainWindow {
     /// job id. A report without Total inherits Total and Done from an unflushed earlier snapshot,
     /// so 40/100 followed by a bytes-only update still shows 40/100.
     /// </summary>
-    void QueueProgress028(string? id,Core.JobProgress value) {
+    void QueueProgress(string? id,Core.JobProgress value) {
         if(id==null||disposed)return;
         var snapshot=new Core.JobProgress{Type=value.Type,Done=value.Done,Total=value.Total,Current=value.Current,Ready=value.Ready,Failed=value.Failed,BytesDone=value.BytesDone,BytesTotal=value.BytesTotal};
-        lock(progressGate028) {
-            if(snapshot.Total<=0&&pendingProgress028.TryGetValue(id,out var previous)&&previous.Total>0){snapshot.Total=previous.Total;snapshot.Done=previous.Done;}
-            pendingProgress028[id]=snapshot;
+        lock(progressGate) {
+            if(snapshot.Total<=0&&pendingProgress.TryGetValue(id,out var previous)&&previous.Total>0){snapshot.Total=previous.Total;snapshot.Done=previous.Done;}
+            pendingProgress[id]=snapshot;
         }
     }
 
     /// <summary>
     /// The snapshot is taken out under the lock and applied outside it, so UI work never holds
-    /// progressGate028.
+    /// progressGate.
     /// </summary>
-    void FlushProgress028(RunningJob context) {
+    void FlushProgress(RunningJob context) {
         Core.JobProgress? latest=null;
-        lock(progressGate028) if(pendingProgress028.Remove(context.Id,out var value))latest=value;
+        lock(progressGate) if(pendingProgress.Remove(context.Id,out var value))latest=value;
         if(latest!=null)ProgressFor(context,latest);
     }
 
-    void StartTaskClock028() {
+    void StartTaskClock() {
         // One timer serves all jobs; a second call while it runs does nothing.
-        if(taskStatusClock028!=null)return;
-        taskStatusClock028=new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background,Dispatcher){Interval=TimeSpan.FromMilliseconds(200)};
-        taskStatusClock028.Tick+=(_,_)=>{foreach(var job in runningJobs.ToArray())FlushProgress028(job);UpdateTaskFooter028();};
-        taskStatusClock028.Start();
+        if(taskStatusClock!=null)return;
+        taskStatusClock=new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background,Dispatcher){Interval=TimeSpan.FromMilliseconds(200)};
+        taskStatusClock.Tick+=(_,_)=>{foreach(var job in runningJobs.ToArray())FlushProgress(job);UpdateTaskFooter();};
+        taskStatusClock.Start();
     }
 
-    void UpdateTaskFooter028() {
+    void UpdateTaskFooter() {
         // Skips the footer while a search is running (searchCancel is set). It shows the newest
         // job and adds a count prefix when several jobs run.
         if(disposed||runningJobs.Count==0||searchCancel!=null)return;
@@ -365,32 +365,32 @@ public partial class MainWindow {
         context.Window=new Views.TaskProgressWindow(this,label,context.Cancel,canCancel);
         // job always points at the newest job's token source.
         runningJobs.Add(context);job=context.Cancel;
-        StartTaskClock028();
+        StartTaskClock();
         JobBar.Visibility=CancelJobButton.Visibility=Visibility.Visible;JobBar.IsIndeterminate=true;
-        UpdateTaskFooter028();
+        UpdateTaskFooter();
         // Not awaited, so the job runs at once while its window waits.
         _=ShowProgressLater(context);
         // UpdateProgress reads OperationScope.Current's Id. This scope is created with the job's
-        // Id and a callback into QueueProgress028.
-        using var scope=new Services.OperationScope(context.Id,p=>QueueProgress028(context.Id,p));
+        // Id and a callback into QueueProgress.
+        using var scope=new Services.OperationScope(context.Id,p=>QueueProgress(context.Id,p));
         var result="완료";
         try{await work(context.Cancel.Token);}
         catch(OperationCanceledException){result="중단";throw;}
         catch{result="실패";throw;}
         finally {
             // Flushes before Done is set, because ProgressFor ignores finished jobs.
-            FlushProgress028(context);
+            FlushProgress(context);
             context.Done=true;
             var finalSummary=context.Label+" "+result+" · "+context.Window.StatusSummary028;
             context.Window.Finish();
             runningJobs.Remove(context);context.Cancel.Dispose();
             // Falls back to the next newest job's token, or null when none remain.
             job=runningJobs.LastOrDefault()?.Cancel;
-            lock(progressGate028)pendingProgress028.Remove(context.Id);
+            lock(progressGate)pendingProgress.Remove(context.Id);
             // When the last job ends the timer stops and the final summary stays in the footer.
             // The bar is hidden unless a search is running.
-            if(job==null){taskStatusClock028?.Stop();taskStatusClock028=null;StatusText.Cursor=System.Windows.Input.Cursors.Arrow;if(searchCancel==null){JobBar.Visibility=CancelJobButton.Visibility=Visibility.Collapsed;StatusText.Text=finalSummary;StatusText.ToolTip=finalSummary;}}
-            else UpdateTaskFooter028();
+            if(job==null){taskStatusClock?.Stop();taskStatusClock=null;StatusText.Cursor=System.Windows.Input.Cursors.Arrow;if(searchCancel==null){JobBar.Visibility=CancelJobButton.Visibility=Visibility.Collapsed;StatusText.Text=finalSummary;StatusText.ToolTip=finalSummary;}}
+            else UpdateTaskFooter();
         }
     }
 
@@ -399,14 +399,14 @@ public partial class MainWindow {
     /// </summary>
     async Task ShowProgressLater(RunningJob context){await Task.Delay(450);if(!context.Done&&!disposed)context.Window.ShowForOwner(runningJobs.IndexOf(context));}
 
-    void ProgressFor(RunningJob context,Core.JobProgress value){if(context.Done||disposed)return;context.Window.Update(value);UpdateTaskFooter028();}
+    void ProgressFor(RunningJob context,Core.JobProgress value){if(context.Done||disposed)return;context.Window.Update(value);UpdateTaskFooter();}
 
     void UpdateProgress(Core.JobProgress progress) {
         var owner=Services.OperationScope.Current?.Id;
         // Index progress goes to latestIndexProgress027. Other reports are queued under the
-        // current scope's Id, and QueueProgress028 drops reports that have no scope.
+        // current scope's Id, and QueueProgress drops reports that have no scope.
         if(progress.Type=="index"){latestIndexProgress027.Offer(owner,progress);return;}
-        QueueProgress028(owner,progress);
+        QueueProgress(owner,progress);
     }
     /// <summary>
     /// Reopens windows only for unfinished jobs, plus the index window while indexing is still
@@ -417,6 +417,6 @@ public partial class MainWindow {
     /// Cancels only cancellable jobs and stops the clock; each job's finally block still does its
     /// own cleanup.
     /// </summary>
-    void CancelAllJobs(){foreach(var job in runningJobs.ToArray())if(job.CanCancel)job.Cancel.Cancel();taskStatusClock028?.Stop();}
+    void CancelAllJobs(){foreach(var job in runningJobs.ToArray())if(job.CanCancel)job.Cancel.Cancel();taskStatusClock?.Stop();}
 
 }

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 
 namespace AIExplorer.Interop;
 
-public static class AppAssociations028
+public static class AppAssociations
 {
     private const int Recommended = 1;
     private static readonly Guid DataObjectHandler = new("b8c0bd9f-ed24-455c-83e6-d5390c4fe8c4");
@@ -16,10 +16,10 @@ public static class AppAssociations028
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHAssocEnumHandlers(string extension, int filter, out IEnumAssocHandlers handlers);
 
-    public static Task<IReadOnlyList<AssociatedApp028>> ListRecommendedAsync(string path)
-        => ShellShortcut028.OnStaAsync<IReadOnlyList<AssociatedApp028>>(path, () =>
+    public static Task<IReadOnlyList<AssociatedApp>> ListRecommendedAsync(string path)
+        => ShellShortcut.OnStaAsync<IReadOnlyList<AssociatedApp>>(path, () =>
         {
-            var apps = new List<AssociatedApp028>();
+            var apps = new List<AssociatedApp>();
             Handlers(path, handler =>
             {
                 handler.GetName(out var id);
@@ -28,14 +28,14 @@ public static class AppAssociations028
                 if (handler.GetIconLocation(out var icon, out var index) < 0) (icon, index) = ("", 0);
                 // The same program can be offered twice under one id; the first one is kept.
                 if (!apps.Any(app => app.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
-                    apps.Add(new AssociatedApp028(id, name, icon ?? "", index));
+                    apps.Add(new AssociatedApp(id, name, icon ?? "", index));
                 return false;
             });
             return apps;
         });
 
     public static Task OpenAsync(string path, string id, CancellationToken ct)
-        => ShellShortcut028.OnStaAsync(path, () =>
+        => ShellShortcut.OnStaAsync(path, () =>
         {
             var found = false;
             Handlers(path, handler =>

@@ -1,4 +1,4 @@
 namespace AIExplorer.Interop;
 
 /// <summary>An application associated with a Windows Shell item.</summary>
-public sealed record AssociatedApp028(string Id, string Name, string IconPath, int IconIndex);
+public sealed record AssociatedApp(string Id, string Name, string IconPath, int IconIndex);

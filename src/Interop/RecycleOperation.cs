@@ -34,7 +34,7 @@ public static class RecycleOperation
         if (result != 0) throw new IOException($"삭제하지 못했습니다. (오류 0x{result:X})");
     }
 
-    public static void DeletePermanently028(IReadOnlyList<string> paths, nint owner) => Delete(paths, owner, false);
+    public static void DeletePermanently(IReadOnlyList<string> paths, nint owner) => Delete(paths, owner, false);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct FileOperation

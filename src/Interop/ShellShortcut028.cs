@@ -1,6 +1,6 @@
 /*
  * Reads and writes Windows shortcut (.lnk) files through the shell's link object on an STA
- * thread. ReadAsync returns what the file holds; ShortcutResolver028 lets the shell first find a
+ * thread. ReadAsync returns what the file holds; ShortcutResolver lets the shell first find a
  * target that has moved (without prompting and without rewriting the file) and later checks that
  * the shortcut still leads to the same target. A target's kind comes from the attributes the link
  * carries, and its shell names from the link's item ID list.
@@ -13,14 +13,14 @@ namespace AIExplorer.Interop;
 
 public enum ShortcutTargetKind { File, Directory }
 
-public sealed record ShortcutTarget028(string Path, string Arguments, string WorkingDirectory)
+public sealed record ShortcutTarget(string Path, string Arguments, string WorkingDirectory)
 {
     public ShortcutTargetKind Kind { get; init; }
     public string ShellDisplayName { get; init; } = "";
     public string? Parsing { get; init; }
 }
 
-public static class ShellShortcut028
+public static class ShellShortcut
 {
     private const uint DesktopAbsoluteParsing = 0x80028000, DesktopAbsoluteEditing = 0x8004c000;
     // No dialog, at most three seconds of searching, and the .lnk file is left as it is.
@@ -29,7 +29,7 @@ public static class ShellShortcut028
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHGetNameFromIDList(nint list, uint kind, [MarshalAs(UnmanagedType.LPWStr)] out string name);
 
-    public static Task<ShortcutTarget028> ReadAsync(string path)
+    public static Task<ShortcutTarget> ReadAsync(string path)
         => OnStaAsync(path, () => Read(path, false));
 
     /// <summary>
@@ -59,7 +59,7 @@ public static class ShellShortcut028
         return result;
     }
 
-    internal static ShortcutTarget028 Read(string path, bool resolve)
+    internal static ShortcutTarget Read(string path, bool resolve)
     {
         var link = (IShellLinkW)new ShellLink();
         nint list = 0;
@@ -77,7 +77,7 @@ public static class ShellShortcut028
             link.GetWorkingDirectory(text, text.Capacity);
             var workingDirectory = text.ToString();
             link.GetIDList(out list);
-            return new ShortcutTarget028(target, arguments, workingDirectory)
+            return new ShortcutTarget(target, arguments, workingDirectory)
             {
                 Kind = (found.Attributes & 0x10) != 0 ? ShortcutTargetKind.Directory : ShortcutTargetKind.File,
                 ShellDisplayName = Name(list, DesktopAbsoluteEditing) ?? target,
@@ -133,15 +133,15 @@ public static class ShellShortcut028
     }
 }
 
-public static class ShortcutResolver028
+public static class ShortcutResolver
 {
-    public static Task<ShortcutTarget028> ResolveAsync(string path)
-        => ShellShortcut028.OnStaAsync(path, () => ShellShortcut028.Read(path, true));
+    public static Task<ShortcutTarget> ResolveAsync(string path)
+        => ShellShortcut.OnStaAsync(path, () => ShellShortcut.Read(path, true));
 
     /// <summary>
     /// Resolves the shortcut again and compares, so a link changed after ResolveAsync is not
     /// followed.
     /// </summary>
-    public static bool Verify(string path, ShortcutTarget028 target)
-        => File.Exists(path) && ShellShortcut028.Read(path, true) == target;
+    public static bool Verify(string path, ShortcutTarget target)
+        => File.Exists(path) && ShellShortcut.Read(path, true) == target;
 }

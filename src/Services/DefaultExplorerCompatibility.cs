@@ -1,8 +1,8 @@
 /*
  * Models the registry values that make the app the default folder handler, stores them in backups
- * and restores them. AssociationValue028 holds a value as its registry kind plus a JSON payload,
+ * and restores them. AssociationValue holds a value as its registry kind plus a JSON payload,
  * so any value can go into a JSON backup and be written back with the same kind.
- * IAssociationStore028 abstracts access to HKEY_CURRENT_USER. RegistryAssociationStore028
+ * IAssociationStore abstracts access to HKEY_CURRENT_USER. RegistryAssociationStore
  * implements it and removes a verb key only when its shape proves it holds the expected command.
  * The backup types record that command and each class's earlier state.
  */
@@ -16,9 +16,9 @@ namespace AIExplorer.Services;
 /// For example, Text("x") stores Payload "x" as a JSON string with its quotes. System.Text.Json
 /// writes byte arrays as base64 strings.
 /// </summary>
-public record AssociationValue028(RegistryValueKind Kind, string Payload)
+public record AssociationValue(RegistryValueKind Kind, string Payload)
 {
-    public static AssociationValue028 Text(string value) =>
+    public static AssociationValue Text(string value) =>
         new(RegistryValueKind.String, JsonSerializer.Serialize(value));
     public string? AsText() => Kind is RegistryValueKind.String or RegistryValueKind.ExpandString
         ? JsonSerializer.Deserialize<string>(Payload) : null;
@@ -40,17 +40,17 @@ public record AssociationValue028(RegistryValueKind Kind, string Payload)
     };
 }
 
-public interface IAssociationStore028
+public interface IAssociationStore
 {
     bool KeyExists(string path);
-    AssociationValue028? Get(string path, string name);
-    void Set(string path, string name, AssociationValue028 value);
+    AssociationValue? Get(string path, string name);
+    void Set(string path, string name, AssociationValue value);
     void DeleteValue(string path, string name);
     bool TryRemoveOwnedVerb(string path, string expected);
     void TryRemoveEmptyKey(string path);
 }
 
-public sealed class RegistryAssociationStore028 : IAssociationStore028
+public sealed class RegistryAssociationStore : IAssociationStore
 {
     /// <summary>
     /// The path must contain a backslash, because the parent is taken from the text before the last
@@ -72,21 +72,21 @@ public sealed class RegistryAssociationStore028 : IAssociationStore028
         using var key = Registry.CurrentUser.OpenSubKey(path);
         return key is not null;
     }
-    public AssociationValue028? Get(string path, string name)
+    public AssociationValue? Get(string path, string name)
     {
         using var key = Registry.CurrentUser.OpenSubKey(path);
         if (key is null || !key.GetValueNames().Contains(name, StringComparer.OrdinalIgnoreCase))
             return null;
         // DoNotExpandEnvironmentNames keeps %VAR% text in ExpandString values, so a restore writes
         // them back unexpanded. A null value is stored as an empty byte array.
-        var value = new AssociationValue028(key.GetValueKind(name), JsonSerializer.Serialize(
+        var value = new AssociationValue(key.GetValueKind(name), JsonSerializer.Serialize(
             key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) ?? Array.Empty<byte>()));
         // Calling Raw here makes an unsupported kind fail at capture time rather than during a
         // restore.
         _ = value.Raw();
         return value;
     }
-    public void Set(string path, string name, AssociationValue028 value)
+    public void Set(string path, string name, AssociationValue value)
     {
         // CreateSubKey also creates any missing keys along the path.
         using var key = Registry.CurrentUser.CreateSubKey(path, true);
@@ -139,24 +139,24 @@ public sealed class RegistryAssociationStore028 : IAssociationStore028
 /// Null in HadClassKey or HadShellKey means the state was never recorded, which is also what a
 /// backup without those properties deserializes to.
 /// </summary>
-public sealed class DefaultExplorerTarget028
+public sealed class DefaultExplorerTarget
 {
     public string ClassName { get; set; } = "";
-    public AssociationValue028? Previous { get; set; }
+    public AssociationValue? Previous { get; set; }
     public bool? HadClassKey { get; set; }
     public bool? HadShellKey { get; set; }
 }
 
-public sealed class DefaultExplorerBackup028
+public sealed class DefaultExplorerBackup
 {
     /// <summary>
     /// Version defaults to 1 for a newly created backup.
     /// </summary>
     public int Version { get; set; } = 1;
     public string Command { get; set; } = "";
-    public List<DefaultExplorerTarget028> Targets { get; set; } = [];
+    public List<DefaultExplorerTarget> Targets { get; set; } = [];
 }
 
-public sealed record DefaultExplorerStatus028(
+public sealed record DefaultExplorerStatus(
     bool DirectoryOwned, bool DriveOwned, bool HasBackup, bool NeedsRestore
 );

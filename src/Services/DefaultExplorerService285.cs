@@ -18,7 +18,7 @@ namespace AIExplorer.Services;
 /// Per-user default-folder launcher.
 /// Takes over `Directory` and `Drive` opening for the current user and can restore the previous default.
 /// </summary>
-public sealed class DefaultExplorerService028(IAssociationStore028 store, Action? changed = null)
+public sealed class DefaultExplorerService(IAssociationStore store, Action? changed = null)
 {
     /// <summary>
     /// Shell verb used for AIExplorer default-app invocation.
@@ -59,7 +59,7 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
     /// Case-insensitive match of a value's text against Verb; a null value or null text never
     /// matches.
     /// </summary>
-    private static bool Named(AssociationValue028? value) =>
+    private static bool Named(AssociationValue? value) =>
         string.Equals(value?.AsText(), Verb, StringComparison.OrdinalIgnoreCase);
 
     // True when the AIExplorer verb under `name` runs exactly `command`.
@@ -71,7 +71,7 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
         store.Get(ShellPath(name), "") is { } value && value.Kind == RegistryValueKind.String && Named(value) && CommandOwned(name, command);
 
     // Reads and validates saved restore info (Directory and Drive only).
-    private DefaultExplorerBackup028? Load()
+    private DefaultExplorerBackup? Load()
     {
         // A missing backup value yields null, which GetStatus reports as no backup and Disable
         // handles without restoring.
@@ -81,7 +81,7 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
         }
         // Null text or a null deserialization result throws instead of returning null, so a
         // damaged backup is never treated as absent.
-        var state = JsonSerializer.Deserialize<DefaultExplorerBackup028>(value.AsText() ?? throw new InvalidDataException("기본 탐색기 복원 정보를 읽지 못했습니다."))
+        var state = JsonSerializer.Deserialize<DefaultExplorerBackup>(value.AsText() ?? throw new InvalidDataException("기본 탐색기 복원 정보를 읽지 못했습니다."))
             ?? throw new InvalidDataException("복원 정보가 비어 있습니다.");
         // Accepts only version 1 with a non-blank command and one target per class; for example,
         // two Directory targets pass the Count check of 2 but give a Drive count of 0, so it
@@ -100,11 +100,11 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
     }
 
     // True when any class's default verb still names ours (and, given a backup, its command matches).
-    private bool Referenced(DefaultExplorerBackup028? state) =>
+    private bool Referenced(DefaultExplorerBackup? state) =>
         Classes.Any(n => Named(store.Get(ShellPath(n), "")) && (state is null || CommandOwned(n, state.Command)));
 
     /// <summary>Snapshot of whether Directory/Drive opening currently point at AIExplorer.</summary>
-    public DefaultExplorerStatus028 GetStatus()
+    public DefaultExplorerStatus GetStatus()
     {
         lock (gate)
         {
@@ -141,10 +141,10 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
             {
                 throw new InvalidOperationException("기존 연결을 해제한 후 현재 프로그램으로 다시 설정해 주세요.");
             }
-            var backup = new DefaultExplorerBackup028 { Command = command };
+            var backup = new DefaultExplorerBackup { Command = command };
             // Values taken before the backup write, checked again just before each class is
             // changed.
-            Dictionary<string, AssociationValue028?> defaultBefore = [], commandBefore = [];
+            Dictionary<string, AssociationValue?> defaultBefore = [], commandBefore = [];
             foreach (var name in Classes)
             {
                 var current = store.Get(ShellPath(name), "");
@@ -175,7 +175,7 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
             }
             // The backup is written before any shell change, so a failure partway through still
             // leaves restore data.
-            store.Set(BackupPath, BackupName, AssociationValue028.Text(JsonSerializer.Serialize(backup)));
+            store.Set(BackupPath, BackupName, AssociationValue.Text(JsonSerializer.Serialize(backup)));
             try
             {
                 foreach (var name in Classes)
@@ -185,13 +185,13 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
                         throw new InvalidOperationException("폴더 열기 설정이 다른 곳에서 변경되었습니다.");
                     }
                     var verb = VerbPath(name);
-                    store.Set($"{verb}\\command", "", AssociationValue028.Text(command));
-                    store.Set(verb, "MUIVerb", AssociationValue028.Text("AI탐색기로 열기"));
-                    store.Set(verb, "Icon", AssociationValue028.Text($"\"{executable}\",0"));
-                    store.Set(verb, "MultiSelectModel", AssociationValue028.Text("Single"));
+                    store.Set($"{verb}\\command", "", AssociationValue.Text(command));
+                    store.Set(verb, "MUIVerb", AssociationValue.Text("AI탐색기로 열기"));
+                    store.Set(verb, "Icon", AssociationValue.Text($"\"{executable}\",0"));
+                    store.Set(verb, "MultiSelectModel", AssociationValue.Text("Single"));
                     // The default is switched last for each class, after the verb's command has
                     // been written.
-                    store.Set(ShellPath(name), "", AssociationValue028.Text(Verb));
+                    store.Set(ShellPath(name), "", AssociationValue.Text(Verb));
                 }
             }
             catch (Exception enableFault)
@@ -236,7 +236,7 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
     }
 
     // Restores previous defaults, removes the AIExplorer verb when still owned and deletes backup data once unreferenced.
-    private bool Restore(DefaultExplorerBackup028 state)
+    private bool Restore(DefaultExplorerBackup state)
     {
         var faults = new List<Exception>();
         foreach (var target in state.Targets)
@@ -300,14 +300,14 @@ public sealed class DefaultExplorerService028(IAssociationStore028 store, Action
 /// <summary>
 /// Per-user named mutex + explorer-shell notification after registry writes.
 /// </summary>
-public static class DefaultExplorerRuntime028
+public static class DefaultExplorerRuntime
 {
     [DllImport("shell32.dll")]
     private static extern void SHChangeNotify(uint eventId, uint flags, nint first, nint second);
 
     // Creates the registry-backed service that notifies the shell after changes.
-    public static DefaultExplorerService028 Create() =>
-        new(new RegistryAssociationStore028(), () => SHChangeNotify(0x08000000, 0, 0, 0));
+    public static DefaultExplorerService Create() =>
+        new(new RegistryAssociationStore(), () => SHChangeNotify(0x08000000, 0, 0, 0));
 
     // Named mutex keyed by logon identity so concurrent changes are serialized.
     public static T WithLock<T>(Func<T> work)

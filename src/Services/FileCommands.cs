@@ -38,7 +38,7 @@ public sealed class BatchOperation(FileService files, string kind, string destin
 /// <summary>
 /// Lets a search walk give way to folder listings: Pause waits while any listing is reading.
 /// </summary>
-public sealed class FolderReadGate028
+public sealed class FolderReadGate
 {
     private static int reading;
     internal static void Enter() => Interlocked.Increment(ref reading);
@@ -82,7 +82,7 @@ public sealed class PathScanner(Action<IReadOnlyList<string>> batch, Cancellatio
 }
 
 /// <summary>
-/// A path found by PathScanner, as FileService.EnrichSearchMetadata028 takes it.
+/// A path found by PathScanner, as FileService.EnrichSearchMetadata takes it.
 /// </summary>
 public sealed record ScanResult(string Path) : IScanned<string, ScanResult>
 {

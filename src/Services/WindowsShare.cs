@@ -12,7 +12,7 @@ using FileAttributes = System.IO.FileAttributes;
 namespace AIExplorer.Services;
 
 /// <summary>Shares file and folder paths through the operating system's native handoff without writing a temporary file.</summary>
-public sealed class WindowsShare028 : IDisposable
+public sealed class WindowsShare : IDisposable
 {
     private readonly Window _owner;
     private readonly CancellationTokenSource _closing = new();
@@ -22,7 +22,7 @@ public sealed class WindowsShare028 : IDisposable
     private IStorageItem[] _items = [];
     private string _title = "AI탐색기 파일 공유";
     /// <summary>Binds sharing to the owner window and releases it when that window closes.</summary>
-    public WindowsShare028(Window owner)
+    public WindowsShare(Window owner)
     {
         _owner = owner;
         owner.Closed += OnClosed;

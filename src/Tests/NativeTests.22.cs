@@ -2,7 +2,7 @@
  * Runs automated checks against the live app's window and file services. The window check places a
  * normal-state window on each monitor, then maximizes and restores it twice. It asserts that the
  * painted frame and content stay inside that monitor's work area and that the restored size
- * matches, then writes all measurements to a JSON file. The dialog check drives ConflictChoice028
+ * matches, then writes all measurements to a JSON file. The dialog check drives ConflictChoice
  * by setting list indices and raising Click events. The file scenarios build source and target
  * trees, call services.Files.ExecuteAsync with a "file|folder" choice string, assert contents and
  * metadata, then call UndoAsync and assert the prior state. Some hook services.Files.Progress to
@@ -121,7 +121,7 @@ public static partial class NativeTests
     {
         // The true argument gives a dialog with a folder list. With false, Folders is null, as
         // asserted below.
-        var view = ConflictChoice028.Create213(window, true); view.Window.Show(); await Settle();
+        var view = ConflictChoice.Create213(window, true); view.Window.Show(); await Settle();
         Assert(view.Files.Items.Cast<string>().Contains("덮어쓰기") && view.Folders.Items.Cast<string>().Contains("같은 폴더에 내용 합치기"), "두 선택 제공");
         // Index 0 in both lists is the default, which the assertion treats as keeping everything.
         Assert(view.Files.SelectedIndex == 0 && view.Folders.SelectedIndex == 0, "명시적으로 선택하기 전 모두 보관");
@@ -136,10 +136,10 @@ public static partial class NativeTests
         view.Apply.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         Assert(view.Choice == "replace|merge", "파일·폴더 선택을 함께 전달");
         // Even without a folder list, Choice still carries a folder part, "keep".
-        var fileOnly = ConflictChoice028.Create213(window, false); fileOnly.Window.Show(); fileOnly.Files.SelectedIndex = 1; fileOnly.Apply.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        var fileOnly = ConflictChoice.Create213(window, false); fileOnly.Window.Show(); fileOnly.Files.SelectedIndex = 1; fileOnly.Apply.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         Assert(fileOnly.Folders is null && fileOnly.Choice == "replace|keep", "파일 충돌만 있어도 덮어쓰기 제공");
         // Closing without pressing Apply must yield "cancel".
-        var cancel = ConflictChoice028.Create213(window, true); cancel.Window.Show(); cancel.Window.Close(); Assert(cancel.Choice == "cancel", "닫기는 취소");
+        var cancel = ConflictChoice.Create213(window, true); cancel.Window.Show(); cancel.Window.Close(); Assert(cancel.Choice == "cancel", "닫기는 취소");
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ public static partial class NativeTests
         // after the rename can detect any change besides the name.
         string before=JsonSerializer.Serialize<FolderSession>(saved.Layout);
         DateTime date=saved.SavedUtc;
-        var picker=new WorkspacePickerWindow028(w,service,null);
+        var picker=new WorkspacePickerWindow(w,service,null);
         picker.Show();
         try
         {
@@ -120,7 +120,7 @@ public static partial class NativeTests
         s.Store.Set<FolderSession>("workspace",new FolderSession{Path="recent"});
         var legacy=service.List().Single(p=>p.Id=="legacy-workspace");
         // 540 by 520 is the small window size used for the layout check below.
-        var picker=new WorkspacePickerWindow028(w,service,null){Width=540,Height=520};
+        var picker=new WorkspacePickerWindow(w,service,null){Width=540,Height=520};
         picker.Show();
         try
         {
@@ -168,10 +168,10 @@ public static partial class NativeTests
             // exactly one revision and leave the points unchanged.
             int revision=doc.Revision;
             Point[] points=doc.Marks[0].Points.ToArray();
-            window.ColorChoices028.SelectedIndex=2;
+            window.ColorChoices.SelectedIndex=2;
             // The asserts expect colour index 2 to mean RoyalBlue and width index 2 to mean 8.
             Assert(doc.Marks[0].Color==Colors.RoyalBlue&&doc.Revision==revision+1&&editor.SelectedMark==0,"선택 도형 파랑과 한 번의 변경");
-            window.WidthChoices028.SelectedIndex=2;
+            window.WidthChoices.SelectedIndex=2;
             Assert(doc.Marks[0].Width==8&&doc.Marks[0].Points.SequenceEqual(points)&&doc.Revision==revision+2,"굵기8px와 위치 유지");
             // Undo reverts the most recent change first, so the width goes back to 4 while the
             // colour stays RoyalBlue. The next undo returns the colour to Crimson, and the
@@ -229,10 +229,10 @@ public static partial class NativeTests
             await Settle();
             // Selecting the mark must sync the width box to index 3 showing 12, which is a
             // separate choice from index 0.
-            Assert(window.WidthChoices028.SelectedIndex==3&&window.WidthChoices028.Text.Contains("12"),"12px는 가는 선16px와 구분");
-            window.ColorChoices028.SelectedIndex=3;
+            Assert(window.WidthChoices.SelectedIndex==3&&window.WidthChoices.Text.Contains("12"),"12px는 가는 선16px와 구분");
+            window.ColorChoices.SelectedIndex=3;
             Assert(window.Document.Marks[0].FontSize==12,"색상 변경 시 글자 크기 보존");
-            window.WidthChoices028.SelectedIndex=0;
+            window.WidthChoices.SelectedIndex=0;
             // Choosing index 0 sets the font size to 16, and one undo must restore 12.
             Assert(window.Document.Marks[0].FontSize==16,"가는 선 선택으로16px");
             window.Document.Undo();
@@ -318,8 +318,8 @@ public static partial class NativeTests
         string link=Path.Combine(source,"폴더.lnk");
         // The shortcut gets the source folder as its working-directory argument. The folder target
         // must still open inside the app.
-        await ShellShortcut028.WriteFixtureAsync(link,target,"",source);
-        Assert((await ShellShortcut028.ReadAsync(link)).Path==target,"실제Windows바로가기 읽기");
+        await ShellShortcut.WriteFixtureAsync(link,target,"",source);
+        Assert((await ShellShortcut.ReadAsync(link)).Path==target,"실제Windows바로가기 읽기");
         await w.NavigateAsync(source,w.PrimaryPane,true,true);
         await w.OpenEntryAsync(s.Files.Entry(link));
         Assert(w.PrimaryPane.Location==target,"작업 폴더 메타데이터 있어도 폴더는 앱 내부 이동");
@@ -330,7 +330,7 @@ public static partial class NativeTests
         string text=Path.Combine(folder,"자료.txt");
         File.WriteAllText(text,"합성 자료");
         string link=Path.Combine(folder,"문서.lnk");
-        await ShellShortcut028.WriteFixtureAsync(link,text,"","");
+        await ShellShortcut.WriteFixtureAsync(link,text,"","");
         string? launched=null;
         // The launcher override records the path it is asked to open instead of starting any
         // program.
@@ -345,20 +345,20 @@ public static partial class NativeTests
             launched=null;
             // Once the shortcut has arguments, the launcher must receive the .lnk itself so the
             // arguments are kept.
-            await ShellShortcut028.WriteFixtureAsync(link,text,"--synthetic","");
+            await ShellShortcut.WriteFixtureAsync(link,text,"--synthetic","");
             await w.OpenEntryAsync(s.Files.Entry(link));
             Assert(launched==link,"명령 인수가 있으면 원본 lnk로 전달");
             // The resolver override points at a missing file. The open must throw
             // FileNotFoundException whose message contains "대상", and any other exception type
             // escapes and fails the check.
-            w.ShortcutResolverOverride028=_=>Task.FromResult(new ShortcutTarget028(Path.Combine(folder,"없음.txt"),"",""));
+            w.ShortcutResolverOverride028=_=>Task.FromResult(new ShortcutTarget(Path.Combine(folder,"없음.txt"),"",""));
             bool broken=false;
             try{await w.OpenEntryAsync(s.Files.Entry(link));}
             catch(FileNotFoundException e){broken=e.Message.Contains("대상");}
             Assert(broken,"깨진 대상 안내");
             // A resolver that returns the link itself must raise an IOException whose message
             // contains "서로", so the open cannot loop.
-            w.ShortcutResolverOverride028=_=>Task.FromResult(new ShortcutTarget028(link,"",""));
+            w.ShortcutResolverOverride028=_=>Task.FromResult(new ShortcutTarget(link,"",""));
             bool loop=false;
             try{await w.OpenEntryAsync(s.Files.Entry(link));}
             catch(IOException e){loop=e.Message.Contains("서로");}
@@ -376,17 +376,17 @@ public static partial class NativeTests
         string target=Folder028(s,"링크옛대상");
         string other=Folder028(s,"링크새위치");
         string link=Path.Combine(folder,"대기.lnk");
-        await ShellShortcut028.WriteFixtureAsync(link,target,"","");
+        await ShellShortcut.WriteFixtureAsync(link,target,"","");
         // The TaskCompletionSource keeps the resolution pending until the check navigates
         // elsewhere.
-        var ready=new TaskCompletionSource<ShortcutTarget028>();
+        var ready=new TaskCompletionSource<ShortcutTarget>();
         w.ShortcutResolverOverride028=_=>ready.Task;
         await w.NavigateAsync(folder,w.PrimaryPane,true,true);
         // The open is started but not awaited. Navigating to "other" happens first, and only then
         // does the resolution complete with the old target.
         Task opening=w.OpenEntryAsync(s.Files.Entry(link));
         await w.NavigateAsync(other,w.PrimaryPane,true,true);
-        ready.SetResult(new ShortcutTarget028(target,"",""));
+        ready.SetResult(new ShortcutTarget(target,"",""));
         try
         {
             await opening;

@@ -29,17 +29,17 @@ public static partial class NativeTests
  internal async Task OpenWithMenuAsync(){string folder=Folder028(s,"연결메뉴");string file=Path.Combine(folder,"예제.txt");File.WriteAllText(file,"합성 자료");await w.NavigateAsync(folder,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);
  // The override returns one fixed entry, so the submenu contents do not depend on what is
  // installed.
- var pane=w.PrimaryPane;pane.RecommendedAppsOverride028=_=>Task.FromResult<IReadOnlyList<AssociatedApp028>>(new[]{new AssociatedApp028("synthetic-app","검증 연결 앱","",0)});
+ var pane=w.PrimaryPane;pane.RecommendedAppsOverride028=_=>Task.FromResult<IReadOnlyList<AssociatedApp>>(new[]{new AssociatedApp("synthetic-app","검증 연결 앱","",0)});
  // Path and id are joined with a pipe so that one string comparison checks both arguments.
  string? opened=null;w.AssociatedAppLauncher028=(p,id)=>{opened=p+"|"+id;return Task.CompletedTask;};
  try{var menu=pane.BuildContextMenu();Assert(menu.Items.OfType<MenuItem>().Any(i=>Equals(i.Header,"공유…")&&i.IsEnabled)&&menu.Items.OfType<MenuItem>().Any(i=>Equals(i.Header,"Windows 확장 메뉴…")&&i.IsEnabled),"공유와Windows확장메뉴");
- // The callback returning true lets PopulateApps028 apply its results. Clicking the first entry
+ // The callback returning true lets PopulateApps apply its results. Clicking the first entry
  // must hand the launcher the file path and the id "synthetic-app".
- var apps=new MenuItem();await pane.PopulateApps028(apps,file,()=>true);Assert(apps.Items.OfType<MenuItem>().Any(i=>Equals(i.Header,"다른 앱 선택…")),"추천 앱과다른앱선택");(apps.Items[0] as MenuItem)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));await Settle();Assert(opened==file+"|synthetic-app","앱ID와원본경로전달");
+ var apps=new MenuItem();await pane.PopulateApps(apps,file,()=>true);Assert(apps.Items.OfType<MenuItem>().Any(i=>Equals(i.Header,"다른 앱 선택…")),"추천 앱과다른앱선택");(apps.Items[0] as MenuItem)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));await Settle();Assert(opened==file+"|synthetic-app","앱ID와원본경로전달");
  // The lookup now waits on a TaskCompletionSource and the callback returns false. The result is
- // released only after PopulateApps028 has started, which models a menu that closed while apps
+ // released only after PopulateApps has started, which models a menu that closed while apps
  // were loading.
- var delayed=new TaskCompletionSource<IReadOnlyList<AssociatedApp028>>();pane.RecommendedAppsOverride028=_=>delayed.Task;var x=pane.PopulateApps028(apps,file,()=>false);delayed.SetResult(Array.Empty<AssociatedApp028>());await x;
+ var delayed=new TaskCompletionSource<IReadOnlyList<AssociatedApp>>();pane.RecommendedAppsOverride028=_=>delayed.Task;var x=pane.PopulateApps(apps,file,()=>false);delayed.SetResult(Array.Empty<AssociatedApp>());await x;
  // On the same apps item, the late empty result must leave exactly one entry, and that entry must
  // be disabled.
  Assert(apps.Items.Count==1&&!(apps.Items[0] as MenuItem)!.IsEnabled,"닫힌메뉴에이전앱결과적용없음");
@@ -51,7 +51,7 @@ public static partial class NativeTests
  /// non-empty and ids unique ignoring case. ProbeSelectionAsync must count one item for one path,
  /// and the unchanged file content shows nothing wrote to it.
  /// </summary>
- internal async Task NativeMenuProbeAsync(){string root=Folder028(s,"네이티브메뉴");string file=Path.Combine(root,"검증.txt");File.WriteAllText(file,"읽기전용검증");var apps=await AppAssociations028.ListRecommendedAsync(file);Assert(apps.All(a=>a.Id.Length>0&&a.Name.Length>0)&&apps.Select(a=>a.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count()==apps.Count,"설치된추천앱목록형식");Assert(await COMNativeShellContextMenu.ProbeSelectionAsync(new[]{file})==1,"실제PIDL파싱");Assert(File.ReadAllText(file)=="읽기전용검증","PIDL파싱만호출하고셸명령실행없음");}
+ internal async Task NativeMenuProbeAsync(){string root=Folder028(s,"네이티브메뉴");string file=Path.Combine(root,"검증.txt");File.WriteAllText(file,"읽기전용검증");var apps=await AppAssociations.ListRecommendedAsync(file);Assert(apps.All(a=>a.Id.Length>0&&a.Name.Length>0)&&apps.Select(a=>a.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count()==apps.Count,"설치된추천앱목록형식");Assert(await COMNativeShellContextMenu.ProbeSelectionAsync(new[]{file})==1,"실제PIDL파싱");Assert(File.ReadAllText(file)=="읽기전용검증","PIDL파싱만호출하고셸명령실행없음");}
  /// <summary>
  /// Checks four cases: widths 1050 and 1450, each at scales 1 and 1.25. Each visible button's
  /// window-space bounds must fit the window width within 1 pixel, and each pair with i&lt;j is
@@ -71,7 +71,7 @@ bar.LayoutTransform=Transform.Identity;w.Width=1450d;await Settle();Assert(new[]
 // gate keeps the job running after it reports, and entered tells the test that all reports have
 // been sent.
 var gate=new TaskCompletionSource<bool>();var entered=new TaskCompletionSource<bool>();
-var job=RunJob028(w,"합성 복사",async _=>{OperationScope.Report(new JobProgress{Type="copy",Total=4,Done=1,Current=@"C:\synthetic\복사.txt"});
+var job=RunJob(w,"합성 복사",async _=>{OperationScope.Report(new JobProgress{Type="copy",Total=4,Done=1,Current=@"C:\synthetic\복사.txt"});
 // Ten thousand byte reports follow the count report. The popup must show BytesDone 10000 while
 // still keeping Total 4 and Done 1 from the earlier report.
 for(int i=1;i<=10000;i++)OperationScope.Report(new JobProgress{Type="copy",Current=@"C:\synthetic\복사.txt",BytesDone=i,BytesTotal=20000});entered.SetResult(true);await gate.Task;OperationScope.Report(new JobProgress{Type="copy",Total=4,Done=4,Current=@"C:\synthetic\복사.txt"});},true);
@@ -93,9 +93,9 @@ Shot028(popup,s,"028-작업진행상태");gate.SetResult(true);await job;Assert(
 
  internal async Task StackedJobsStatusAsync(){var firstRelease=new TaskCompletionSource<bool>();var secondRelease=new TaskCompletionSource<bool>();
 // Determinate progress: 50 of 100 bytes, while Done 2 of Total 10 would give 20.
-var first=RunJob028(w,"첫복사",async _=>{OperationScope.Report(new JobProgress{Type="copy",Total=10,Done=2,Current="첫파일",BytesDone=50,BytesTotal=100});await firstRelease.Task;},true);
+var first=RunJob(w,"첫복사",async _=>{OperationScope.Report(new JobProgress{Type="copy",Total=10,Done=2,Current="첫파일",BytesDone=50,BytesTotal=100});await firstRelease.Task;},true);
 // The second job starts 240 ms later with false and reports a wait with no totals.
-await Task.Delay(240);var second=RunJob028(w,"둘째대기",async _=>{OperationScope.Report(new JobProgress{Type="wait",Current="둘째대기"});await secondRelease.Task;},false);try{await Task.Delay(300);
+await Task.Delay(240);var second=RunJob(w,"둘째대기",async _=>{OperationScope.Report(new JobProgress{Type="wait",Current="둘째대기"});await secondRelease.Task;},false);try{await Task.Delay(300);
 // While both jobs run, the bar, cancel button and status text must follow the newer job.
 var bar=(System.Windows.Controls.ProgressBar)w.FindName("JobBar")!;var stop=(System.Windows.Controls.Button)w.FindName("CancelJobButton")!;Assert(bar.IsIndeterminate&&!stop.IsEnabled&&((System.Windows.Controls.TextBlock)w.FindName("StatusText")!).Text.Contains("둘째대기"),"마지막작업의대기막대/문구/취소상태일치");
 // Bar value 50 shows the display returns to the first job's byte ratio. TrySetResult makes a
@@ -103,18 +103,18 @@ var bar=(System.Windows.Controls.ProgressBar)w.FindName("JobBar")!;var stop=(Sys
 secondRelease.TrySetResult(true);await second;Assert(!bar.IsIndeterminate&&bar.Value==50&&stop.IsEnabled,"첫작업상태로복귀");}finally{secondRelease.TrySetResult(true);firstRelease.TrySetResult(true);await Task.WhenAll(first,second);}}
  internal async Task PermanentDeleteGuardAsync(){string folder=Folder028(s,"영구삭제검증");string file=Path.Combine(folder,"실제로삭제하지않음.txt");File.WriteAllText(file,"삭제하지않는합성검증");await w.NavigateAsync(folder,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);
 // With no override, the call must throw InvalidOperationException and leave the file in place.
-bool rejected=false;try{await w.PermanentDeleteAsync028();}catch(InvalidOperationException){rejected=true;}Assert(rejected&&File.Exists(file),"검증모드실삭제차단");
+bool rejected=false;try{await w.PermanentDeleteAsync();}catch(InvalidOperationException){rejected=true;}Assert(rejected&&File.Exists(file),"검증모드실삭제차단");
 string[]? deleted=null;nint owner=0;ApartmentState state=ApartmentState.Unknown;RecycleOperation.PermanentDeleteOverride028=(paths,hwnd)=>{deleted=paths.ToArray();owner=hwnd;state=Thread.CurrentThread.GetApartmentState();};try{
 // The expected call passes exactly the selected file, with the main window's handle as owner, on
 // an STA thread. The file still exists because the override deletes nothing.
-await w.PermanentDeleteAsync028();Assert(deleted?.Single()==file&&owner==new System.Windows.Interop.WindowInteropHelper(w).Handle&&state==ApartmentState.STA&&File.Exists(file),"영구삭제전용API호출정보; native삭제는stub");}finally{RecycleOperation.PermanentDeleteOverride028=null;}}
+await w.PermanentDeleteAsync();Assert(deleted?.Single()==file&&owner==new System.Windows.Interop.WindowInteropHelper(w).Handle&&state==ApartmentState.STA&&File.Exists(file),"영구삭제전용API호출정보; native삭제는stub");}finally{RecycleOperation.PermanentDeleteOverride028=null;}}
 
  /// <summary>
  /// The file is resolved as a Windows Runtime StorageFile so it can go into the package.
  /// </summary>
  internal async Task ShareAsync(){string root=Folder028(s,"공유");string file=Path.Combine(root,"공유.txt");File.WriteAllText(file,"합성 공유");var item=await StorageFile.GetFileFromPathAsync(file);string[]? given=null;
 // Read back through GetView, the package must keep the item's path and title and request Copy.
-var package=new DataPackage();WindowsShare028.Populate(package,new IStorageItem[]{item},"합성 공유");var view=package.GetView();var items=await view.GetStorageItemsAsync();Assert(items.Count==1&&items[0].Path==file&&view.Properties.Title=="합성 공유"&&package.RequestedOperation==DataPackageOperation.Copy,"공유 패키지 원본 보존과복사");
+var package=new DataPackage();WindowsShare.Populate(package,new IStorageItem[]{item},"합성 공유");var view=package.GetView();var items=await view.GetStorageItemsAsync();Assert(items.Count==1&&items[0].Path==file&&view.Properties.Title=="합성 공유"&&package.RequestedOperation==DataPackageOperation.Copy,"공유 패키지 원본 보존과복사");
 // Clicking ShareButton must pass the launcher only the selected path.
 await w.NavigateAsync(root,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);w.ShareLauncher028=p=>{given=p;return Task.CompletedTask;};try{((System.Windows.Controls.Button)w.FindName("ShareButton")!).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));await Settle();Assert(given?.Single()==file,"상단공유선택전달; 네이티브공유전송대체");}finally{w.ShareLauncher028=null;}}
  }

@@ -174,18 +174,18 @@ public static partial class NativeTests
     /// In-memory key tree standing in for the association store; paths and value names are compared
     /// ignoring case.
     /// </summary>
-    private sealed class MemoryAssociations028 : IAssociationStore028
+    private sealed class MemoryAssociations : IAssociationStore
     {
         /// <summary>
         /// BeforeSet runs before any key is created, so a test can throw from it to simulate a
         /// write failure that leaves the tree unchanged.
         /// </summary>
-        public Action<string, string, AssociationValue028>? BeforeSet;
-        public readonly Dictionary<string, Dictionary<string, AssociationValue028>> Keys = new(StringComparer.OrdinalIgnoreCase);
+        public Action<string, string, AssociationValue>? BeforeSet;
+        public readonly Dictionary<string, Dictionary<string, AssociationValue>> Keys = new(StringComparer.OrdinalIgnoreCase);
         public bool KeyExists(string path) => Keys.ContainsKey(path);
-        public AssociationValue028? Get(string path, string name) =>
+        public AssociationValue? Get(string path, string name) =>
             Keys.TryGetValue(path, out var values) && values.TryGetValue(name, out var value) ? value : null;
-        public void Set(string path, string name, AssociationValue028 value)
+        public void Set(string path, string name, AssociationValue value)
         {
             BeforeSet?.Invoke(path, name, value);
             // Creates every ancestor by trimming at the last backslash: "A\B\C" ensures "A\B\C",

@@ -636,7 +636,7 @@ public static partial class NativeTests
     /// <summary>
     /// Runs work as a window job, with its progress window and footer, as file commands do.
     /// </summary>
-    private static Task RunJob028(MainWindow w, string label, Func<CancellationToken, Task> work, bool canCancel) => w.JobAsync(label, work, canCancel);
+    private static Task RunJob(MainWindow w, string label, Func<CancellationToken, Task> work, bool canCancel) => w.JobAsync(label, work, canCancel);
 
     sealed partial class aam
     {

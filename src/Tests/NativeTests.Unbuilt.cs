@@ -849,7 +849,7 @@ public static partial class NativeTests
             WorkspacePreset first = w.SaveNamedWorkspace("검증 작업환경");
             // The picker gets SaveNamedWorkspace as its save callback; the test only checks that
             // the button exists.
-            var picker = new WorkspacePickerWindow028(w, svc, w.SaveNamedWorkspace);
+            var picker = new WorkspacePickerWindow(w, svc, w.SaveNamedWorkspace);
             Assert(picker.SaveCurrentButton211 != null, "열기 창에 현재 작업환경 저장 버튼");
             WorkspacePreset second = w.SaveNamedWorkspace("두 번째 작업환경");
             // Both ids must be listed, so saving a second named preset must not replace the first.

@@ -30,7 +30,7 @@ public sealed class CaptureEditorSurface : FrameworkElement
     /// Mark count seen by the previous DocumentChanged, so an index match is only trusted when the
     /// list length is unchanged.
     /// </summary>
-    int lastMarkCount028;
+    int lastMarkCount;
     /// <summary>
     /// Preview copy of the mark being drawn or edited, drawn in place of the stored mark; null
     /// outside a gesture.
@@ -119,11 +119,11 @@ public sealed class CaptureEditorSurface : FrameworkElement
                 .FirstOrDefault(i => ReferenceEquals(Document.Marks[i], selectedReference), -1);
             // If identity is lost, the same index is kept only when the count is unchanged and the
             // entry there has equal kind, text and points.
-            if (restored < 0 && SelectedMark >= 0 && SelectedMark < Document.Marks.Count && lastMarkCount028 == Document.Marks.Count
+            if (restored < 0 && SelectedMark >= 0 && SelectedMark < Document.Marks.Count && lastMarkCount == Document.Marks.Count
                 && selectedReference is not null && Document.Marks[SelectedMark].Kind == selectedReference.Kind && Document.Marks[SelectedMark].Text == selectedReference.Text
                 && Document.Marks[SelectedMark].Points.SequenceEqual(selectedReference.Points)) restored = SelectedMark;
             if (restored < 0) ClearSelection(); else { SelectedMark = restored; selectedReference = Document.Marks[restored]; } }
-        lastMarkCount028 = Document.Marks.Count;
+        lastMarkCount = Document.Marks.Count;
         // Any change resets the crop rectangle to the full current image, whose size a crop may
         // have changed.
         if (tool == "crop") CropSelection = new(0,0,Document.Width,Document.Height);
@@ -372,17 +372,17 @@ public sealed class CaptureEditorSurface : FrameworkElement
     {
         InkColor = color;
         // Updates the default ink and restyles the selected mark, if any.
-        if (SelectedStyle is { } mark) ReplaceSelectedStyle028(mark with { Color = color });
+        if (SelectedStyle is { } mark) ReplaceSelectedStyle(mark with { Color = color });
     }
     public void ApplyInkWidth(double width)
     {
         // Non-finite or non-positive widths are ignored entirely, default included.
         if (!double.IsFinite(width) || width <= 0) return;
         InkWidth = width;
-        if (SelectedStyle is { } mark) ReplaceSelectedStyle028(mark with { Width = mark.Kind == "highlight" ? Math.Max(14, width * 4) : width,
+        if (SelectedStyle is { } mark) ReplaceSelectedStyle(mark with { Width = mark.Kind == "highlight" ? Math.Max(14, width * 4) : width,
             FontSize = mark.Kind == "text" ? Math.Max(16, width * 6) : mark.FontSize });
     }
-    void ReplaceSelectedStyle028(CaptureMark mark)
+    void ReplaceSelectedStyle(CaptureMark mark)
     {
         // Any gesture is dropped, and committing makes DocumentChanged keep the selection on the
         // restyled mark.

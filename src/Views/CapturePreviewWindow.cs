@@ -216,7 +216,7 @@ public sealed class CapturePreviewWindow : Window
         Document.Changed += () => { UpdateEdits(); QueueFit(); };
         Editor.TextRequested += TextRequested;
         Editor.ToolChanged += EditorInvalidated;
-        Editor.SelectionStyleChanged += SyncStyle028;
+        Editor.SelectionStyleChanged += SyncStyle;
         Editor.Loaded += ImageLoaded;
         colorChoice.SelectionChanged += ColorChanged;
         widthChoice.SelectionChanged += WidthChanged;
@@ -227,7 +227,7 @@ public sealed class CapturePreviewWindow : Window
         SourceInitialized += ThemeChanged;
         KeyDown += Keys;
         ZoomChoices.SelectedIndex = 0;
-        SyncStyle028();
+        SyncStyle();
         SelectTool("select");
         UpdateEdits();
     }
@@ -635,44 +635,44 @@ public sealed class CapturePreviewWindow : Window
         catch (Exception ex) { if (CaptureError212 != null) CaptureError212(ex); else Dialogs.Message(this, ex.Message, "AI탐색기"); }
         finally { saving = false; }
     }
-    internal ComboBox ColorChoices028 => colorChoice;
-    internal ComboBox WidthChoices028 => widthChoice;
+    internal ComboBox ColorChoices => colorChoice;
+    internal ComboBox WidthChoices => widthChoice;
     /// <summary>
-    /// While SyncStyle028 sets the selections, ColorChanged and WidthChanged ignore the resulting
+    /// While SyncStyle sets the selections, ColorChanged and WidthChanged ignore the resulting
     /// events, so syncing never writes styles back into the editor.
     /// </summary>
-    private bool syncingStyle028;
+    private bool syncingStyle;
     /// <summary>
     /// Extra entry appended when the current color matches none of the fixed choices. It is removed
     /// at the start of the next sync.
     /// </summary>
-    private ComboBoxItem currentColor028;
+    private ComboBoxItem currentColor;
     /// <summary>
     /// Makes the color and width lists show the selected annotation's style, or the editor's ink
     /// when nothing is selected, then sets the ink to that style.
     /// </summary>
-    private void SyncStyle028()
+    private void SyncStyle()
     {
-        if (syncingStyle028) return;
-        syncingStyle028 = true;
+        if (syncingStyle) return;
+        syncingStyle = true;
         try
         {
             var selected = Editor.SelectedStyle;
             var color = selected?.Color ?? Editor.InkColor;
             var width = Editor.StyleBaseWidth;
-            if (currentColor028 != null)
+            if (currentColor != null)
             {
-                colorChoice.Items.Remove(currentColor028);
-                currentColor028 = null;
+                colorChoice.Items.Remove(currentColor);
+                currentColor = null;
             }
             // Entries are matched by a Color stored in Tag. If none matches, a temporary entry is
             // appended so the list can still show the color.
             var match = colorChoice.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag is Color c && c == color);
             if (match == null)
             {
-                currentColor028 = new ComboBoxItem { Content = new TextBlock { Text = "현재 색상", Foreground = new SolidColorBrush(color) }, Tag = color };
-                colorChoice.Items.Add(currentColor028);
-                match = currentColor028;
+                currentColor = new ComboBoxItem { Content = new TextBlock { Text = "현재 색상", Foreground = new SolidColorBrush(color) }, Tag = color };
+                colorChoice.Items.Add(currentColor);
+                match = currentColor;
             }
             colorChoice.SelectedItem = match;
             var widthItems = new List<string> { "가는 선", "보통 선", "굵은 선" };
@@ -691,7 +691,7 @@ public sealed class CapturePreviewWindow : Window
             Editor.InkColor = color;
             Editor.InkWidth = width;
         }
-        finally { syncingStyle028 = false; }
+        finally { syncingStyle = false; }
     }
     private void AcceptCrop212() => Editor.ApplyCrop();
     private void CancelCrop212() => Editor.CancelCrop();
@@ -703,10 +703,10 @@ public sealed class CapturePreviewWindow : Window
     /// Relies on each item's Tag holding a Color.
     /// </summary>
     private void ColorChanged(object sender, SelectionChangedEventArgs e)
-    { if (!syncingStyle028 && colorChoice.SelectedItem is ComboBoxItem item) Editor.ApplyInkColor((Color)item.Tag); }
+    { if (!syncingStyle && colorChoice.SelectedItem is ComboBoxItem item) Editor.ApplyInkColor((Color)item.Tag); }
     private void WidthChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (syncingStyle028 || widthChoice.SelectedIndex < 0) return;
+        if (syncingStyle || widthChoice.SelectedIndex < 0) return;
         // Indices 0, 1 and 2 apply widths 2, 4 and 8, and the extra fourth entry reapplies
         // StyleBaseWidth. Index -1 occurs while ItemsSource is replaced and is ignored.
         Editor.ApplyInkWidth(widthChoice.SelectedIndex == 0 ? 2 : widthChoice.SelectedIndex == 2 ? 8 : widthChoice.SelectedIndex == 1 ? 4 : Editor.StyleBaseWidth);

@@ -25,7 +25,7 @@ internal sealed class ConflictView213
     public string Choice="cancel";
 }
 
-internal static class ConflictChoice028
+internal static class ConflictChoice
 {
     internal static ConflictView213 Create213(Window owner, bool folders)
     {

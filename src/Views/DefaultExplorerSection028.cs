@@ -1,8 +1,8 @@
 /*
  * A settings panel that shows whether the app currently opens folders and drives, and offers
- * buttons to take over or give back that role. It reads state from DefaultExplorerService028
+ * buttons to take over or give back that role. It reads state from DefaultExplorerService
  * through Refresh. Change runs the service call on a worker thread inside
- * DefaultExplorerRuntime028.WithLock, then refreshes again.
+ * DefaultExplorerRuntime.WithLock, then refreshes again.
  */
 namespace AIExplorer.Views;
 
@@ -12,21 +12,21 @@ using AIExplorer.Services;
 using System.Windows;
 using System.Windows.Controls;
 
-public sealed class DefaultExplorerSection028:Border
+public sealed class DefaultExplorerSection:Border
 {
     /// <summary>
     /// busy is set while a change runs, so Refresh disables both buttons and a second click returns
     /// at once.
     /// </summary>
-    private readonly DefaultExplorerService028 service;private readonly Window owner;private bool busy;
+    private readonly DefaultExplorerService service;private readonly Window owner;private bool busy;
     private readonly TextBlock status=new()
     {FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap};
     public Button EnableButton{get;}
     public Button DisableButton{get;}
 
-    public DefaultExplorerSection028(Window owner,DefaultExplorerService028? service=null)
+    public DefaultExplorerSection(Window owner,DefaultExplorerService? service=null)
     {
-        this.owner=owner;this.service=service??DefaultExplorerRuntime028.Create();
+        this.owner=owner;this.service=service??DefaultExplorerRuntime.Create();
         CornerRadius=new CornerRadius(8);Padding=new Thickness(12);Margin=new Thickness(0,0,0,10);
         SetResourceReference(BackgroundProperty,"ExplorerHover");
         var stack=new StackPanel();Child=stack;
@@ -77,7 +77,7 @@ public sealed class DefaultExplorerSection028:Border
         {
             // The service call runs off the UI thread so the window stays responsive. A failed
             // Disable is turned into an exception so the catch below shows it in a message box.
-            await Task.Run(()=>DefaultExplorerRuntime028.WithLock(()=>
+            await Task.Run(()=>DefaultExplorerRuntime.WithLock(()=>
             {
                 if(enable)service.Enable(Environment.ProcessPath??throw new InvalidOperationException(
                     "실행 경로를 찾지 못했습니다."));

@@ -100,7 +100,7 @@ public sealed class SettingsWindow : Window
         Section("사용자 정보", "태그·메모·즐겨찾기·작업환경·할 일은 사용자 정보로 보관합니다. 업데이트 전에 복구용 백업을 만들며, 검색 본문은 포함하지 않습니다.");
         var dataRoot=new TextBox{Text=services.DataRoot,IsReadOnly=true,Padding=new Thickness(8)}; Form.Children.Add(dataRoot);
         Section("Windows 폴더 연결", "아래 Windows 연결 변경은 즉시 적용됩니다. 위 설정은 저장을 눌러야 적용됩니다.");
-        Form.Children.Add(new DefaultExplorerSection028(this));
+        Form.Children.Add(new DefaultExplorerSection(this));
         buttons.Children.Add(Dialogs.Button("취소", Close, false));
         // Every check throws ArgumentException; the catch at the end shows the message in
         // Validation211 and keeps the window open, so nothing is saved unless all checks pass. An

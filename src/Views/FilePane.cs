@@ -354,33 +354,33 @@ public sealed partial class FilePane : UserControl
     /// Carries the file path and the chosen app id. An empty id means the user asked to pick
     /// another app.
     /// </summary>
-    public event Action<FilePane, string, string>? AssociatedAppRequested028;
+    public event Action<FilePane, string, string>? AssociatedAppRequested;
     /// <summary>
-    /// When set, it replaces the AppAssociations028 lookup that fills the open-with submenu.
+    /// When set, it replaces the AppAssociations lookup that fills the open-with submenu.
     /// </summary>
-    internal Func<string, Task<IReadOnlyList<AssociatedApp028>>>? RecommendedAppsOverride028 { get; set; }
+    internal Func<string, Task<IReadOnlyList<AssociatedApp>>>? RecommendedAppsOverride028 { get; set; }
     /// <summary>
     /// Holds a counter per menu in a ConditionalWeakTable, so the counter lives only as long as its
     /// menu does.
     /// </summary>
-    sealed class AppMenuGeneration028 { public int Generation; }
-    readonly ConditionalWeakTable<ItemsControl, AppMenuGeneration028> menuGenerations028 = new();
+    sealed class AppMenuGeneration { public int Generation; }
+    readonly ConditionalWeakTable<ItemsControl, AppMenuGeneration> menuGenerations = new();
     /// <summary>
     /// Shows a disabled loading item, awaits the app list, then replaces it with up to 12 apps and
     /// a final "other app" item. Each call raises the menu's generation. After the await, results
     /// are dropped if current() is false or a newer call started. Example: two quick opens get
     /// revisions 1 and 2, and if call 1 finishes last, its list is discarded.
     /// </summary>
-    public async Task PopulateApps028(ItemsControl menu, string path, Func<bool> current)
+    public async Task PopulateApps(ItemsControl menu, string path, Func<bool> current)
     {
-        var generation = menuGenerations028.GetValue(menu, _ => new());
+        var generation = menuGenerations.GetValue(menu, _ => new());
         var revision = ++generation.Generation;
         menu.Items.Clear();
         menu.Items.Add(new MenuItem { Header = "추천 앱 불러오는 중…", IsEnabled = false });
-        IReadOnlyList<AssociatedApp028> apps;
+        IReadOnlyList<AssociatedApp> apps;
         // Any failure in the lookup gives an empty list, so the menu still offers the "other app"
         // item.
-        try { apps = RecommendedAppsOverride028 is null ? await AppAssociations028.ListRecommendedAsync(path) : await RecommendedAppsOverride028(path); }
+        try { apps = RecommendedAppsOverride028 is null ? await AppAssociations.ListRecommendedAsync(path) : await RecommendedAppsOverride028(path); }
         catch { apps = []; }
         if (!current() || revision != generation.Generation) return;
         menu.Items.Clear();
@@ -389,14 +389,14 @@ public sealed partial class FilePane : UserControl
         {
             var item = new MenuItem { Header = app.Name, ToolTip = "이 앱으로 한 번 열기" };
             PopupPresentation.Decorate(item, "openwith");
-            item.Click += (_, e) => { e.Handled = true; AssociatedAppRequested028?.Invoke(this, path, app.Id); };
+            item.Click += (_, e) => { e.Handled = true; AssociatedAppRequested?.Invoke(this, path, app.Id); };
             menu.Items.Add(item);
         }
         // The separator is added only when there are apps above it.
         if (apps.Count > 0) menu.Items.Add(new Separator());
         var other = new MenuItem { Header = "다른 앱 선택…" };
         PopupPresentation.Decorate(other, "openwith");
-        other.Click += (_, e) => { e.Handled = true; AssociatedAppRequested028?.Invoke(this, path, ""); };
+        other.Click += (_, e) => { e.Handled = true; AssociatedAppRequested?.Invoke(this, path, ""); };
         menu.Items.Add(other);
     }
 
@@ -438,7 +438,7 @@ public sealed partial class FilePane : UserControl
             var path = selected[0].Path;
             // The path is captured now. IsSubmenuOpen serves as the current() check, so a lookup
             // that finishes after the submenu closes is dropped.
-            openWith.SubmenuOpened += async (_, _) => await PopulateApps028(
+            openWith.SubmenuOpened += async (_, _) => await PopulateApps(
                 openWith, path, () => openWith.IsSubmenuOpen);
         }
         menu.Items.Add(openWith);

@@ -24,7 +24,7 @@ using AIExplorer.Services;
 
 namespace AIExplorer.Views
 {
-    public sealed class WorkspacePickerWindow028 : Window
+    public sealed class WorkspacePickerWindow : Window
     {
         public TextBox SearchBox { get; }
         public ListBox WorkspaceList { get; }
@@ -116,7 +116,7 @@ namespace AIExplorer.Views
         /// saveCurrent takes the chosen name and returns the stored preset; without it the window
         /// only manages existing presets.
         /// </summary>
-        public WorkspacePickerWindow028(Window owner, WorkspaceService service, Func<string,WorkspacePreset>? saveCurrent = null)
+        public WorkspacePickerWindow(Window owner, WorkspaceService service, Func<string,WorkspacePreset>? saveCurrent = null)
         {
             SearchBox = new() { Padding = new Thickness(11, 8, 11, 8), MinHeight = 38 };
             WorkspaceList = new() { BorderThickness = new Thickness(0), Background = Brushes.Transparent, HorizontalContentAlignment = HorizontalAlignment.Stretch };

@@ -6,14 +6,14 @@ namespace AIExplorer.Tests;
 public class DefaultExplorerTests
 {
     const string Program = "/opt/AIExplorer/AIExplorer.exe";
-    static readonly string DirectoryShell = DefaultExplorerService028.ShellPath("Directory");
-    static readonly string DriveShell = DefaultExplorerService028.ShellPath("Drive");
+    static readonly string DirectoryShell = DefaultExplorerService.ShellPath("Directory");
+    static readonly string DriveShell = DefaultExplorerService.ShellPath("Drive");
 
     // Directory opens with "none" before; Drive has its class key but no shell key.
     static MemoryStore Original()
     {
         var store = new MemoryStore();
-        store.Set(DirectoryShell, "", AssociationValue028.Text("none"));
+        store.Set(DirectoryShell, "", AssociationValue.Text("none"));
         store.Keys.Add(@"Software\Classes\Drive");
         return store;
     }
@@ -23,16 +23,16 @@ public class DefaultExplorerTests
     {
         var store = Original();
         var before = store.Snapshot();
-        var service = new DefaultExplorerService028(store);
+        var service = new DefaultExplorerService(store);
         service.Enable(Program);
-        Assert.Equal(new DefaultExplorerStatus028(true, true, true, true), service.GetStatus());
+        Assert.Equal(new DefaultExplorerStatus(true, true, true, true), service.GetStatus());
         Assert.Equal($"\"{Program}\" --open-folder \"%1\\.\"",
-            store.Get(DefaultExplorerService028.VerbPath("Drive") + @"\command", "")!.AsText());
+            store.Get(DefaultExplorerService.VerbPath("Drive") + @"\command", "")!.AsText());
 
         // --restore-default-explorer runs Disable.
         Assert.True(service.Disable());
         Assert.Equal(before, store.Snapshot());
-        Assert.Equal(new DefaultExplorerStatus028(false, false, false, false), service.GetStatus());
+        Assert.Equal(new DefaultExplorerStatus(false, false, false, false), service.GetStatus());
     }
 
     [Fact]
@@ -41,7 +41,7 @@ public class DefaultExplorerTests
         var store = Original();
         var before = store.Snapshot();
         store.Failing = (DriveShell, "");
-        Assert.Throws<IOException>(() => new DefaultExplorerService028(store).Enable(Program));
+        Assert.Throws<IOException>(() => new DefaultExplorerService(store).Enable(Program));
         Assert.Equal(before, store.Snapshot());
     }
 
@@ -49,7 +49,7 @@ public class DefaultExplorerTests
     public void AnotherProgramMustNotTakeOverAnActiveOpener()
     {
         var store = Original();
-        var service = new DefaultExplorerService028(store);
+        var service = new DefaultExplorerService(store);
         service.Enable(Program);
         Assert.Throws<InvalidOperationException>(() => service.Enable("/opt/Other/AIExplorer.exe"));
         Assert.True(service.GetStatus().DirectoryOwned);
@@ -58,25 +58,25 @@ public class DefaultExplorerTests
     [Fact]
     public void OpenFolderArgumentGivesTheStartLocation()
     {
-        Assert.Equal("home", DefaultExplorerRuntime028.InitialLocation([]));
-        Assert.Equal("/data/사진", DefaultExplorerRuntime028.InitialLocation(["--open-folder", "\"/data/사진/.\""]));
-        Assert.Throws<ArgumentException>(() => DefaultExplorerRuntime028.InitialLocation(["--open-folder", "data"]));
-        Assert.Throws<ArgumentException>(() => DefaultExplorerRuntime028.InitialLocation(["--open-folder"]));
+        Assert.Equal("home", DefaultExplorerRuntime.InitialLocation([]));
+        Assert.Equal("/data/사진", DefaultExplorerRuntime.InitialLocation(["--open-folder", "\"/data/사진/.\""]));
+        Assert.Throws<ArgumentException>(() => DefaultExplorerRuntime.InitialLocation(["--open-folder", "data"]));
+        Assert.Throws<ArgumentException>(() => DefaultExplorerRuntime.InitialLocation(["--open-folder"]));
     }
 
     /// <summary>Registry keys and values in memory, with one value whose write can be made to fail.</summary>
-    sealed class MemoryStore : IAssociationStore028
+    sealed class MemoryStore : IAssociationStore
     {
         public readonly HashSet<string> Keys = new(StringComparer.OrdinalIgnoreCase);
-        readonly Dictionary<(string, string), AssociationValue028> values = [];
+        readonly Dictionary<(string, string), AssociationValue> values = [];
         public (string Path, string Name)? Failing;
 
         // The service's own backup key may stay behind empty; the class keys and all values may not.
         public string Snapshot() => string.Join("|", Keys.Where(k => k.StartsWith(@"Software\Classes")).Order()) + "#" +
             string.Join("|", values.OrderBy(v => v.Key).Select(v => $"{v.Key}={v.Value}"));
         public bool KeyExists(string path) => Keys.Contains(path);
-        public AssociationValue028? Get(string path, string name) => values.GetValueOrDefault((path.ToLowerInvariant(), name));
-        public void Set(string path, string name, AssociationValue028 value)
+        public AssociationValue? Get(string path, string name) => values.GetValueOrDefault((path.ToLowerInvariant(), name));
+        public void Set(string path, string name, AssociationValue value)
         {
             if (Failing == (path, name)) throw new IOException("쓰기 실패");
             for (var key = path; key.Length > 0; key = key.Contains('\\') ? key[..key.LastIndexOf('\\')] : "") Keys.Add(key);

@@ -31,9 +31,9 @@ public class FileSearchTests
             var found = new List<string>();
             var scanner = new PathScanner(batch =>
             {
-                files.EnterReadOnly028();
-                try { found.AddRange(FileService.EnrichSearchMetadata028(batch.As<ScanResult, string>(), options).Where(e => FileService.Filters(e, options)).Select(e => e.Path)); }
-                finally { files.ExitReadOnly028(); }
+                files.EnterReadOnly();
+                try { found.AddRange(FileService.EnrichSearchMetadata(batch.As<ScanResult, string>(), options).Where(e => FileService.Filters(e, options)).Select(e => e.Path)); }
+                finally { files.ExitReadOnly(); }
             }, CancellationToken.None);
             await scanner.ScanAsync(work, true, CancellationToken.None);
             Assert.Equal([tagged.Path], found);
