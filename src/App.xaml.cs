@@ -300,19 +300,19 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--archive-ui-test"))
             {
-                await NativeTests.RunArchiveCommands026UiAsync(window, Services);
+                await NativeTests.RunArchiveCommandsUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--folder-index-test"))
             {
-                await NativeTests.RunFolderIndex026UiAsync(window, Services);
+                await NativeTests.RunFolderIndexUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--archive-operations-test"))
             {
-                await NativeTests.RunArchiveOperations026UiAsync(window, Services);
+                await NativeTests.RunArchiveOperationsUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     string breadcrumbLocation = "";
     readonly Dictionary<string, Task> fileOpenRequests = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, PdfWindow> fileViewerWindows = new(StringComparer.OrdinalIgnoreCase);
-    readonly Queue<FolderIndexJob026> pendingFolderIndexes026 = new();
+    readonly Queue<FolderIndexJob> pendingFolderIndexes = new();
     readonly HashSet<FilePane> navigatingPanes = new();
     readonly Dictionary<FilePane, FolderSession> navigationSessions = new();
     readonly Dictionary<FilePane, FolderSession> paneSessions = new();

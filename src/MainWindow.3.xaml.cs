@@ -182,7 +182,7 @@ public partial class MainWindow : Window
  /// Compound suffixes come before ".tar" and ".gz", so "report.tar.gz" yields "report" rather than
  /// "report.tar". A bare ".zip" leaves an empty stem and gets the fixed fallback name.
  /// </summary>
- public static string ArchiveBaseName026(string path)
+ public static string ArchiveBaseName(string path)
  {
   string? segment=ArchiveSource.SplitBaseName(path);
   if(segment!=null)return segment;
@@ -192,7 +192,7 @@ public partial class MainWindow : Window
    if(name.EndsWith(suffix,StringComparison.OrdinalIgnoreCase))return name[..^suffix.Length] is {Length:>0} stem?stem:"압축해제";
   return Path.GetFileNameWithoutExtension(name);
  }
- async Task RefreshArchiveOutputs026(IEnumerable<string> results)
+ async Task RefreshArchiveOutputs(IEnumerable<string> results)
  {
   // Each distinct parent folder, compared case-insensitively, is reloaded only in panes showing it
   // and not in search mode; the tree is rebuilt once afterwards.
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
   string initial=inputs.Length==1&&Directory.Exists(inputs[0])?Path.GetDirectoryName(inputs[0].TrimEnd(Path.DirectorySeparatorChar))??pane.Location:
    Directory.Exists(pane.Location)?pane.Location:Path.GetDirectoryName(inputs[0])!;
   // Tests can replace the dialog through CompressDialogForTests.
-  var request=Testing&&CompressDialogForTests!=null?CompressDialogForTests(inputs,initial):ArchiveDialogs026.Compress(this,inputs,initial);
+  var request=Testing&&CompressDialogForTests!=null?CompressDialogForTests(inputs,initial):ArchiveDialogs.Compress(this,inputs,initial);
   if(request==null)return;
   // These values are recorded so the new archive is selected only if the user stayed put.
   var model=session;long revision=pane.NavigationId;string location=pane.Location;var selected=pane.Selected.Select(f=>f.Path).ToArray();
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
   // current is computed before the refresh, because the refresh may navigate the pane. The later
   // revision+1 tolerance leaves room for that one navigation.
   bool current=session==model&&pane.NavigationId==revision&&pane.Selected.Select(f=>f.Path).SequenceEqual(selected,StringComparer.OrdinalIgnoreCase);
-  await RefreshArchiveOutputs026([record.To]);
+  await RefreshArchiveOutputs([record.To]);
   if(current&&session==model&&pane.NavigationId<=revision+1&&pane.Mode!="search"&&pane.Location.Equals(location,StringComparison.OrdinalIgnoreCase)&&Path.GetDirectoryName(record.To)!.Equals(location,StringComparison.OrdinalIgnoreCase))pane.Select(record.To);
   Notify("압축 파일을 만들었습니다: "+Path.GetFileName(record.To));
   UpdateArchiveToolbar();
@@ -243,8 +243,8 @@ public partial class MainWindow : Window
   string[] inputs=(sources??pane.Selected.Where(f=>!f.IsDirectory).Select(f=>f.Path)).Where(ArchiveListing.IsSupportedPath).DistinctBy(ArchiveSource.GroupKey).ToArray();
   if(inputs.Length==0){Notify("압축을 풀 ZIP·7z·RAR·TAR·GZ 파일을 선택해 주세요.");return;}
   // Example: "C:\In\data.tar.gz" proposes "C:\In\data".
-  string initial=Path.Combine(Path.GetDirectoryName(inputs[0])!,ArchiveBaseName026(inputs[0]));
-  var request=Testing&&ExtractDialogForTests!=null?ExtractDialogForTests(inputs[0],initial):ArchiveDialogs026.Extract(this,inputs[0],initial);
+  string initial=Path.Combine(Path.GetDirectoryName(inputs[0])!,ArchiveBaseName(inputs[0]));
+  var request=Testing&&ExtractDialogForTests!=null?ExtractDialogForTests(inputs[0],initial):ArchiveDialogs.Extract(this,inputs[0],initial);
   if(request==null)return;
   var model=session;long revision=pane.NavigationId;string location=pane.Location;var selected=pane.Selected.Select(f=>f.Path).ToArray();
   var results=new List<string>();int skipped=0;
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
      ct.ThrowIfCancellationRequested();
      // Only the first input uses the chosen output. Others go beside it under their own base name;
      // with output "D:\Out\data", "x.zip" goes to "D:\Out\x".
-     string out2=input==inputs[0]?request.OutputPath:Path.Combine(Path.GetDirectoryName(request.OutputPath)!,ArchiveBaseName026(input));
+     string out2=input==inputs[0]?request.OutputPath:Path.Combine(Path.GetDirectoryName(request.OutputPath)!,ArchiveBaseName(input));
      var result=await services.Files.ExtractFilesAsync(input,out2,request.Options,ct);
      // A null result counts as skipped, and successes collect their output paths for refresh and
      // navigation.
@@ -269,7 +269,7 @@ public partial class MainWindow : Window
   {
    // 실패·취소 여부와 무관하게 패스워드 문자열을 즉시 폐기하고 새 출력 항목을 반영한다.
    request.Options.Password="";
-   await RefreshArchiveOutputs026(results);
+   await RefreshArchiveOutputs(results);
   }
   // This check requires the same folder, session and selection, allowing one navigation made by
   // the refresh.
@@ -314,11 +314,11 @@ public partial class MainWindow : Window
   if(!Path.IsPathRooted(path)||!Directory.Exists(path))throw new IOException("검색 준비할 폴더를 먼저 열어 주세요.");
   // A registered definition for the same path supplies its settings; otherwise a default
   // definition for the path is used.
-  var folder=RegisteredIndexFolders026.FirstOrDefault(f=>SameIndexPath026(f.Path,path))??new AIExplorer.Core.IndexFolderDefinition{Path=path};
+  var folder=RegisteredIndexFolders.FirstOrDefault(f=>SameIndexPath(f.Path,path))??new AIExplorer.Core.IndexFolderDefinition{Path=path};
   if(!folder.Enabled){Notify("이 폴더의 인덱싱 사용이 꺼져 있습니다. 폴더별 설정에서 변경해 주세요.");return;}
   await StartFolderIndexAsync(folder,searchOptions.IncludeArchives);
  }
- async Task<JobProgress> RunFolderIndex026Async(IndexFolderDefinition definition,bool archives)
+ async Task<JobProgress> RunFolderIndexAsync(IndexFolderDefinition definition,bool archives)
  {
   // Each run gets a new token source and scope id, and the cancel button and progress drawing
   // follow these fields.
@@ -357,11 +357,11 @@ public partial class MainWindow : Window
  /// Queued folder indexes are cancelled before the running one, so cancelling does not simply start
  /// the next queued folder.
  /// </summary>
- void OnCancelIndex(object sender,RoutedEventArgs e){CancelPendingFolderIndexes026();indexCancel?.Cancel();}
+ void OnCancelIndex(object sender,RoutedEventArgs e){CancelPendingFolderIndexes();indexCancel?.Cancel();}
  /// <summary>
  /// Updates are ignored once indexing has ended or the window is disposed.
  /// </summary>
- void UpdateIndexProgress(JobProgress progress){if(indexCancel==null||disposed)return;indexWindow?.Update(progress);IndexStatusText.Text="인덱싱 "+progress.Done.ToString("N0")+"개 · 완료 "+progress.Ready.ToString("N0")+"개"+(pendingFolderIndexes026.Count>0?" · 대기 "+pendingFolderIndexes026.Count.ToString("N0")+"개":"");IndexStatusText.ToolTip=progress.Current;}
+ void UpdateIndexProgress(JobProgress progress){if(indexCancel==null||disposed)return;indexWindow?.Update(progress);IndexStatusText.Text="인덱싱 "+progress.Done.ToString("N0")+"개 · 완료 "+progress.Ready.ToString("N0")+"개"+(pendingFolderIndexes.Count>0?" · 대기 "+pendingFolderIndexes.Count.ToString("N0")+"개":"");IndexStatusText.ToolTip=progress.Current;}
  void WireClipboard()
  {
   // Wiring is done once; a repeat call returns immediately.

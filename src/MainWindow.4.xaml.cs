@@ -542,48 +542,48 @@ public partial class MainWindow
     /// Reads the stored list (empty if none), drops entries with blank paths, and returns each
     /// through Copy().
     /// </summary>
-    public IReadOnlyList<IndexFolderDefinition> RegisteredIndexFolders026
-        => services.Store.Get(IndexFoldersKey026, new List<IndexFolderDefinition>())
+    public IReadOnlyList<IndexFolderDefinition> RegisteredIndexFolders
+        => services.Store.Get(IndexFoldersKey, new List<IndexFolderDefinition>())
             .Where(f => !string.IsNullOrWhiteSpace(f.Path)).Select(f => f.Copy()).ToArray();
     /// <summary>
     /// Makes the path full and drops the trailing separator, so D:\Data\ and D:\Data both become
     /// D:\Data.
     /// </summary>
-    private static string IndexPath026(string path)
+    private static string IndexPath(string path)
         => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
     /// <summary>
     /// Compares normalized paths case-insensitively. If normalizing throws for either path, it
     /// falls back to comparing the raw strings.
     /// </summary>
-    private static bool SameIndexPath026(string a, string b)
+    private static bool SameIndexPath(string a, string b)
     {
-        try { return string.Equals(IndexPath026(a), IndexPath026(b), StringComparison.OrdinalIgnoreCase); }
+        try { return string.Equals(IndexPath(a), IndexPath(b), StringComparison.OrdinalIgnoreCase); }
         catch { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
     }
-    private void SaveIndexFolders026(IEnumerable<IndexFolderDefinition> definitions)
-        => services.Store.Set(IndexFoldersKey026, definitions.Select(f => f.Copy()).ToList());
+    private void SaveIndexFolders(IEnumerable<IndexFolderDefinition> definitions)
+        => services.Store.Set(IndexFoldersKey, definitions.Select(f => f.Copy()).ToList());
     /// <summary>
     /// Throws if the normalized folder is missing, then opens the editor seeded with the matching
     /// definition or a new one. A null result means the edit was cancelled.
     /// </summary>
     public Task ConfigureFolderIndexAsync(string path)
     {
-        path = IndexPath026(path);
+        path = IndexPath(path);
         if (!Directory.Exists(path))
             throw new DirectoryNotFoundException("인덱싱할 폴더를 찾지 못했습니다: " + path);
-        var folders = RegisteredIndexFolders026.ToList();
-        var existing = folders.FirstOrDefault(f => SameIndexPath026(f.Path, path));
-        var edited = FolderIndexSettings026.EditFolder(
+        var folders = RegisteredIndexFolders.ToList();
+        var existing = folders.FirstOrDefault(f => SameIndexPath(f.Path, path));
+        var edited = FolderIndexSettings.EditFolder(
             this, existing ?? new IndexFolderDefinition { Path = path }, startNow: true);
         if (edited is null)
             return Task.CompletedTask;
         // The store is re-read after the modal editor. Entries matching either the old or the
         // edited path are replaced by the single edited definition, which covers an edit that
         // moved the path.
-        folders = RegisteredIndexFolders026.ToList();
-        folders.RemoveAll(f => SameIndexPath026(f.Path, path) || SameIndexPath026(f.Path, edited.Definition.Path));
+        folders = RegisteredIndexFolders.ToList();
+        folders.RemoveAll(f => SameIndexPath(f.Path, path) || SameIndexPath(f.Path, edited.Definition.Path));
         folders.Add(edited.Definition.Copy());
-        SaveIndexFolders026(folders);
+        SaveIndexFolders(folders);
         // Indexing starts without awaiting, and failures go through Safe. Otherwise only the saved
         // notice shows.
         if (edited.StartNow)
@@ -598,10 +598,10 @@ public partial class MainWindow
     /// </summary>
     public async Task ShowFolderIndexSettingsAsync()
     {
-        FolderIndexSettings026 dialog = new(this, RegisteredIndexFolders026);
+        FolderIndexSettings dialog = new(this, RegisteredIndexFolders);
         dialog.ShowDialog();
         if (!dialog.Saved) return;
-        SaveIndexFolders026(dialog.Definitions);
+        SaveIndexFolders(dialog.Definitions);
         if (dialog.StartRequests.Count == 0)
             Notify("폴더별 인덱싱 설정을 저장했습니다.");
         else
@@ -612,7 +612,7 @@ public partial class MainWindow
     /// </summary>
     public async Task IndexRegisteredFoldersAsync()
     {
-        var folders = RegisteredIndexFolders026.Where(f => f.Enabled).ToArray();
+        var folders = RegisteredIndexFolders.Where(f => f.Enabled).ToArray();
         if (folders.Length == 0) { await ShowFolderIndexSettingsAsync(); return; }
         await Task.WhenAll(folders.Select(f => StartFolderIndexAsync(f, searchOptions.IncludeArchives)));
     }
@@ -626,7 +626,7 @@ public partial class MainWindow
         if (disposed)
             return Task.FromCanceled<JobProgress>(new(true));
         IndexFolderDefinition folder = definition.Copy();
-        folder.Path = IndexPath026(folder.Path);
+        folder.Path = IndexPath(folder.Path);
         folder.Extensions = string.Join("; ", SearchFilters026.Extensions(folder.Extensions));
         if (!folder.Enabled)
             return Task.FromResult(new JobProgress { Type = "index", Current = folder.Path });
@@ -637,49 +637,49 @@ public partial class MainWindow
             string.Join(";", SearchFilters026.Extensions(folder.Extensions).OrderBy(e => e, StringComparer.OrdinalIgnoreCase));
         // A duplicate of the running job shows the index window and shares that job's task. A
         // duplicate still in the queue shares its task.
-        if (runningFolderIndex026 != null &&
-            string.Equals(runningFolderIndex026.Key, key, StringComparison.OrdinalIgnoreCase))
+        if (runningFolderIndex != null &&
+            string.Equals(runningFolderIndex.Key, key, StringComparison.OrdinalIgnoreCase))
         {
             indexWindow?.Show();
-            return runningFolderIndex026.Completion.Task;
+            return runningFolderIndex.Completion.Task;
         }
-        FolderIndexJob026? pending = pendingFolderIndexes026.FirstOrDefault(j =>
+        FolderIndexJob? pending = pendingFolderIndexes.FirstOrDefault(j =>
             string.Equals(j.Key, key, StringComparison.OrdinalIgnoreCase));
         if (pending is not null)
             return pending.Completion.Task;
-        var job = new FolderIndexJob026
+        var job = new FolderIndexJob
         {
             Definition = folder,
             IncludeArchives = includeArchives,
             Key = key
         };
-        pendingFolderIndexes026.Enqueue(job);
+        pendingFolderIndexes.Enqueue(job);
         // Only one drainer runs at a time. Later requests just join the queue, and a notice
         // reports the waiting count.
-        if (drainingFolderIndexes026)
-            Notify("인덱싱 대기열에 추가했습니다 · 대기 " + pendingFolderIndexes026.Count + "개");
+        if (drainingFolderIndexes)
+            Notify("인덱싱 대기열에 추가했습니다 · 대기 " + pendingFolderIndexes.Count + "개");
         else
         {
-            drainingFolderIndexes026 = true;
-            _ = DrainFolderIndexes026Async();
+            drainingFolderIndexes = true;
+            _ = DrainFolderIndexesAsync();
         }
         return job.Completion.Task;
     }
     /// <summary>
     /// Runs queued jobs one at a time until the queue is empty or the window is disposed.
-    /// runningFolderIndex026 holds the current job for duplicate checks.
+    /// runningFolderIndex holds the current job for duplicate checks.
     /// </summary>
-    private async Task DrainFolderIndexes026Async()
+    private async Task DrainFolderIndexesAsync()
     {
         try
         {
-            while (!disposed && pendingFolderIndexes026.Count > 0)
+            while (!disposed && pendingFolderIndexes.Count > 0)
             {
-                FolderIndexJob026 request = pendingFolderIndexes026.Dequeue();
-                runningFolderIndex026 = request;
+                FolderIndexJob request = pendingFolderIndexes.Dequeue();
+                runningFolderIndex = request;
                 try
                 {
-                    JobProgress result = await RunFolderIndex026Async(
+                    JobProgress result = await RunFolderIndexAsync(
                         request.Definition, request.IncludeArchives);
                     request.Completion.TrySetResult(result);
                     // A cancelled result, or an OperationCanceledException, cancels every job
@@ -687,14 +687,14 @@ public partial class MainWindow
                     // and the queue continues.
                     if (result.Cancelled)
                     {
-                        CancelPendingFolderIndexes026();
+                        CancelPendingFolderIndexes();
                         break;
                     }
                 }
                 catch (OperationCanceledException)
                 {
                     request.Completion.TrySetCanceled();
-                    CancelPendingFolderIndexes026();
+                    CancelPendingFolderIndexes();
                     break;
                 }
                 catch (Exception ex)
@@ -703,28 +703,28 @@ public partial class MainWindow
                 }
                 finally
                 {
-                    runningFolderIndex026 = null;
+                    runningFolderIndex = null;
                 }
             }
         }
         finally
         {
             // Clearing the flag lets the next StartFolderIndexAsync start a new drainer.
-            drainingFolderIndexes026 = false;
+            drainingFolderIndexes = false;
             // Shutdown can start while the current traversal observes its
             // cancellation. Drain only cancelled requests so they complete.
             if (disposed)
-                CancelPendingFolderIndexes026();
+                CancelPendingFolderIndexes();
         }
     }
 
     /// <summary>
     /// Empties the queue, marking each waiting job cancelled so its awaiters complete.
     /// </summary>
-    private void CancelPendingFolderIndexes026()
+    private void CancelPendingFolderIndexes()
     {
-        while (pendingFolderIndexes026.Count > 0)
-            pendingFolderIndexes026.Dequeue().Completion.TrySetCanceled();
+        while (pendingFolderIndexes.Count > 0)
+            pendingFolderIndexes.Dequeue().Completion.TrySetCanceled();
     }
 
     internal Func<string, CancellationToken, Task>? BeforeFolderEnumerationForTests { get; set; }

@@ -249,7 +249,7 @@ public partial class MainWindow
         // The preview is cleared if it shows the item, before the move starts.
         if (PreviewPane.Current?.Path == entry.Path) PreviewPane.Empty();
         var panes = new[] { LeftPane, RightPane }
-            .Where(p => SameIndexPath026(p.Location, parent)).ToArray();
+            .Where(p => SameIndexPath(p.Location, parent)).ToArray();
         Operation? operation = null;
         var succeeded = false;
         try
@@ -270,7 +270,7 @@ public partial class MainWindow
             {
                 // Panes that had the item selected are collected before the refresh.
                 var selecting = panes
-                    .Where(p => p.Selected.Any(item => SameIndexPath026(item.Path, entry.Path)))
+                    .Where(p => p.Selected.Any(item => SameIndexPath(item.Path, entry.Path)))
                     .ToArray();
                 await RefreshMatchingAsync(parent);
                 // The new path comes from the first done item in the ledger, and otherwise from
@@ -285,7 +285,7 @@ public partial class MainWindow
                 foreach (var pane in selecting) if (pane.Location.Equals(parent, StringComparison.OrdinalIgnoreCase))
                 {
                     if (pane.Selected.Count == 0 ||
-                        pane.Selected.All(item => SameIndexPath026(item.Path, entry.Path) || SameIndexPath026(item.Path, result)))
+                        pane.Selected.All(item => SameIndexPath(item.Path, entry.Path) || SameIndexPath(item.Path, result)))
                         pane.Select(result, true);
                 }
                 UpdateStatus();

@@ -95,7 +95,7 @@ public partial class MainWindow
     async Task RefreshMatchingAsync(string path)
     {
         foreach (var pane in new[] { LeftPane, RightPane })
-            if (pane.Mode != "search" && SameIndexPath026(pane.Location, path))
+            if (pane.Mode != "search" && SameIndexPath(pane.Location, path))
                 await NavigateAsync(pane.Location, pane, false, false);
     }
 
@@ -330,7 +330,7 @@ public partial class MainWindow
     async void OnSearchFilter(object sender, RoutedEventArgs e) => await Safe(async () =>
     {
         var tags = services.Store.AllMeta().SelectMany(m => m.Tags).Concat(services.Store.Get<List<TagDefinition>>("tags", []).Select(t => t.Name)).Distinct(StringComparer.OrdinalIgnoreCase).Order();
-        var dialog = new SearchFilterDialog026(this, searchOptions, tags);
+        var dialog = new SearchFilterDialog(this, searchOptions, tags);
         dialog.ShowDialog();
         if (dialog.Result is null) return;
         searchOptions = dialog.Result; UpdateSearchFilterState();

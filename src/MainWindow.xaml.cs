@@ -54,16 +54,16 @@ public partial class MainWindow : Window
     /// Pending reply instead of running alongside the first.
     /// </summary>
     bool aiWork211;
-    internal Func<IReadOnlyList<string>, string, CompressRequest026?>? CompressDialogForTests;
-    internal Func<string, string, ExtractRequest026?>? ExtractDialogForTests;
+    internal Func<IReadOnlyList<string>, string, CompressRequest?>? CompressDialogForTests;
+    internal Func<string, string, ExtractRequest?>? ExtractDialogForTests;
     CancellationTokenSource? indexCancel;
     TaskProgressWindow? indexWindow;
     System.Windows.Threading.DispatcherTimer? indexProgressTimer027;
     bool clipboardWired;
 
-    const string IndexFoldersKey026 = "indexFolders026";
-    FolderIndexJob026? runningFolderIndex026;
-    bool drainingFolderIndexes026;
+    const string IndexFoldersKey = "indexFolders026";
+    FolderIndexJob? runningFolderIndex;
+    bool drainingFolderIndexes;
 
     long sessionRestoreGeneration;
 

@@ -89,7 +89,7 @@ namespace AIExplorer
 
         private sealed record FolderAiSources(FileEntry[] Files, IReadOnlyList<DocumentData> Documents, int Eligible);
 
-        private sealed class FolderIndexJob026
+        private sealed class FolderIndexJob
         {
             public bool IncludeArchives;
             public IndexFolderDefinition Definition = new IndexFolderDefinition();

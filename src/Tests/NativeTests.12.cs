@@ -84,14 +84,14 @@ public static partial class NativeTests
     {
         // Returns the first visible button with the automation id among the preview's descendants,
         // or null.
-        return Archive026Visuals(window.DocumentPreview).OfType<Button>()
+        return ArchiveVisuals(window.DocumentPreview).OfType<Button>()
             .FirstOrDefault(button => AutomationProperties.GetAutomationId(button) == id && button.IsVisible);
     }
 
     internal static bool ApiErrorTextShown(MainWindow window, string text)
     {
         // The match is an ordinal, case-sensitive substring test over visible text blocks.
-        return Archive026Visuals(window.DocumentPreview).OfType<TextBlock>()
+        return ArchiveVisuals(window.DocumentPreview).OfType<TextBlock>()
             .Any(element => element.IsVisible && element.Text.Contains(text, StringComparison.Ordinal));
     }
 

@@ -74,25 +74,25 @@ public static partial class NativeTests
         {
             // An empty query with filters only must still return exactly the three
             // boundary-satisfying files.
-            Search026AssertPaths(await searchName("", criteria), new[] { start, end, nested }, "이름/분류 검색 복합 조건");
+            SearchAssertPaths(await searchName("", criteria), new[] { start, end, nested }, "이름/분류 검색 복합 조건");
             // Body search gets a copy, so changing QueryTarget does not leak into the shared
             // criteria that later sub-checks reuse.
-            var bodyOptions = Search026Clone(criteria);
+            var bodyOptions = SearchClone(criteria);
             bodyOptions.QueryTarget = "body";
             var bodyRows = await s.Documents.SearchAsync("COMMON026", bodyOptions);
-            Search026AssertPaths(bodyRows, new[] { start, end, nested }, "본문 검색도 같은 조건 적용");
+            SearchAssertPaths(bodyRows, new[] { start, end, nested }, "본문 검색도 같은 조건 적용");
             // Every body hit must carry its Hit evidence.
             Assert(bodyRows.All(e => e.Hit is not null) && SearchFilters026.Extensions(criteria.Extension).Length == 2, "본문 근거와 확장자 중복 제거");
             // Navigating to root and selecting start gives the window a current location, because
             // the UI criteria below leave Root empty.
             await w.NavigateAsync(root, w.PrimaryPane, true, true);
             await w.SelectPathAsync(start, w.PrimaryPane);
-            var uiCriteria = Search026Clone(criteria);
+            var uiCriteria = SearchClone(criteria);
             uiCriteria.Root = "";
             w.SetSearchFiltersForTests(uiCriteria);
             w.SetSearchQuery("");
             await w.SearchAsync();
-            Search026AssertPaths(w.PrimaryPane.Entries, new[] { start, end, nested }, "조건만으로 실제 화면 검색");
+            SearchAssertPaths(w.PrimaryPane.Entries, new[] { start, end, nested }, "조건만으로 실제 화면 검색");
             Assert(w.PrimaryPane.Mode == "search" && ((UIElement)w.FindName("SearchFilterBar")).Visibility == Visibility.Visible, "검색 모드와 적용 조건 표시");
             // The window merges name and body results. The three paths must appear once each under
             // a case-insensitive comparison, with no duplicates from the two engines.
@@ -100,22 +100,22 @@ public static partial class NativeTests
         }
         async Task assertScopesAndDirectionality()
         {
-            var shallow = Search026Clone(criteria);
+            var shallow = SearchClone(criteria);
             // Turning off recursion drops nested, which sits two folders down, and leaves only the
             // direct children start and end.
             shallow.Recursive = false;
-            Search026AssertPaths(await searchName("", shallow), new[] { start, end }, "현재 폴더 직접 파일만");
+            SearchAssertPaths(await searchName("", shallow), new[] { start, end }, "현재 폴더 직접 파일만");
             shallow.QueryTarget = "body";
-            Search026AssertPaths(await s.Documents.SearchAsync("COMMON026", shallow), new[] { start, end }, "본문도 현재 폴더만");
-            var include = Search026Clone(criteria);
+            SearchAssertPaths(await s.Documents.SearchAsync("COMMON026", shallow), new[] { start, end }, "본문도 현재 폴더만");
+            var include = SearchClone(criteria);
             include.IncludeArchives = true;
             // With archives included, the _Archive file joins the three usual matches for both
             // engines.
-            Search026AssertPaths(await searchName("", include), new[] { start, end, nested, archived }, "_Archive 포함 선택");
+            SearchAssertPaths(await searchName("", include), new[] { start, end, nested, archived }, "_Archive 포함 선택");
             include.QueryTarget = "body";
-            Search026AssertPaths(await s.Documents.SearchAsync("COMMON026", include), new[] { start, end, nested, archived }, "본문도 _Archive 포함 선택");
+            SearchAssertPaths(await s.Documents.SearchAsync("COMMON026", include), new[] { start, end, nested, archived }, "본문도 _Archive 포함 선택");
             var folders = new SearchOptions { Root = root, EntryKind = "folders", Recursive = false };
-            Search026AssertPaths(await searchName("", folders), new[] { sub }, "폴더만 검색");
+            SearchAssertPaths(await searchName("", folders), new[] { sub }, "폴더만 검색");
             // A folder-only search must get nothing from the document engine, because documents
             // are files.
             Assert((await s.Documents.SearchAsync("COMMON026", folders)).Count == 0, "폴더만 검색에 문서 행 추가 안 함");
@@ -131,17 +131,17 @@ public static partial class NativeTests
             var nameTarget = new SearchOptions { Root = root, QueryTarget = "name", EntryKind = "files" };
             var bodyTarget = new SearchOptions { Root = root, QueryTarget = "body", EntryKind = "files" };
             var allTarget = new SearchOptions { Root = root, QueryTarget = "all", EntryKind = "files" };
-            Search026AssertPaths(await searchName("NAMEONLY026", nameTarget), new[] { nameOnly }, "파일명 일치");
+            SearchAssertPaths(await searchName("NAMEONLY026", nameTarget), new[] { nameOnly }, "파일명 일치");
             // Under the name target, terms that exist only in a body or a note must find nothing.
             Assert((await searchName("BODYONLY026", nameTarget)).Count == 0 && (await searchName("NOTEONLY026", nameTarget)).Count == 0, "파일명만은 본문·메모 제외");
-            Search026AssertPaths(await s.Documents.SearchAsync("BODYONLY026", bodyTarget), new[] { bodyOnly }, "본문 일치");
+            SearchAssertPaths(await s.Documents.SearchAsync("BODYONLY026", bodyTarget), new[] { bodyOnly }, "본문 일치");
             Assert((await s.Documents.SearchAsync("NAMEONLY026", bodyTarget)).Count == 0 && (await s.Documents.SearchAsync("NOTEONLY026", bodyTarget)).Count == 0, "본문만은 파일명·메모 제외");
             // Each engine is handed a target that belongs to the other engine, and it must return
             // no rows instead of answering anyway.
             Assert((await s.Documents.SearchAsync("BODYONLY026", nameTarget)).Count == 0 && (await searchName("NAMEONLY026", bodyTarget)).Count == 0, "사용하지 않는 검색 엔진은 결과를 추가하지 않음");
             // The all target must also reach notes, so a note-only term finds its file through the
             // name search path.
-            Search026AssertPaths(await searchName("NOTEONLY026", allTarget), new[] { noteOnly }, "전체 대상은 메모 포함");
+            SearchAssertPaths(await searchName("NOTEONLY026", allTarget), new[] { noteOnly }, "전체 대상은 메모 포함");
         }
         async Task assertReady()
         {
@@ -160,11 +160,11 @@ public static partial class NativeTests
                 s.Store.SaveDocument(new DocumentData { Path = path, Fingerprint = DocumentService.Fingerprint(path), Status = status, Segments = [new Segment { Id = "S1", Text = "PREPARED026", Label = "본문" }] });
             }
             var readyTarget = new SearchOptions { Root = root, QueryTarget = "body", EntryKind = "files" };
-            Search026AssertPaths(await s.Documents.SearchAsync("PREPARED026", readyTarget), new[] { ready }, "미준비·실패·미지원 상태는 본문 결과 제외");
+            SearchAssertPaths(await s.Documents.SearchAsync("PREPARED026", readyTarget), new[] { ready }, "미준비·실패·미지원 상태는 본문 결과 제외");
             var nameReady = new SearchOptions { Root = root, QueryTarget = "name", EntryKind = "files" };
             // Name search ignores document status, so all four preparation-state files match by
             // name.
-            Search026AssertPaths(await searchName("준비상태026", nameReady), new[] { ready, fresh, failed, unsupported }, "파일명 검색은 준비 상태와 무관");
+            SearchAssertPaths(await searchName("준비상태026", nameReady), new[] { ready, fresh, failed, unsupported }, "파일명 검색은 준비 상태와 무관");
             await w.NavigateAsync(root, w.PrimaryPane, true, true);
             await w.SelectPathAsync(start, w.PrimaryPane);
             // Root "*" selects the whole prepared scope in the window. Even there, only the ready
@@ -172,13 +172,13 @@ public static partial class NativeTests
             w.SetSearchFiltersForTests(new SearchOptions { Root = "*", QueryTarget = "body", EntryKind = "files" });
             w.SetSearchQuery("PREPARED026");
             await w.SearchAsync();
-            Search026AssertPaths(w.PrimaryPane.Entries, new[] { ready }, "준비된 전체 범위에서도 ready 본문만");
+            SearchAssertPaths(w.PrimaryPane.Entries, new[] { ready }, "준비된 전체 범위에서도 ready 본문만");
         }
         async Task assertUiPersistenceAndReset()
         {
             await w.NavigateAsync(root, w.PrimaryPane, true, true);
             await w.SelectPathAsync(start, w.PrimaryPane);
-            var uiCriteria = Search026Clone(criteria);
+            var uiCriteria = SearchClone(criteria);
             uiCriteria.Root = "";
             w.SetSearchFiltersForTests(uiCriteria);
             w.SetSearchQuery("COMMON026");
@@ -189,7 +189,7 @@ public static partial class NativeTests
             w.SetSearchQuery("");
             await w.SearchAsync();
             Assert(System.Text.Json.JsonSerializer.Serialize(w.CurrentSearchFilters, Store.Json) == serialized, "검색어를 비워도 적용 필터 유지");
-            Search026AssertPaths(w.PrimaryPane.Entries, new[] { start, end, nested }, "빈 검색어에서 필터 검색 유지");
+            SearchAssertPaths(w.PrimaryPane.Entries, new[] { start, end, nested }, "빈 검색어에서 필터 검색 유지");
             // A saved search in the older shape has no EntryKind, QueryTarget or size fields and a
             // single dotted extension. Deserializing it must fill the defaults "all", "all", null
             // and null, and reduce ".txt" to "txt".
@@ -217,7 +217,7 @@ public static partial class NativeTests
         {
             // The dialog is opened on an empty SearchOptions, and the tag list is supplied
             // directly. The fixed width gives the layout checks below stable geometry.
-            var dialog = new SearchFilterDialog026(w, new SearchOptions(), new[] { "업무/설계", "별도" }) { Width = 550 };
+            var dialog = new SearchFilterDialog(w, new SearchOptions(), new[] { "업무/설계", "별도" }) { Width = 550 };
             try
             {
                 dialog.Show();
@@ -262,10 +262,10 @@ public static partial class NativeTests
                 // could still report zero or stale sizes.
                 await Settle();
                 dialog.UpdateLayout();
-                var minBounds = Search026Bounds(dialog.MinSizeBox, dialog);
-                var maxBounds = Search026Bounds(dialog.MaxSizeBox, dialog);
+                var minBounds = SearchBounds(dialog.MinSizeBox, dialog);
+                var maxBounds = SearchBounds(dialog.MaxSizeBox, dialog);
                 Assert(!minBounds.IntersectsWith(maxBounds) && minBounds.Width > 0 && maxBounds.Width > 0, "최소·최대 크기 입력 영역 겹침 없음");
-                Assert(!Search026Bounds(dialog.FromDate, dialog).IntersectsWith(Search026Bounds(dialog.ToDate, dialog)), "날짜 입력 영역 겹침 없음");
+                Assert(!SearchBounds(dialog.FromDate, dialog).IntersectsWith(SearchBounds(dialog.ToDate, dialog)), "날짜 입력 영역 겹침 없음");
                 string screenshots = Path.Combine(s.DataRoot, "screenshots");
                 Directory.CreateDirectory(screenshots);
                 // A screenshot of the validated dialog is written under the data root's
@@ -284,7 +284,7 @@ public static partial class NativeTests
             w.SetSplit(false, true);
             await w.NavigateAsync(root, w.PrimaryPane, true, true);
             await w.SelectPathAsync(start, w.PrimaryPane);
-            var uiCriteria = Search026Clone(criteria);
+            var uiCriteria = SearchClone(criteria);
             uiCriteria.Root = "";
             w.SetSearchFiltersForTests(uiCriteria);
             w.SetSearchQuery("");
@@ -317,7 +317,7 @@ public static partial class NativeTests
             // side.
             await w.NavigateAsync(root, w.SecondaryPane, true, true);
             await w.SelectPathAsync(start, w.SecondaryPane);
-            var uiCriteria = Search026Clone(criteria);
+            var uiCriteria = SearchClone(criteria);
             uiCriteria.Root = "";
             w.SetSearchFiltersForTests(uiCriteria);
             w.SetSearchQuery("");

@@ -240,32 +240,32 @@ public static partial class NativeTests
         File.WriteAllText(occupiedZip, "기존 압축 대상 보존");
         // With "keep", an occupied target name must yield a different existing path while the old
         // file keeps its text.
-        var kept = Archive026Result(await s.Files.CompressFilesAsync([text], occupiedZip, new CompressionOptions { Conflict = "keep" }), "compress");
+        var kept = ArchiveResult(await s.Files.CompressFilesAsync([text], occupiedZip, new CompressionOptions { Conflict = "keep" }), "compress");
         Assert(!kept.Equals(occupiedZip, StringComparison.OrdinalIgnoreCase)
             && File.Exists(kept) && File.ReadAllText(occupiedZip) == "기존 압축 대상 보존",
             "같은 ZIP 이름은 별도 경로로 저장");
         // Snapshots the outputs tree so the "skip" call can be shown to change nothing and to
         // return null.
-        var beforeSkip = Archive026Tree(outputs);
+        var beforeSkip = ArchiveTree(outputs);
         Assert(await s.Files.CompressFilesAsync([text], occupiedZip, new CompressionOptions { Conflict = "skip" }) == null
-            && Archive026Tree(outputs).SequenceEqual(beforeSkip), "압축 skip은 파일 변경 없음");
+            && ArchiveTree(outputs).SequenceEqual(beforeSkip), "압축 skip은 파일 변경 없음");
 
         var occupiedFolder = IOPath.Combine(outputs, "기존 추출");
         Directory.CreateDirectory(occupiedFolder);
         File.WriteAllText(IOPath.Combine(occupiedFolder, "기존.txt"), "기존 추출 폴더 보존");
         // "keep" on an occupied folder must extract to a new folder holding exactly the expected
         // tree, without merging into the old folder or overwriting its file.
-        var extracted = Archive026Result(
+        var extracted = ArchiveResult(
             await s.Files.ExtractFilesAsync(savedZip, occupiedFolder, new ExtractionOptions { Conflict = "keep" }),
             "extract");
         Assert(!extracted.Equals(occupiedFolder, StringComparison.OrdinalIgnoreCase)
-            && Archive026Tree(extracted).SequenceEqual(expected)
+            && ArchiveTree(extracted).SequenceEqual(expected)
             && File.ReadAllText(IOPath.Combine(occupiedFolder, "기존.txt")) == "기존 추출 폴더 보존",
             "추출 keep은 기존 폴더와 병합·덮어쓰기하지 않음");
         // The snapshot is retaken because the keep extraction just added a folder.
-        beforeSkip = Archive026Tree(outputs);
+        beforeSkip = ArchiveTree(outputs);
         Assert(await s.Files.ExtractFilesAsync(savedZip, occupiedFolder, new ExtractionOptions { Conflict = "skip" }) == null
-            && Archive026Tree(outputs).SequenceEqual(beforeSkip), "추출 skip은 결과와 원본 보존");
+            && ArchiveTree(outputs).SequenceEqual(beforeSkip), "추출 skip은 결과와 원본 보존");
         // Every conflict path must leave the input matching the signature recorded by the caller.
         Assert(FileService.Signature(input) == sourceSignature, "충돌 처리 후 모든 원본 유지");
 
@@ -298,7 +298,7 @@ public static partial class NativeTests
         foreach (var attack in cases)
         {
             var path = IOPath.Combine(attacks, attack.Name + ".zip");
-            Archive026Zip(path, attack.Entries);
+            ArchiveZip(path, attack.Entries);
             var target = IOPath.Combine(attacks, attack.Name + "-결과");
             var rejected = false;
             try { await s.Files.ExtractFilesAsync(path, target); }
@@ -386,13 +386,13 @@ public static partial class NativeTests
     public static async Task Operation011TarSafetyAndCompleteSuccessCasesAsync(AppServices s, string root, string outputs, string text)
     {
         var tarTarget = IOPath.Combine(outputs, "복합충돌.tar.gz");
-        var firstTar = Archive026Result(await s.Files.CompressFilesAsync([text], tarTarget, new CompressionOptions { Format = "targz" }), "compress");
+        var firstTar = ArchiveResult(await s.Files.CompressFilesAsync([text], tarTarget, new CompressionOptions { Format = "targz" }), "compress");
         // Compressing to the same target twice must give a second, distinct path that still ends
         // in .tar.gz.
-        var secondTar = Archive026Result(await s.Files.CompressFilesAsync([text], tarTarget, new CompressionOptions { Format = "targz" }), "compress");
+        var secondTar = ArchiveResult(await s.Files.CompressFilesAsync([text], tarTarget, new CompressionOptions { Format = "targz" }), "compress");
         Assert(firstTar != secondTar && secondTar.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase), "충돌 시 .tar.gz 유지");
         // Re-extracts the renamed archive and compares the file it holds with the source text.
-        Assert(File.ReadAllText(IOPath.Combine(Archive026Result(await s.Files.ExtractFilesAsync(secondTar, IOPath.Combine(outputs, "복합충돌풀기")), "extract"), IOPath.GetFileName(text))) == File.ReadAllText(text), "충돌한 TAR.GZ 재추출");
+        Assert(File.ReadAllText(IOPath.Combine(ArchiveResult(await s.Files.ExtractFilesAsync(secondTar, IOPath.Combine(outputs, "복합충돌풀기")), "extract"), IOPath.GetFileName(text))) == File.ReadAllText(text), "충돌한 TAR.GZ 재추출");
 
         // true same-name regression: two directories both contain report.txt
         // with different contents; the archive must keep both files
@@ -407,7 +407,7 @@ public static partial class NativeTests
         var duplicateZip = IOPath.Combine(outputs, "동명선택.zip");
         // Entries whose names end in '/' are directory entries and are skipped; the two file
         // entries must have names that differ even ignoring case.
-        using (var archive = ZipFile.OpenRead(Archive026Result(await s.Files.CompressFilesAsync([leftFile, rightFile], duplicateZip), "compress")))
+        using (var archive = ZipFile.OpenRead(ArchiveResult(await s.Files.CompressFilesAsync([leftFile, rightFile], duplicateZip), "compress")))
         {
             var names = archive.Entries.Where(e => !e.FullName.EndsWith('/')).ToArray();
             // Sorting the contents makes the check independent of entry order.
@@ -432,7 +432,7 @@ public static partial class NativeTests
         }
         // Extraction must create the empty directory and the nested file under the returned
         // folder.
-        var relativeResult = Archive026Result(await s.Files.ExtractFilesAsync(
+        var relativeResult = ArchiveResult(await s.Files.ExtractFilesAsync(
             relativeTar, IOPath.Combine(outputs, "상대풀기")), "extract");
         Assert(Directory.Exists(IOPath.Combine(relativeResult, "empty"))
             && File.ReadAllText(IOPath.Combine(relativeResult, "folder", "note.txt")) == "relative tar",

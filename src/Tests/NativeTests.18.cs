@@ -5,7 +5,7 @@
  * ZIP and TAR.GZ at three levels and extracted back, and each extracted tree is compared with the
  * expected listing. Later undo checks reuse the normal-level ZIP operations recorded in the first
  * loop, so that loop must run before them. Every result path is read from the returned operation
- * through Archive026Result, and FileService.Signature comparisons confirm the sources never
+ * through ArchiveResult, and FileService.Signature comparisons confirm the sources never
  * change.
  */
 using AIExplorer.Core;
@@ -66,7 +66,7 @@ public static partial class NativeTests
             string file=Path.Combine(outputs,$"{format}-{level}"+(format=="zip"?".zip":".tar.gz"));
             var operation=await s.Files.CompressFilesAsync(selected,file,new(){Format=format,Level=level});
             // Checks below use the path the operation reports, not the requested file name.
-            string packed=Archive026Result(operation,"compress");
+            string packed=ArchiveResult(operation,"compress");
             Assert(File.Exists(packed),$"실제 압축 결과 반환: {level}");
             if(format=="zip")
             {
@@ -83,8 +83,8 @@ public static partial class NativeTests
                     "선택 항목 이름과 빈 하위 폴더 레코드 유지");
             }
             var extracted=await s.Files.ExtractFilesAsync(packed,Path.Combine(outputs,$"{format}-{level}-풀기"));
-            string extractedPath=Archive026Result(extracted,"extract");
-            Assert(Directory.Exists(extractedPath)&&Archive026Tree(extractedPath).SequenceEqual(expected),
+            string extractedPath=ArchiveResult(extracted,"extract");
+            Assert(Directory.Exists(extractedPath)&&ArchiveTree(extractedPath).SequenceEqual(expected),
                 $"상대 경로·빈 폴더·파일 길이·SHA256 일치: {level}");
             Assert(FileService.Signature(input)==sourceSignature,"압축과 해제 후 원본 유지");
             // Opening with FileShare.None throws if any handle to the archive is still open. The
@@ -100,7 +100,7 @@ public static partial class NativeTests
         // With the expected password, extraction must yield fixture-ae2.txt holding the known
         // text.
         var correct=await s.Files.ExtractFilesAsync(locked,Path.Combine(outputs,"암호성공"),new(){Password="fixture-only-026"});
-        Assert(File.ReadAllText(Path.Combine(Archive026Result(correct,"extract"),"fixture-ae2.txt"))=="synthetic AES ZIP AE-2 fixture 026","정상 AE-2 CRC0 암호 ZIP 해제");
+        Assert(File.ReadAllText(Path.Combine(ArchiveResult(correct,"extract"),"fixture-ae2.txt"))=="synthetic AES ZIP AE-2 fixture 026","정상 AE-2 CRC0 암호 ZIP 해제");
         // An empty password and a wrong one must both throw. Cancellation is excluded from the
         // catch, so it propagates instead of counting as the expected failure.
         foreach(string bad in new[]{"","wrong-fixture-password"})
@@ -139,27 +139,27 @@ public static partial class NativeTests
             // Path.GetExtension gives ".7z" or ".rar", and [1..] drops the dot, so the output
             // folders are "7z-실제추출" and "rar-실제추출".
             var extracted=await s.Files.ExtractFilesAsync(archive,Path.Combine(outputs,Path.GetExtension(archive)[1..]+"-실제추출"));
-            Assert(File.ReadAllText(Path.Combine(Archive026Result(extracted,"extract"),"fixture.txt"))=="fixture",Path.GetExtension(archive)+" 헤더뿐 아니라 실제 본문 추출");
+            Assert(File.ReadAllText(Path.Combine(ArchiveResult(extracted,"extract"),"fixture.txt"))=="fixture",Path.GetExtension(archive)+" 헤더뿐 아니라 실제 본문 추출");
         }
         // 생성·수정·추출·compensating undo 이력 저장
         Assert(zipOperation!=null&&extractedOperation!=null&&s.Store.Operations().Any(o=>o.Id==zipOperation.Id)&&s.Store.Operations().Any(o=>o.Id==extractedOperation.Id),"압축·추출 성공 작업 이력 저장");
         var newZip=await s.Files.CompressFilesAsync(new[]{text},Path.Combine(outputs,"되돌리기.zip"));
-        string unmodified=Archive026Result(newZip,"compress");
+        string unmodified=ArchiveResult(newZip,"compress");
         var unpack=await s.Files.ExtractFilesAsync(unmodified,Path.Combine(outputs,"되돌리기풀기"));
-        string newFolder=Archive026Result(unpack,"extract");
+        string newFolder=ArchiveResult(unpack,"extract");
         // The archive is extracted first and undone first, so the ZIP still exists when the
         // extract undo runs and the check can prove it was left in place.
         await s.Files.UndoAsync(unpack);
         Assert(!Directory.Exists(newFolder)&&File.Exists(unmodified)&&File.Exists(text),"추출 되돌리기는 생성 루트만 제거");
         await s.Files.UndoAsync(newZip);
         Assert(!File.Exists(unmodified)&&File.Exists(text),"압축 되돌리기는 생성 ZIP만 제거");
-        string modifiedZip=Archive026Result(zipOperation!,"compress");
+        string modifiedZip=ArchiveResult(zipOperation!,"compress");
         // Appending text changes the ZIP after it was created. Undo must then keep the file and
         // return a line starting with "변경됨".
         File.AppendAllText(modifiedZip,"사용자 변경");
         var archiveUndo=await s.Files.UndoAsync(zipOperation!);
         Assert(File.Exists(modifiedZip)&&archiveUndo.Any(line=>line.StartsWith("변경됨",StringComparison.Ordinal)),"사용자가 변경한 ZIP 보존");
-        string extractedFolder=Archive026Result(extractedOperation!,"extract");
+        string extractedFolder=ArchiveResult(extractedOperation!,"extract");
         string modified=Path.Combine(extractedFolder,"한글 보고서.txt"); File.AppendAllText(modified,"사용자 편집");
         // The edited extracted file must survive undo with the appended text still at its end, and
         // undo must report it as changed.
@@ -178,7 +178,7 @@ public static partial class NativeTests
         string cancellationSignature=FileService.Signature(cancellationInput);
         // The archive built here sits in cancelRoot, outside cancellationOutputs, and serves as
         // the input for the extraction cancellation checks.
-        string cancellationArchive=Archive026Result(await s.Files.CompressFilesAsync(cancellationSources,Path.Combine(cancelRoot,"취소원본.zip")),"compress");
+        string cancellationArchive=ArchiveResult(await s.Files.CompressFilesAsync(cancellationSources,Path.Combine(cancelRoot,"취소원본.zip")),"compress");
         using(var preCancelled=new CancellationTokenSource())
         {
             // The token is cancelled before either call, so both calls must throw

@@ -169,7 +169,7 @@ public static partial class NativeTests
                 await w.SelectPathAsync(input,w.PrimaryPane);
                 // The hook answers the compress prompt with a fixed request for zip and default
                 // options, so the button click below completes without input.
-                w.CompressDialogForTests=(paths,folder)=>new CompressRequest026(zip,new CompressionOptions());
+                w.CompressDialogForTests=(paths,folder)=>new CompressRequest(zip,new CompressionOptions());
                 ((Button)w.FindName("CompressButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 // Passes WaitForCommand the completion condition: the zip exists and no jobs are running.
                 await WaitForCommand(() => File.Exists(zip) && w.RunningJobs==0);
@@ -181,7 +181,7 @@ public static partial class NativeTests
                 bool requested=false;
                 // The extract hook records whether it was given the selected zip and the expected
                 // suggested folder under root, then returns a request to extract into output.
-                w.ExtractDialogForTests=(path,initial)=>{requested=path==zip&&initial==Path.Combine(root,"화면압축");return new ExtractRequest026(output,new ExtractionOptions(),false);};
+                w.ExtractDialogForTests=(path,initial)=>{requested=path==zip&&initial==Path.Combine(root,"화면압축");return new ExtractRequest(output,new ExtractionOptions(),false);};
                 // Both the toolbar button and the button in the archive preview must be enabled
                 // while the zip is selected.
                 Assert(w.DocumentPreview.ArchiveView.ExtractButton.IsEnabled && ((Button)w.FindName("ExtractButton")).IsEnabled,"압축 선택 시 상단·미리보기 풀기 활성");
@@ -215,7 +215,7 @@ public static partial class NativeTests
                 // name before .zip.001.
                 var expected=Path.Combine(root,"분할");
                 bool defaultFolderCorrect=false;
-                w.ExtractDialogForTests=(_,initial)=>{defaultFolderCorrect=initial==expected;return new ExtractRequest026(expected,new ExtractionOptions(),false);};
+                w.ExtractDialogForTests=(_,initial)=>{defaultFolderCorrect=initial==expected;return new ExtractRequest(expected,new ExtractionOptions(),false);};
                 // The extract count is taken first, so the check afterwards can require exactly
                 // one new entry.
                 var before=s.Store.Operations().Count(operation=>operation.Type=="extract");
@@ -238,7 +238,7 @@ public static partial class NativeTests
                 var rows=w.PrimaryPane.Entries.ToArray();
                 var location=w.PrimaryPane.Location;
                 var result=Path.Combine(root,"검색결과압축.zip");
-                w.CompressDialogForTests=(paths,folder)=>new CompressRequest026(result,new CompressionOptions());
+                w.CompressDialogForTests=(paths,folder)=>new CompressRequest(result,new CompressionOptions());
                 await w.CompressSelectionAsync();
                 // Zip pairs the rows by position and ReferenceEquals requires the very same
                 // objects; the count check is also needed because Zip stops at the shorter
@@ -260,8 +260,8 @@ public static partial class NativeTests
                     watcher.timer.Start();
                     try
                     {
-                        if(extracting)ArchiveDialogs026.Extract(w,zip,Path.Combine(root,"옵션풀기"));
-                        else ArchiveDialogs026.Compress(w,new[]{input},root);
+                        if(extracting)ArchiveDialogs.Extract(w,zip,Path.Combine(root,"옵션풀기"));
+                        else ArchiveDialogs.Compress(w,new[]{input},root);
                     }
                     finally { watcher.timer.Stop(); }
                     // Failures caught inside the tick handler are stored and rethrown here, on the
@@ -298,9 +298,9 @@ public static partial class NativeTests
                     Assert(dialog.IsVisible&&dialog.ActualHeight<=SystemParameters.WorkArea.Height&&dialog.ActualHeight>250,"현재 창에 맞는 옵션 창 크기");
                     // Only buttons with string content are kept, so that cancel and start can be
                     // matched by their text.
-                    var buttons=Archive026Visuals(dialog).OfType<Button>().Where(k=>k.Content is string).ToArray();
+                    var buttons=ArchiveVisuals(dialog).OfType<Button>().Where(k=>k.Content is string).ToArray();
                     Assert(buttons.Any(k=>k.Content?.ToString()=="취소")&&buttons.Any(k=>k.Content?.ToString()==(check.extracting?"압축 풀기":"압축 시작")),"명확한 시작·취소 버튼");
-                    password=Archive026Visuals(dialog).OfType<PasswordBox>().FirstOrDefault();
+                    password=ArchiveVisuals(dialog).OfType<PasswordBox>().FirstOrDefault();
                     // Fills the password so the later check can tell whether the dialog cleared
                     // it.
                     if(password!=null)password.Password="fixture-only";

@@ -212,7 +212,7 @@ public static partial class NativeTests
             };
             // A snapshot of the registered folders, used to show that immediate runs register
             // nothing.
-            var before = JsonSerializer.Serialize(w.RegisteredIndexFolders026, Store.Json);
+            var before = JsonSerializer.Serialize(w.RegisteredIndexFolders, Store.Json);
             s.Documents.Progress += observe;
             Task<JobProgress>? first = null;
             Task<JobProgress>? duplicate = null;
@@ -239,7 +239,7 @@ public static partial class NativeTests
                 Assert(results.All(p => !p.Cancelled && p.Ready == 2 && p.Failed == 0) && countA == 2 && countB == 2 && !timeout, "두 폴더 각 한 번 처리·중복 재실행 없음");
                 await Settle();
                 Assert(!w.IsIndexing && new[] { a1, a2, b1, b2 }.All(p => s.Store.CachedDocument(p)?.Status == "ready"), "대기열 완료·검색 준비 상태");
-                Assert(JsonSerializer.Serialize(w.RegisteredIndexFolders026, Store.Json) == before, "즉시 실행은 등록 목록을 변경하지 않음");
+                Assert(JsonSerializer.Serialize(w.RegisteredIndexFolders, Store.Json) == before, "즉시 실행은 등록 목록을 변경하지 않음");
             }
             finally
             {
@@ -262,11 +262,11 @@ public static partial class NativeTests
             // Writing the list under the store key is enough for the window's list to show both
             // definitions, including the disabled one.
             s.Store.Set("indexFolders026", new List<IndexFolderDefinition> { enabled, disabled });
-            Assert(w.RegisteredIndexFolders026.Count == 2, "활성·중지 등록 유지");
+            Assert(w.RegisteredIndexFolders.Count == 2, "활성·중지 등록 유지");
             // Changing a returned item must not reach the stored settings, so each read yields
             // independent copies.
-            w.RegisteredIndexFolders026[0].Extensions = "changed";
-            Assert(w.RegisteredIndexFolders026[0].Extensions == "txt", "등록 조회 독립 복사본");
+            w.RegisteredIndexFolders[0].Extensions = "changed";
+            Assert(w.RegisteredIndexFolders[0].Extensions == "txt", "등록 조회 독립 복사본");
             // A disabled definition returns with Done 0, without cancellation, and leaves nothing
             // indexing.
             var progress = await w.StartFolderIndexAsync(disabled, false);
@@ -316,7 +316,7 @@ public static partial class NativeTests
             // Clearing the registrations must leave both the source file and its ready cache in
             // place.
             s.Store.Set("indexFolders026", new List<IndexFolderDefinition>());
-            Assert(w.RegisteredIndexFolders026.Count == 0 && File.Exists(added) && s.Store.CachedDocument(added)?.Status == "ready", "등록 제거는 원본·기존 검색 데이터 유지");
+            Assert(w.RegisteredIndexFolders.Count == 0 && File.Exists(added) && s.Store.CachedDocument(added)?.Status == "ready", "등록 제거는 원본·기존 검색 데이터 유지");
         }
     }
 }

@@ -42,7 +42,7 @@ public static partial class NativeTests
             d.Show(); await Settle();
             // Single on each automation ID throws if that ID is missing or appears twice, so
             // either case fails the check.
-            var buttons=Archive026Visuals(d).OfType<Button>().ToArray();
+            var buttons=ArchiveVisuals(d).OfType<Button>().ToArray();
             var workspace=buttons.Single(b=>AutomationProperties.GetAutomationId(b)=="ChatGptNewWorkspace");
             var retry=buttons.Single(b=>AutomationProperties.GetAutomationId(b)=="ChatGptSignIn");
             Assert(workspace.IsVisible&&workspace.IsEnabled&&retry.IsVisible&&retry.IsEnabled,"같은 로그인 재시도와 다른 워크스페이스 연결이 각각 표시됩니다.");
@@ -65,7 +65,7 @@ public static partial class NativeTests
         try
         {
             d.Show(); await Settle();
-            var visuals=Archive026Visuals(d).OfType<FrameworkElement>().ToArray();
+            var visuals=ArchiveVisuals(d).OfType<FrameworkElement>().ToArray();
             // The local lookup uses Single, so an absent or duplicated automation ID throws
             // instead of returning null.
             FrameworkElement FindVisual(string id)=>visuals.Single(e=>AutomationProperties.GetAutomationId(e)==id);

@@ -99,7 +99,7 @@ public static partial class NativeTests
                 directFloating = hpo.hpk();
                 Assert(directFloating.IsVisible && ReferenceEquals(((ContentControl)directFloating).Content, aiWork) && !ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "선택이 없을 때만 동일 작업 화면을 별도 창에 넣기");
 
-                var sharedText = System.Linq.Enumerable.OfType<TextBox>(Archive026Visuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
+                var sharedText = System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
                 sharedText.Text = "같은 작업 대상의 요청 초안";
 
                 hpo.hpc(directFloating, "release211-ai-floating");
@@ -111,7 +111,7 @@ public static partial class NativeTests
                 await Settle();
                 directFloating = hpo.hpk();
                 Assert(ReferenceEquals(((ContentControl)directFloating).Content, aiWork) &&
-                       System.Linq.Enumerable.OfType<TextBox>(Archive026Visuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
+                       System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
                     "같은 작업 대상으로 다시 열었을 때 입력 유지");
 
                 await hpo.w.SelectPathAsync(aiTarget, hpo.w.PrimaryPane);
@@ -142,12 +142,12 @@ public static partial class NativeTests
             try
             {
                 var visibleWork = (FrameworkElement)floating.Content;
-                bool hasVisibleResult(string term) => System.Linq.Enumerable.OfType<TextBlock>(Archive026Visuals(visibleWork)).Any(block => block.Text.Contains("검색 결과") && block.Text.Contains(term));
+                bool hasVisibleResult(string term) => System.Linq.Enumerable.OfType<TextBlock>(ArchiveVisuals(visibleWork)).Any(block => block.Text.Contains("검색 결과") && block.Text.Contains(term));
                 async Task RequestSearchAsync(string term)
                 {
-                    var input = System.Linq.Enumerable.OfType<TextBox>(Archive026Visuals(visibleWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
+                    var input = System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(visibleWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
                     input.Text = "검색: " + term;
-                    var send = System.Linq.Enumerable.OfType<Button>(Archive026Visuals(visibleWork)).Single(button => AutomationProperties.GetName(button) == "보내기");
+                    var send = System.Linq.Enumerable.OfType<Button>(ArchiveVisuals(visibleWork)).Single(button => AutomationProperties.GetName(button) == "보내기");
                     Assert(send.IsEnabled, "AI 연결 없이 검색 요청 전송");
                     send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     for (var attempt = 0; attempt < 50 && !hasVisibleResult(term); attempt++) await Task.Delay(100);

@@ -123,10 +123,10 @@ public static partial class NativeTests
                 accessibleName.EndsWith(" · AI 연결 설정 열기",StringComparison.Ordinal)&&
                 !ApiErrorTextShown(window,"INVALID_API_KEY"),
                 "작업 화면에는 공급자와 상태만 담긴 연결 설정 바로가기가 표시됩니다.");
-            var request=Archive026Visuals(window.DocumentPreview).OfType<TextBox>().Single(
+            var request=ArchiveVisuals(window.DocumentPreview).OfType<TextBox>().Single(
                 box=>AutomationProperties.GetName(box)=="AI 요청 입력");
             request.Text=fullPrompt;
-            var send=Archive026Visuals(window.DocumentPreview).OfType<Button>().Single(
+            var send=ArchiveVisuals(window.DocumentPreview).OfType<Button>().Single(
                 button=>AutomationProperties.GetName(button)=="보내기");
             send.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             await WaitForAiUiAsync(()=>ApiErrorButton(window,"OpenAiWorkbook")!=null,"엑셀 결과가 표시되지 않았습니다.");

@@ -263,7 +263,7 @@ public static partial class NativeTests
     }
 
     // 1.0.26 폴더별 간접 인덱싱: 등록 폴더만 비재귀·확장자 기준으로 갱신하고, 제외·비활성·대기열은 기존 캐시를 유지한다.
-    public static async Task RunFolderIndex026UiAsync(MainWindow w,AppServices s){
+    public static async Task RunFolderIndexUiAsync(MainWindow w,AppServices s){
         // A GUID suffix gives each run its own root, so index rows left by earlier runs cannot
         // satisfy these waits.
         results.Clear();await w.WhenReady;string root=Path.Combine(Work(s),"폴더인덱스026-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);
@@ -362,7 +362,7 @@ public static partial class NativeTests
                 var defaults=owner.FindName("folderIndexingDefaults") as ListView;Assert(defaults?.Items.Count>=0&&FindText(owner,"폴더별 자동 인덱싱 설정")!=null,"폴더별 설정 창");
                 // Collects the names of all visual-tree elements that match the required control
                 // names, using ordinal comparison to match them exactly.
-                var controlNames=FolderIndex026Visuals(owner).OfType<FrameworkElement>().Select(x=>x.Name).Where(x=>x==FolderIndexingWindow.CountName||x==FolderIndexingWindow.ExtName||x==FolderIndexingWindow.ModeName||x==FolderIndexingWindow.ButtonsName||x==FolderIndexingWindow.DefaultsName).ToHashSet(StringComparer.Ordinal);
+                var controlNames=FolderIndexVisuals(owner).OfType<FrameworkElement>().Select(x=>x.Name).Where(x=>x==FolderIndexingWindow.CountName||x==FolderIndexingWindow.ExtName||x==FolderIndexingWindow.ModeName||x==FolderIndexingWindow.ButtonsName||x==FolderIndexingWindow.DefaultsName).ToHashSet(StringComparer.Ordinal);
                 foreach(string required in new[]{FolderIndexingWindow.CountName,FolderIndexingWindow.ExtName,FolderIndexingWindow.ModeName,FolderIndexingWindow.ButtonsName,FolderIndexingWindow.DefaultsName})Assert(controlNames.Contains(required),"폴더별 설정 컨트롤: "+required);
                 // Captures the window and saves it as a PNG in the screenshot folder, creating the
                 // folder first if it does not exist.
@@ -376,7 +376,7 @@ public static partial class NativeTests
     /// Yields the parent first and then every descendant depth-first, so callers can filter the
     /// whole visual tree with LINQ.
     /// </summary>
-    static IEnumerable<DependencyObject> FolderIndex026Visuals(DependencyObject parent){yield return parent;for(int i=0,count=VisualTreeHelper.GetChildrenCount(parent);i<count;i++)foreach(var child in FolderIndex026Visuals(VisualTreeHelper.GetChild(parent,i)))yield return child;}
+    static IEnumerable<DependencyObject> FolderIndexVisuals(DependencyObject parent){yield return parent;for(int i=0,count=VisualTreeHelper.GetChildrenCount(parent);i<count;i++)foreach(var child in FolderIndexVisuals(VisualTreeHelper.GetChild(parent,i)))yield return child;}
     /// <summary>
     /// Creates five folders and visits each in order in the given pane, so the current path is
     /// paths[4], one Back leads to paths[^2] (paths[3]) and three Backs lead to paths[1].

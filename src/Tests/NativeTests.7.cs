@@ -91,14 +91,14 @@ public static partial class NativeTests
     }
 
 
-    static SearchOptions Search026Clone(SearchOptions value) { return JsonSerializer.Deserialize<SearchOptions>(JsonSerializer.Serialize(value, Store.Json), Store.Json); }
-    static void Search026AssertPaths(IEnumerable<FileEntry> actual, IEnumerable<string> expected, string message)
+    static SearchOptions SearchClone(SearchOptions value) { return JsonSerializer.Deserialize<SearchOptions>(JsonSerializer.Serialize(value, Store.Json), Store.Json); }
+    static void SearchAssertPaths(IEnumerable<FileEntry> actual, IEnumerable<string> expected, string message)
     {
         var a = actual.Select(x => x.Path).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray();
         var b = expected.OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray();
         Assert(a.SequenceEqual(b, StringComparer.OrdinalIgnoreCase), message + "\n실제: " + string.Join(" | ", a.Select(Path.GetFileName)) + "\n기대: " + string.Join(" | ", b.Select(Path.GetFileName)));
     }
-    static Rect Search026Bounds(FrameworkElement element, Window owner) { return element.TransformToAncestor(owner).TransformBounds(new Rect(element.RenderSize)); }
+    static Rect SearchBounds(FrameworkElement element, Window owner) { return element.TransformToAncestor(owner).TransformBounds(new Rect(element.RenderSize)); }
 
     static async Task CheckSplitArchives217Async(AppServices services, string root)
     {
@@ -116,9 +116,9 @@ public static partial class NativeTests
             Assert(ArchiveListing.IsSupportedPath(second) && !ArchiveListing.IsSupportedPath(Path.Combine(work, "일반.002")), "분할 형식만 선택");
             var listing = await ArchiveListing.ReadAsync(second, default, 25000);
             Assert(listing.Format.Contains("분할 3개") && listing.EntryCount == 1, "전체 분할 표시");
-            Assert(MainWindow.ArchiveBaseName026(second) == "주간 보고", "묶음 이름으로 결과 폴더 제안");
+            Assert(MainWindow.ArchiveBaseName(second) == "주간 보고", "묶음 이름으로 결과 폴더 제안");
             var extracted = await services.Files.ExtractFilesAsync(second, output, null, default);
-            Assert(File.ReadAllBytes(Path.Combine(Archive026Result(extracted, "extract"), "자료.bin")).SequenceEqual(payload), "경계에 걸친 파일의 내용");
+            Assert(File.ReadAllBytes(Path.Combine(ArchiveResult(extracted, "extract"), "자료.bin")).SequenceEqual(payload), "경계에 걸친 파일의 내용");
             Assert(File.Exists(first) && File.Exists(second) && File.Exists(third), "압축 조각 유지");
         });
         await Check("누락된 중간 조각과 취소 시 추출 결과 없음", async () =>
@@ -145,7 +145,7 @@ public static partial class NativeTests
             File.WriteAllBytes(Path.Combine(work, "분할.7z.001"), data[..50]);
             string input = Path.Combine(work, "분할.7z.002"); File.WriteAllBytes(input, data[50..]);
             var result = await services.Files.ExtractFilesAsync(input, Path.Combine(work, "7z 추출"), null, default);
-            Assert(File.ReadAllText(Path.Combine(Archive026Result(result, "extract"), "fixture.txt")) == "fixture", "7z 본문 확인");
+            Assert(File.ReadAllText(Path.Combine(ArchiveResult(result, "extract"), "fixture.txt")) == "fixture", "7z 본문 확인");
         });
 
         string? fixtures = Environment.GetEnvironmentVariable("AIEXPLORER_SPLIT_TEST_FIXTURES");
@@ -162,12 +162,12 @@ public static partial class NativeTests
             foreach (string source in Directory.EnumerateFiles(fixtures, set.stem + set.pattern).Where(path => ArchiveListing.IsSupportedPath(path) && !Path.GetFileName(path).Contains(".zipx", StringComparison.OrdinalIgnoreCase)).ToArray())
                 File.Copy(source, Path.Combine(directory, Path.GetFileName(source)));
             string input = Path.Combine(directory, set.stem + set.select);
-            string[] before = Archive026Tree(directory);
+            string[] before = ArchiveTree(directory);
             var preview = await ArchiveListing.ReadAsync(input, default, 25000);
             Assert(preview.Format.Contains("분할") && preview.EntryCount > 0, "분할 목록");
             var operation = await services.Files.ExtractFilesAsync(input, Path.Combine(work, set.stem + " 추출"), null, default);
-            Assert(Archive026Tree(Archive026Result(operation, "extract")).Any(item => item.StartsWith("F:", StringComparison.Ordinal)), "실제 본문 확인");
-            Assert(before.SequenceEqual(Archive026Tree(directory)), "모든 원본 조각의 해시 보존");
+            Assert(ArchiveTree(ArchiveResult(operation, "extract")).Any(item => item.StartsWith("F:", StringComparison.Ordinal)), "실제 본문 확인");
+            Assert(before.SequenceEqual(ArchiveTree(directory)), "모든 원본 조각의 해시 보존");
             await services.Files.UndoAsync(operation, default);
             Assert(!Directory.Exists(operation.Items[0].To), "분할 해제 실행 취소");
             string? afterLast = Path.Combine(directory, set.stem + set.last);

@@ -103,7 +103,7 @@ public static partial class NativeTests
     /// <summary>
     /// The result path of a compress or extract operation; kind names the step in the failure.
     /// </summary>
-    private static string Archive026Result(Operation? operation, string kind)
+    private static string ArchiveResult(Operation? operation, string kind)
     {
         Assert(operation is { Items.Count: 1 }, kind + " 결과 작업 기록");
         return operation!.Items[0].To;
@@ -113,7 +113,7 @@ public static partial class NativeTests
     /// Every folder ("D:") and file ("F:" with length and SHA-256) under root by relative path, in
     /// ordinal order, so two trees compare with SequenceEqual.
     /// </summary>
-    private static string[] Archive026Tree(string root) =>
+    private static string[] ArchiveTree(string root) =>
         Directory.EnumerateFileSystemEntries(root, "*", SearchOption.AllDirectories)
             .Select(p => File.Exists(p)
                 ? "F:" + Path.GetRelativePath(root, p).Replace('\\', '/') + ":" + new FileInfo(p).Length + ":" + Hash030(p)
@@ -124,7 +124,7 @@ public static partial class NativeTests
     /// Writes entry names exactly as given, unsafe ones included; a mode becomes the entry's
     /// external attributes, which hold the Unix mode in their high word.
     /// </summary>
-    private static void Archive026Zip(string path, (string Name, string Text, int? Mode)[] entries)
+    private static void ArchiveZip(string path, (string Name, string Text, int? Mode)[] entries)
     {
         using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var item in entries)
@@ -261,11 +261,11 @@ public static partial class NativeTests
     /// Yields the root and then each child's subtree in child order, which makes a depth-first
     /// preorder walk built from nested iterators.
     /// </summary>
-    static IEnumerable<System.Windows.DependencyObject> Archive026Visuals(System.Windows.DependencyObject root)
+    static IEnumerable<System.Windows.DependencyObject> ArchiveVisuals(System.Windows.DependencyObject root)
     {
         yield return root;
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
-            foreach (var child in Archive026Visuals(VisualTreeHelper.GetChild(root, i))) yield return child;
+            foreach (var child in ArchiveVisuals(VisualTreeHelper.GetChild(root, i))) yield return child;
     }
 
     private static IEnumerable<string> RenameTexts(DataGridRow row) => TodoVisual213<TextBlock>(row).Select(text => text.Text);

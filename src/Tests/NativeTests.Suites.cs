@@ -268,20 +268,20 @@ public static partial class NativeTests
     /// The source folder holds a text file and a folder with a nested file and an empty folder;
     /// the selection names the nested file as well, so packing must drop it once.
     /// </summary>
-    public static async Task RunArchiveOperations026UiAsync(MainWindow w, AppServices s)
+    public static async Task RunArchiveOperationsUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "archive-operations026"), outputs = Folder(root, "결과"), input = Folder(root, "원본");
         string text = WriteNested(input, "한글 보고서.txt", "압축 원본 본문"), nested = WriteNested(input, "설계 자료/하위/리비전.md", "# 리비전");
         Directory.CreateDirectory(Path.Combine(input, "설계 자료", "빈 폴더", "더빈폴더"));
         var selected = new List<string> { text, Path.Combine(input, "설계 자료"), nested };
-        string[] expected = Archive026Tree(input);
+        string[] expected = ArchiveTree(input);
         string signature = FileService.Signature(input);
         try
         {
             await Check("ZIP·TAR.GZ 단계별 압축과 해제·암호·TAR 연결·7z/RAR·되돌리기·취소", () => CompressionLevelsAsync(s, root, outputs, input, selected, expected, signature, text));
             await Check("압축·추출 충돌 처리·안전하지 않은 ZIP·손상 본문 거부", async () => await Operation011ArchiveSafetyAndCorruptionAsync(s, root, outputs, input, signature, text,
-                Archive026Result(await s.Files.CompressFilesAsync(selected, Path.Combine(outputs, "보관.zip")), "compress"), expected));
+                ArchiveResult(await s.Files.CompressFilesAsync(selected, Path.Combine(outputs, "보관.zip")), "compress"), expected));
             await Check("TAR.GZ 이름 충돌·같은 이름 파일·./ 루트 TAR", () => Operation011TarSafetyAndCompleteSuccessCasesAsync(s, root, outputs, text));
             await CheckSplitArchives217Async(s, root);
         }
@@ -292,7 +292,7 @@ public static partial class NativeTests
     /// queueA and queueB each hold two text files, which the queue check expects ready at its end;
     /// the other checks make their own folders under the same root.
     /// </summary>
-    public static async Task RunFolderIndex026UiAsync(MainWindow w, AppServices s)
+    public static async Task RunFolderIndexUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "folder-index026"), queueA = Path.Combine(root, "대기열A"), queueB = Path.Combine(root, "대기열B");

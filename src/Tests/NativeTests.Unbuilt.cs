@@ -577,7 +577,7 @@ public static partial class NativeTests
 
     // NativeTests.7.cs: search filters and pane swap: their local functions (gsf…gsq, gtd…gtj) are
     // lost.
-    public static async Task RunSearchFilters026UiAsync(MainWindow w, AppServices s)
+    public static async Task RunSearchFiltersUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady; w.SetPreview(false); w.SetSplit(false, true);
         string root = Path.Combine(Work(s), "검색필터026-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);

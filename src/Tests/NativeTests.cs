@@ -243,7 +243,7 @@ public static partial class NativeTests
     /// Runs five checks that share the same source file, target ZIP, extraction folder and
     /// screenshot folder, and then requires that the window recorded no error.
     /// </summary>
-    public static async Task RunArchiveCommands026UiAsync(MainWindow w, AppServices s)
+    public static async Task RunArchiveCommandsUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Path.Combine(Work(s), "압축화면026"); Directory.CreateDirectory(root);

@@ -265,15 +265,15 @@ public static partial class NativeTests
             dialog.Show();
             await Settle();
             Assert(ReferenceEquals(dialog.Owner, w) && dialog.IsVisible && !dialog.ShowInTaskbar, "현재 작업창 소유 오류 대화상자");
-            var expander = Archive026Visuals(dialog).OfType<Expander>().Single();
+            var expander = ArchiveVisuals(dialog).OfType<Expander>().Single();
             expander.IsExpanded = true;
             await Settle();
-            var txt = Archive026Visuals(expander).OfType<TextBox>().Single();
+            var txt = ArchiveVisuals(expander).OfType<TextBox>().Single();
             Assert(txt.IsReadOnly && txt.IsVisible && txt.Text == error.Details && txt.TextWrapping == TextWrapping.Wrap, "진단 세부정보를 읽고 선택할 수 있음");
             txt.Select(0, Math.Min(20, txt.Text.Length));
             Assert(txt.SelectionLength > 0, "읽기 전용 진단 텍스트 선택 가능");
             Assert(txt.Text.Contains("req_ui_example_025") && txt.Text.Contains(error.ErrorCode) && txt.Text.Contains(error.Model), "요청 ID·오류 코드·모델 표시");
-            var buttons = Archive026Visuals(dialog).OfType<Button>().Where(b => b.Content is string).ToArray();
+            var buttons = ArchiveVisuals(dialog).OfType<Button>().Where(b => b.Content is string).ToArray();
             Assert(buttons.Any(b => b.Content?.ToString() == "진단 정보 복사") && buttons.Any(b => b.Content?.ToString() == "닫기"), "복사와 닫기 동작 찾기 쉬움");
             for (int i = 0; i < buttons.Length; i++)
                 for (int j = i + 1; j < buttons.Length; j++)
