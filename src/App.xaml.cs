@@ -174,7 +174,7 @@ public partial class App : Application
             // exits with 1.
             if (e.Args.Any(x => x == "--stability213-test"))
             {
-                await NativeTests.RunStability213Async(window, Services);
+                await NativeTests.RunStabilityAsync(window, Services);
                 Shutdown(0);
                 return;
             }
@@ -198,7 +198,7 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--merge213-test"))
             {
-                await NativeTests.RunMerge213Async(window, Services);
+                await NativeTests.RunMergeAsync(window, Services);
                 Shutdown(0);
                 return;
             }

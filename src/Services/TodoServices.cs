@@ -111,7 +111,7 @@ public sealed class TodoService(Store store) {
         if (hex.Length != 6 || hex.Any(c => !Uri.IsHexDigit(c))) throw new ArgumentException("카드 색상은 #RRGGBB 형식으로 입력하세요.");
         return "#" + hex.ToUpperInvariant();
     }
-    public void SetState213(string id, string state) => SetStates([id], state);
+    public void SetState(string id, string state) => SetStates([id], state);
     public void SetStates(IEnumerable<string> ids, string state) => SetBoardState(ids, state, false);
     /// <summary>
     /// A null state keeps each card's current effective state and only moves postings back to the
@@ -196,7 +196,7 @@ public sealed class TodoService(Store store) {
             }
         });
     }
-    public void SetPriority213(string id, int priority) => SetPriorities([id], priority);
+    public void SetPriority(string id, int priority) => SetPriorities([id], priority);
     /// <summary>
     /// Out-of-range priorities are clamped to 0..2 rather than rejected.
     /// </summary>
@@ -215,7 +215,7 @@ public sealed class TodoService(Store store) {
     /// <summary>
     /// Uncompleting moves the card to "doing", whatever its earlier status was.
     /// </summary>
-    public void Complete(string id, bool value) => SetState213(id, value ? "done" : "doing");
+    public void Complete(string id, bool value) => SetState(id, value ? "done" : "doing");
     public void SetPostingPin(string id, bool value) => Change([id], task => task.Pinned = value);
     public void ArchivePosting(string id, bool value) => Change([id], task => task.Archived = value);
     public void MovePosting(string id, int direction) => Update(list => {

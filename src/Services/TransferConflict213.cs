@@ -9,11 +9,11 @@ using AIExplorer.Core;
 
 namespace AIExplorer.Services;
 
-internal sealed record TransferConflict213(string Files, string Folders)
+internal sealed record TransferConflict(string Files, string Folders)
 {
     public static bool IsCombined(string value) => value == "merge" || value.Contains('|');
 
-    public static TransferConflict213 Parse(string value)
+    public static TransferConflict Parse(string value)
     {
         // Bare "merge" means keep conflicting files and merge folders.
         if (value == "merge")

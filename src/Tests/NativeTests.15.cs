@@ -54,11 +54,11 @@ public static partial class NativeTests
             // A state change from the second store and a priority change from the first run in
             // parallel. The assertion needs both kept with notes, files and images intact, so
             // neither update may overwrite the whole record.
-            await Task.WhenAll(Task.Run(() => new TodoService(second).SetState213(item.Id, "waiting")), Task.Run(() => todo.SetPriority213(item.Id, 2)));
+            await Task.WhenAll(Task.Run(() => new TodoService(second).SetState(item.Id, "waiting")), Task.Run(() => todo.SetPriority(item.Id, 2)));
             var actual = todo.List().Single();
             Assert(actual.EffectiveState213 == "waiting" && actual.Priority == 2 && actual.Notes == "메모 유지" && actual.Files.Single() == related && actual.Images213.Single() == image, "상태·중요도 외 필드 보존");
             // Setting "done" must also set the older Completed flag.
-            new TodoService(second).SetState213(item.Id, "done");
+            new TodoService(second).SetState(item.Id, "done");
             Assert(todo.List().Single().Completed, "완료 상태와 이전 완료 필드 동기화");
             // Complete(id, false) is expected to bring the item back to "doing" and clear
             // Completed.
@@ -77,7 +77,7 @@ public static partial class NativeTests
         }
 
         // Hosting the preview in a 560×400 dialog gives it a real ActualWidth for the fit check.
-        TodoImagePreview213 preview = new();
+        TodoImagePreview preview = new();
         Window host = Dialogs.Create(window, "이미지 검증", preview, 560, 400);
         host.Show();
         await Settle();
@@ -88,9 +88,9 @@ public static partial class NativeTests
         double fit = preview.Zoom213;
         // Zooming by 1.25 and then 0.8 multiplies to 1.0, so the second step must land back on the
         // fit zoom within 0.00001.
-        preview.ZoomBy213(1.25);
+        preview.ZoomBy(1.25);
         Assert(preview.Zoom213 > fit && Math.Abs(preview.Image213.Width / preview.Image213.Height - aspect) < 0.00001, "비율을 유지해 확대");
-        preview.ZoomBy213(0.8);
+        preview.ZoomBy(0.8);
         Assert(Math.Abs(preview.Zoom213 - fit) < 0.00001, "축소");
         preview.Fit213();
         // One pixel of slack allows for layout rounding.
@@ -100,10 +100,10 @@ public static partial class NativeTests
         Task stale = preview.Show213Async(image), current = preview.Show213Async(secondImage);
         await Task.WhenAll(stale, current);
         Assert(preview.CurrentPath213 == secondImage && preview.Bitmap213.PixelWidth == 300, "이전 이미지 로드가 현재 선택 덮지 않음");
-        TodoRender213(host, Path.Combine(services.DataRoot, "todo213-image.png"));
+        TodoRender(host, Path.Combine(services.DataRoot, "todo213-image.png"));
         host.Close();
 
-        preview = new TodoImagePreview213();
+        preview = new TodoImagePreview();
         // A fresh, unhosted preview checks the error messages for a missing file and for a file
         // that does not decode.
         await preview.Show213Async(Path.Combine(root, "missing.png"));
@@ -124,10 +124,10 @@ public static partial class NativeTests
     /// Seeds one item per board state and returns the planned item's id for the drop, edit and
     /// cancel tests that follow.
     /// </summary>
-    public static async Task<string> TodoPanel213Flow213Async(MainWindow window, AppServices services, TodoService service, string related, string image, string secondImage)
+    public static async Task<string> TodoPanelFlowAsync(MainWindow window, AppServices services, TodoService service, string related, string image, string secondImage)
     {
         TodoItem? planned = null;
-        foreach (string state in TodoPanel.States213)
+        foreach (string state in TodoPanel.States)
         {
             // Only the planned item gets priority 0, so its card color can be checked against
             // Fill(0) before the change.
@@ -143,26 +143,26 @@ public static partial class NativeTests
         board.Select213(planned!.Id);
         await Settle();
         Assert(board.SelectedId213 == planned.Id, "카드 선택 상세 연결");
-        var card = TodoVisual213<TodoCard213>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
+        var card = TodoVisual<TodoCard>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
         // Colors are compared rather than brushes, because Fill may hand out a new brush instance
         // on each call.
-        Assert(((SolidColorBrush)card.Background).Color == ((SolidColorBrush)TodoCard213.Fill(0)).Color, "낮음 카드색");
-        service.SetPriority213(planned.Id, 2);
+        Assert(((SolidColorBrush)card.Background).Color == ((SolidColorBrush)TodoCard.Fill(0)).Color, "낮음 카드색");
+        service.SetPriority(planned.Id, 2);
         board.Refresh(false);
         await Settle();
         // The card is looked up again after Refresh, because the old visual may have been
         // replaced.
-        card = TodoVisual213<TodoCard213>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
-        Assert(((SolidColorBrush)card.Background).Color == ((SolidColorBrush)TodoCard213.Fill(2)).Color && TodoVisual213<TextBlock>(card).Any(t => t.Text.Contains("높음")), "중요도 색·텍스트 즉시 갱신");
-        TodoRender213(window, Path.Combine(services.DataRoot, "todo213-board.png"));
+        card = TodoVisual<TodoCard>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
+        Assert(((SolidColorBrush)card.Background).Color == ((SolidColorBrush)TodoCard.Fill(2)).Color && TodoVisual<TextBlock>(card).Any(t => t.Text.Contains("높음")), "중요도 색·텍스트 즉시 갱신");
+        TodoRender(window, Path.Combine(services.DataRoot, "todo213-board.png"));
         return planned.Id;
     }
 
-    public static async Task TodoPanel213DropAsync(TodoPanel board, AppServices services, TodoService service, string id)
+    public static async Task TodoPanelDropAsync(TodoPanel board, AppServices services, TodoService service, string id)
     {
         // One drag payload is reused for two drops. Column 2 should map to waiting and column 3 to
-        // done, following the order of States213.
-        IDataObject data = board.CreateDrag213(id);
+        // done, following the order of States.
+        IDataObject data = board.CreateDrag(id);
         Assert(board.Drop213(data, 2) && service.List().Single(t => t.Id == id).EffectiveState213 == "waiting", "대기 열 드롭 경로");
         Assert(board.Drop213(data, 3) && service.List().Single(t => t.Id == id).Completed, "완료 열 이동");
         DataObject other = new();
@@ -175,10 +175,10 @@ public static partial class NativeTests
         await Settle();
     }
 
-    public static async Task TodoPanel213EditAsync(TodoPanel board, AppServices services, TodoService service, string id, string image, string secondImage, string related)
+    public static async Task TodoPanelEditAsync(TodoPanel board, AppServices services, TodoService service, string id, string image, string secondImage, string related)
     {
         var original = service.List().Single(t => t.Id == id);
-        TodoEditor213 editor = board.CreateEditor213(original);
+        TodoEditor editor = board.CreateEditor(original);
         editor.Window.Show();
         editor.Title.Text = "회의 자료 최종 검토";
         editor.Notes.Text = "수정한 메모";
@@ -192,7 +192,7 @@ public static partial class NativeTests
         // load.
         for (int i = 0; i < 80 && editor.Preview.Bitmap213 == null; i++) await Task.Delay(25);
         Assert(editor.Value.Images213.Count == 2 && editor.Preview.Bitmap213 != null, "중복 없는 이미지 첨부·선택 이미지 미리보기: count=" + editor.Value.Images213.Count + "; message=" + editor.Preview.Message213 + "; error=" + editor.Preview.LastError213);
-        TodoRender213(editor.Window, Path.Combine(services.DataRoot, "todo213-editor.png"));
+        TodoRender(editor.Window, Path.Combine(services.DataRoot, "todo213-editor.png"));
         // Saving goes through a routed Click event, so the editor's own handler writes to the
         // service.
         editor.Save.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent));
@@ -200,13 +200,13 @@ public static partial class NativeTests
         Assert(changed.Title == "회의 자료 최종 검토" && changed.Notes == "수정한 메모" && changed.EffectiveState213 == "waiting" && changed.Images213.Count == 2 && changed.Files.Single() == related, "할 일 변경과 이미지 저장·원래 파일 연결 보존");
     }
 
-    public static async Task TodoPanel213CancelAndDetachAsync(TodoPanel board, TodoService service, string id, string image, string secondImage, string related)
+    public static async Task TodoPanelCancelAndDetachAsync(TodoPanel board, TodoService service, string id, string image, string secondImage, string related)
     {
         var original = service.List().Single(t => t.Id == id);
         // Serializing the whole record lets one string comparison show that cancel changed no
         // field.
         string originalJson = JsonSerializer.Serialize(original);
-        TodoEditor213 editor = board.CreateEditor213(original);
+        TodoEditor editor = board.CreateEditor(original);
         editor.Window.Show();
         editor.Title.Text = "저장하지 않을 제목";
         // Removing the first image and retitling are both pending edits that Cancel must discard.
@@ -214,12 +214,12 @@ public static partial class NativeTests
         editor.RemoveImage();
         editor.Cancel.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Button.ClickEvent));
         Assert(JsonSerializer.Serialize(service.List().Single(t => t.Id == id)) == originalJson, "취소하면 편집 전 데이터 유지");
-        board.DetachImage213(original.Id, image);
+        board.DetachImage(original.Id, image);
         // Detach must remove only the link. The file stays on disk, and the remaining list equals
         // secondImage alone because the edit test attached image first.
         Assert(File.Exists(image) && service.List().Single(t => t.Id == original.Id).Images213.SequenceEqual(new[] { secondImage }) && service.List().Single(t => t.Id == original.Id).Files.Single() == related, "원본 이미지·관련 파일 유지하며 연결만 해제");
         // Reattaching gives the item back its first image.
-        board.AttachImages213(original.Id, new[] { image });
+        board.AttachImages(original.Id, new[] { image });
         await Settle();
     }
 

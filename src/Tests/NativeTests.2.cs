@@ -87,7 +87,7 @@ public static partial class NativeTests
                 chooser.ModeButtons[CaptureMode.Window].RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // The confirm button is the one with IsDefault; Single throws if there are none or
                 // several, which fails the check.
-                TodoVisual213<System.Windows.Controls.Button>(chooser).Single(button => button.IsDefault)
+                TodoVisual<System.Windows.Controls.Button>(chooser).Single(button => button.IsDefault)
                     .RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             };
             timer.Start();
@@ -136,7 +136,7 @@ public static partial class NativeTests
                 if (chooser is null) return;
                 timer.Stop(); dismissed = true;
                 // Dismisses the setup window through the button marked IsCancel.
-                TodoVisual213<System.Windows.Controls.Button>(chooser).Single(button => button.IsCancel)
+                TodoVisual<System.Windows.Controls.Button>(chooser).Single(button => button.IsCancel)
                     .RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             };
             timer.Start();

@@ -233,7 +233,7 @@ public static partial class NativeTests
             Assert(heartbeat==1&&launches==1&&progress.IsVisible&&!first.IsCompleted&&!second.IsCompleted,"느린 외부 앱 대기 중 응답·중복 억제·진행 표시");
             // After the request has gone to the shell, no visible button whose content is 중단 may
             // be offered.
-            Assert(!TodoVisual213<Button>(progress).Any(b=>object.Equals(b.Content,"중단")&&b.IsVisible),"이미 전달한 외부 실행에 중단을 약속하지 않음");
+            Assert(!TodoVisual<Button>(progress).Any(b=>object.Equals(b.Content,"중단")&&b.IsVisible),"이미 전달한 외부 실행에 중단을 약속하지 않음");
             release.Set();
             await Task.WhenAll(first,second).WaitAsync(TimeSpan.FromSeconds(3));
             Assert(progress.Completed,"실행 요청 완료 후 대기 창 정리");

@@ -179,7 +179,7 @@ public static partial class NativeTests
         });
     }
 
-    public static async Task RunStability213Async(MainWindow window, AppServices services)
+    public static async Task RunStabilityAsync(MainWindow window, AppServices services)
     {
         results.Clear();
         await window.WhenReady; window.SetPreview(false);

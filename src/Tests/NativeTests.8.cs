@@ -18,18 +18,18 @@ public static partial class NativeTests
     /// matches. Results are produced lazily, so callers such as `First` stop the walk at the first
     /// match.
     /// </summary>
-    private static IEnumerable<T> TodoVisual213<T>(DependencyObject item) where T : DependencyObject
+    private static IEnumerable<T> TodoVisual<T>(DependencyObject item) where T : DependencyObject
     {
         if (item is T match) yield return match;
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(item); i++)
-            foreach (var child in TodoVisual213<T>(VisualTreeHelper.GetChild(item, i))) yield return child;
+            foreach (var child in TodoVisual<T>(VisualTreeHelper.GetChild(item, i))) yield return child;
     }
 
     /// <summary>
     /// Writes a PNG snapshot of an element at 96 DPI. Layout is forced first so `ActualWidth` and
     /// `ActualHeight` are current.
     /// </summary>
-    private static void TodoRender213(FrameworkElement element, string file)
+    private static void TodoRender(FrameworkElement element, string file)
     {
         element.UpdateLayout();
         // Sizes are rounded up and kept at least 1 px, so a 120.4 × 0 element becomes a 121 × 1
@@ -76,7 +76,7 @@ public static partial class NativeTests
                 Assert(item.OnDate(anchor.AddDays(-2)) && item.OnDate(anchor) && !item.OnDate(anchor.AddDays(1)), "시작일·종료일을 포함하는 일정");
                 // The comparison is by reference, so `TextInk214` must return the shared
                 // `Brushes.White` instance for the dark `#112233` background.
-                Assert(TodoCard213.TextInk214(Color.FromRgb(17, 34, 51)) == Brushes.White, "짙은 배경 글자 대비");
+                Assert(TodoCard.TextInk214(Color.FromRgb(17, 34, 51)) == Brushes.White, "짙은 배경 글자 대비");
                 // 종료일보다 뒤의 시작일은 계약에 어긋나므로 거부한다.
                 try { service.Save(new TodoItem { Title = "역전 기간", StartDate = anchor.AddDays(1), Due = anchor });
                     // The `InvalidOperationException` is not an `ArgumentException`, so it escapes
@@ -95,7 +95,7 @@ public static partial class NativeTests
                 await Settle();
                 // Finds the first button whose content is "×" and raises its `Click` event
                 // directly, without simulating a mouse press.
-                TodoVisual213<WpfButton>(panel).First(b => Equals(b.Content, "×"))
+                TodoVisual<WpfButton>(panel).First(b => Equals(b.Content, "×"))
                     .RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // Closing the detail view must clear the selection while leaving the card in its
                 // "doing" state.
@@ -157,7 +157,7 @@ public static partial class NativeTests
                 // must succeed. The test expects this to return the card to the board in the
                 // "doing" state.
                 panel.MoveToPosting214(new[] { task.Id });
-                Assert(panel.Drop213(panel.CreateDrag213(task.Id), 1), "포스팅 카드를 지정한 상태 열에 놓기");
+                Assert(panel.Drop213(panel.CreateDrag(task.Id), 1), "포스팅 카드를 지정한 상태 열에 놓기");
                 TodoItem? dropped = service.List().Single(t => t.Id == task.Id);
                 Assert(dropped != null && !dropped.IsPosting && dropped.EffectiveState213 == "doing", "드롭한 열에 같은 카드 이동");
             });
@@ -179,18 +179,18 @@ public static partial class NativeTests
                 // The state is toggled done, doing, done. `Single` below then requires exactly one
                 // open follow-up, so reopening and completing again must not create a second
                 // occurrence.
-                service.SetState213(repeat.Id, "done");
-                service.SetState213(repeat.Id, "doing");
-                service.SetState213(repeat.Id, "done");
+                service.SetState(repeat.Id, "done");
+                service.SetState(repeat.Id, "doing");
+                service.SetState(repeat.Id, "done");
                 TodoItem next = service.List().Single(t => t.SeriesId == repeat.Id && !t.Completed);
                 // The next occurrence is clamped to February 28 at 10:00, and its start date stays
                 // one day before the due date.
                 Assert(next.Due == new DateTime(2027, 2, 28, 10, 0, 0) && next.StartDate == new DateTime(2027, 2, 27), "월말과 기간 유지");
-                service.SetState213(next.Id, "done");
+                service.SetState(next.Id, "done");
                 TodoItem last = service.List().Single(t => t.SeriesId == repeat.Id && !t.Completed);
                 // The third occurrence returns to the 31st instead of staying on the 28th.
                 Assert(last.Due == new DateTime(2027, 3, 31, 10, 0, 0), "기준 월말 복원");
-                service.SetState213(last.Id, "done");
+                service.SetState(last.Id, "done");
                 // Completing the March occurrence creates nothing further, because the next month
                 // would pass `RepeatUntil`. The series therefore stays at three cards.
                 Assert(service.List().Count(t => t.SeriesId == repeat.Id) == 3, "반복 종료일 준수");

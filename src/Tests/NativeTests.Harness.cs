@@ -268,7 +268,7 @@ public static partial class NativeTests
             foreach (var child in ArchiveVisuals(VisualTreeHelper.GetChild(root, i))) yield return child;
     }
 
-    private static IEnumerable<string> RenameTexts(DataGridRow row) => TodoVisual213<TextBlock>(row).Select(text => text.Text);
+    private static IEnumerable<string> RenameTexts(DataGridRow row) => TodoVisual<TextBlock>(row).Select(text => text.Text);
 
     sealed partial class zr
     {

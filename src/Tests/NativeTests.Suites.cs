@@ -66,13 +66,13 @@ public static partial class NativeTests
             // Seeding returns the planned card's id, which the drop, edit and cancel steps take.
             string id = "";
             await Check("상태별 칸반 카드와 중요도 색상·텍스트·선택 상세",
-                async () => id = await TodoPanel213Flow213Async(window, services, service, related, image, secondImage));
+                async () => id = await TodoPanelFlowAsync(window, services, service, related, image, secondImage));
             await Check("카드 드롭 상태 변경·다른 프로필 데이터 거부",
-                () => TodoPanel213DropAsync(window.PrimaryPane.TodoView211!, services, service, id));
+                () => TodoPanelDropAsync(window.PrimaryPane.TodoView211!, services, service, id));
             await Check("할 일 편집에서 이미지 추가·미리보기·저장·관련 파일 유지",
-                () => TodoPanel213EditAsync(window.PrimaryPane.TodoView211!, services, service, id, image, secondImage, related));
+                () => TodoPanelEditAsync(window.PrimaryPane.TodoView211!, services, service, id, image, secondImage, related));
             await Check("편집 취소와 이미지 첨부 해제는 원본 파일을 삭제하지 않음",
-                () => TodoPanel213CancelAndDetachAsync(window.PrimaryPane.TodoView211!, service, id, image, secondImage, related));
+                () => TodoPanelCancelAndDetachAsync(window.PrimaryPane.TodoView211!, service, id, image, secondImage, related));
             // A step can pass while the window still records an internal error, so `LastError` is
             // checked once more at the end.
             Assert(window.LastError is null, "칸반 UI 예외: " + window.LastError);
@@ -80,7 +80,7 @@ public static partial class NativeTests
         finally { Report(services, "todo213"); }
     }
 
-    public static async Task RunMerge213Async(MainWindow w, AppServices s)
+    public static async Task RunMergeAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "merge213");
@@ -522,7 +522,7 @@ public static partial class NativeTests
                 var row=(DataGridRow)window.PrimaryPane.GridView.ItemContainerGenerator.ContainerFromItem(entry);
                 // Takes the first ToolTip found among the row's descendants, which is the name
                 // cell's tooltip.
-                var tooltip=TodoVisual213<FrameworkElement>(row).Select(element=>element.ToolTip).OfType<ToolTip>().FirstOrDefault();
+                var tooltip=TodoVisual<FrameworkElement>(row).Select(element=>element.ToolTip).OfType<ToolTip>().FirstOrDefault();
                 Assert(tooltip?.Content is TextBlock,"이름 셀 풍선 생성");
                 var content=(TextBlock)tooltip.Content;
                 Assert(content.Text.Contains(name,StringComparison.Ordinal)&&content.Text.Contains("수정일: "+entry.ModifiedUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"),StringComparison.Ordinal),"전체 파일명과 실제 로컬 수정일");
@@ -534,7 +534,7 @@ public static partial class NativeTests
                 window.SetLargeIcons(true); await Settle(); window.PrimaryPane.IconView.UpdateLayout();
                 // The folder holds a single file, so index 0 is that file's icon container.
                 var container=(ListBoxItem)window.PrimaryPane.IconView.ItemContainerGenerator.ContainerFromIndex(0);
-                var content=TodoVisual213<FrameworkElement>(container).Select(element=>element.ToolTip).OfType<ToolTip>().FirstOrDefault()?.Content as TextBlock;
+                var content=TodoVisual<FrameworkElement>(container).Select(element=>element.ToolTip).OfType<ToolTip>().FirstOrDefault()?.Content as TextBlock;
                 Assert(content!=null&&content.Text.Contains(name,StringComparison.Ordinal)&&content.Text.Contains("수정일:"),"아이콘에 풍선 바인딩");
                 // Switches back to the list view so later suites find the grid layout they expect.
                 window.SetLargeIcons(false);

@@ -1,7 +1,7 @@
 /*
  * Builds and shows a modal dialog asking how a paste should treat name clashes, with a file choice
  * and, when folders are involved, a folder choice. Create213 assembles the window and its controls
- * into a ConflictView213, and the apply button writes the encoded answer into that view before
+ * into a ConflictView, and the apply button writes the encoded answer into that view before
  * closing. Show runs the window modally and returns that answer.
  */
 namespace AIExplorer.Views;
@@ -12,7 +12,7 @@ using System.Windows.Controls;
 /// <summary>
 /// Gives a caller of Create213 the built window, its combo boxes and the answer.
 /// </summary>
-internal sealed class ConflictView213
+internal sealed class ConflictView
 {
     public Window? Window;
     public ComboBox? Files;
@@ -27,9 +27,9 @@ internal sealed class ConflictView213
 
 internal static class ConflictChoice
 {
-    internal static ConflictView213 Create213(Window owner, bool folders)
+    internal static ConflictView Create213(Window owner, bool folders)
     {
-        var view=new ConflictView213();
+        var view=new ConflictView();
         var body=new StackPanel();
         void Label(string text)=>body.Children.Add(new TextBlock{Text=text,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,7)});
         var root=new DockPanel{Margin=new Thickness(22)};

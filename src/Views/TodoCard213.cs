@@ -13,7 +13,7 @@ using AIExplorer.Services;
 
 namespace AIExplorer.Views;
 
-public sealed class TodoCard213 : Border
+public sealed class TodoCard : Border
 {
     public static readonly Brush Ink = new SolidColorBrush(Color.FromRgb(36, 49, 58));
     /// <summary>
@@ -25,7 +25,7 @@ public sealed class TodoCard213 : Border
         priority == 0 ? Color.FromRgb(236, 248, 240) :
         Color.FromRgb(255, 245, 231));
 
-    public TodoCard213()
+    public TodoCard()
     {
         CornerRadius = new CornerRadius(7);
         Padding = new Thickness(12);

@@ -2,8 +2,8 @@
  * Holds the task editor's controls and an image preview panel. The panel loads the selected
  * attachment off the UI thread and sizes it at a computed zoom. Show213Async resets the panel,
  * loads the file in the background and publishes the bitmap only if no newer call or unload
- * happened in the meantime. ApplyZoom213 then sizes the image either to fit the viewport or to the
- * manual zoom that ZoomBy213 keeps.
+ * happened in the meantime. ApplyZoom then sizes the image either to fit the viewport or to the
+ * manual zoom that ZoomBy keeps.
  */
 using System.IO;
 using System.Windows;
@@ -17,7 +17,7 @@ namespace AIExplorer.Views;
 /// Bundles the editor window's controls, the item being edited and the image callbacks; every field
 /// starts as null, so the code building the form must assign them before use.
 /// </summary>
-internal sealed class TodoEditor213
+internal sealed class TodoEditor
 {
     public Window Window = null!;
     public TodoItem Value = null!;
@@ -25,13 +25,13 @@ internal sealed class TodoEditor213
     public DatePicker Due = null!, Start = null!, RepeatUntil = null!;
     public ComboBox Repeat = null!, Reminder = null!, State = null!, Priority = null!;
     public ListBox Files = null!, Images = null!;
-    public TodoImagePreview213 Preview = null!;
+    public TodoImagePreview Preview = null!;
     public Button Save = null!, Cancel = null!;
     public Action<IEnumerable<string>> AddImages = null!;
     public Action RemoveImage = null!;
 }
 
-public sealed class TodoImagePreview213 : DockPanel
+public sealed class TodoImagePreview : DockPanel
 {
     readonly Image image = new() { Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     readonly ScrollViewer scroll = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -40,7 +40,7 @@ public sealed class TodoImagePreview213 : DockPanel
     readonly TextBlock filename = new() { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
     BitmapSource? bitmap;
     /// <summary>
-    /// When true, zoom is recomputed from the viewport on every resize; ZoomBy213 clears it, and
+    /// When true, zoom is recomputed from the viewport on every resize; ZoomBy clears it, and
     /// Fit213 or a successful load sets it again.
     /// </summary>
     bool fit = true;
@@ -58,7 +58,7 @@ public sealed class TodoImagePreview213 : DockPanel
     public double Zoom213 => zoom;
     internal Image Image213 => image;
 
-    public TodoImagePreview213()
+    public TodoImagePreview()
     {
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 5) };
         DockPanel.SetDock(header, Dock.Top);
@@ -69,8 +69,8 @@ public sealed class TodoImagePreview213 : DockPanel
         header.Children.Add(controls);
         header.Children.Add(filename);
 
-        var out_ = Dialogs.Button("−", () => ZoomBy213(1 / 1.25)); out_.MinWidth = 28; out_.Padding = new Thickness(5, 2, 5, 2); out_.ToolTip = "축소";
-        var in_ = Dialogs.Button("＋", () => ZoomBy213(1.25)); in_.MinWidth = 28; in_.Padding = new Thickness(5, 2, 5, 2); in_.ToolTip = "확대";
+        var out_ = Dialogs.Button("−", () => ZoomBy(1 / 1.25)); out_.MinWidth = 28; out_.Padding = new Thickness(5, 2, 5, 2); out_.ToolTip = "축소";
+        var in_ = Dialogs.Button("＋", () => ZoomBy(1.25)); in_.MinWidth = 28; in_.Padding = new Thickness(5, 2, 5, 2); in_.ToolTip = "확대";
         var fitButton = Dialogs.Button("맞춤", Fit213); fitButton.MinWidth = 42; fitButton.Padding = new Thickness(5, 2, 5, 2);
         controls.Children.Add(out_);
         controls.Children.Add(zoomText);
@@ -84,7 +84,7 @@ public sealed class TodoImagePreview213 : DockPanel
         Children.Add(body);
         // Only fit mode follows the viewport; a manual zoom keeps its size when the panel is
         // resized.
-        scroll.SizeChanged += (_, _) => { if (fit) ApplyZoom213(); };
+        scroll.SizeChanged += (_, _) => { if (fit) ApplyZoom(); };
         Unloaded += (_, _) => generation++;
         // An unload during a load drops its result and leaves a path without a bitmap, so the next
         // Loaded starts the load again.
@@ -114,7 +114,7 @@ public sealed class TodoImagePreview213 : DockPanel
             image.Source = loaded;
             message.Visibility = Visibility.Collapsed;
             fit = true;
-            ApplyZoom213();
+            ApplyZoom();
         }
         catch (Exception error)
         {
@@ -128,18 +128,18 @@ public sealed class TodoImagePreview213 : DockPanel
         }
     }
 
-    public void Fit213() { fit = true; ApplyZoom213(); }
-    public void ZoomBy213(double factor)
+    public void Fit213() { fit = true; ApplyZoom(); }
+    public void ZoomBy(double factor)
     {
         if (bitmap == null) return;
         fit = false;
         // Manual zoom stays between 5% and 800%: from 100%, one press of + gives 125%, and at 800%
         // another press stays at 800%.
         zoom = Math.Clamp(zoom * factor, 0.05, 8);
-        ApplyZoom213();
+        ApplyZoom();
     }
 
-    void ApplyZoom213()
+    void ApplyZoom()
     {
         if (bitmap == null) return;
         if (fit)
