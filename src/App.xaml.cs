@@ -240,13 +240,13 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--rename-integrity-test"))
             {
-                await NativeTests.RunRenameIntegrity029UiAsync(window, Services);
+                await NativeTests.RunRenameIntegrityUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--command-icons-test"))
             {
-                await NativeTests.RunCommandIcons029UiAsync(window, Services);
+                await NativeTests.RunCommandIconsUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }

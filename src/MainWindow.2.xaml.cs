@@ -286,7 +286,7 @@ public partial class MainWindow : Window
         UpdateShellToolbar();
         UpdateArchiveToolbar();
         UpdateAcrossToolbar();
-        UpdateSwapPanesButton029();
+        UpdateSwapPanesButton();
         // While a job or search runs, the toolbars above still update, but the status text is left
         // for their progress messages.
         if (job != null || searchCancel != null) return;

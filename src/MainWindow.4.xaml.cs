@@ -283,7 +283,7 @@ public partial class MainWindow
     }
     private void UpdateSplitButton()
     {
-        UpdateSwapPanesButton029();
+        UpdateSwapPanesButton();
         // Resource references, not fixed brushes, so the button follows theme changes while
         // showing the split state.
         CompareButton.SetResourceReference(Control.BackgroundProperty, session.Split ? "ExplorerSelection" : "ExplorerSurface");
@@ -346,8 +346,8 @@ public partial class MainWindow
     /// </summary>
     internal Func<FileEntry, CancellationToken, Task<string?>>? DocumentPathResolverOverride { get; set; }
     internal Func<string, Task>? AssociatedFileLauncherOverride { get; set; }
-    internal Func<string, nint, Task<AssociatedLaunch029>>? OwnedAssociatedLauncherOverride029 { get; set; }
-    internal IForegroundPlatform029? ForegroundPlatformOverride029 { get; set; }
+    internal Func<string, nint, Task<AssociatedLaunch>>? OwnedAssociatedLauncherOverride029 { get; set; }
+    internal IForegroundPlatform? ForegroundPlatformOverride029 { get; set; }
     /// <summary>
     /// Any pending selection preview is cancelled before a file opens. Only the three viewer
     /// extensions reach the PDF window; other files go to the associated app.
@@ -372,7 +372,7 @@ public partial class MainWindow
                 await OpenAssociatedFileAsync(entry);
                 return;
             }
-            using ForegroundRequest029 focus = ForegroundRequest029.Capture(
+            using ForegroundRequest focus = ForegroundRequest.Capture(
                 new System.Windows.Interop.WindowInteropHelper(this).Handle,
                 ForegroundPlatformOverride029);
             // Reuse only an established window. While it is still resolving, wait on the
@@ -389,7 +389,7 @@ public partial class MainWindow
                 }
                 else
                 {
-                    await PresentViewer029(existingViewer, entry.Name, focus);
+                    await PresentViewer(existingViewer, entry.Name, focus);
                     return;
                 }
             }
@@ -397,7 +397,7 @@ public partial class MainWindow
             if (PreviewPane.HasPreparedPdf(entry) && PreviewPane.OpenViewer(false) is PdfWindow prepared)
             {
                 RegisterFileViewer(entry.Path, prepared);
-                await PresentViewer029(prepared, entry.Name, focus);
+                await PresentViewer(prepared, entry.Name, focus);
                 await prepared.WhenReady;
                 return;
             }
@@ -433,7 +433,7 @@ public partial class MainWindow
                 // and reuses it instead of creating another.
                 RegisterFileViewer(entry.Path, window);
                 window.Show();
-                await PresentViewer029(window, entry.Name, focus);
+                await PresentViewer(window, entry.Name, focus);
                 // The gate stays held until readiness is known, so a duplicate open waits rather
                 // than racing. A viewer that fails to become ready is closed.
                 bool ready = await window.WhenReady;
@@ -447,26 +447,26 @@ public partial class MainWindow
     /// Asks the captured request to raise the viewer, passing this process id. Any outcome other
     /// than Foregrounded becomes a user notice, unless the window has been disposed meanwhile.
     /// </summary>
-    private async Task PresentViewer029(PdfWindow window, string name, ForegroundRequest029 focus)
+    private async Task PresentViewer(PdfWindow window, string name, ForegroundRequest focus)
     {
-        ForegroundResult029 result = await focus.RaiseAsync(
+        ForegroundResult result = await focus.RaiseAsync(
             new System.Windows.Interop.WindowInteropHelper(window).Handle,
             (uint)Environment.ProcessId);
-        if (!disposed && result != ForegroundResult029.Presented)
-            ForegroundNotice029(result, name);
+        if (!disposed && result != ForegroundResult.Presented)
+            ForegroundNotice(result, name);
     }
 
     /// <summary>
     /// Maps each unsuccessful foreground result to its own notice. Results not listed here show
     /// nothing.
     /// </summary>
-    private void ForegroundNotice029(ForegroundResult029 result, string name)
+    private void ForegroundNotice(ForegroundResult result, string name)
     {
-        if (result == ForegroundResult029.UserMoved)
+        if (result == ForegroundResult.UserMoved)
             Notify($"다른 작업으로 이동하여 이전 문서의 전면 전환을 생략했습니다 · {name}");
-        else if (result == ForegroundResult029.Denied)
+        else if (result == ForegroundResult.Denied)
             Notify($"Windows가 전면 표시를 제한했습니다. 작업 표시줄에서 문서 창을 선택해 주세요 · {name}");
-        else if (result == ForegroundResult029.Unconfirmed)
+        else if (result == ForegroundResult.Unconfirmed)
             Notify($"열기 요청을 전달했습니다. 대상 앱이 앞에 나타나지 않으면 작업 표시줄에서 선택해 주세요 · {name}");
     }
 
@@ -497,7 +497,7 @@ public partial class MainWindow
                 // Launch only through the supplied Explorer window. Without that
                 // owner, an elevated Explorer can ignore a standard-user request.
                 // Keep UIPI protection; briefly grant focus per message instead.
-                await OpenOwnedAssociatedAsync029(entry, owner);
+                await OpenOwnedAssociatedAsync(entry, owner);
             }
             catch (Exception exception)
             {

@@ -722,17 +722,17 @@ public partial class MainWindow
     /// <summary>
     /// Swapping needs a live window, a split session and a visible right pane.
     /// </summary>
-    public bool CanSwapPanes029=>!disposed&&session.Split&&RightPane.Visibility==Visibility.Visible;
+    public bool CanSwapPanes=>!disposed&&session.Split&&RightPane.Visibility==Visibility.Visible;
     private async void OnSwapPanesToolbar029(object sender,RoutedEventArgs e)
-        =>await Safe(SwapPanesAsync029);
+        =>await Safe(SwapPanesAsync);
     /// <summary>
     /// Looks the button up by name and does nothing if it is absent.
     /// </summary>
-    public void UpdateSwapPanesButton029()
+    public void UpdateSwapPanesButton()
     {
         if(FindName("SwapPanesButton") is System.Windows.Controls.Button button)
         {
-            button.IsEnabled=CanSwapPanes029;
+            button.IsEnabled=CanSwapPanes;
             button.ToolTip="좌우 패널 바꾸기 · 위치, 선택, 보기와 이동 기록을 함께 교환";
         }
     }
@@ -740,10 +740,10 @@ public partial class MainWindow
     /// Swaps the session's history, index and paths, then the controls themselves, so each view
     /// moves together with its own history.
     /// </summary>
-    public Task SwapPanesAsync029()
+    public Task SwapPanesAsync()
     {
         Dispatcher.VerifyAccess();
-        if(!CanSwapPanes029) return Task.CompletedTask;
+        if(!CanSwapPanes) return Task.CompletedTask;
         var left=LeftPane;var right=RightPane;
         // Reads the grid columns before the fields are exchanged.
         int leftColumn=Grid.GetColumn(left);int rightColumn=Grid.GetColumn(right);
@@ -769,7 +769,7 @@ public partial class MainWindow
         Grid.SetColumn(LeftPane,leftColumn);Grid.SetColumn(RightPane,rightColumn);
         KeyboardNavigation.SetTabIndex(LeftPane,0);
         KeyboardNavigation.SetTabIndex(RightPane,1);
-        UpdateTabHeader();UpdateAddress();UpdateStatus();UpdateSwapPanesButton029();
+        UpdateTabHeader();UpdateAddress();UpdateStatus();UpdateSwapPanesButton();
         return Task.CompletedTask;
     }
 }

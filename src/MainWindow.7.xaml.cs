@@ -20,14 +20,14 @@ namespace AIExplorer;
 
 public partial class MainWindow : Window
 {
-    async Task OpenOwnedAssociatedAsync029(FileEntry entry, nint owner)
+    async Task OpenOwnedAssociatedAsync(FileEntry entry, nint owner)
     {
-        using ForegroundRequest029 ready = ForegroundRequest029.Capture(owner,
+        using ForegroundRequest ready = ForegroundRequest.Capture(owner,
             ForegroundPlatformOverride029);
         using CancellationTokenSource deadline = new();
         TaskProgressWindow progress = new(this, "기본 앱 열기 대기", deadline, false);
         bool finished = false;
-        ForegroundResult029? result = null;
+        ForegroundResult? result = null;
         // Waits 450 ms before showing the wait popup, so a launch that finishes sooner never
         // flashes it.
         async Task mark()
@@ -50,15 +50,15 @@ public partial class MainWindow : Window
                 await AssociatedFileLauncherOverride(entry.Path);
                 // The override gives no process to bring forward, so the outcome can only be
                 // unconfirmed.
-                result = ForegroundResult029.Unconfirmed;
+                result = ForegroundResult.Unconfirmed;
             }
             else
             {
-                AssociatedLaunch029 associated;
+                AssociatedLaunch associated;
                 if (OwnedAssociatedLauncherOverride029 is not null)
                     associated = await OwnedAssociatedLauncherOverride029(entry.Path, owner);
                 else
-                    associated = await ShellInterop.OpenOwnedAsync029(entry.Path, owner);
+                    associated = await ShellInterop.OpenOwnedAsync(entry.Path, owner);
                 // The launch handle is disposed once the foreground attempt completes, and also
                 // when disposal skips that attempt.
                 using (associated)
@@ -83,8 +83,8 @@ public partial class MainWindow : Window
         // A notice appears only when a result exists and is not Presented, and never after
         // disposal.
         if (!disposed && result is not null
-            && result != ForegroundResult029.Presented)
-            ForegroundNotice029(result.Value, entry.Name);
+            && result != ForegroundResult.Presented)
+            ForegroundNotice(result.Value, entry.Name);
     }
     /// <summary>
     /// Every condition must hold. The navigation entry for the pane must be this exact token

@@ -1,10 +1,10 @@
 /*
  * Lets a newly launched program's window be brought to the front only while the user has stayed
- * with this app or with that program. A ForegroundRequest029 records whether the owner's top-level
+ * with this app or with that program. A ForegroundRequest records whether the owner's top-level
  * window was in front and subscribes to system foreground changes, latching the process of every
  * outside window that takes the foreground. RaiseAsync and PresentProcessAsync consult that record
  * before each step and report Presented, UserMoved or Unconfirmed. Native calls go through
- * IForegroundPlatform029, and AssociatedLaunch029 holds the launched process's handle and id.
+ * IForegroundPlatform, and AssociatedLaunch holds the launched process's handle and id.
  */
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
@@ -12,14 +12,14 @@ using Microsoft.Win32.SafeHandles;
 namespace AIExplorer.Interop;
 
 // A foreground change that happens before Windows completes activation is not the user's intent.
-internal sealed class ForegroundRequest029 : IDisposable
+internal sealed class ForegroundRequest : IDisposable
 {
     /// <summary>
     /// Capture before launching so that the starting foreground and every later switch are
     /// recorded. Dispose the request to stop observing.
     /// </summary>
-    public static ForegroundRequest029 Capture(nint owner, IForegroundPlatform029? platform = null)
-        => new(owner, platform ?? NativeForegroundPlatform029.Instance);
+    public static ForegroundRequest Capture(nint owner, IForegroundPlatform? platform = null)
+        => new(owner, platform ?? NativeForegroundPlatform.Instance);
 
     private readonly object gate = new();
     /// <summary>
@@ -27,13 +27,13 @@ internal sealed class ForegroundRequest029 : IDisposable
     /// because event callbacks, checks and Dispose can interleave.
     /// </summary>
     private readonly HashSet<uint> outside = [];
-    private readonly IForegroundPlatform029 platform;
+    private readonly IForegroundPlatform platform;
     private readonly nint ownerRoot;
     private readonly bool beganAtOwner;
     private readonly IDisposable observation;
     private bool disposed;
 
-    private ForegroundRequest029(nint owner, IForegroundPlatform029 platform)
+    private ForegroundRequest(nint owner, IForegroundPlatform platform)
     {
         this.platform = platform;
         ownerRoot = platform.RootOwner(owner);
@@ -66,40 +66,40 @@ internal sealed class ForegroundRequest029 : IDisposable
     }
 
     // Restore first, then re-check; minimizing/restoring is user-visible too.
-    public async Task<ForegroundResult029> RaiseAsync(nint window, uint process)
+    public async Task<ForegroundResult> RaiseAsync(nint window, uint process)
     {
-        if (window == 0 || !platform.IsWindow(window)) return ForegroundResult029.Unconfirmed;
-        if (platform.ForegroundBelongsTo(window)) return ForegroundResult029.Presented;
-        if (!CanAttempt(process)) return ForegroundResult029.UserMoved;
+        if (window == 0 || !platform.IsWindow(window)) return ForegroundResult.Unconfirmed;
+        if (platform.ForegroundBelongsTo(window)) return ForegroundResult.Presented;
+        if (!CanAttempt(process)) return ForegroundResult.UserMoved;
         // ShowWindowAsync returns at once, so the 70 ms wait lets the restore and any resulting
         // foreground events land before the re-check.
         if (platform.IsMinimized(window))
         {
             platform.Restore(window);
             await Task.Delay(70).ConfigureAwait(true);
-            if (!CanAttempt(process)) return ForegroundResult029.UserMoved;
+            if (!CanAttempt(process)) return ForegroundResult.UserMoved;
         }
         // After the target process is granted foreground permission, the record is checked once
         // more before activating.
         platform.Allow(process);
-        if (!CanAttempt(process)) return ForegroundResult029.UserMoved;
+        if (!CanAttempt(process)) return ForegroundResult.UserMoved;
         // Success is confirmed only if the foreground is now the window or a window it owns.
         return platform.Activate(window) && platform.ForegroundBelongsTo(window)
-            ? ForegroundResult029.Presented : ForegroundResult029.Unconfirmed;
+            ? ForegroundResult.Presented : ForegroundResult.Unconfirmed;
     }
 
-    public async Task<ForegroundResult029> PresentProcessAsync(uint process)
+    public async Task<ForegroundResult> PresentProcessAsync(uint process)
     {
-        if (process == 0) return ForegroundResult029.Unconfirmed;
+        if (process == 0) return ForegroundResult.Unconfirmed;
         // Polls for up to 1800 ms with 80 ms pauses, about 23 tries, and stops once the user moves
         // elsewhere or a window of the process appears.
         for (var start = Environment.TickCount64; Environment.TickCount64 - start < 1800; await Task.Delay(80).ConfigureAwait(true))
         {
-            if (!CanAttempt(process)) return ForegroundResult029.UserMoved;
+            if (!CanAttempt(process)) return ForegroundResult.UserMoved;
             if (platform.FindProcessWindow(process) is var target and not 0)
                 return await RaiseAsync(target, process).ConfigureAwait(true);
         }
-        return ForegroundResult029.Unconfirmed;
+        return ForegroundResult.Unconfirmed;
     }
 
     public void Dispose()
@@ -121,9 +121,9 @@ internal sealed class ForegroundRequest029 : IDisposable
     }
 }
 
-internal sealed class NativeForegroundPlatform029 : IForegroundPlatform029
+internal sealed class NativeForegroundPlatform : IForegroundPlatform
 {
-    public static readonly NativeForegroundPlatform029 Instance = new();
+    public static readonly NativeForegroundPlatform Instance = new();
     private const uint GaRoot = 2, GaRootOwner = 3, GwOwner = 4, EventSystemForeground = 3;
     private const int SwRestore = 9;
     private delegate bool EnumWindow(nint window, nint parameter);
@@ -210,18 +210,18 @@ internal sealed class NativeForegroundPlatform029 : IForegroundPlatform029
 }
 
 // Keeps one shell-launched handle for targeted exit detection; the caller must dispose it.
-internal sealed class AssociatedLaunch029 : IDisposable
+internal sealed class AssociatedLaunch : IDisposable
 {
     [DllImport("kernel32.dll")] private static extern uint GetProcessId(SafeProcessHandle process);
     private readonly SafeProcessHandle? handle;
     public uint ProcessId { get; }
-    public AssociatedLaunch029(uint processId) => ProcessId = processId;
+    public AssociatedLaunch(uint processId) => ProcessId = processId;
 
     /// <summary>
     /// Takes ownership of the raw handle, which is closed on Dispose. A zero handle leaves
     /// ProcessId at 0, and PresentProcessAsync reports 0 as Unconfirmed.
     /// </summary>
-    internal AssociatedLaunch029(nint process)
+    internal AssociatedLaunch(nint process)
     {
         if (process == 0) return;
         handle = new SafeProcessHandle(process, true);
@@ -240,17 +240,17 @@ internal sealed class AssociatedLaunch029 : IDisposable
     /// Awaits a launch: an owned launch gives its own result, any other finished launch gives no
     /// process.
     /// </summary>
-    public static async Task<AssociatedLaunch029> From(Task launch)
+    public static async Task<AssociatedLaunch> From(Task launch)
     {
         try
         {
-            if (launch is Task<AssociatedLaunch029> owned) return await owned.ConfigureAwait(true);
+            if (launch is Task<AssociatedLaunch> owned) return await owned.ConfigureAwait(true);
             await launch.ConfigureAwait(true);
-            return new AssociatedLaunch029(0u);
+            return new AssociatedLaunch(0u);
         }
         catch (System.ComponentModel.Win32Exception denied) when (denied.NativeErrorCode is 5 or 1223)
         {
-            return new AssociatedLaunch029(0u) { Denied = true };
+            return new AssociatedLaunch(0u) { Denied = true };
         }
     }
 

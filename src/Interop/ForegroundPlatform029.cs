@@ -1,10 +1,10 @@
 /*
- * The native calls that ForegroundRequest029 makes to watch and change the foreground window, kept
+ * The native calls that ForegroundRequest makes to watch and change the foreground window, kept
  * behind an interface so a fake platform can stand in for user32, and the outcome of one attempt.
  */
 namespace AIExplorer.Interop;
 
-internal interface IForegroundPlatform029
+internal interface IForegroundPlatform
 {
     nint Foreground { get; }
     uint ProcessOf(nint window);
@@ -19,4 +19,4 @@ internal interface IForegroundPlatform029
     IDisposable Observe(Action<nint> changed);
 }
 
-internal enum ForegroundResult029 { Presented, Denied, UserMoved, Unconfirmed }
+internal enum ForegroundResult { Presented, Denied, UserMoved, Unconfirmed }

@@ -171,11 +171,11 @@ public static class ShellInterop
     /// Opens the file with the owner's window handle and keeps the launched process's handle, so
     /// that its window can be brought forward; a shell hand-off without a process gives none.
     /// </summary>
-    internal static async Task<AssociatedLaunch029> OpenOwnedAsync029(string path, nint owner)
+    internal static async Task<AssociatedLaunch> OpenOwnedAsync(string path, nint owner)
     {
         nint process = 0;
         await OpenOnStaAsync(path, _ => process = Execute(owner, path, NoAsync | NoCloseProcess));
-        return new AssociatedLaunch029(process);
+        return new AssociatedLaunch(process);
     }
 
     /// <summary>

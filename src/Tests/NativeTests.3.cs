@@ -281,7 +281,7 @@ public static partial class NativeTests
         finally { Report(services, "columns211"); }
     }
 
-    public static async Task RunCommandIcons029UiAsync(MainWindow w, AppServices s)
+    public static async Task RunCommandIconsUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;

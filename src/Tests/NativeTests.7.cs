@@ -214,12 +214,12 @@ public static partial class NativeTests
         finally { Report(services, "stability213"); }
     }
 
-    static ScrollViewer? SwapScroll029(DependencyObject parent)
+    static ScrollViewer? SwapScroll(DependencyObject parent)
     {
         if (parent is ScrollViewer direct) return direct;
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
         {
-            var found = SwapScroll029(VisualTreeHelper.GetChild(parent, i));
+            var found = SwapScroll(VisualTreeHelper.GetChild(parent, i));
             if (found != null) return found;
         }
         return null;

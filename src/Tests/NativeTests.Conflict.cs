@@ -231,7 +231,7 @@ public static partial class NativeTests
     /// treated as owned by window 2. Flags let tests deny activation, keep the foreground unchanged
     /// or fail observation.
     /// </summary>
-    private sealed class ForegroundFake029 : IForegroundPlatform029
+    private sealed class ForegroundFake : IForegroundPlatform
     {
         private readonly Dictionary<nint, uint> processes = new();
         private readonly List<Action<nint>> observers = new();
@@ -243,7 +243,7 @@ public static partial class NativeTests
         public bool DenyActivation, KeepForeground, FailObservation;
         public int Restores, Activations;
         public int Observers => observers.Count;
-        public static ForegroundFake029 Create(nint owner = default)
+        public static ForegroundFake Create(nint owner = default)
         {
             // A zero owner defaults to window 1. Foreground starts on the owner.
             if (owner == 0) owner = new(1);

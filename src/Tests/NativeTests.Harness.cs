@@ -147,7 +147,7 @@ public static partial class NativeTests
     /// Opens the folder without sharing delete access, so renaming or moving it fails until the
     /// handle is disposed.
     /// </summary>
-    private static SafeFileHandle HoldRenameDirectory029(string folder)
+    private static SafeFileHandle HoldRenameDirectory(string folder)
     {
         var handle = CreateFileW(folder, 0x80000000, 3, 0, 3, 0x02000000, 0);
         if (handle.IsInvalid) throw new IOException("폴더 잠금 실패: " + folder, Marshal.GetHRForLastWin32Error());

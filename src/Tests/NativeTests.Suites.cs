@@ -140,7 +140,7 @@ public static partial class NativeTests
         finally { Report(s, "release211"); }
     }
 
-    public static async Task RunRenameIntegrity029UiAsync(MainWindow w, AppServices s)
+    public static async Task RunRenameIntegrityUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         var c = new FolderRenameTestDependencies { root = Folder(Work(s), "rename-integrity029"), pane = w.PrimaryPane, w = w, s = s };

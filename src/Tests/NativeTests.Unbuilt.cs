@@ -30,7 +30,7 @@ public static partial class NativeTests
     /// Windows의 실제 HWND geometry와 WPF DPI 경계로 진행창 소유 모니터 anchor·계단식 위치를 검증한다.
     /// 합성 작업 영역 계산만으로는 Owner와 ShowInTaskbar 조합, 이동 후 재열기, 상호 이동 방지를 구분하지 못한다.
     /// </summary>
-    public static async Task RunWindowPlacement029UiAsync(MainWindow window, AppServices services)
+    public static async Task RunWindowPlacementUiAsync(MainWindow window, AppServices services)
     {
         // Clearing comes before waiting on the window, so a failure while waiting still reports
         // only this run's entries.
@@ -126,7 +126,7 @@ public static partial class NativeTests
                     // window time to take its final position before pixels are read.
                     popup.ShowForOwner(0);
                     await Task.Delay(160);
-                    AssertPlacement029(popup, owner, 0);
+                    AssertPlacement(popup, owner, 0);
 
                     // Hiding, moving the owner to the bottom-right corner and showing again with
                     // step 2 checks that the position is recomputed on reopen rather than reused.
@@ -135,13 +135,13 @@ public static partial class NativeTests
                         width, height, 0x214);
                     popup.ShowForOwner(2);
                     await Task.Delay(160);
-                    AssertPlacement029(popup, owner, 2);
+                    AssertPlacement(popup, owner, 2);
 
                     // The owner moves again while the popup stays visible, and the expected
                     // position is recomputed from the owner's new rectangle without a reopen.
                     SetPlacementTest029(handle, IntPtr.Zero, (int)work.X + 40, (int)work.Y + 40, width, height, 0x214);
                     await Task.Delay(160);
-                    AssertPlacement029(popup, owner, 2);
+                    AssertPlacement(popup, owner, 2);
                     Assert(!popup.ShowActivated, "진행창이 전면 포커스를 요구하지 않음");
                 }
                 finally
@@ -157,36 +157,36 @@ public static partial class NativeTests
             {
                 // The fake starts with window 1 in front and window 2 minimized; the request
                 // captures window 1 as the foreground at the moment of the request.
-                var platform = ForegroundFake029.Create(0);
+                var platform = ForegroundFake.Create(0);
                 platform.Minimized.Add(new IntPtr(2));
-                var request = ForegroundRequest029.Capture(new IntPtr(1), platform);
+                var request = ForegroundRequest.Capture(new IntPtr(1), platform);
                 try
                 {
-                    Assert(await request.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.Presented,
+                    Assert(await request.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.Presented,
                         "성공 시 전면 확인");
                     // A successful raise must restore and activate exactly once and pass only the
                     // given process id (20) on as allowed.
                     Assert(platform.Restores == 1 && platform.Activations == 1 && platform.Allowed.SequenceEqual(new uint[] { 20 }),
                         "정확한 대상만 복원·권한 전달");
 
-                    var deniedPlatform = ForegroundFake029.Create(0);
+                    var deniedPlatform = ForegroundFake.Create(0);
                     // Refused activation must come back as Denied, not Presented.
                     deniedPlatform.DenyActivation = true;
-                    var blocked = ForegroundRequest029.Capture(new IntPtr(1), deniedPlatform);
+                    var blocked = ForegroundRequest.Capture(new IntPtr(1), deniedPlatform);
                     try
                     {
-                        Assert(await blocked.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.Denied,
+                        Assert(await blocked.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.Denied,
                             "OS 제한을 성공으로 보고하지 않음");
 
-                        var unchangedPlatform = ForegroundFake029.Create(0);
+                        var unchangedPlatform = ForegroundFake.Create(0);
                         // KeepForeground leaves the old window in front even though the calls
                         // report success, so the result must still be Denied; success is judged by
                         // the observed foreground.
                         unchangedPlatform.KeepForeground = true;
-                        var notShown = ForegroundRequest029.Capture(new IntPtr(1), unchangedPlatform);
+                        var notShown = ForegroundRequest.Capture(new IntPtr(1), unchangedPlatform);
                         try
                         {
-                            Assert(await notShown.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.Denied,
+                            Assert(await notShown.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.Denied,
                                 "API 성공 반환만으로 전면 성공을 주장하지 않음");
                         }
                         finally { notShown?.Dispose(); }
@@ -198,38 +198,38 @@ public static partial class NativeTests
 
             await Check("다른 앱으로 이동 후 돌아와도 늦은 문서 활성화·복원을 취소", async () =>
             {
-                var platform = ForegroundFake029.Create(0);
+                var platform = ForegroundFake.Create(0);
                 platform.Minimized.Add(new IntPtr(2));
-                var request = ForegroundRequest029.Capture(new IntPtr(1), platform);
+                var request = ForegroundRequest.Capture(new IntPtr(1), platform);
                 try
                 {
                     // Focus leaves for window 3 and returns to window 1 before the raise; the
                     // request must remember the departure and neither restore nor activate.
                     platform.ChangeForeground(new IntPtr(3));
                     platform.ChangeForeground(new IntPtr(1));
-                    Assert(await request.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.UserMoved,
+                    Assert(await request.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.UserMoved,
                         "포커스 이탈 이력 유지");
                     Assert(platform.Restores == 0 && platform.Activations == 0,
                         "이탈 후 창 상태·포커스 불변");
 
-                    var background = ForegroundFake029.Create(0);
+                    var background = ForegroundFake.Create(0);
                     // When the foreground is already another app at capture time, the request
                     // starts out as UserMoved.
                     background.ChangeForeground(new IntPtr(3));
-                    var fromBackground = ForegroundRequest029.Capture(new IntPtr(1), background);
+                    var fromBackground = ForegroundRequest.Capture(new IntPtr(1), background);
                     try
                     {
-                        Assert(await fromBackground.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.UserMoved,
+                        Assert(await fromBackground.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.UserMoved,
                             "백그라운드 호출은 강제 활성화하지 않음");
 
-                        var unavailable = ForegroundFake029.Create(0);
+                        var unavailable = ForegroundFake.Create(0);
                         // When foreground changes cannot be observed, the result is UserMoved with
                         // no activation, so the open itself is not blocked.
                         unavailable.FailObservation = true;
-                        var untracked = ForegroundRequest029.Capture(new IntPtr(1), unavailable);
+                        var untracked = ForegroundRequest.Capture(new IntPtr(1), unavailable);
                         try
                         {
-                            Assert(await untracked.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.UserMoved
+                            Assert(await untracked.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.UserMoved
                                     && unavailable.Activations == 0,
                                 "전면 변경 관찰 실패 시에도 열기를 막지 않고 강제 활성화 생략");
                         }
@@ -242,23 +242,23 @@ public static partial class NativeTests
 
             await Check("대상 앱 자체 전면 전환·대화상자·PID 없는 Shell 응답 처리", async () =>
             {
-                var own = ForegroundFake029.Create(0);
-                var request = ForegroundRequest029.Capture(new IntPtr(1), own);
+                var own = ForegroundFake.Create(0);
+                var request = ForegroundRequest.Capture(new IntPtr(1), own);
                 try
                 {
                     // The target (window 2) coming to the front on its own counts as Presented
                     // with zero activations requested.
                     own.ChangeForeground(new IntPtr(2));
-                    Assert(await request.PresentProcessAsync(20) == ForegroundResult029.Presented
+                    Assert(await request.PresentProcessAsync(20) == ForegroundResult.Presented
                             && own.Activations == 0, "대상 앱의 정상 활성화 허용");
                     // Window 4 stands for a dialog owned by the target document; raising while it
                     // is in front is still reported as Presented.
                     own.ChangeForeground(new IntPtr(4));
-                    Assert(await request.RaiseAsync(new IntPtr(2), 20) == ForegroundResult029.Presented,
+                    Assert(await request.RaiseAsync(new IntPtr(2), 20) == ForegroundResult.Presented,
                         "대상 문서 소유 대화상자도 전면으로 인정");
                     // Process id 0 means the responding process is unknown, so the result is
                     // Unconfirmed, not Presented.
-                    Assert(await request.PresentProcessAsync(0) == ForegroundResult029.Unconfirmed,
+                    Assert(await request.PresentProcessAsync(0) == ForegroundResult.Unconfirmed,
                         "DDE 등 PID 불명확을 성공으로 단정하지 않음");
                 }
                 finally { request?.Dispose(); }
@@ -270,7 +270,7 @@ public static partial class NativeTests
                 File.WriteAllText(file, "synthetic fixture");
                 var entry = services.Files.Entry(file);
                 var owner = new WindowInteropHelper(window).Handle;
-                var platform = ForegroundFake029.Create(owner);
+                var platform = ForegroundFake.Create(owner);
                 // RunContinuationsAsynchronously keeps the launcher's continuation from running
                 // inline inside TrySetResult on the test's own call stack.
                 var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -286,7 +286,7 @@ public static partial class NativeTests
                     calls++;
                     captured = hwnd;
                     await release.Task;
-                    return new AssociatedLaunch029(20);
+                    return new AssociatedLaunch(20);
                 };
                 try
                 {
@@ -327,14 +327,14 @@ public static partial class NativeTests
             {
                 var file = Path.Combine(root, "foreground029-delayed.fixture");
                 File.WriteAllText(file, "synthetic fixture");
-                var platform = ForegroundFake029.Create(new WindowInteropHelper(window).Handle);
+                var platform = ForegroundFake.Create(new WindowInteropHelper(window).Handle);
                 var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 Task open = null;
                 window.ForegroundPlatformOverride029 = platform;
                 window.OwnedAssociatedLauncherOverride029 = async (path, hwnd) =>
                 {
                     await release.Task;
-                    return new AssociatedLaunch029(20);
+                    return new AssociatedLaunch(20);
                 };
                 try
                 {
@@ -367,7 +367,7 @@ public static partial class NativeTests
                 var hwp = Path.Combine(root, "foreground029-delayed.hwp");
                 File.WriteAllText(hwp, "synthetic conversion fixture");
                 var entry = services.Files.Entry(hwp);
-                var platform = ForegroundFake029.Create(new WindowInteropHelper(window).Handle);
+                var platform = ForegroundFake.Create(new WindowInteropHelper(window).Handle);
                 // The fake's UnknownProcess is set to this test process's id.
                 platform.UnknownProcess = (uint)Environment.ProcessId;
                 var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -430,7 +430,7 @@ public static partial class NativeTests
             Report(services, "placement");
         }
     }
-    private static void AssertPlacement029(Window popup, Window owner, int cascade)
+    private static void AssertPlacement(Window popup, Window owner, int cascade)
     {
         // The expected rectangle is recomputed from the owner's current work area, rectangle and
         // DPI with the same 550 by 248 popup size, so the check follows any owner move.
@@ -610,7 +610,7 @@ public static partial class NativeTests
         }
         finally { Report(s, "search-filters"); }
     }
-    public static async Task RunSwapPanes029UiAsync(MainWindow w, AppServices s)
+    public static async Task RunSwapPanesUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;

@@ -81,7 +81,7 @@ public static partial class NativeTests
                     "합성 임시 결과 이외 파일 변조 금지");
                 File.WriteAllText(progress.Current,"합성 동기화 충돌로 바뀐 임시 결과");
             };
-            using(HoldRenameDirectory029(original))
+            using(HoldRenameDirectory(original))
             {
                 s.Files.Progress+=observe;
                 try{await RenameToAsync(original,Path.GetFileName(target));}
@@ -212,7 +212,7 @@ public static partial class NativeTests
             {
                 if(p.Type is "copy" or "verify")Interlocked.Increment(ref copies);
             };
-            using(HoldRenameDirectory029(target))
+            using(HoldRenameDirectory(target))
             {
                 s.Files.Progress+=observe;
                 try{await s.Files.UndoAsync(operation);}

@@ -8,7 +8,7 @@ namespace AIExplorer.Views;
 using System;
 using System.Collections.Generic;
 
-public static class CommandIconCatalog029
+public static class CommandIconCatalog
 {
     /// <summary>
     /// Keys compare ordinal and case-insensitive, so "NEW-TAB" and "new-tab" both give "plus".

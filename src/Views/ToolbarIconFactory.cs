@@ -60,7 +60,7 @@ public static class ToolbarIconFactory
     {
         // Normalizing before the lookup makes the normalized string both the cache key and the Tag
         // value.
-        kind = CommandIconCatalog029.Normalize(kind);
+        kind = CommandIconCatalog.Normalize(kind);
         // A cache hit skips all drawing and only wraps the shared frozen source in a new Image.
         if (cache029.TryGetValue(kind, out var source)) return Wrap029(source, kind);
 
