@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     readonly TaskCompletionSource<bool> initialized = new(TaskCreationOptions.RunContinuationsAsynchronously);
     string indexScopeId = "";
     public System.Exception? LastError { get; private set; }
-    readonly LatestIndexProgress027 latestIndexProgress027 = new();
+    readonly LatestIndexProgress latestIndexProgress = new();
     string breadcrumbLocation = "";
     readonly Dictionary<string, Task> fileOpenRequests = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, PdfWindow> fileViewerWindows = new(StringComparer.OrdinalIgnoreCase);

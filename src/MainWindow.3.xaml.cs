@@ -4,7 +4,7 @@
  * records the pane it started in, along with that pane's NavigationId and often the session and
  * selection. It then awaits its work through JobAsync or a background task, and applies results
  * such as the preview, selection or navigation only if those recorded values still match. Indexing
- * progress is offered from the worker into latestIndexProgress027 and drawn by a dispatcher timer,
+ * progress is offered from the worker into latestIndexProgress and drawn by a dispatcher timer,
  * and a non-null indexCancel is what marks indexing as running. The shared fields aiWork211, job,
  * searchCancel and indexCancel block re-entry and decide what Escape cancels.
  */
@@ -279,27 +279,27 @@ public partial class MainWindow : Window
   Notify("압축풀기 완료 · "+results.Count.ToString("N0")+"개"+(skipped>0?" · "+skipped.ToString("N0")+"개 건너뜀":""));
   UpdateArchiveToolbar();
  }
- void StartIndexProgress027(string id)
+ void StartIndexProgress(string id)
  {
   // 백그라운드는 최신 상태만 보관하고 창 포커스와 무관하게 UI 스레드가 주기적으로 그린다.
-  latestIndexProgress027.Start(id);
-  // Each start creates a new timer, and StopIndexProgress027 stops and releases it.
-  indexProgressTimer027=new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background,Dispatcher)
+  latestIndexProgress.Start(id);
+  // Each start creates a new timer, and StopIndexProgress stops and releases it.
+  indexProgressTimer=new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background,Dispatcher)
    {Interval=TimeSpan.FromMilliseconds(120)};
-  indexProgressTimer027.Tick+=(_,_)=>FlushIndexProgress027(id);
-  indexProgressTimer027.Start();
+  indexProgressTimer.Tick+=(_,_)=>FlushIndexProgress(id);
+  indexProgressTimer.Start();
  }
- void FlushIndexProgress027(string id)
+ void FlushIndexProgress(string id)
  {
   // Progress is drawn only when Take returns something, the id still equals indexScopeId and
   // indexing is running, so ticks for a finished scope draw nothing.
-  var progress=latestIndexProgress027.Take(id);
+  var progress=latestIndexProgress.Take(id);
   if(progress!=null&&indexScopeId==id&&indexCancel!=null)UpdateIndexProgress(progress);
  }
- void StopIndexProgress027(string id)
+ void StopIndexProgress(string id)
  {
-  latestIndexProgress027.Stop(id);
-  indexProgressTimer027?.Stop();indexProgressTimer027=null;
+  latestIndexProgress.Stop(id);
+  indexProgressTimer?.Stop();indexProgressTimer=null;
  }
  /// <summary>
  /// Indexing is defined as running exactly while indexCancel is set.
@@ -329,17 +329,17 @@ public partial class MainWindow : Window
    Current=definition.Path
   });
   window.Show();
-  string scopeId=indexScopeId;StartIndexProgress027(scopeId);
+  string scopeId=indexScopeId;StartIndexProgress(scopeId);
   // Progress offered under this scope id is stored as latest until the timer draws it, and
   // disposal ends the routing when the method exits.
-  using var scope=new OperationScope(scopeId,p=>latestIndexProgress027.Offer(scopeId,p));
+  using var scope=new OperationScope(scopeId,p=>latestIndexProgress.Offer(scopeId,p));
   IndexStatusText.Text="인덱싱 준비 중…";IndexStatusText.Visibility=CancelIndexButton.Visibility=Visibility.Visible;
   try
   {
    var progress=await Task.Run(()=>services.Documents.IndexAsync(
     definition.Path,archives,cts.Token,definition.Recursive,definition.Extensions),cts.Token);
    // One last flush pushes the final counters before the timer stops.
-   FlushIndexProgress027(scopeId);IndexStatusText.Text=(progress.Cancelled?"인덱싱 중단 · ":"인덱싱 완료 · ")+progress.Ready.ToString("N0")+"개";
+   FlushIndexProgress(scopeId);IndexStatusText.Text=(progress.Cancelled?"인덱싱 중단 · ":"인덱싱 완료 · ")+progress.Ready.ToString("N0")+"개";
    IndexStatusText.ToolTip=definition.Path+"\n완료 "+progress.Ready.ToString("N0")+" · 미지원 "+progress.Unsupported.ToString("N0")+" · 온라인 전용 "+progress.OnlineOnly.ToString("N0")+" · 실패 "+progress.Failed.ToString("N0");
    // The summary notification is shown only when no job or search is running.
    if(job==null&&searchCancel==null)Notify(IndexStatusText.ToolTip.ToString()!.Replace("\n"," · "));
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
   }catch(OperationCanceledException){IndexStatusText.Text="인덱싱 중단";return new JobProgress{Type="index",Current=definition.Path,Cancelled=true};}
   finally
   {
-   StopIndexProgress027(scopeId);
+   StopIndexProgress(scopeId);
    // Fields are cleared only if they still belong to this run, so a newer run keeps its window and
    // token; the status text stays visible with the final counts.
    window.Finish();if(indexWindow==window)indexWindow=null;if(indexCancel==cts)indexCancel=null;cts.Dispose();CancelIndexButton.Visibility=Visibility.Collapsed;

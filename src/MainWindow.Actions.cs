@@ -48,7 +48,7 @@ public partial class MainWindow
         services.Files.Progress -= UpdateProgress;
         services.Documents.Progress -= UpdateProgress;
         indexCancel?.Cancel();
-        StopIndexProgress027(indexScopeId);
+        StopIndexProgress(indexScopeId);
         CancelSearch();
         selectionPreview?.Cancel();
         job?.Cancel();

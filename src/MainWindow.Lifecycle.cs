@@ -77,7 +77,7 @@ partial class MainWindow {
   services.Files.Progress-=UpdateProgress;
   services.Documents.Progress-=UpdateProgress;
   indexCancel?.Cancel();
-  StopIndexProgress027(indexScopeId);
+  StopIndexProgress(indexScopeId);
   CancelSearch();
   selectionPreview?.Cancel();
   job?.Cancel();

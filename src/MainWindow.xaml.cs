@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     internal Func<string, string, ExtractRequest?>? ExtractDialogForTests;
     CancellationTokenSource? indexCancel;
     TaskProgressWindow? indexWindow;
-    System.Windows.Threading.DispatcherTimer? indexProgressTimer027;
+    System.Windows.Threading.DispatcherTimer? indexProgressTimer;
     bool clipboardWired;
 
     const string IndexFoldersKey = "indexFolders026";

@@ -403,9 +403,9 @@ public partial class MainWindow {
 
     void UpdateProgress(Core.JobProgress progress) {
         var owner=Services.OperationScope.Current?.Id;
-        // Index progress goes to latestIndexProgress027. Other reports are queued under the
+        // Index progress goes to latestIndexProgress. Other reports are queued under the
         // current scope's Id, and QueueProgress drops reports that have no scope.
-        if(progress.Type=="index"){latestIndexProgress027.Offer(owner,progress);return;}
+        if(progress.Type=="index"){latestIndexProgress.Offer(owner,progress);return;}
         QueueProgress(owner,progress);
     }
     /// <summary>

@@ -8,7 +8,7 @@ namespace AIExplorer.Services;
 
 // Workers write the latest value under one short-lived lock; the UI takes it.
 // No queue, so a fast index never grows memory.
-internal sealed class LatestIndexProgress027
+internal sealed class LatestIndexProgress
 {
     private readonly object gate = new();
     private string scope = "";

@@ -37,7 +37,7 @@ public sealed class Store : IDisposable
     private readonly SqliteConnection db;
     /// <summary>
     /// One SqliteConnection is shared by all callers, so every command on db runs while this lock
-    /// is held. The extra connections opened by SearchConnection and SaveIndexedDocument027 do not
+    /// is held. The extra connections opened by SearchConnection and SaveIndexedDocument do not
     /// take this lock.
     /// </summary>
     private readonly object gate = new();
@@ -402,7 +402,7 @@ public sealed class Store : IDisposable
     /// </summary>
     public void Recent(string p, string kind) { Execute("INSERT OR REPLACE INTO recent VALUES(@p0,@p1,@p2)", p, kind, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()); Execute("DELETE FROM recent WHERE path NOT IN(SELECT path FROM recent ORDER BY opened DESC LIMIT 300)"); }
     public List<string> RecentPaths() { lock (gate) { using var c = Command("SELECT path FROM recent ORDER BY opened DESC LIMIT 200"); using var r = c.ExecuteReader(); var result = new List<string>(); while (r.Read()) result.Add(r.GetString(0)); return result; } }
-    public void SaveDocument(DocumentData d) => SaveIndexedDocument027(d);
+    public void SaveDocument(DocumentData d) => SaveIndexedDocument(d);
 
     /// <summary>
     /// Reads through its own read-only connection without taking gate. Returns null when no row has
@@ -513,7 +513,7 @@ public sealed class Store : IDisposable
     /// The body is the segment texts joined with newlines, and name is the file name. No
     /// MetadataChanged is raised.
     /// </summary>
-    private void SaveIndexedDocument027(DocumentData document)
+    private void SaveIndexedDocument(DocumentData document)
     {
         var body = string.Join("\n", document.Segments.Select(s => s.Text));
         var segments = JsonSerializer.Serialize(document.Segments, Json);
@@ -541,7 +541,7 @@ public sealed class Store : IDisposable
     /// "WHERE 1=1" lets RootFilter always append "AND ...". Cancellation interrupts the running
     /// command through Cancel and is also checked on every row.
     /// </summary>
-    public List<(string Path, string Status, string Error)> DocumentStatuses027(string root, CancellationToken token = default)
+    public List<(string Path, string Status, string Error)> DocumentStatuses(string root, CancellationToken token = default)
     {
         using var connection = SearchConnection();
         using var command = connection.CreateCommand();

@@ -469,7 +469,7 @@ public static partial class NativeTests
     /// corrupted-copy recovery, link refusal for metadata, progress coalescing, and pane state
     /// guarded while a slow listing is pending.
     /// </summary>
-    public static async Task RunPasteCompletion027UiAsync(MainWindow w, AppServices s)
+    public static async Task RunPasteCompletionUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;
@@ -642,7 +642,7 @@ public static partial class NativeTests
                 // job. Take must still return Done 99,999 and file-99999 after the shared object
                 // is changed to -1, which shows the stored snapshot is independent. A second Take
                 // returns null, and the offer keyed stale is ignored.
-                var latest = new LatestIndexProgress027();
+                var latest = new LatestIndexProgress();
                 latest.Start("active");
                 var progress = new JobProgress { Type = "index" };
                 for (var i = 0; i < 100_000; i++)
@@ -772,12 +772,12 @@ public static partial class NativeTests
     /// full-screen PdfWindow and an archive case. Every check shares the same view, so the page and
     /// zoom left by one check are where the next one starts.
     /// </summary>
-    public static async Task RunPdfScroll027UiAsync(MainWindow w, AppServices s)
+    public static async Task RunPdfScrollUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;
         var folder = Work(s);
-        var file = PdfScrollFixture027(folder, "scroll-five.pdf", 5);
+        var file = PdfScrollFixture(folder, "scroll-five.pdf", 5);
         var view = new NativePdfView();
         var window = new System.Windows.Window { Owner = w, Title = "PDF 스크롤 검증", Width = 900, Height = 650, Content = view };
         window.Show();

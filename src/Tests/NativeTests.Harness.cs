@@ -222,7 +222,7 @@ public static partial class NativeTests
     /// tree and 3 a Helvetica font; page i uses object 4 + 2i for the page and 5 + 2i for its
     /// content stream. For five pages that gives 13 objects and a cross-reference Size of 14.
     /// </summary>
-    private static string PdfScrollFixture027(string folder, string name, int pages)
+    private static string PdfScrollFixture(string folder, string name, int pages)
     {
         List<string> objects =
         [

@@ -166,7 +166,7 @@ public static partial class NativeTests
     {
         results.Clear(); await w.WhenReady;
         var c = new ade { w = w, s = s };
-        string pdf = PdfScrollFixture027(Work(s), "wheel028.pdf", 5);
+        string pdf = PdfScrollFixture(Work(s), "wheel028.pdf", 5);
         var view = new NativePdfView();
         var host = new Window { Owner = w, Title = "PDF 휠 검증", Width = 900, Height = 650, Content = view };
         try
@@ -223,7 +223,7 @@ public static partial class NativeTests
     public static async Task RunFileOpening025UiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
-        string root = Folder(Work(s), "open025"), pdf = PdfScrollFixture027(root, "sample.pdf", 2);
+        string root = Folder(Work(s), "open025"), pdf = PdfScrollFixture(root, "sample.pdf", 2);
         try
         {
             await Check("한글 변환 대기 중 전용 창 즉시 표시·UI 응답·중복 열기 억제", () => ConversionShowsLoadingWindow(w, s, root, pdf));

@@ -66,7 +66,7 @@ public static partial class NativeTests
                 app.Store.SaveDocument(document);
                 var cached = app.Store.CachedDocument(document.Path);
                 Assert(cached?.Segments.Single().Text == "독립 검색 데이터", "독립 연결 읽기/쓰기");
-                Assert(app.Store.DocumentStatuses027(Path.GetDirectoryName(document.Path)!).Any(d => d.Item1 == document.Path), "메타데이터 gate 대기 없는 상태 조회");
+                Assert(app.Store.DocumentStatuses(Path.GetDirectoryName(document.Path)!).Any(d => d.Item1 == document.Path), "메타데이터 gate 대기 없는 상태 조회");
             }).WaitAsync(TimeSpan.FromSeconds(3));
         }
         finally { release.Set(); await holder; }
@@ -75,7 +75,7 @@ public static partial class NativeTests
         app.Store.Execute("INSERT OR REPLACE INTO docs VALUES(@p0,@p1,@p2,@p3,@p4,@p5,@p6)", bad, "status-only.txt", "fixture", "body", "invalid-segment-json", "failed", "합성 오류");
         string unrelated = Path.GetDirectoryName(document.Path)! + "-other";
         app.Store.SaveDocument(new DocumentData { Path = Path.Combine(unrelated, "other.txt"), Status = "ready" });
-        var statuses = app.Store.DocumentStatuses027(Path.GetDirectoryName(document.Path)!);
+        var statuses = app.Store.DocumentStatuses(Path.GetDirectoryName(document.Path)!);
         Assert(statuses.Count == 2 && statuses.Any(d => d.Item1 == bad && d.Item3 == "합성 오류"), "본문 JSON 역직렬화 없이 경계 포함 폴더만 상태 조회");
         app.Store.RemoveDocument(bad);
     }
@@ -134,13 +134,13 @@ public static partial class NativeTests
 
     static async Task ScrollBottomAsync(NativePdfView view)
     {
-        view.PageScrollForTests027.ScrollToBottom();
+        view.PageScrollForTests.ScrollToBottom();
         await Settle();
     }
 
     static async Task ScrollTopAsync(NativePdfView view)
     {
-        view.PageScrollForTests027.ScrollToTop();
+        view.PageScrollForTests.ScrollToTop();
         await Settle();
     }
 
@@ -149,20 +149,20 @@ public static partial class NativeTests
     {
         await view.LoadAsync(file, new PdfViewState(1, 0.75, 0, "", false));
         await RenderSettledAsync(view);
-        var scroll = view.PageScrollForTests027;
+        var scroll = view.PageScrollForTests;
         Assert(scroll.ScrollableHeight > 100, "확대 페이지 안에 세로 스크롤 범위");
         scroll.ScrollToVerticalOffset(scroll.ScrollableHeight / 2);
         await Settle();
-        Assert(!view.TryWheelPage027(-120, ModifierKeys.None) && view.PageNumber == 1, "페이지 중간에서는 내부 스크롤 유지");
+        Assert(!view.TryWheelPage(-120, ModifierKeys.None) && view.PageNumber == 1, "페이지 중간에서는 내부 스크롤 유지");
         await ScrollBottomAsync(view);
         var args = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, -120) { RoutedEvent = Mouse.PreviewMouseWheelEvent };
         scroll.RaiseEvent(args);
         Assert(args.Handled, "페이지 viewport의 실제 휠 연결");
-        view.TryWheelPage027(-120, ModifierKeys.None);
+        view.TryWheelPage(-120, ModifierKeys.None);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 2 && scroll.VerticalOffset < 1, "한 번 전환·다음 쪽 맨 위 정렬");
         await ScrollTopAsync(view);
-        Assert(view.TryWheelPage027(120, ModifierKeys.None), "위쪽 경계 이전 쪽");
+        Assert(view.TryWheelPage(120, ModifierKeys.None), "위쪽 경계 이전 쪽");
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 1 && Math.Abs(scroll.VerticalOffset - scroll.ScrollableHeight) < 1, "이전 쪽 맨 아래 정렬");
     }
@@ -173,19 +173,19 @@ public static partial class NativeTests
         view.Apply(new PdfViewState(1, -2, 0, "", true));
         await RenderSettledAsync(view); await ScrollBottomAsync(view);
         Assert(view.VisiblePageCount == 2, "첫 두 쪽");
-        view.TryWheelPage027(-60, ModifierKeys.None);
+        view.TryWheelPage(-60, ModifierKeys.None);
         Assert(view.PageNumber == 1, "작은 휠 입력 누적");
-        view.TryWheelPage027(-60, ModifierKeys.None);
+        view.TryWheelPage(-60, ModifierKeys.None);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 3 && view.VisiblePageCount == 2, "두 쪽씩 다음 spread");
-        await ScrollBottomAsync(view); view.TryWheelPage027(-120, ModifierKeys.None); await RenderSettledAsync(view);
+        await ScrollBottomAsync(view); view.TryWheelPage(-120, ModifierKeys.None); await RenderSettledAsync(view);
         Assert(view.PageNumber == 5 && view.VisiblePageCount == 1, "홀수 마지막 한 쪽");
         await ScrollBottomAsync(view);
-        view.TryWheelPage027(-120, ModifierKeys.None); Assert(view.PageNumber == 5, "마지막 쪽 넘어가지 않음");
-        await ScrollTopAsync(view); view.TryWheelPage027(120, ModifierKeys.None); await RenderSettledAsync(view);
+        view.TryWheelPage(-120, ModifierKeys.None); Assert(view.PageNumber == 5, "마지막 쪽 넘어가지 않음");
+        await ScrollTopAsync(view); view.TryWheelPage(120, ModifierKeys.None); await RenderSettledAsync(view);
         Assert(view.PageNumber == 3, "이전 spread");
-        await ScrollTopAsync(view); view.TryWheelPage027(120, ModifierKeys.None); await RenderSettledAsync(view);
-        await ScrollTopAsync(view); view.TryWheelPage027(120, ModifierKeys.None);
+        await ScrollTopAsync(view); view.TryWheelPage(120, ModifierKeys.None); await RenderSettledAsync(view);
+        await ScrollTopAsync(view); view.TryWheelPage(120, ModifierKeys.None);
         Assert(view.PageNumber == 1, "첫 쪽 범위 보호");
     }
 
@@ -193,11 +193,11 @@ public static partial class NativeTests
     internal static async Task VerifyPdfWheelKeepsViewStateAsync(NativePdfView view, string file, MainWindow w)
     {
         view.Apply(new PdfViewState(1, 2, 1, "", false)); await RenderSettledAsync(view); await ScrollBottomAsync(view);
-        Assert(!view.TryWheelPage027(-120, ModifierKeys.Control) && !view.TryWheelPage027(-120, ModifierKeys.Shift) && view.PageNumber == 1, "수정키 휠 동작 침범 없음");
-        view.TryWheelPage027(-120, ModifierKeys.None); await RenderSettledAsync(view); Assert(view.PageNumber == 2 && view.State.Zoom == 2 && view.State.Rotation == 1, "배율·회전 유지");
-        await ScrollBottomAsync(view); view.TryWheelPage027(-120, ModifierKeys.None);
+        Assert(!view.TryWheelPage(-120, ModifierKeys.Control) && !view.TryWheelPage(-120, ModifierKeys.Shift) && view.PageNumber == 1, "수정키 휠 동작 침범 없음");
+        view.TryWheelPage(-120, ModifierKeys.None); await RenderSettledAsync(view); Assert(view.PageNumber == 2 && view.State.Zoom == 2 && view.State.Rotation == 1, "배율·회전 유지");
+        await ScrollBottomAsync(view); view.TryWheelPage(-120, ModifierKeys.None);
         view.Clear(); await view.LoadAsync(file, new PdfViewState(1, -2, 0, "", false)); await RenderSettledAsync(view);
-        Assert(view.PageNumber == 1 && view.PageScrollForTests027.VerticalOffset < 1, "이전 렌더 결과가 새 문서 위치를 변경하지 않음");
+        Assert(view.PageNumber == 1 && view.PageScrollForTests.VerticalOffset < 1, "이전 렌더 결과가 새 문서 위치를 변경하지 않음");
 
         var fullscreen = new PdfWindow(file, "전체 화면 스크롤", new PdfViewState(1, -2, 0, "", false), true) { Owner = w };
         try
@@ -206,9 +206,9 @@ public static partial class NativeTests
             Assert(await fullscreen.WhenReady.WaitAsync(TimeSpan.FromSeconds(10)), "전체 화면 문서 로드");
             await Settle();
             await fullscreen.Viewer.RenderAsync();
-            fullscreen.Viewer.PageScrollForTests027.ScrollToBottom();
+            fullscreen.Viewer.PageScrollForTests.ScrollToBottom();
             await Settle();
-            fullscreen.Viewer.TryWheelPage027(-120, ModifierKeys.None);
+            fullscreen.Viewer.TryWheelPage(-120, ModifierKeys.None);
             await fullscreen.Viewer.RenderAsync();
             Assert(fullscreen.WindowStyle == WindowStyle.None && fullscreen.Viewer.PageNumber == 2, "전체 화면에도 같은 페이지 전환 적용");
         }

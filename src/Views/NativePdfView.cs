@@ -69,7 +69,7 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
         zoomChoice.SelectionChanged+=(_,__)=>{if(updatingControls)return;if(zoomChoice.SelectedItem is string s)ParseZoom(s);};zoomChoice.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Enter){ParseZoom(zoomChoice.Text);e.Handled=true;}};bar.Children.Add(zoomChoice);B("＋","확대",()=>SetZoom((zoom>0?zoom:ZoomPercent/100)*1.2));B("↔","너비 맞춤",()=>SetZoom(-1));B("▯","페이지 맞춤",()=>SetZoom(-2));B("⟳","90도 회전",()=>{rotation=(rotation+1)%4;Render();});spreadChoice=new ToggleButton {Width=30,Height=27,Padding=new Thickness(5),Margin=new Thickness(1),BorderThickness=new Thickness(0),Background=Brushes.Transparent,ToolTip="두 페이지 같이 보기 · 다시 누르면 한 페이지 보기",Content=new Path { Data=Geometry.Parse("M1,1 L8,1 L8,14 L1,14 Z M12,1 L19,1 L19,14 L12,14 Z"),Stroke=(Brush)Application.Current.Resources["ExplorerText"],StrokeThickness=1,Width=19,Height=14,Stretch=Stretch.Uniform }};
         spreadChoice.Checked+=(_,__)=>{if(!updatingControls)SetTwoPageMode(true);};spreadChoice.Unchecked+=(_,__)=>{if(!updatingControls)SetTwoPageMode(false);};bar.Children.Add(spreadChoice);B("⌕","문서 내 찾기 (Ctrl+F)",ShowFind);B("⛶","전체 화면 전환/해제 (F11 · Esc)",()=>FullscreenRequested?.Invoke());findBox.KeyDown+=async(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;await FindSafely(false);}};var prev=new Button {Content="이전",Padding=new Thickness(5,2,5,2),Margin=new(3,0,0,0)};prev.Click+=async(_,__)=>await FindSafely(true);var next=new Button {Content="다음",Padding=new Thickness(5,2,5,2),Margin=new(3,0,0,0)};next.Click+=async(_,__)=>await FindSafely(false);findRow.Children.Add(findBox);findRow.Children.Add(prev);findRow.Children.Add(next);toolbar.Children.Add(findRow);
         scroll=new() {Background=new SolidColorBrush(ExplorerTheme.Dark?Color.FromRgb(45,45,45):Color.FromRgb(230,230,230)),Padding=new Thickness(8),VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto};root.Children.Add(scroll);spread.Children.Add(first.Frame);spread.Children.Add(second.Frame);pageCanvas.Background=scroll.Background;pageCanvas.Children.Add(spread);scroll.Content=pageCanvas;
-        scroll.PreviewMouseWheel+=(_,e)=>{if(TryWheelPage027(e.Delta,Keyboard.Modifiers))e.Handled=true;};
+        scroll.PreviewMouseWheel+=(_,e)=>{if(TryWheelPage(e.Delta,Keyboard.Modifiers))e.Handled=true;};
         // The focused check keeps Ctrl+C and the arrow keys working as usual in the page, find and
         // zoom boxes instead of being taken over for selection copy and navigation.
         WireSurface(first);WireSurface(second);Focusable=true;scroll.Focusable=true;PreviewKeyDown+=(_,e)=>{var modifiers=Keyboard.Modifiers;bool focused=pageBox.IsKeyboardFocusWithin||findBox.IsKeyboardFocusWithin||zoomChoice.IsKeyboardFocusWithin;
@@ -90,7 +90,7 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
     /// notch of 120 so a single press is enough.
     /// </summary>
     internal bool NavigateKey214(Key key){if(pdf==null)return false;int step=twoPages?2:1;
-        switch(key){case Key.PageUp:case Key.Left:Go(currentPage-step);break;case Key.PageDown:case Key.Right:Go(currentPage+step);break;case Key.Up:if(scroll.VerticalOffset<=.5)TryWheelPage027(120,ModifierKeys.None);else scroll.LineUp();break;case Key.Down:if(scroll.VerticalOffset>=scroll.ScrollableHeight-.5)TryWheelPage027(-120,ModifierKeys.None);else scroll.LineDown();break;case Key.Home:Go(0);break;case Key.End:Go(pdf.PageCount-1);break;default:return false;}
+        switch(key){case Key.PageUp:case Key.Left:Go(currentPage-step);break;case Key.PageDown:case Key.Right:Go(currentPage+step);break;case Key.Up:if(scroll.VerticalOffset<=.5)TryWheelPage(120,ModifierKeys.None);else scroll.LineUp();break;case Key.Down:if(scroll.VerticalOffset>=scroll.ScrollableHeight-.5)TryWheelPage(-120,ModifierKeys.None);else scroll.LineDown();break;case Key.Home:Go(0);break;case Key.End:Go(pdf.PageCount-1);break;default:return false;}
         return true;}
     void WireSurface(PageSurface surface)
     {
@@ -159,19 +159,19 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
     /// document is disposed on a worker thread after pdf is set to null, and work that hits it
     /// while disposed catches ObjectDisposedException.
     /// </summary>
-    public void Clear(){ResetWheelPage027();scroll.ScrollToTop();generation++;renderVersion++;var old=pdf;pdf=null;if(old!=null)_=Task.Run(old.Dispose);foreach(var surface in new[] {first,second}){surface.Data=null;surface.Image.Source=null;surface.Overlay.Children.Clear();surface.Frame.Visibility=Visibility.Collapsed;}hits.Clear();hitIndex=-1;selectionStart=selectionEnd=null;activeSurface=null;}
+    public void Clear(){ResetWheelPage();scroll.ScrollToTop();generation++;renderVersion++;var old=pdf;pdf=null;if(old!=null)_=Task.Run(old.Dispose);foreach(var surface in new[] {first,second}){surface.Data=null;surface.Image.Source=null;surface.Overlay.Children.Clear();surface.Frame.Visibility=Visibility.Collapsed;}hits.Clear();hitIndex=-1;selectionStart=selectionEnd=null;activeSurface=null;}
     /// <summary>
     /// The page is not clamped here; RenderAsync clamps it and writes the clamped value back to
     /// currentPage.
     /// </summary>
-    public void Apply(PdfViewState state){ResetWheelPage027();currentPage=state.Page-1;zoom=state.Zoom;rotation=state.Rotation;query=state.Query;twoPages=state.TwoPages;findBox.Text=query;updatingControls=true;spreadChoice.IsChecked=twoPages;updatingControls=false;Render();}
+    public void Apply(PdfViewState state){ResetWheelPage();currentPage=state.Page-1;zoom=state.Zoom;rotation=state.Rotation;query=state.Query;twoPages=state.TwoPages;findBox.Text=query;updatingControls=true;spreadChoice.IsChecked=twoPages;updatingControls=false;Render();}
     public void Go(int page){if(pdf==null)return;currentPage=Math.Clamp(page,0,Math.Max(0,pdf.PageCount-1));selectionStart=selectionEnd=null;Render();}
     void SetPage(){if(int.TryParse(pageBox.Text,out int value)&&value!=currentPage+1)Go(value-1);}
     /// <summary>
     /// Two-page mode always starts on an even 0-based index, so from page index 5 the spread shows
     /// indexes 4 and 5, shown to the user as pages 5 and 6.
     /// </summary>
-    public void SetTwoPageMode(bool enabled){ResetWheelPage027();twoPages=enabled;if(twoPages)currentPage-=currentPage%2;updatingControls=true;spreadChoice.IsChecked=enabled;updatingControls=false;selectionStart=selectionEnd=null;Render();}
+    public void SetTwoPageMode(bool enabled){ResetWheelPage();twoPages=enabled;if(twoPages)currentPage-=currentPage%2;updatingControls=true;spreadChoice.IsChecked=enabled;updatingControls=false;selectionStart=selectionEnd=null;Render();}
     /// <summary>
     /// Accepts an optional trailing percent sign and tries the current culture first, then the
     /// invariant one. For example, "150%" gives 1.5, and "1000" gives 10, which SetZoom clamps to
@@ -186,7 +186,7 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
     /// Fire-and-forget wrapper for UI handlers: errors go to Error, a disposed document is ignored
     /// silently, and the wheel state is reset only if no newer load has happened.
     /// </summary>
-    async void Render(){int requestGeneration=generation;try{await RenderAsync();}catch(ObjectDisposedException){if(requestGeneration==generation)ResetWheelPage027();}catch(Exception ex){if(requestGeneration==generation)ResetWheelPage027();Error?.Invoke(ex.Message);}}
+    async void Render(){int requestGeneration=generation;try{await RenderAsync();}catch(ObjectDisposedException){if(requestGeneration==generation)ResetWheelPage();}catch(Exception ex){if(requestGeneration==generation)ResetWheelPage();Error?.Invoke(ex.Message);}}
     public async Task RenderAsync()
     {
         // When the second page is not shown, the first page's size fills the second slot of the
@@ -202,7 +202,7 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
         // The reported percentage is measured from the width actually rendered, so fit width at
         // 960 px for a 612 pt page shows as 118%. Finishing the wheel turn comes last, because it
         // scrolls within the new page layout.
-        Show(first,pages.Item1,page);Show(second,pages.Item2,page+1);currentPage=page;pageBox.Text=(page+1).ToString();pageBox.ToolTip=showSecond?$"{page+1}–{page+2}페이지 표시":$"{page+1}페이지 표시";ZoomPercent=pages.Item1.Width/(oriented.Width/72*96)*100;updatingControls=true;zoomChoice.Text=Math.Round(ZoomPercent).ToString(CultureInfo.CurrentCulture)+"%";updatingControls=false;DrawHighlights();CompleteWheelPage027();
+        Show(first,pages.Item1,page);Show(second,pages.Item2,page+1);currentPage=page;pageBox.Text=(page+1).ToString();pageBox.ToolTip=showSecond?$"{page+1}–{page+2}페이지 표시":$"{page+1}페이지 표시";ZoomPercent=pages.Item1.Width/(oriented.Width/72*96)*100;updatingControls=true;zoomChoice.Text=Math.Round(ZoomPercent).ToString(CultureInfo.CurrentCulture)+"%";updatingControls=false;DrawHighlights();CompleteWheelPage();
     }
     void DrawHighlights()
     {
@@ -236,36 +236,36 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
     }
     public void Dispose()=>Clear();
 
-    internal ScrollViewer PageScrollForTests027=>scroll;
-    bool wheelPagePending027,wheelLandingBottom027;int wheelTargetPage027,wheelTargetGeneration027,wheelDelta027;
-    internal bool TryWheelPage027(int delta,ModifierKeys modifiers)
+    internal ScrollViewer PageScrollForTests=>scroll;
+    bool wheelPagePending,wheelLandingBottom;int wheelTargetPage,wheelTargetGeneration,wheelDelta;
+    internal bool TryWheelPage(int delta,ModifierKeys modifiers)
     {
         // Returning true tells the caller to swallow the wheel event. Modifier keys, an active
         // text drag or no rendered page leave scrolling to the scroll viewer.
         var doc=pdf;if(doc==null||first.Data==null||delta==0||modifiers!=ModifierKeys.None||selecting)return false;
         // While a turn is still pending, or the shown page lags behind currentPage, further
         // notches are swallowed so one gesture cannot skip several pages.
-        if(wheelPagePending027||first.Page!=currentPage)return true;
+        if(wheelPagePending||first.Page!=currentPage)return true;
         // Away from the edge in the wheel's direction, the wheel scrolls normally and any partial
         // build-up is discarded.
-        bool down=delta<0;if(down?scroll.VerticalOffset<scroll.ScrollableHeight-.5:scroll.VerticalOffset>.5){wheelDelta027=0;return false;}
+        bool down=delta<0;if(down?scroll.VerticalOffset<scroll.ScrollableHeight-.5:scroll.VerticalOffset>.5){wheelDelta=0;return false;}
         // Deltas build up until a full notch of 120 is reached, and a change of direction starts
         // over; for example, three deltas of 40 turn the page on the third.
-        if(Math.Sign(wheelDelta027)!=Math.Sign(delta))wheelDelta027=0;wheelDelta027+=delta;if(Math.Abs(wheelDelta027)<120)return true;wheelDelta027=0;
+        if(Math.Sign(wheelDelta)!=Math.Sign(delta))wheelDelta=0;wheelDelta+=delta;if(Math.Abs(wheelDelta)<120)return true;wheelDelta=0;
         // At the first or last page the event is still swallowed, but no turn happens.
         int target=down?currentPage+(twoPages?2:1):Math.Max(0,currentPage-(twoPages?2:1));if(target==currentPage||target>=doc.PageCount)return true;
         // Moving up lands at the bottom of the previous page, so reading continues upward from
         // where it left off.
-        wheelPagePending027=true;wheelLandingBottom027=!down;wheelTargetPage027=target;wheelTargetGeneration027=generation;Go(target);return true;
+        wheelPagePending=true;wheelLandingBottom=!down;wheelTargetPage=target;wheelTargetGeneration=generation;Go(target);return true;
     }
-    void ResetWheelPage027(){wheelPagePending027=false;wheelDelta027=0;}
-    void CompleteWheelPage027()
+    void ResetWheelPage(){wheelPagePending=false;wheelDelta=0;}
+    void CompleteWheelPage()
     {
-        if(!wheelPagePending027)return;bool bottom=wheelLandingBottom027;
+        if(!wheelPagePending)return;bool bottom=wheelLandingBottom;
         // The scroll position is applied only if no load happened in between and the rendered
         // first page is still the target.
-        bool current=generation==wheelTargetGeneration027&&currentPage==wheelTargetPage027&&first.Page==wheelTargetPage027;
-        wheelPagePending027=false;if(!current)return;
+        bool current=generation==wheelTargetGeneration&&currentPage==wheelTargetPage&&first.Page==wheelTargetPage;
+        wheelPagePending=false;if(!current)return;
         // UpdateLayout makes ScrollableHeight reflect the new bitmap before the offset is set;
         // double.MaxValue scrolls to the end.
         scroll.UpdateLayout();scroll.ScrollToVerticalOffset(bottom?double.MaxValue:0);
