@@ -258,43 +258,43 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--capture-test"))
             {
-                await NativeTests.RunCaptureClipboard025UiAsync(window, Services);
+                await NativeTests.RunCaptureClipboardUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--open-test"))
             {
-                await NativeTests.RunFileOpening025UiAsync(window, Services);
+                await NativeTests.RunFileOpeningUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--shapes-test"))
             {
-                await NativeTests.RunCaptureShapes025UiAsync(window, Services);
+                await NativeTests.RunCaptureShapesUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--perspective-test"))
             {
-                await NativeTests.RunPerspective025UiAsync(window, Services);
+                await NativeTests.RunPerspectiveUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--image-test"))
             {
-                await NativeTests.RunImageEditing025UiAsync(window, Services);
+                await NativeTests.RunImageEditingUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--video-test"))
             {
-                await NativeTests.RunVideoPreview025UiAsync(window, Services);
+                await NativeTests.RunVideoPreviewUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--api-error-test"))
             {
-                await NativeTests.RunApiErrors025UiAsync(window, Services);
+                await NativeTests.RunApiErrorsUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
@@ -318,19 +318,19 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--archive-test"))
             {
-                await NativeTests.RunArchivePreview025UiAsync(window, Services);
+                await NativeTests.RunArchivePreviewUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--html-test"))
             {
-                await NativeTests.RunHtmlScripts025UiAsync(window, Services);
+                await NativeTests.RunHtmlScriptsUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }
             if (e.Args.Any(x => x == "--rename-test"))
             {
-                await NativeTests.RunRename025UiAsync(window, Services);
+                await NativeTests.RunRenameUiAsync(window, Services);
                 Shutdown(0);
                 return;
             }

@@ -215,7 +215,7 @@ public static partial class NativeTests
         return path;
     }
 
-    public static async Task RunVideoPreview025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunVideoPreviewUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;

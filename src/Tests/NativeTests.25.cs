@@ -173,7 +173,7 @@ public static partial class NativeTests
         var config = new Core.Settings { Model = "gpt-4.1-mini" };
         int calls = 0;
         string posted = "";
-        using var handler = new ApiError025Handler(request =>
+        using var handler = new ApiErrorHandler(request =>
         {
             // Counts every request; the end expects exactly one GET and one analysis call.
             int current = calls++;

@@ -20,7 +20,7 @@ public static partial class NativeTests
     /// Each check builds its own 600 by 450 white document, so marks, revisions and selection never
     /// carry over between checks; only the last check opens a real preview window.
     /// </summary>
-    public static async Task RunCaptureShapes025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunCaptureShapesUiAsync(MainWindow w, AppServices s)
     {
         // Clearing first keeps results left by an earlier group out of this group's report.
         results.Clear();

@@ -32,7 +32,7 @@ public static partial class NativeTests
     /// thumbnails), default-app launching and preview caching. The finally block clears both
     /// overrides and closes every PdfWindow so later suites start clean.
     /// </summary>
-    public static async Task RunFileOpening025UiAsync(MainWindow w,AppServices s){
+    public static async Task RunFileOpeningUiAsync(MainWindow w,AppServices s){
         results.Clear();await w.WhenReady;string root=Work(s);string pdf=Fixture(root,"sample.pdf");
         try{
             await Check("한글 변환 대기 중 전용 창 즉시 표시·UI 응답·중복 열기 억제",async()=>{

@@ -274,7 +274,7 @@ public static partial class NativeTests
     /// late refreshes. It waits for the window to be ready, uses its own subfolder, and in finally
     /// clears two test hooks before writing the navigation report.
     /// </summary>
-    public static async Task RunNavigationIsolation025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunNavigationIsolationUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;

@@ -31,7 +31,7 @@ public static partial class NativeTests
     /// folders are created only in the last check, so every earlier read still sees the small
     /// folder.
     /// </summary>
-    public static async Task RunTreeExpansion025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunTreeExpansionUiAsync(MainWindow w, AppServices s)
     {
         // The static result list is shared across runs, so it is emptied first and Report then
         // covers only this run's checks.

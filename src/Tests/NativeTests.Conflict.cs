@@ -101,7 +101,7 @@ public static partial class NativeTests
     /// Content whose body read always fails with TaskCanceledException. This simulates a timeout
     /// after the response arrived, not during the send.
     /// </summary>
-    private sealed class ApiBodyTimeout025Content : HttpContent
+    private sealed class ApiBodyTimeoutContent : HttpContent
     {
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context) =>
             Task.FromException(new TaskCanceledException("mock body timeout"));
@@ -121,7 +121,7 @@ public static partial class NativeTests
     /// Delegates the reply to a factory, so tests can return any status or content, such as error
     /// codes or the timeout content.
     /// </summary>
-    private sealed class ApiError025Handler(Func<HttpRequestMessage, HttpResponseMessage> factory) : HttpMessageHandler
+    private sealed class ApiErrorHandler(Func<HttpRequestMessage, HttpResponseMessage> factory) : HttpMessageHandler
     {
         public int Calls { get; private set; }
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)

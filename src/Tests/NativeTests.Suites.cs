@@ -32,7 +32,7 @@ public static partial class NativeTests
             await Check("복사 충돌 건너뛰기·교체 되돌리기·폴더와 같은 이름", () => VerifyCopyConflictsAsync(s));
             await VerifyParallelFilesAsync(s, Folder(Work(s), "parallel"));
             await RunUpdate023CoreAsync(s, Folder(Work(s), "update023"));
-            await RunFavoriteBinding025TestsAsync(s);
+            await RunFavoriteBindingTestsAsync(s);
             await Check("모니터 작업 영역 최대화 경계와 배율 여백", NavigationRecoverySingleFlightCheckpointMatrixAndRealtimeQuery);
             await Check("큰 폴더 순차 목록과 분류 유지", MetadataListingRenameDetailsConfigurationAndUndo);
             await Check("AI 자동 정리 이름만 전송·보호본·적용 되돌리기·잘못된 경로 거부", AiOrganizationPlansBodyFreeAppliesUndoAndRejectsBadConnector);
@@ -201,7 +201,7 @@ public static partial class NativeTests
         finally { host.Close(); Report(s, "release028"); }
     }
 
-    public static async Task RunCaptureClipboard025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunCaptureClipboardUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         var c = new zx { root = Work(s), w = w };
@@ -220,7 +220,7 @@ public static partial class NativeTests
     /// resolve to and the prepared-viewer check shows; each check clears its own overrides and
     /// closes its own viewer windows.
     /// </summary>
-    public static async Task RunFileOpening025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunFileOpeningUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "open025"), pdf = PdfScrollFixture(root, "sample.pdf", 2);
@@ -238,7 +238,7 @@ public static partial class NativeTests
         finally { Report(s, "open"); }
     }
 
-    public static async Task RunImageEditing025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunImageEditingUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "image025"), art = Folder(s.DataRoot, "screenshots");
@@ -253,7 +253,7 @@ public static partial class NativeTests
         finally { Report(s, "image"); }
     }
 
-    public static async Task RunApiErrors025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunApiErrorsUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         try
@@ -312,7 +312,7 @@ public static partial class NativeTests
         finally { Report(s, "folder-index"); }
     }
 
-    public static async Task RunHtmlScripts025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunHtmlScriptsUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady; w.SetPreview(true);
         var c = new aal { root = Folder(Work(s), "html025"), w = w, art = Folder(s.DataRoot, "screenshots"), s = s };
@@ -329,7 +329,7 @@ public static partial class NativeTests
     /// result, a focus change renames the second file, and the last one tries that file's name
     /// onto the occupied one.
     /// </summary>
-    public static async Task RunRename025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunRenameUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "rename025");
@@ -357,7 +357,7 @@ public static partial class NativeTests
     /// checks, then three file-operation checks that share one AppServices profile under the same
     /// root.
     /// </summary>
-    public static async Task RunFavoriteBinding025TestsAsync(AppServices s) {
+    public static async Task RunFavoriteBindingTestsAsync(AppServices s) {
         string root = Path.Combine(Work(s), "즐겨찾기결합");
         Directory.CreateDirectory(root);
         await Check("재사용된 동일 native id가 다른 경로의 즐겨찾기를 가져오지 않음", () => {
@@ -549,7 +549,7 @@ public static partial class NativeTests
     /// It covers identity rectification, corner correspondence and the transparent outside area,
     /// rejection of crossed, collinear and cancelled input, and a single-step undo after applying.
     /// </summary>
-    public static async Task RunPerspective025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunPerspectiveUiAsync(MainWindow w, AppServices s)
     {
         results.Clear();
         await w.WhenReady;

@@ -455,7 +455,7 @@ public static partial class NativeTests
     /// seven tabs that overflow. Each step first resets the tab count, because the steps share one
     /// window.
     /// </summary>
-    public static async Task RunTabStrip025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunTabStripUiAsync(MainWindow w, AppServices s)
     {
         // `results` is shared by every run, so it is cleared before anything else. Named parts are
         // looked up only after `WhenReady`, so the window has finished building before the
@@ -536,7 +536,7 @@ public static partial class NativeTests
         }
         finally { Report(s, "tab-strip"); }
     }
-    public static async Task RunToolbar025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunToolbarUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         // The same list of toolbar button names feeds both the icon-layout step and the cross-pane
@@ -552,7 +552,7 @@ public static partial class NativeTests
         }
         finally { Report(s, "toolbar"); }
     }
-    public static async Task RunTrashOwner025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunTrashOwnerUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
         // The helper step reports the second window it creates through a callback, so that

@@ -24,7 +24,7 @@ namespace AIExplorer.Tests;
 public static partial class NativeTests
 {
     /// <summary>025: 빠른 미리보기의 실제 ZIP 목록 UI와 배타적 자원 수명</summary>
-    public static async Task RunArchivePreview025UiAsync(MainWindow w, AppServices s)
+    public static async Task RunArchivePreviewUiAsync(MainWindow w, AppServices s)
     {
         // Starts from an empty results collection so the Report call at the end covers only the
         // checks in this run.
