@@ -204,7 +204,7 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--capture212-test"))
             {
-                await NativeTests.RunCaptureQuick212Async(window, Services);
+                await NativeTests.RunCaptureQuickAsync(window, Services);
                 Shutdown(0);
                 return;
             }

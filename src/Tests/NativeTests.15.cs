@@ -25,7 +25,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    public static async Task TodoImages212Flow213Async(MainWindow window, AppServices services)
+    public static async Task TodoImagesFlowAsync(MainWindow window, AppServices services)
     {
         // Every path sits under this folder, so the test never touches other user data.
         string root = Path.Combine(Work(services), "할일-이미지-212");

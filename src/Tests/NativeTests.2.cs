@@ -24,7 +24,7 @@ public static partial class NativeTests
     /// Waits for owner.WhenReady before creating any window, since every check opens windows owned
     /// by or compared against the explorer.
     /// </summary>
-    public static async Task RunCaptureQuick212Async(MainWindow owner, AppServices services)
+    public static async Task RunCaptureQuickAsync(MainWindow owner, AppServices services)
     {
         // The results are cleared first so the report written at the end holds only this run's
         // checks.
@@ -170,11 +170,11 @@ public static partial class NativeTests
             await Check("상단 아이콘 도구 모음과 원클릭 캡처 방식", async () =>
             {
                 Assert(w.IsVisible && !owner.IsEnabled && !session.IsCompleted, "편집 세션 유지");
-                Assert(System.Windows.Automation.AutomationProperties.GetName(w.NewCaptureButton212) == "새 캡처" && w.CaptureModeButtons212.Count == 4, "새 캡처와 4개 방식");
-                Assert(w.CaptureModeButtons212.Values.All(button => button.IsVisible && button.Content is System.Windows.Controls.Image), "보이는 벡터 아이콘");
+                Assert(System.Windows.Automation.AutomationProperties.GetName(w.NewCaptureButton) == "새 캡처" && w.CaptureModeButtons.Count == 4, "새 캡처와 4개 방식");
+                Assert(w.CaptureModeButtons.Values.All(button => button.IsVisible && button.Content is System.Windows.Controls.Image), "보이는 벡터 아이콘");
                 // TranslatePoint(default, w) gives each element's top-left corner in window
                 // coordinates, so a smaller Y means the button sits above the image.
-                var captureY = w.NewCaptureButton212.TranslatePoint(default, w).Y;
+                var captureY = w.NewCaptureButton.TranslatePoint(default, w).Y;
                 var imageTop = w.Viewport.TranslatePoint(default, w).Y;
                 Assert(captureY < imageTop, "캡처 시작 아이콘이 미리보기 위에 있음");
                 // Only gives the async lambda something to await.
@@ -186,7 +186,7 @@ public static partial class NativeTests
                 // back with it.
                 w.Document.Add(new CaptureMark("rectangle", [new(30, 30), new(150, 100)], Colors.Crimson, 4, "", 24));
                 // The provider below expects DelaySeconds == 3 for this delay choice.
-                w.DelayChoice212.SelectedIndex = 1;
+                w.DelayChoice.SelectedIndex = 1;
                 bool observed = false;
                 w.CaptureProvider212 = async (current, options, token) =>
                 {
@@ -197,7 +197,7 @@ public static partial class NativeTests
                     await Task.Delay(30, token);
                     return ColorImage(480, 320, Colors.SkyBlue);
                 };
-                bool ok = await w.StartNewCapture212Async(CaptureMode.Region);
+                bool ok = await w.StartNewCaptureAsync(CaptureMode.Region);
                 Assert(observed && ok && w.IsVisible && owner.IsVisible && !owner.IsEnabled && !session.IsCompleted, "닫거나 다시 열 필요 없는 복귀");
                 // A recapture replaces the image, clears the marks and copies the new 480-pixel
                 // image at once.
@@ -217,10 +217,10 @@ public static partial class NativeTests
                 // change neither.
                 int revision = w.Document.Revision, count = copies;
                 w.CaptureProvider212 = (_, _, _) => Task.FromResult<BitmapSource?>(null);
-                Assert(!await w.StartNewCapture212Async(CaptureMode.Window), "선택 취소");
+                Assert(!await w.StartNewCaptureAsync(CaptureMode.Window), "선택 취소");
                 Assert(w.Document.Revision == revision && w.Editor.Tool == "crop" &&
                     w.Editor.CropSelection == crop && copies == count, "취소해도 기존 편집 상태 그대로");
-                Assert(w.IsVisible && !session.IsCompleted && !w.IsCapturing212, "창·세션·입력 복귀");
+                Assert(w.IsVisible && !session.IsCompleted && !w.IsCapturing, "창·세션·입력 복귀");
                 // Puts the select tool back so later checks do not run in crop mode.
                 w.SelectTool("select");
             });
@@ -230,8 +230,8 @@ public static partial class NativeTests
                 // The provider throws synchronously rather than returning a faulted task; the
                 // window must still report it through CaptureError212.
                 w.CaptureProvider212 = (_, _, _) => throw new IOException("검증용 캡처 실패");
-                Assert(!await w.StartNewCapture212Async(CaptureMode.FullScreen) && captureError is IOException, "실패 전달");
-                Assert(w.Document.Revision == revision && w.IsVisible && w.NewCaptureButton212.IsEnabled && !session.IsCompleted, "기존 편집과 재시도 유지");
+                Assert(!await w.StartNewCaptureAsync(CaptureMode.FullScreen) && captureError is IOException, "실패 전달");
+                Assert(w.Document.Revision == revision && w.IsVisible && w.NewCaptureButton.IsEnabled && !session.IsCompleted, "기존 편집과 재시도 유지");
             });
             await Check("연속 클릭 중복 방지와 선택한 방식 재사용", async () =>
             {
@@ -245,13 +245,13 @@ public static partial class NativeTests
                     Assert(options.Mode == CaptureMode.Window, "창 캡처 선택");
                     return completion.Task;
                 };
-                var first = w.StartNewCapture212Async(CaptureMode.Window);
+                var first = w.StartNewCaptureAsync(CaptureMode.Window);
                 // The short delay gives the first call time to enter its capturing state.
                 await Task.Delay(15);
-                Assert(w.IsCapturing212 && !w.NewCaptureButton212.IsEnabled, "처리 중 버튼 비활성");
+                Assert(w.IsCapturing && !w.NewCaptureButton.IsEnabled, "처리 중 버튼 비활성");
                 // The second call must return false without reaching the provider, so requested
                 // stays 1.
-                Assert(!await w.StartNewCapture212Async(CaptureMode.Region) && requested == 1, "중복 클릭 차단");
+                Assert(!await w.StartNewCaptureAsync(CaptureMode.Region) && requested == 1, "중복 클릭 차단");
                 completion.SetResult(ColorImage(520, 360, Colors.LightGreen));
                 Assert(await first, "첫 캡처 완료");
                 bool buttonCalled = false;
@@ -262,7 +262,7 @@ public static partial class NativeTests
                     buttonCalled = true; Assert(options.Mode == CaptureMode.Window, "새 캡처는 직전 방식 재사용");
                     return Task.FromResult<BitmapSource?>(ColorImage(540, 380, Colors.Bisque));
                 };
-                w.NewCaptureButton212.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                w.NewCaptureButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 await Settle();
                 Assert(buttonCalled && w.Document.Width == 540 && w.IsVisible, "실제 버튼 경로");
             });
@@ -281,21 +281,21 @@ public static partial class NativeTests
                     timer.Start(); picker.ShowDialog();
                     return Task.FromResult<BitmapSource?>(ColorImage(560, 390, Colors.MistyRose));
                 };
-                Assert(await w.StartNewCapture212Async(CaptureMode.Region) && dialogShown && !session.IsCompleted && w.IsVisible, "모달 선택이 편집 세션을 끝내지 않음");
+                Assert(await w.StartNewCaptureAsync(CaptureMode.Region) && dialogShown && !session.IsCompleted && w.IsVisible, "모달 선택이 편집 세션을 끝내지 않음");
             });
             await Check("저장·복사 후 창 유지와 원본 덮어쓰기 방지", async () =>
             {
                 // The clipboard should hold the 560-pixel image from the previous check.
-                await w.SaveAndCopy212Async();
+                await w.SaveAndCopyAsync();
                 string first = w.SavedPath;
                 Assert(File.Exists(first) && clipboard?.PixelWidth == 560 && w.IsVisible && !session.IsCompleted, "저장·복사 후 바로 재캡처 가능");
                 // Saving again must choose a new path and leave the first file in place.
-                await w.SaveAndCopy212Async();
+                await w.SaveAndCopyAsync();
                 Assert(w.SavedPath != first && File.Exists(first) && File.Exists(w.SavedPath), "이름 중복 시 별도 파일");
                 // Reopening the saved file from disk confirms the written dimensions.
                 var loaded = await CaptureImageLoader.LoadAsync(w.SavedPath);
                 Assert(loaded.PixelWidth == 560 && loaded.PixelHeight == 390, "실제 저장 파일 재열기");
-                await w.CopyImage212Async();
+                await w.CopyImageAsync();
                 Assert(clipboard?.PixelHeight == 390, "복사 단독 동작");
             });
             await Check("좁은 창에서도 캡처 아이콘 접근과 편집 도구 유지", async () =>
@@ -303,7 +303,7 @@ public static partial class NativeTests
                 // UpdateLayout forces a layout pass so the positions read below reflect the
                 // compact 680×640 size.
                 w.Width = 680; w.Height = 640; await Settle(); w.UpdateLayout();
-                var captureButton = w.NewCaptureButton212;
+                var captureButton = w.NewCaptureButton;
                 var point = captureButton.TranslatePoint(default, w);
                 Assert(point.X >= 0 && point.Y >= 0 && captureButton.ActualWidth > 60, "새 캡처 버튼 노출");
                 Assert(w.Viewport.ActualHeight > 90 && w.SaveButton.IsVisible, "이미지 영역과 저장 버튼");

@@ -59,7 +59,7 @@ public static partial class NativeTests
         try
         {
             await Check("상태·중요도 동시 변경과 재열기·백업 복원·이미지 비율 유지·맞춤·늦은 로드 차단·손상 이미지 안내",
-                () => TodoImages212Flow213Async(window, services));
+                () => TodoImagesFlowAsync(window, services));
             // The service is created only after the image flow, which keeps to a profile of its
             // own, and it is shared by the card, drop and editor steps that follow.
             var service = new TodoService(services.Store);

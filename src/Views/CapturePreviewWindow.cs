@@ -79,7 +79,7 @@ public sealed class CapturePreviewWindow : Window
     /// </summary>
     private bool capturing, saving;
     /// <summary>
-    /// Mode used by the new-capture button and Ctrl+N. RefreshCaptureMode212 highlights it among
+    /// Mode used by the new-capture button and Ctrl+N. RefreshCaptureMode highlights it among
     /// the mode buttons.
     /// </summary>
     private CaptureMode currentMode = CaptureMode.Region;
@@ -136,7 +136,7 @@ public sealed class CapturePreviewWindow : Window
 
         var root = new DockPanel { Margin = new Thickness(12) };
         Content = root;
-        BuildQuickCaptureToolbar212(root);
+        BuildQuickCaptureToolbar(root);
 
         var bottom = new StackPanel();
         DockPanel.SetDock(bottom, Dock.Bottom); root.Children.Add(bottom);
@@ -171,7 +171,7 @@ public sealed class CapturePreviewWindow : Window
         foreach (var (kind, glyph, label) in kinds)
         {
             var content = new StackPanel { Orientation = Orientation.Horizontal };
-            content.Children.Add(Glyph212(glyph, 15));
+            content.Children.Add(Glyph(glyph, 15));
             content.Children.Add(new TextBlock { Text = label, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
             var button = new Button { Content = content, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 0, 0, 4), ToolTip = kind == "ellipse" ? "원 · 타원 (Shift로 정원)" : label };
             AutomationProperties.SetName(button, label);
@@ -180,7 +180,7 @@ public sealed class CapturePreviewWindow : Window
         }
         applyCrop = new Button { Content = "자르기 적용 (Enter)", Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 2, 0, 4), Foreground = Brushes.White };
         applyCrop.SetResourceReference(BackgroundProperty, "ExplorerAccent");
-        applyCrop.Click += (_, _) => AcceptCrop212();
+        applyCrop.Click += (_, _) => AcceptCrop();
         cancelCrop = new Button { Content = "자르기 취소 (Esc)", Padding = new Thickness(8, 6, 8, 6) };
         cancelCrop.Click += (_, _) => CancelCrop212();
         CropActions = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 8) };
@@ -189,7 +189,7 @@ public sealed class CapturePreviewWindow : Window
 
         Button IconButton(string glyph, string label, Action run)
         {
-            var button = new Button { Content = Glyph212(glyph, 16), Width = 34, Height = 32, Margin = new Thickness(2, 0, 2, 0), ToolTip = label };
+            var button = new Button { Content = Glyph(glyph, 16), Width = 34, Height = 32, Margin = new Thickness(2, 0, 2, 0), ToolTip = label };
             AutomationProperties.SetName(button, label);
             button.Click += (_, _) => run();
             return button;
@@ -207,7 +207,7 @@ public sealed class CapturePreviewWindow : Window
         reloadPaint = IconButton("\uE72C", "그림판에서 저장한 이미지 다시 불러오기", ReloadPaint);
         reloadPaint.IsEnabled = false;
         foreach (var control in new FrameworkElement[] { undo, redo, Divider(), IconButton("\uE7AD", "오른쪽으로 회전", Document.Rotate), IconButton("\uE8AB", "좌우 뒤집기", Document.Flip),
-            IconButton("\uE740", "네 모서리 원근 보정", OpenPerspective212), reloadPaint, Divider(), colorChoice, widthChoice, Divider(), ZoomChoices, IconButton("\uE9A6", "화면에 맞추기", FitBest), scaleLabel })
+            IconButton("\uE740", "네 모서리 원근 보정", OpenPerspective), reloadPaint, Divider(), colorChoice, widthChoice, Divider(), ZoomChoices, IconButton("\uE9A6", "화면에 맞추기", FitBest), scaleLabel })
             edits.Children.Add(control);
         root.Children.Add(Viewport);
 
@@ -413,12 +413,12 @@ public sealed class CapturePreviewWindow : Window
         }
         catch (Exception ex) { Dialogs.Message(this, ex.Message, "AI탐색기"); }
     }
-    private void Save() { _ = SaveAndCopy212Async(); }
+    private void Save() { _ = SaveAndCopyAsync(); }
 
-    public bool IsCapturing212 => capturing;
-    internal Button NewCaptureButton212 => newCapture;
-    internal ComboBox DelayChoice212 => captureDelay;
-    internal IReadOnlyDictionary<CaptureMode, Button> CaptureModeButtons212 => captureModes;
+    public bool IsCapturing => capturing;
+    internal Button NewCaptureButton => newCapture;
+    internal ComboBox DelayChoice => captureDelay;
+    internal IReadOnlyDictionary<CaptureMode, Button> CaptureModeButtons => captureModes;
     /// <summary>
     /// CaptureProvider212 performs the capture and can be replaced, as can ClipboardWriter212 and
     /// CaptureError212.
@@ -438,10 +438,10 @@ public sealed class CapturePreviewWindow : Window
     /// <summary>
     /// Builds the top toolbar: the new-capture button, one button per capture mode, the delay list
     /// and the save, copy, open and Paint actions. Every control is added to quickActions so
-    /// CaptureBusy212 can disable them together. newCapture, captureDelay and captureStatus must
+    /// CaptureBusy can disable them together. newCapture, captureDelay and captureStatus must
     /// already exist, because only their look and handlers are set here.
     /// </summary>
-    private void BuildQuickCaptureToolbar212(DockPanel root)
+    private void BuildQuickCaptureToolbar(DockPanel root)
     {
         var toolbar = new Border { Padding = new Thickness(9, 8, 9, 8), CornerRadius = new CornerRadius(9), BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 0, 9) };
         toolbar.SetResourceReference(Border.BackgroundProperty, "ExplorerSurface");
@@ -450,14 +450,14 @@ public sealed class CapturePreviewWindow : Window
         toolbar.Child = bar; DockPanel.SetDock(toolbar, Dock.Top); root.Children.Add(toolbar);
 
         var caption = new StackPanel { Orientation = Orientation.Horizontal };
-        caption.Children.Add(Glyph212("\uE710", 15));
+        caption.Children.Add(Glyph("\uE710", 15));
         caption.Children.Add(new TextBlock { Text = "새 캡처", Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
         newCapture.Content = caption; newCapture.Padding = new Thickness(12, 8, 12, 8); newCapture.Margin = new Thickness(0, 0, 10, 0);
         newCapture.MinHeight = 36; newCapture.SetResourceReference(Control.BackgroundProperty, "ExplorerAccent");
         newCapture.Foreground = Brushes.White;
         newCapture.ToolTip = "선택한 방식으로 새 캡처 (Ctrl+N)"; AutomationProperties.SetName(newCapture, "새 캡처");
         // currentMode is read at click time, so the button follows later mode changes.
-        newCapture.Click += async (_, _) => await StartNewCapture212Async(currentMode);
+        newCapture.Click += async (_, _) => await StartNewCaptureAsync(currentMode);
         bar.Children.Add(newCapture);
         quickActions.Add(newCapture);
         (CaptureMode mode, string label)[] modes = [(CaptureMode.Region, "영역 캡처"), (CaptureMode.Window, "창 캡처"), (CaptureMode.FullScreen, "전체 화면 캡처"), (CaptureMode.ScrollingWindow, "스크롤 캡처")];
@@ -467,38 +467,38 @@ public sealed class CapturePreviewWindow : Window
             var button = new Button { Content = icon, Width = 36, Height = 36, Padding = new Thickness(7), Margin = new Thickness(2, 0, 2, 0), ToolTip = label + " · 바로 시작" };
             AutomationProperties.SetName(button, label);
             // Each mode button starts a capture at once and also makes that mode current.
-            button.Click += async (_, _) => await StartNewCapture212Async(mode);
+            button.Click += async (_, _) => await StartNewCaptureAsync(mode);
             captureModes[mode] = button; bar.Children.Add(button);
             quickActions.Add(button);
         }
         bar.Children.Add(new Border { Width = 1, Height = 24, Margin = new Thickness(9, 3, 8, 3), Background = (Brush)Application.Current.Resources["ExplorerBorder"] });
-        bar.Children.Add(Glyph212("\uE916", 16));
+        bar.Children.Add(Glyph("\uE916", 16));
         bar.Children.Add(captureDelay);
         quickActions.Add(captureDelay);
 
         void AddAction(string glyph, string label, Func<Task> run)
         {
-            var button = new Button { Content = Glyph212(glyph, 18), Width = 36, Height = 36, Padding = new Thickness(7), Margin = new Thickness(2, 0, 2, 0), ToolTip = label };
+            var button = new Button { Content = Glyph(glyph, 18), Width = 36, Height = 36, Padding = new Thickness(7), Margin = new Thickness(2, 0, 2, 0), ToolTip = label };
             AutomationProperties.SetName(button, label);
             button.Click += async (_, _) => await run();
             bar.Children.Add(button);
             quickActions.Add(button);
         }
-        AddAction("\uE74E", "저장 및 복사 · 창 유지 (Ctrl+S)", SaveAndCopy212Async);
-        AddAction("\uE8C8", "이미지 복사 (Ctrl+C)", CopyImage212Async);
+        AddAction("\uE74E", "저장 및 복사 · 창 유지 (Ctrl+S)", SaveAndCopyAsync);
+        AddAction("\uE8C8", "이미지 복사 (Ctrl+C)", CopyImageAsync);
         AddAction("\uE8E5", "이미지 불러오기 (Ctrl+O)", OpenImageAsync);
         AddAction("\uE790", "그림판에서 편집", OpenPaintAsync);
         captureStatus.SetResourceReference(TextBlock.ForegroundProperty, "ExplorerMuted");
-        RefreshCaptureMode212();
+        RefreshCaptureMode();
 
         // Escape during a capture only cancels it. Ctrl+C is skipped while the file name or any
         // text box has focus, so normal text copying still works there.
         PreviewKeyDown += async (_, e) =>
         {
             if (capturing && e.Key == Key.Escape) { captureCancel?.Cancel(); e.Handled = true; return; }
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.N) { e.Handled = true; await StartNewCapture212Async(currentMode); }
-            else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.S) { e.Handled = true; await SaveAndCopy212Async(); }
-            else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.C && !fileName.IsKeyboardFocusWithin && Keyboard.FocusedElement is not TextBoxBase) { e.Handled = true; await CopyImage212Async(); }
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.N) { e.Handled = true; await StartNewCaptureAsync(currentMode); }
+            else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.S) { e.Handled = true; await SaveAndCopyAsync(); }
+            else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.C && !fileName.IsKeyboardFocusWithin && Keyboard.FocusedElement is not TextBoxBase) { e.Handled = true; await CopyImageAsync(); }
         };
         // Closing the window cancels a pending capture.
         Closed += (_, _) => captureCancel?.Cancel();
@@ -506,7 +506,7 @@ public sealed class CapturePreviewWindow : Window
     /// <summary>
     /// Icon text in the Fluent icon font, with MDL2 Assets as the fallback family.
     /// </summary>
-    private static TextBlock Glyph212(string glyph, int size) => new()
+    private static TextBlock Glyph(string glyph, int size) => new()
     {
         Text = glyph, FontFamily = new("Segoe Fluent Icons, Segoe MDL2 Assets"),
         FontSize = size, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center,
@@ -514,15 +514,15 @@ public sealed class CapturePreviewWindow : Window
 
     /// <summary>
     /// A delay of 3 seconds selects index 1, 5 selects 2 and any other value selects 0. This is the
-    /// reverse of the mapping in StartNewCapture212Async.
+    /// reverse of the mapping in StartNewCaptureAsync.
     /// </summary>
-    internal void SetCaptureOptions212(CaptureOptions options)
+    internal void SetCaptureOptions(CaptureOptions options)
     {
         currentMode = options.Mode;
         captureDelay.SelectedIndex = options.DelaySeconds == 3 ? 1 : options.DelaySeconds == 5 ? 2 : 0;
-        RefreshCaptureMode212();
+        RefreshCaptureMode();
     }
-    private void RefreshCaptureMode212()
+    private void RefreshCaptureMode()
     {
         foreach (var pair in captureModes)
         {
@@ -533,7 +533,7 @@ public sealed class CapturePreviewWindow : Window
     /// <summary>
     /// Sets the capturing flag and toggles the quick actions and the Save button together.
     /// </summary>
-    private void CaptureBusy212(bool busy)
+    private void CaptureBusy(bool busy)
     {
         capturing = busy;
         foreach (var action in quickActions) action.IsEnabled = !busy;
@@ -545,13 +545,13 @@ public sealed class CapturePreviewWindow : Window
     /// captureCancel before the using declaration disposes the source, so Escape never reaches a
     /// disposed source.
     /// </summary>
-    internal async Task<bool> StartNewCapture212Async(CaptureMode mode)
+    internal async Task<bool> StartNewCaptureAsync(CaptureMode mode)
     {
         if (capturing || saving || closed) return false;
-        currentMode = mode; RefreshCaptureMode212();
+        currentMode = mode; RefreshCaptureMode();
         using var cancel = new CancellationTokenSource();
         captureCancel = cancel;
-        CaptureBusy212(true);
+        CaptureBusy(true);
         try
         {
             // Delay index 1 means 3 seconds, 2 means 5, and anything else means no delay.
@@ -598,13 +598,13 @@ public sealed class CapturePreviewWindow : Window
             captureCancel = null;
             // Actions are re-enabled and the view refits whether the capture succeeded, was
             // cancelled or failed.
-            if (!closed) { CaptureBusy212(false); QueueFit(true); }
+            if (!closed) { CaptureBusy(false); QueueFit(true); }
         }
     }
     /// <summary>
     /// An active crop is applied first, so the copied image matches the handles.
     /// </summary>
-    internal async Task CopyImage212Async()
+    internal async Task CopyImageAsync()
     {
         if (capturing || saving || closed) return;
         try
@@ -620,7 +620,7 @@ public sealed class CapturePreviewWindow : Window
     /// even on failure. One exported bitmap is both saved and copied. Format index 1 saves JPEG and
     /// anything else saves PNG. SavedPath changes only when Save returns.
     /// </summary>
-    internal async Task SaveAndCopy212Async()
+    internal async Task SaveAndCopyAsync()
     {
         if (capturing || saving || closed) return;
         saving = true;
@@ -693,9 +693,9 @@ public sealed class CapturePreviewWindow : Window
         }
         finally { syncingStyle = false; }
     }
-    private void AcceptCrop212() => Editor.ApplyCrop();
+    private void AcceptCrop() => Editor.ApplyCrop();
     private void CancelCrop212() => Editor.CancelCrop();
-    private void OpenPerspective212() { SelectTool("select"); new CapturePerspectiveWindow(this, Document).ShowDialog(); }
+    private void OpenPerspective() { SelectTool("select"); new CapturePerspectiveWindow(this, Document).ShowDialog(); }
     private void OpenImage() { _ = OpenImageAsync(); }
     private void OpenPaint() { _ = OpenPaintAsync(); }
     private void ReloadPaint() { _ = ReloadPaintAsync(); }

@@ -367,7 +367,7 @@ public static class CaptureService
     {
         var window = new CapturePreviewWindow(owner, image, folder, fileName, format);
         // Initial options are applied before configure, so configure can override them.
-        if (initialOptions is not null) window.SetCaptureOptions212(initialOptions);
+        if (initialOptions is not null) window.SetCaptureOptions(initialOptions);
         configure?.Invoke(window);
         var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         window.Closed += (_, _) => completion.TrySetResult(window.SavedPath);
