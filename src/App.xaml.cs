@@ -180,7 +180,7 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--update215-test"))
             {
-                await NativeTests.RunUpdate215Async(window, Services);
+                await NativeTests.RunUpdateAsync(window, Services);
                 Shutdown(0);
                 return;
             }

@@ -274,7 +274,7 @@ public partial class MainWindow
             case "tab": AddTab(paths[0]); break;
             case "window": OpenNewWindow(paths[0]); break;
             case "original": await OpenAssociatedFileAsync(selected[0]); break;
-            case "windows-explorer": ShellInterop.OpenWindowsExplorer215(paths[0]); break;
+            case "windows-explorer": ShellInterop.OpenWindowsExplorer(paths[0]); break;
             case "share": await SharePaths(paths); break;
             case "properties": ShowSelectionProperties(); break;
             case "cut": case "copy": await CopyPathsAsync(paths, action == "cut"); break;

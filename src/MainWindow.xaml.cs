@@ -407,7 +407,7 @@ public partial class MainWindow : Window
     }
 
     // current pane → else interactive folder selection.
-    async Task<string?> CreationFolder215Async()
+    async Task<string?> CreationFolderAsync()
     {
         // Folders picked from the dialog are opened first, so the RefreshAsync and Select calls in
         // the callers act on the pane that shows the new item.
@@ -418,7 +418,7 @@ public partial class MainWindow : Window
         return picked;
     }
 
-    internal static string NoteName215(string input)
+    internal static string NoteName(string input)
     {
         var name = string.IsNullOrWhiteSpace(input) ? "새 메모" : input.Trim();
         // Names without .txt get it added: "memo" gives "memo.txt", while "a.TXT" is kept as is. A
@@ -426,13 +426,13 @@ public partial class MainWindow : Window
         return name.EndsWith(".txt", StringComparison.OrdinalIgnoreCase) ? name : name + ".txt";
     }
 
-    async Task CreateNote215Async()
+    async Task CreateNoteAsync()
     {
-        var folder = await CreationFolder215Async();
+        var folder = await CreationFolderAsync();
         if (folder is null) return;
         var input = Dialogs.Prompt(this, "메모장 새로 만들기", "이름을 입력하세요. 비워 두면 ‘새 메모’로 만듭니다.", "", false);
         if (input is null) return;
-        var path = services.Files.CreateNote215(folder, NoteName215(input));
+        var path = services.Files.CreateNote(folder, NoteName(input));
         // Notepad is started from the system directory without the shell, and the path goes in
         // ArgumentList, so spaces in it stay one argument.
         var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "notepad.exe")) { UseShellExecute = false };
@@ -441,9 +441,9 @@ public partial class MainWindow : Window
         finally { await RefreshAsync(); active.Select(path, false); }
     }
 
-    async Task CreateShortcut215Async()
+    async Task CreateShortcutAsync()
     {
-        var folder = await CreationFolder215Async();
+        var folder = await CreationFolderAsync();
         if (folder is null) return;
         // The target defaults to the path of a single selected item; cancelling either prompt
         // creates nothing.
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
         if (target is null) return;
         var input = Dialogs.Prompt(this, "바로가기 이름", "이름을 입력하세요. 비워 두면 ‘새 바로가기’로 만듭니다.", "", false);
         if (input is null) return;
-        var path = services.Files.CreateShortcut215(folder, input, target);
+        var path = services.Files.CreateShortcut(folder, input, target);
         await RefreshAsync();
         active.Select(path, false);
     }

@@ -65,7 +65,7 @@ public partial class MainWindow {
         case"open":await OpenTreePathAsync(path);break;
         case"window":OpenNewWindow(path);break;
         case"tab":AddTab(path);break;
-        case"windows-explorer":Interop.ShellInterop.OpenWindowsExplorer215(path);break;
+        case"windows-explorer":Interop.ShellInterop.OpenWindowsExplorer(path);break;
         case"right":SetSplit(true,false);await NavigateAsync(path,RightPane);break;
         // Both actions share one call; the flag passed to CopyPathsAsync is true only for "cut".
         case"copy":case"cut":

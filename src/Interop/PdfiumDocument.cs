@@ -242,7 +242,7 @@ public sealed class PdfiumDocument : IDisposable
                     }
                     result.Text = builder.ToString();
                 }
-                ReadLinks215(target, width, height, rotation, dpi, result.Links);
+                ReadLinks(target, width, height, rotation, dpi, result.Links);
                 return result;
             }
             finally
@@ -269,10 +269,10 @@ public sealed class PdfiumDocument : IDisposable
     private struct LinkRectangle { public float Left, Top, Right, Bottom; }
 
     /// <summary>
-    /// Adds one PdfLink215 per usable link. A link that resolves to a page inside the document
+    /// Adds one PdfLink per usable link. A link that resolves to a page inside the document
     /// wins; otherwise only absolute http or https addresses are kept.
     /// </summary>
-    private void ReadLinks215(IntPtr page, int width, int height, int rotation, double dpi, List<PdfLink215> links)
+    private void ReadLinks(IntPtr page, int width, int height, int rotation, double dpi, List<PdfLink> links)
     {
         const int MaxLinksPerPage = 16_384;
         const uint MaxUriBytes = 16_384;
@@ -293,7 +293,7 @@ public sealed class PdfiumDocument : IDisposable
             int destinationPage = destination == IntPtr.Zero ? -1 : FPDFDest_GetDestPageIndex(document, destination);
             if (destinationPage >= 0 && destinationPage < PageCount)
             {
-                links.Add(new PdfLink215(bounds, null, destinationPage));
+                links.Add(new PdfLink(bounds, null, destinationPage));
                 continue;
             }
             var action = FPDFLink_GetAction(link);
@@ -310,12 +310,12 @@ public sealed class PdfiumDocument : IDisposable
             // dropped.
             if (!Uri.TryCreate(Encoding.UTF8.GetString(text, 0, (int)byteCount - 1), UriKind.Absolute, out var address)
                 || address.Scheme is not ("http" or "https")) continue;
-            links.Add(new PdfLink215(bounds, address, null));
+            links.Add(new PdfLink(bounds, address, null));
         }
     }
 }
 /// <summary>
-/// ReadLinks215 always sets exactly one of Address or Page and leaves the other null. Bounds are in
+/// ReadLinks always sets exactly one of Address or Page and leaves the other null. Bounds are in
 /// DIPs at the rendered scale and rotation.
 /// </summary>
-public sealed record PdfLink215(Rect Bounds, Uri? Address, int? Page);
+public sealed record PdfLink(Rect Bounds, Uri? Address, int? Page);

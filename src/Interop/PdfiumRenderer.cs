@@ -145,7 +145,7 @@ public sealed class PdfPageImage {
     public double Height { get; set; }
     public string Text { get; set; } = "";
     public List<PdfCharacter> Characters { get; set; } = [];
-    public List<PdfLink215> Links { get; } = [];
+    public List<PdfLink> Links { get; } = [];
 }
 
 /// <summary>

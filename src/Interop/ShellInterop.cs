@@ -191,7 +191,7 @@ public static class ShellInterop
     /// Starts explorer.exe itself, so the folder opens there even when this program is the default
     /// folder opener. A file is shown selected in its folder.
     /// </summary>
-    public static void OpenWindowsExplorer215(string path)
+    public static void OpenWindowsExplorer(string path)
         => Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"),
             (File.Exists(path) ? "/select,\"" : "\"") + Path.TrimEndingDirectorySeparator(path) + "\"")?.Dispose();
 

@@ -54,7 +54,7 @@ public static class ShellShortcut
     {
         T result = default!;
         // Resumes off the caller's thread, so a caller that waits for the result on the UI
-        // thread (FileService.CreateShortcut215) does not wait on itself.
+        // thread (FileService.CreateShortcut) does not wait on itself.
         await ShellInterop.OpenOnStaAsync(path, _ => result = read()).ConfigureAwait(false);
         return result;
     }

@@ -23,7 +23,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    internal static async Task RunUpdate215Async(MainWindow window, AppServices services)
+    internal static async Task RunUpdateAsync(MainWindow window, AppServices services)
     {
         // The results list is shared by every suite in this class, so it is cleared here so that
         // the earlier run's checks do not show up in this report.
@@ -36,7 +36,7 @@ public static partial class NativeTests
             {
                 // The document is disposed at the end of the lambda, so both renders must happen
                 // inside it.
-                using var document = new PdfiumDocument(LinkedPdf215(folder), null);
+                using var document = new PdfiumDocument(LinkedPdf(folder), null);
                 var preview = document.Render(0, 200, 0, 1);
                 // The second render uses different arguments from the first, and the final
                 // assertion expects the first link's bounds to change between them.
@@ -58,11 +58,11 @@ public static partial class NativeTests
             {
                 // An empty title and a blank title are both expected to fall back to the default
                 // name, so the second note must be numbered to avoid clashing with the first.
-                var note = services.Files.CreateNote215(folder, MainWindow.NoteName215(""));
-                var second = services.Files.CreateNote215(folder, MainWindow.NoteName215(" "));
+                var note = services.Files.CreateNote(folder, MainWindow.NoteName(""));
+                var second = services.Files.CreateNote(folder, MainWindow.NoteName(" "));
                 Assert(note != second && Path.GetExtension(note) == ".txt" && Path.GetFileName(note) == "새 메모.txt", "메모 이름 기본값 또는 번호 부여");
-                var link = services.Files.CreateShortcut215(folder, "", note);
-                var web = services.Files.CreateShortcut215(folder, "", "https://example.com/manual");
+                var link = services.Files.CreateShortcut(folder, "", note);
+                var web = services.Files.CreateShortcut(folder, "", "https://example.com/manual");
                 Assert(File.Exists(link) && new FileInfo(link).Length > 0 && link.EndsWith(".lnk"), "Windows 파일 바로가기");
                 Assert(web.EndsWith(".url") && File.ReadAllText(web).Contains("URL=https://example.com/manual", StringComparison.Ordinal), "웹 바로가기");
 
@@ -133,16 +133,16 @@ public static partial class NativeTests
                 // that encoding rather than on a string.
                 var shell = System.Text.Encoding.Unicode.GetBytes(
                     "[.ShellClassInfo]\r\nConfirmFileOp=0\r\nIconResource=C:\\Program Files\\Google\\Drive File Stream\\1.0\\GoogleDriveFS.exe,0\r\n[ViewState]\r\nMode=\r\nVid=\r\nFolderType=Generic\r\nLogo=\r\n");
-                Assert(FileService.IsDriveShellIni215(shell), "Google Drive 표시용 파일");
+                Assert(FileService.IsDriveShellIni(shell), "Google Drive 표시용 파일");
                 // This is the same content with one extra InfoTip line, and it must not be
                 // recognized, so a user's own additions keep the file from being treated as the
                 // drive's.
                 var custom = System.Text.Encoding.Unicode.GetBytes(
                     "[.ShellClassInfo]\r\nConfirmFileOp=0\r\nIconResource=C:\\Program Files\\Google\\Drive File Stream\\1.0\\GoogleDriveFS.exe,0\r\n[ViewState]\r\nMode=\r\nVid=\r\nFolderType=Generic\r\nLogo=\r\nInfoTip=내 설정\r\n");
-                Assert(!FileService.IsDriveShellIni215(custom), "사용자 설정 추가 파일 보존");
+                Assert(!FileService.IsDriveShellIni(custom), "사용자 설정 추가 파일 보존");
                 // This is a UTF-8 ini with a different icon resource, and it must also be left
                 // alone.
-                Assert(!FileService.IsDriveShellIni215(System.Text.Encoding.UTF8.GetBytes("[.ShellClassInfo]\r\nIconResource=imageres.dll,0")), "다른 desktop.ini 보존");
+                Assert(!FileService.IsDriveShellIni(System.Text.Encoding.UTF8.GetBytes("[.ShellClassInfo]\r\nIconResource=imageres.dll,0")), "다른 desktop.ini 보존");
                 return Task.CompletedTask;
             });
         }
@@ -155,7 +155,7 @@ public static partial class NativeTests
     /// catalog is object 1 (matching /Root 1 0 R), the pages are objects 3 and 4, and the
     /// annotations are objects 5 to 7.
     /// </summary>
-    private static string LinkedPdf215(string directory)
+    private static string LinkedPdf(string directory)
     {
         var objects = new[]
         {

@@ -156,13 +156,13 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// this runs, the ShowAsync branches that use `services!` throw.
     /// </summary>
     public void Initialize(AppServices services) { this.services = services; RefreshCredentialState(); ReloadAiConversation(); }
-    private Button IconButton215(string key,string tip,Action action){var b=Button("",tip,action);SetToolbarIcon215(b,key,tip);return b;}
+    private Button IconButton215(string key,string tip,Action action){var b=Button("",tip,action);SetToolbarIcon(b,key,tip);return b;}
     /// <summary>
     /// Three keys use font glyph text blocks and every other key comes from PopupPresentation.Icon.
     /// The tooltip is also set as the automation name, so icon-only buttons still have a spoken
     /// label.
     /// </summary>
-    private static void SetToolbarIcon215(Button button,string key,string tip){FrameworkElement icon;if(key is "close" or "ocr" or "pdf-return")icon=new TextBlock{Text=key switch{"close"=>"\uE711","ocr"=>"\uE8D2",_=>"\uE72B"},FontFamily=new FontFamily("Segoe MDL2 Assets"),FontSize=15};else icon=PopupPresentation.Icon(key);button.Content=icon;button.ToolTip=tip;AutomationProperties.SetName(button,tip);}
+    private static void SetToolbarIcon(Button button,string key,string tip){FrameworkElement icon;if(key is "close" or "ocr" or "pdf-return")icon=new TextBlock{Text=key switch{"close"=>"\uE711","ocr"=>"\uE8D2",_=>"\uE72B"},FontFamily=new FontFamily("Segoe MDL2 Assets"),FontSize=15};else icon=PopupPresentation.Icon(key);button.Content=icon;button.ToolTip=tip;AutomationProperties.SetName(button,tip);}
     private Button Button(string label,string tip,Action action){var button=new Button{Content=label,ToolTip=tip,Padding=new Thickness(7,4,7,4),Margin=new Thickness(1),Background=Brushes.Transparent,BorderThickness=new Thickness(0),FontSize=11};
         // Exceptions from the action are caught and passed to Notice as their message instead of
         // escaping the Click handler.
@@ -180,8 +180,8 @@ public sealed class DocumentPane : UserControl, IDisposable
     {
         // Puts the rendered and source toggles at the start of the footer. Only one of them is
         // visible at a time, switched by SetWebMode and ShowWebSourceAsync.
-        SetToolbarIcon215(renderedButton,"preview","문서 보기");
-        SetToolbarIcon215(sourceButton,"document","원문 텍스트 보기");
+        SetToolbarIcon(renderedButton,"preview","문서 보기");
+        SetToolbarIcon(sourceButton,"document","원문 텍스트 보기");
         footer.Children.Insert(0,renderedButton);footer.Children.Insert(1,sourceButton);
         sourceButton.Click+=async(_,_)=>await ShowWebSourceAsync();renderedButton.Click+=async(_,_)=>await ShowWebRenderedAsync();
     }

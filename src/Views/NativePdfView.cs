@@ -96,9 +96,9 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
     {
         // Press position, pressed link and drag flag live in this closure, so each surface tracks
         // its own click state.
-        Point pressedAt=default;PdfLink215? pressedLink=null;bool dragged=false;PdfPageImage? Page()=>surface.Data;
+        Point pressedAt=default;PdfLink? pressedLink=null;bool dragged=false;PdfPageImage? Page()=>surface.Data;
         // When link rectangles overlap, the last one in the list wins.
-        PdfLink215? Link(Point point)=>Page()?.Links.LastOrDefault(link=>link.Bounds.Contains(point));
+        PdfLink? Link(Point point)=>Page()?.Links.LastOrDefault(link=>link.Bounds.Contains(point));
         // The mouse is captured only when the press lands near text or on a link; otherwise the
         // event is left unhandled and passes on to the scroll viewer. Starting a press makes this
         // surface the active one, which replaces any selection on the other page.
