@@ -65,7 +65,7 @@ public partial class MainWindow : Window
     public FilePane ActivePane => active;
     public bool Testing { get; set; }
 
-    readonly DispatcherTimer todoReminderTimer214 = new() { Interval = TimeSpan.FromSeconds(30) };
+    readonly DispatcherTimer todoReminderTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     /// <summary>
     /// WindowProc restarts this 220 ms timer on every clipboard-change message.
     /// </summary>
@@ -80,8 +80,8 @@ public partial class MainWindow : Window
         this.services = services;
         ExplorerTheme.Apply(services.Settings.Theme);
         InitializeComponent();
-        InitializeTodoReminders214();
-        InitializeCaptureCommands214();
+        InitializeTodoReminders();
+        InitializeCaptureCommands();
         InitializeMaximize();
         WireClipboard();
         LeftPane.ConfigureTodo(services);
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
     /// Does nothing while the window is hidden or when TakeReminders returns no items; otherwise it
     /// builds one notice listing every due item with its due time.
     /// </summary>
-    void CheckTodoReminders214()
+    void CheckTodoReminders()
     {
         if (!IsVisible) return;
         try

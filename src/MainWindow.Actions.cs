@@ -295,13 +295,13 @@ public partial class MainWindow
         }
     }
 
-    Task CaptureAsync() => CaptureInMode214Async(CaptureMode.Region);
+    Task CaptureAsync() => CaptureInModeAsync(CaptureMode.Region);
 
     /// <summary>
     /// Captures into the open folder, or into Pictures when the pane shows no real folder, and
     /// selects the saved image. A capture already running is not started again.
     /// </summary>
-    async Task CaptureInMode214Async(CaptureMode mode)
+    async Task CaptureInModeAsync(CaptureMode mode)
     {
         if (capturing) return;
         capturing = true;

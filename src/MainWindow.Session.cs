@@ -241,7 +241,7 @@ public partial class MainWindow
         }
         menu.PlacementTarget = sender as System.Windows.UIElement ?? this; menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom; menu.IsOpen = true;
     }
-    private void OnNewMenu(object sender, System.Windows.RoutedEventArgs e) => Menu(sender, new (string, Action, bool)[] { ("폴더", () => Safe(() => CreateAsync(true)), false), ("메모장 새로 만들기", () => Safe(CreateNoteAsync), false), ("바로가기 만들기", () => Safe(CreateShortcutAsync), false), ("내 할 일 카드", () => Safe(OpenNewTodo214Async), false) });
+    private void OnNewMenu(object sender, System.Windows.RoutedEventArgs e) => Menu(sender, new (string, Action, bool)[] { ("폴더", () => Safe(() => CreateAsync(true)), false), ("메모장 새로 만들기", () => Safe(CreateNoteAsync), false), ("바로가기 만들기", () => Safe(CreateShortcutAsync), false), ("내 할 일 카드", () => Safe(OpenNewTodoAsync), false) });
     private async Task CreateAsync(bool folder)
     {
         // If the active location is not a directory, the user must first pick a folder. Cancelling

@@ -456,7 +456,7 @@ public partial class MainWindow : Window
         active.Select(path, false);
     }
 
-    async Task OpenNewTodo214Async()
+    async Task OpenNewTodoAsync()
     {
         // Capture before navigation: selection belongs to the current pane.
         var pane = active;
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
         pane.TodoView211?.AddDraftWithOwner(this, "", files);
     }
 
-    void InitializeCaptureCommands214()
+    void InitializeCaptureCommands()
     {
         var menu = new ContextMenu();
         foreach (var (label, mode) in new[]
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
             var item = new MenuItem { Header = label };
             // Each menu item keeps its own mode, because a C# foreach variable is fresh on every
             // iteration.
-            item.Click += (_, _) => Safe(() => CaptureInMode214Async(mode));
+            item.Click += (_, _) => Safe(() => CaptureInModeAsync(mode));
             menu.Items.Add(item);
         }
         menu.Items.Add(new Separator());
@@ -512,12 +512,12 @@ public partial class MainWindow : Window
         CaptureButton.ToolTip = "영역 캡처 (Ctrl+Alt+S) · 우클릭으로 방식 선택";
     }
 
-    void InitializeTodoReminders214()
+    void InitializeTodoReminders()
     {
         // Each timer tick checks the to-do reminders.
-        todoReminderTimer214.Tick += (_, _) => CheckTodoReminders214();
+        todoReminderTimer.Tick += (_, _) => CheckTodoReminders();
         // The reminder checker must not survive the main window's closure. DispatcherTimer does not disappear automatically when the WPF object is gone.
-        Loaded += (_, _) => todoReminderTimer214.Start();
-        Closed += (_, _) => todoReminderTimer214.Stop();
+        Loaded += (_, _) => todoReminderTimer.Start();
+        Closed += (_, _) => todoReminderTimer.Stop();
     }
 }

@@ -10,7 +10,7 @@ using System.Globalization;
 
 namespace AIExplorer.Services;
 
-internal static class KoreanHolidays214
+internal static class KoreanHolidays
 {
     private static readonly ConcurrentDictionary<int, IReadOnlyDictionary<DateTime, string>> Cache = new();
 

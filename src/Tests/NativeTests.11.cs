@@ -119,7 +119,7 @@ public static partial class NativeTests
                     var menu = new ContextMenu();
                     // The card's own id is passed as the selection, which gives the single-card
                     // menu.
-                    panel.FillCardMenu214(menu, card, [card.Id]);
+                    panel.FillCardMenu(menu, card, [card.Id]);
                     var editIcon = (TextBlock)menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "편집")).Icon;
                     var deleteIcon = (TextBlock)menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "삭제")).Icon;
                     Assert(editIcon.Text != deleteIcon.Text, "기능별 우클릭 아이콘");

@@ -74,9 +74,9 @@ public static partial class NativeTests
                 // Both the start date (two days before) and the due date count as scheduled days;
                 // the day after the due date does not.
                 Assert(item.OnDate(anchor.AddDays(-2)) && item.OnDate(anchor) && !item.OnDate(anchor.AddDays(1)), "시작일·종료일을 포함하는 일정");
-                // The comparison is by reference, so `TextInk214` must return the shared
+                // The comparison is by reference, so `TextInk` must return the shared
                 // `Brushes.White` instance for the dark `#112233` background.
-                Assert(TodoCard.TextInk214(Color.FromRgb(17, 34, 51)) == Brushes.White, "짙은 배경 글자 대비");
+                Assert(TodoCard.TextInk(Color.FromRgb(17, 34, 51)) == Brushes.White, "짙은 배경 글자 대비");
                 // 종료일보다 뒤의 시작일은 계약에 어긋나므로 거부한다.
                 try { service.Save(new TodoItem { Title = "역전 기간", StartDate = anchor.AddDays(1), Due = anchor });
                     // The `InvalidOperationException` is not an `ArgumentException`, so it escapes
@@ -103,10 +103,10 @@ public static partial class NativeTests
                     "닫기 동작은 상태를 바꾸지 않음");
                 // The two cards sit in different columns ("doing" and "waiting"), so this tests a
                 // selection that spans columns.
-                panel.SetSelection214(new[] { first.Id, second.Id }, first.Id);
+                panel.SetSelection(new[] { first.Id, second.Id }, first.Id);
                 Assert(panel.Selection214.Count == 2, "서로 다른 열의 두 카드 선택");
                 var menu = new ContextMenu();
-                panel.FillCardMenu214(menu, first, new[] { first.Id, second.Id });
+                panel.FillCardMenu(menu, first, new[] { first.Id, second.Id });
                 Assert(menu.Items.OfType<MenuItem>().Any(m => Equals(m.Header, "2개 카드 삭제")), "다중 삭제 메뉴");
                 // `Single` throws if the "카드 색상" submenu or its "민트" entry is missing or
                 // duplicated, which fails the step.
@@ -116,7 +116,7 @@ public static partial class NativeTests
                 Assert(service.List().Where(t => t.Id == first.Id || t.Id == second.Id).All(t => t.CardColor == "#D9F5ED"),
                     "선택 카드에 일괄 색상 적용");
                 // Moving the cards to the "done" column must set `Completed` on both cards.
-                panel.MoveCards214(new[] { first.Id, second.Id }, "done");
+                panel.MoveCards(new[] { first.Id, second.Id }, "done");
                 Assert(service.List().Where(t => t.Id == first.Id || t.Id == second.Id).All(t => t.Completed),
                     "명시적 일괄 완료 처리");
             });
@@ -129,7 +129,7 @@ public static partial class NativeTests
                     StartDate = due.Date.AddDays(-1), Due = due, Repeat = "weekly", ReminderMinutes = 15,
                     CardColor = "#AABBCC", Tags = new() { "공유" } });
                 var menu = new ContextMenu();
-                panel.FillCardMenu214(menu, task, new[] { task.Id });
+                panel.FillCardMenu(menu, task, new[] { task.Id });
                 menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "상시 포스팅으로 이동"))
                     .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 await Settle();
@@ -144,7 +144,7 @@ public static partial class NativeTests
                 service.Save(posted);
                 // The same menu is filled again, this time for the posted card, so that the entry
                 // for moving it back to the board is offered.
-                panel.FillCardMenu214(menu, posted, new[] { task.Id });
+                panel.FillCardMenu(menu, posted, new[] { task.Id });
                 menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "할 일 보드로 이동"))
                     .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 TodoItem restored = service.List().Single(t => t.Id == task.Id);
@@ -205,10 +205,10 @@ public static partial class NativeTests
                 Assert(note.IsPosting && note.Pinned && !note.Due.HasValue && !note.OnDate(anchor), "포스팅은 일정에서 분리");
                 service.ArchivePosting(note.Id, true);
                 Assert(service.List().Single(t => t.Id == note.Id).Archived, "포스팅 보관 상태 저장");
-                IReadOnlyDictionary<DateTime, string> holidays2026 = KoreanHolidays214.ForYear(2026);
+                IReadOnlyDictionary<DateTime, string> holidays2026 = KoreanHolidays.ForYear(2026);
                 Assert(holidays2026[new DateTime(2026, 2, 17)] == "설날" && holidays2026[new DateTime(2026, 6, 3)].Contains("선거"), "음력과 선거일");
                 Assert(holidays2026[new DateTime(2026, 3, 2)].Contains("대체") && holidays2026[new DateTime(2026, 7, 17)] == "제헌절", "대체공휴일과 제헌절");
-                IReadOnlyDictionary<DateTime, string> holidays2025 = KoreanHolidays214.ForYear(2025);
+                IReadOnlyDictionary<DateTime, string> holidays2025 = KoreanHolidays.ForYear(2025);
                 Assert(holidays2025[new DateTime(2025, 1, 27)] == "임시공휴일", "임시공휴일");
                 // When two holidays share a date, the check expects only one substitute day, the
                 // 6th and not the 7th.

@@ -220,22 +220,22 @@ public static partial class NativeTests
     {
         view.Apply(new PdfViewState(1, 0.75, 0, "", false));
         await RenderSettledAsync(view);
-        Assert(view.NavigateKey214(Key.Right), "오른쪽 키 처리");
+        Assert(view.NavigateKey(Key.Right), "오른쪽 키 처리");
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 2, "다음 페이지");
-        Assert(view.NavigateKey214(Key.PageDown), "PageDown 처리");
+        Assert(view.NavigateKey(Key.PageDown), "PageDown 처리");
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 3, "페이지 단위 이동");
-        view.NavigateKey214(Key.PageUp);
+        view.NavigateKey(Key.PageUp);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 2, "PageUp 이전 페이지");
-        view.NavigateKey214(Key.End);
+        view.NavigateKey(Key.End);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 5, "마지막 페이지");
-        view.NavigateKey214(Key.Home);
+        view.NavigateKey(Key.Home);
         await RenderSettledAsync(view);
         Assert(view.PageNumber == 1, "첫 페이지");
-        Assert(!view.NavigateKey214(Key.A), "문서 탐색과 무관한 키 유지");
+        Assert(!view.NavigateKey(Key.A), "문서 탐색과 무관한 키 유지");
     }
 
     /// <summary>v0.2.28.2 요구사항: 압축·해제 벡터 아이콘과 우클릭 메뉴 아이콘을 검증하고 화면을 저장한다.</summary>

@@ -74,7 +74,7 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
         // zoom boxes instead of being taken over for selection copy and navigation.
         WireSurface(first);WireSurface(second);Focusable=true;scroll.Focusable=true;PreviewKeyDown+=(_,e)=>{var modifiers=Keyboard.Modifiers;bool focused=pageBox.IsKeyboardFocusWithin||findBox.IsKeyboardFocusWithin||zoomChoice.IsKeyboardFocusWithin;
             if(e.Key==Key.F&&modifiers==ModifierKeys.Control){ShowFind();e.Handled=true;}else if(e.Key==Key.F11){FullscreenRequested?.Invoke();e.Handled=true;}else if(!focused&&e.Key==Key.C&&modifiers==ModifierKeys.Control){CopySelection();e.Handled=true;}
-            else if(!focused&&modifiers==ModifierKeys.None)e.Handled=NavigateKey214(e.Key);};scroll.SizeChanged+=(_,__)=>{if(pdf!=null&&zoom<0)Render();};scroll.ScrollChanged+=(_,e)=>{if(pdf!=null&&zoom<0&&Math.Abs(e.ViewportWidthChange)>1)Render();};
+            else if(!focused&&modifiers==ModifierKeys.None)e.Handled=NavigateKey(e.Key);};scroll.SizeChanged+=(_,__)=>{if(pdf!=null&&zoom<0)Render();};scroll.ScrollChanged+=(_,e)=>{if(pdf!=null&&zoom<0&&Math.Abs(e.ViewportWidthChange)>1)Render();};
         // Local helper that adds a flat toolbar button to the bar in creation order, so the call
         // sequence above fixes the toolbar layout.
         Button B(string text,string tip,Action action)
@@ -89,7 +89,7 @@ namespace AIExplorer.Views; public sealed class NativePdfView:UserControl,IDispo
     /// through the wheel logic once the view is already at the top or bottom edge, using one full
     /// notch of 120 so a single press is enough.
     /// </summary>
-    internal bool NavigateKey214(Key key){if(pdf==null)return false;int step=twoPages?2:1;
+    internal bool NavigateKey(Key key){if(pdf==null)return false;int step=twoPages?2:1;
         switch(key){case Key.PageUp:case Key.Left:Go(currentPage-step);break;case Key.PageDown:case Key.Right:Go(currentPage+step);break;case Key.Up:if(scroll.VerticalOffset<=.5)TryWheelPage(120,ModifierKeys.None);else scroll.LineUp();break;case Key.Down:if(scroll.VerticalOffset>=scroll.ScrollableHeight-.5)TryWheelPage(-120,ModifierKeys.None);else scroll.LineDown();break;case Key.Home:Go(0);break;case Key.End:Go(pdf.PageCount-1);break;default:return false;}
         return true;}
     void WireSurface(PageSurface surface)

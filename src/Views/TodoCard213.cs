@@ -1,7 +1,7 @@
 /*
  * Renders a task as a card whose content is rebuilt from scratch whenever its DataContext changes.
  * The background comes from the task's "#RRGGBB" color, or from its priority when there is none.
- * TextInk214 then picks black or white text by the background's luminance, so custom colors stay
+ * TextInk then picks black or white text by the background's luminance, so custom colors stay
  * readable.
  */
 using System.Globalization;
@@ -37,9 +37,9 @@ public sealed class TodoCard : Border
     {
         // Any DataContext that is not a task empties the card.
         if (DataContext is not TodoItem task) { Child = null; return; }
-        var fill = GetColor214(task);
+        var fill = GetColor(task);
         Background = new SolidColorBrush(fill);
-        var ink = TextInk214(fill);
+        var ink = TextInk(fill);
         BorderBrush = new SolidColorBrush(task.Priority == 2
             ? Color.FromRgb(204, 91, 91) : task.Priority == 0
                 ? Color.FromRgb(83, 146, 105) : Color.FromRgb(195, 141, 64));
@@ -55,7 +55,7 @@ public sealed class TodoCard : Border
         if (task.Files.Count + task.Images213.Count > 0) stack.Children.Add(new TextBlock { Text = $"파일 {task.Files.Count}  ·  이미지 {task.Images213.Count}", Foreground = ink, FontSize = 11, Margin = new Thickness(0, 8, 0, 0) });
     }
 
-    internal static Color GetColor214(TodoItem task)
+    internal static Color GetColor(TodoItem task)
     {
         var code = task.CardColor;
         // Only the exact form "#RRGGBB" is used: "#3A7BD5" parses to 0x3A7BD5, and the shifts give
@@ -65,7 +65,7 @@ public sealed class TodoCard : Border
         return ((SolidColorBrush)Fill(task.Priority)).Color;
     }
 
-    internal static Brush TextInk214(Color fill)
+    internal static Brush TextInk(Color fill)
     {
         double Linear(byte channel)
         {
