@@ -78,7 +78,7 @@ public partial class App : Application
             // A true result ends startup with the exit code from the out parameter; false falls
             // through to the next check. Because these checks come first, they take priority over
             // every flag tested later.
-            if (NativeTests.TryRunProfileBackupWorker030(e.Args, out int profileBackupWorkerExitCode))
+            if (NativeTests.TryRunProfileBackupWorker(e.Args, out int profileBackupWorkerExitCode))
             {
                 Shutdown(profileBackupWorkerExitCode);
                 return;
@@ -155,7 +155,7 @@ public partial class App : Application
             }
             if (e.Args.Any(x => x == "--profile-backups-test"))
             {
-                await NativeTests.RunProfileBackups030Async(Services);
+                await NativeTests.RunProfileBackupsAsync(Services);
                 Shutdown(0);
                 return;
             }

@@ -1,10 +1,10 @@
 /*
  * Test helpers build synthetic pixel images and synthetic profiles confined to a temp subtree,
- * then exercise profile backups against them. Every profile path passes SafeSynthetic030 before
- * anything is read or written. InitializeProfile030 seeds the marker file, the store and the key
- * file that Snapshot030 and LegacyFull030 copy. Hash maps from SnapshotBytes030 let Unchanged030
- * prove that older backup files survive retention. The parent calls StartWorker030, which
- * relaunches this executable. TryRunProfileBackupWorker030 runs in that child, signals through the
+ * then exercise profile backups against them. Every profile path passes SafeSynthetic before
+ * anything is read or written. InitializeProfile seeds the marker file, the store and the key
+ * file that Snapshot030 and LegacyFull copy. Hash maps from SnapshotBytes let Unchanged
+ * prove that older backup files survive retention. The parent calls StartWorker, which
+ * relaunches this executable. TryRunProfileBackupWorker runs in that child, signals through the
  * ready file and waits for the gate file before taking backups.
  */
 using AIExplorer;
@@ -73,11 +73,11 @@ public static partial class NativeTests
     }
 
     /// <summary>
-    /// Default reason for Snapshot030; LegacyFull030 strips the first 10 characters, so
+    /// Default reason for Snapshot030; LegacyFull strips the first 10 characters, so
     /// "installer-X" records version X.
     /// </summary>
     private static string AutoReason030 => "installer-" + AppInfo.Version;
-    private static bool SafeSynthetic030(string path)
+    private static bool SafeSynthetic(string path)
     {
         var full = Path.GetFullPath(path);
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(Path.GetTempPath(), "AIExplorerNativeTests")));
@@ -93,35 +93,35 @@ public static partial class NativeTests
     private static string Fixture030(AppServices services, string name)
     {
         var root = Path.Combine(Work(services), "profile-backup-retention030", name);
-        Assert(SafeSynthetic030(root), "합성 임시 경로만 허용");
+        Assert(SafeSynthetic(root), "합성 임시 경로만 허용");
         Directory.CreateDirectory(root);
         return root;
     }
-    private static void InitializeProfile030(string root)
+    private static void InitializeProfile(string root)
     {
-        Assert(SafeSynthetic030(root), "실제 프로필 접근 금지");
+        Assert(SafeSynthetic(root), "실제 프로필 접근 금지");
         Directory.CreateDirectory(root);
-        File.WriteAllText(Path.Combine(root, "synthetic-profile.marker"), RetentionMarker030);
-        // The sequence starts at 0; ReadSequence030 later reads it back from a backup's database.
+        File.WriteAllText(Path.Combine(root, "synthetic-profile.marker"), RetentionMarker);
+        // The sequence starts at 0; ReadSequence later reads it back from a backup's database.
         using (var db = new Store(root)) { db.Set("retention-sequence", 0); db.Set("retention-setting", "synthetic only"); }
         File.WriteAllBytes(Path.Combine(root, "api-key.bin"), Encoding.UTF8.GetBytes("synthetic encrypted-key marker A; never a real credential"));
     }
     private static string Snapshot030(string root, string? reason = null, string? folder = null)
     {
-        Assert(SafeSynthetic030(root), "백업은 합성 프로필만");
+        Assert(SafeSynthetic(root), "백업은 합성 프로필만");
         var result = ProfilePersistence.Snapshot(root, reason ?? AutoReason030, folder);
         // A backup counts as complete only when its folder holds both explorer.db and
         // backup-info.json.
         Assert(result is not null && Directory.Exists(result) && File.Exists(Path.Combine(result, "explorer.db")) && File.Exists(Path.Combine(result, "backup-info.json")), "완료된 전체 백업 반환");
         return result!;
     }
-    private static string[] AutoFull030(string root)
+    private static string[] AutoFull(string root)
     {
         var directory = ProfilePersistence.Backups(root);
         // Returns an empty array when the backups folder does not exist yet.
-        return Directory.Exists(directory) ? Directory.EnumerateDirectories(directory).Where(path => AutomaticName030.IsMatch(Path.GetFileName(path))).ToArray() : [];
+        return Directory.Exists(directory) ? Directory.EnumerateDirectories(directory).Where(path => AutomaticName.IsMatch(Path.GetFileName(path))).ToArray() : [];
     }
-    private static string[] MetaFiles030(string root)
+    private static string[] MetaFiles(string root)
     {
         var directory = ProfilePersistence.Backups(root);
         return Directory.Exists(directory) ? Directory.EnumerateFiles(directory, "metadata-*.json").Where(path => Path.GetExtension(path).Equals(".json", StringComparison.OrdinalIgnoreCase)).ToArray() : [];
@@ -130,17 +130,17 @@ public static partial class NativeTests
     /// <summary>
     /// ToDictionary throws if the same directory is passed twice; keys compare paths ignoring case.
     /// </summary>
-    private static Dictionary<string, string> SnapshotBytes030(IEnumerable<string> directories)
+    private static Dictionary<string, string> SnapshotBytes(IEnumerable<string> directories)
         => directories.SelectMany(p => Directory.EnumerateFiles(p)).ToDictionary(p => p, Hash030, StringComparer.OrdinalIgnoreCase);
-    private static void Unchanged030(Dictionary<string, string> files, string message)
+    private static void Unchanged(Dictionary<string, string> files, string message)
     {
         // Only files recorded earlier are checked, so new files in those folders do not fail the
         // assertion.
         foreach (var pair in files) Assert(File.Exists(pair.Key) && Hash030(pair.Key) == pair.Value, message);
     }
-    private static string LegacyFull030(string root, string reason, int index, Action<Dictionary<string, object?>>? change = null)
+    private static string LegacyFull(string root, string reason, int index, Action<Dictionary<string, object?>>? change = null)
     {
-        Assert(SafeSynthetic030(root), "구형 백업도 합성 영역만");
+        Assert(SafeSynthetic(root), "구형 백업도 합성 영역만");
         // Puts legacy backups 30 days in the past, and index adds minutes, so several calls get
         // distinct, ordered timestamps.
         var created = DateTimeOffset.Now.AddDays(-30).AddMinutes(index);
@@ -167,7 +167,7 @@ public static partial class NativeTests
         Directory.SetLastWriteTimeUtc(directory, created.UtcDateTime);
         return directory;
     }
-    private static int ReadSequence030(string database)
+    private static int ReadSequence(string database)
     {
         var connection = new SqliteConnectionStringBuilder { DataSource = database, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
         using var connected = new SqliteConnection(connection.ToString()); connected.Open(); using var command = connected.CreateCommand();
@@ -176,7 +176,7 @@ public static partial class NativeTests
         // int.
         return JsonSerializer.Deserialize<int>(command.ExecuteScalar()?.ToString() ?? "-1");
     }
-    private static Process StartWorker030(string root, string gate, string ready)
+    private static Process StartWorker(string root, string gate, string ready)
     {
         // Relaunches the current executable; the child recognises the first argument and runs the
         // worker instead of the tests.
@@ -190,7 +190,7 @@ public static partial class NativeTests
     /// Returns false only when the arguments are not a worker call. Otherwise it returns true with
     /// exitCode 0 on success or 2 on any failure.
     /// </summary>
-    public static bool TryRunProfileBackupWorker030(string[] args, out int exitCode)
+    public static bool TryRunProfileBackupWorker(string[] args, out int exitCode)
     {
         exitCode = 0;
         if (args.Length == 0 || args[0] != "--profile-backup-worker030") return false;
@@ -202,8 +202,8 @@ public static partial class NativeTests
             var root = Path.GetFullPath(args[1]);
             var gate = Path.GetFullPath(args[2]);
             ready = Path.GetFullPath(args[3]);
-            if (!SafeSynthetic030(root) || !SafeSynthetic030(gate) || !SafeSynthetic030(ready)) throw new InvalidOperationException("합성 worker 경로 제한");
-            if (File.ReadAllText(Path.Combine(root, "synthetic-profile.marker")) != RetentionMarker030) throw new InvalidOperationException("합성 worker 표식 없음");
+            if (!SafeSynthetic(root) || !SafeSynthetic(gate) || !SafeSynthetic(ready)) throw new InvalidOperationException("합성 worker 경로 제한");
+            if (File.ReadAllText(Path.Combine(root, "synthetic-profile.marker")) != RetentionMarker) throw new InvalidOperationException("합성 worker 표식 없음");
             // The store is opened before "ready" is written, so the parent knows it is already
             // held open when the file appears.
             using var db = new Store(root);
@@ -219,7 +219,7 @@ public static partial class NativeTests
         {
             exitCode = 2;
             // The parent can read the exception text from the ready path plus ".error".
-            if (ready is not null && SafeSynthetic030(ready)) File.WriteAllText(ready + ".error", error.ToString());
+            if (ready is not null && SafeSynthetic(ready)) File.WriteAllText(ready + ".error", error.ToString());
         }
         return true;
     }

@@ -39,14 +39,14 @@ public static partial class NativeTests
     /// "installer" or "before", a three-part dotted number, and six lowercase hex characters, for
     /// example 00000000-000000-000-before-1.2.3-abcdef; .NET's $ also accepts one trailing newline.
     /// </summary>
-    private static readonly Regex AutomaticName030 = new(
+    private static readonly Regex AutomaticName = new(
         @"^\d{8}-\d{6}-\d{3}-(installer|before)-\d+\.\d+\.\d+-[a-f0-9]{6}$",
         RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Written into every synthetic profile; the backup worker refuses a profile without it.
     /// </summary>
-    private const string RetentionMarker030 = "AIExplorer synthetic profile for backup retention030; no user data";
+    private const string RetentionMarker = "AIExplorer synthetic profile for backup retention030; no user data";
 
     private static void Assert(bool condition, string message)
     {

@@ -1,6 +1,6 @@
 /*
  * Runs the profile backup self-test cases one after another. Each case builds a fresh synthetic
- * profile with Fixture030 and InitializeProfile030, drives ProfilePersistence full snapshots and
+ * profile with Fixture030 and InitializeProfile, drives ProfilePersistence full snapshots and
  * metadata saves, and then asserts on the backup directories and files that remain. Every outcome
  * goes into the shared results collection. That collection is cleared on entry and reported under
  * "profile-backups" in the finally block, so a case that throws still produces a report. Later
@@ -18,14 +18,14 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    public static async Task RunProfileBackups030Async(AppServices services)
+    public static async Task RunProfileBackupsAsync(AppServices services)
     {
         // Clearing first makes the report hold only this run's outcomes, not those of an earlier
         // suite that shares the collection.
         results.Clear();
         // Every fixture sits under this work subfolder, and the safety assertion that follows
         // records whether that location is synthetic rather than a real user profile.
-        var safe = SafeSynthetic030(Path.Combine(Work(services), "profile-backup-retention030"));
+        var safe = SafeSynthetic(Path.Combine(Work(services), "profile-backup-retention030"));
         Assert(safe, "사용자 실제 프로필로 시험하지 않음");
         try
         {
@@ -35,22 +35,22 @@ public static partial class NativeTests
             await Check("동일 전체 백업·프로필 재시작은 증가하지 않고 키 변경·DB 변경은 구분", () =>
             {
                 var root = Fixture030(services, "identity");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 var key = Path.Combine(root, "api-key.bin");
                 var first = Snapshot030(root);
                 var firstHash = Hash030(Path.Combine(first, "explorer.db"));
                 for (var i = 0; i < 4; i++) Snapshot030(root);
                 // Reading 0 rather than the -1 default shows the value set up by
-                // InitializeProfile030 survives a reopen, and the reopen must not change anything
+                // InitializeProfile survives a reopen, and the reopen must not change anything
                 // that would make the next snapshot look new.
                 using (var reopened = new Store(root)) Assert(reopened.Get("retention-sequence", -1) == 0, "재시작 원본 설정 유지");
                 Snapshot030(root);
-                Assert(AutoFull030(root).Length == 1, "동일 DB/키 전체 중복 없음");
+                Assert(AutoFull(root).Length == 1, "동일 DB/키 전체 중복 없음");
                 // Only the key file changes here, so the second backup differs from the first in
                 // its key copy while its DB stays at sequence 0.
                 File.WriteAllBytes(key, Encoding.UTF8.GetBytes("synthetic encrypted-key marker B; never a real credential"));
                 var second = Snapshot030(root);
-                Assert(AutoFull030(root).Length == 2 && File.Exists(Path.Combine(first, "api-key.bin")), "동일 DB여도 다른 키는 별도 복구 상태");
+                Assert(AutoFull(root).Length == 2 && File.Exists(Path.Combine(first, "api-key.bin")), "동일 DB여도 다른 키는 별도 복구 상태");
                 Assert(!File.ReadAllBytes(Path.Combine(first, "api-key.bin")).SequenceEqual(File.ReadAllBytes(Path.Combine(second, "api-key.bin"))), "각 키 복구본 구분");
                 // The snapshot is taken while this store still holds the source open, and reading
                 // 7 afterwards shows that backing up did not rewrite the source value.
@@ -60,8 +60,8 @@ public static partial class NativeTests
                     Snapshot030(root);
                     Assert(mutate.Get("retention-sequence", -1) == 7, "원본 DB 정보 변경하지 않음");
                 }
-                Assert(AutoFull030(root).Length == 3 && Hash030(Path.Combine(first, "explorer.db")) == firstHash, "앞선 복구본 내용 유지");
-                Assert(ReadSequence030(Path.Combine(second, "explorer.db")) == 0, "키만 바꾼 백업의 이전 DB 유지");
+                Assert(AutoFull(root).Length == 3 && Hash030(Path.Combine(first, "explorer.db")) == firstHash, "앞선 복구본 내용 유지");
+                Assert(ReadSequence(Path.Combine(second, "explorer.db")) == 0, "키만 바꾼 백업의 이전 DB 유지");
                 return Task.CompletedTask;
             });
 
@@ -71,7 +71,7 @@ public static partial class NativeTests
             await Check("전체 상태 A→B→A 복귀는 과거 A 경로를 반환하지 않고 새 최신 A를 생성", () =>
             {
                 var root = Fixture030(services, "full-return-to-state");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 // Pooled SQLite handles are released before the file bytes are read or
                 // overwritten, so no open connection keeps the file in use while the test touches
                 // it.
@@ -99,8 +99,8 @@ public static partial class NativeTests
                 Assert(!returned.Equals(original, StringComparison.OrdinalIgnoreCase) && !returned.Equals(second, StringComparison.OrdinalIgnoreCase), "A 복귀는 새 시점의 전체 백업");
                 // At most three automatic full backups are allowed, and exactly three snapshots
                 // were taken here.
-                Assert(Directory.Exists(returned) && AutoFull030(root).Length <= 3, "최신 현재 상태와 전체 한도");
-                Assert(ReadSequence030(Path.Combine(returned, "explorer.db")) == 0, "최신 복구본은 현재 A 상태");
+                Assert(Directory.Exists(returned) && AutoFull(root).Length <= 3, "최신 현재 상태와 전체 한도");
+                Assert(ReadSequence(Path.Combine(returned, "explorer.db")) == 0, "최신 복구본은 현재 A 상태");
                 return Task.CompletedTask;
             });
 
@@ -110,7 +110,7 @@ public static partial class NativeTests
             await Check("자동 전체 백업은 최신 서로 다른 3개만 보존하고 최신 원본과 일치", () =>
             {
                 var root = Fixture030(services, "full-limit");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 var all = new List<string>();
                 using (var store = new Store(root))
                 {
@@ -121,8 +121,8 @@ public static partial class NativeTests
                     }
                     Assert(store.Get("retention-sequence", -1) == 6, "정리 후 원본 값 보존");
                 }
-                Assert(AutoFull030(root).Length == 3 && all.Take(4).All(path => !Directory.Exists(path)) && all.Skip(4).All(Directory.Exists), "오래된 자동만 제거");
-                Assert(ReadSequence030(Path.Combine(all[^1], "explorer.db")) == 6, "최신 DB 복구 값");
+                Assert(AutoFull(root).Length == 3 && all.Take(4).All(path => !Directory.Exists(path)) && all.Skip(4).All(Directory.Exists), "오래된 자동만 제거");
+                Assert(ReadSequence(Path.Combine(all[^1], "explorer.db")) == 6, "최신 DB 복구 값");
                 return Task.CompletedTask;
             });
 
@@ -131,7 +131,7 @@ public static partial class NativeTests
             await Check("메타데이터 동일 내용·재시작·검색 캐시 변경은 중복 없음; 새 변경은 50개 한도", () =>
             {
                 var root = Fixture030(services, "metadata-limit");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 string first;
                 using (var store = new Store(root))
                 {
@@ -154,7 +154,7 @@ public static partial class NativeTests
                     }
                     Assert(reopened.Get("retention-sequence", -1) == 55, "원본 설정 값 유지");
                 }
-                Assert(MetaFiles030(root).Length == 50 && !File.Exists(first), "새 관리형 메타데이터 50개");
+                Assert(MetaFiles(root).Length == 50 && !File.Exists(first), "새 관리형 메타데이터 50개");
                 return Task.CompletedTask;
             });
 
@@ -163,7 +163,7 @@ public static partial class NativeTests
             await Check("메타데이터 A→B→A 복귀는 같은 본문이어도 새 최신 A를 생성", () =>
             {
                 var root = Fixture030(services, "metadata-return-to-state");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 using var store = new Store(root);
                 store.Set("retention-sequence", 0);
                 var original = ProfilePersistence.SaveMetadata(store);
@@ -191,7 +191,7 @@ public static partial class NativeTests
             await Check("기존 v0 자동 전체도 신규와 합산해 3개; legacy·manual·custom·불명확 자료 보호", () =>
             {
                 var root = Fixture030(services, "old-format");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 var legacy = new List<string>();
                 using (var store = new Store(root))
                     for (var i = 0; i < 3; i++)
@@ -199,29 +199,29 @@ public static partial class NativeTests
                         // Distinct sequence values make the three legacy backups hold different DB
                         // states.
                         store.Set("retention-sequence", 100 + i);
-                        legacy.Add(LegacyFull030(root, "installer-0.2.9", i));
+                        legacy.Add(LegacyFull(root, "installer-0.2.9", i));
                     }
                 // Each entry differs from a plain automatic backup in one way: its label, or a
                 // lambda that changes one info entry (source, reason or version).
                 var protectedPaths = new List<string>
                 {
-                    LegacyFull030(root, "legacy-source", 10),
-                    LegacyFull030(root, "before-legacy-merge", 11),
-                    LegacyFull030(root, "installer-0.2.9", 12, info => info["source"] = Path.Combine(root, "different-source")),
-                    LegacyFull030(root, "installer-0.2.9", 13, info => info["reason"] = "manual"),
-                    LegacyFull030(root, "installer-0.2.9", 14, info => info["version"] = "0.1.0")
+                    LegacyFull(root, "legacy-source", 10),
+                    LegacyFull(root, "before-legacy-merge", 11),
+                    LegacyFull(root, "installer-0.2.9", 12, info => info["source"] = Path.Combine(root, "different-source")),
+                    LegacyFull(root, "installer-0.2.9", 13, info => info["reason"] = "manual"),
+                    LegacyFull(root, "installer-0.2.9", 14, info => info["version"] = "0.1.0")
                 };
                 // Replacing the info file with text that is not JSON leaves no readable receipt,
                 // so the backup has to be kept.
-                var absent = LegacyFull030(root, "installer-0.2.9", 15);
+                var absent = LegacyFull(root, "installer-0.2.9", 15);
                 File.WriteAllText(Path.Combine(absent, "backup-info.json"), "not a JSON document");
                 protectedPaths.Add(absent);
                 // An extra user file inside the backup folder must stop that folder from being
                 // removed.
-                var visibleMalformed = LegacyFull030(root, "installer-0.2.9", 16);
+                var visibleMalformed = LegacyFull(root, "installer-0.2.9", 16);
                 File.WriteAllText(Path.Combine(visibleMalformed, "user-note.txt"), "synthetic user file must remain");
                 protectedPaths.Add(visibleMalformed);
-                var oldFormat = LegacyFull030(root, "installer-0.2.9", 17);
+                var oldFormat = LegacyFull(root, "installer-0.2.9", 17);
                 File.Delete(Path.Combine(oldFormat, "backup-info.json"));
                 protectedPaths.Add(oldFormat);
                 // The -500 value gives this snapshot a state unlike every legacy copy, so it is a
@@ -237,9 +237,9 @@ public static partial class NativeTests
                 protectedPaths.Add(migrated);
                 var protectedStateManual = Snapshot030(root, "explicit-manual");
                 protectedPaths.Add(protectedStateManual);
-                // These bytes are recorded after all protected items exist, so Unchanged030 can
+                // These bytes are recorded after all protected items exist, so Unchanged can
                 // later compare each one's content.
-                var protectedBytes = SnapshotBytes030(protectedPaths);
+                var protectedBytes = SnapshotBytes(protectedPaths);
                 var custom = Path.Combine(root, "custom-export");
                 var customBackups = new List<string>();
                 using (var store = new Store(root))
@@ -261,7 +261,7 @@ public static partial class NativeTests
                 }
                 Assert(legacy.All(path => !Directory.Exists(path)), "구형 자동 백업도 신규와 한도 합산");
                 Assert(customBackups.All(Directory.Exists) && Directory.GetDirectories(custom).Length == 5, "명시적 customFolder는 유지");
-                Unchanged030(protectedBytes, "보호 대상 파일 내용 유지");
+                Unchanged(protectedBytes, "보호 대상 파일 내용 유지");
                 return Task.CompletedTask;
             });
 
@@ -271,8 +271,8 @@ public static partial class NativeTests
             await Check("sidecar 없는 구형 WAL 모드 전체 백업의 검증은 파일을 바꾸지 않고 3개 한도에 합산", () =>
             {
                 var root = Fixture030(services, "closed-wal-v0");
-                InitializeProfile030(root);
-                var legacy = LegacyFull030(root, "installer-0.2.9", 1);
+                InitializeProfile(root);
+                var legacy = LegacyFull(root, "installer-0.2.9", 1);
                 var db = Path.Combine(legacy, "explorer.db");
                 // Pooling is turned off so disposing the connection really closes the file, which
                 // lets the checkpoint-truncated WAL state leave no -wal or -shm behind.
@@ -312,7 +312,7 @@ public static partial class NativeTests
                 }
                 // With one legacy backup and three new ones, the legacy backup is the oldest of
                 // four and must be pruned.
-                Assert(!Directory.Exists(legacy) && AutoFull030(root).Length == 3, "구형 WAL 복구본도 전체3 한도에 합산");
+                Assert(!Directory.Exists(legacy) && AutoFull(root).Length == 3, "구형 WAL 복구본도 전체3 한도에 합산");
                 return Task.CompletedTask;
             });
 
@@ -322,7 +322,7 @@ public static partial class NativeTests
             await Check("구형·손상된 메타데이터는 보존하면서 새 관리형만 50개", () =>
             {
                 var root = Fixture030(services, "metadata-protection");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 using var store = new Store(root);
                 var corrupt = ProfilePersistence.SaveMetadata(store);
                 File.WriteAllText(corrupt, "synthetic intentionally invalid metadata");
@@ -340,7 +340,7 @@ public static partial class NativeTests
                 }
                 // Equal hashes show that neither protected file was deleted or rewritten.
                 Assert(Hash030(corrupt) == corruptHash && Hash030(old) == oldHash, "receipt 없는 구형과 내용 불일치 파일 보존");
-                Assert(MetaFiles030(root).Count(path => path != corrupt && path != old) == 50, "관리 가능한 신규만 50개 한도");
+                Assert(MetaFiles(root).Count(path => path != corrupt && path != old) == 50, "관리 가능한 신규만 50개 한도");
                 return Task.CompletedTask;
             });
 
@@ -350,10 +350,10 @@ public static partial class NativeTests
             await Check("새 백업 실패와 오래된 백업 삭제 실패는 기존 복구본을 손상시키지 않음", () =>
             {
                 var root = Fixture030(services, "failure-safety");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 var backups = new List<string>();
                 using (var store = new Store(root)) for (var i = 0; i < 3; i++) { store.Set("retention-sequence", i); backups.Add(Snapshot030(root)); }
-                var before = SnapshotBytes030(backups);
+                var before = SnapshotBytes(backups);
                 // A read stream with FileShare.Read only blocks deleting the oldest backup's DB
                 // while the fourth snapshot runs and tries to prune.
                 using (new FileStream(Path.Combine(backups[0], "explorer.db"), FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -361,13 +361,13 @@ public static partial class NativeTests
                 {
                     store.Set("retention-sequence", 3);
                     Assert(Directory.Exists(Snapshot030(root)), "정리 실패여도 새 완료 백업 유지");
-                    Unchanged030(before, "삭제 잠금이 있는 이전 복구본은 변조 없이 유지");
+                    Unchanged(before, "삭제 잠금이 있는 이전 복구본은 변조 없이 유지");
                 }
                 // With the handle released, a fifth snapshot can prune again and brings the count
                 // back to three.
                 using (var store = new Store(root)) { store.Set("retention-sequence", 4); Snapshot030(root); }
-                Assert(AutoFull030(root).Length == 3, "잠금 해제 후 다시 3개로 정리");
-                before = SnapshotBytes030(AutoFull030(root));
+                Assert(AutoFull(root).Length == 3, "잠금 해제 후 다시 3개로 정리");
+                before = SnapshotBytes(AutoFull(root));
                 SqliteConnection.ClearAllPools();
                 // Pools are cleared first so the overwrite is not blocked by a cached connection,
                 // and these bytes cannot be opened as a database.
@@ -376,7 +376,7 @@ public static partial class NativeTests
                 try { ProfilePersistence.Snapshot(root, AutoReason030, null); }
                 catch (Exception) { failed = true; }
                 Assert(failed, "불완전한 원본 백업은 실패로 보고");
-                Unchanged030(before, "새 백업 실패 시 기존 전체 복구본 유지");
+                Unchanged(before, "새 백업 실패 시 기존 전체 복구본 유지");
                 return Task.CompletedTask;
             });
 
@@ -386,7 +386,7 @@ public static partial class NativeTests
             await Check("여러 스레드가 동시에 동일 백업을 요청해도 전체·메타 중복 없음", async () =>
             {
                 var root = Fixture030(services, "threads");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 using var store = new Store(root);
                 using var gate = new ManualResetEventSlim(false);
                 var tasks = Enumerable.Range(0, 8).Select(_ => Task.Run(() =>
@@ -397,7 +397,7 @@ public static partial class NativeTests
                 gate.Set();
                 // The 45-second limit turns a deadlock into a failed case instead of a hang.
                 await Task.WhenAll(tasks).WaitAsync(TimeSpan.FromSeconds(45));
-                Assert(AutoFull030(root).Length == 1 && MetaFiles030(root).Length == 1, "동일 root의 스레드 중복 방지");
+                Assert(AutoFull(root).Length == 1 && MetaFiles(root).Length == 1, "동일 root의 스레드 중복 방지");
             });
 
             // Two worker processes signal readiness through their ready files, then both start
@@ -406,13 +406,13 @@ public static partial class NativeTests
             await Check("실제 두 헤드리스 프로세스의 동일 프로필 백업 요청도 중복 없음", async () =>
             {
                 var root = Fixture030(services, "processes");
-                InitializeProfile030(root);
+                InitializeProfile(root);
                 var gate = Path.Combine(root, "workers-start.signal");
                 var ready = new[] { Path.Combine(root, "worker-0.ready"), Path.Combine(root, "worker-1.ready") };
                 var workers = new List<Process>();
                 try
                 {
-                    foreach (var readyFile in ready) workers.Add(StartWorker030(root, gate, readyFile));
+                    foreach (var readyFile in ready) workers.Add(StartWorker(root, gate, readyFile));
                     var startup = Stopwatch.StartNew();
                     // Polling every 20 ms stops with an assertion if a worker exits early, or a
                     // timeout after 30 seconds, so a broken worker cannot stall the suite.
@@ -426,7 +426,7 @@ public static partial class NativeTests
                     using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(45));
                     await Task.WhenAll(workers.Select(worker => worker.WaitForExitAsync(timeout.Token)));
                     Assert(workers.All(worker => worker.ExitCode == 0), "두 합성 worker 완료");
-                    Assert(AutoFull030(root).Length == 1 && MetaFiles030(root).Length == 1, "프로세스 간 중복 방지");
+                    Assert(AutoFull(root).Length == 1 && MetaFiles(root).Length == 1, "프로세스 간 중복 방지");
                 }
                 finally
                 {
@@ -448,12 +448,12 @@ public static partial class NativeTests
             await Check("정상 모양의 자동 백업 경로라도 junction 외부 대상은 정리하지 않음", () =>
             {
                 var root = Fixture030(services, "reparse");
-                InitializeProfile030(root);
-                var legacy = LegacyFull030(root, "installer-0.2.9", 1);
+                InitializeProfile(root);
+                var legacy = LegacyFull(root, "installer-0.2.9", 1);
                 var external = Path.Combine(root, "outside-generated-target");
-                Assert(SafeSynthetic030(legacy) && SafeSynthetic030(external), "junction 양쪽 모두 생성한 합성 영역");
+                Assert(SafeSynthetic(legacy) && SafeSynthetic(external), "junction 양쪽 모두 생성한 합성 영역");
                 Directory.Move(legacy, external);
-                var before = SnapshotBytes030([external]);
+                var before = SnapshotBytes([external]);
                 var startInfo = new ProcessStartInfo("powershell.exe")
                 {
                     UseShellExecute = false,
@@ -472,7 +472,7 @@ public static partial class NativeTests
                 using (var store = new Store(root))
                     for (var i = 0; i < 6; i++) { store.Set("retention-sequence", i + 10); Snapshot030(root); }
                 Assert(Directory.Exists(legacy), "junction 자체 보존");
-                Unchanged030(before, "외부 대상의 파일 내용 보존");
+                Unchanged(before, "외부 대상의 파일 내용 보존");
                 return Task.CompletedTask;
             });
         }
