@@ -210,11 +210,11 @@ public static partial class NativeTests
 
     private static async Task RunUpdate024UiAsync(MainWindow w, AppServices s, string root, string art)
     {
-        await Check("좌우 패널 경로 · 텍스트 선택·복사/붙여넣기·단계 선택·독립 이동", () => Operation012DualPanelPlainCaseEntryAsync(w, root, art));
-        await Check("AI 상단 아이콘 제거·숨은 탭에서도 등록 상태 즉시 반영", () => Operation012PanelScopedAiAndRegistrationGuideAsync(w, root, s));
-        await Check("탭 닫기 아이콘·폴더명·폴더 아이콘 중앙 정렬", () => Operation012FolderTabCloseAlignmentAsync(w, root, art));
-        await Check("홈에서 우측 창·특수 위치 입력·일반 보기 유지", () => Operation012FolderCompareHomeTargetAsync(w, root));
-        await Check("파일 정리 삭제 계획 · 최신·보호본 제외", () => Operation012CleanupRetentionAlreadyVerifiedAsync(w, root, s));
+        await Check("좌우 패널 경로 · 텍스트 선택·복사/붙여넣기·단계 선택·독립 이동", () => OperationDualPanelPlainCaseEntryAsync(w, root, art));
+        await Check("AI 상단 아이콘 제거·숨은 탭에서도 등록 상태 즉시 반영", () => OperationPanelScopedAiAndRegistrationGuideAsync(w, root, s));
+        await Check("탭 닫기 아이콘·폴더명·폴더 아이콘 중앙 정렬", () => OperationFolderTabCloseAlignmentAsync(w, root, art));
+        await Check("홈에서 우측 창·특수 위치 입력·일반 보기 유지", () => OperationFolderCompareHomeTargetAsync(w, root));
+        await Check("파일 정리 삭제 계획 · 최신·보호본 제외", () => OperationCleanupRetentionAlreadyVerifiedAsync(w, root, s));
     }
 
     public static async Task RunWindowLifecycleAsync(MainWindow first, AppServices s)

@@ -32,7 +32,7 @@ public static partial class NativeTests
     /// drives only the right pane's address bar through copy, paste, submit and the level menu, and
     /// the left pane must never move.
     /// </summary>
-    public static async Task Operation012DualPanelPlainCaseEntryAsync(
+    public static async Task OperationDualPanelPlainCaseEntryAsync(
         MainWindow w,
         string root,
         string art)
@@ -97,7 +97,7 @@ public static partial class NativeTests
     /// Checks that the preview's key-registration prompt follows the credential store live: saving
     /// a key removes it, switching tabs keeps it removed, and removing the key brings it back.
     /// </summary>
-    public static async Task Operation012PanelScopedAiAndRegistrationGuideAsync(
+    public static async Task OperationPanelScopedAiAndRegistrationGuideAsync(
         MainWindow w,
         string root,
         AppServices s)
@@ -131,7 +131,7 @@ public static partial class NativeTests
     /// The selected folder tab's header must be a Grid with exactly one Button, TextBlock and
     /// Image, and Single throws if any of them is missing or repeated.
     /// </summary>
-    public static async Task Operation012FolderTabCloseAlignmentAsync(
+    public static async Task OperationFolderTabCloseAlignmentAsync(
         MainWindow w,
         string root,
         string art)
@@ -172,7 +172,7 @@ public static partial class NativeTests
     /// Checks that the virtual home and favorites locations work in the right pane on their own,
     /// reported as "home" and "favorites" rather than as file-system folders.
     /// </summary>
-    public static async Task Operation012FolderCompareHomeTargetAsync(
+    public static async Task OperationFolderCompareHomeTargetAsync(
         MainWindow w,
         string root)
     {
@@ -210,7 +210,7 @@ public static partial class NativeTests
     /// Each file's text is its own name, so the contents differ. The plan must still treat the
     /// three versions as one group and keep only v3.
     /// </summary>
-    public static async Task Operation012CleanupRetentionAlreadyVerifiedAsync(
+    public static async Task OperationCleanupRetentionAlreadyVerifiedAsync(
         MainWindow w,
         string root,
         AppServices s)
@@ -234,7 +234,7 @@ public static partial class NativeTests
     /// Covers conflict handling for compression and extraction, then rejection of unsafe ZIP
     /// layouts and of archives whose stored bytes no longer match their checksum.
     /// </summary>
-    public static async Task Operation011ArchiveSafetyAndCorruptionAsync(AppServices s, string root, string outputs, string input, string sourceSignature, string text, string savedZip, string[] expected)
+    public static async Task OperationArchiveSafetyAndCorruptionAsync(AppServices s, string root, string outputs, string input, string sourceSignature, string text, string savedZip, string[] expected)
     {
         var occupiedZip = IOPath.Combine(outputs, "동명.zip");
         File.WriteAllText(occupiedZip, "기존 압축 대상 보존");
@@ -383,7 +383,7 @@ public static partial class NativeTests
     /// Checks that a tar.gz name conflict keeps the double extension, that same-named files from
     /// different folders both survive zipping, and that a tar using "./" roots extracts correctly.
     /// </summary>
-    public static async Task Operation011TarSafetyAndCompleteSuccessCasesAsync(AppServices s, string root, string outputs, string text)
+    public static async Task OperationTarSafetyAndCompleteSuccessCasesAsync(AppServices s, string root, string outputs, string text)
     {
         var tarTarget = IOPath.Combine(outputs, "복합충돌.tar.gz");
         var firstTar = ArchiveResult(await s.Files.CompressFilesAsync([text], tarTarget, new CompressionOptions { Format = "targz" }), "compress");

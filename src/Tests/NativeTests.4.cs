@@ -188,7 +188,7 @@ public static partial class NativeTests
     static IEnumerable<Button> OpenTestButtons(DependencyObject root){if(root is Button b)yield return b;for(int i=0;i<VisualTreeHelper.GetChildrenCount(root);i++)foreach(var child in OpenTestButtons(VisualTreeHelper.GetChild(root,i)))yield return child;}
 
         // 1.0.24 명확한 파일 기준, WebView2 prerender와 검색·다중선택·복사/잘라내기, 병렬 작업 창 회귀
-    public static async Task RunFocused024UiAsync(MainWindow w,AppServices s){
+    public static async Task RunFocusedUiAsync(MainWindow w,AppServices s){
         // Prepares a screenshots folder plus a text file and the PDF fixture in the work root,
         // then runs three sub-suites in a fixed order that share the root and the screenshot
         // folder.
@@ -199,7 +199,7 @@ public static partial class NativeTests
             // one leaves, and the last one navigates back to root.
             await RunUpdate024UiAsync(w,s,root,art);
             await RunAdvanced024UiAsync(w,s,root,art);
-            await RunFinal024UiAsync(w,s,root,art);
+            await RunFinalUiAsync(w,s,root,art);
             Assert(w.LastError==null,"UI 예외 "+w.LastError);
         }finally{Report(s,"ui024");}
     }
@@ -208,7 +208,7 @@ public static partial class NativeTests
     /// Covers multi-selection drag data, cut and paste with undo, parallel progress windows, and
     /// the AI organizing options window.
     /// </summary>
-    static async Task RunFinal024UiAsync(MainWindow w,AppServices s,string root,string art){
+    static async Task RunFinalUiAsync(MainWindow w,AppServices s,string root,string art){
         await Check("다중 선택 드래그 데이터·파일 잘라내기/붙여넣기·되돌리기",async()=>{
             string source=Path.Combine(root,"다중선택");string destination=Path.Combine(root,"붙여넣기");
             Directory.CreateDirectory(source);Directory.CreateDirectory(destination);

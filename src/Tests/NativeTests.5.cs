@@ -262,7 +262,7 @@ public static partial class NativeTests
             await RunUpdate023UiAsync(w, s, root, art);
             await RunUpdate024UiAsync(w, s, root, art);
             await RunAdvanced024UiAsync(w, s, root, art);
-            await RunFinal024UiAsync(w, s, root, art);
+            await RunFinalUiAsync(w, s, root, art);
             Assert(w.LastError is null, "UI 예외: " + w.LastError);
         }
         finally { Report(s, "ui"); }

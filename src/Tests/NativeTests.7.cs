@@ -100,7 +100,7 @@ public static partial class NativeTests
     }
     static Rect SearchBounds(FrameworkElement element, Window owner) { return element.TransformToAncestor(owner).TransformBounds(new Rect(element.RenderSize)); }
 
-    static async Task CheckSplitArchives217Async(AppServices services, string root)
+    static async Task CheckSplitArchivesAsync(AppServices services, string root)
     {
         string work = Directory.CreateDirectory(Path.Combine(root, "분할 압축")).FullName;
         string originalZip = Path.Combine(work, "주간 보고.zip");

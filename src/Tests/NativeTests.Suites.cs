@@ -280,10 +280,10 @@ public static partial class NativeTests
         try
         {
             await Check("ZIP·TAR.GZ 단계별 압축과 해제·암호·TAR 연결·7z/RAR·되돌리기·취소", () => CompressionLevelsAsync(s, root, outputs, input, selected, expected, signature, text));
-            await Check("압축·추출 충돌 처리·안전하지 않은 ZIP·손상 본문 거부", async () => await Operation011ArchiveSafetyAndCorruptionAsync(s, root, outputs, input, signature, text,
+            await Check("압축·추출 충돌 처리·안전하지 않은 ZIP·손상 본문 거부", async () => await OperationArchiveSafetyAndCorruptionAsync(s, root, outputs, input, signature, text,
                 ArchiveResult(await s.Files.CompressFilesAsync(selected, Path.Combine(outputs, "보관.zip")), "compress"), expected));
-            await Check("TAR.GZ 이름 충돌·같은 이름 파일·./ 루트 TAR", () => Operation011TarSafetyAndCompleteSuccessCasesAsync(s, root, outputs, text));
-            await CheckSplitArchives217Async(s, root);
+            await Check("TAR.GZ 이름 충돌·같은 이름 파일·./ 루트 TAR", () => OperationTarSafetyAndCompleteSuccessCasesAsync(s, root, outputs, text));
+            await CheckSplitArchivesAsync(s, root);
         }
         finally { Report(s, "archive-operations"); }
     }
