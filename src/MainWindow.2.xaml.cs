@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                 Safe(async () =>
                 {
                     await NavigateAsync("todo", active, true, true);
-                    active.TodoView211?.Select213(reminders[0].Id);
+                    active.TodoView?.Select213(reminders[0].Id);
                 });
             }, false));
             buttons.Children.Add(Dialogs.Button("닫기", notice.Close, false));
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         if (job != null || searchCancel != null) return;
         if (active.Mode == "todo")
         {
-            StatusText.Text = "내 할 일 · 진행 중 " + (active.TodoView211?.OpenCount ?? 0) + "개";
+            StatusText.Text = "내 할 일 · 진행 중 " + (active.TodoView?.OpenCount ?? 0) + "개";
             return;
         }
         var sel = active.Selected;

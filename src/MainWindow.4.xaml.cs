@@ -346,8 +346,8 @@ public partial class MainWindow
     /// </summary>
     internal Func<FileEntry, CancellationToken, Task<string?>>? DocumentPathResolverOverride { get; set; }
     internal Func<string, Task>? AssociatedFileLauncherOverride { get; set; }
-    internal Func<string, nint, Task<AssociatedLaunch>>? OwnedAssociatedLauncherOverride029 { get; set; }
-    internal IForegroundPlatform? ForegroundPlatformOverride029 { get; set; }
+    internal Func<string, nint, Task<AssociatedLaunch>>? OwnedAssociatedLauncherOverride { get; set; }
+    internal IForegroundPlatform? ForegroundPlatformOverride { get; set; }
     /// <summary>
     /// Any pending selection preview is cancelled before a file opens. Only the three viewer
     /// extensions reach the PDF window; other files go to the associated app.
@@ -374,7 +374,7 @@ public partial class MainWindow
             }
             using ForegroundRequest focus = ForegroundRequest.Capture(
                 new System.Windows.Interop.WindowInteropHelper(this).Handle,
-                ForegroundPlatformOverride029);
+                ForegroundPlatformOverride);
             // Reuse only an established window. While it is still resolving, wait on the
             // path-specific gate; otherwise a duplicate open would start a new resolution.
             if (fileViewerWindows.TryGetValue(entry.Path, out PdfWindow? existingViewer) &&
@@ -627,14 +627,14 @@ public partial class MainWindow
             return Task.FromCanceled<JobProgress>(new(true));
         IndexFolderDefinition folder = definition.Copy();
         folder.Path = IndexPath(folder.Path);
-        folder.Extensions = string.Join("; ", SearchFilters026.Extensions(folder.Extensions));
+        folder.Extensions = string.Join("; ", SearchFilters.Extensions(folder.Extensions));
         if (!folder.Enabled)
             return Task.FromResult(new JobProgress { Type = "index", Current = folder.Path });
         // The key joins path, recursion flag, archive flag and the sorted extension list with
         // newlines. Two requests differing only in case or extension order therefore match as the
         // same job.
         string key = folder.Path + "\n" + folder.Recursive + "\n" + includeArchives + "\n" +
-            string.Join(";", SearchFilters026.Extensions(folder.Extensions).OrderBy(e => e, StringComparer.OrdinalIgnoreCase));
+            string.Join(";", SearchFilters.Extensions(folder.Extensions).OrderBy(e => e, StringComparer.OrdinalIgnoreCase));
         // A duplicate of the running job shows the index window and shares that job's task. A
         // duplicate still in the queue shares its task.
         if (runningFolderIndex != null &&

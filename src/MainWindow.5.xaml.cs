@@ -64,7 +64,7 @@ public partial class MainWindow
         }
         // In test mode a deletion only runs when an override is installed. Test mode also skips
         // the confirmation below.
-        if (Testing && RecycleOperation.PermanentDeleteOverride028 is null)
+        if (Testing && RecycleOperation.PermanentDeleteOverride is null)
             throw new InvalidOperationException("검증 모드에서는 영구 삭제 실행을 허용하지 않습니다.");
         // The dialog lists at most eight paths. With 11 selected it shows eight lines plus a count
         // of the remaining 3. Declining returns without a refresh.
@@ -127,7 +127,7 @@ public partial class MainWindow
     /// </summary>
     internal bool IsClearingSearch => searchClearing;
     /// <summary>Test barrier between captured progress and awaited scan cancellation.</summary>
-    internal Func<CancellationToken, Task>? BeforeSearchScan211 { get; set; }
+    internal Func<CancellationToken, Task>? BeforeSearchScan { get; set; }
 
     /// <summary>
     /// Records an origin only if the pane is not already searching, has no record, or its record
@@ -157,7 +157,7 @@ public partial class MainWindow
         // Shows the button when there is text, when filters are set, or when either pane holds a
         // search of this session. The column width of 28 or 0 also frees the space when the button
         // is hidden.
-        bool visible = SearchBox.Text.Length > 0 || SearchFilters026.HasFilters(searchOptions) ||
+        bool visible = SearchBox.Text.Length > 0 || SearchFilters.HasFilters(searchOptions) ||
             CurrentSearchPane(LeftPane) || CurrentSearchPane(RightPane);
         SearchClearButton211.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         SearchClearColumn211.Width = new GridLength(visible ? 28 : 0);
@@ -227,9 +227,9 @@ public partial class MainWindow
     private void UpdateSearchFilterState()
     {
         UpdateSearchClear();
-        bool active = SearchFilters026.HasFilters(searchOptions);
+        bool active = SearchFilters.HasFilters(searchOptions);
         SearchFilterBar.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
-        SearchFilterSummary.Text = SearchFilters026.Describe(searchOptions);
+        SearchFilterSummary.Text = SearchFilters.Describe(searchOptions);
         SearchFilterSummary.ToolTip = SearchFilterSummary.Text;
         SearchFilterButton.ToolTip = active ? "검색 조건 필터 · " + SearchFilterSummary.Text : "검색 조건 필터";
     }
@@ -348,7 +348,7 @@ public partial class MainWindow
         UpdateSearchFilterState();
         // With no text and no filters there is nothing to search, so the panes are restored
         // instead.
-        if (query.Length == 0 && !SearchFilters026.HasFilters(searchOptions))
+        if (query.Length == 0 && !SearchFilters.HasFilters(searchOptions))
         {
             await ClearSearchAsync();
             return;
@@ -499,7 +499,7 @@ public partial class MainWindow
                             ? pane.Location : options.Root;
                         // Test hook, awaited after progress has been set up and before the scan
                         // starts.
-                        if (BeforeSearchScan211 is { } captured) await captured(cts.Token);
+                        if (BeforeSearchScan is { } captured) await captured(cts.Token);
                         await scanner.ScanAsync(root, options.Recursive, cts.Token);
                     }
                     catch { cts.Cancel(); throw; }
@@ -609,17 +609,17 @@ public partial class MainWindow
     /// <summary>
     /// When set, this replaces the associated-app launch entirely.
     /// </summary>
-    internal Func<string,string,Task>? AssociatedAppLauncher028 { get; set; }
+    internal Func<string,string,Task>? AssociatedAppLauncher { get; set; }
     /// <summary>
     /// When set, Windows sharing is skipped and this is called instead.
     /// </summary>
-    internal Func<string[],Task>? ShareLauncher028 { get; set; }
+    internal Func<string[],Task>? ShareLauncher { get; set; }
     private async Task ShareSelection()=>await SharePaths(active.Selected.Select(e=>e.Path).ToArray());
     private async Task SharePaths(string[] paths)
     {
         // An empty selection shares nothing and shows no notice.
         if(paths.Length==0) return;
-        if(ShareLauncher028!=null) await ShareLauncher028(paths);
+        if(ShareLauncher!=null) await ShareLauncher(paths);
         else await (share028??=new WindowsShare(this)).ShowAsync(paths);
         Notify("Windows 공유 창에 선택 항목을 전달했습니다.");
     }
@@ -630,7 +630,7 @@ public partial class MainWindow
     private async Task OpenRecommended(FilePane pane,string path,string id)
     {
         SetActive(pane);
-        if(AssociatedAppLauncher028!=null) await AssociatedAppLauncher028(path,id);
+        if(AssociatedAppLauncher!=null) await AssociatedAppLauncher(path,id);
         else if(id.Length==0) ShellInterop.OpenWith(path);
         else{await JobAsync("연결 앱 열기",async ct=>await AppAssociations.OpenAsync(path,id,ct));
             Notify("연결 프로그램에 열기를 요청했습니다.");}
@@ -691,7 +691,7 @@ public partial class MainWindow
     /// <summary>
     /// Test hook that replaces shortcut resolution and skips verification.
     /// </summary>
-    internal Func<string,Task<ShortcutTarget>>? ShortcutResolverOverride028{get;set;}
+    internal Func<string,Task<ShortcutTarget>>? ShortcutResolverOverride{get;set;}
     /// <summary>
     /// Runs once per shortcut path through OpenFileOnceAsync. Navigation is rechecked before and
     /// after resolving, and the target is verified unless the resolver is overridden.
@@ -702,10 +702,10 @@ public partial class MainWindow
         return OpenFileOnceAsync("shortcut:"+entry.Path,async()=>
         {
             if(session!=model || revision!=pane.NavigationId) return;
-            var target=ShortcutResolverOverride028!=null
-                ?await ShortcutResolverOverride028(entry.Path)
+            var target=ShortcutResolverOverride!=null
+                ?await ShortcutResolverOverride(entry.Path)
                 :await ShortcutResolver.ResolveAsync(entry.Path);
-            if(revision!=pane.NavigationId || (ShortcutResolverOverride028==null && 
+            if(revision!=pane.NavigationId || (ShortcutResolverOverride==null && 
                 !ShortcutResolver.Verify(entry.Path,target))) throw new IOException("바로 가기가 바뀌어 열 수 없습니다.");
             // Folders are navigated to. Files the shell can navigate open in the pane by display
             // name, other rooted files are opened, and anything else throws.
@@ -715,7 +715,7 @@ public partial class MainWindow
                 ShellInterop.CanNavigateObject(target.ShellDisplayName,target.Parsing ?? ""))
                 await NavigateAsync(target.ShellDisplayName,pane);
             else if(target.Kind==ShortcutTargetKind.File && Path.IsPathRooted(target.Path))
-                ShellInterop.OpenPath(target.Path,ShortcutResolverOverride028!=null);
+                ShellInterop.OpenPath(target.Path,ShortcutResolverOverride!=null);
             else throw new NotSupportedException("열 수 없는 바로 가기 대상입니다: "+target.ShellDisplayName);
         });
     }

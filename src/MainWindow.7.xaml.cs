@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     async Task OpenOwnedAssociatedAsync(FileEntry entry, nint owner)
     {
         using ForegroundRequest ready = ForegroundRequest.Capture(owner,
-            ForegroundPlatformOverride029);
+            ForegroundPlatformOverride);
         using CancellationTokenSource deadline = new();
         TaskProgressWindow progress = new(this, "기본 앱 열기 대기", deadline, false);
         bool finished = false;
@@ -55,8 +55,8 @@ public partial class MainWindow : Window
             else
             {
                 AssociatedLaunch associated;
-                if (OwnedAssociatedLauncherOverride029 is not null)
-                    associated = await OwnedAssociatedLauncherOverride029(entry.Path, owner);
+                if (OwnedAssociatedLauncherOverride is not null)
+                    associated = await OwnedAssociatedLauncherOverride(entry.Path, owner);
                 else
                     associated = await ShellInterop.OpenOwnedAsync(entry.Path, owner);
                 // The launch handle is disposed once the foreground attempt completes, and also
@@ -197,8 +197,8 @@ public partial class MainWindow : Window
         timer.Tick += (_, _) => flush();
         async Task stream()
         {
-            if (Testing && BeforeSearchScan211 is not null)
-                await BeforeSearchScan211(cts.Token);
+            if (Testing && BeforeSearchScan is not null)
+                await BeforeSearchScan(cts.Token);
             NameSearch.Stream(query, options, services.Files,
                 services.Store, services.Settings,
                 add, count, cts.Token);

@@ -61,7 +61,7 @@ Task OpenShortcutAsync(FileEntry entry,AIExplorer.Views.FilePane pane){
    // Paths are compared in full form, so a cycle such as A.lnk → B.lnk → A.lnk is caught when A is
    // about to be read a second time.
    if(!seen.Add(Path.GetFullPath(path)))throw new IOException("바로가기가 서로를 가리키고 있어 열 수 없습니다.");
-   var target=await(ShortcutResolverOverride028!=null?ShortcutResolverOverride028(path):ShellShortcut.ReadAsync(path));
+   var target=await(ShortcutResolverOverride!=null?ShortcutResolverOverride(path):ShellShortcut.ReadAsync(path));
    if(!Current())return;
    // Relative or empty targets, and shortcuts with arguments, are handed to the associated program
    // as the .lnk itself.

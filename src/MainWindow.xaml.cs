@@ -468,7 +468,7 @@ public partial class MainWindow : Window
             true);
         // The draft gets the files captured before navigation. If the pane has no to-do view, the
         // null-conditional call adds no draft.
-        pane.TodoView211?.AddDraftWithOwner(this, "", files);
+        pane.TodoView?.AddDraftWithOwner(this, "", files);
     }
 
     void InitializeCaptureCommands()

@@ -346,10 +346,10 @@ public partial class MainWindow {
         // Skips the footer while a search is running (searchCancel is set). It shows the newest
         // job and adds a count prefix when several jobs run.
         if(disposed||runningJobs.Count==0||searchCancel!=null)return;
-        var latest=runningJobs[^1];StatusText.Text=(runningJobs.Count>1?$"{runningJobs.Count}개 작업 중 · ":"")+latest.Window.StatusSummary028;
+        var latest=runningJobs[^1];StatusText.Text=(runningJobs.Count>1?$"{runningJobs.Count}개 작업 중 · ":"")+latest.Window.StatusSummary;
         StatusText.ToolTip=StatusText.Text+"\n클릭하면 진행 창을 다시 엽니다.";StatusText.Cursor=System.Windows.Input.Cursors.Hand;
         CancelJobButton.IsEnabled=latest.CanCancel;
-        var snapshot=latest.Window.CurrentProgress028;
+        var snapshot=latest.Window.CurrentProgress;
         // Bytes drive the bar when BytesTotal > 0; otherwise item counts do, and the bar is
         // indeterminate when neither is known. For example, Total 5, Done 2 with no bytes gives
         // maximum 5 and value 2.
@@ -381,7 +381,7 @@ public partial class MainWindow {
             // Flushes before Done is set, because ProgressFor ignores finished jobs.
             FlushProgress(context);
             context.Done=true;
-            var finalSummary=context.Label+" "+result+" · "+context.Window.StatusSummary028;
+            var finalSummary=context.Label+" "+result+" · "+context.Window.StatusSummary;
             context.Window.Finish();
             runningJobs.Remove(context);context.Cancel.Dispose();
             // Falls back to the next newest job's token, or null when none remain.

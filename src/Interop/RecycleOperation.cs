@@ -16,11 +16,11 @@ public static class RecycleOperation
     private static extern int SHFileOperationW(ref FileOperation operation);
 
     public static Action<IReadOnlyList<string>, nint>? DeleteOverride { get; set; }
-    public static Action<IReadOnlyList<string>, nint>? PermanentDeleteOverride028 { get; set; }
+    public static Action<IReadOnlyList<string>, nint>? PermanentDeleteOverride { get; set; }
 
     public static void Delete(IReadOnlyList<string> paths, nint owner, bool recycle)
     {
-        if ((recycle ? DeleteOverride : PermanentDeleteOverride028) is { } replaced) { replaced(paths, owner); return; }
+        if ((recycle ? DeleteOverride : PermanentDeleteOverride) is { } replaced) { replaced(paths, owner); return; }
         // The shell takes the list as one string of full paths, each ended by a null, with one
         // more null at the end.
         var operation = new FileOperation

@@ -63,7 +63,7 @@ public sealed class AiService : IDisposable
     public void SaveConnection(AiConnection c) => store.Set(ConnectionKey, c);
 
     /// <summary>The header for the API key, and what to do when it cannot be used as it is.</summary>
-    public (string, string?) ApiStatus211
+    public (string, string?) ApiStatus
     {
         get
         {
@@ -76,13 +76,13 @@ public sealed class AiService : IDisposable
         }
     }
 
-    public string ApiStatusText => ApiStatus211.Item1;
+    public string ApiStatusText => ApiStatus.Item1;
 
     public (string status, bool connected, bool configured) ConnectionBadge
     {
         get
         {
-            var (status, issue) = ApiStatus211;
+            var (status, issue) = ApiStatus;
             return (status, credentials.IsConfigured && issue is null, credentials.IsConfigured);
         }
     }

@@ -231,7 +231,7 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
         var result = new JobProgress { Type = "index" };
         // An empty extension filter leaves formats empty, which later means every file is
         // considered.
-        var formats = SearchFilters026.Extensions(extensions).Select(e => "." + e).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var formats = SearchFilters.Extensions(extensions).Select(e => "." + e).ToHashSet(StringComparer.OrdinalIgnoreCase);
         try
         {
             var dir = Path.GetFullPath(folder);
@@ -325,7 +325,7 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
         bool Pass(string path)
         {
             if (Excluded(path, settings().ExcludedPaths)) return false;
-            if (!SearchFilters026.AllowsPath(path, options)) return false;
+            if (!SearchFilters.AllowsPath(path, options)) return false;
             // A path is treated as archived when any directory component equals "_Archive".
             if (!options.IncludeArchives && path.Split(Path.DirectorySeparatorChar).Contains("_Archive", StringComparer.OrdinalIgnoreCase)) return false;
             // In non-recursive mode only files directly inside Root pass, compared ignoring a
@@ -342,7 +342,7 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
                 var info = new FileInfo(cached.Path);
                 // Cheap file-info filters run before metadata is loaded; the second MatchesInfo
                 // call below repeats them with metadata.
-                if (!info.Exists || (!settings().ShowHidden && (info.Attributes & FileAttributes.Hidden) != 0) || !SearchFilters026.MatchesInfo(info, options, null, false)) return;
+                if (!info.Exists || (!settings().ShowHidden && (info.Attributes & FileAttributes.Hidden) != 0) || !SearchFilters.MatchesInfo(info, options, null, false)) return;
                 Readable(cached.Path);
                 // A ready entry whose fingerprint no longer matches is re-extracted so matching
                 // uses current text.
@@ -351,7 +351,7 @@ public sealed class DocumentService(Store store, Func<Settings> settings, string
                 if (options.QueryTarget == "body" && (doc.Status != "ready" || doc.Segments.Count == 0)) return;
                 var identity = ShellInterop.Identity(cached.Path);
                 var meta = store.Metadata(cached.Path, identity);
-                if (!SearchFilters026.MatchesInfo(info, options, meta, true)) return;
+                if (!SearchFilters.MatchesInfo(info, options, meta, true)) return;
                 // Metadata matching covers file name, tags, note, extra values and the body text
                 // together.
                 var metadata = $"{info.Name} {string.Join(" ", meta.Tags)} {meta.Note} {string.Join(" ", meta.Extra.Values)} {string.Join("\n", doc.Segments.Select(s => s.Text))}";

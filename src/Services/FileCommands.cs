@@ -104,5 +104,5 @@ public static class ScanResults
 public static class Files
 {
     public static bool Matches(string path, bool folder, SearchOptions options, Store store) =>
-        SearchFilters026.AllowsPath(path, options) && SearchFilters026.MatchesInfo(folder ? new DirectoryInfo(path) : new FileInfo(path), options, string.IsNullOrWhiteSpace(options.Tag) ? null : store.Metadata(path, ""), true);
+        SearchFilters.AllowsPath(path, options) && SearchFilters.MatchesInfo(folder ? new DirectoryInfo(path) : new FileInfo(path), options, string.IsNullOrWhiteSpace(options.Tag) ? null : store.Metadata(path, ""), true);
 }

@@ -8,7 +8,7 @@ using AIExplorer.Core;
 
 namespace AIExplorer.Services;
 
-public static class SearchFilters026
+public static class SearchFilters
 {
     /// <summary>
     /// Splits on semicolons, commas and whitespace, then strips leading stars and dots; "*.PDF;

@@ -56,8 +56,8 @@ public static class NameSearch
                 // The searchable text is the name followed by tags, note and extra values, joined
                 // by spaces; without metadata it is just the name plus a trailing space.
                 var haystack = info.Name + " " + (meta == null ? "" : string.Join(" ", meta.Tags) + " " + meta.Note + " " + string.Join(" ", meta.Extra.Values));
-                if (SearchFilters026.AllowsPath(info.FullName, options) &&
-                    SearchFilters026.MatchesInfo(info, options, meta, true) &&
+                if (SearchFilters.AllowsPath(info.FullName, options) &&
+                    SearchFilters.MatchesInfo(info, options, meta, true) &&
                     DocumentService.Matches(options.QueryTarget == "name" ? info.Name : haystack, query)) found(files.Entry(info.FullName));
                 // Recursion skips the names in CachedFolders and any entry with a link target,
                 // which keeps the walk from following links into loops or elsewhere.

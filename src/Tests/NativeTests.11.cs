@@ -89,32 +89,32 @@ public static partial class NativeTests
                     // Settle is awaited after every show or resize so that layout and template
                     // application finish before the assertions read visual state.
                     await Settle();
-                    Assert(panel.TodoTabs215.Items.Cast<TabItem>().Select(t => t.Header).SequenceEqual(new object[] { "보드", "캘린더" }), "두 보기 전환 탭");
-                    var boardTab = (TabItem)panel.TodoTabs215.Items[0];
-                    var calendarTab = (TabItem)panel.TodoTabs215.Items[1];
+                    Assert(panel.TodoTabs.Items.Cast<TabItem>().Select(t => t.Header).SequenceEqual(new object[] { "보드", "캘린더" }), "두 보기 전환 탭");
+                    var boardTab = (TabItem)panel.TodoTabs.Items[0];
+                    var calendarTab = (TabItem)panel.TodoTabs.Items[1];
                     // TabChrome is looked up through each tab's template, so the lookup only works
                     // once the templates are applied by Settle.
                     var boardChrome = boardTab.Template.FindName("TabChrome", boardTab) as Border;
                     var calendarChrome = calendarTab.Template.FindName("TabChrome", calendarTab) as Border;
                     Assert(boardChrome is not null && calendarChrome is not null
                         && !Equals(boardChrome.Background, calendarChrome.Background), "선택 탭과 다른 탭의 배경 표시 구분");
-                    Assert(panel.PostingSurface215.IsVisible, "보드 내부 상시 포스팅");
+                    Assert(panel.PostingSurface.IsVisible, "보드 내부 상시 포스팅");
                     // The card is selected before switching to the calendar tab, so the next
                     // assertion can show that the selection carries over.
                     panel.Select213(card.Id);
-                    panel.TodoTabs215.SelectedIndex = 1;
+                    panel.TodoTabs.SelectedIndex = 1;
                     await Settle();
-                    Assert(!panel.PostingSurface215.IsVisible && panel.SelectedId213 == card.Id, "캘린더 전환 후 선택 유지");
+                    Assert(!panel.PostingSurface.IsVisible && panel.SelectedId == card.Id, "캘린더 전환 후 선택 유지");
 
                     // At width 850 the detail surface is expected below the board in row 1 and
                     // column 0. At width 1500 it is expected to its right in row 0 and column 1.
                     host.Width = 850;
                     await Settle();
-                    Assert(Grid.GetRow(panel.DetailSurface215) == 1 && Grid.GetColumn(panel.DetailSurface215) == 0, "좁은 화면에서 동일한 하단 상세");
+                    Assert(Grid.GetRow(panel.DetailSurface) == 1 && Grid.GetColumn(panel.DetailSurface) == 0, "좁은 화면에서 동일한 하단 상세");
                     host.Width = 1500;
                     await Settle();
-                    Assert(Grid.GetRow(panel.DetailSurface215) == 0 && Grid.GetColumn(panel.DetailSurface215) == 1
-                        && panel.SelectedId213 == card.Id, "넓은 화면에서 동일한 우측 상세");
+                    Assert(Grid.GetRow(panel.DetailSurface) == 0 && Grid.GetColumn(panel.DetailSurface) == 1
+                        && panel.SelectedId == card.Id, "넓은 화면에서 동일한 우측 상세");
 
                     var menu = new ContextMenu();
                     // The card's own id is passed as the selection, which gives the single-card

@@ -82,7 +82,7 @@ public static partial class NativeTests
             var bodyRows = await s.Documents.SearchAsync("COMMON026", bodyOptions);
             SearchAssertPaths(bodyRows, new[] { start, end, nested }, "본문 검색도 같은 조건 적용");
             // Every body hit must carry its Hit evidence.
-            Assert(bodyRows.All(e => e.Hit is not null) && SearchFilters026.Extensions(criteria.Extension).Length == 2, "본문 근거와 확장자 중복 제거");
+            Assert(bodyRows.All(e => e.Hit is not null) && SearchFilters.Extensions(criteria.Extension).Length == 2, "본문 근거와 확장자 중복 제거");
             // Navigating to root and selecting start gives the window a current location, because
             // the UI criteria below leave Root empty.
             await w.NavigateAsync(root, w.PrimaryPane, true, true);
@@ -195,7 +195,7 @@ public static partial class NativeTests
             // and null, and reduce ".txt" to "txt".
             var legacy = System.Text.Json.JsonSerializer.Deserialize<SearchPreset>("{\"Name\":\"이전 저장검색\",\"Query\":\"회의\",\"Options\":{\"Root\":\"\",\"Recursive\":true,\"Extension\":\".txt\",\"Tag\":\"업무\"}}", Store.Json);
             Assert(legacy!.Options.EntryKind == "all" && legacy.Options.QueryTarget == "all" && !legacy.Options.MinBytes.HasValue && !legacy.Options.MaxBytes.HasValue
-                && SearchFilters026.Extensions(legacy.Options.Extension).SequenceEqual(new[] { "txt" }), "구버전 JSON 기본값과 단일 확장자 호환");
+                && SearchFilters.Extensions(legacy.Options.Extension).SequenceEqual(new[] { "txt" }), "구버전 JSON 기본값과 단일 확장자 호환");
             // The user's saved searches are read first and written back in the finally block, so
             // the round-trip test never leaves them replaced.
             var searches = s.Store.Get<List<SearchPreset>>("searches", []);
@@ -211,7 +211,7 @@ public static partial class NativeTests
             await w.ResetSearchFiltersAsync();
             // Resetting must clear every filter, hide the filter bar and leave search mode
             // together.
-            Assert(!SearchFilters026.HasFilters(w.CurrentSearchFilters) && ((UIElement)w.FindName("SearchFilterBar")).Visibility == Visibility.Collapsed && w.PrimaryPane.Mode != "search", "조건 초기화 시 일반 폴더 화면 복귀");
+            Assert(!SearchFilters.HasFilters(w.CurrentSearchFilters) && ((UIElement)w.FindName("SearchFilterBar")).Visibility == Visibility.Collapsed && w.PrimaryPane.Mode != "search", "조건 초기화 시 일반 폴더 화면 복귀");
         }
         async Task assertDialog()
         {
@@ -257,7 +257,7 @@ public static partial class NativeTests
                 // 512 bytes.
                 Assert(dialog.TryBuild(out var built, out error) && built.MinBytes == 128 && built.MaxBytes == 512
                     && built.QueryTarget == "body" && built.EntryKind == "files" && built.Tag == "업무/설계"
-                    && SearchFilters026.Extensions(built.Extension).Length == 2, "KB 환산·대상·형식·태그 적용");
+                    && SearchFilters.Extensions(built.Extension).Length == 2, "KB 환산·대상·형식·태그 적용");
                 // Layout is settled and forced before the bounds are measured. Otherwise the boxes
                 // could still report zero or stale sizes.
                 await Settle();

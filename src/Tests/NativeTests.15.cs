@@ -135,14 +135,14 @@ public static partial class NativeTests
             if (state == "planned") planned = item;
         }
         await window.NavigateAsync("todo", window.PrimaryPane, true, true);
-        TodoPanel board = window.PrimaryPane.TodoView211;
+        TodoPanel board = window.PrimaryPane.TodoView;
         board.Refresh(false);
         await Settle();
         // Exactly one card per column also assumes the board held no items beforehand.
         Assert(board.Columns213.All(c => c.Items.Count == 1), "예정·진행·대기·완료 네 열에 표시");
         board.Select213(planned!.Id);
         await Settle();
-        Assert(board.SelectedId213 == planned.Id, "카드 선택 상세 연결");
+        Assert(board.SelectedId == planned.Id, "카드 선택 상세 연결");
         var card = TodoVisual<TodoCard>(board).First(c => (c.DataContext as TodoItem)?.Id == planned.Id);
         // Colors are compared rather than brushes, because Fill may hand out a new brush instance
         // on each call.

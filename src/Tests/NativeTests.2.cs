@@ -152,15 +152,15 @@ public static partial class NativeTests
             finally { timer.Stop(); }
         });
         // The configure callback captures these locals, and later checks read them; clipboard and
-        // copies record every image handed to ClipboardWriter212.
+        // copies record every image handed to ClipboardWriter.
         CapturePreviewWindow? window = null; BitmapSource? clipboard = null; int copies = 0; Exception? captureError = null;
         var session = CaptureService.PreviewAsync(owner, ColorImage(800, 500, Colors.WhiteSmoke), dir, "첫캡처", "png", view =>
         {
             window = view;
             // ShowActivated false keeps the preview from taking focus when it opens.
             view.ShowActivated = false;
-            view.ClipboardWriter212 = image => { clipboard = image; copies++; return Task.FromResult(true); };
-            view.CaptureError212 = error => captureError = error;
+            view.ClipboardWriter = image => { clipboard = image; copies++; return Task.FromResult(true); };
+            view.CaptureError = error => captureError = error;
         }, null);
         try
         {
@@ -188,7 +188,7 @@ public static partial class NativeTests
                 // The provider below expects DelaySeconds == 3 for this delay choice.
                 w.DelayChoice.SelectedIndex = 1;
                 bool observed = false;
-                w.CaptureProvider212 = async (current, options, token) =>
+                w.CaptureProvider = async (current, options, token) =>
                 {
                     observed = true;
                     Assert(ReferenceEquals(current, w) && !w.IsVisible && !owner.IsVisible, "캡처 중 자신의 창 숨김");
@@ -216,7 +216,7 @@ public static partial class NativeTests
                 // Snapshots the revision and copy count so the cancelled capture can be shown to
                 // change neither.
                 int revision = w.Document.Revision, count = copies;
-                w.CaptureProvider212 = (_, _, _) => Task.FromResult<BitmapSource?>(null);
+                w.CaptureProvider = (_, _, _) => Task.FromResult<BitmapSource?>(null);
                 Assert(!await w.StartNewCaptureAsync(CaptureMode.Window), "선택 취소");
                 Assert(w.Document.Revision == revision && w.Editor.Tool == "crop" &&
                     w.Editor.CropSelection == crop && copies == count, "취소해도 기존 편집 상태 그대로");
@@ -228,8 +228,8 @@ public static partial class NativeTests
             {
                 int revision = w.Document.Revision;
                 // The provider throws synchronously rather than returning a faulted task; the
-                // window must still report it through CaptureError212.
-                w.CaptureProvider212 = (_, _, _) => throw new IOException("검증용 캡처 실패");
+                // window must still report it through CaptureError.
+                w.CaptureProvider = (_, _, _) => throw new IOException("검증용 캡처 실패");
                 Assert(!await w.StartNewCaptureAsync(CaptureMode.FullScreen) && captureError is IOException, "실패 전달");
                 Assert(w.Document.Revision == revision && w.IsVisible && w.NewCaptureButton.IsEnabled && !session.IsCompleted, "기존 편집과 재시도 유지");
             });
@@ -239,7 +239,7 @@ public static partial class NativeTests
                 // continuation inline inside this check.
                 var completion = new TaskCompletionSource<BitmapSource?>(TaskCreationOptions.RunContinuationsAsynchronously);
                 int requested = 0;
-                w.CaptureProvider212 = (_, options, _) =>
+                w.CaptureProvider = (_, options, _) =>
                 {
                     requested++;
                     Assert(options.Mode == CaptureMode.Window, "창 캡처 선택");
@@ -255,7 +255,7 @@ public static partial class NativeTests
                 completion.SetResult(ColorImage(520, 360, Colors.LightGreen));
                 Assert(await first, "첫 캡처 완료");
                 bool buttonCalled = false;
-                w.CaptureProvider212 = (_, options, _) =>
+                w.CaptureProvider = (_, options, _) =>
                 {
                     // Clicking the button must reuse Window, the last mode that completed, and not
                     // the Region mode of the rejected call.
@@ -269,7 +269,7 @@ public static partial class NativeTests
             await Check("숨긴 편집 창에서 선택 대화상자 사용 후에도 세션 유지", async () =>
             {
                 bool dialogShown = false;
-                w.CaptureProvider212 = (current, _, _) =>
+                w.CaptureProvider = (current, _, _) =>
                 {
                     // A modal dialog owned by the hidden editor is opened and then closed by a
                     // timer after 100 ms, checking that the nested modal loop does not end the

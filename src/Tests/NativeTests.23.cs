@@ -351,14 +351,14 @@ public static partial class NativeTests
             // The resolver override points at a missing file. The open must throw
             // FileNotFoundException whose message contains "대상", and any other exception type
             // escapes and fails the check.
-            w.ShortcutResolverOverride028=_=>Task.FromResult(new ShortcutTarget(Path.Combine(folder,"없음.txt"),"",""));
+            w.ShortcutResolverOverride=_=>Task.FromResult(new ShortcutTarget(Path.Combine(folder,"없음.txt"),"",""));
             bool broken=false;
             try{await w.OpenEntryAsync(s.Files.Entry(link));}
             catch(FileNotFoundException e){broken=e.Message.Contains("대상");}
             Assert(broken,"깨진 대상 안내");
             // A resolver that returns the link itself must raise an IOException whose message
             // contains "서로", so the open cannot loop.
-            w.ShortcutResolverOverride028=_=>Task.FromResult(new ShortcutTarget(link,"",""));
+            w.ShortcutResolverOverride=_=>Task.FromResult(new ShortcutTarget(link,"",""));
             bool loop=false;
             try{await w.OpenEntryAsync(s.Files.Entry(link));}
             catch(IOException e){loop=e.Message.Contains("서로");}
@@ -366,7 +366,7 @@ public static partial class NativeTests
         }
         finally
         {
-            w.ShortcutResolverOverride028=null;
+            w.ShortcutResolverOverride=null;
             w.AssociatedFileLauncherOverride=null;
         }
     }
@@ -380,7 +380,7 @@ public static partial class NativeTests
         // The TaskCompletionSource keeps the resolution pending until the check navigates
         // elsewhere.
         var ready=new TaskCompletionSource<ShortcutTarget>();
-        w.ShortcutResolverOverride028=_=>ready.Task;
+        w.ShortcutResolverOverride=_=>ready.Task;
         await w.NavigateAsync(folder,w.PrimaryPane,true,true);
         // The open is started but not awaited. Navigating to "other" happens first, and only then
         // does the resolution complete with the old target.
@@ -393,6 +393,6 @@ public static partial class NativeTests
             // The late result must not move the pane, so Location must still be "other".
             Assert(w.PrimaryPane.Location==other,"이전 탐색요청의 결과 무시");
         }
-        finally{w.ShortcutResolverOverride028=null;}
+        finally{w.ShortcutResolverOverride=null;}
     }
 }

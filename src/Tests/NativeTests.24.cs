@@ -29,9 +29,9 @@ public static partial class NativeTests
  internal async Task OpenWithMenuAsync(){string folder=Folder028(s,"연결메뉴");string file=Path.Combine(folder,"예제.txt");File.WriteAllText(file,"합성 자료");await w.NavigateAsync(folder,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);
  // The override returns one fixed entry, so the submenu contents do not depend on what is
  // installed.
- var pane=w.PrimaryPane;pane.RecommendedAppsOverride028=_=>Task.FromResult<IReadOnlyList<AssociatedApp>>(new[]{new AssociatedApp("synthetic-app","검증 연결 앱","",0)});
+ var pane=w.PrimaryPane;pane.RecommendedAppsOverride=_=>Task.FromResult<IReadOnlyList<AssociatedApp>>(new[]{new AssociatedApp("synthetic-app","검증 연결 앱","",0)});
  // Path and id are joined with a pipe so that one string comparison checks both arguments.
- string? opened=null;w.AssociatedAppLauncher028=(p,id)=>{opened=p+"|"+id;return Task.CompletedTask;};
+ string? opened=null;w.AssociatedAppLauncher=(p,id)=>{opened=p+"|"+id;return Task.CompletedTask;};
  try{var menu=pane.BuildContextMenu();Assert(menu.Items.OfType<MenuItem>().Any(i=>Equals(i.Header,"공유…")&&i.IsEnabled)&&menu.Items.OfType<MenuItem>().Any(i=>Equals(i.Header,"Windows 확장 메뉴…")&&i.IsEnabled),"공유와Windows확장메뉴");
  // The callback returning true lets PopulateApps apply its results. Clicking the first entry
  // must hand the launcher the file path and the id "synthetic-app".
@@ -39,13 +39,13 @@ public static partial class NativeTests
  // The lookup now waits on a TaskCompletionSource and the callback returns false. The result is
  // released only after PopulateApps has started, which models a menu that closed while apps
  // were loading.
- var delayed=new TaskCompletionSource<IReadOnlyList<AssociatedApp>>();pane.RecommendedAppsOverride028=_=>delayed.Task;var x=pane.PopulateApps(apps,file,()=>false);delayed.SetResult(Array.Empty<AssociatedApp>());await x;
+ var delayed=new TaskCompletionSource<IReadOnlyList<AssociatedApp>>();pane.RecommendedAppsOverride=_=>delayed.Task;var x=pane.PopulateApps(apps,file,()=>false);delayed.SetResult(Array.Empty<AssociatedApp>());await x;
  // On the same apps item, the late empty result must leave exactly one entry, and that entry must
  // be disabled.
  Assert(apps.Items.Count==1&&!(apps.Items[0] as MenuItem)!.IsEnabled,"닫힌메뉴에이전앱결과적용없음");
  // Tree menu items are matched by Tag rather than by Header.
  var tree=w.BuildTreeContextMenu(folder);Assert(tree.Items.OfType<MenuItem>().Any(i=>Equals(i.Tag,"windowsmenu"))&&tree.Items.OfType<MenuItem>().Any(i=>Equals(i.Tag,"share")),"좌측트리에도공유/Windows메뉴");
-}finally{pane.RecommendedAppsOverride028=null;w.AssociatedAppLauncher028=null;}}
+}finally{pane.RecommendedAppsOverride=null;w.AssociatedAppLauncher=null;}}
  /// <summary>
  /// Runs the real association lookup and shell parsing on a new file. Every id and name must be
  /// non-empty and ids unique ignoring case. ProbeSelectionAsync must count one item for one path,
@@ -80,7 +80,7 @@ for(int i=1;i<=10000;i++)OperationScope.Report(new JobProgress{Type="copy",Curre
 await entered.Task;await Task.Delay(650);
 // Single fails if the window owns more than one unfinished popup.
 var popup=Application.Current.Windows.OfType<TaskProgressWindow>().Single(p=>Equals(p.Owner,w)&&!p.Completed);var progress=(System.Windows.Controls.TextBlock)w.FindName("StatusText")!;
-Assert(popup.IsVisible&&popup.CurrentProgress028.Total==4&&popup.CurrentProgress028.Done==1&&popup.CurrentProgress028.BytesDone==10000&&progress.Text.Contains("1/4")&&progress.Text.Contains("경과"),"1만알림도최신값/파일수/바이트/경과");
+Assert(popup.IsVisible&&popup.CurrentProgress.Total==4&&popup.CurrentProgress.Done==1&&popup.CurrentProgress.BytesDone==10000&&progress.Text.Contains("1/4")&&progress.Text.Contains("경과"),"1만알림도최신값/파일수/바이트/경과");
 // After Hide, a left click on the status text must make the popup visible again.
 popup.Hide();progress.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice,0,MouseButton.Left){RoutedEvent=UIElement.MouseLeftButtonDownEvent});Assert(popup.IsVisible,"상태표시줄클릭재열기");
 // Awaiting a dispatcher call at Input priority shows the UI thread still runs work while the job
@@ -104,10 +104,10 @@ secondRelease.TrySetResult(true);await second;Assert(!bar.IsIndeterminate&&bar.V
  internal async Task PermanentDeleteGuardAsync(){string folder=Folder028(s,"영구삭제검증");string file=Path.Combine(folder,"실제로삭제하지않음.txt");File.WriteAllText(file,"삭제하지않는합성검증");await w.NavigateAsync(folder,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);
 // With no override, the call must throw InvalidOperationException and leave the file in place.
 bool rejected=false;try{await w.PermanentDeleteAsync();}catch(InvalidOperationException){rejected=true;}Assert(rejected&&File.Exists(file),"검증모드실삭제차단");
-string[]? deleted=null;nint owner=0;ApartmentState state=ApartmentState.Unknown;RecycleOperation.PermanentDeleteOverride028=(paths,hwnd)=>{deleted=paths.ToArray();owner=hwnd;state=Thread.CurrentThread.GetApartmentState();};try{
+string[]? deleted=null;nint owner=0;ApartmentState state=ApartmentState.Unknown;RecycleOperation.PermanentDeleteOverride=(paths,hwnd)=>{deleted=paths.ToArray();owner=hwnd;state=Thread.CurrentThread.GetApartmentState();};try{
 // The expected call passes exactly the selected file, with the main window's handle as owner, on
 // an STA thread. The file still exists because the override deletes nothing.
-await w.PermanentDeleteAsync();Assert(deleted?.Single()==file&&owner==new System.Windows.Interop.WindowInteropHelper(w).Handle&&state==ApartmentState.STA&&File.Exists(file),"영구삭제전용API호출정보; native삭제는stub");}finally{RecycleOperation.PermanentDeleteOverride028=null;}}
+await w.PermanentDeleteAsync();Assert(deleted?.Single()==file&&owner==new System.Windows.Interop.WindowInteropHelper(w).Handle&&state==ApartmentState.STA&&File.Exists(file),"영구삭제전용API호출정보; native삭제는stub");}finally{RecycleOperation.PermanentDeleteOverride=null;}}
 
  /// <summary>
  /// The file is resolved as a Windows Runtime StorageFile so it can go into the package.
@@ -116,7 +116,7 @@ await w.PermanentDeleteAsync();Assert(deleted?.Single()==file&&owner==new System
 // Read back through GetView, the package must keep the item's path and title and request Copy.
 var package=new DataPackage();WindowsShare.Populate(package,new IStorageItem[]{item},"합성 공유");var view=package.GetView();var items=await view.GetStorageItemsAsync();Assert(items.Count==1&&items[0].Path==file&&view.Properties.Title=="합성 공유"&&package.RequestedOperation==DataPackageOperation.Copy,"공유 패키지 원본 보존과복사");
 // Clicking ShareButton must pass the launcher only the selected path.
-await w.NavigateAsync(root,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);w.ShareLauncher028=p=>{given=p;return Task.CompletedTask;};try{((System.Windows.Controls.Button)w.FindName("ShareButton")!).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));await Settle();Assert(given?.Single()==file,"상단공유선택전달; 네이티브공유전송대체");}finally{w.ShareLauncher028=null;}}
+await w.NavigateAsync(root,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);w.ShareLauncher=p=>{given=p;return Task.CompletedTask;};try{((System.Windows.Controls.Button)w.FindName("ShareButton")!).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));await Settle();Assert(given?.Single()==file,"상단공유선택전달; 네이티브공유전송대체");}finally{w.ShareLauncher=null;}}
  }
     sealed partial class adr{public string screenshots;public string root;public AppServices s;public MainWindow w;}
 }

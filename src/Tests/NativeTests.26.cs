@@ -34,7 +34,7 @@ public static partial class NativeTests
             File.Move(first, Path.Combine(hpo.root, "moved-a.txt"));
             await ClipboardState.CompleteMoveAsync(new[] { first, second }, ticket);
             Assert(ClipboardState.Cut && ClipboardState.Paths.Count == 1 && ClipboardState.Paths[0] == second,
-                "남은 파일만 이동 대기: " + ClipboardState.CompletionTrace213 + "; cut=" + ClipboardState.Cut + "; count=" + ClipboardState.Paths.Count + "; match=" + ClipboardState.Paths.Contains(second));
+                "남은 파일만 이동 대기: " + ClipboardState.CompletionTrace + "; cut=" + ClipboardState.Cut + "; count=" + ClipboardState.Paths.Count + "; match=" + ClipboardState.Paths.Contains(second));
 
             await FileClipboard.WriteAsync(new[] { second }, false, null);
             var replacement = ClipboardState.Ticket;
@@ -50,7 +50,7 @@ public static partial class NativeTests
         {
             var settings = new SettingsWindow(hpo.w, hpo.s);
             var settingsShortcutChoice = new ApiSetupDialog(hpo.w, hpo.s);
-            Assert(settingsShortcutChoice.ModelChoice is not null && ((ItemsControl)settings.BrowserChoice211).Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
+            Assert(settingsShortcutChoice.ModelChoice is not null && ((ItemsControl)settings.BrowserChoice).Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
             settingsShortcutChoice.Close();
             var invalidPathRejected = false;
             try { SettingsWindow.ValidatePaths(@"relative\path"); }
@@ -75,7 +75,7 @@ public static partial class NativeTests
             await hpo.w.NavigateAsync("todo", hpo.w.PrimaryPane, true, true);
             await Settle();
             hpo.hpc(hpo.w, "release211-todo");
-            Assert(hpo.w.PrimaryPane.Mode == "todo" && hpo.w.PrimaryPane.TodoView211?.IsVisible == true, "탐색기 내 할 일 화면");
+            Assert(hpo.w.PrimaryPane.Mode == "todo" && hpo.w.PrimaryPane.TodoView?.IsVisible == true, "탐색기 내 할 일 화면");
         }
 
         internal async Task VerifyAiWorkEntryAsync()
@@ -172,7 +172,7 @@ public static partial class NativeTests
             var cancellationFinished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             var previousSideEffectMode = hpo.w.Testing;
             hpo.w.Testing = true;
-            hpo.w.BeforeSearchScan211 = async cancellationToken =>
+            hpo.w.BeforeSearchScan = async cancellationToken =>
             {
                 cancellationFinished.TrySetResult(true);
                 await Task.Delay(Timeout.Infinite, cancellationToken);
@@ -189,7 +189,7 @@ public static partial class NativeTests
             }
             finally
             {
-                hpo.w.BeforeSearchScan211 = null;
+                hpo.w.BeforeSearchScan = null;
                 hpo.w.Testing = previousSideEffectMode;
             }
         }

@@ -45,12 +45,12 @@ public static partial class NativeTests
                 await window.SearchAsync();
                 Assert(window.PrimaryPane.Mode == "search" && clear.IsVisible, "조건 검색에서 해제 가능");
                 await window.ClearSearchAsync();
-                Assert(!SearchFilters026.HasFilters(window.CurrentSearchFilters) && window.PrimaryPane.Entries.Count == 3, "검색 조건과 결과 모두 해제");
+                Assert(!SearchFilters.HasFilters(window.CurrentSearchFilters) && window.PrimaryPane.Entries.Count == 3, "검색 조건과 결과 모두 해제");
             });
             await Check("진행 중 검색 해제 후 지연 결과가 폴더 목록을 덮지 않음", async () =>
             {
                 var entered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                window.BeforeSearchScan211 = async ct =>
+                window.BeforeSearchScan = async ct =>
                 {
                     entered.TrySetResult(true);
                     await Task.Delay(Timeout.Infinite, ct);
@@ -66,7 +66,7 @@ public static partial class NativeTests
                     await Task.Delay(180);
                     Assert(!window.IsSearching && window.PrimaryPane.Mode == "" && window.PrimaryPane.Entries.Count == 3, "중단된 작업의 늦은 결과 차단");
                 }
-                finally { window.BeforeSearchScan211 = null; }
+                finally { window.BeforeSearchScan = null; }
             });
             await Check("좌우 보기에서 검색만 해제하고 다른 패널의 위치·선택 유지", async () =>
             {

@@ -90,7 +90,7 @@ public static partial class NativeTests
                 TodoItem first = service.Save(new TodoItem { Title = "진행 카드", Status213 = "doing" });
                 TodoItem second = service.Save(new TodoItem { Title = "대기 카드", Status213 = "waiting" });
                 await window.NavigateAsync("todo", window.PrimaryPane, true, true);
-                TodoPanel panel = window.PrimaryPane.TodoView211;
+                TodoPanel panel = window.PrimaryPane.TodoView;
                 panel.Select213(first.Id);
                 await Settle();
                 // Finds the first button whose content is "×" and raises its `Click` event
@@ -99,7 +99,7 @@ public static partial class NativeTests
                     .RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // Closing the detail view must clear the selection while leaving the card in its
                 // "doing" state.
-                Assert(service.List().Single(t => t.Id == first.Id).EffectiveState213 == "doing" && panel.SelectedId213 == null,
+                Assert(service.List().Single(t => t.Id == first.Id).EffectiveState213 == "doing" && panel.SelectedId == null,
                     "닫기 동작은 상태를 바꾸지 않음");
                 // The two cards sit in different columns ("doing" and "waiting"), so this tests a
                 // selection that spans columns.
@@ -122,7 +122,7 @@ public static partial class NativeTests
             });
             await Check("할 일과 상시 포스팅 전환은 동일한 카드와 일정을 보존", async () =>
             {
-                TodoPanel panel = window.PrimaryPane.TodoView211;
+                TodoPanel panel = window.PrimaryPane.TodoView;
                 // `due` is four months after the anchor, at 10:00.
                 DateTime due = anchor.AddMonths(4);
                 TodoItem task = service.Save(new TodoItem { Title = "오가는 카드", Notes = "보존 메모", Status213 = "waiting",
@@ -137,7 +137,7 @@ public static partial class NativeTests
                 // While posted, the card keeps "waiting" as its remembered state and is no longer
                 // scheduled on its due date.
                 Assert(posted.IsPosting && posted.EffectiveState213 == "waiting" && !posted.OnDate(due), "게시 동안 일정 표시 중단과 이전 상태 기억");
-                Assert(panel.SelectedId213 == task.Id, "이동한 카드의 선택 유지");
+                Assert(panel.SelectedId == task.Id, "이동한 카드의 선택 유지");
                 // Reminders due at the card's time are not delivered while it is a posting.
                 Assert(!service.TakeReminders(due).Any(t => t.Id == task.Id), "게시 중 알림 일시 중지");
                 posted.Notes = "포스팅에서 편집";

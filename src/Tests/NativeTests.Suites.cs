@@ -68,11 +68,11 @@ public static partial class NativeTests
             await Check("상태별 칸반 카드와 중요도 색상·텍스트·선택 상세",
                 async () => id = await TodoPanelFlowAsync(window, services, service, related, image, secondImage));
             await Check("카드 드롭 상태 변경·다른 프로필 데이터 거부",
-                () => TodoPanelDropAsync(window.PrimaryPane.TodoView211!, services, service, id));
+                () => TodoPanelDropAsync(window.PrimaryPane.TodoView!, services, service, id));
             await Check("할 일 편집에서 이미지 추가·미리보기·저장·관련 파일 유지",
-                () => TodoPanelEditAsync(window.PrimaryPane.TodoView211!, services, service, id, image, secondImage, related));
+                () => TodoPanelEditAsync(window.PrimaryPane.TodoView!, services, service, id, image, secondImage, related));
             await Check("편집 취소와 이미지 첨부 해제는 원본 파일을 삭제하지 않음",
-                () => TodoPanelCancelAndDetachAsync(window.PrimaryPane.TodoView211!, service, id, image, secondImage, related));
+                () => TodoPanelCancelAndDetachAsync(window.PrimaryPane.TodoView!, service, id, image, secondImage, related));
             // A step can pass while the window still records an internal error, so `LastError` is
             // checked once more at the end.
             Assert(window.LastError is null, "칸반 UI 예외: " + window.LastError);

@@ -278,10 +278,10 @@ public static partial class NativeTests
                 IntPtr captured = IntPtr.Zero;
                 Task first = null;
                 Task second = null;
-                window.ForegroundPlatformOverride029 = platform;
+                window.ForegroundPlatformOverride = platform;
                 // The launcher records the call count and the window handle it received, then
                 // blocks on release, so both opens below overlap while the first is still pending.
-                window.OwnedAssociatedLauncherOverride029 = async (path, hwnd) =>
+                window.OwnedAssociatedLauncherOverride = async (path, hwnd) =>
                 {
                     calls++;
                     captured = hwnd;
@@ -318,8 +318,8 @@ public static partial class NativeTests
                     {
                         await second;
                     }
-                    window.OwnedAssociatedLauncherOverride029 = null;
-                    window.ForegroundPlatformOverride029 = null;
+                    window.OwnedAssociatedLauncherOverride = null;
+                    window.ForegroundPlatformOverride = null;
                 }
             });
 
@@ -330,8 +330,8 @@ public static partial class NativeTests
                 var platform = ForegroundFake.Create(new WindowInteropHelper(window).Handle);
                 var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 Task open = null;
-                window.ForegroundPlatformOverride029 = platform;
-                window.OwnedAssociatedLauncherOverride029 = async (path, hwnd) =>
+                window.ForegroundPlatformOverride = platform;
+                window.OwnedAssociatedLauncherOverride = async (path, hwnd) =>
                 {
                     await release.Task;
                     return new AssociatedLaunch(20);
@@ -356,8 +356,8 @@ public static partial class NativeTests
                     {
                         await open;
                     }
-                    window.OwnedAssociatedLauncherOverride029 = null;
-                    window.ForegroundPlatformOverride029 = null;
+                    window.OwnedAssociatedLauncherOverride = null;
+                    window.ForegroundPlatformOverride = null;
                 }
             });
 
@@ -372,7 +372,7 @@ public static partial class NativeTests
                 platform.UnknownProcess = (uint)Environment.ProcessId;
                 var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 Task open = null;
-                window.ForegroundPlatformOverride029 = platform;
+                window.ForegroundPlatformOverride = platform;
                 // The resolver waits for release (or cancellation) before returning the PDF, so
                 // the viewer stays in its loading state until the test decides.
                 window.DocumentPathResolverOverride = async (source, token) =>
@@ -412,7 +412,7 @@ public static partial class NativeTests
                         await open;
                     }
                     window.DocumentPathResolverOverride = null;
-                    window.ForegroundPlatformOverride029 = null;
+                    window.ForegroundPlatformOverride = null;
                 }
             });
 
@@ -424,8 +424,8 @@ public static partial class NativeTests
         {
             // Overrides are cleared again here in case a scenario failed before its own finally
             // ran.
-            window.ForegroundPlatformOverride029 = null;
-            window.OwnedAssociatedLauncherOverride029 = null;
+            window.ForegroundPlatformOverride = null;
+            window.OwnedAssociatedLauncherOverride = null;
             window.DocumentPathResolverOverride = null;
             Report(services, "placement");
         }
@@ -850,7 +850,7 @@ public static partial class NativeTests
             // The picker gets SaveNamedWorkspace as its save callback; the test only checks that
             // the button exists.
             var picker = new WorkspacePickerWindow(w, svc, w.SaveNamedWorkspace);
-            Assert(picker.SaveCurrentButton211 != null, "열기 창에 현재 작업환경 저장 버튼");
+            Assert(picker.SaveCurrentButton != null, "열기 창에 현재 작업환경 저장 버튼");
             WorkspacePreset second = w.SaveNamedWorkspace("두 번째 작업환경");
             // Both ids must be listed, so saving a second named preset must not replace the first.
             Assert(svc.List().Any(x => x.Id == first.Id) && svc.List().Any(x => x.Id == second.Id), "여러 작업환경 보존");
@@ -896,7 +896,7 @@ public static partial class NativeTests
             await w.DocumentPreview.ShowAggregate(selected);
             // An aggregate view shows no single document, yet the AI selection keeps all three
             // entries.
-            Assert(w.DocumentPreview.Current == null && w.DocumentPreview.AiSelection211.Count == 3, "선택 범위를 보존한 합계 정보");
+            Assert(w.DocumentPreview.Current == null && w.DocumentPreview.AiSelection.Count == 3, "선택 범위를 보존한 합계 정보");
             await Settle(); Snap(w, "release211-aggregate");
         }
         finally { w.Close(); s.Dispose(); if (Directory.Exists(root)) Directory.Delete(root, true); }

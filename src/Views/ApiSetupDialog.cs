@@ -161,7 +161,7 @@ public sealed class ApiSetupDialog : Window
     private void RefreshActive()
     {
         chatGptHeader.Text = services.Ai.ChatGptStatusText;
-        var api = services.Ai.ApiStatus211;
+        var api = services.Ai.ApiStatus;
         apiHeader.Text = api.Item1;
         AiErrorNotice.SetTone(apiHeader, api.Item2 is not null);
         // Shows the last check time only when a default-valued CheckedUtc is not stored.

@@ -420,21 +420,21 @@ public sealed class CapturePreviewWindow : Window
     internal ComboBox DelayChoice => captureDelay;
     internal IReadOnlyDictionary<CaptureMode, Button> CaptureModeButtons => captureModes;
     /// <summary>
-    /// CaptureProvider212 performs the capture and can be replaced, as can ClipboardWriter212 and
-    /// CaptureError212.
+    /// CaptureProvider performs the capture and can be replaced, as can ClipboardWriter and
+    /// CaptureError.
     /// </summary>
-    internal Func<Window, CaptureOptions, CancellationToken, Task<BitmapSource>> CaptureProvider212 { get; set; }
+    internal Func<Window, CaptureOptions, CancellationToken, Task<BitmapSource>> CaptureProvider { get; set; }
         = (owner, options, cancel) => CaptureService.CaptureImageAsync(owner, options, cancel);
     /// <summary>
     /// The default reports true once SetClipboardImageAsync completes. An exception from it reaches
     /// the caller's catch.
     /// </summary>
-    internal Func<BitmapSource, Task<bool>> ClipboardWriter212 { get; set; }
+    internal Func<BitmapSource, Task<bool>> ClipboardWriter { get; set; }
         = async image => { await ShellInterop.SetClipboardImageAsync(image); return true; };
     /// <summary>
     /// When set, receives capture, copy and save exceptions instead of the built-in message.
     /// </summary>
-    internal Action<Exception> CaptureError212 { get; set; }
+    internal Action<Exception> CaptureError { get; set; }
     /// <summary>
     /// Builds the top toolbar: the new-capture button, one button per capture mode, the delay list
     /// and the save, copy, open and Paint actions. Every control is added to quickActions so
@@ -556,7 +556,7 @@ public sealed class CapturePreviewWindow : Window
         {
             // Delay index 1 means 3 seconds, 2 means 5, and anything else means no delay.
             var options = new CaptureOptions(mode, true, captureDelay.SelectedIndex == 1 ? 3 : captureDelay.SelectedIndex == 2 ? 5 : 0);
-            var image = await CaptureService.CaptureWithHiddenExplorerAsync(this, options, cancel.Token, CaptureProvider212);
+            var image = await CaptureService.CaptureWithHiddenExplorerAsync(this, options, cancel.Token, CaptureProvider);
             // The window may have closed during the await; if so, nothing more is touched.
             if (closed) return false;
             // A null image means the selection was cancelled, and the document stays as it was.
@@ -571,7 +571,7 @@ public sealed class CapturePreviewWindow : Window
             QueueFit(true);
             // The copy comes after the document is updated, so a busy clipboard changes only the
             // message.
-            bool copied = await ClipboardWriter212(image);
+            bool copied = await ClipboardWriter(image);
             help.Text = copied
                 ? "새 캡처를 복사했습니다. 편집·저장하거나 바로 다음 캡처를 시작하세요. Ctrl+Z로 이전 이미지에 돌아갑니다."
                 : "새 캡처를 열었습니다. 클립보드가 사용 중입니다. 복사 아이콘으로 다시 복사할 수 있습니다.";
@@ -587,9 +587,9 @@ public sealed class CapturePreviewWindow : Window
             if (!closed)
             {
                 help.Text = "새 캡처를 시작하지 못했습니다. 이전 편집 내용은 유지됩니다.";
-                // If CaptureError212 is set, the exception goes there; otherwise its message is
+                // If CaptureError is set, the exception goes there; otherwise its message is
                 // appended to the help text.
-                if (CaptureError212 != null) CaptureError212(ex); else help.Text += " " + ex.Message;
+                if (CaptureError != null) CaptureError(ex); else help.Text += " " + ex.Message;
             }
             return false;
         }
@@ -610,10 +610,10 @@ public sealed class CapturePreviewWindow : Window
         try
         {
             if (Editor.Tool == "crop") Editor.ApplyCrop();
-            bool copied = await ClipboardWriter212(Document.Export());
+            bool copied = await ClipboardWriter(Document.Export());
             help.Text = copied ? "편집한 이미지를 클립보드에 복사했습니다." : "클립보드가 사용 중입니다. 잠시 후 다시 복사해 주세요.";
         }
-        catch (Exception ex) { if (CaptureError212 != null) CaptureError212(ex); else Dialogs.Message(this, ex.Message, "AI탐색기"); }
+        catch (Exception ex) { if (CaptureError != null) CaptureError(ex); else Dialogs.Message(this, ex.Message, "AI탐색기"); }
     }
     /// <summary>
     /// The saving flag blocks capture and copy until the save finishes and is cleared in finally,
@@ -629,10 +629,10 @@ public sealed class CapturePreviewWindow : Window
             if (Editor.Tool == "crop") Editor.ApplyCrop();
             var image = Document.Export();
             SavedPath = CaptureService.Save(image, folder, fileName.Text, format.SelectedIndex == 1 ? "jpg" : "png", false);
-            bool copied = await ClipboardWriter212(image);
+            bool copied = await ClipboardWriter(image);
             help.Text = (copied ? "저장하고 복사했습니다. " : "저장했습니다. 복사 아이콘으로 다시 복사할 수 있습니다. ") + Path.GetFileName(SavedPath);
         }
-        catch (Exception ex) { if (CaptureError212 != null) CaptureError212(ex); else Dialogs.Message(this, ex.Message, "AI탐색기"); }
+        catch (Exception ex) { if (CaptureError != null) CaptureError(ex); else Dialogs.Message(this, ex.Message, "AI탐색기"); }
         finally { saving = false; }
     }
     internal ComboBox ColorChoices => colorChoice;

@@ -19,7 +19,7 @@ public static class ClipboardState
     [DllImport("user32.dll")] private static extern uint GetClipboardSequenceNumber();
     public static IReadOnlyList<string> Paths => paths;
     public static bool Cut => cut;
-    internal static string CompletionTrace213 { get; private set; } = "";
+    internal static string CompletionTrace { get; private set; } = "";
 
     /// <summary>
     /// Drops paths that are not fully qualified, resolves and trims trailing separators, and
@@ -74,17 +74,17 @@ public static class ClipboardState
 
     public static async Task CompleteMoveAsync(IEnumerable<string> input, uint ticket)
     {
-        CompletionTrace213 = $"start={ticket}/{Ticket}";
-        if (ticket != Ticket) { CompletionTrace213 += "; changed-before-read"; return; }
+        CompletionTrace = $"start={ticket}/{Ticket}";
+        if (ticket != Ticket) { CompletionTrace += "; changed-before-read"; return; }
         Refresh();
         var expected = Normal(input);
-        CompletionTrace213 += $"; cut={cut}; paths={paths.Length}; same={paths.SequenceEqual(expected, StringComparer.OrdinalIgnoreCase)}";
+        CompletionTrace += $"; cut={cut}; paths={paths.Length}; same={paths.SequenceEqual(expected, StringComparer.OrdinalIgnoreCase)}";
         if (!cut || !paths.SequenceEqual(expected, StringComparer.OrdinalIgnoreCase)) return;
         // The existence checks run on the thread pool; the ticket is checked again afterwards
         // because the clipboard may have changed during the await.
         var remain = await Task.Run(() => expected.Where(p => File.Exists(p) || Directory.Exists(p)).ToArray());
-        CompletionTrace213 += $"; after-check={Ticket}; remain={remain.Length}";
-        if (ticket != Ticket) { CompletionTrace213 += "; changed-after-existence-check"; return; }
+        CompletionTrace += $"; after-check={Ticket}; remain={remain.Length}";
+        if (ticket != Ticket) { CompletionTrace += "; changed-after-existence-check"; return; }
         try
         {
             if (remain.Length == 0) Clipboard.Clear();

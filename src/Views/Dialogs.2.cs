@@ -27,7 +27,7 @@ public sealed class SettingsWindow : Window
     /// after the dialog returns.
     /// </summary>
     public bool Saved { get; private set; }
-    public ComboBox BrowserChoice211 { get; }
+    public ComboBox BrowserChoice { get; }
     public TextBlock Validation211 { get; }
 
     public SettingsWindow(Window owner, AppServices services)
@@ -35,7 +35,7 @@ public sealed class SettingsWindow : Window
         Form = new(){Margin = new Thickness(0, 0, 24, 12)};
         // The item order here matches the index mapping to "default", "edge" and "chrome" used
         // when loading and saving, so the two must stay in step.
-        BrowserChoice211 = new(){ItemsSource = new[]{"기본 브라우저","Microsoft Edge","Google Chrome"},MinHeight = 38};
+        BrowserChoice = new(){ItemsSource = new[]{"기본 브라우저","Microsoft Edge","Google Chrome"},MinHeight = 38};
         Validation211 = new(){TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,10,0,0)};
         // The height is capped to fit the screen: with a 768-pixel work area it becomes 718
         // instead of 860.
@@ -93,8 +93,8 @@ public sealed class SettingsWindow : Window
         Label("rHWP 확장 기능을 사용하는 브라우저");
         // Same fallback as the version rule: any value other than "edge" or "chrome" selects the
         // first entry.
-        BrowserChoice211.SelectedIndex=edited.RhwpBrowser211=="edge"?1:edited.RhwpBrowser211=="chrome"?2:0;
-        Form.Children.Add(BrowserChoice211);
+        BrowserChoice.SelectedIndex=edited.RhwpBrowser211=="edge"?1:edited.RhwpBrowser211=="chrome"?2:0;
+        Form.Children.Add(BrowserChoice);
         Form.Children.Add(new TextBlock{Text="선택한 브라우저에 rHWP 확장 기능을 설치하고, 확장 기능 설정에서 파일 URL 접근을 허용하세요. HWP 파일을 브라우저에서 열 수 있습니다. 탐색기 내 HWP 미리보기는 별도로 제공됩니다.",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,8,0,0),FontSize=12});
         Section("캡처"); Label("저장 형식"); var format=new ComboBox{ItemsSource=new[]{"PNG","JPG"},SelectedIndex=edited.CaptureFormat=="jpg"?1:0,MinHeight=36}; Form.Children.Add(format);
         Section("사용자 정보", "태그·메모·즐겨찾기·작업환경·할 일은 사용자 정보로 보관합니다. 업데이트 전에 복구용 백업을 만들며, 검색 본문은 포함하지 않습니다.");
@@ -110,7 +110,7 @@ public sealed class SettingsWindow : Window
             if(web.Text.Trim().Length>0&&(!Uri.TryCreate(web.Text.Trim(),UriKind.Absolute,out var url)||url.Scheme!="https"||string.IsNullOrWhiteSpace(url.Host)||url.UserInfo.Length>0))throw new ArgumentException("모아노트 웹 주소는 https:// 주소로 입력하거나 비워 두세요.");
             // The "default" choice skips the installation check; Edge or Chrome is rejected when
             // BrowserHwp.Executable returns null.
-            string browser=BrowserChoice211.SelectedIndex==1?"edge":BrowserChoice211.SelectedIndex==2?"chrome":"default";if(browser!="default"&&BrowserHwp.Executable(browser)==null)throw new ArgumentException("선택한 브라우저가 설치되어 있지 않습니다.");
+            string browser=BrowserChoice.SelectedIndex==1?"edge":BrowserChoice.SelectedIndex==2?"chrome":"default";if(browser!="default"&&BrowserHwp.Executable(browser)==null)throw new ArgumentException("선택한 브라우저가 설치되어 있지 않습니다.");
             // Both path lists are validated before any field is assigned, so one bad line aborts
             // the save. The settings are copied again from services.Settings, so values not on
             // this form keep their current state. RhwpPath is always cleared, and the theme falls

@@ -474,7 +474,7 @@ public sealed class DocumentPane : UserControl, IDisposable
         // For example, two selected files give Store.AiScope over both paths. No selection with
         // folder `C:\Docs\` gives "folder:" plus the key of `C:\Docs`, trimmed so a trailing
         // separator cannot yield a different key. Nothing at all gives "home".
-        aiScope=AiSelection211.Count>0?Store.AiScope(AiSelection211.Select(entry=>entry.Path)):aiFolder.Length>0?"folder:"+Store.AiScope(new[]{Path.TrimEndingDirectorySeparator(aiFolder)}):"home";
+        aiScope=AiSelection.Count>0?Store.AiScope(AiSelection.Select(entry=>entry.Path)):aiFolder.Length>0?"folder:"+Store.AiScope(new[]{Path.TrimEndingDirectorySeparator(aiFolder)}):"home";
         if(oldScope!=aiScope)
         {
             summaryGeneration++;
@@ -486,17 +486,17 @@ public sealed class DocumentPane : UserControl, IDisposable
             activeDialogue=session;SetAiDraft(session.Draft);ReloadAiConversation();
             RefreshAnalysisHistory();
         }
-        var files=string.Join(", ",AiSelection211.Take(2).Select(item=>item.Name));
-        var directories=AiSelection211.Count(item=>item.IsDirectory);
-        var filesOnly=AiSelection211.Count-directories;
+        var files=string.Join(", ",AiSelection.Take(2).Select(item=>item.Name));
+        var directories=AiSelection.Count(item=>item.IsDirectory);
+        var filesOnly=AiSelection.Count-directories;
         var count=directories==0?$"선택 파일 {filesOnly}개":filesOnly==0?$"선택 폴더 {directories}개":$"선택 파일 {filesOnly}개 · 폴더 {directories}개";
         // The label shows the first two names, with a suffix when more than two items are
         // selected, and splits the count between files and folders. With only a folder, it notes
         // that direct requests use up to 12 of that folder's documents.
-        aiTarget.Text=AiSelection211.Count>0?$"{count} · {files}{(AiSelection211.Count>2?" 외":"")}":aiFolder.Length>0?"현재 폴더 · "+(Path.GetFileName(aiFolder) is {Length:>0}name?name:aiFolder)+"\n직접 요청은 이 폴더의 문서 최대 12개를 사용합니다.":"선택한 파일 또는 폴더 없음";
+        aiTarget.Text=AiSelection.Count>0?$"{count} · {files}{(AiSelection.Count>2?" 외":"")}":aiFolder.Length>0?"현재 폴더 · "+(Path.GetFileName(aiFolder) is {Length:>0}name?name:aiFolder)+"\n직접 요청은 이 폴더의 문서 최대 12개를 사용합니다.":"선택한 파일 또는 폴더 없음";
         // The full path is shown as the tooltip only for a single selection; otherwise the folder
         // is used, which may be empty.
-        aiTarget.ToolTip=AiSelection211.Count==1?AiSelection211[0].Path:aiFolder;
+        aiTarget.ToolTip=AiSelection.Count==1?AiSelection[0].Path:aiFolder;
         UpdateAiControls();
     }
     /// <summary>
@@ -505,7 +505,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// For example, 13 selected files disable summary but leave organize enabled. Sending needs
     /// non-blank input.
     /// </summary>
-    private void UpdateAiControls(){if(sendButton==null)return;var ready=!IsAiBusy;var documents=AiSelection211.Count(item=>!item.IsDirectory);foreach(var shortcut in shortcuts){var requirement=shortcut.Kind switch{"organize"=>AiSelection211.Count>0||aiFolder.Length>0,"diff"=>documents>=2,_=>documents>=1};shortcut.Button.IsEnabled=ready&&(shortcut.Kind=="organize"?requirement:requirement&&documents<=12);}searchButton!.IsEnabled=ready;clearConversationButton!.IsEnabled=ready&&(activeDialogue.Turns.Count>0||conversationReadError!=null);connectionButton!.IsEnabled=ready;sendButton.IsEnabled=ready&&aiInput.Text.Trim().Length>0;cancelButton!.Visibility=aiRequest==null?Visibility.Collapsed:Visibility.Visible;}
+    private void UpdateAiControls(){if(sendButton==null)return;var ready=!IsAiBusy;var documents=AiSelection.Count(item=>!item.IsDirectory);foreach(var shortcut in shortcuts){var requirement=shortcut.Kind switch{"organize"=>AiSelection.Count>0||aiFolder.Length>0,"diff"=>documents>=2,_=>documents>=1};shortcut.Button.IsEnabled=ready&&(shortcut.Kind=="organize"?requirement:requirement&&documents<=12);}searchButton!.IsEnabled=ready;clearConversationButton!.IsEnabled=ready&&(activeDialogue.Turns.Count>0||conversationReadError!=null);connectionButton!.IsEnabled=ready;sendButton.IsEnabled=ready&&aiInput.Text.Trim().Length>0;cancelButton!.Visibility=aiRequest==null?Visibility.Collapsed:Visibility.Visible;}
     internal void ReloadAiConversation(bool follow=false)
     {if(services==null||aiScope.Length==0)return;try{var turns=services.Store.ReadAiConversation(aiScope,activeDialogue.VisibleLimit+1);conversationReadError=null;activeDialogue.HasOlder=turns.Count>activeDialogue.VisibleLimit;if(activeDialogue.HasOlder)turns.RemoveAt(0);
         activeDialogue.Turns.Clear();activeDialogue.Turns.AddRange(turns);}catch(Microsoft.Data.Sqlite.SqliteException){conversationReadError="AI 대화 기록을 불러오지 못했습니다. 잠시 뒤 다시 열어 주세요.";}UpdateAiControls();RenderDialogue(follow);}
@@ -590,9 +590,9 @@ public sealed class DocumentPane : UserControl, IDisposable
         if(activeDialogue.HasOlder){var older=AiButton("이전 대화 더 보기","summary",()=>{activeDialogue.VisibleLimit+=ConversationPageSize;ReloadAiConversation();});older.HorizontalAlignment=HorizontalAlignment.Center;summary.Children.Add(older);}
         if(activeDialogue.Previous is{} recorded)
         {
-            summary.Children.Add(AnalysisCard(recorded,AiSelection211.Where(entry=>!entry.IsDirectory).Select(entry=>entry.Path).ToArray(),"이전 분석"));
+            summary.Children.Add(AnalysisCard(recorded,AiSelection.Where(entry=>!entry.IsDirectory).Select(entry=>entry.Path).ToArray(),"이전 분석"));
         }
-        if(activeDialogue.Turns.Count==0&&activeDialogue.Previous==null)AddMessage("AI탐색기",aiFolder.Length>0&&AiSelection211.Count==0?"현재 폴더의 문서를 바탕으로 요청할 수 있습니다. 엑셀 파일이 필요하면 저장을 요청해 주세요.":"파일을 선택해 질문하거나 빠른 작업을 시작하세요. 파일을 찾으려면 ‘검색: 검색어’를 입력하세요.",false);
+        if(activeDialogue.Turns.Count==0&&activeDialogue.Previous==null)AddMessage("AI탐색기",aiFolder.Length>0&&AiSelection.Count==0?"현재 폴더의 문서를 바탕으로 요청할 수 있습니다. 엑셀 파일이 필요하면 저장을 요청해 주세요.":"파일을 선택해 질문하거나 빠른 작업을 시작하세요. 파일을 찾으려면 ‘검색: 검색어’를 입력하세요.",false);
         foreach(var turn in activeDialogue.Turns)
         {
             AddMessage("나",turn.Prompt,true,null,turn.SentUtc);
@@ -653,7 +653,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     {
         changingHistory=true;try
         {
-            var paths=AiSelection211.Where(entry=>!entry.IsDirectory).Select(entry=>entry.Path).ToArray();
+            var paths=AiSelection.Where(entry=>!entry.IsDirectory).Select(entry=>entry.Path).ToArray();
             var history=services!=null&&paths.Length>0?services.Store.AiHistoryFor(paths):null;
             analysisHistory.ItemsSource=history;analysisHistory.SelectedItem=null;previous.Visibility=history?.Count>0?Visibility.Visible:Visibility.Collapsed;
         }
@@ -693,7 +693,7 @@ public sealed class DocumentPane : UserControl, IDisposable
     /// and no Previous. After the await, the summary generation, preview generation, Current,
     /// active dialogue and turn count must all be unchanged.
     /// </summary>
-    public async void ShowCached(){if(services==null||IsAiBusy)return;RefreshAnalysisHistory();int value=++summaryGeneration,revision=value;var document=generation;var session=activeDialogue;var entry=Current;if(entry==null||entry.IsDirectory||!CanPreviewExtension(entry.Extension)||AiSelection211.Count!=1||session.Turns.Count>0||session.Previous!=null)return;
+    public async void ShowCached(){if(services==null||IsAiBusy)return;RefreshAnalysisHistory();int value=++summaryGeneration,revision=value;var document=generation;var session=activeDialogue;var entry=Current;if(entry==null||entry.IsDirectory||!CanPreviewExtension(entry.Extension)||AiSelection.Count!=1||session.Turns.Count>0||session.Previous!=null)return;
         // The file is opened before the fingerprint lookup so an unreadable file ends the attempt.
         // Any exception leaves the transcript as it is.
         try{var cached=await Task.Run(()=>{using var _=File.Open(entry.Path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);return services.Store.Summary(entry.Path,DocumentService.Fingerprint(entry.Path),"summary");});if(revision==summaryGeneration&&document==generation&&ReferenceEquals(Current,entry)&&ReferenceEquals(activeDialogue,session)&&session.Turns.Count==0&&cached!=null)ShowSummary211(cached);}
@@ -841,11 +841,11 @@ public sealed class DocumentPane : UserControl, IDisposable
         }
         catch(Exception exception){if(document==generation&&revision==previewModeRevision)Notice?.Invoke(exception.Message);}
     }
-    public IReadOnlyList<FileEntry>AiSelection211{get;private set;}=Array.Empty<FileEntry>();
+    public IReadOnlyList<FileEntry>AiSelection{get;private set;}=Array.Empty<FileEntry>();
     /// <summary>
     /// The selection is copied into an array before the AI scope and controls are refreshed.
     /// </summary>
-    public void SetAiSelection(IReadOnlyList<FileEntry>values){AiSelection211=values.ToArray();RefreshAiContext();}
+    public void SetAiSelection(IReadOnlyList<FileEntry>values){AiSelection=values.ToArray();RefreshAiContext();}
     /// <summary>
     /// Replaces the panel's children with bold titles and wrapped values from the calculated rows.
     /// </summary>

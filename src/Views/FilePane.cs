@@ -358,7 +358,7 @@ public sealed partial class FilePane : UserControl
     /// <summary>
     /// When set, it replaces the AppAssociations lookup that fills the open-with submenu.
     /// </summary>
-    internal Func<string, Task<IReadOnlyList<AssociatedApp>>>? RecommendedAppsOverride028 { get; set; }
+    internal Func<string, Task<IReadOnlyList<AssociatedApp>>>? RecommendedAppsOverride { get; set; }
     /// <summary>
     /// Holds a counter per menu in a ConditionalWeakTable, so the counter lives only as long as its
     /// menu does.
@@ -380,7 +380,7 @@ public sealed partial class FilePane : UserControl
         IReadOnlyList<AssociatedApp> apps;
         // Any failure in the lookup gives an empty list, so the menu still offers the "other app"
         // item.
-        try { apps = RecommendedAppsOverride028 is null ? await AppAssociations.ListRecommendedAsync(path) : await RecommendedAppsOverride028(path); }
+        try { apps = RecommendedAppsOverride is null ? await AppAssociations.ListRecommendedAsync(path) : await RecommendedAppsOverride(path); }
         catch { apps = []; }
         if (!current() || revision != generation.Generation) return;
         menu.Items.Clear();
@@ -1622,14 +1622,14 @@ public sealed partial class FilePane : UserControl
         ApplySelection(Entries.Where(e => wanted.Contains(e.Path)).ToHashSet(), !silent);
     }
 
-    public TodoPanel? TodoView211 { get; private set; }
+    public TodoPanel? TodoView { get; private set; }
     /// <summary>
     /// Creates the task panel hidden on the shared surface. Its visibility then follows Mode.
     /// </summary>
     public void ConfigureTodo(AppServices services)
     {
-        TodoView211 = new(services) { Visibility = Visibility.Collapsed };
-        surface211.Children.Add(TodoView211);
+        TodoView = new(services) { Visibility = Visibility.Collapsed };
+        surface211.Children.Add(TodoView);
         UpdateTasksVisibility();
     }
     /// <summary>
@@ -1641,8 +1641,8 @@ public sealed partial class FilePane : UserControl
     {
         if (GridView is null || IconView is null) return;
         var tasks = Mode == "todo";
-        if (TodoView211 != null) TodoView211.Visibility = tasks ? Visibility.Visible : Visibility.Collapsed;
-        if (tasks) { GridView.Visibility = IconView.Visibility = Visibility.Collapsed; TodoView211?.Refresh(false); }
+        if (TodoView != null) TodoView.Visibility = tasks ? Visibility.Visible : Visibility.Collapsed;
+        if (tasks) { GridView.Visibility = IconView.Visibility = Visibility.Collapsed; TodoView?.Refresh(false); }
     }
 
     void OnCloseRequested()

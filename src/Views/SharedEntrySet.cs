@@ -48,7 +48,7 @@ public static class SharedEntrySet
     {
         null => "여러 값",
         DateTime time => time == default ? "확인 불가" : time.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
-        long bytes => bytes.ToString("N0") + " 바이트 (" + SearchFilters026.Size(bytes) + ")",
+        long bytes => bytes.ToString("N0") + " 바이트 (" + SearchFilters.Size(bytes) + ")",
         bool flag => flag ? "예" : "아니요",
         string[] { Length: 0 } => "없음",
         string[] items => string.Join(", ", items),
@@ -100,7 +100,7 @@ public static class SharedEntrySet
             var folders = entries.Where(e => e.IsDirectory).ToArray();
             if (folders.Length == 0) return "선택한 폴더 없음";
             var size = await Task.Run(() => SelectionProperties.Calculate(folders, ct), ct);
-            return $"{size.Bytes:N0} 바이트 ({SearchFilters026.Size(size.Bytes)}) · 파일 {size.CountedFiles:N0}개" + (size.Skipped > 0 ? $" · 확인하지 못한 항목 {size.Skipped:N0}개" : "");
+            return $"{size.Bytes:N0} 바이트 ({SearchFilters.Size(size.Bytes)}) · 파일 {size.CountedFiles:N0}개" + (size.Skipped > 0 ? $" · 확인하지 못한 항목 {size.Skipped:N0}개" : "");
         },
         ["잠김 상태 확인"] = (entries, _, ct) => Task.Run(() =>
         {

@@ -18,7 +18,7 @@ public sealed class TaskProgressWindow : Window
     readonly ProgressBar bar = new() { Height = 8, Margin = new Thickness(0, 10, 0, 0), IsIndeterminate = true };
 
     public bool Completed { get; private set; }
-    public JobProgress CurrentProgress028 { get; private set; } = new();
+    public JobProgress CurrentProgress { get; private set; } = new();
 
     /// <summary>
     /// showPauseButton shows the stop button; without it the job cannot be stopped from here.
@@ -48,11 +48,11 @@ public sealed class TaskProgressWindow : Window
     /// <summary>
     /// One line for the footer: the counts or percentage done, then the item being worked on.
     /// </summary>
-    public string StatusSummary028
+    public string StatusSummary
     {
         get
         {
-            var p = CurrentProgress028;
+            var p = CurrentProgress;
             var parts = new List<string>();
             if (p.Total > 0) parts.Add($"{p.Done:N0}/{p.Total:N0}개");
             else if (p.Done > 0) parts.Add($"{p.Done:N0}개");
@@ -65,7 +65,7 @@ public sealed class TaskProgressWindow : Window
 
     public void Update(JobProgress p)
     {
-        CurrentProgress028 = p;
+        CurrentProgress = p;
         current.Text = p.Current.Length > 0 ? p.Current : "진행 중…";
         bar.IsIndeterminate = p.Total <= 0 && p.BytesTotal <= 0;
         if (!bar.IsIndeterminate)

@@ -40,7 +40,7 @@ namespace AIExplorer.Views
         /// Created only when the constructor receives a saveCurrent callback; otherwise it stays
         /// null and no save button appears.
         /// </summary>
-        public Button? SaveCurrentButton211 { get; private set; }
+        public Button? SaveCurrentButton { get; private set; }
         /// <summary>
         /// Null whenever nothing is selected, including when the filter leaves the list empty.
         /// </summary>
@@ -135,7 +135,7 @@ namespace AIExplorer.Views
 
             // A null prompt result means the user cancelled. The search is cleared so the new
             // entry cannot be filtered out, and Reload(saved.Id) then selects it.
-            if (saveCurrent != null) SaveCurrentButton211 = Dialogs.Button("현재 작업환경 저장", () => { var name = Dialogs.Prompt(this, "작업환경 저장", "작업환경 이름", "작업환경 " + DateTime.Now.ToString("MM-dd HH:mm")); if(name == null) return; try { var saved = saveCurrent(name); SearchBox.Clear(); Reload(saved.Id); } catch(Exception error) { Failure(error); } });
+            if (saveCurrent != null) SaveCurrentButton = Dialogs.Button("현재 작업환경 저장", () => { var name = Dialogs.Prompt(this, "작업환경 저장", "작업환경 이름", "작업환경 " + DateTime.Now.ToString("MM-dd HH:mm")); if(name == null) return; try { var saved = saveCurrent(name); SearchBox.Clear(); Reload(saved.Id); } catch(Exception error) { Failure(error); } });
             var outerHeader = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(14), Margin = new Thickness(0,0,0,10) };
             outerHeader.SetResourceReference(Border.BackgroundProperty, "ExplorerHover");
             DockPanel.SetDock(outerHeader, Dock.Top); root.Children.Add(outerHeader);
@@ -143,7 +143,7 @@ namespace AIExplorer.Views
             header.Children.Add(new TextBlock{Text = "저장한 작업환경", FontSize = 20, FontWeight = FontWeights.SemiBold});
             header.Children.Add(new TextBlock{Text = "하던 작업을 한 번에 다시 여세요.", Margin = new Thickness(0,5,0,6)});
             count.FontSize = 11; count.SetResourceReference(ForegroundProperty, "ExplorerMuted"); header.Children.Add(count);
-            if(SaveCurrentButton211 != null) { SaveCurrentButton211.HorizontalAlignment = HorizontalAlignment.Left; SaveCurrentButton211.Margin = new Thickness(0,10,0,0); header.Children.Add(SaveCurrentButton211); }
+            if(SaveCurrentButton != null) { SaveCurrentButton.HorizontalAlignment = HorizontalAlignment.Left; SaveCurrentButton.Margin = new Thickness(0,10,0,0); header.Children.Add(SaveCurrentButton); }
             var footer = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0,14,0,0) };
             DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
             // cancel.IsCancel lets Esc close the window without setting SelectedWorkspace.

@@ -46,7 +46,7 @@ public class AiServiceTests
             var error = await Assert.ThrowsAsync<AiRequestException>(() => again.Ai.RefreshConnectionAsync());
             Assert.Equal(AiFailureKind.Authentication, error.Kind);
             Assert.DoesNotContain(Key, error.Details);
-            Assert.NotNull(again.Ai.ApiStatus211.Item2);
+            Assert.NotNull(again.Ai.ApiStatus.Item2);
             Assert.False(again.Ai.ConnectionBadge.connected);
         }
     }
