@@ -215,8 +215,8 @@ public static partial class NativeTests
     }
 
     /// <summary>
-    /// The file-opening checks of NativeTests.20, in the order of the other app's suite that
-    /// NativeTests.4 holds. They share one folder and a two-page PDF, which the conversion checks
+    /// The file-opening checks of NativeTests.ViewerLaunch, in the order of the other app's suite that
+    /// NativeTests.FileOpening holds. They share one folder and a two-page PDF, which the conversion checks
     /// resolve to and the prepared-viewer check shows; each check clears its own overrides and
     /// closes its own viewer windows.
     /// </summary>

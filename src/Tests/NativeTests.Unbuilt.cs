@@ -24,7 +24,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    // NativeTests.12.cs: placement: OwnerMonitorPlacement029, SetPlacementTest029, PlacementDpiTest029
+    // NativeTests.Helpers.cs: placement: OwnerMonitorPlacement029, SetPlacementTest029, PlacementDpiTest029
     // and Fixture exist nowhere.
     /// <summary>
     /// Windows의 실제 HWND geometry와 WPF DPI 경계로 진행창 소유 모니터 anchor·계단식 위치를 검증한다.
@@ -448,7 +448,7 @@ public static partial class NativeTests
             $"소유 창 이동·cascade 반영: {actual} / {expected}");
     }
 
-    // NativeTests.8.cs: tab strip: WM and MainWindow.NewTabAsync exist nowhere; to-do board, toolbar
+    // NativeTests.TodoBoard.cs: tab strip: WM and MainWindow.NewTabAsync exist nowhere; to-do board, toolbar
     // and trash: their scenario bodies are lost.
     /// <summary>
     /// Measures where the tab strip places its items in three layouts: one tab, three tabs, and
@@ -575,7 +575,7 @@ public static partial class NativeTests
         }
     }
 
-    // NativeTests.7.cs: search filters and pane swap: their local functions (gsf…gsq, gtd…gtj) are
+    // NativeTests.SearchExit.cs: search filters and pane swap: their local functions (gsf…gsq, gtd…gtj) are
     // lost.
     public static async Task RunSearchFiltersUiAsync(MainWindow w, AppServices s)
     {
@@ -633,7 +633,7 @@ public static partial class NativeTests
         finally { w.BeforeFolderEnumerationForTests = null; w.SelectionIdentityForTests = null; w.SetPreview(oldPreview); w.Width = oldWidth; w.Height = oldHeight; Report(s, "swap-panes"); }
     }
 
-    // NativeTests.10.cs: SettingsWindowLayoutAsync and VerifyLegacyProfilesAsync are lost.
+    // NativeTests.CoreServices.cs: SettingsWindowLayoutAsync and VerifyLegacyProfilesAsync are lost.
     private static async Task RunUpdate023UiAsync(MainWindow w, AppServices s, string root, string art)
     {
         // The UI checks run one after another on the same window, so each starts from the state
@@ -781,7 +781,7 @@ public static partial class NativeTests
         await VerifyLegacyProfilesAsync(s, root);
     }
 
-    // NativeTests.25.cs: FilePane.Sort/SortDir/LoadAsync/Grid, SortKey, SortDir and
+    // NativeTests.StoreMigration.cs: FilePane.Sort/SortDir/LoadAsync/Grid, SortKey, SortDir and
     // MainWindow.PreviewActive exist nowhere.
     /// <summary>
     /// screenshots is the output folder that Snap writes PNG captures into.

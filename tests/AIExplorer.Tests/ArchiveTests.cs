@@ -8,7 +8,7 @@ namespace AIExplorer.Tests;
 
 public sealed class ArchiveTests : IDisposable
 {
-    // The self-tests' own fixtures (NativeTests.18): a 7z holding fixture.txt ("fixture") and a
+    // The self-tests' own fixtures (NativeTests.CompressionLevels): a 7z holding fixture.txt ("fixture") and a
     // WinZip AES zip whose password is "fixture-only-026".
     const string SevenZip = "N3q8ryccAAOpCVKfEQAAAAAAAABuAAAAAAAAAFUHKikAMxpLeBPqtRo2oF///kXgAAEEBgABCREABwsBAAEjAwEBBV0AAIAADAcACAoB7kDlBQAABQERGQBmAGkAeAB0AHUAcgBlAC4AdAB4AHQAAAAUCgEA8020LmJz3QESCgEA8020LmJz3QETCgEA8020LmJz3QEVBgEAIIC2gQAA";
     const string AesZip = "UEsDBDMAAQhjAAAAcF0AAAAAPgAAACIAAAAPAAsAZml4dHVyZS1hZTIudHh0AZkHAAIAQUUDAAABAgMEBQYHCAkKCwwNDg8Qt6z1wsP3Ilt8w+VI8bilxc2OONBIFdsWzanRYXmrmwuvkZ35nqKdpQ211+XQRVBLAQIzADMAAQhjAAAAcF0AAAAAPgAAACIAAAAPAAsAAAAAAAAAIAAAAAAAAABmaXh0dXJlLWFlMi50eHQBmQcAAgBBRQMAAFBLBQYAAAAAAQABAEgAAAB2AAAAAAA=";
