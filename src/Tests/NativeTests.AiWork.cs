@@ -12,7 +12,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    private sealed partial class ads
+    private sealed partial class ReleaseSelectionChecks
     {
         internal async Task VerifyClipboardCutAsync()
         {
@@ -20,9 +20,9 @@ public static partial class NativeTests
             var second = Path.Combine(folder, "b.md");
             await FileClipboard.WriteAsync(new[] { first, second }, true, null);
             ClipboardState.Refresh();
-            hpo.w.PrimaryPane.RefreshClipboard();
-            var dimmed = hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 && ClipboardState.Status.Contains("2개");
-            Assert(dimmed, "이동 대기·흐림: dim=" + hpo.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 +
+            releaseContext.w.PrimaryPane.RefreshClipboard();
+            var dimmed = releaseContext.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 && ClipboardState.Status.Contains("2개");
+            Assert(dimmed, "이동 대기·흐림: dim=" + releaseContext.w.PrimaryPane.Entries.Single(e => e.Path == first).IsCut211 +
                 "; stateCut=" + ClipboardState.Cut +
                 "; statePaths=" + ClipboardState.Paths.Count +
                 "; readCut=" + FileClipboard.Read().Item2 +
@@ -31,7 +31,7 @@ public static partial class NativeTests
                 "; status=" + ClipboardState.Status);
 
             var ticket = ClipboardState.Ticket;
-            File.Move(first, Path.Combine(hpo.root, "moved-a.txt"));
+            File.Move(first, Path.Combine(releaseContext.root, "moved-a.txt"));
             await ClipboardState.CompleteMoveAsync(new[] { first, second }, ticket);
             Assert(ClipboardState.Cut && ClipboardState.Paths.Count == 1 && ClipboardState.Paths[0] == second,
                 "남은 파일만 이동 대기: " + ClipboardState.CompletionTrace + "; cut=" + ClipboardState.Cut + "; count=" + ClipboardState.Paths.Count + "; match=" + ClipboardState.Paths.Contains(second));
@@ -48,8 +48,8 @@ public static partial class NativeTests
 
         internal async Task VerifySettingsAndTodoAsync()
         {
-            var settings = new SettingsWindow(hpo.w, hpo.s);
-            var settingsShortcutChoice = new ApiSetupDialog(hpo.w, hpo.s);
+            var settings = new SettingsWindow(releaseContext.w, releaseContext.s);
+            var settingsShortcutChoice = new ApiSetupDialog(releaseContext.w, releaseContext.s);
             Assert(settingsShortcutChoice.ModelChoice is not null && ((ItemsControl)settings.BrowserChoice).Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
             settingsShortcutChoice.Close();
             var invalidPathRejected = false;
@@ -62,63 +62,63 @@ public static partial class NativeTests
             settings.Show();
             await Settle();
             await Settle();
-            hpo.hpc(settings, "release211-settings");
+            releaseContext.SaveShot(settings, "release211-settings");
             settings.Scroller.ScrollToEnd();
             await Settle();
             Assert(settings.Scroller.ScrollableHeight > 0, "작은 화면에서 설정 스크롤");
             settings.Close();
-            var moreButton = (Button)hpo.w.FindName("MoreButton");
-            var propertiesButton = (Button)hpo.w.FindName("PropertiesButton");
+            var moreButton = (Button)releaseContext.w.FindName("MoreButton");
+            var propertiesButton = (Button)releaseContext.w.FindName("PropertiesButton");
             Assert(ReferenceEquals(moreButton.Parent, propertiesButton.Parent) && ((Panel)moreButton.Parent).Children.IndexOf(moreButton) > ((Panel)propertiesButton.Parent).Children.IndexOf(propertiesButton), "파일 작업 그룹 마지막에 추가 작업");
 
-            new TodoService(hpo.s.Store).Save(new TodoItem { Title = "문서 검토 및 일정 확인", Due = DateTime.Today, Priority = 2 });
-            await hpo.w.NavigateAsync("todo", hpo.w.PrimaryPane, true, true);
+            new TodoService(releaseContext.s.Store).Save(new TodoItem { Title = "문서 검토 및 일정 확인", Due = DateTime.Today, Priority = 2 });
+            await releaseContext.w.NavigateAsync("todo", releaseContext.w.PrimaryPane, true, true);
             await Settle();
-            hpo.hpc(hpo.w, "release211-todo");
-            Assert(hpo.w.PrimaryPane.Mode == "todo" && hpo.w.PrimaryPane.TodoView?.IsVisible == true, "탐색기 내 할 일 화면");
+            releaseContext.SaveShot(releaseContext.w, "release211-todo");
+            Assert(releaseContext.w.PrimaryPane.Mode == "todo" && releaseContext.w.PrimaryPane.TodoView?.IsVisible == true, "탐색기 내 할 일 화면");
         }
 
         internal async Task VerifyAiWorkEntryAsync()
         {
             var aiTarget = Path.Combine(folder, "ai-work-local-search-proof.txt");
             File.WriteAllText(aiTarget, "AI 작업 로컬 검색 검증");
-            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
-            hpo.w.PrimaryPane.ClearSelection211();
+            await releaseContext.w.NavigateAsync(folder, releaseContext.w.PrimaryPane, true, true);
+            releaseContext.w.PrimaryPane.ClearSelection211();
 
-            var aiGroup = (FrameworkElement)hpo.w.FindName("ToolsCommandsGroup");
-            var aiEntry = (Button)hpo.w.FindName("AiToolsButton");
+            var aiGroup = (FrameworkElement)releaseContext.w.FindName("ToolsCommandsGroup");
+            var aiEntry = (Button)releaseContext.w.FindName("AiToolsButton");
             Assert(((UIElement)aiEntry).IsVisible && aiGroup.IsAncestorOf(aiEntry), "AI 작업은 상단 도구 그룹에서 열기");
 
-            var aiTab = (TabItem)hpo.w.DocumentPreview.Tabs.Items[1];
+            var aiTab = (TabItem)releaseContext.w.DocumentPreview.Tabs.Items[1];
             var aiWork = ((ContentControl)aiTab).Content as FrameworkElement ?? throw new InvalidOperationException("미리보기 AI 작업 내용이 없습니다.");
             Window? directFloating = null;
             try
             {
                 aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Settle();
-                directFloating = hpo.hpk();
+                directFloating = releaseContext.AiWorkWindow();
                 Assert(directFloating.IsVisible && ReferenceEquals(((ContentControl)directFloating).Content, aiWork) && !ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "선택이 없을 때만 동일 작업 화면을 별도 창에 넣기");
 
                 var sharedText = System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
                 sharedText.Text = "같은 작업 대상의 요청 초안";
 
-                hpo.hpc(directFloating, "release211-ai-floating");
+                releaseContext.SaveShot(directFloating, "release211-ai-floating");
                 directFloating.Close();
                 directFloating = null;
                 Assert(ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "별도 창 닫기 후 미리보기 탭에 같은 화면 복원");
 
                 aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Settle();
-                directFloating = hpo.hpk();
+                directFloating = releaseContext.AiWorkWindow();
                 Assert(ReferenceEquals(((ContentControl)directFloating).Content, aiWork) &&
                        System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
                     "같은 작업 대상으로 다시 열었을 때 입력 유지");
 
-                await hpo.w.SelectPathAsync(aiTarget, hpo.w.PrimaryPane);
+                await releaseContext.w.SelectPathAsync(aiTarget, releaseContext.w.PrimaryPane);
                 aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Settle();
                 await Settle();
-                Assert(!directFloating.IsVisible && ReferenceEquals(((ContentControl)aiTab).Content, aiWork) && ReferenceEquals(hpo.w.DocumentPreview.Tabs.SelectedItem, aiTab),
+                Assert(!directFloating.IsVisible && ReferenceEquals(((ContentControl)aiTab).Content, aiWork) && ReferenceEquals(releaseContext.w.DocumentPreview.Tabs.SelectedItem, aiTab),
                     "파일을 선택하면 별도 창 없이 기존 AI 작업 탭 열기");
                 directFloating = null;
             }
@@ -134,11 +134,11 @@ public static partial class NativeTests
             const string secondSearchResult = "ai-work-next-search-proof";
             File.WriteAllText(Path.Combine(folder, firstSearchResult + ".txt"), "첫 번째 로컬 검색 응답");
             File.WriteAllText(Path.Combine(folder, secondSearchResult + ".txt"), "두 번째 로컬 검색 응답");
-            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
-            hpo.w.PrimaryPane.ClearSelection211();
-            ((Button)hpo.w.FindName("AiToolsButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await releaseContext.w.NavigateAsync(folder, releaseContext.w.PrimaryPane, true, true);
+            releaseContext.w.PrimaryPane.ClearSelection211();
+            ((Button)releaseContext.w.FindName("AiToolsButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Settle();
-            var floating = Application.Current.Windows.OfType<Window>().Single(item => ReferenceEquals(item.Owner, hpo.w) && item.Title == "AI 작업");
+            var floating = Application.Current.Windows.OfType<Window>().Single(item => ReferenceEquals(item.Owner, releaseContext.w) && item.Title == "AI 작업");
             try
             {
                 var visibleWork = (FrameworkElement)floating.Content;
@@ -151,14 +151,14 @@ public static partial class NativeTests
                     Assert(send.IsEnabled, "AI 연결 없이 검색 요청 전송");
                     send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     for (var attempt = 0; attempt < 50 && !hasVisibleResult(term); attempt++) await Task.Delay(100);
-                    Assert(hasVisibleResult(term) && System.Linq.Enumerable.Any(hpo.w.PrimaryPane.Entries, item => item.Path == Path.Combine(folder, term + ".txt")),
+                    Assert(hasVisibleResult(term) && System.Linq.Enumerable.Any(releaseContext.w.PrimaryPane.Entries, item => item.Path == Path.Combine(folder, term + ".txt")),
                         "실제 파일 검색 결과와 대화 답변 표시");
                 }
 
                 await RequestSearchAsync(firstSearchResult);
                 await RequestSearchAsync(secondSearchResult);
                 Assert(hasVisibleResult(firstSearchResult) && hasVisibleResult(secondSearchResult), "두 번째 요청 후에도 이전 답변 유지");
-                hpo.hpc(floating, "release211-ai-conversation");
+                releaseContext.SaveShot(floating, "release211-ai-conversation");
             }
             finally
             {
@@ -168,20 +168,20 @@ public static partial class NativeTests
 
         internal async Task VerifySearchCancellationAsync()
         {
-            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
+            await releaseContext.w.NavigateAsync(folder, releaseContext.w.PrimaryPane, true, true);
             var cancellationFinished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var previousSideEffectMode = hpo.w.Testing;
-            hpo.w.Testing = true;
-            hpo.w.BeforeSearchScan = async cancellationToken =>
+            var previousSideEffectMode = releaseContext.w.Testing;
+            releaseContext.w.Testing = true;
+            releaseContext.w.BeforeSearchScan = async cancellationToken =>
             {
                 cancellationFinished.TrySetResult(true);
                 await Task.Delay(Timeout.Infinite, cancellationToken);
             };
             try
             {
-                var search = hpo.w.RunAiWorkAsync("search", new AiOptions { Prompt = "대화 검색 중지 검증" }, CancellationToken.None, null);
+                var search = releaseContext.w.RunAiWorkAsync("search", new AiOptions { Prompt = "대화 검색 중지 검증" }, CancellationToken.None, null);
                 await cancellationFinished.Task.WaitAsync(TimeSpan.FromSeconds(5));
-                ((Button)hpo.w.FindName("CancelJobButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                ((Button)releaseContext.w.FindName("CancelJobButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 var canceled = false;
                 try { await search; }
                 catch (OperationCanceledException) { canceled = true; }
@@ -189,8 +189,8 @@ public static partial class NativeTests
             }
             finally
             {
-                hpo.w.BeforeSearchScan = null;
-                hpo.w.Testing = previousSideEffectMode;
+                releaseContext.w.BeforeSearchScan = null;
+                releaseContext.w.Testing = previousSideEffectMode;
             }
         }
 
@@ -200,15 +200,15 @@ public static partial class NativeTests
             Directory.CreateDirectory(organizeFolder);
             var nestedOrganizeFile = Path.Combine(organizeFolder, "대상.txt");
             File.WriteAllText(nestedOrganizeFile, "폴더 정리 기본 범위");
-            await hpo.w.NavigateAsync(folder, hpo.w.PrimaryPane, true, true);
-            await hpo.w.SelectPathAsync(organizeFolder, hpo.w.PrimaryPane);
-            var organizeScopes = AiOrganizationScope.FromSelection(hpo.w.PrimaryPane.Selected);
+            await releaseContext.w.NavigateAsync(folder, releaseContext.w.PrimaryPane, true, true);
+            await releaseContext.w.SelectPathAsync(organizeFolder, releaseContext.w.PrimaryPane);
+            var organizeScopes = AiOrganizationScope.FromSelection(releaseContext.w.PrimaryPane.Selected);
             Assert(organizeScopes.Count == 1 && organizeScopes[0].Folder == organizeFolder, "현재 목록의 부모 폴더 대신 선택한 하위 폴더를 사용");
             var organizeOpened = false;
             var organizeCloseTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
             organizeCloseTimer.Tick += (_, _) =>
             {
-                var review = Application.Current.Windows.OfType<AiOrganizationWindow>().SingleOrDefault(item => ReferenceEquals(item.Owner, hpo.w) && item.IsVisible);
+                var review = Application.Current.Windows.OfType<AiOrganizationWindow>().SingleOrDefault(item => ReferenceEquals(item.Owner, releaseContext.w) && item.IsVisible);
                 if (review is null) return;
                 organizeOpened = true;
                 review.Close();
@@ -216,7 +216,7 @@ public static partial class NativeTests
             organizeCloseTimer.Start();
             try
             {
-                var organized = await hpo.w.RunAiWorkAsync("organize", new AiOptions(), CancellationToken.None, null);
+                var organized = await releaseContext.w.RunAiWorkAsync("organize", new AiOptions(), CancellationToken.None, null);
                 Assert(organizeOpened && organized.Text.Contains("AI 자동 정리"), "API 연결이나 실제 파일 변경 없이 정리 범위 검토 창 열기");
             }
             finally { organizeCloseTimer.Stop(); }
@@ -224,7 +224,7 @@ public static partial class NativeTests
         }
     }
 
-    private sealed partial class aeg
+    private sealed partial class RenameChecks
     {
         public MainWindow w;
         public FilePane pane;

@@ -27,7 +27,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    private sealed partial class aeg
+    private sealed partial class RenameChecks
     {
         internal async Task PendingRefreshKeepsEntriesAsync()
         {

@@ -270,51 +270,51 @@ public static partial class NativeTests
 
     private static IEnumerable<string> RenameTexts(DataGridRow row) => TodoVisual<TextBlock>(row).Select(text => text.Text);
 
-    sealed partial class zr
+    sealed partial class ArchiveCommandChecks
     {
         public MainWindow w;
         public AppServices s;
         public string root, input, output, zip, art;
     }
 
-    private sealed partial class aba
+    private sealed partial class PreviewCacheCase
     {
         public string path;
         public FileEntry staleEntry;
-        public aas hfe;
+        public PdfCacheContext pdfContext;
     }
 
-    private sealed class aas
+    private sealed class PdfCacheContext
     {
         public AppServices s;
         public string pdf;
     }
 
-    sealed partial class ade
+    sealed partial class MenuAndJobChecks
     {
         public MainWindow w;
         public AppServices s;
     }
 
-    private sealed partial class ads
+    private sealed partial class ReleaseSelectionChecks
     {
         public string folder;
-        public hpo hpo;
+        public ReleaseCheckContext releaseContext;
     }
 
     /// <summary>
     /// The window, services and folder the release checks share, with their screenshot and AI
     /// window lookups.
     /// </summary>
-    private sealed class hpo
+    private sealed class ReleaseCheckContext
     {
         public MainWindow w;
         public AppServices s;
         public string root;
 
-        public void hpc(FrameworkElement view, string name) =>
+        public void SaveShot(FrameworkElement view, string name) =>
             CaptureService.Save(CaptureService.Snapshot(view, (int)view.ActualWidth, (int)view.ActualHeight), Folder(s.DataRoot, "screenshots"), name, "png", false);
 
-        public Window hpk() => Application.Current.Windows.OfType<Window>().Single(item => item.Owner == w && item.Title == "AI 작업");
+        public Window AiWorkWindow() => Application.Current.Windows.OfType<Window>().Single(item => item.Owner == w && item.Title == "AI 작업");
     }
 }

@@ -22,18 +22,18 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    private sealed partial class aba
+    private sealed partial class PreviewCacheCase
     {
         internal string CopyPdfToPreviewCache()
         {
             // The key is the uppercase hex SHA-256 of the UTF-8 text path + "|" + fingerprint, so
             // a changed fingerprint for the same path gives a different cache file name.
             var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path + "|" + DocumentService.Fingerprint(path))));
-            var cached = Path.Combine(hfe.s.DataRoot, "preview-cache", key + ".pdf");
+            var cached = Path.Combine(pdfContext.s.DataRoot, "preview-cache", key + ".pdf");
             // The directory must exist before File.Copy, which fails on a missing target folder.
             // The copy overwrites any earlier file with the same key.
             Directory.CreateDirectory(Path.GetDirectoryName(cached)!);
-            File.Copy(hfe.pdf, cached, true);
+            File.Copy(pdfContext.pdf, cached, true);
             return cached;
         }
 
@@ -54,7 +54,7 @@ public static partial class NativeTests
     {
         public string path;
         public FileEntry staleEntry;
-        public aas context;
+        public PdfCacheContext context;
 
         internal string CopyPdfToPreviewCache()
         {
@@ -72,7 +72,7 @@ public static partial class NativeTests
         internal bool IsStalePreviewAgain(PdfWindow v) => v.Title == staleEntry.Name;
     }
 
-    private sealed partial class abe
+    private sealed partial class FolderIndexChecks
     {
         /// <summary>
         /// These fields are shared by all the tests below. Every test folder sits under root. The

@@ -22,7 +22,7 @@ namespace AIExplorer.Tests;
 
 public static partial class NativeTests
 {
-    sealed partial class ade{
+    sealed partial class MenuAndJobChecks{
  /// <summary>
  /// The file is selected before the menu is built, so the context menu is built with a selection.
  /// </summary>
@@ -118,5 +118,5 @@ var package=new DataPackage();WindowsShare.Populate(package,new IStorageItem[]{i
 // Clicking ShareButton must pass the launcher only the selected path.
 await w.NavigateAsync(root,w.PrimaryPane,true,true);await w.SelectPathAsync(file,w.PrimaryPane);w.ShareLauncher=p=>{given=p;return Task.CompletedTask;};try{((System.Windows.Controls.Button)w.FindName("ShareButton")!).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));await Settle();Assert(given?.Single()==file,"상단공유선택전달; 네이티브공유전송대체");}finally{w.ShareLauncher=null;}}
  }
-    sealed partial class adr{public string screenshots;public string root;public AppServices s;public MainWindow w;}
+    sealed partial class ScreenshotRunContext{public string screenshots;public string root;public AppServices s;public MainWindow w;}
 }

@@ -29,13 +29,13 @@ public static partial class NativeTests
     /// Scenario holder whose public fields must all be assigned before any method runs: fixtures go
     /// under root, screenshots under art, and thumbnail layout data under the data root of s.
     /// </summary>
-    sealed class aal
+    sealed class PreviewAndEditorChecks
     {
         public string root;
         public MainWindow w;
         public string art;
         public AppServices s;
-        public async Task hdg()
+        public async Task HtmlAndMarkdownPreviewAsync()
         {
                 // The HTML fixture includes an inline script that would set window.shouldNotRun,
                 // so the preview can be checked for script blocking, and a 90px coloured block so
@@ -69,11 +69,11 @@ public static partial class NativeTests
                 Assert(await core.ExecuteScriptAsync("document.querySelectorAll('table').length")=="1","Markdown 표");
                 using(var output=File.Create(Path.Combine(art,"34-Markdown실제보기.png"))) await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,output);
         }
-        public async Task hdh()
+        public async Task VirtualizedThumbnailsAsync()
         {
                 // layout keeps the tile panel reference that the per-child record step uses
                 // further down.
-                var layout=new aam();
+                var layout=new ThumbnailLayout();
                 var folder=Path.Combine(root,"이미지썸네일");
                 Directory.CreateDirectory(folder);
                 BitmapSource image=ColorImage(320,180,Colors.SkyBlue);
@@ -99,7 +99,7 @@ public static partial class NativeTests
                 await Settle();
                 // Select is lazy, so records are built only when the serializer enumerates them on
                 // the next line; layout.panel must still be the live panel at that point.
-                var records=Enumerable.Range(0,VisualTreeHelper.GetChildrenCount(layout.panel)).Select(layout.hdk);
+                var records=Enumerable.Range(0,VisualTreeHelper.GetChildrenCount(layout.panel)).Select(layout.TileRecord);
                 File.WriteAllText(Path.Combine(s.DataRoot,"thumbnail-layout.json"),System.Text.Json.JsonSerializer.Serialize(records));
                 // One screenshot is rendered from the WPF visual tree at the window's actual size,
                 // and the next is taken from the native window handle.
@@ -111,7 +111,7 @@ public static partial class NativeTests
                 w.PrimaryPane.ApplyView();
                 await w.NavigateAsync(root);
         }
-        public async Task hdi()
+        public async Task FullSelectionCropAndEllipseMoveAsync()
         {
                 // Opens the editor on a 1200x850 image inside a 700x650 window, so the image is
                 // larger than its view.
@@ -139,7 +139,7 @@ public static partial class NativeTests
                 }
                 finally { close.Close(); }
         }
-        public async Task hdj()
+        public async Task CloseEitherSplitPaneAsync()
         {
                 var left=Path.Combine(root,"닫기왼쪽");
                 var right=Path.Combine(root,"닫기오른쪽");
@@ -162,9 +162,9 @@ public static partial class NativeTests
                 await w.NavigateAsync(root);
         }
     }
-    sealed partial class zr
+    sealed partial class ArchiveCommandChecks
     {
-        public async Task haz()
+        public async Task ToolbarCompressPreviewExtractAsync()
         {
                 await w.SelectPathAsync(input,w.PrimaryPane);
                 // The hook answers the compress prompt with a fixed request for zip and default
@@ -194,7 +194,7 @@ public static partial class NativeTests
                 Assert(s.Store.Operations().Any(o=>o.Type=="compress") && s.Store.Operations().Any(o=>o.Type=="extract"),"압축/해제 작업 이력");
                 CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle),art,"archive-preview-extract","png",false);
         }
-        public async Task hbd()
+        public async Task SplitArchivePartsAsync()
         {
                 var bytes = File.ReadAllBytes(zip);
                 var first = Path.Combine(root,"분할.zip.001");
@@ -225,7 +225,7 @@ public static partial class NativeTests
                 Assert(defaultFolderCorrect && s.Store.Operations().Count(operation=>operation.Type=="extract")==before+1,"한 묶음은 한 번만 추출");
                 Assert(File.ReadAllText(Path.Combine(expected,"source026.txt"))==File.ReadAllText(input),"중복 선택 결과 내용");
         }
-        public async Task hbe()
+        public async Task CompressKeepsSearchResultsAsync()
         {
                 w.SetPreview(false);
                 await w.NavigateAsync(root,w.PrimaryPane,true,true);
@@ -248,7 +248,7 @@ public static partial class NativeTests
                 w.SetSearchQuery("");
                 await w.ResetSearchFiltersAsync();
         }
-        public Task hbf()
+        public Task ArchiveOptionDialogsAsync()
         {
                 foreach(bool extracting in new[]{false,true})
                 {
@@ -279,7 +279,7 @@ public static partial class NativeTests
     /// </summary>
     sealed class ArchiveDialogCase
     {
-            public bool extracting;public zr owner;
+            public bool extracting;public ArchiveCommandChecks owner;
     }
     sealed class ArchiveDialogWatcher
     {
@@ -308,10 +308,10 @@ public static partial class NativeTests
                 }catch(Exception failedCheck){failure=failedCheck;}finally{dialog.Close();}
         }
     }
-    sealed class zx
+    sealed class CaptureClipboardChecks
     {
         public string root;public MainWindow w;
-        public async Task hbr()
+        public async Task ClipboardKeptAfterPreviewCancelAsync()
         {
                 var source=ColorImage(160,100,Colors.SkyBlue);
                 var folder=Path.Combine(root,"clipboard-preview-cancel");
@@ -328,7 +328,7 @@ public static partial class NativeTests
                 // and the folder was never created.
                 Assert(previewCalled&&saved==null&&ClipboardImageIs(160,100)&&!Directory.Exists(folder),"미리보기 취소 후 클립보드 원본 유지·저장 불필요");
         }
-        public async Task hbs()
+        public async Task ClipboardWithoutPreviewAsync()
         {
                 var source=ColorImage(320,180,Colors.LightGreen);
                 var folder=Path.Combine(root,"clipboard-no-preview");
@@ -337,7 +337,7 @@ public static partial class NativeTests
                 var saved=await CaptureService.FinishCaptureAsync(w,source,folder,"capture","png",false,null,null);
                 Assert(saved!=null&&File.Exists(saved)&&ClipboardImageIs(320,180),"바로 저장 흐름의 클립보드 이미지");
         }
-        public async Task hbt()
+        public async Task ClipboardTakesEditedImageAsync()
         {
                 var source=ColorImage(240,150,Colors.White);
                 var folder=Path.Combine(root,"clipboard-edited");
@@ -352,7 +352,7 @@ public static partial class NativeTests
                 Assert(saved!=null&&File.Exists(saved)&&ClipboardImageIs(130,90),"최종 편집본으로 클립보드 교체");
         }
     }
-    sealed partial class aam
+    sealed partial class ThumbnailLayout
     {
         /// <summary>
         /// Set by the thumbnail scenario after the view is applied, and read while its per-child

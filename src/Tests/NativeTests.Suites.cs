@@ -119,7 +119,7 @@ public static partial class NativeTests
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "release211");
-        var c = new ads { folder = Folder(root, "selection"), hpo = new hpo { w = w, s = s, root = root } };
+        var c = new ReleaseSelectionChecks { folder = Folder(root, "selection"), releaseContext = new ReleaseCheckContext { w = w, s = s, root = root } };
         WriteInDirectory(c.folder, "a.txt", "1234"); WriteInDirectory(c.folder, "b.md", "5678");
         await w.NavigateAsync(c.folder, w.PrimaryPane, true, true);
         try
@@ -165,7 +165,7 @@ public static partial class NativeTests
     public static async Task RunRelease028Async(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
-        var c = new ade { w = w, s = s };
+        var c = new MenuAndJobChecks { w = w, s = s };
         string pdf = PdfScrollFixture(Work(s), "wheel028.pdf", 5);
         var view = new NativePdfView();
         var host = new Window { Owner = w, Title = "PDF 휠 검증", Width = 900, Height = 650, Content = view };
@@ -204,12 +204,12 @@ public static partial class NativeTests
     public static async Task RunCaptureClipboardUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady;
-        var c = new zx { root = Work(s), w = w };
+        var c = new CaptureClipboardChecks { root = Work(s), w = w };
         try
         {
-            await Check("캡처 이미지가 미리보기 전에 복사되고 취소 후에도 유지", c.hbr);
-            await Check("미리보기 없는 캡처도 즉시 클립보드 복사 후 저장", c.hbs);
-            await Check("편집 결과 저장 시 클립보드를 최신 이미지로 갱신", c.hbt);
+            await Check("캡처 이미지가 미리보기 전에 복사되고 취소 후에도 유지", c.ClipboardKeptAfterPreviewCancelAsync);
+            await Check("미리보기 없는 캡처도 즉시 클립보드 복사 후 저장", c.ClipboardWithoutPreviewAsync);
+            await Check("편집 결과 저장 시 클립보드를 최신 이미지로 갱신", c.ClipboardTakesEditedImageAsync);
         }
         finally { Report(s, "capture-clipboard"); }
     }
@@ -242,12 +242,12 @@ public static partial class NativeTests
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "image025"), art = Folder(s.DataRoot, "screenshots");
-        var c = new aal { root = root, w = w, art = art, s = s };
+        var c = new PreviewAndEditorChecks { root = root, w = w, art = art, s = s };
         try
         {
             await Check("캡처 편집 전체 보기·중앙 정렬·원본 해상도 저장", () => shellAsync(w, art, root));
             await Check("그림판 편집 연결·변경 불러오기·실행 취소", () => paintReloadAsync(w, root));
-            await Check("전체 선택 크롭·타원 주석 이동", c.hdi);
+            await Check("전체 선택 크롭·타원 주석 이동", c.FullSelectionCropAndEllipseMoveAsync);
             Assert(w.LastError == null, "이미지 편집 UI 예외: " + w.LastError);
         }
         finally { Report(s, "image"); }
@@ -296,7 +296,7 @@ public static partial class NativeTests
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "folder-index026"), queueA = Path.Combine(root, "대기열A"), queueB = Path.Combine(root, "대기열B");
-        var c = new abe
+        var c = new FolderIndexChecks
         {
             root = root, s = s, w = w, queueA = queueA, queueB = queueB,
             a1 = WriteInDirectory(queueA, "a1.txt", "대기열 A 첫 문서"), a2 = WriteInDirectory(queueA, "a2.txt", "대기열 A 둘째 문서"),
@@ -315,10 +315,10 @@ public static partial class NativeTests
     public static async Task RunHtmlScriptsUiAsync(MainWindow w, AppServices s)
     {
         results.Clear(); await w.WhenReady; w.SetPreview(true);
-        var c = new aal { root = Folder(Work(s), "html025"), w = w, art = Folder(s.DataRoot, "screenshots"), s = s };
+        var c = new PreviewAndEditorChecks { root = Folder(Work(s), "html025"), w = w, art = Folder(s.DataRoot, "screenshots"), s = s };
         try
         {
-            await Check("HTML 스크립트 차단과 Markdown 표의 실제 보기", c.hdg);
+            await Check("HTML 스크립트 차단과 Markdown 표의 실제 보기", c.HtmlAndMarkdownPreviewAsync);
             Assert(w.LastError == null, "HTML 미리보기 UI 예외: " + w.LastError);
         }
         finally { Report(s, "html"); }
@@ -333,7 +333,7 @@ public static partial class NativeTests
     {
         results.Clear(); await w.WhenReady;
         string root = Folder(Work(s), "rename025");
-        var c = new aeg
+        var c = new RenameChecks
         {
             w = w, pane = w.PrimaryPane, s = s, root = root,
             original = WriteInDirectory(root, "확정전.txt", "Enter로 확정할 테스트 문서"), renamed = Path.Combine(root, "확정후.txt"),
@@ -638,12 +638,12 @@ public static partial class NativeTests
     /// </summary>
     private static Task RunJob(MainWindow w, string label, Func<CancellationToken, Task> work, bool canCancel) => w.JobAsync(label, work, canCancel);
 
-    sealed partial class aam
+    sealed partial class ThumbnailLayout
     {
         /// <summary>
         /// Size and panel position of the tile at index, for the thumbnail layout log.
         /// </summary>
-        public object hdk(int index)
+        public object TileRecord(int index)
         {
             var tile = (FrameworkElement)VisualTreeHelper.GetChild(panel, index);
             return new { item = tile.DataContext?.ToString(), tile.ActualWidth, tile.ActualHeight, position = tile.TranslatePoint(new Point(), panel) };

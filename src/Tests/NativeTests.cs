@@ -250,14 +250,14 @@ public static partial class NativeTests
         string input = Path.Combine(root, "source026.txt"); File.WriteAllText(input, "화면 명령의 실제 압축·해제 검증");
         string zip = Path.Combine(root, "화면압축.zip"), output = Path.Combine(root, "화면풀기");
         string art = Path.Combine(s.DataRoot, "screenshots"); Directory.CreateDirectory(art);
-        var c = new zr { w = w, s = s, root = root, input = input, zip = zip, output = output, art = art };
+        var c = new ArchiveCommandChecks { w = w, s = s, root = root, input = input, zip = zip, output = output, art = art };
         try
         {
             await Check("압축 아이콘·다중 선택 RMB·폴더 인덱싱 메뉴", () => ArchiveAsync(s, root, w, art, input));
-            await Check("상단 압축 실행→미리보기 압축풀기 버튼→실제 결과와 원본 보존", c.haz);
-            await Check("분할 압축 조각에서 메뉴·미리보기·중복 선택 확인", c.hbd);
-            await Check("압축 결과 생성으로 검색 결과가 사라지거나 폴더가 바뀌지 않음", c.hbe);
-            await Check("압축·풀기 옵션 창의 현재 창 소유·하단 버튼·암호 정리", c.hbf);
+            await Check("상단 압축 실행→미리보기 압축풀기 버튼→실제 결과와 원본 보존", c.ToolbarCompressPreviewExtractAsync);
+            await Check("분할 압축 조각에서 메뉴·미리보기·중복 선택 확인", c.SplitArchivePartsAsync);
+            await Check("압축 결과 생성으로 검색 결과가 사라지거나 폴더가 바뀌지 않음", c.CompressKeepsSearchResultsAsync);
+            await Check("압축·풀기 옵션 창의 현재 창 소유·하단 버튼·암호 정리", c.ArchiveOptionDialogsAsync);
             Assert(w.LastError == null, "압축 화면 예외: " + w.LastError?.ToString());
         }
         finally { w.CompressDialogForTests = null; w.ExtractDialogForTests = null; Report(s, "archive-ui"); }
