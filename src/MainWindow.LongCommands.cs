@@ -148,7 +148,7 @@ public partial class MainWindow : Window
    // pane's folder if it exists, else to a folder picker.
    if(selection.Count>0)throw new InvalidOperationException("정리할 수 있는 실제 파일이나 폴더를 선택해 주세요.");
    string? folder=Directory.Exists(pane.Location)?pane.Location:Dialogs.Folder(owner,null);
-   if(folder==null)return false;scopes=new[]{new AiOrganizationScope(folder,(IReadOnlyList<FileEntry>?)null)};
+   if(folder==null)return false;scopes=new[]{new AiOrganizationScope(folder,null)};
   }
   var window=new AiOrganizationWindow(owner,services,scopes,prompt);
   window.ShowDialog();

@@ -67,7 +67,7 @@ public sealed class DragVisual : Window
         };
         SourceInitialized += (_, _) =>
         {
-            var h = (HwndSource)HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+            var h = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
             h.AddHook(Hook);
         };
     }

@@ -1561,7 +1561,7 @@ public sealed partial class FilePane : UserControl
     /// </summary>
     void ApplySelection(ISet<FileEntry> wanted, bool notify = true)
     {
-        var selected = Options.LargeIcons ? (IList)IconView.SelectedItems : GridView.SelectedItems;
+        var selected = Options.LargeIcons ? IconView.SelectedItems : GridView.SelectedItems;
         updating = true;
         try
         {
@@ -1748,7 +1748,7 @@ public sealed partial class FilePane : UserControl
         var move = e.KeyStates.HasFlag(DragDropKeyStates.ControlKey)
             || (!e.KeyStates.HasFlag(DragDropKeyStates.ShiftKey) && paths.All(p => string.Equals(Path.GetPathRoot(p), Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase)));
         e.Effects = valid ? (move ? DragDropEffects.Move : DragDropEffects.Copy) : DragDropEffects.None;
-        BorderThickness = new((double)(valid ? 2 : 0));
+        BorderThickness = new(valid ? 2 : 0);
         SetResourceReference(BorderBrushProperty, "ExplorerAccent");
         e.Handled = true;
     }
