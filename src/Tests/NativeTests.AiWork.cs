@@ -50,7 +50,7 @@ public static partial class NativeTests
         {
             var settings = new SettingsWindow(releaseContext.w, releaseContext.s);
             var settingsShortcutChoice = new ApiSetupDialog(releaseContext.w, releaseContext.s);
-            Assert(settingsShortcutChoice.ModelChoice is not null && ((ItemsControl)settings.BrowserChoice).Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
+            Assert(settingsShortcutChoice.ModelChoice is not null && settings.BrowserChoice.Items.Count == 3, "AI 연결 설정의 모델·브라우저 선택");
             settingsShortcutChoice.Close();
             var invalidPathRejected = false;
             try { SettingsWindow.ValidatePaths(@"relative\path"); }
@@ -87,17 +87,17 @@ public static partial class NativeTests
 
             var aiGroup = (FrameworkElement)releaseContext.w.FindName("ToolsCommandsGroup");
             var aiEntry = (Button)releaseContext.w.FindName("AiToolsButton");
-            Assert(((UIElement)aiEntry).IsVisible && aiGroup.IsAncestorOf(aiEntry), "AI 작업은 상단 도구 그룹에서 열기");
+            Assert(aiEntry.IsVisible && aiGroup.IsAncestorOf(aiEntry), "AI 작업은 상단 도구 그룹에서 열기");
 
             var aiTab = (TabItem)releaseContext.w.DocumentPreview.Tabs.Items[1];
-            var aiWork = ((ContentControl)aiTab).Content as FrameworkElement ?? throw new InvalidOperationException("미리보기 AI 작업 내용이 없습니다.");
+            var aiWork = aiTab.Content as FrameworkElement ?? throw new InvalidOperationException("미리보기 AI 작업 내용이 없습니다.");
             Window? directFloating = null;
             try
             {
                 aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Settle();
                 directFloating = releaseContext.AiWorkWindow();
-                Assert(directFloating.IsVisible && ReferenceEquals(((ContentControl)directFloating).Content, aiWork) && !ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "선택이 없을 때만 동일 작업 화면을 별도 창에 넣기");
+                Assert(directFloating.IsVisible && ReferenceEquals(directFloating.Content, aiWork) && !ReferenceEquals(aiTab.Content, aiWork), "선택이 없을 때만 동일 작업 화면을 별도 창에 넣기");
 
                 var sharedText = System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력");
                 sharedText.Text = "같은 작업 대상의 요청 초안";
@@ -105,12 +105,12 @@ public static partial class NativeTests
                 releaseContext.SaveShot(directFloating, "release211-ai-floating");
                 directFloating.Close();
                 directFloating = null;
-                Assert(ReferenceEquals(((ContentControl)aiTab).Content, aiWork), "별도 창 닫기 후 미리보기 탭에 같은 화면 복원");
+                Assert(ReferenceEquals(aiTab.Content, aiWork), "별도 창 닫기 후 미리보기 탭에 같은 화면 복원");
 
                 aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Settle();
                 directFloating = releaseContext.AiWorkWindow();
-                Assert(ReferenceEquals(((ContentControl)directFloating).Content, aiWork) &&
+                Assert(ReferenceEquals(directFloating.Content, aiWork) &&
                        System.Linq.Enumerable.OfType<TextBox>(ArchiveVisuals(aiWork)).Single(box => AutomationProperties.GetName(box) == "AI 요청 입력").Text == "같은 작업 대상의 요청 초안",
                     "같은 작업 대상으로 다시 열었을 때 입력 유지");
 
@@ -118,7 +118,7 @@ public static partial class NativeTests
                 aiEntry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await Settle();
                 await Settle();
-                Assert(!directFloating.IsVisible && ReferenceEquals(((ContentControl)aiTab).Content, aiWork) && ReferenceEquals(releaseContext.w.DocumentPreview.Tabs.SelectedItem, aiTab),
+                Assert(!directFloating.IsVisible && ReferenceEquals(aiTab.Content, aiWork) && ReferenceEquals(releaseContext.w.DocumentPreview.Tabs.SelectedItem, aiTab),
                     "파일을 선택하면 별도 창 없이 기존 AI 작업 탭 열기");
                 directFloating = null;
             }

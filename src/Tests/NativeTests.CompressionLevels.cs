@@ -42,15 +42,15 @@ public static partial class NativeTests
         var menu=w.PrimaryPane.BuildContextMenu();
         // Single throws when zero or several items carry the header, so a missing or duplicated
         // menu item ends the test with an exception rather than a false assertion.
-        Assert(((System.Windows.Controls.MenuItem)menu.Items.OfType<System.Windows.Controls.MenuItem>().Single(i=>i.Header?.ToString()=="압축하기")).IsEnabled&&!((System.Windows.Controls.MenuItem)menu.Items.OfType<System.Windows.Controls.MenuItem>().Single(i=>i.Header?.ToString()=="압축 풀기")).IsEnabled,
+        Assert(menu.Items.OfType<System.Windows.Controls.MenuItem>().Single(i=>i.Header?.ToString()=="압축하기").IsEnabled&&!menu.Items.OfType<System.Windows.Controls.MenuItem>().Single(i=>i.Header?.ToString()=="압축 풀기").IsEnabled,
             "일반 파일 RMB 압축 가능·풀기 비활성");
         string folder=Path.Combine(root,"등록할폴더"); Directory.CreateDirectory(folder);
         // The folder is created after the earlier listing, so root is navigated again before the
         // folder can be selected.
         await w.NavigateAsync(root,w.PrimaryPane,true,true);
         await w.SelectPathAsync(folder,w.PrimaryPane); menu=w.PrimaryPane.BuildContextMenu();
-        Assert(((System.Windows.Controls.MenuItem)menu.Items.OfType<System.Windows.Controls.MenuItem>()
-            .Single(i=>i.Header?.ToString()=="인덱싱 추가/설정")).IsEnabled,
+        Assert(menu.Items.OfType<System.Windows.Controls.MenuItem>()
+            .Single(i=>i.Header?.ToString()=="인덱싱 추가/설정").IsEnabled,
             "폴더 RMB 인덱싱 진입점");
         // Saves the window image as a PNG named archive-toolbar-context under art.
         CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle),

@@ -158,12 +158,12 @@ public static partial class NativeTests
         Assert(Math.Abs(Center(close) - Center(label)) < 1
             && Math.Abs(Center(icon) - Center(label)) < 1, "세 요소 세로 중앙");
         // The close button must be exactly 24 units high, and its content must be a vector Path.
-        Assert(close.ActualHeight == 24 && ((System.Windows.Controls.ContentControl)close).Content is System.Windows.Shapes.Path,
+        Assert(close.ActualHeight == 24 && close.Content is System.Windows.Shapes.Path,
             "닫기 아이콘 크기");
         // The close button's right edge is measured in the tab's own coordinates; a tab 180 wide
         // with the edge at 172 leaves a gap of 8, which falls inside the allowed 6 to 12.
         var closeRight = close.TransformToAncestor(tab)
-            .TransformBounds(new Rect(((System.Windows.UIElement)close).RenderSize)).Right;
+            .TransformBounds(new Rect(close.RenderSize)).Right;
         Assert(tab.ActualWidth - closeRight is >= 6 and <= 12, "탭 우측 끝 정렬");
         CaptureService.Save(CaptureService.WindowImage(new System.Windows.Interop.WindowInteropHelper(w).Handle), art, "32-탭닫기정렬", "png");
     }

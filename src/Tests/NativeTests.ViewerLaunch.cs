@@ -66,7 +66,7 @@ public static partial class NativeTests
         var native=new Image{Tag="native-app",Source=ToolbarIconFactory.Create("open").Source};
         var external=new MenuItem{Header="외부 앱",Icon=native};
         PopupPresentation.Decorate(external,"외부 앱");
-        Assert(external.Icon==(object)native,"Windows/연결앱의 고유 아이콘 유지");
+        Assert(external.Icon==native,"Windows/연결앱의 고유 아이콘 유지");
         var renamed=new MenuItem{Header="실제 연결 앱 이름"};
         // The first call uses the command key and the second a display title; the icon chosen by
         // the first call must survive the second.
