@@ -23,7 +23,7 @@ namespace AIExplorer.Tests;
 /// <summary>실제 ZIP·목록·빠른 미리보기 UI를 구동하는 결정적인 검증입니다.</summary>
 public static partial class NativeTests
 {
-    /// <summary>025: 빠른 미리보기의 실제 ZIP 목록 UI와 배타적 자원 수명</summary>
+    /// <summary>빠른 미리보기의 실제 ZIP 목록 UI와 배타적 자원 수명</summary>
     public static async Task RunArchivePreviewUiAsync(MainWindow w, AppServices s)
     {
         // Starts from an empty results collection so the Report call at the end covers only the
