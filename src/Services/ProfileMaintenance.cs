@@ -43,9 +43,9 @@ public static class ProfileMaintenance
                 using var connection = new SqliteConnection(builder.ToString());
                 connection.Open();
                 // The fingerprint is taken on the read-only connection before
-                // SearchCache211.Attach runs.
+                // SearchCache.Attach runs.
                 businessFingerprint = ProfileDatabase.UserFingerprint(connection);
-                if (File.Exists(Path.Combine(root, "search.db"))) SearchCache211.Attach(connection, root, true);
+                if (File.Exists(Path.Combine(root, "search.db"))) SearchCache.Attach(connection, root, true);
                 foreach (var table in new[] { "meta", "recent", "docs", "summaries", "kv", "operations" })
                 {
                     using var c = connection.CreateCommand();

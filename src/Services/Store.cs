@@ -69,7 +69,7 @@ public sealed class Store : IDisposable
             "CREATE TABLE IF NOT EXISTS operations(id TEXT PRIMARY KEY,value TEXT,created INTEGER);");
         // Receives the open connection and the root after the core tables exist. The docs table
         // read elsewhere in this class is not created in this constructor.
-        SearchCache211.Initialize(db, root);
+        SearchCache.Initialize(db, root);
     }
     private SqliteCommand Command(string sql, params object[] values)
     {
@@ -524,7 +524,7 @@ public sealed class Store : IDisposable
             Cache = SqliteCacheMode.Private
         }.ToString());
         largeConnection.Open();
-        SearchCache211.Attach(largeConnection, Root, false);
+        SearchCache.Attach(largeConnection, Root, false);
         using var command = largeConnection.CreateCommand();
         command.CommandText = "INSERT OR REPLACE INTO docs(path,name,fingerprint,body,segments,status,error) VALUES(@path,@name,@fingerprint,@body,@segments,@status,@error)";
         command.Parameters.AddWithValue("@path", document.Path);
@@ -734,7 +734,7 @@ public sealed class Store : IDisposable
     {
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(Root, "explorer.db"), Mode = SqliteOpenMode.ReadOnly, Cache = SqliteCacheMode.Private }.ToString());
         connection.Open();
-        SearchCache211.Attach(connection, Root, true);
+        SearchCache.Attach(connection, Root, true);
         return connection;
     }
     /// <summary>

@@ -11,7 +11,7 @@ using Microsoft.Data.Sqlite;
 
 namespace AIExplorer.Services;
 
-public static class SearchCache211
+public static class SearchCache
 {
     public const string FileName = "search.db";
     public const string Schema = "CREATE TABLE IF NOT EXISTS indexcache.docs(path TEXT PRIMARY KEY,name TEXT,fingerprint TEXT,body TEXT,segments TEXT,status TEXT,error TEXT)";
