@@ -295,6 +295,11 @@ public static partial class NativeTests
                 // Reopening the saved file from disk confirms the written dimensions.
                 var loaded = await CaptureImageLoader.LoadAsync(w.SavedPath);
                 Assert(loaded.PixelWidth == 560 && loaded.PixelHeight == 390, "실제 저장 파일 재열기");
+                // A PNG signature over damaged data is refused with the message for the user.
+                string broken = Path.Combine(Path.GetDirectoryName(w.SavedPath)!, "손상.png");
+                File.WriteAllBytes(broken, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 1, 2, 3]);
+                try { await CaptureImageLoader.LoadAsync(broken); throw new InvalidOperationException("손상된 이미지를 열었습니다."); }
+                catch (InvalidDataException) { }
                 await w.CopyImageAsync();
                 Assert(clipboard?.PixelHeight == 390, "복사 단독 동작");
             });

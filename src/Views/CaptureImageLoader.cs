@@ -50,7 +50,7 @@ public static class CaptureImageLoader
             image.Freeze();
             return image;
         }
-        catch (NotSupportedException exception)
+        catch (Exception exception) when (exception is NotSupportedException or FileFormatException)
         { throw new InvalidDataException("지원하지 않거나 손상된 이미지입니다. PNG·JPG·BMP 등으로 변환한 뒤 다시 열어 주세요.", exception); }
     });
 
